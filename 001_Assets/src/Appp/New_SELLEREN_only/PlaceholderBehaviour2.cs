@@ -1,0 +1,8 @@
+using UnityEngine.EventSystems;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+public class PlaceholderBehaviour2 : MonoBehaviour
+{
+  
+}
