@@ -21,7 +21,7 @@ public class GpuCompatibilityChecker : MonoBehaviour
     void Start()
     {
         int[] SelectedSection = new int[1];
-        FileStream file = new FileStream(Application.persistentDataPath + "/SelectedSection.bin", FileMode.Open); // если файла нет, то выдает ошибку
+        FileStream file = new FileStream(Application.persistentDataPath + Localization.StringTable.he(), FileMode.Open); // если файла нет, то выдает ошибку
         BinaryFormatter formatter = new BinaryFormatter();
         formatter.Binder = new IntArrayOnlyBinder();
         SelectedSection = (int[])formatter.Deserialize(file);

@@ -46,6 +46,7 @@ public class ImageLoader : MonoBehaviour
         using (UnityWebRequest www = UnityWebRequestTexture.GetTexture(path))
         {
             yield return www.SendWebRequest();
+            rawImage.texture = DownloadHandlerTexture.GetContent(www);
         }
     }
 

@@ -1,6 +1,7 @@
 using Localization;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.Serialization.Formatters.Binary;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -91,22 +92,12 @@ public class LanguageController : MonoBehaviour
     {
         if (stream.Length < 8)
             return new int[1];
-        BinaryReader reader = new BinaryReader(stream);
-        int length = reader.ReadInt32();
-        if (length < 1 || length > (stream.Length - 4) / 4)
-            return new int[1];
-        int[] values = new int[length];
-        for (int i = 0; i < length; i++)
-            values[i] = reader.ReadInt32();
-        return values;
+        return (int[])new BinaryFormatter().Deserialize(stream);
     }
 
     private static void WriteValues(Stream stream, int[] values)
     {
-        BinaryWriter writer = new BinaryWriter(stream);
-        writer.Write(values.Length);
-        foreach (int value in values)
-            writer.Write(value);
-        writer.Flush();
+        new BinaryFormatter().Serialize(stream, values);
+        stream.Flush();
     }
 }

@@ -1,0 +1,490 @@
+// Stand-in for the Unity engine (not Unity's code): the object model, the component lifecycle, coroutines and the
+// frame loop that the project's scripts run on. Only the members the scripts call; nothing is drawn.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+
+namespace UnityEngine
+{
+    public class Object
+    {
+        internal bool destroyed;
+        public string name { get; set; } = "";
+
+        public static implicit operator bool(Object o) => !ReferenceEquals(o, null) && !o.destroyed;
+        public static bool operator ==(Object a, Object b)
+        {
+            bool an = !a, bn = !b;
+            if (an || bn) return an && bn;
+            return ReferenceEquals(a, b);
+        }
+        public static bool operator !=(Object a, Object b) => !(a == b);
+        public override bool Equals(object o) => o is Object other ? this == other : o == null && !this;
+        public override int GetHashCode() => base.GetHashCode();
+        public override string ToString() => name;
+
+        public static void Destroy(Object o)
+        {
+            if (o) Engine.pendingDestroy.Add(o);
+        }
+
+        public static void DontDestroyOnLoad(Object o)
+        {
+            GameObject go = o as GameObject ?? (o as Component)?.gameObject;
+            if (go) go.transform.root.gameObject.keepOnLoad = true;
+        }
+
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
+        {
+            GameObject source = original as GameObject ?? (original as Component).gameObject;
+            GameObject copy = GameObject.CloneTree(source, null);
+            copy.transform.position = position;
+            copy.transform.rotation = rotation;
+            copy.AwakeTree();
+            if (original is GameObject) return copy as T;
+            return copy.GetComponent(original.GetType()) as T;
+        }
+
+        internal virtual void DestroyNow() { destroyed = true; }
+    }
+
+    public class GameObject : Object
+    {
+        internal readonly List<Component> components = new List<Component>();
+        internal bool activeSelf_ = true;
+        internal bool keepOnLoad;
+        public Transform transform { get; private set; }
+
+        public GameObject() : this("New Game Object") { }
+        public GameObject(string name)
+        {
+            this.name = name;
+            transform = new Transform();
+            Attach(transform);
+            Engine.roots.Add(this);
+        }
+
+        public bool activeSelf => activeSelf_;
+        public bool activeInHierarchy => activeSelf_ && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+
+        public void SetActive(bool value)
+        {
+            if (activeSelf_ == value) return;
+            bool was = activeInHierarchy;
+            activeSelf_ = value;
+            if (!was && activeInHierarchy) AwakeTree();
+            else if (was && !activeInHierarchy) DisableTree();
+        }
+
+        void Attach(Component c)
+        {
+            c.gameObject = this;
+            c.name = name;
+            components.Add(c);
+        }
+
+        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+
+        public Component AddComponent(Type type)
+        {
+            var c = (Component)Activator.CreateInstance(type, true);
+            Attach(c);
+            foreach (RequireComponent r in type.GetCustomAttributes(typeof(RequireComponent), true))
+                foreach (Type t in new[] { r.m_Type0, r.m_Type1 })
+                    if (t != null && GetComponent(t) == null) AddComponent(t);
+            if (!Engine.loading && activeInHierarchy) c.Wake();
+            return c;
+        }
+
+        public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
+        public Component[] GetComponents() => components.Where(c => !c.destroyed).ToArray();
+        public Component GetComponent(Type type) => components.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c));
+
+        public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false)
+        {
+            var list = new List<T>();
+            Collect(this, includeInactive, list);
+            return list.ToArray();
+        }
+
+        static void Collect<T>(GameObject go, bool includeInactive, List<T> list)
+        {
+            if (!includeInactive && !go.activeInHierarchy) return;
+            list.AddRange(go.components.Where(c => !c.destroyed).OfType<T>());
+            foreach (Transform child in go.transform.children.ToList()) Collect(child.gameObject, includeInactive, list);
+        }
+
+        public T GetComponentInParent<T>()
+        {
+            for (Transform t = transform; t != null; t = t.parent)
+            {
+                T c = t.gameObject.GetComponent<T>();
+                if (c != null) return c;
+            }
+            return default;
+        }
+
+        internal IEnumerable<GameObject> Tree()
+        {
+            yield return this;
+            foreach (Transform child in transform.children.ToList())
+                foreach (GameObject g in child.gameObject.Tree()) yield return g;
+        }
+
+        internal void AwakeTree()
+        {
+            foreach (GameObject g in Tree().ToList())
+                if (g.activeInHierarchy)
+                    foreach (Component c in g.components.ToList()) c.Wake();
+        }
+
+        void DisableTree()
+        {
+            foreach (GameObject g in Tree().ToList())
+                foreach (MonoBehaviour b in g.components.OfType<MonoBehaviour>().ToList()) b.Disable();
+        }
+
+        internal static GameObject CloneTree(GameObject source, Transform parent)
+        {
+            var copy = new GameObject(source.name + (parent == null ? "(Clone)" : ""));
+            copy.activeSelf_ = source.activeSelf_;
+            copy.transform.SetParent(parent, false);
+            copy.transform.localPosition = source.transform.localPosition;
+            copy.transform.localRotation = source.transform.localRotation;
+            copy.transform.localScale = source.transform.localScale;
+            foreach (Component c in source.components.Where(c => !(c is Transform)))
+            {
+                var clone = (Component)c.Clone();
+                clone.awoken = false;
+                clone.destroyed = false;
+                copy.Attach(clone);
+            }
+            foreach (Transform child in source.transform.children) CloneTree(child.gameObject, copy.transform);
+            return copy;
+        }
+
+        internal override void DestroyNow()
+        {
+            foreach (Transform child in transform.children.ToList()) child.gameObject.DestroyNow();
+            foreach (Component c in components.ToList()) c.DestroyNow();
+            transform.SetParent(null, false);
+            Engine.roots.Remove(this);
+            destroyed = true;
+        }
+    }
+
+    public class Component : Object
+    {
+        public GameObject gameObject { get; internal set; }
+        internal bool awoken;
+        public Transform transform => gameObject.transform;
+
+        public T GetComponent<T>() => gameObject.GetComponent<T>();
+        public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
+        public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
+
+        internal object Clone() => MemberwiseClone();
+        internal virtual void Wake() { awoken = true; }
+
+        internal override void DestroyNow()
+        {
+            if (destroyed) return;
+            if (this is MonoBehaviour b)
+            {
+                b.Disable();
+                if (b.awoken) b.Call("OnDestroy");
+            }
+            gameObject.components.Remove(this);
+            destroyed = true;
+        }
+    }
+
+    public class Behaviour : Component
+    {
+        public bool enabled = true;
+    }
+
+    public class MonoBehaviour : Behaviour
+    {
+        internal bool started, enabledCalled;
+        internal readonly List<Coroutine> coroutines = new List<Coroutine>();
+
+        internal void Call(string method)
+        {
+            for (Type t = GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+            {
+                MethodInfo m = t.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+                if (m != null) { m.Invoke(this, null); return; }
+            }
+        }
+
+        internal override void Wake()
+        {
+            if (!awoken)
+            {
+                awoken = true;
+                Engine.Guard(this, "Awake", () => Call("Awake"));
+            }
+            if (!enabledCalled && enabled && !destroyed)
+            {
+                enabledCalled = true;
+                Engine.Guard(this, "OnEnable", () => Call("OnEnable"));
+            }
+        }
+
+        internal void Disable()
+        {
+            coroutines.Clear();
+            if (!enabledCalled) return;
+            enabledCalled = false;
+            Engine.Guard(this, "OnDisable", () => Call("OnDisable"));
+        }
+
+        public Coroutine StartCoroutine(IEnumerator routine)
+        {
+            var c = new Coroutine(routine);
+            coroutines.Add(c);
+            c.Step(this);
+            return c;
+        }
+
+        public void StopCoroutine(Coroutine c)
+        {
+            if (c == null) return;
+            c.done = true;
+            coroutines.Remove(c);
+        }
+
+        public void StopAllCoroutines() => coroutines.Clear();
+    }
+
+    public class Transform : Component, IEnumerable
+    {
+        internal readonly List<Transform> children = new List<Transform>();
+        public Transform parent { get; private set; }
+        public Vector3 localPosition = Vector3.zero;
+        public Quaternion localRotation = Quaternion.identity;
+        public Vector3 localScale = Vector3.one;
+
+        public Transform root => parent == null ? this : parent.root;
+        public int childCount => children.Count;
+        public Transform GetChild(int i) => children[i];
+        public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
+
+        public void SetParent(Transform p) => SetParent(p, true);
+        public void SetParent(Transform p, bool worldPositionStays)
+        {
+            Vector3 pos = position;
+            Quaternion rot = rotation;
+            if (parent != null) parent.children.Remove(this);
+            else Engine.roots.Remove(gameObject);
+            parent = p;
+            if (p != null) p.children.Add(this);
+            else if (!gameObject.destroyed) Engine.roots.Add(gameObject);
+            if (worldPositionStays) { position = pos; rotation = rot; }
+        }
+
+        public Vector3 position
+        {
+            get => parent == null ? localPosition : parent.position + parent.rotation * Vector3.Scale(parent.lossyScale, localPosition);
+            set
+            {
+                if (parent == null) { localPosition = value; return; }
+                Vector3 s = parent.lossyScale;
+                Vector3 l = Quaternion.Inverse(parent.rotation) * (value - parent.position);
+                localPosition = new Vector3(l.x / s.x, l.y / s.y, l.z / s.z);
+            }
+        }
+
+        public Quaternion rotation
+        {
+            get => parent == null ? localRotation : parent.rotation * localRotation;
+            set => localRotation = parent == null ? value : Quaternion.Inverse(parent.rotation) * value;
+        }
+
+        public Vector3 lossyScale => parent == null ? localScale : Vector3.Scale(parent.lossyScale, localScale);
+
+        public void LookAt(Transform target)
+        {
+            Vector3 d = target.position - position;
+            if (d.sqrMagnitude > 0f) rotation = Quaternion.LookRotation(d);
+        }
+    }
+
+    public class RectTransform : Transform
+    {
+        public Rect rect = new Rect(0, 0, 100, 100);
+    }
+
+    public sealed class Coroutine : YieldInstruction
+    {
+        readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
+        internal bool done;
+        object waiting;
+
+        internal Coroutine(IEnumerator routine) { stack.Push(routine); }
+
+        bool Ready()
+        {
+            switch (waiting)
+            {
+                case null: return true;
+                case WaitForSeconds w: return Time.time >= w.until;
+                case WaitForSecondsRealtime w: return Time.realtimeSinceStartup >= w.until;
+                case Coroutine c: return c.done;
+                case AsyncOperation a: return a.isDone;
+                case CustomYieldInstruction c: return !c.keepWaiting;
+                default: return true;
+            }
+        }
+
+        // Runs the routine until its next yield that must wait; Engine calls it once a frame.
+        internal void Step(MonoBehaviour owner)
+        {
+            if (done || !Ready()) return;
+            waiting = null;
+            while (stack.Count > 0)
+            {
+                IEnumerator top = stack.Peek();
+                bool more;
+                try { more = top.MoveNext(); }
+                catch (Exception e) { Debug.LogException(e); Finish(owner); return; }
+                if (!more) { stack.Pop(); continue; }
+                object y = top.Current;
+                if (y is IEnumerator nested) { stack.Push(nested); continue; }
+                if (y is WaitForSeconds w) w.until = Time.time + w.seconds;
+                if (y is WaitForSecondsRealtime r) r.until = Time.realtimeSinceStartup + r.seconds;
+                waiting = y;
+                return;
+            }
+            Finish(owner);
+        }
+
+        void Finish(MonoBehaviour owner)
+        {
+            done = true;
+            owner.coroutines.Remove(this);
+        }
+    }
+
+    public class YieldInstruction { }
+
+    public abstract class CustomYieldInstruction : IEnumerator
+    {
+        public abstract bool keepWaiting { get; }
+        public object Current => null;
+        public bool MoveNext() => keepWaiting;
+        public void Reset() { }
+    }
+
+    public sealed class WaitForSeconds : YieldInstruction
+    {
+        internal readonly float seconds;
+        internal float until;
+        public WaitForSeconds(float seconds) { this.seconds = seconds; }
+    }
+
+    public sealed class WaitForSecondsRealtime : YieldInstruction
+    {
+        internal readonly float seconds;
+        internal float until;
+        public WaitForSecondsRealtime(float time) { seconds = time; }
+    }
+
+    public class AsyncOperation : YieldInstruction
+    {
+        public virtual bool isDone { get; internal set; }
+    }
+
+    // The engine's part: the objects of the scene and the frame loop, driven by the host (the Player, the tests).
+    public static class Engine
+    {
+        internal static readonly List<GameObject> roots = new List<GameObject>();
+        internal static readonly List<Object> pendingDestroy = new List<Object>();
+        internal static bool loading;
+        public static bool quitting { get; internal set; }
+
+        internal static IEnumerable<GameObject> AllObjects() => roots.ToList().SelectMany(r => r.Tree());
+        public static IEnumerable<GameObject> RootObjects => roots.ToList();
+
+        internal static IEnumerable<MonoBehaviour> Behaviours() =>
+            AllObjects().Where(g => g.activeInHierarchy)
+                .SelectMany(g => g.components.OfType<MonoBehaviour>().ToList())
+                .Where(b => b.enabled && !b.destroyed && b.awoken)
+                .OrderBy(b => b.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0);
+
+        internal static void Guard(MonoBehaviour b, string what, Action a)
+        {
+            try { a(); }
+            catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
+            catch (Exception e) { Debug.LogException(e); }
+        }
+
+        // One frame: Start, Update, coroutines, LateUpdate, then the destroys and a scene load asked for during it.
+        public static void Frame()
+        {
+            Time.Advance();
+            foreach (MonoBehaviour b in Behaviours().ToList())
+                if (!b.started && !b.destroyed) { b.started = true; Guard(b, "Start", () => b.Call("Start")); }
+            foreach (MonoBehaviour b in Behaviours().ToList())
+                if (b.started && !b.destroyed) Guard(b, "Update", () => b.Call("Update"));
+            foreach (MonoBehaviour b in Behaviours().ToList())
+                foreach (Coroutine c in b.coroutines.ToList()) c.Step(b);
+            foreach (MonoBehaviour b in Behaviours().ToList())
+                if (b.started && !b.destroyed) Guard(b, "LateUpdate", () => b.Call("LateUpdate"));
+            EndOfFrame();
+        }
+
+        internal static void EndOfFrame()
+        {
+            foreach (Object o in pendingDestroy.ToList()) o.DestroyNow();
+            pendingDestroy.Clear();
+            SceneManagement.SceneManager.LoadPending();
+        }
+
+        public static void Frames(int n)
+        {
+            for (int i = 0; i < n && !quitting; i++) Frame();
+        }
+
+        // Runs frames until the condition holds (a request answered, a wait over), at most the given count.
+        public static bool FramesUntil(Func<bool> condition, int maxFrames = 2000)
+        {
+            for (int i = 0; i < maxFrames; i++)
+            {
+                if (condition()) return true;
+                Frame();
+                if (Time.frameCount % 10 == 0) System.Threading.Thread.Sleep(1);
+            }
+            return condition();
+        }
+
+        public static void Quit()
+        {
+            foreach (MonoBehaviour b in Behaviours().ToList()) Guard(b, "OnApplicationQuit", () => b.Call("OnApplicationQuit"));
+            quitting = true;
+        }
+
+        // Clears the scene, as a scene load does (objects marked DontDestroyOnLoad stay).
+        public static void Clear(bool all = false)
+        {
+            foreach (GameObject g in roots.ToList())
+                if (all || !g.keepOnLoad) g.DestroyNow();
+            pendingDestroy.Clear();
+            if (all) quitting = false;
+        }
+
+        // Builds objects as a scene does: their Awake/OnEnable run after the builder has set every reference.
+        public static void Build(Action builder)
+        {
+            loading = true;
+            try { builder(); }
+            finally { loading = false; }
+            foreach (GameObject g in roots.ToList()) g.AwakeTree();
+        }
+    }
+}

@@ -1,0 +1,210 @@
+// Stand-in for the Unity engine (not Unity's code): time, logging, application, saved preferences, the device's
+// settings and JSON, as the scripts rely on them. The device's values are settings (environment variables).
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
+
+namespace UnityEngine
+{
+    public static class Time
+    {
+        static readonly Stopwatch clock = Stopwatch.StartNew();
+        public static float timeScale = 1f;
+        public static float unscaledDeltaTime { get; private set; }
+        public static float deltaTime => unscaledDeltaTime * timeScale;
+        public static float time { get; private set; }
+        public static float unscaledTime { get; private set; }
+        public static int frameCount { get; private set; }
+        public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
+
+        // Each frame of the stand-in lasts 1/60 s of game time.
+        internal static void Advance()
+        {
+            frameCount++;
+            unscaledDeltaTime = 1f / 60f;
+            unscaledTime += unscaledDeltaTime;
+            time += deltaTime;
+        }
+    }
+
+    public static class Debug
+    {
+        public static event Action<string> Logged;
+        static void Write(string kind, object message)
+        {
+            string line = kind + message;
+            Console.WriteLine(line);
+            Logged?.Invoke(line);
+        }
+        public static void Log(object message) => Write("", message);
+        public static void LogWarning(object message) => Write("Warning: ", message);
+        public static void LogError(object message) => Write("Error: ", message);
+        public static void LogException(Exception e) => Write("Exception: ", e.GetType().Name + ": " + e.Message);
+    }
+
+    public static class Application
+    {
+        public static string persistentDataPath
+        {
+            get
+            {
+                string path = Environment.GetEnvironmentVariable("FEMNET_DATA");
+                if (string.IsNullOrEmpty(path))
+                    path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".femnet");
+                Directory.CreateDirectory(path);
+                return path;
+            }
+        }
+        public static string dataPath => AppContext.BaseDirectory.TrimEnd('/', '\\');
+        public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
+        public static string version => "1.0.0";
+        public static string productName => "FemNet";
+        public static bool isEditor => false;
+        public static int targetFrameRate = -1;
+        public static readonly List<string> openedUrls = new List<string>();
+
+        // No browser here: the URL is logged and kept.
+        public static void OpenURL(string url)
+        {
+            openedUrls.Add(url);
+            Debug.Log("OpenURL " + url);
+        }
+
+        public static void Quit()
+        {
+            Debug.Log("Application.Quit");
+            Engine.Quit();
+        }
+    }
+
+    public static class QualitySettings
+    {
+        public static int vSyncCount = 1;
+    }
+
+    public static class Input
+    {
+        public static bool anyKey;
+    }
+
+    // Saved to a file under persistentDataPath, so values hold across runs.
+    public static class PlayerPrefs
+    {
+        static string File => Path.Combine(Application.persistentDataPath, "PlayerPrefs.json");
+        static Dictionary<string, int> Load() =>
+            System.IO.File.Exists(File) ? JsonConvert.DeserializeObject<Dictionary<string, int>>(System.IO.File.ReadAllText(File)) : new Dictionary<string, int>();
+
+        public static int GetInt(string key, int defaultValue = 0) => Load().TryGetValue(key, out int v) ? v : defaultValue;
+        public static void SetInt(string key, int value)
+        {
+            var all = Load();
+            all[key] = value;
+            System.IO.File.WriteAllText(File, JsonConvert.SerializeObject(all));
+        }
+    }
+
+    // The device: each value a setting (environment variable) so that every branch of a check can be tried.
+    public static class SystemInfo
+    {
+        static string Get(string name, string def) => Environment.GetEnvironmentVariable(name) ?? def;
+        public static string deviceUniqueIdentifier => Get("FEMNET_DEVICE_ID", Environment.MachineName);
+        public static string graphicsDeviceName => Get("FEMNET_GPU_NAME", "NVIDIA GeForce RTX 4080");
+        public static string graphicsDeviceVendor => Get("FEMNET_GPU_VENDOR", "NVIDIA");
+        public static string graphicsDeviceVersion => Get("FEMNET_GPU_VERSION", "Vulkan 1.3.260 [NVIDIA 591.59]");
+        public static Rendering.GraphicsDeviceType graphicsDeviceType =>
+            Enum.Parse<Rendering.GraphicsDeviceType>(Get("FEMNET_GPU_API", "Vulkan"));
+        public static int graphicsMemorySize => int.Parse(Get("FEMNET_GPU_MEMORY_MB", "16376"));
+        public static int systemMemorySize => int.Parse(Get("FEMNET_RAM_MB", "32768"));
+        public static string processorType => Get("FEMNET_CPU", Environment.ProcessorCount + " cores");
+        public static string operatingSystem => Environment.OSVersion.VersionString;
+    }
+
+    // Over Newtonsoft: the public and [SerializeField] fields, as Unity's JsonUtility serialises them.
+    public static class JsonUtility
+    {
+        class FieldsOnly : DefaultContractResolver
+        {
+            protected override List<MemberInfo> GetSerializableMembers(Type type)
+            {
+                var list = new List<MemberInfo>();
+                foreach (FieldInfo f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                    if (f.IsPublic || f.IsDefined(typeof(SerializeField)))
+                        list.Add(f);
+                return list;
+            }
+            protected override JsonProperty CreateProperty(MemberInfo member, MemberSerialization ms)
+            {
+                JsonProperty p = base.CreateProperty(member, ms);
+                p.Readable = p.Writable = true;
+                return p;
+            }
+        }
+        static readonly JsonSerializerSettings settings = new JsonSerializerSettings { ContractResolver = new FieldsOnly() };
+
+        public static string ToJson(object obj, bool prettyPrint = false) =>
+            JsonConvert.SerializeObject(obj, prettyPrint ? Formatting.Indented : Formatting.None, settings);
+        public static T FromJson<T>(string json) => JsonConvert.DeserializeObject<T>(json, settings);
+    }
+
+    public static class GUI
+    {
+        public static void Label(Rect position, string text) { }
+    }
+
+    [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
+    [AttributeUsage(AttributeTargets.Field)] public sealed class TooltipAttribute : Attribute { public TooltipAttribute(string tooltip) { } }
+    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class DefaultExecutionOrder : Attribute
+    {
+        public int order;
+        public DefaultExecutionOrder(int order) { this.order = order; }
+    }
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public sealed class RequireComponent : Attribute
+    {
+        public Type m_Type0, m_Type1;
+        public RequireComponent(Type t0) { m_Type0 = t0; }
+        public RequireComponent(Type t0, Type t1) { m_Type0 = t0; m_Type1 = t1; }
+    }
+
+    public class Texture : Object
+    {
+        public int width, height;
+    }
+
+    public class Texture2D : Texture
+    {
+        public byte[] data;
+        public Texture2D(int width, int height) { this.width = width; this.height = height; }
+    }
+
+    // Keeps its buffers and values; Dispatch runs the kernel the project gives in C#, none is given for these scripts.
+    public class ComputeShader : Object
+    {
+        public int FindKernel(string name) => throw new ArgumentException("Kernel '" + name + "' not found: the compute shader asset is lost");
+        public void SetBuffer(int kernel, string name, ComputeBuffer buffer) { }
+        public void Dispatch(int kernel, int x, int y, int z) { }
+    }
+
+    public sealed class ComputeBuffer : IDisposable
+    {
+        readonly Array data;
+        public ComputeBuffer(int count, int stride) { data = new float[count]; }
+        public void SetData(Array values) => Array.Copy(values, data, Math.Min(values.Length, data.Length));
+        public void GetData(Array values) => Array.Copy(data, values, Math.Min(values.Length, data.Length));
+        public void Release() { }
+        public void Dispose() { }
+    }
+
+    namespace Rendering
+    {
+        public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLES3 = 11, Metal = 16, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21 }
+    }
+
+    namespace Profiling { internal static class ProfilingNamespace { } }
+}

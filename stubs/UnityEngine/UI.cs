@@ -1,0 +1,143 @@
+// Stand-in for the Unity engine's UI (not Unity's code): widgets that hold their state and fire their events.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine.Events
+{
+    public class UnityEvent
+    {
+        readonly List<Action> listeners = new List<Action>();
+        public void AddListener(Action a) => listeners.Add(a);
+        public void RemoveListener(Action a) => listeners.Remove(a);
+        public void Invoke() { foreach (Action a in listeners.ToArray()) a(); }
+    }
+
+    public class UnityEvent<T>
+    {
+        readonly List<Action<T>> listeners = new List<Action<T>>();
+        public void AddListener(Action<T> a) => listeners.Add(a);
+        public void RemoveListener(Action<T> a) => listeners.Remove(a);
+        public void Invoke(T v) { foreach (Action<T> a in listeners.ToArray()) a(v); }
+    }
+}
+
+namespace UnityEngine.EventSystems
+{
+    public class EventSystem : MonoBehaviour
+    {
+        public static EventSystem current { get; private set; }
+        void OnEnable() { current = this; }
+        public GameObject currentSelectedGameObject { get; private set; }
+        public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
+    }
+}
+
+namespace UnityEngine.UI
+{
+    using UnityEngine.Events;
+
+    public class CanvasRenderer : Component { }
+
+    public class Graphic : MonoBehaviour
+    {
+        public Color color = Color.white;
+        public bool raycastTarget = true;
+        public int verticesDirty;
+
+        protected virtual void Awake() { }
+        public void SetVerticesDirty() => verticesDirty++;
+        public Rect GetPixelAdjustedRect() => (transform as RectTransform)?.rect ?? new Rect(0, 0, 100, 100);
+        protected virtual void OnPopulateMesh(VertexHelper vh) { }
+    }
+
+    public class MaskableGraphic : Graphic { }
+
+    public class Image : MaskableGraphic { }
+
+    public class RawImage : MaskableGraphic
+    {
+        public Texture texture;
+    }
+
+    public class Text : MaskableGraphic
+    {
+        public string text = "";
+    }
+
+    public struct UIVertex
+    {
+        public Vector3 position;
+        public Color32 color;
+        public static UIVertex simpleVert => new UIVertex { color = new Color32(255, 255, 255, 255) };
+    }
+
+    public class VertexHelper
+    {
+        public readonly List<UIVertex> vertices = new List<UIVertex>();
+        public readonly List<int> indices = new List<int>();
+        public int currentVertCount => vertices.Count;
+        public void Clear() { vertices.Clear(); indices.Clear(); }
+        public void AddVert(UIVertex v) => vertices.Add(v);
+        public void AddTriangle(int a, int b, int c) { indices.Add(a); indices.Add(b); indices.Add(c); }
+    }
+
+    public class Selectable : MonoBehaviour
+    {
+        public bool interactable = true;
+    }
+
+    public class Button : Selectable
+    {
+        public UnityEvent onClick = new UnityEvent();
+    }
+
+    public class Toggle : Selectable
+    {
+        bool on;
+        public UnityEvent<bool> onValueChanged = new UnityEvent<bool>();
+        public bool isOn
+        {
+            get => on;
+            set { if (on == value) return; on = value; onValueChanged.Invoke(value); }
+        }
+        public void SetIsOnWithoutNotify(bool value) => on = value;
+    }
+
+    public class Slider : Selectable
+    {
+        public float value;
+    }
+
+    public class Dropdown : Selectable
+    {
+        int v;
+        public UnityEvent<int> onValueChanged = new UnityEvent<int>();
+        public int value
+        {
+            get => v;
+            set { if (v == value) return; v = value; onValueChanged.Invoke(value); }
+        }
+    }
+}
+
+namespace TMPro
+{
+    using UnityEngine.UI;
+
+    public class TMP_Text : MaskableGraphic
+    {
+        public string text = "";
+    }
+
+    public class TextMeshProUGUI : TMP_Text { }
+
+    public class TMP_InputField : Selectable
+    {
+        public string text = "";
+    }
+
+    public class TMP_Dropdown : Selectable
+    {
+        public int value;
+    }
+}

@@ -1,0 +1,40 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+// Runs the program as the Player does: a fresh profile, the scenes it registers, the frame loop.
+static class Play
+{
+    public static readonly List<string> Log = new List<string>();
+    static Play() { Debug.Logged += Log.Add; }
+
+    public static string NewProfile()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "femnet-tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        Environment.SetEnvironmentVariable("FEMNET_DATA", dir);
+        Environment.SetEnvironmentVariable("HOME", dir);
+        return dir;
+    }
+
+    // Starts the program anew (the profile stays) and opens the scene.
+    public static void Start(string scene)
+    {
+        Engine.Clear(true);
+        Log.Clear();
+        Application.openedUrls.Clear();
+        Scenes.Register();
+        SceneManager.LoadScene(scene);
+        Engine.Frames(2);
+    }
+
+    public static T Find<T>() => Engine.RootObjects.SelectMany(g => g.GetComponentsInChildren<T>(true)).First();
+    public static GameObject Object(string name) =>
+        Engine.RootObjects.SelectMany(g => g.GetComponentsInChildren<Transform>(true)).Select(t => t.gameObject).First(g => g.name == name);
+}
