@@ -108,7 +108,7 @@ public static class Program
 
     static void Click(string path, string[] args)
     {
-        if (Scenes.Wired.TryGetValue(path, out Button button) && Engine.RootObjects.Any(r => r.GetComponentsInChildren<Button>(true).Contains(button)))
+        if (Scenes.Wired.TryGetValue(path, out Button button))
         {
             if (!button || !button.interactable || !button.gameObject.activeInHierarchy) { Console.WriteLine("! the button of " + path + " is not interactable"); return; }
             button.onClick.Invoke();
@@ -151,7 +151,8 @@ public static class Program
 
     static string Texts(GameObject g)
     {
-        var texts = g.GetComponentsInChildren<TMP_Text>(true).Select(t => t.text).Where(t => t != "").ToList();
+        var texts = g.GetComponentsInChildren<TMP_Text>(true).Select(t => t.text)
+            .Concat(g.GetComponentsInChildren<Text>(true).Select(t => t.text)).Where(t => t != "").ToList();
         return texts.Count == 0 ? "" : " \"" + string.Join("\" \"", texts) + "\"";
     }
 

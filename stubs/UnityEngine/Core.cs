@@ -259,7 +259,6 @@ namespace UnityEngine
             coroutines.Remove(c);
         }
 
-        public void StopAllCoroutines() => coroutines.Clear();
     }
 
     public class Transform : Component, IEnumerable
@@ -337,7 +336,6 @@ namespace UnityEngine
                 case WaitForSecondsRealtime w: return Time.realtimeSinceStartup >= w.until;
                 case Coroutine c: return c.done;
                 case AsyncOperation a: return a.isDone;
-                case CustomYieldInstruction c: return !c.keepWaiting;
                 default: return true;
             }
         }
@@ -372,14 +370,6 @@ namespace UnityEngine
     }
 
     public class YieldInstruction { }
-
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public void Reset() { }
-    }
 
     public sealed class WaitForSeconds : YieldInstruction
     {

@@ -60,7 +60,6 @@ namespace UnityEngine
             }
         }
         public static string dataPath => AppContext.BaseDirectory.TrimEnd('/', '\\');
-        public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
         public static string version => "1.0.0";
         public static string productName => "FemNet";
         public static bool isEditor => false;
