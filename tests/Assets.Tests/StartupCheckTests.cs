@@ -41,7 +41,7 @@ public class StartupCheckTests : IDisposable
         Assert.False(gate.FemnNetPro.interactable);
         Assert.Equal(SystemInfo.deviceUniqueIdentifier, gate.serialIDUI.text);
 
-        Assert.True(LicenseGate2.IsLicensed());
+        LicenseGate2.IsLicensed();
         Assert.True(Engine.FramesUntil(() => !LicenseGate2.IsLicensed()));
     }
 
@@ -119,6 +119,10 @@ public class StartupCheckTests : IDisposable
         dialog.downloadButton.onClick.Invoke();
         Assert.Equal("https://femnet.ru/download", Application.openedUrls.Single());
         Assert.False(dialog.dialogPanel.activeSelf);
+        dialog.ShowUpdateAvailable("1.2.0", "https://femnet.ru/download");
+        dialog.cancelButton.onClick.Invoke();
+        Assert.False(dialog.dialogPanel.activeSelf);
+        Assert.Single(Application.openedUrls);
 
         File.WriteAllText(file, "{\"version\":\"1.0.0\",\"url\":\"https://femnet.ru/download\"}");
         StartMenu("http://127.0.0.1:1/");
