@@ -196,7 +196,7 @@ namespace UnityEngine
             if (this is MonoBehaviour b)
             {
                 b.Disable();
-                if (b.awoken) b.Call("OnDestroy");
+                if (b.awoken) Engine.Guard(() => b.Call("OnDestroy"));
             }
             gameObject.components.Remove(this);
             destroyed = true;
@@ -227,12 +227,12 @@ namespace UnityEngine
             if (!awoken)
             {
                 awoken = true;
-                Engine.Guard(this, "Awake", () => Call("Awake"));
+                Engine.Guard(() => Call("Awake"));
             }
             if (!enabledCalled && enabled && !destroyed)
             {
                 enabledCalled = true;
-                Engine.Guard(this, "OnEnable", () => Call("OnEnable"));
+                Engine.Guard(() => Call("OnEnable"));
             }
         }
 
@@ -241,7 +241,7 @@ namespace UnityEngine
             coroutines.Clear();
             if (!enabledCalled) return;
             enabledCalled = false;
-            Engine.Guard(this, "OnDisable", () => Call("OnDisable"));
+            Engine.Guard(() => Call("OnDisable"));
         }
 
         public Coroutine StartCoroutine(IEnumerator routine)
@@ -407,7 +407,7 @@ namespace UnityEngine
                 .Where(b => b.enabled && !b.destroyed && b.awoken)
                 .OrderBy(b => b.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0);
 
-        internal static void Guard(MonoBehaviour b, string what, Action a)
+        internal static void Guard(Action a)
         {
             try { a(); }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
@@ -419,13 +419,13 @@ namespace UnityEngine
         {
             Time.Advance();
             foreach (MonoBehaviour b in Behaviours().ToList())
-                if (!b.started && !b.destroyed) { b.started = true; Guard(b, "Start", () => b.Call("Start")); }
+                if (!b.started && !b.destroyed) { b.started = true; Guard(() => b.Call("Start")); }
             foreach (MonoBehaviour b in Behaviours().ToList())
-                if (b.started && !b.destroyed) Guard(b, "Update", () => b.Call("Update"));
+                if (b.started && !b.destroyed) Guard(() => b.Call("Update"));
             foreach (MonoBehaviour b in Behaviours().ToList())
                 foreach (Coroutine c in b.coroutines.ToList()) c.Step(b);
             foreach (MonoBehaviour b in Behaviours().ToList())
-                if (b.started && !b.destroyed) Guard(b, "LateUpdate", () => b.Call("LateUpdate"));
+                if (b.started && !b.destroyed) Guard(() => b.Call("LateUpdate"));
             EndOfFrame();
         }
 
@@ -455,7 +455,7 @@ namespace UnityEngine
 
         public static void Quit()
         {
-            foreach (MonoBehaviour b in Behaviours().ToList()) Guard(b, "OnApplicationQuit", () => b.Call("OnApplicationQuit"));
+            foreach (MonoBehaviour b in Behaviours().ToList()) Guard(() => b.Call("OnApplicationQuit"));
             quitting = true;
         }
 
