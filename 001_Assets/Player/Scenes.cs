@@ -12,7 +12,7 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using ST = Localization.StringTable;
 
-public static class Scenes
+public static partial class Scenes
 {
     // Buttons wired to a script's method: (object name, method) -> the button.
     public static readonly Dictionary<string, Button> Wired = new Dictionary<string, Button>();
@@ -180,6 +180,18 @@ public static class Scenes
         Child<TMP_InputField>(ui, "Span").text = "6000";
         Child<TMP_Dropdown>(ui, "Concrete");
         Add<MenuController>();
+        BimFemNet(); BimFemMesh(); BimPileRaft(); BimBuilding(); BimPylon(); BimLira(); BimDxf(); BimView(); BimModelling();
         FillAll();
     }
+
+    // The editor's tools, each group's objects in its own file (Scenes.<Group>.cs).
+    static partial void BimFemNet();
+    static partial void BimFemMesh();
+    static partial void BimPileRaft();
+    static partial void BimBuilding();
+    static partial void BimPylon();
+    static partial void BimLira();
+    static partial void BimDxf();
+    static partial void BimView();
+    static partial void BimModelling();
 }
