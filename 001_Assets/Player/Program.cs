@@ -20,7 +20,7 @@ public static class Program
     public static void Main(string[] args)
     {
         Scenes.Register();
-        SceneManager.LoadScene(args.Length > 0 ? args[0] : Localization.StringTable.dpf());
+        SceneManager.LoadScene(args.Length > 0 && Opens(args[0]) ? args[0] : Localization.StringTable.dpf());
         Frames(2);
         string line;
         while (!Engine.quitting && (line = Console.ReadLine()) != null)
@@ -43,11 +43,19 @@ public static class Program
             case "print": Console.WriteLine(words[1] + " = " + Show(Find(words[1]))); break;
             case "frames": Frames(int.Parse(words[1])); return;
             case "tree": foreach (GameObject g in Engine.RootObjects) Tree(g, ""); return;
-            case "load": SceneManager.LoadScene(words[1]); Frames(2); return;
+            case "load": if (Opens(words[1])) { SceneManager.LoadScene(words[1]); Frames(2); } return;
             case "quit": Engine.Quit(); return;
             default: Console.WriteLine("! unknown command " + words[0]); return;
         }
         Engine.Frame();
+    }
+
+    // The editor opens only as the menu opens it: RunBIM, which the licence gate keeps shut without a valid licence.
+    static bool Opens(string scene)
+    {
+        if (scene != Localization.StringTable.dor()) return true;
+        Console.WriteLine("! " + scene + " opens only from the menu, past the licence: click MenuController.RunEdotor");
+        return false;
     }
 
     // Frames at about 60 a second, as the engine runs them.

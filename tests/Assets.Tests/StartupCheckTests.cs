@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
 using ST = Localization.StringTable;
@@ -43,6 +44,22 @@ public class StartupCheckTests : IDisposable
 
         LicenseGate2.IsLicensed();
         Assert.True(Engine.FramesUntil(() => !LicenseGate2.IsLicensed()));
+    }
+
+    [Fact]
+    public void EditorOpensOnlyFromTheMenuPastTheLicence()
+    {
+        server = StubServer.Licence(18789);
+        Environment.SetEnvironmentVariable("FEMNET_LICENSE_URL", server.Url);
+        var output = new StringWriter();
+        Console.SetOut(output);
+        Console.SetIn(new StringReader("load BIM\nframes 30\nclick MenuController.RunEdotor\nframes 2\n"));
+        Engine.Clear(true);
+        Program.Main(new[] { ST.dor() });
+        Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
+        Assert.Equal(2, output.ToString().Split('\n').Count(l => l.StartsWith("! BIM opens only from the menu")));
+        Assert.Contains("! the button of MenuController.RunEdotor is not interactable", output.ToString());
+        Assert.Equal(ST.dpf(), SceneManager.activeScene);
     }
 
     [Fact]
