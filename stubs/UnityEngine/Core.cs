@@ -11,7 +11,13 @@ namespace UnityEngine
     public class Object
     {
         internal bool destroyed;
-        public string name { get; set; } = "";
+        string objectName = "";
+        // a component's name is its object's
+        public string name
+        {
+            get => this is Component c && c.gameObject != null ? c.gameObject.name : objectName;
+            set { if (this is Component c && c.gameObject != null) c.gameObject.name = value; else objectName = value; }
+        }
 
         public static implicit operator bool(Object o) => !ReferenceEquals(o, null) && !o.destroyed;
         public static bool operator ==(Object a, Object b)
@@ -48,7 +54,16 @@ namespace UnityEngine
         }
 
         internal virtual void DestroyNow() { destroyed = true; }
+
+        public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object
+        {
+            IEnumerable<GameObject> all = Engine.AllObjects().Where(g => inactive == FindObjectsInactive.Include || g.activeInHierarchy);
+            return (typeof(T) == typeof(GameObject) ? all.Cast<Object>() : all.SelectMany(g => g.GetComponents())).OfType<T>().ToArray();
+        }
     }
+
+    public enum FindObjectsInactive { Exclude, Include }
+    public enum FindObjectsSortMode { None, InstanceID }
 
     public class GameObject : Object
     {
@@ -56,6 +71,20 @@ namespace UnityEngine
         internal bool activeSelf_ = true;
         internal bool keepOnLoad;
         public Transform transform { get; private set; }
+        public int layer;
+        public bool isStatic;
+
+        public static GameObject Find(string name) => Engine.AllObjects().FirstOrDefault(g => g.activeInHierarchy && g.name == name);
+
+        // A primitive as Unity makes it: the mesh, a renderer with the default material, a collider.
+        public static GameObject CreatePrimitive(PrimitiveType type)
+        {
+            GameObject go = new GameObject(type.ToString());
+            go.AddComponent<MeshFilter>().mesh = Mesh.Cube();
+            go.AddComponent<MeshRenderer>();
+            go.AddComponent<BoxCollider>();
+            return go;
+        }
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name)
@@ -81,7 +110,6 @@ namespace UnityEngine
         void Attach(Component c)
         {
             c.gameObject = this;
-            c.name = name;
             components.Add(c);
         }
 
@@ -306,6 +334,10 @@ namespace UnityEngine
         }
 
         public Vector3 lossyScale => parent == null ? localScale : Vector3.Scale(parent.lossyScale, localScale);
+        public Vector3 eulerAngles { set => rotation = Quaternion.Euler(value.x, value.y, value.z); }
+        public Matrix4x4 localToWorldMatrix => parent == null ? Matrix4x4.TRS(localPosition, localRotation, localScale)
+            : parent.localToWorldMatrix * Matrix4x4.TRS(localPosition, localRotation, localScale);
+        public Vector3 TransformPoint(Vector3 point) => localToWorldMatrix.MultiplyPoint3x4(point);
 
         public void LookAt(Transform target)
         {

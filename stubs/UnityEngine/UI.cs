@@ -120,6 +120,21 @@ namespace UnityEngine.UI
     }
 }
 
+// The "Unity UI Extensions" asset's two-handle slider, used as a progress bar.
+namespace UnityEngine.UI.Extensions
+{
+    public class RangeSlider : Selectable
+    {
+        public float LowValue, HighValue;
+
+        public void SetValueWithoutNotify(float low, float high)
+        {
+            LowValue = low;
+            HighValue = high;
+        }
+    }
+}
+
 namespace TMPro
 {
     using UnityEngine.UI;

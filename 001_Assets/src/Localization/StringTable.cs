@@ -305,5 +305,86 @@ namespace Localization
 
         // LicenseGate2 / LicensePingRunner (from PylonController.2.cs)
         public static string hmu() => "LicensePingRunner";
+
+        // aw.cs (DxfExporter): four bounding-box exports (folder, folder, extension, name prefix, label child), the mesh export
+        public static string gcq() => "Boxes";
+        public static string gcr() => "DXF";
+        public static string gcs() => "Boxes";
+        public static string gct() => ".dxf";
+        public static string gcu() => "AIBuilding_";
+        public static string gcv() => "TextGenerator1";
+        public static string gcw() => "DXF сохранён в папку ";
+        public static string gcx() => "/DXF/Boxes";
+        public static string gcy() => "DXF saved to the folder ";
+        public static string gcz() => "/DXF/Boxes";
+        public static string gda() => "Не удалось сохранить DXF";
+        public static string gdb() => "Could not save the DXF";
+        public static string gei() => "Building";
+        public static string eng() => "DXF";
+        public static string egv() => "Export";
+        public static string bo() => ".dxf";
+        public static string dr() => "AIBuilding_";
+        public static string cs() => "TextGenerator1";
+        public static string gcl() => "DXF сохранён в папку ";
+        public static string gcm() => "/DXF/Export";
+        public static string gcn() => "DXF saved to the folder ";
+        public static string gco() => "Не удалось сохранить DXF";
+        public static string gcp() => "Could not save the DXF";
+        public static string ges() => "All";
+        public static string @get() => "DXF";
+        public static string geu() => "All";
+        public static string gev() => ".dxf";
+        public static string gew() => "AIBuilding_";
+        public static string gex() => "TextGenerator1";
+        public static string gey() => "DXF сохранён в папку ";
+        public static string gez() => "/DXF/All";
+        public static string gfa() => "DXF saved to the folder ";
+        public static string gfb() => "/DXF/All";
+        public static string gfc() => "Не удалось сохранить DXF";
+        public static string gfd() => "Could not save the DXF";
+        public static string gdp() => "Filtered";
+        public static string gdq() => "DXF";
+        public static string gdr() => "Filtered";
+        public static string gds() => ".dxf";
+        public static string gdt() => "AIBuilding_";
+        public static string gdu() => "TextGenerator1";
+        public static string gdv() => "DXF сохранён в папку ";
+        public static string gdw() => "/DXF/Filtered";
+        public static string gdx() => "DXF saved to the folder ";
+        public static string gdy() => "/DXF/Filtered";
+        public static string gdz() => "Не удалось сохранить DXF";
+        public static string gea() => "Could not save the DXF";
+        public static string gcg() => "Нет объектов для экспорта: включите колонны, стены или плиты";
+        public static string gch() => "Nothing to export: tick pylons, walls or slabs";
+        public static string gci() => "DxfCombinedMesh";
+        public static string gcj() => "Mesh";
+        public static string gck() => "Model";
+        public static string geb() => "HeatmapMesh";
+        public static string gec() => "Heatmap";
+        public static string ged() => "RebarZonesMesh";
+        public static string gee() => "RebarZones";
+        public static string ds() => "0";
+        public static string eh() => "Other";
+        public static string gfe() => "SaveIndexStr.work";
+        public static string buo() => "_Color";
+        // 12-char name prefixes of the scene's pylons, walls and slabs (shared with the pylon, wall and slab tools)
+        public static string qa() => "rebarwallpro";
+        public static string qc() => "rebarcontour";
+        public static string pm() => "slabConcrete";
+
+        // DxfImporter.cs
+        public static string gbq() => "ImportedDXF";
+        public static string gbr() => "Markers";
+        public static string gcc() => "Guides";
+        public static string gcd() => "Preview";
+        public static string gbw() => "DXF (*.dxf)\0*.dxf\0";
+        public static string gbx() => "Открыть DXF / Open DXF";
+        public static string gby() => "Файл не найден";
+        public static string gbz() => "File not found";
+        public static string gca() => "Файл не выбран";
+        public static string gcb() => "No file chosen";
+
+        // GizmoBaseExport.cs (DxfLayoutExporter)
+        public static string dq() => "/DXF/";
     }
 }

@@ -60,11 +60,11 @@ public class DxfExporter : MonoBehaviour
             string messageSecond = Localization.StringTable.gcy() + Application.persistentDataPath + Localization.StringTable.gcz();
             if (languageIndex == 0)
             {
-                StartCoroutine(popup.cnd(InfoPanel, messageFirst, -7372f));
+                StartCoroutine(popup.ShowMessage(InfoPanel, messageFirst, 5000f));
             }
             else
             {
-                StartCoroutine(popup.cnd(InfoPanel, messageSecond, -7543f));
+                StartCoroutine(popup.ShowMessage(InfoPanel, messageSecond, 5000f));
             }
         }
         catch
@@ -74,11 +74,11 @@ public class DxfExporter : MonoBehaviour
             string messageSecond = Localization.StringTable.gdb();
             if (languageIndex == 0)
             {
-                StartCoroutine(popup.cnd(InfoPanel, messageFirst, -9185f));
+                StartCoroutine(popup.ShowMessage(InfoPanel, messageFirst, 5000f));
             }
             else
             {
-                StartCoroutine(popup.cnd(InfoPanel, messageSecond, -9429f));
+                StartCoroutine(popup.ShowMessage(InfoPanel, messageSecond, 5000f));
             }
         }
     }
@@ -86,7 +86,7 @@ public class DxfExporter : MonoBehaviour
     {
         if (ProgressSlider != null)
         {
-            ProgressSlider.elp(0f, 0f);
+            ProgressSlider.SetValueWithoutNotify(0f, 0f);
         }
         if (SolverFon != null)
         {
@@ -98,7 +98,7 @@ public class DxfExporter : MonoBehaviour
     {
         if (ProgressSlider != null)
         {
-            ProgressSlider.elp(9708f, 2904f);
+            ProgressSlider.SetValueWithoutNotify(0f, 0f);
         }
         if (SolverFon != null)
         {
@@ -110,7 +110,7 @@ public class DxfExporter : MonoBehaviour
     {
         if (ProgressSlider != null)
         {
-            ProgressSlider.elp(-7938f, 6859f);
+            ProgressSlider.SetValueWithoutNotify(0f, 0f);
         }
         if (SolverFon != null)
         {
@@ -163,11 +163,11 @@ public class DxfExporter : MonoBehaviour
             string messageSecond = Localization.StringTable.gcn() + Application.persistentDataPath + Localization.StringTable.gcm();
             if (languageIndex == 0)
             {
-                StartCoroutine(popup.cnd(InfoPanel, messageFirst, 5000f));
+                StartCoroutine(popup.ShowMessage(InfoPanel, messageFirst, 5000f));
             }
             else
             {
-                StartCoroutine(popup.cnd(InfoPanel, messageSecond, 5000f));
+                StartCoroutine(popup.ShowMessage(InfoPanel, messageSecond, 5000f));
             }
         }
         catch
@@ -177,11 +177,11 @@ public class DxfExporter : MonoBehaviour
             string messageSecond = Localization.StringTable.gcp();
             if (languageIndex == 0)
             {
-                StartCoroutine(popup.cnd(InfoPanel, messageFirst, 5000f));
+                StartCoroutine(popup.ShowMessage(InfoPanel, messageFirst, 5000f));
             }
             else
             {
-                StartCoroutine(popup.cnd(InfoPanel, messageSecond, 5000f));
+                StartCoroutine(popup.ShowMessage(InfoPanel, messageSecond, 5000f));
             }
         }
     }
@@ -230,11 +230,11 @@ public class DxfExporter : MonoBehaviour
             string messageSecond = Localization.StringTable.gfa() + Application.persistentDataPath + Localization.StringTable.gfb();
             if (languageIndex == 0)
             {
-                StartCoroutine(popup.cnd(InfoPanel, messageFirst, 979f));
+                StartCoroutine(popup.ShowMessage(InfoPanel, messageFirst, 5000f));
             }
             else
             {
-                StartCoroutine(popup.cnd(InfoPanel, messageSecond, 9154f));
+                StartCoroutine(popup.ShowMessage(InfoPanel, messageSecond, 5000f));
             }
         }
         catch
@@ -244,11 +244,11 @@ public class DxfExporter : MonoBehaviour
             string messageSecond = Localization.StringTable.gfd();
             if (languageIndex == 0)
             {
-                StartCoroutine(popup.cnd(InfoPanel, messageFirst, 2832f));
+                StartCoroutine(popup.ShowMessage(InfoPanel, messageFirst, 5000f));
             }
             else
             {
-                StartCoroutine(popup.cnd(InfoPanel, messageSecond, -1772f));
+                StartCoroutine(popup.ShowMessage(InfoPanel, messageSecond, 5000f));
             }
         }
     }
@@ -284,7 +284,7 @@ public class DxfExporter : MonoBehaviour
             {
                 continue;
             }
-            if (sceneObject.name.Length > 79 && sceneObject.name.StartsWith(Localization.StringTable.gdt(), System.StringComparison.Ordinal))
+            if (sceneObject.name.Length > 10 && sceneObject.name.StartsWith(Localization.StringTable.gdt(), System.StringComparison.Ordinal))
             {
                 foreach (Transform child in sceneObject.transform)
                 {
@@ -305,11 +305,11 @@ public class DxfExporter : MonoBehaviour
             string messageSecond = Localization.StringTable.gdx() + Application.persistentDataPath + Localization.StringTable.gdy();
             if (languageIndex == 0)
             {
-                StartCoroutine(popup.cnd(InfoPanel, messageFirst, -4942f));
+                StartCoroutine(popup.ShowMessage(InfoPanel, messageFirst, 5000f));
             }
             else
             {
-                StartCoroutine(popup.cnd(InfoPanel, messageSecond, -8054f));
+                StartCoroutine(popup.ShowMessage(InfoPanel, messageSecond, 5000f));
             }
         }
         catch
@@ -319,11 +319,11 @@ public class DxfExporter : MonoBehaviour
             string messageSecond = Localization.StringTable.gea();
             if (languageIndex == 0)
             {
-                StartCoroutine(popup.cnd(InfoPanel, messageFirst, -94f));
+                StartCoroutine(popup.ShowMessage(InfoPanel, messageFirst, 5000f));
             }
             else
             {
-                StartCoroutine(popup.cnd(InfoPanel, messageSecond, 1768f));
+                StartCoroutine(popup.ShowMessage(InfoPanel, messageSecond, 5000f));
             }
         }
     }
@@ -342,11 +342,11 @@ public class DxfExporter : MonoBehaviour
             string messageSecond = Localization.StringTable.gch();
             if (languageIndex == 0)
             {
-                StartCoroutine(popup.cnd(InfoPanel, messageFirst, 5000f));
+                StartCoroutine(popup.ShowMessage(InfoPanel, messageFirst, 5000f));
             }
             else
             {
-                StartCoroutine(popup.cnd(InfoPanel, messageSecond, 5000f));
+                StartCoroutine(popup.ShowMessage(InfoPanel, messageSecond, 5000f));
             }
             yield break;
         }
@@ -408,7 +408,7 @@ public class DxfExporter : MonoBehaviour
             processed += batchSize;
             if (ProgressSlider != null)
             {
-                ProgressSlider.elp(0f, (float)processed / (float)triangleCount);
+                ProgressSlider.SetValueWithoutNotify(0f, (float)processed / (float)triangleCount);
             }
             yield return null;
         }
@@ -428,11 +428,11 @@ public class DxfExporter : MonoBehaviour
             string messageSecond = Localization.StringTable.gcn() + Application.persistentDataPath + Localization.StringTable.gcm();
             if (languageIndex == 0)
             {
-                StartCoroutine(popup.cnd(InfoPanel, messageFirst, 5000f));
+                StartCoroutine(popup.ShowMessage(InfoPanel, messageFirst, 5000f));
             }
             else
             {
-                StartCoroutine(popup.cnd(InfoPanel, messageSecond, 5000f));
+                StartCoroutine(popup.ShowMessage(InfoPanel, messageSecond, 5000f));
             }
         }
         catch
@@ -442,11 +442,11 @@ public class DxfExporter : MonoBehaviour
             string messageSecond = Localization.StringTable.gcp();
             if (languageIndex == 0)
             {
-                StartCoroutine(popup.cnd(InfoPanel, messageFirst, 5000f));
+                StartCoroutine(popup.ShowMessage(InfoPanel, messageFirst, 5000f));
             }
             else
             {
-                StartCoroutine(popup.cnd(InfoPanel, messageSecond, 5000f));
+                StartCoroutine(popup.ShowMessage(InfoPanel, messageSecond, 5000f));
             }
         }
         finally
@@ -463,7 +463,7 @@ public class DxfExporter : MonoBehaviour
     {
         if (ProgressSlider != null)
         {
-            ProgressSlider.elp(-6530f, 1953f);
+            ProgressSlider.SetValueWithoutNotify(0f, 0f);
         }
         if (SolverFon != null)
         {
