@@ -35,6 +35,37 @@ namespace UnityEngine
         {
             if (o) Engine.pendingDestroy.Add(o);
         }
+        public static void DestroyImmediate(Object o)
+        {
+            if (o) o.DestroyNow();
+        }
+
+        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
+        public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object =>
+            Engine.AllObjects().Where(g => inactive == FindObjectsInactive.Include || g.activeInHierarchy)
+                .SelectMany(g => typeof(T) == typeof(GameObject) ? new Object[] { g } : g.components.Where(c => !c.destroyed).ToArray()).OfType<T>().ToArray();
+        public static T FindObjectOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None).FirstOrDefault();
+        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
+        public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>();
+        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None);
+
+        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, (Transform)null);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object
+        {
+            GameObject source = original as GameObject ?? (original as Component).gameObject;
+            GameObject copy = GameObject.CloneTree(source, null);
+            if (parent != null) copy.transform.SetParent(parent, false);
+            copy.AwakeTree();
+            if (original is GameObject) return copy as T;
+            return copy.GetComponent(original.GetType()) as T;
+        }
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
+        {
+            T copy = Instantiate(original, position, rotation);
+            Transform t = copy as Transform ?? (copy as GameObject)?.transform ?? (copy as Component).transform;
+            t.SetParent(parent, true);
+            return copy;
+        }
 
         public static void DontDestroyOnLoad(Object o)
         {
@@ -64,10 +95,32 @@ namespace UnityEngine
 
     public enum FindObjectsInactive { Exclude, Include }
     public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsInactive { Exclude, Include }
+    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
 
     public class GameObject : Object
     {
         internal readonly List<Component> components = new List<Component>();
+        public string tag = "Untagged";
+        public int layer;
+
+        public bool CompareTag(string t) => tag == t;
+        public static GameObject Find(string name) => Engine.AllObjects().FirstOrDefault(g => g.activeInHierarchy && g.name == name);
+        public static GameObject FindWithTag(string t) => Engine.AllObjects().FirstOrDefault(g => g.activeInHierarchy && g.tag == t);
+        public static GameObject[] FindGameObjectsWithTag(string t) => Engine.AllObjects().Where(g => g.activeInHierarchy && g.tag == t).ToArray();
+
+        // A primitive with its mesh, renderer and collider, as the engine makes it.
+        public static GameObject CreatePrimitive(PrimitiveType type)
+        {
+            var go = new GameObject(type.ToString());
+            go.AddComponent<MeshFilter>().sharedMesh = Mesh.Primitive(type);
+            go.AddComponent<MeshRenderer>();
+            if (type == PrimitiveType.Sphere) go.AddComponent<SphereCollider>();
+            else if (type == PrimitiveType.Cube) go.AddComponent<BoxCollider>();
+            else go.AddComponent<MeshCollider>().sharedMesh = go.GetComponent<MeshFilter>().sharedMesh;
+            return go;
+        }
         internal bool activeSelf_ = true;
         internal bool keepOnLoad;
         public Transform transform { get; private set; }
@@ -127,7 +180,9 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
+        public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
         public Component[] GetComponents() => components.Where(c => !c.destroyed).ToArray();
+        public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
         public Component GetComponent(Type type) => components.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c));
 
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
@@ -211,6 +266,11 @@ namespace UnityEngine
         public Transform transform => gameObject.transform;
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
+        public Component GetComponent(Type type) => gameObject.GetComponent(type);
+        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
+        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
+        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
+        public bool CompareTag(string t) => gameObject.CompareTag(t);
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
@@ -292,7 +352,8 @@ namespace UnityEngine
     public class Transform : Component, IEnumerable
     {
         internal readonly List<Transform> children = new List<Transform>();
-        public Transform parent { get; private set; }
+        public Transform parent { get => parent_; set => SetParent(value, true); }
+        Transform parent_;
         public Vector3 localPosition = Vector3.zero;
         public Quaternion localRotation = Quaternion.identity;
         public Vector3 localScale = Vector3.one;
@@ -309,7 +370,7 @@ namespace UnityEngine
             Quaternion rot = rotation;
             if (parent != null) parent.children.Remove(this);
             else Engine.roots.Remove(gameObject);
-            parent = p;
+            parent_ = p;
             if (p != null) p.children.Add(this);
             else if (!gameObject.destroyed) Engine.roots.Add(gameObject);
             if (worldPositionStays) { position = pos; rotation = rot; }
@@ -338,6 +399,58 @@ namespace UnityEngine
         public Matrix4x4 localToWorldMatrix => parent == null ? Matrix4x4.TRS(localPosition, localRotation, localScale)
             : parent.localToWorldMatrix * Matrix4x4.TRS(localPosition, localRotation, localScale);
         public Vector3 TransformPoint(Vector3 point) => localToWorldMatrix.MultiplyPoint3x4(point);
+        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+        public Vector3 right => rotation * Vector3.right;
+        public Vector3 up => rotation * Vector3.up;
+        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
+        public int GetSiblingIndex() => parent == null ? Engine.roots.IndexOf(gameObject) : parent.children.IndexOf(this);
+        public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
+
+        public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
+        public Vector3 InverseTransformPoint(Vector3 p)
+        {
+            Vector3 l = Quaternion.Inverse(rotation) * (p - position), s = lossyScale;
+            return new Vector3(l.x / s.x, l.y / s.y, l.z / s.z);
+        }
+        public Vector3 TransformDirection(Vector3 d) => rotation * d;
+        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
+        public Vector3 TransformVector(Vector3 v) => rotation * Vector3.Scale(lossyScale, v);
+
+        public Transform Find(string path)
+        {
+            Transform t = this;
+            foreach (string part in path.Split('/'))
+                if ((t = t.children.FirstOrDefault(c => c.gameObject.name == part)) == null) return null;
+            return t;
+        }
+
+        public void Translate(Vector3 d) => position += rotation * d;
+        public void Translate(Vector3 d, Space space) => position += space == Space.World ? d : rotation * d;
+        public void Translate(float x, float y, float z) => Translate(new Vector3(x, y, z));
+        public void Rotate(Vector3 euler) => localRotation = localRotation * Quaternion.Euler(euler);
+        public void Rotate(Vector3 euler, Space space)
+        {
+            if (space == Space.Self) Rotate(euler);
+            else rotation = Quaternion.Euler(euler) * rotation;
+        }
+        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
+        public void Rotate(Vector3 axis, float angle) => localRotation = localRotation * Quaternion.AngleAxis(angle, axis);
+        public void RotateAround(Vector3 point, Vector3 axis, float angle)
+        {
+            Quaternion q = Quaternion.AngleAxis(angle, axis);
+            position = point + q * (position - point);
+            rotation = q * rotation;
+        }
+        public void LookAt(Vector3 target)
+        {
+            Vector3 d = target - position;
+            if (d.sqrMagnitude > 0f) rotation = Quaternion.LookRotation(d);
+        }
+        public void DetachChildren()
+        {
+            foreach (Transform c in children.ToList()) c.SetParent(null, true);
+        }
 
         public void LookAt(Transform target)
         {
@@ -345,6 +458,8 @@ namespace UnityEngine
             if (d.sqrMagnitude > 0f) rotation = Quaternion.LookRotation(d);
         }
     }
+
+    public enum Space { World, Self }
 
     public class RectTransform : Transform
     {
@@ -465,6 +580,7 @@ namespace UnityEngine
         {
             foreach (Object o in pendingDestroy.ToList()) o.DestroyNow();
             pendingDestroy.Clear();
+            Input.EndFrame();
             SceneManagement.SceneManager.LoadPending();
         }
 

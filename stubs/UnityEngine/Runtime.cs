@@ -85,9 +85,70 @@ namespace UnityEngine
         public static int vSyncCount = 1;
     }
 
+    // The user's hand: the host (the Player's typed commands, the tests) sets the state for the next frames;
+    // what was pressed or released in a frame is "Down"/"Up" for that frame only.
     public static class Input
     {
         public static bool anyKey;
+        public static Vector3 mousePosition;
+        public static Vector2 mouseScrollDelta;
+        public static Touch[] touches = new Touch[0];
+        static Vector3 lastMouse;
+        static readonly HashSet<object> held = new HashSet<object>(), down = new HashSet<object>(), up = new HashSet<object>();
+
+        public static void Press(object buttonOrKey) { if (held.Add(buttonOrKey)) down.Add(buttonOrKey); anyKey = true; }
+        public static void Release(object buttonOrKey) { if (held.Remove(buttonOrKey)) up.Add(buttonOrKey); anyKey = held.Count > 0; }
+
+        public static bool GetMouseButton(int b) => held.Contains(b);
+        public static bool GetMouseButtonDown(int b) => down.Contains(b);
+        public static bool GetMouseButtonUp(int b) => up.Contains(b);
+        public static bool GetKey(KeyCode k) => held.Contains(k);
+        public static bool GetKeyDown(KeyCode k) => down.Contains(k);
+        public static bool GetKeyUp(KeyCode k) => up.Contains(k);
+        public static int touchCount => touches.Length;
+        public static Touch GetTouch(int i) => touches[i];
+
+        public static float GetAxis(string axis)
+        {
+            switch (axis)
+            {
+                case "Mouse X": return (mousePosition.x - lastMouse.x) * 0.1f;
+                case "Mouse Y": return (mousePosition.y - lastMouse.y) * 0.1f;
+                case "Mouse ScrollWheel": return mouseScrollDelta.y * 0.1f;
+                case "Horizontal": return (held.Contains(KeyCode.D) || held.Contains(KeyCode.RightArrow) ? 1f : 0f) - (held.Contains(KeyCode.A) || held.Contains(KeyCode.LeftArrow) ? 1f : 0f);
+                case "Vertical": return (held.Contains(KeyCode.W) || held.Contains(KeyCode.UpArrow) ? 1f : 0f) - (held.Contains(KeyCode.S) || held.Contains(KeyCode.DownArrow) ? 1f : 0f);
+                default: return 0f;
+            }
+        }
+
+        internal static void EndFrame()
+        {
+            down.Clear();
+            up.Clear();
+            mouseScrollDelta = Vector2.zero;
+            lastMouse = mousePosition;
+        }
+    }
+
+    public enum TouchPhase { Began, Moved, Stationary, Ended, Canceled }
+
+    public struct Touch
+    {
+        public int fingerId;
+        public Vector2 position, deltaPosition;
+        public TouchPhase phase;
+    }
+
+    public enum KeyCode
+    {
+        None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32, Delete = 127,
+        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
+        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+        Keypad0 = 256, Keypad1, Keypad2, Keypad3, Keypad4, Keypad5, Keypad6, Keypad7, Keypad8, Keypad9,
+        UpArrow = 273, DownArrow, RightArrow, LeftArrow, Insert, Home, End, PageUp, PageDown,
+        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
+        RightShift = 303, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt,
+        Mouse0 = 323, Mouse1, Mouse2
     }
 
     // Saved to a file under persistentDataPath, so values hold across runs.

@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine's UI (not Unity's code): widgets that hold their state and fire their events.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine.Events
 {
@@ -29,7 +30,22 @@ namespace UnityEngine.EventSystems
         void OnEnable() { current = this; }
         public GameObject currentSelectedGameObject { get; private set; }
         public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
+        // The pointer is over a UI element when the host says so (nothing is laid out here).
+        public static bool pointerOverUI;
+        public bool IsPointerOverGameObject() => pointerOverUI;
     }
+
+    public class BaseEventData { }
+
+    public class PointerEventData : BaseEventData
+    {
+        public Vector2 position;
+        public PointerEventData(EventSystem eventSystem) { }
+    }
+
+    public interface IEventSystemHandler { }
+    public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
+    public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
 }
 
 namespace UnityEngine.UI
@@ -62,6 +78,7 @@ namespace UnityEngine.UI
     public class Text : MaskableGraphic
     {
         public string text = "";
+        public int fontSize = 14;
     }
 
     public struct UIVertex
@@ -105,17 +122,51 @@ namespace UnityEngine.UI
 
     public class Slider : Selectable
     {
-        public float value;
+        float v;
+        public float minValue, maxValue = 1f;
+        public bool wholeNumbers;
+        public UnityEvent<float> onValueChanged = new UnityEvent<float>();
+        public float value
+        {
+            get => v;
+            set { float c = Clamp(value); if (v == c) return; v = c; onValueChanged.Invoke(c); }
+        }
+        public void SetValueWithoutNotify(float value) => v = Clamp(value);
+        float Clamp(float f) { f = Mathf.Clamp(f, minValue, maxValue); return wholeNumbers ? Mathf.Round(f) : f; }
     }
 
     public class Dropdown : Selectable
     {
         int v;
         public UnityEvent<int> onValueChanged = new UnityEvent<int>();
+        public List<OptionData> options = new List<OptionData>();
         public int value
         {
             get => v;
             set { if (v == value) return; v = value; onValueChanged.Invoke(value); }
+        }
+        public void SetValueWithoutNotify(int value) => v = value;
+        public void AddOptions(List<string> o) => options.AddRange(o.Select(t => new OptionData(t)));
+        public void AddOptions(List<OptionData> o) => options.AddRange(o);
+        public void ClearOptions() { options.Clear(); v = 0; }
+        public void RefreshShownValue() { }
+
+        public class OptionData
+        {
+            public string text;
+            public OptionData() { }
+            public OptionData(string text) { this.text = text; }
+        }
+    }
+
+    public class InputField : Selectable
+    {
+        string t = "";
+        public UnityEvent<string> onValueChanged = new UnityEvent<string>(), onEndEdit = new UnityEvent<string>();
+        public string text
+        {
+            get => t;
+            set { if (t == value) return; t = value ?? ""; onValueChanged.Invoke(t); }
         }
     }
 }
@@ -139,20 +190,55 @@ namespace TMPro
 {
     using UnityEngine.UI;
 
+    public enum TextAlignmentOptions { TopLeft, Top, TopRight, Left, Center, Right, Midline, BottomLeft, Bottom, BottomRight }
+
     public class TMP_Text : MaskableGraphic
     {
         public string text = "";
+        public float fontSize = 36f;
+        public TextAlignmentOptions alignment;
+        public bool enableWordWrapping = true;
     }
 
     public class TextMeshProUGUI : TMP_Text { }
 
+    public class TextMeshPro : TMP_Text { }
+
     public class TMP_InputField : Selectable
     {
-        public string text = "";
+        string t = "";
+        public UnityEngine.Events.UnityEvent<string> onValueChanged = new UnityEngine.Events.UnityEvent<string>(), onEndEdit = new UnityEngine.Events.UnityEvent<string>();
+        public ContentType contentType;
+        public int characterLimit;
+        public string text
+        {
+            get => t;
+            set { if (t == value) return; t = value ?? ""; onValueChanged.Invoke(t); }
+        }
+        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
     }
 
     public class TMP_Dropdown : Selectable
     {
-        public int value;
+        int v;
+        public UnityEngine.Events.UnityEvent<int> onValueChanged = new UnityEngine.Events.UnityEvent<int>();
+        public List<OptionData> options = new List<OptionData>();
+        public int value
+        {
+            get => v;
+            set { if (v == value) return; v = value; onValueChanged.Invoke(value); }
+        }
+        public void SetValueWithoutNotify(int value) => v = value;
+        public void AddOptions(List<string> o) => options.AddRange(o.Select(t => new OptionData(t)));
+        public void AddOptions(List<OptionData> o) => options.AddRange(o);
+        public void ClearOptions() { options.Clear(); v = 0; }
+        public void RefreshShownValue() { }
+
+        public class OptionData
+        {
+            public string text;
+            public OptionData() { }
+            public OptionData(string text) { this.text = text; }
+        }
     }
 }
