@@ -86,17 +86,10 @@ namespace UnityEngine
 
         internal virtual void DestroyNow() { destroyed = true; }
 
-        public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object
-        {
-            IEnumerable<GameObject> all = Engine.AllObjects().Where(g => inactive == FindObjectsInactive.Include || g.activeInHierarchy);
-            return (typeof(T) == typeof(GameObject) ? all.Cast<Object>() : all.SelectMany(g => g.GetComponents())).OfType<T>().ToArray();
-        }
     }
 
     public enum FindObjectsInactive { Exclude, Include }
     public enum FindObjectsSortMode { None, InstanceID }
-    public enum FindObjectsSortMode { None, InstanceID }
-    public enum FindObjectsInactive { Exclude, Include }
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
 
     public class GameObject : Object
@@ -124,20 +117,8 @@ namespace UnityEngine
         internal bool activeSelf_ = true;
         internal bool keepOnLoad;
         public Transform transform { get; private set; }
-        public int layer;
         public bool isStatic;
 
-        public static GameObject Find(string name) => Engine.AllObjects().FirstOrDefault(g => g.activeInHierarchy && g.name == name);
-
-        // A primitive as Unity makes it: the mesh, a renderer with the default material, a collider.
-        public static GameObject CreatePrimitive(PrimitiveType type)
-        {
-            GameObject go = new GameObject(type.ToString());
-            go.AddComponent<MeshFilter>().mesh = Mesh.Cube();
-            go.AddComponent<MeshRenderer>();
-            go.AddComponent<BoxCollider>();
-            return go;
-        }
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name)
@@ -395,7 +376,6 @@ namespace UnityEngine
         }
 
         public Vector3 lossyScale => parent == null ? localScale : Vector3.Scale(parent.lossyScale, localScale);
-        public Vector3 eulerAngles { set => rotation = Quaternion.Euler(value.x, value.y, value.z); }
         public Matrix4x4 localToWorldMatrix => parent == null ? Matrix4x4.TRS(localPosition, localRotation, localScale)
             : parent.localToWorldMatrix * Matrix4x4.TRS(localPosition, localRotation, localScale);
         public Vector3 TransformPoint(Vector3 point) => localToWorldMatrix.MultiplyPoint3x4(point);
@@ -407,7 +387,6 @@ namespace UnityEngine
         public int GetSiblingIndex() => parent == null ? Engine.roots.IndexOf(gameObject) : parent.children.IndexOf(this);
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
 
-        public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             Vector3 l = Quaternion.Inverse(rotation) * (p - position), s = lossyScale;

@@ -355,6 +355,25 @@ namespace UnityEngine
             RecalculateNormals();
         }
 
+        // Unity's cube: 24 vertexes, 4 a face (the first 8 hold every corner).
+        internal static Mesh Cube()
+        {
+            float h = 0.5f;
+            Vector3[] vs =
+            {
+                new Vector3(h, -h, h), new Vector3(-h, -h, h), new Vector3(h, h, h), new Vector3(-h, h, h),
+                new Vector3(h, h, -h), new Vector3(-h, h, -h), new Vector3(h, -h, -h), new Vector3(-h, -h, -h),
+                new Vector3(h, h, h), new Vector3(-h, h, h), new Vector3(h, h, -h), new Vector3(-h, h, -h),
+                new Vector3(h, -h, -h), new Vector3(h, -h, h), new Vector3(-h, -h, h), new Vector3(-h, -h, -h),
+                new Vector3(-h, -h, h), new Vector3(-h, h, h), new Vector3(-h, h, -h), new Vector3(-h, -h, -h),
+                new Vector3(h, -h, -h), new Vector3(h, h, -h), new Vector3(h, h, h), new Vector3(h, -h, h),
+            };
+            int[] ts = { 0, 2, 3, 0, 3, 1, 8, 4, 5, 8, 5, 9, 10, 6, 7, 10, 7, 11, 12, 13, 14, 12, 14, 15, 16, 17, 18, 16, 18, 19, 20, 21, 22, 20, 22, 23 };
+            var m = new Mesh { name = "Cube", vertices = vs, triangles = ts };
+            m.RecalculateNormals();
+            return m;
+        }
+
         // The engine's built-in meshes (unit size, centred).
         internal static Mesh Primitive(PrimitiveType type)
         {
@@ -365,28 +384,11 @@ namespace UnityEngine
                 m.vertices = type == PrimitiveType.Plane
                     ? new[] { new Vector3(-h, 0, -h), new Vector3(h, 0, -h), new Vector3(-h, 0, h), new Vector3(h, 0, h) }
                     : new[] { new Vector3(-h, -h, 0), new Vector3(h, -h, 0), new Vector3(-h, h, 0), new Vector3(h, h, 0) };
-                m.triangles = type == PrimitiveType.Plane ? new[] { 0, 2, 1, 2, 3, 1 } : new[] { 0, 2, 1, 2, 3, 1 };
+                m.triangles = new[] { 0, 2, 1, 2, 3, 1 };
                 m.uv = new[] { new Vector2(0, 0), new Vector2(1, 0), new Vector2(0, 1), new Vector2(1, 1) };
             }
             else if (type == PrimitiveType.Cube)
-            {
-                var v = new List<Vector3>();
-                var t = new List<int>();
-                for (int axis = 0; axis < 3; axis++)
-                    for (int sgn = -1; sgn <= 1; sgn += 2)
-                    {
-                        Vector3 n = Vector3.zero, a = Vector3.zero, b = Vector3.zero;
-                        n[axis] = sgn;
-                        a[(axis + 1) % 3] = 1;
-                        b[(axis + 2) % 3] = 1;
-                        int o = v.Count;
-                        foreach (var (i, j) in new[] { (-1, -1), (1, -1), (1, 1), (-1, 1) })
-                            v.Add((n + a * i + b * j) * 0.5f);
-                        t.AddRange(sgn > 0 ? new[] { o, o + 1, o + 2, o, o + 2, o + 3 } : new[] { o, o + 2, o + 1, o, o + 3, o + 2 });
-                    }
-                m.vertices = v.ToArray();
-                m.triangles = t.ToArray();
-            }
+                return Cube();
             else
             {
                 // Sphere, and capsule/cylinder as a closed cylinder of height 2.
@@ -458,6 +460,17 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer { }
 
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+
+    public class TextMesh : Component
+    {
+        public string text = "";
+        public int fontSize;
+        public TextAnchor anchor;
+        public Color color = Color.white;
+    }
+
+
     public class LineRenderer : Renderer
     {
         Vector3[] points = new Vector3[0];
@@ -481,19 +494,34 @@ namespace UnityEngine
         }
     }
 
-    // Transform matrices (column vectors, Unity's layout), only what meshes are combined with.
     public struct Matrix4x4
     {
-        public float m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33;
-        public static Matrix4x4 identity => new Matrix4x4 { m00 = 1, m11 = 1, m22 = 1, m33 = 1 };
-        public static Matrix4x4 TRS(Vector3 p, Quaternion q, Vector3 s)
+        float[] m; // row-major
+
+        public float this[int row, int column] => m == null ? (row == column ? 1f : 0f) : m[row * 4 + column];
+
+        public static Matrix4x4 identity => default;
+
+        public static Matrix4x4 TRS(Vector3 position, Quaternion rotation, Vector3 scale)
         {
-            Vector3 x = q * new Vector3(s.x, 0, 0), y = q * new Vector3(0, s.y, 0), z = q * new Vector3(0, 0, s.z);
-            return new Matrix4x4 { m00 = x.x, m10 = x.y, m20 = x.z, m01 = y.x, m11 = y.y, m21 = y.z, m02 = z.x, m12 = z.y, m22 = z.z, m03 = p.x, m13 = p.y, m23 = p.z, m33 = 1 };
+            Vector3 x = rotation * new Vector3(scale.x, 0, 0), y = rotation * new Vector3(0, scale.y, 0), z = rotation * new Vector3(0, 0, scale.z);
+            return new Matrix4x4 { m = new[] { x.x, y.x, z.x, position.x, x.y, y.y, z.y, position.y, x.z, y.z, z.z, position.z, 0, 0, 0, 1 } };
         }
-        public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(m00 * p.x + m01 * p.y + m02 * p.z + m03, m10 * p.x + m11 * p.y + m12 * p.z + m13, m20 * p.x + m21 * p.y + m22 * p.z + m23);
-        public Vector3 MultiplyPoint(Vector3 p) => MultiplyPoint3x4(p);
-        public Vector3 MultiplyVector(Vector3 v) => new Vector3(m00 * v.x + m01 * v.y + m02 * v.z, m10 * v.x + m11 * v.y + m12 * v.z, m20 * v.x + m21 * v.y + m22 * v.z);
+
+        public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
+        {
+            float[] r = new float[16];
+            for (int i = 0; i < 4; i++)
+                for (int j = 0; j < 4; j++)
+                    for (int k = 0; k < 4; k++)
+                        r[i * 4 + j] += a[i, k] * b[k, j];
+            return new Matrix4x4 { m = r };
+        }
+
+        public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
+            this[0, 0] * p.x + this[0, 1] * p.y + this[0, 2] * p.z + this[0, 3],
+            this[1, 0] * p.x + this[1, 1] * p.y + this[1, 2] * p.z + this[1, 3],
+            this[2, 0] * p.x + this[2, 1] * p.y + this[2, 2] * p.z + this[2, 3]);
     }
 
     public static class Screen
