@@ -7,7 +7,6 @@ using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using SmartRebar.Models;
 using SmartRebar.UI;
-using SmartRebar.Utils;
 
 namespace SmartRebar.Infrastructure
 {

@@ -4,10 +4,7 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
-using SmartRebar.Application.Services.RebarGeometry;
-using SmartRebar.Domain.Models;
 using SmartRebar.UI;
-using SmartRebar.UI.ViewModels;
 
 namespace SmartRebar.Infrastructure
 {

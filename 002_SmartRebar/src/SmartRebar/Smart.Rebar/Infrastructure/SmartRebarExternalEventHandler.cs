@@ -7,7 +7,6 @@ using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using SmartRebar.Models;
 using SmartRebar.Services;
-using SmartRebar.Views;
 
 namespace SmartRebar.Infrastructure
 {
