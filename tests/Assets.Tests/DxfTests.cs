@@ -28,6 +28,66 @@ public class DxfTests
         return box;
     }
 
+    // An AutoCAD 2000 drawing in mm: a 6 x 4 m room, a column, a label, and a line in paper space.
+    static string Drawing(string version = "AC1015") => string.Join("\n", new[]
+    {
+        "0", "SECTION", "2", "HEADER", "9", "$ACADVER", "1", version, "0", "ENDSEC",
+        "0", "SECTION", "2", "TABLES", "0", "TABLE", "2", "LAYER", "0", "LAYER", "2", "Walls", "70", "0", "62", "1", "0", "ENDTAB", "0", "ENDSEC",
+        "0", "SECTION", "2", "ENTITIES",
+        "0", "LINE", "8", "Walls", "10", "1000", "20", "2000", "30", "0", "11", "7000", "21", "2000", "31", "0",
+        "0", "LINE", "8", "Walls", "10", "7000", "20", "2000", "30", "0", "11", "7000", "21", "6000", "31", "0",
+        "0", "LINE", "8", "Walls", "10", "7000", "20", "6000", "30", "0", "11", "1000", "21", "6000", "31", "0",
+        "0", "CIRCLE", "8", "Columns", "10", "4000", "20", "4000", "30", "0", "40", "200",
+        "0", "TEXT", "8", "Text", "10", "2000", "20", "3000", "30", "0", "40", "250", "1", "\\U+041A1", "50", "90",
+        "0", "LINE", "67", "1", "8", "0", "10", "0", "20", "0", "30", "0", "11", "99000", "21", "0", "31", "0",
+        "0", "ENDSEC", "0", "EOF", ""
+    });
+
+    [Fact]
+    public void ImportBuildsOneLineMeshAtTheChosenLevelAndDeleteRemovesIt()
+    {
+        string file = Path.Combine(profile, "plan.dxf");
+        File.WriteAllText(file, Drawing());
+        Environment.SetEnvironmentVariable("FEMNET_OPEN_FILE", file);
+        Program.Run("set DxfImporter.ScaleDropdown 1");
+        Program.Run("click DxfImporter.DXFimport");
+        Program.Run("frames 1");
+
+        GameObject plan = GameObject.Find(ST.gbq());
+        Vector3[] vertices = plan.GetComponent<MeshFilter>().sharedMesh.vertices;
+        Assert.Equal(3 * 24, vertices.Length);
+        Assert.Equal(17, plan.layer);
+        Assert.Equal(3.3f, plan.transform.position.y, 3);
+        Assert.Equal(100f, vertices.Min(v => v.x), 2);
+        Assert.Equal(106f, vertices.Max(v => v.x), 2);
+        Assert.Equal(103f, vertices.Max(v => v.z), 2);
+        Assert.Single(Engine.RootObjects, g => g.name == ST.gbq());
+
+        Program.Run("click DxfImporter.DeleteDXF");
+        Program.Run("frames 1");
+        Assert.Null(GameObject.Find(ST.gbq()));
+    }
+
+    [Fact]
+    public void ImportSaysWhenNoFileIsChosenOrItIsMissingAndRefusesOldOrBinaryDrawings()
+    {
+        TMP_Text info = Play.Find<DxfImporter>().InfoPanel.GetComponentInChildren<TMP_Text>(true);
+        Environment.SetEnvironmentVariable("FEMNET_OPEN_FILE", null);
+        Program.Run("click DxfImporter.DXFimport");
+        Assert.Equal(ST.gca(), info.text);
+        Environment.SetEnvironmentVariable("FEMNET_OPEN_FILE", Path.Combine(profile, "none.dxf"));
+        Program.Run("click DxfImporter.DXFimport");
+        Assert.Equal(ST.gby(), info.text);
+
+        string file = Path.Combine(profile, "old.dxf");
+        Environment.SetEnvironmentVariable("FEMNET_OPEN_FILE", file);
+        File.WriteAllText(file, Drawing("AC1009"));
+        Assert.Contains("AC1015", Assert.ThrowsAny<Exception>(() => Program.Run("click DxfImporter.DXFimport")).Message);
+        File.WriteAllText(file, "AutoCAD Binary DXF\r\n\u001a\0");
+        Assert.Contains("binary", Assert.ThrowsAny<Exception>(() => Program.Run("click DxfImporter.DXFimport")).Message);
+        Assert.Null(GameObject.Find(ST.gbq()));
+    }
+
     [Fact]
     public void BoundingBoxExportWritesSixFacesAColouredLayerForEachPart()
     {
@@ -66,5 +126,56 @@ public class DxfTests
         Assert.Equal(1f, Play.Find<DxfExporter>().ProgressSlider.HighValue);
         Assert.False(Play.Find<DxfExporter>().SolverFon.activeSelf);
         Assert.Equal(ST.gcl() + profile + ST.gcm(), Info());
+    }
+
+    [Fact]
+    public void LayoutImportDrawsTheDrawingAndItsSaveReadsBackTheSameCirclesAndTexts()
+    {
+        Directory.CreateDirectory(Path.Combine(profile, "ProjectsDXF"));
+        File.WriteAllText(Path.Combine(profile, "ProjectsDXF", "room.dxf"), Drawing());
+        Program.Run("set DxfLayoutExporter.DXFnameFile room");
+        Program.Run("click DxfLayoutExporter.ImportDxfToScene");
+
+        LineRenderer[] lines = Engine.RootObjects.Where(g => g.name == "NewObject").Select(g => g.GetComponent<LineRenderer>()).ToArray();
+        Assert.Equal(new[] { 2, 2, 2, 361 }, lines.Select(l => l.positionCount));
+        Assert.Equal(173f, lines.Take(3).Min(l => l.GetPosition(0).x), 3);
+        Assert.Equal(263f, lines.Take(3).Min(l => l.GetPosition(0).z), 3);
+        TextMesh label = Engine.RootObjects.Single(g => g.name == "NewText_").GetComponent<TextMesh>();
+        Assert.Equal(("К1", 250), (label.text, label.fontSize));
+
+        new GameObject("NewCircle_1").transform.position = new Vector3(175, 0, 264);
+        Box("NewMesh_1", null, Vector3.zero, Vector3.one);
+        Program.Run("set SaveText.text room-out");
+        Program.Run("click DxfLayoutExporter.SaveSceneGeometryDxf");
+        string file = Path.Combine(profile, "DXF", "room-out.dxf");
+        netDxf.DxfDocument saved = netDxf.DxfDocument.Load(file);
+        netDxf.Entities.Circle circle = Assert.Single(saved.Circles);
+        Assert.Equal((175.0, 264.0, 0.2, "Object - PilonsPoint", (short)5), (circle.Center.X, circle.Center.Y, circle.Radius, circle.Layer.Name, circle.Layer.Color.Index));
+        netDxf.Entities.Text text = Assert.Single(saved.Texts);
+        Assert.Equal(("К1", 174.0, 264.0), (text.Value, Math.Round(text.Position.X, 3), Math.Round(text.Position.Y, 3)));
+        string[] written = File.ReadAllLines(file).Select(l => l.Trim()).ToArray();
+        Assert.Equal(4, written.Count(l => l == "AcDb3dPolyline"));
+        Assert.Single(written, l => l == "AcDbFace");
+        Assert.Contains("Objects0", written);
+    }
+
+    [Fact]
+    public void FaceGroupAndAiExportsWriteEachBoxOnItsWorkLayerWithItsLabel()
+    {
+        GameObject floor = new GameObject("workFloor");
+        Box("14", floor.transform, new Vector3(2, 0.5f, 3), new Vector3(4, 1, 6));
+        new GameObject("TextGenerator1").AddComponent<TextMesh>().text = "Kitchen";
+        GameObject.Find("TextGenerator1").transform.SetParent(floor.transform, false);
+        Program.Run("set DxfLayoutExporter.Export floor");
+        Program.Run("click DxfLayoutExporter.ExportFaceGroupsWithTextDxf");
+        string[] written = File.ReadAllLines(Path.Combine(profile, "DXF", "floor.dxf")).Select(l => l.Trim()).ToArray();
+        Assert.Equal(6, written.Count(l => l == "AcDbFace"));
+        Assert.Contains(Play.Find<DxfLayoutExporter>().GetColorLayer("14").Name, written);
+        Assert.Equal("Kitchen", Assert.Single(netDxf.DxfDocument.Load(Path.Combine(profile, "DXF", "floor.dxf")).Texts).Value);
+
+        floor.name = ST.dr() + "1";
+        Program.Run("set DxfLayoutExporter.AIexport tower");
+        Program.Run("click DxfLayoutExporter.ExportAiGeometryDxf");
+        Assert.Equal(6, File.ReadAllLines(profile + ST.dq() + "tower_AI.dxf").Count(l => l.Trim() == "AcDbFace"));
     }
 }

@@ -6,6 +6,7 @@ using netDxf.Entities;
 using System.Collections.Generic;
 using System.Linq;
 using TMPro;
+using Vector3 = UnityEngine.Vector3;
 
 
 public class DxfImporter : MonoBehaviour
@@ -41,6 +42,13 @@ public class DxfImporter : MonoBehaviour
     }
     [DllImport("Comdlg32.dll", SetLastError = true, CharSet = CharSet.Auto)]
     private static extern bool GetOpenFileName([In, Out] OpenFileName ofn);
+
+    // Away from Windows there is no such dialog: the file it would return is the setting FEMNET_OPEN_FILE (none: cancelled).
+    private static bool PickFile(OpenFileName ofn)
+    {
+        ofn.FileName = Environment.GetEnvironmentVariable("FEMNET_OPEN_FILE");
+        return !string.IsNullOrEmpty(ofn.FileName);
+    }
     #endregion
 
     public GameObject RootObject;
@@ -125,7 +133,7 @@ public class DxfImporter : MonoBehaviour
         dialog.DefaultExtension = Localization.StringTable.eng();//throw this in 
         dialog.Flags = 0x00080000 | 0x00000008;//some fancy flags to set the behaviour of the window
 
-        if (GetOpenFileName(dialog))//actually launch the window by calling c++ code
+        if (OperatingSystem.IsWindows() ? GetOpenFileName(dialog) : PickFile(dialog))//actually launch the window by calling c++ code
         {
             string filePath = dialog.FileName;
 
@@ -191,12 +199,12 @@ public class DxfImporter : MonoBehaviour
                 MessagePopup popup = new MessagePopup();
                 if (languageIndex == 0)
                 {
-                    StartCoroutine(popup.cnd(InfoPanel, Localization.StringTable.gby(), 5000f));
+                    StartCoroutine(popup.ShowMessage(InfoPanel, Localization.StringTable.gby(), 5000f));
                 }
 
                 if (languageIndex == 1)
                 {
-                    StartCoroutine(popup.cnd(InfoPanel, Localization.StringTable.gbz(), 5000f));
+                    StartCoroutine(popup.ShowMessage(InfoPanel, Localization.StringTable.gbz(), 5000f));
                 }
             }
         }
@@ -205,12 +213,12 @@ public class DxfImporter : MonoBehaviour
             MessagePopup popup = new MessagePopup();
             if (languageIndex == 0)
             {
-                StartCoroutine(popup.cnd(InfoPanel, Localization.StringTable.gca(), 5000f));
+                StartCoroutine(popup.ShowMessage(InfoPanel, Localization.StringTable.gca(), 5000f));
             }
 
             if (languageIndex == 1)
             {
-                StartCoroutine(popup.cnd(InfoPanel, Localization.StringTable.gcb(), 5000f));
+                StartCoroutine(popup.ShowMessage(InfoPanel, Localization.StringTable.gcb(), 5000f));
             }
         }
     }
