@@ -179,7 +179,7 @@ public partial class FemMeshController : MonoBehaviour
             {  //создадим фоновое армирование
                 Color defaultColor = GetRebarColor((int)(barDiameter * 1000f));
                 cageObjects = CageBuilder.dfy(barDiameter, barOffsetY, barDiameter, barOffsetY, barDiameter, barOffsetY, barDiameter, barOffsetY, wall, 0.015f, defaultColor, RebarMat);
-                MainMeshCombiner.dhw(cageObjects, wall.transform.position, wall);
+                MainMeshCombiner.CreateCombinedLayer(cageObjects, wall.transform.position, wall);
             }
         }
         catch
@@ -228,11 +228,11 @@ public partial class FemMeshController : MonoBehaviour
             {
                 List<GameObject> ew = WallClipperRef.BuildBarsAlongPolygon(cutWalls, wall);
 
-                MainMeshCombiner.dhw(ew, wall.transform.position, wall);
+                MainMeshCombiner.CreateCombinedLayer(ew, wall.transform.position, wall);
             }
             if (TrimToggle.isOn == false)
             {
-                MainMeshCombiner.dhw(cutWalls, wall.transform.position, wall);
+                MainMeshCombiner.CreateCombinedLayer(cutWalls, wall.transform.position, wall);
             }
         }
         catch
@@ -656,7 +656,7 @@ public partial class FemMeshController : MonoBehaviour
         Bounds bounds = renderer.bounds;
         Vector3 center = bounds.center;
         Vector3 size = bounds.size;
-        float offset = Mathf.Max(1.0f, dkw(wallZahitniy.text)) / 1000f; // защитный слой
+        float offset = Mathf.Max(1.0f, ParseFloatOrZero(wallZahitniy.text)) / 1000f; // защитный слой
 
         int diaVert = int.Parse(wallDminVert.options[wallDminVert.value].text); //мин.диаметр продольной арматуры
         int diaHor = int.Parse(wallDminHor.options[wallDminHor.value].text); //мин.диаметр поперечной арматуры
@@ -710,7 +710,7 @@ public partial class FemMeshController : MonoBehaviour
         CreateRebarBar(mnbDiProdStirup, size.x / qdu, dopol + Vector3.up * (o.y - offset) + Vector3.forward * (-o.z + offset - mnbDiProdStirup / 1000f), q0, ref data);
 
         data.wall.transform.localRotation = originalRotation;
-        wallMeshCombiner.dlm(data.tmp, data.wall.transform.position, data.wall);
+        wallMeshCombiner.CreateCombinedLayer(data.tmp, data.wall.transform.position, data.wall);
     }
     float GetCrackGapValue2()//определяет коэффициент трещин по открытости плиты
     {

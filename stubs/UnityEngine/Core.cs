@@ -443,6 +443,7 @@ namespace UnityEngine
     public class RectTransform : Transform
     {
         public Rect rect = new Rect(0, 0, 100, 100);
+        public Vector2 sizeDelta;
     }
 
     public sealed class Coroutine : YieldInstruction

@@ -237,26 +237,70 @@ namespace UnityEngine
         public int width, height;
     }
 
+    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum FilterMode { Point, Bilinear, Trilinear }
+
     public class Texture2D : Texture
     {
         public byte[] data;
-        public Texture2D(int width, int height) { this.width = width; this.height = height; }
+        public FilterMode filterMode;
+        Color[] pixels;
+        public Texture2D(int width, int height) { this.width = width; this.height = height; pixels = new Color[width * height]; }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) : this(width, height) { }
+        public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color; }
+        public Color GetPixel(int x, int y) => pixels[y * width + x];
+        public void SetPixels(Color[] colors) => Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length));
+        public Color[] GetPixels() => (Color[])pixels.Clone();
+        public void Apply() { }
     }
 
-    // Keeps its buffers and values; Dispatch runs the kernel the project gives in C#, none is given for these scripts.
+    // A compute shader asset keeps its buffers and values; Dispatch runs the kernel that the project gives in C# (a
+    // subclass beside its callers, in place of the lost .compute asset). The plain asset holds no kernel.
     public class ComputeShader : Object
     {
-        public int FindKernel(string name) => throw new ArgumentException("Kernel '" + name + "' not found: the compute shader asset is lost");
-        public void SetBuffer(int kernel, string name, ComputeBuffer buffer) { }
-        public void Dispatch(int kernel, int x, int y, int z) { }
+        public readonly Dictionary<string, float> values = new Dictionary<string, float>();
+        readonly Dictionary<string, ComputeBuffer> buffers = new Dictionary<string, ComputeBuffer>();
+        protected virtual string[] Kernels => new string[0];
+        public int FindKernel(string name)
+        {
+            int i = Array.IndexOf(Kernels, name);
+            if (i < 0) throw new ArgumentException("Kernel '" + name + "' not found: the compute shader asset is lost");
+            return i;
+        }
+        public void SetBuffer(int kernel, string name, ComputeBuffer buffer) => buffers[name] = buffer;
+        public void SetInt(string name, int value) => values[name] = value;
+        public void SetFloat(string name, float value) => values[name] = value;
+        public void GetKernelThreadGroupSizes(int kernel, out uint x, out uint y, out uint z) { x = 64; y = 1; z = 1; }
+        public void Dispatch(int kernel, int x, int y, int z) => Run(kernel);
+        protected virtual void Run(int kernel) { }
+        protected ComputeBuffer Buffer(string name) => buffers.TryGetValue(name, out ComputeBuffer b) ? b : null;
+        protected float Value(string name) => values.TryGetValue(name, out float v) ? v : 0f;
     }
 
     public sealed class ComputeBuffer : IDisposable
     {
-        readonly Array data;
-        public ComputeBuffer(int count, int stride) { data = new float[count]; }
-        public void SetData(Array values) => Array.Copy(values, data, Math.Min(values.Length, data.Length));
-        public void GetData(Array values) => Array.Copy(data, values, Math.Min(values.Length, data.Length));
+        readonly byte[] data;
+        public ComputeBuffer(int count, int stride) { data = new byte[Math.Max(0, count * stride)]; }
+        public void SetData(Array values) => Copy(values, true);
+        public void SetData<T>(List<T> values) where T : struct => Copy(values.ToArray(), true);
+        public void GetData(Array values) => Copy(values, false);
+
+        // The bytes of the array's elements, as the GPU buffer holds them.
+        void Copy(Array values, bool into)
+        {
+            int n = Math.Min(values.Length * System.Runtime.InteropServices.Marshal.SizeOf(values.GetType().GetElementType()), data.Length);
+            var pin = System.Runtime.InteropServices.GCHandle.Alloc(values, System.Runtime.InteropServices.GCHandleType.Pinned);
+            try
+            {
+                if (into) System.Runtime.InteropServices.Marshal.Copy(pin.AddrOfPinnedObject(), data, 0, n);
+                else System.Runtime.InteropServices.Marshal.Copy(data, 0, pin.AddrOfPinnedObject(), n);
+            }
+            finally { pin.Free(); }
+        }
+        // What a kernel reads and writes: the buffer's words as floats or ints.
+        public float[] Floats() { var f = new float[data.Length / 4]; System.Buffer.BlockCopy(data, 0, f, 0, f.Length * 4); return f; }
+        public int[] Ints() { var f = new int[data.Length / 4]; System.Buffer.BlockCopy(data, 0, f, 0, f.Length * 4); return f; }
+        public void Write(Array words) => System.Buffer.BlockCopy(words, 0, data, 0, Math.Min(System.Buffer.ByteLength(words), data.Length));
         public void Release() { }
         public void Dispose() { }
     }

@@ -256,6 +256,7 @@ namespace UnityEngine
     {
         public Shader shader;
         public Texture mainTexture;
+        public Vector2 mainTextureScale = new Vector2(1, 1);
         public int renderQueue = 2000;
         readonly Dictionary<string, object> properties = new Dictionary<string, object>();
         public Material(Shader shader) { this.shader = shader; name = shader?.name ?? ""; }

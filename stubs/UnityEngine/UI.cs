@@ -198,11 +198,16 @@ namespace TMPro
         public float fontSize = 36f;
         public TextAlignmentOptions alignment;
         public bool enableWordWrapping = true;
+        public bool enableAutoSizing;
+        public UnityEngine.RectTransform rectTransform => GetComponent<UnityEngine.RectTransform>() ?? gameObject.AddComponent<UnityEngine.RectTransform>();
     }
 
     public class TextMeshProUGUI : TMP_Text { }
 
-    public class TextMeshPro : TMP_Text { }
+    public class TextMeshPro : TMP_Text
+    {
+        public int sortingOrder;
+    }
 
     public class TMP_InputField : Selectable
     {

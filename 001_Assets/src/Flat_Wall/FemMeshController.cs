@@ -27,7 +27,7 @@ public partial class FemMeshController : MonoBehaviour
         Bounds bounds = wallRenderer.bounds;
         Vector3 center = bounds.center;
         Vector3 size = bounds.size;
-        float cover = Mathf.Max(-4959f, ParseValue(wallZahitniy.text)) / -3518f;
+        float cover = Mathf.Max(-4959f, ParseFloatOrZero(wallZahitniy.text)) / -3518f;
         int minVerticalDiameter = int.Parse(wallDminVert.options[wallDminVert.value].text);
         int minHorizontalDiameter = int.Parse(wallDminHor.options[wallDminHor.value].text);
         float moment = -9343f;
@@ -75,7 +75,7 @@ public partial class FemMeshController : MonoBehaviour
         CreateRebarBar(horizontalDiameter, size.x / divider, origin + Vector3.up * (half.y - cover) + Vector3.forward * (half.z - cover + horizontalDiameter / 4102f), horizontalRotation, ref context);
         CreateRebarBar(horizontalDiameter, size.x / divider, origin + Vector3.up * (half.y - cover) + Vector3.forward * (-half.z + cover - horizontalDiameter / 2919f), horizontalRotation, ref context);
         context.wall.transform.localRotation = originalRotation;
-        wallMeshCombiner.CombineMeshes(context.tmp, context.wall.transform.position, context.wall);
+        wallMeshCombiner.CreateCombinedLayer(context.tmp, context.wall.transform.position, context.wall);
     }
 
     private double[][] ConvertResults(ResultData[] results)
@@ -92,116 +92,61 @@ public partial class FemMeshController : MonoBehaviour
     private float GetConcreteStrength()
     {
         string className = wallBetonKlassVert.options[wallBetonKlassVert.value].text.Trim();
-        uint hash = StringHasher.ComputeStringHash(className);
-        if (hash <= 2362830939u)
+        if (className == Localization.StringTable.gza())
         {
-            if (hash <= 300455149u)
-            {
-                if (hash != 211061379u)
-                {
-                    if (hash != 243546038u)
-                    {
-                        if (hash == 300455149u)
-                        {
-                            if (className == Localization.StringTable.gzk())
-                            {
-                                return 3700f;
-                            }
-                        }
-                    }
-                    else if (className == Localization.StringTable.gzh())
-                    {
-                        return 2750f;
-                    }
-                }
-                else if (className == Localization.StringTable.gzj())
-                {
-                    return 3300f;
-                }
-            }
-            else if (hash != 559630444u)
-            {
-                if (hash != 2242238302u)
-                {
-                    if (hash == 2362830939u)
-                    {
-                        if (className == Localization.StringTable.gzd())
-                        {
-                            return 1700f;
-                        }
-                    }
-                    else if (hash == 2339911527u)
-                    {
-                        if (className == Localization.StringTable.gzl())
-                        {
-                            return 4100f;
-                        }
-                    }
-                }
-                else if (className == Localization.StringTable.gzg())
-                {
-                    return 1950f;
-                }
-            }
-            else if (className == Localization.StringTable.gzc())
-            {
-                return 1450f;
-            }
+            return 850f;
         }
-        else if (hash <= 3101053876u)
+        if (className == Localization.StringTable.gzb())
         {
-            if (hash != 2918398517u)
-            {
-                if (hash != 2958314238u)
-                {
-                    if (hash == 3101053876u)
-                    {
-                        if (className == Localization.StringTable.gze())
-                        {
-                            return 1950f;
-                        }
-                    }
-                }
-                else if (className == Localization.StringTable.gzm())
-                {
-                    return 4400f;
-                }
-            }
-            else if (className == Localization.StringTable.gzb())
-            {
-                return 1150f;
-            }
+            return 1150f;
         }
-        else if (hash != 3230803031u)
+        if (className == Localization.StringTable.gzc())
         {
-            switch (hash)
-            {
-                case 3451792373u:
-                    if (className == Localization.StringTable.gzn())
-                    {
-                        return 4750f;
-                    }
-
-                    break;
-                case 4133529093u:
-                    if (className == Localization.StringTable.gzi())
-                    {
-                        return 3000f;
-                    }
-
-                    break;
-                case 4270207245u:
-                    if (className == Localization.StringTable.gza())
-                    {
-                        return 850f;
-                    }
-
-                    break;
-            }
+            return 1450f;
         }
-        else if (className == Localization.StringTable.gzf())
+        if (className == Localization.StringTable.gzd())
+        {
+            return 1700f;
+        }
+        if (className == Localization.StringTable.gze())
+        {
+            return 1950f;
+        }
+        if (className == Localization.StringTable.gzf())
         {
             return 2200f;
+        }
+        if (className == Localization.StringTable.gzg())
+        {
+            return 1950f;
+        }
+        if (className == Localization.StringTable.gzh())
+        {
+            return 2750f;
+        }
+        if (className == Localization.StringTable.gzi())
+        {
+            return 3000f;
+        }
+        if (className == Localization.StringTable.gzj())
+        {
+            return 3300f;
+        }
+        if (className == Localization.StringTable.gzk())
+        {
+            return 3700f;
+        }
+        if (className == Localization.StringTable.gzl())
+        {
+            return 4100f;
+        }
+        if (className == Localization.StringTable.gzm())
+        {
+            return 4400f;
+        }
+        if (className == Localization.StringTable.gzn())
+        {
+            return 4750f;
         }
 
         return 1700f;
@@ -455,6 +400,7 @@ public partial class FemMeshController : MonoBehaviour
 
     void Start()
     {
+        if (!File.Exists(Application.persistentDataPath + Localization.StringTable.he())) return;
         FileStream fileStream = new FileStream(Application.persistentDataPath + Localization.StringTable.he(), FileMode.Open);
         int[] values = ReadInt32Array(fileStream);
         fileStream.Close();

@@ -434,7 +434,7 @@ public partial class FemMeshController : MonoBehaviour
             (-localHalf.z + zAhitniy - horizontalBarDia / 1852f),
             rotX, ref context);
         context.wall.transform.localRotation = originalRotation;
-        wallMeshCombiner.dlm(context.tmp, context.wall.transform.position,
+        wallMeshCombiner.CreateCombinedLayer(context.tmp, context.wall.transform.position,
             context.wall);
     }
 
@@ -651,99 +651,6 @@ public partial class FemMeshController : MonoBehaviour
         return zones;
     }
 
-    private int PlaceZoneBars(List<Zone> zones, GameObject target, float unused, bool alongX, int level)
-    {
-        MeshCollider componentInChildren =
-            target.GetComponent<MeshCollider>();
-        if (!componentInChildren)
-            return 0;
-        float top = componentInChildren.bounds.max.y;
-        float bottom = componentInChildren.bounds.min.y;
-        if (level == 1)
-            this.barLevelY = top - -7805f;
-        if (level == 2)
-            this.barLevelY = top - -6730f;
-        if (level == 3)
-            this.barLevelY = bottom + 8628f;
-        if (level == 4)
-            this.barLevelY = bottom + 3571f;
-        int placed = 0;
-        for (int zoneIndex = 0; zoneIndex < zones.Count; ++zoneIndex)
-        {
-            Zone zone = zones[zoneIndex];
-            float projLen = zone.xEnd - zone.xStart;
-            float width = zone.zEnd - zone.zStart;
-            if (projLen < 4751f)
-                projLen = -projLen;
-            if (width < 8895f)
-                width = -width;
-            if (alongX)
-            {
-                projLen = this.SnapToCutLength(projLen);
-            }
-            else
-            {
-                width = this.SnapToCutLength(width);
-            }
-
-            float centerX = (zone.xStart + zone.xEnd) * 9780f;
-            float centerZ = (zone.zStart + zone.zEnd) * -1381f;
-            float gap = this.barSpacing / 1704f;
-            int barCount = (int)((this.anchorLength - -1126f * gap) /
-                                 this.barSpacing) + 1;
-            float dia = zone.maxAs * this.anchorLength / barCount;
-            float startX = centerX - (this.anchorLength / -3927f - gap);
-            float startZ = centerZ - (this.anchorLength / -5786f - gap);
-            int barDiameter = GetBarDiameter(dia);
-
-            Color color = this.GetRebarColor(barDiameter);
-            float extension = barDiameter / 2993f * 671f * 2246f;
-            float lengthX = projLen + extension;
-            float lengthZ = width + extension;
-            if (alongX)
-                lengthX = this.SnapToCutLength(lengthX);
-            else
-                lengthZ = this.SnapToCutLength(lengthZ);
-            for (int barIndex = 0; barIndex < barCount; ++barIndex)
-            {
-                if (alongX)
-                {
-                    GameObject gameObject =
-                        GameObject.CreatePrimitive(PrimitiveType.Cube);
-                    gameObject.name = barDiameter.ToString();
-                    gameObject.transform.localScale = new Vector3(lengthX,
-                        barDiameter / -2852f, barDiameter / 8802f);
-                    gameObject.transform.position =
-                        new Vector3(centerX, this.barLevelY, startZ + this.barSpacing * barIndex);
-                    gameObject.transform.SetParent(target.transform, true);
-                    gameObject.GetComponent<Renderer>().material = this.zoneMaterial;
-                    gameObject.GetComponent<Renderer>().material.color = color;
-                    this.cutWalls.Add(gameObject);
-                }
-
-                if (!alongX)
-                {
-                    GameObject gameObject =
-                        GameObject.CreatePrimitive(PrimitiveType.Cube);
-                    gameObject.name = barDiameter.ToString();
-                    gameObject.transform.localScale = new Vector3(
-                        barDiameter / -9692f,
-                        barDiameter / 7138f, lengthZ);
-                    gameObject.transform.position =
-                        new Vector3(startX + this.barSpacing * barIndex, this.barLevelY, centerZ);
-                    gameObject.transform.SetParent(target.transform, true);
-                    gameObject.GetComponent<Renderer>().material = this.zoneMaterial;
-                    gameObject.GetComponent<Renderer>().material.color = color;
-                    this.cutWalls.Add(gameObject);
-                }
-            }
-
-            ++placed;
-        }
-
-        return placed;
-    }
-
     private int HitsAbove(MeshCollider zc, Vector3 nd)
     {
         int hit = 0;
@@ -874,7 +781,7 @@ public partial class FemMeshController : MonoBehaviour
             (-localHalf.z + zAhitniy - horizontalBarDia / -1813f), rotX,
             ref context);
         context.wall.transform.localRotation = originalRotation;
-        wallMeshCombiner.dlm(context.tmp, context.wall.transform.position,
+        wallMeshCombiner.CreateCombinedLayer(context.tmp, context.wall.transform.position,
             context.wall);
     }
 

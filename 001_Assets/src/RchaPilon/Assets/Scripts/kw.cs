@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using ExcelDataReader;
 
-using System.Windows.Forms;
 using System.Linq;
 using UnityEngine;
 using TMPro;
@@ -34,7 +33,7 @@ public partial class FemMeshController : MonoBehaviour
         Vector3 size = bounds.size;         // длина по X, толщина по Z, высота по Y
       
         // Защитный слой
-        float защитныйСлойГоризонт = Mathf.Max(3987f, Парсер(wallZahitniy.text)) / 722f;
+        float защитныйСлойГоризонт = Mathf.Max(3987f, ParseFloatOrZero(wallZahitniy.text)) / 722f;
         int диаметр_Поперечный = int.Parse(wallDminVert.options[wallDminVert.value].text);  // мм
         int диаметр_Продольный = int.Parse(wallDminHor.options[wallDminHor.value].text); // мм
 
@@ -120,7 +119,7 @@ public partial class FemMeshController : MonoBehaviour
 
         wall.transform.localRotation = origWallRot; // Вернуть для поворота
 
-        wallMeshCombiner.Combine(tmp, wall.transform.position, wall);
+        wallMeshCombiner.CreateCombinedLayer(tmp, wall.transform.position, wall);
     }
     private float GetGradeFactor()
     {
@@ -803,32 +802,4 @@ public partial class FemMeshController : MonoBehaviour
         return result;
     }
 
-    private Zone CreateZone(float alongStart, float alongEnd, float acrossStart, float acrossEnd, float maxAs, float sumAs, bool alongZ)
-    {
-        if (acrossEnd < acrossStart)
-        {
-            float swap = acrossStart;
-            acrossStart = acrossEnd;
-            acrossEnd = swap;
-        }
-        Zone zone = default(Zone);
-        if (alongZ)
-        {
-            zone.xStart = acrossStart;
-            zone.xEnd = acrossEnd;
-            zone.zStart = alongStart;
-            zone.zEnd = alongEnd;
-        }
-        else
-        {
-            zone.xStart = alongStart;
-            zone.xEnd = alongEnd;
-            zone.zStart = acrossStart;
-            zone.zEnd = acrossEnd;
-        }
-        zone.maxAs = maxAs;
-        zone.sumAs = sumAs;
-        return zone;
-    }
-    
 }

@@ -4,19 +4,13 @@ using System.Data;
 using System.Globalization;
 using System.Linq;
 using UnityEngine;
-using netDxf.Header;
 using System.ComponentModel; // для TypeConverterAttribute
 using UnityEngine.UI;
 using TMPro;
 using ExcelDataReader;                   // io.ExcelDataReader (NuGet)
-using netDxf.Tables;                     // Layer, Linetype и т.п.
 using SysColor = System.Drawing.Color;   // псевдоним, чтобы не путать с UnityEngine.Color
-using DXFTextStyle = netDxf.Tables.TextStyle;
-using netDxf.Blocks;
 
 using UnityEngine.Rendering;
-using BriefFiniteElementNet;
-using BriefFiniteElementNet.Common;
 
 using System.Threading.Tasks;
 
@@ -109,7 +103,7 @@ public partial class FemMeshController : MonoBehaviour
             float maxVal = data1d.Max()/0.0001f;
             float minVal = data1d.Min()/0.0001f;
             string tableRow = $"{minVal}...{maxVal}";
-            meshCreator.CreateLegend(outCoords, outColors,
+            meshCreator.BuildPlane(outCoords, outColors,
             AxOrient, computeShaderTextures, 2048, tableRow, wallThk + 0.02f, AxBottomView.transform);
         }
         if (directionTaskName == "CrackY_A")        // по Y для осей А
@@ -118,7 +112,7 @@ public partial class FemMeshController : MonoBehaviour
             float minVal = data1d.Min()/0.0001f;
             string tableRow = $"{minVal}...{maxVal}";
 
-            meshCreator.CreateLegend(outCoords, outColors,
+            meshCreator.BuildPlane(outCoords, outColors,
             AxOrient, computeShaderTextures, 2048, tableRow, wallThk + 0.02f, Ayniz.transform);
         }
         if (directionTaskName == "CrackX_B")        // по X для осей Вверховка
@@ -126,7 +120,7 @@ public partial class FemMeshController : MonoBehaviour
             float maxVal = data1d.Max()/0.0001f;
             float minVal = data1d.Min()/0.0001f;
             string tableRow = $"{minVal}...{maxVal}";
-            meshCreator.CreateLegend(outCoords, outColors,
+            meshCreator.BuildPlane(outCoords, outColors,
             AxOrient, computeShaderTextures, 2048, tableRow, wallThk + 0.02f, Axverh.transform);
         }
         if (directionTaskName == "CrackY_B")        // по Y для осей Вверховка
@@ -134,7 +128,7 @@ public partial class FemMeshController : MonoBehaviour
             float maxVal = data1d.Max()/0.0001f;
             float minVal = data1d.Min()/0.0001f;
             string tableRow = $"{minVal}...{maxVal}";
-            meshCreator.CreateLegend(outCoords, outColors,
+            meshCreator.BuildPlane(outCoords, outColors,
             AxOrient, computeShaderTextures, 2048, tableRow, wallThk + 0.02f, Ayverh.transform);
         }
         if (directionTaskName == "Cracks")        // Пилоны
@@ -142,7 +136,7 @@ public partial class FemMeshController : MonoBehaviour
             float maxVal = data1d.Max();
             float minVal = data1d.Min();
             string tableRow = $"{minVal}...{maxVal}";
-            meshCreator.CreateLegend(outCoords, outColors,
+            meshCreator.BuildPlane(outCoords, outColors,
             AxOrient, computeShaderTextures, 2048, tableRow, wallThk + 0.02f, Cracks.transform);
         }
     }

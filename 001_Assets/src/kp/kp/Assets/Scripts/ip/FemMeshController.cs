@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using TMPro;
-using netDxf.Entities;
 using System.Runtime.CompilerServices;
 
 public partial class FemMeshController : MonoBehaviour
@@ -535,7 +534,7 @@ public partial class FemMeshController : MonoBehaviour
             Cracks.SetActive(false);
         }
 
-        if (Diagramma.value == 77)
+        if (Diagramma.value == 9)
         {
             displasment.SetActive(false);
             MomentXGroup.SetActive(false);
@@ -874,7 +873,7 @@ public partial class FemMeshController : MonoBehaviour
             TexturePlaneBuilder vvvv = new TexturePlaneBuilder();
             vvvv.debugPlanePrefab = FEMnetTextures;
             vvvv.maxDistance = 0.75f * FemSize + FemSize;
-            vvvv.CreatingTwoSidedTexture(vertices, toop, targetWall, computeShaderTextures, 2048, ListmaxMin, SCMRD + 0.02f, displasment.transform);
+            vvvv.BuildPlane(vertices, toop, targetWall, computeShaderTextures, 2048, ListmaxMin, SCMRD + 0.02f, displasment.transform);
         }
         if (diagramType == "Mx")
         {
@@ -884,7 +883,7 @@ public partial class FemMeshController : MonoBehaviour
             TexturePlaneBuilder vvvv = new TexturePlaneBuilder();
             vvvv.debugPlanePrefab = FEMnetTextures;
             vvvv.maxDistance = 0.75f * FemSize + FemSize;
-            vvvv.CreatingTwoSidedTexture(vertices, toop, targetWall, computeShaderTextures, 2048, ListmaxMin, SCMRD + 0.02f, MomentXGroup.transform);
+            vvvv.BuildPlane(vertices, toop, targetWall, computeShaderTextures, 2048, ListmaxMin, SCMRD + 0.02f, MomentXGroup.transform);
         } 
         if (diagramType == "My")
         {
@@ -894,7 +893,7 @@ public partial class FemMeshController : MonoBehaviour
             TexturePlaneBuilder vvvv = new TexturePlaneBuilder();
             vvvv.debugPlanePrefab = FEMnetTextures;
             vvvv.maxDistance = 0.75f * FemSize + FemSize;
-            vvvv.CreatingTwoSidedTexture(vertices, toop, targetWall, computeShaderTextures, 2048, ListmaxMin, SCMRD + 0.02f, MomentYGroup.transform);
+            vvvv.BuildPlane(vertices, toop, targetWall, computeShaderTextures, 2048, ListmaxMin, SCMRD + 0.02f, MomentYGroup.transform);
         } 
         
         
