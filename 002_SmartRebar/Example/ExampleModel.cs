@@ -79,6 +79,12 @@ namespace SmartRebar.Example
             return CurveLoop.Create(Enumerable.Range(0, 4).Select(i => (Curve)Line.CreateBound(p[i], p[(i + 1) % 4])).ToList());
         }
 
+        public ElementId Family(string family, string type)
+        {
+            return new FilteredElementCollector(Document).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>()
+                .First(s => s.FamilyName == family && s.Name == type).Id;
+        }
+
         // A button of the window: the request set on the handler, then Revit running the external event.
         public void Click(SmartRebarRequestId request)
         {

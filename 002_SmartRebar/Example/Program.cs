@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Structure;
 using SmartRebar.Infrastructure;
 
 namespace SmartRebar.Example
@@ -33,6 +34,23 @@ namespace SmartRebar.Example
             Step(model, "CreateZonesPreview", () => model.Click(SmartRebarRequestId.CreateZonesPreview));
             Step(model, "DeleteZonesPreview", () => model.Click(SmartRebarRequestId.DeleteZonesPreview));
             Step(model, "DeletePreviewContour", () => model.Click(SmartRebarRequestId.DeletePreviewContour));
+
+            Step(model, "CreatePreviewContour and ApplyPreviewTransform as placed (the JSON already lies on the slab)", () =>
+            {
+                model.Click(SmartRebarRequestId.CreatePreviewContour);
+                model.Click(SmartRebarRequestId.ApplyPreviewTransform);
+            });
+            model.State.As1Mapping.Enabled = true;
+            model.State.As2Mapping.Enabled = true;
+            model.State.As3Mapping.Enabled = true;
+            Step(model, "GenerateAreaReinforcement with As1, As2, As3 ticked (Revit path and area reinforcement)", () => model.Click(SmartRebarRequestId.GenerateAreaReinforcement));
+            Step(model, "DiagnoseGeneratedAreaReinforcement", () => model.Click(SmartRebarRequestId.DiagnoseGeneratedAreaReinforcement));
+            Step(model, "DeleteGeneratedAreaReinforcement", () => model.Click(SmartRebarRequestId.DeleteGeneratedAreaReinforcement));
+
+            model.State.A101StraightFamilySymbolId = model.Family("GARDAREX IFC 1001", "B25");
+            model.State.A101BentFamilySymbolId = model.Family("GARDAREX IFC 1201", "B25");
+            Step(model, "GenerateAreaReinforcement in A101 mode (the IFC families 1001/1201 B25 chosen)", () => model.Click(SmartRebarRequestId.GenerateAreaReinforcement));
+            Step(model, "DeleteGeneratedAreaReinforcement", () => model.Click(SmartRebarRequestId.DeleteGeneratedAreaReinforcement));
             return 0;
         }
 
@@ -43,8 +61,11 @@ namespace SmartRebar.Example
             var before = new HashSet<ElementId>(model.Elements().Select(e => e.Id));
             action();
             var after = model.Elements();
-            foreach (Element e in after.Where(e => !before.Contains(e.Id)))
+            var created = after.Where(e => !before.Contains(e.Id)).OrderBy(e => e.Id.Value).ToList();
+            foreach (Element e in created.Where(e => created.Count <= 12 || !(e is DetailCurve || e is Dimension || e is RebarInSystem)))
                 Console.WriteLine("  created: " + Describe(e));
+            foreach (var g in created.Where(e => created.Count > 12 && (e is DetailCurve || e is Dimension || e is RebarInSystem)).GroupBy(e => e.GetType().Name))
+                Console.WriteLine("  created: " + g.Count() + " " + g.Key + "(s)");
             var afterIds = new HashSet<ElementId>(after.Select(e => e.Id));
             int deleted = before.Count(id => !afterIds.Contains(id));
             if (deleted > 0)

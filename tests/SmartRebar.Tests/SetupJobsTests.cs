@@ -53,12 +53,13 @@ namespace SmartRebar.Tests
         }
 
         [Fact]
-        public void LoadGenerationTypes_MapsBarDiametersAndTheA101FamiliesOfTheConcreteClass()
+        public void LoadGenerationTypes_MapsBarDiametersAndListsTheA101Families()
         {
             var m = new ExampleModel();
             m.Click(SmartRebarRequestId.LoadGenerationTypes);
             Assert.Equal(new[] { 10, 12, 16 }, m.State.DiameterToBarTypeId.Keys.OrderBy(x => x));
-            Assert.Equal("B25", ((FamilySymbol)m.Document.GetElement(m.State.A101BentFamilySymbolId)).Name);
+            Assert.Equal(new[] { "GARDAREX IFC 1201: B25", "GARDAREX IFC 1201: B30" },
+                m.Handler.GenerationTypes[SmartRebarExternalEventHandler.BentFamilyKey].Select(x => x.Value));
             Assert.NotEqual(ElementId.InvalidElementId, m.State.SelectedAreaReinforcementTypeId);
         }
 
@@ -67,7 +68,7 @@ namespace SmartRebar.Tests
         {
             var m = Loaded();
             Assert.Equal(3, m.State.LoadedDocument.Layers.Count);
-            Assert.Contains("зон=5", m.Log.Last());
+            Assert.Contains("зон=7", m.Log.Last());
 
             string empty = Path.Combine(Path.GetTempPath(), "smartrebar-empty-" + Guid.NewGuid() + ".json");
             File.WriteAllText(empty, "{ \"Layers\": [ { \"Layer\": \"As1\", \"Zones\": [] } ] }");
@@ -105,7 +106,7 @@ namespace SmartRebar.Tests
             m.MovePreview(0.3, 0.2, 90.0);
             m.Click(SmartRebarRequestId.ApplyPreviewTransform);
             m.Click(SmartRebarRequestId.CreateZonesPreview);
-            Assert.Equal(20, m.State.ZonesPreviewElementIds.Count);
+            Assert.Equal(28, m.State.ZonesPreviewElementIds.Count);
 
             // The first corner of As1-1, (1; 1) m in the app's X-Z plane, turned 90° and moved by (0.3; 0.2) m.
             var first = ((DetailCurve)m.Document.GetElement(m.State.ZonesPreviewElementIds[0])).GeometryCurve.GetEndPoint(0);

@@ -463,13 +463,6 @@ namespace SmartRebar.Infrastructure
 
             var straight = CollectTypes(StraightFamilyKey, _a101Catalog.GetSymbols(A101RebarFamilyKind.Straight1001));
             var bent = CollectTypes(BentFamilyKey, _a101Catalog.GetSymbols(A101RebarFamilyKind.Bent1201));
-            FamilySymbol straightForClass = _a101Catalog.Get(A101RebarFamilyKind.Straight1001, _state.A101ConcreteClass);
-            FamilySymbol bentForClass = _a101Catalog.Get(A101RebarFamilyKind.Bent1201, _state.A101ConcreteClass);
-            if (_state.A101StraightFamilySymbolId == ElementId.InvalidElementId && straightForClass != null)
-                _state.A101StraightFamilySymbolId = straightForClass.Id;
-            if (_state.A101BentFamilySymbolId == ElementId.InvalidElementId && bentForClass != null)
-                _state.A101BentFamilySymbolId = bentForClass.Id;
-
             _window?.AppendLog(string.Format(
                 CultureInfo.InvariantCulture,
                 "Типы загружены: площадь={0}, траектория={1}, отгибы={2}, стержни={3} (Ø {4}), марки={5}/{6}, обозначения={7}/{8}, размеры={9}, A101 1001={10}, 1201={11}.",

@@ -1,0 +1,139 @@
+using System;
+using System.IO;
+using System.Linq;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Structure;
+using SmartRebar.Example;
+using SmartRebar.Infrastructure;
+using SmartRebar.Models;
+using Xunit;
+
+namespace SmartRebar.Tests
+{
+    // Generate, delete and diagnose, played as their buttons on the example's slab (12 × 8 m, opening 5..6.5 m square).
+    public class GenerationTests
+    {
+        static ExampleModel Ready(string json = null, params int[] layers)
+        {
+            var m = new ExampleModel();
+            m.Click(SmartRebarRequestId.LoadGenerationTypes);
+            m.App.ActiveUIDocument.Selection.NextPick = m.Floor.Id;
+            m.Click(SmartRebarRequestId.PickSlab);
+            string path = Path.Combine(AppContext.BaseDirectory, "zones.json");
+            if (json != null)
+            {
+                path = Path.Combine(Path.GetTempPath(), "smartrebar-" + Guid.NewGuid() + ".json");
+                File.WriteAllText(path, json);
+            }
+
+            m.Handler.LoadZonesJson(path);
+            var mappings = new[] { m.State.As1Mapping, m.State.As2Mapping, m.State.As3Mapping, m.State.As4Mapping };
+            foreach (int i in layers.Length == 0 ? new[] { 1, 2, 3 } : layers)
+                mappings[i - 1].Enabled = true;
+            return m;
+        }
+
+        // One zone of layer As1, corners in metres.
+        static string Zone(string id, int diameter, params double[] xz)
+        {
+            var corners = string.Join(",", Enumerable.Range(0, xz.Length / 2).Select(i => "{\"X\":" + xz[2 * i] + ",\"Z\":" + xz[2 * i + 1] + "}"));
+            return "{\"Layers\":[{\"Layer\":\"As1\",\"ModelLayerIndex\":1,\"Zones\":[{\"Id\":\"" + id + "\",\"SelectedDiameterMm\":" + diameter +
+                   ",\"SelectedStepMm\":200,\"Contour\":{\"CornersXZ\":[" + corners + "]}}]}]}";
+        }
+
+        static string Comment(Element e) => e.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS).AsString();
+
+        [Fact]
+        public void Generate_PathForRectangles_AreaForACutZone_SkipsTheZoneInTheOpening()
+        {
+            var m = Ready();
+            m.Click(SmartRebarRequestId.GenerateAreaReinforcement);
+
+            var path = m.Elements().OfType<PathReinforcement>().Single(p => Comment(p).Contains("Zone=As1-2"));
+            Assert.Equal(3, path.get_Parameter(BuiltInParameter.PATH_REIN_NUMBER_OF_BARS).AsInteger());
+            var area = Assert.Single(m.Elements().OfType<AreaReinforcement>());
+            Assert.Contains("Zone=As3-2", Comment(area));
+            Assert.Contains(m.Log, l => l.Contains("As2-2") && l.Contains("целиком в проёме, пропуск"));
+            Assert.Equal(6, m.Elements().OfType<IndependentTag>().Count());
+            Assert.Equal(6, m.Elements().OfType<RebarSystemSpanSymbol>().Count());
+            Assert.NotEmpty(m.Elements().OfType<Dimension>());
+        }
+
+        [Fact]
+        public void Generate_A101_PlacesStraightAndBentFamiliesAtTheEdgeAndTheOpening()
+        {
+            var m = Ready();
+            m.State.A101StraightFamilySymbolId = m.Family("GARDAREX IFC 1001", "B30");
+            m.State.A101BentFamilySymbolId = m.Family("GARDAREX IFC 1201", "B30");
+            m.Click(SmartRebarRequestId.GenerateAreaReinforcement);
+
+            var instances = m.Elements().OfType<FamilyInstance>().ToList();
+            Assert.Equal(10, instances.Count);
+            Assert.All(instances, i => Assert.Equal("B25", i.Symbol.Name));
+            var edge = instances.Single(i => Comment(i).Contains("Zone=As1-3"));
+            Assert.Contains("IFC1201", Comment(edge));
+            Assert.Equal(2000 - 2 * 25 - 25, edge.LookupParameter("Длина").AsDouble() * 304.8, 3);
+            Assert.Equal(2, instances.Count(i => Comment(i).Contains("Zone=As2-1") && Comment(i).Contains("IFC1201")));
+        }
+
+        [Fact]
+        public void Delete_RemovesAllItMade_Diagnose_ListsTheParameters()
+        {
+            var m = Ready();
+            int before = m.Elements().Count;
+            m.Click(SmartRebarRequestId.GenerateAreaReinforcement);
+            m.Click(SmartRebarRequestId.DiagnoseGeneratedAreaReinforcement);
+            Assert.Contains(m.Log, l => l.StartsWith("DIAG PathReinforcement") && l.Contains("Zone=As1-2") && l.Contains("Bar Spacing=150 mm"));
+            Assert.Contains(m.Log, l => l.StartsWith("DIAG AreaReinforcement") && l.Contains("Bottom Major Direction=1; Bottom Major Hook Type"));
+
+            m.Click(SmartRebarRequestId.DeleteGeneratedAreaReinforcement);
+            Assert.Equal(before, m.Elements().Count);
+            Assert.Empty(m.State.GeneratedReinforcementIds);
+        }
+
+        [Fact]
+        public void AZoneThatFails_GetsARedRegionWithItsReason()
+        {
+            var m = Ready(Zone("Z14", 14, 1, 1, 3, 1, 3, 2, 1, 2), 1);
+            m.Click(SmartRebarRequestId.GenerateAreaReinforcement);
+            var region = Assert.Single(m.Elements().OfType<FilledRegion>());
+            Assert.Contains("ЗОНА НЕ СОЗДАНА", Comment(region));
+            Assert.Contains("Ø14", Comment(region));
+            Assert.Empty(m.Elements().OfType<PathReinforcement>());
+        }
+
+        [Fact]
+        public void Clipping_LeavesTheOpeningAndTheOutsideOut_AndTheSlotFollowsFaceAndDirection()
+        {
+            // 4..13 × 4.5..5.5 m: over the opening's lower edge and past the slab's right edge.
+            var m = Ready(Zone("Cut", 12, 4, 4.5, 13, 4.5, 13, 5.5, 4, 5.5), 1);
+            m.State.As1Mapping.Face = ReinforcementFaceKind.Top;
+            m.State.As1Mapping.Direction = ReinforcementDirectionKind.Minor;
+            m.Click(SmartRebarRequestId.GenerateAreaReinforcement);
+
+            var area = Assert.Single(m.Elements().OfType<AreaReinforcement>());
+            var points = area.GetCurves().Select(c => c.GetEndPoint(0)).ToList();
+            Assert.Equal(12 * ExampleModel.Ft, points.Max(p => p.X), 6);
+            Assert.DoesNotContain(points, p => p.X > 5.001 * ExampleModel.Ft && p.X < 6.499 * ExampleModel.Ft && p.Y > 5.001 * ExampleModel.Ft);
+            Assert.Equal(1, area.LookupParameter("Top Minor Direction").AsInteger());
+            Assert.Equal(0, area.LookupParameter("Top Major Direction").AsInteger() + area.LookupParameter("Bottom Major Direction").AsInteger() + area.LookupParameter("Bottom Minor Direction").AsInteger());
+        }
+
+        [Fact]
+        public void A101OpeningModes_RedZoneMarksIt_IgnoreOpeningPlacesOneStraightFamily()
+        {
+            string json = Zone("Op", 12, 4, 4.5, 7.5, 4.5, 7.5, 7.5, 4, 7.5);
+            foreach (var mode in new[] { A101OpeningConflictMode.RedZone, A101OpeningConflictMode.IgnoreOpening })
+            {
+                var m = Ready(json, 1);
+                m.State.A101StraightFamilySymbolId = m.Family("GARDAREX IFC 1001", "B25");
+                m.State.A101OpeningConflictMode = mode;
+                m.Click(SmartRebarRequestId.GenerateAreaReinforcement);
+                if (mode == A101OpeningConflictMode.RedZone)
+                    Assert.Contains("пересекает проём", Comment(Assert.Single(m.Elements().OfType<FilledRegion>())));
+                else
+                    Assert.Contains("IFC1001", Comment(Assert.Single(m.Elements().OfType<FamilyInstance>())));
+            }
+        }
+    }
+}
