@@ -31,7 +31,7 @@ public class DxfTests
     // An AutoCAD 2000 drawing in mm: a 6 x 4 m room, a column, a label, and a line in paper space.
     static string Drawing(string version = "AC1015") => string.Join("\n", new[]
     {
-        "0", "SECTION", "2", "HEADER", "9", "$ACADVER", "1", version, "0", "ENDSEC",
+        "0", "SECTION", "2", "HEADER", "9", "$ACADVER", "1", version, "9", "$DWGCODEPAGE", "3", "ANSI_1251", "0", "ENDSEC",
         "0", "SECTION", "2", "TABLES", "0", "TABLE", "2", "LAYER", "0", "LAYER", "2", "Walls", "70", "0", "62", "1", "0", "ENDTAB", "0", "ENDSEC",
         "0", "SECTION", "2", "ENTITIES",
         "0", "LINE", "8", "Walls", "10", "1000", "20", "2000", "30", "0", "11", "7000", "21", "2000", "31", "0",
@@ -39,15 +39,23 @@ public class DxfTests
         "0", "LINE", "8", "Walls", "10", "7000", "20", "6000", "30", "0", "11", "1000", "21", "6000", "31", "0",
         "0", "CIRCLE", "8", "Columns", "10", "4000", "20", "4000", "30", "0", "40", "200",
         "0", "TEXT", "8", "Text", "10", "2000", "20", "3000", "30", "0", "40", "250", "1", "\\U+041A1", "50", "90",
+        "0", "TEXT", "8", "Text", "10", "5000", "20", "3000", "30", "0", "40", "250", "1", "Стена", "72", "1", "11", "5500", "21", "3500", "31", "0",
         "0", "LINE", "67", "1", "8", "0", "10", "0", "20", "0", "30", "0", "11", "99000", "21", "0", "31", "0",
         "0", "ENDSEC", "0", "EOF", ""
     });
+
+    // Drawings of AutoCAD 2000 are written in the code page their header names.
+    static void Write(string file, string version = "AC1015")
+    {
+        System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+        File.WriteAllText(file, Drawing(version), System.Text.Encoding.GetEncoding(1251));
+    }
 
     [Fact]
     public void ImportBuildsOneLineMeshAtTheChosenLevelAndDeleteRemovesIt()
     {
         string file = Path.Combine(profile, "plan.dxf");
-        File.WriteAllText(file, Drawing());
+        Write(file);
         Environment.SetEnvironmentVariable("FEMNET_OPEN_FILE", file);
         Program.Run("set DxfImporter.ScaleDropdown 1");
         Program.Run("click DxfImporter.DXFimport");
@@ -81,7 +89,7 @@ public class DxfTests
 
         string file = Path.Combine(profile, "old.dxf");
         Environment.SetEnvironmentVariable("FEMNET_OPEN_FILE", file);
-        File.WriteAllText(file, Drawing("AC1009"));
+        Write(file, "AC1009");
         Assert.Contains("AC1015", Assert.ThrowsAny<Exception>(() => Program.Run("click DxfImporter.DXFimport")).Message);
         File.WriteAllText(file, "AutoCAD Binary DXF\r\n\u001a\0");
         Assert.Contains("binary", Assert.ThrowsAny<Exception>(() => Program.Run("click DxfImporter.DXFimport")).Message);
@@ -115,6 +123,8 @@ public class DxfTests
 
         GameObject pylon = new GameObject(ST.qa() + "_20260101");
         Box("body", pylon.transform, new Vector3(0, 1.5f, 0), new Vector3(0.4f, 3, 0.4f));
+        Mesh heatmap = Box(ST.geb(), null, Vector3.zero, Vector3.one).GetComponent<MeshFilter>().sharedMesh;
+        heatmap.colors = Enumerable.Repeat(new Color(1, 0, 0), heatmap.vertexCount).ToArray();
         Program.Run("set DxfExporter.NameSaveFile tower");
         Program.Run("click DxfExporter.GeometryToDXF");
         Program.Run("frames 3");
@@ -122,7 +132,9 @@ public class DxfTests
         string[] lines = File.ReadAllLines(Path.Combine(profile, ST.eng(), ST.egv(), "tower" + ST.bo())).Select(l => l.Trim()).ToArray();
         int mesh = Array.IndexOf(lines, "AcDbPolyFaceMesh");
         Assert.Equal(new[] { "70", "64", "71", "36", "72", "12" }, lines.Skip(mesh + 9).Take(6));
-        Assert.Equal(36, lines.Count(l => l == "AcDbPolyFaceMeshVertex"));
+        Assert.Equal(36 + 12 * 3, lines.Count(l => l == "AcDbPolyFaceMeshVertex"));
+        int red = Array.IndexOf(lines, ST.gec(), mesh);
+        Assert.Equal(new[] { ST.gec(), "62", "1", "420", (255 << 16).ToString() }, lines.Skip(red).Take(5));
         Assert.Equal(1f, Play.Find<DxfExporter>().ProgressSlider.HighValue);
         Assert.False(Play.Find<DxfExporter>().SolverFon.activeSelf);
         Assert.Equal(ST.gcl() + profile + ST.gcm(), Info());
@@ -132,7 +144,7 @@ public class DxfTests
     public void LayoutImportDrawsTheDrawingAndItsSaveReadsBackTheSameCirclesAndTexts()
     {
         Directory.CreateDirectory(Path.Combine(profile, "ProjectsDXF"));
-        File.WriteAllText(Path.Combine(profile, "ProjectsDXF", "room.dxf"), Drawing());
+        Write(Path.Combine(profile, "ProjectsDXF", "room.dxf"));
         Program.Run("set DxfLayoutExporter.DXFnameFile room");
         Program.Run("click DxfLayoutExporter.ImportDxfToScene");
 
@@ -140,8 +152,8 @@ public class DxfTests
         Assert.Equal(new[] { 2, 2, 2, 361 }, lines.Select(l => l.positionCount));
         Assert.Equal(173f, lines.Take(3).Min(l => l.GetPosition(0).x), 3);
         Assert.Equal(263f, lines.Take(3).Min(l => l.GetPosition(0).z), 3);
-        TextMesh label = Engine.RootObjects.Single(g => g.name == "NewText_").GetComponent<TextMesh>();
-        Assert.Equal(("К1", 250), (label.text, label.fontSize));
+        TextMesh[] labels = Engine.RootObjects.Where(g => g.name == "NewText_").Select(g => g.GetComponent<TextMesh>()).ToArray();
+        Assert.Equal(new[] { ("К1", 250, 174f), ("Стена", 250, 177.5f) }, labels.Select(l => (l.text, l.fontSize, l.transform.position.x)));
 
         new GameObject("NewCircle_1").transform.position = new Vector3(175, 0, 264);
         Box("NewMesh_1", null, Vector3.zero, Vector3.one);
@@ -151,8 +163,7 @@ public class DxfTests
         netDxf.DxfDocument saved = netDxf.DxfDocument.Load(file);
         netDxf.Entities.Circle circle = Assert.Single(saved.Circles);
         Assert.Equal((175.0, 264.0, 0.2, "Object - PilonsPoint", (short)5), (circle.Center.X, circle.Center.Y, circle.Radius, circle.Layer.Name, circle.Layer.Color.Index));
-        netDxf.Entities.Text text = Assert.Single(saved.Texts);
-        Assert.Equal(("К1", 174.0, 264.0), (text.Value, Math.Round(text.Position.X, 3), Math.Round(text.Position.Y, 3)));
+        Assert.Equal(new[] { ("К1", 174.0, 264.0), ("Стена", 177.5, 264.5) }, saved.Texts.Select(t => (t.Value, Math.Round(t.Position.X, 3), Math.Round(t.Position.Y, 3))));
         string[] written = File.ReadAllLines(file).Select(l => l.Trim()).ToArray();
         Assert.Equal(4, written.Count(l => l == "AcDb3dPolyline"));
         Assert.Single(written, l => l == "AcDbFace");
