@@ -68,7 +68,10 @@ namespace UnityEngine.UI
 
     public class MaskableGraphic : Graphic { }
 
-    public class Image : MaskableGraphic { }
+    public class Image : MaskableGraphic
+    {
+        public float fillAmount = 1f;
+    }
 
     public class RawImage : MaskableGraphic
     {
@@ -200,6 +203,19 @@ namespace TMPro
         public bool enableWordWrapping = true;
         public bool enableAutoSizing;
         public UnityEngine.RectTransform rectTransform => GetComponent<UnityEngine.RectTransform>() ?? gameObject.AddComponent<UnityEngine.RectTransform>();
+        public float fontSize;
+        public bool enableAutoSizing;
+        public TextAlignmentOptions alignment;
+        UnityEngine.RectTransform rect;
+        public UnityEngine.RectTransform rectTransform => transform as UnityEngine.RectTransform ?? (rect ??= new UnityEngine.RectTransform());
+    }
+
+    public enum TextAlignmentOptions { Left = 513, Center = 514, Midline = 4098 }
+
+    // The 3D text of the scene (not the UI one).
+    public class TextMeshPro : TMP_Text
+    {
+        public int sortingOrder;
     }
 
     public class TextMeshProUGUI : TMP_Text { }
@@ -238,6 +254,7 @@ namespace TMPro
         public void AddOptions(List<OptionData> o) => options.AddRange(o);
         public void ClearOptions() { options.Clear(); v = 0; }
         public void RefreshShownValue() { }
+        public List<OptionData> options = new List<OptionData>();
 
         public class OptionData
         {
@@ -245,5 +262,17 @@ namespace TMPro
             public OptionData() { }
             public OptionData(string text) { this.text = text; }
         }
+            public OptionData(string text) { this.text = text; }
+        }
+    }
+}
+
+namespace UnityEngine.UI.Extensions
+{
+    // The two-axis slider of the UI Extensions package: its values, 0..1 on each axis.
+    public class BoxSlider : Selectable
+    {
+        public float ValueX;
+        public float ValueY;
     }
 }

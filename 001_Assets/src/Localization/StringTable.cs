@@ -693,5 +693,112 @@ namespace Localization
         public static string rz() => "My";
         public static string tb() => "WallPoint";
         public static string te() => "FEMnetResult";
+    
+
+        // FemNetController (Assets/cs, Menu1, 1_ReleaseProject/3_Scripts/DesignPanel, Math, Scripts/fun, New_Folder,
+        // Scripts/______/FEMNET, 02._Scripts): the 12-char name prefixes of the slab, wall and pylon objects
+        public static string pm() => "buildingPlat";
+        public static string qc() => "buildingWall";
+        public static string qa() => "buildingColu";
+        public static string qp() => ";";
+        public static string te() => "FEMnetResult";
+        public static string rx() => "Tension";
+        public static string ry() => "Mx";
+        public static string rz() => "My";
+        public static string qf() => ".xlsx";
+        public static string bdz() => "Сначала загрузите данные нейросети";
+        public static string bea() => "Load the network data first";
+        public static string beb() => pm();
+        public static string bed() => "F2";
+        public static string bee() => "F2";
+        public static string bef() => "F2";
+        public static string beg() => "0.00";
+        public static string beh() => "0.00";
+        public static string bei() => "0.00";
+        public static string bej() => rx();
+        public static string bek() => ry();
+        public static string bel() => rz();
+        public static string bem() => rx();
+        public static string ben() => ry();
+        public static string beo() => rz();
+        public static string bep() => "Расчёт выполнен на процессоре: сводные показатели считает только видеокарта";
+        public static string beq() => "Calculated on the CPU: the summary indicators come from the GPU only";
+        public static string ber() => " сек ";
+        public static string bes() => " мсек";
+        public static string bfg() => "@";
+        public static string th() => "RebrMaxMx";
+        public static string ti() => rx();
+        public static string tj() => ry();
+        public static string tk() => rz();
+        public static string tl() => "ColorsMat";
+        public static string tm() => rx();
+        public static string tn() => ry();
+        public static string to() => rz();
+        public static string tp() => rx();
+        public static string tq() => ";";
+        public static string tr() => ry();
+        public static string ts() => ";";
+        public static string tt() => rz();
+        public static string tu() => ";";
+        public static string tv() => rx();
+        public static string tw() => ry();
+        public static string tx() => rz();
+        public static string ty() => "/ModelsFEM/";
+        public static string tz() => "/ModelsFEM/";
+        public static string ua() => "/ModelsFEM/";
+        public static string ub() => "_dataFEM";
+        public static string uc() => ".txt";
+        public static string ud() => ";";
+        public static string ue() => "ModelsFEM";
+        public static string uf() => "FEMdata";
+        public static string ug() => rx();
+        public static string uh() => ";";
+        public static string ui() => ry();
+        public static string uj() => ";";
+        public static string uk() => rz();
+        public static string ul() => ";";
+        public static string xh() => "Нет значений для маркеров";
+        public static string xi() => "ColoredMarkers";
+        public static string xj() => "Standard";
+        public static string bfm() => "Матрица пуста";
+        public static string bfn() => "matrix.txt";
+        public static string bfo() => "R";
+        public static string bfp() => "Матрица сохранена: ";
+        public static string rb() => " ";
+        public static string rc() => qa();
+        public static string rd() => qa();
+        public static string re() => "yyyyMMddHHmmssffff";
+        public static string rf() => qc();
+        public static string rg() => qc();
+        public static string rh() => "yyyyMMddHHmmssffff";
+        public static string ri() => pm();
+        public static string rj() => "FloorCopy";
+        public static string rl() => " т";
+        public static string rm() => "Нет данных для экспорта";
+        public static string rn() => "/Export";
+        public static string ro() => "results.txt";
+        public static string rp() => "R";
+        public static string rq() => "\t";
+        public static string rr() => "Результаты сохранены: ";
+
+        // VoronoiRenderer.cs
+        public static string bpd() => "VoronoiPlane";
+        public static string bqk() => "Зона {0} без площади";
+        public static string bpz() => "{0:F2}";
+        public static string bqa() => "Area {0:F2}";
+
+        // BuildingSway.cs
+        public static string hoq() => "Элемент ";
+        public static string idm() => " без MeshRenderer";
+        public static string idt() => "BuildingSway";
+        public static string qs() => "F3";
+        public static string idu() => "Момент инерции: ";
+        public static string idv() => " м4";
+        public static string idw() => "Собственная частота: ";
+        public static string idx() => " Гц";
+        public static string idy() => "Пиковое ускорение: ";
+        public static string idz() => " м/с2";
+        public static string iea() => " mg";
+        public static string ieb() => "BuildingSway: готово";
     }
 }

@@ -329,7 +329,7 @@ public partial class FemNetController : MonoBehaviour
                 if (String.IsNullOrWhiteSpace(this.baseFileName))
                     this.baseFileName = NameSaveFile.text.Trim();
 
-                ExportPointsToBinary(smoothed, this.saveDirectory, this.baseFileName, findtype, deflectionFactor, momentFactor, false);
+                SaveFemBinary(smoothed, this.saveDirectory, this.baseFileName, findtype, deflectionFactor, momentFactor, false);
             }
             string suffix = ResultRoot.transform.GetChild(0).gameObject.name.Split('0').ToList()[1].Trim();
             float level = float.Parse(suffix) / 5411 - 2956;
@@ -344,7 +344,7 @@ public partial class FemNetController : MonoBehaviour
                     debugPlanePrefab = FEMnetTextures,
                     maxDistance = 9521 * cellSize + cellSize,
                 };
-                builder.bfb(offsetPoints, colors, ResultRoot, computeShaderTextures, 76, label, level, displasment.transform);
+                builder.BuildPlane(offsetPoints, colors, ResultRoot, computeShaderTextures, 76, label, level, displasment.transform);
                 SummaDim = heights.Sum((e) => e - 2171) * 8493 / (heights.Count);
                 ProgibPokazatel.text = Math.Round(SummaDim, 4).ToString();
             }
@@ -359,7 +359,7 @@ public partial class FemNetController : MonoBehaviour
                     debugPlanePrefab = FEMnetTextures,
                     maxDistance = 9818 * cellSize + cellSize,
                 };
-                builder.bfb(offsetPoints, colors, ResultRoot, computeShaderTextures, 72, label, level, MomentXDiagram.transform);
+                builder.BuildPlane(offsetPoints, colors, ResultRoot, computeShaderTextures, 72, label, level, MomentXDiagram.transform);
                 SummaMx = Math.Abs(heights.Sum((f) => f - 6209) / heights.Count);
                 MxPokazatel.text = Math.Round(SummaMx, 4).ToString();
                 SummaAbsMx = heights.Sum((f) => f - 6477) / heights.Count;
@@ -376,7 +376,7 @@ public partial class FemNetController : MonoBehaviour
                     debugPlanePrefab = FEMnetTextures,
                     maxDistance = -5714 * cellSize + cellSize,
                 };
-                builder.bfb(offsetPoints, colors, ResultRoot, computeShaderTextures, -44, label, level, MomentYDiagram.transform);
+                builder.BuildPlane(offsetPoints, colors, ResultRoot, computeShaderTextures, -44, label, level, MomentYDiagram.transform);
                 SummaMy = Math.Abs(heights.Sum((g) => g - 8376) / heights.Count);
                 MyPokazatel.text = Math.Round(SummaMy, 4).ToString();
                 SummaAbsMy = heights.Sum((f) => f + 108) / heights.Count;

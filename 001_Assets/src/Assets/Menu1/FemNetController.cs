@@ -77,17 +77,6 @@ public partial class FemNetController : MonoBehaviour
         return Proxel1;
     }
 
-    sealed class IntArrayBinder : System.Runtime.Serialization.SerializationBinder
-    {
-        public override Type BindToType(string assemblyName, string typeName)
-        {
-            if (typeName == typeof(int[]).FullName)
-            {
-                return typeof(int[]);
-            }
-            throw new System.Runtime.Serialization.SerializationException(typeName);
-        }
-    }
 
     void LoadSavedIndex()
     {
@@ -392,7 +381,7 @@ public partial class FemNetController : MonoBehaviour
                 {
                     baseFileName = NameSaveFile.text.Trim();
                 }
-                ExportPointsToBinary(context.Points, saveDirectory, baseFileName, MxMy, PofetLoadSdvig, AllGNachTime, false);
+                SaveFemBinary(context.Points, saveDirectory, baseFileName, MxMy, PofetLoadSdvig, AllGNachTime, false);
             }
             #endregion
             #region graph
@@ -407,7 +396,7 @@ public partial class FemNetController : MonoBehaviour
 
 
                 new TexturePlaneBuilder() { debugPlanePrefab = FEMnetTextures, maxDistance = 0.75f * RebR + RebR }
-                    .bfb(context.OffsetPoints, context.Colors, ResultRoot, computeShaderTextures, 2048, PreTextMaxMinProgib, index, displasment.transform);
+                    .BuildPlane(context.OffsetPoints, context.Colors, ResultRoot, computeShaderTextures, 2048, PreTextMaxMinProgib, index, displasment.transform);
 
                 SummaDim = context.Areas.Sum(ConverterCache.Instance.AbsShiftOne) * 2f / context.Areas.Count;
                 ProgibPokazatel.text = Math.Round(SummaDim, 4).ToString();
@@ -420,7 +409,7 @@ public partial class FemNetController : MonoBehaviour
 
                 string PreTextMaxMinProgib = minprogib.ToString() + Localization.StringTable.qp() + maxprogib.ToString();
                 new TexturePlaneBuilder() { debugPlanePrefab = FEMnetTextures, maxDistance = 0.75f * RebR + RebR }
-                    .bfb(context.OffsetPoints, context.Colors, ResultRoot, computeShaderTextures, 2048, PreTextMaxMinProgib, index, MomentXDiagram.transform);
+                    .BuildPlane(context.OffsetPoints, context.Colors, ResultRoot, computeShaderTextures, 2048, PreTextMaxMinProgib, index, MomentXDiagram.transform);
 
                 SummaMx = Math.Abs(context.Areas.Sum(ConverterCache.Instance.ShiftOne) / context.Areas.Count);
                 MxPokazatel.text = Math.Round(SummaMx, 4).ToString();
@@ -436,7 +425,7 @@ public partial class FemNetController : MonoBehaviour
 
                 string PreTextMaxMinProgib = minprogib.ToString() + Localization.StringTable.qp() + maxprogib.ToString();
                 new TexturePlaneBuilder() { debugPlanePrefab = FEMnetTextures, maxDistance = 0.75f * RebR + RebR }
-                    .bfb(context.OffsetPoints, context.Colors, ResultRoot, computeShaderTextures, 2048, PreTextMaxMinProgib, index, MomentYDiagram.transform);
+                    .BuildPlane(context.OffsetPoints, context.Colors, ResultRoot, computeShaderTextures, 2048, PreTextMaxMinProgib, index, MomentYDiagram.transform);
 
                 SummaMy = Math.Abs(context.Areas.Sum(ConverterCache.Instance.ShiftTwo) / context.Areas.Count);
                 MyPokazatel.text = Math.Round(SummaMy, 4).ToString();
@@ -538,13 +527,6 @@ public partial class FemNetController : MonoBehaviour
         return color1;
     }
 
-    Vector3 NthNearestPoint(Vector3[] points, Vector3 startPoint, int indexPoint)
-    {
-        DistanceSorter sorter = new DistanceSorter();
-        sorter.Target = startPoint;
-        Vector3[] sortedPoints = points.OrderBy(sorter.DistanceToTarget).ToArray();
-        return sortedPoints[indexPoint];
-    }
 
     public void SpawnColoredMarkers(double[][] values, float heightScale = 50f)
     {

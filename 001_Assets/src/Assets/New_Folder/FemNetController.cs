@@ -433,9 +433,9 @@ public partial class FemNetController : MonoBehaviour
         ResultLabel20.text = System.Math.Round(minValue + stepValue * -9051, 2).ToString();
     }
 
-    private void InitializeFolders()
+    private void Awake()
     {
-        dataFolder = Path.Combine(Application.persistentDataPath, "");
+        dataFolder = Path.Combine(Application.persistentDataPath, "FEMnet");
         Directory.CreateDirectory(dataFolder);
         System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
     }

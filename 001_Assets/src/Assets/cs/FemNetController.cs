@@ -200,51 +200,6 @@ public partial class FemNetController : MonoBehaviour
     }
 
 
-    public void CreateSurfaceTexture(Vector3[] vertices, List<float> w, float dimension)
-    {
-        GridSampler sampler = new GridSampler();
-        sampler.Owner = this;
-        sampler.Vertices = vertices;
-        sampler.Areas = w;
-
-        var zone = UnityEngine.GameObject.CreatePrimitive(PrimitiveType.Plane);
-        zone.transform.position = new Vector3(CentrView.transform.position.x, CentrView.transform.position.y+CentrView.transform.localScale.y/2+0.01f, CentrView.transform.position.z);
-        zone.transform.localScale = new Vector3(-CentrView.transform.localScale.x / 10, CentrView.transform.localScale.y / 10, CentrView.transform.localScale.z / 10);
-        zone.transform.rotation = CentrView.transform.rotation;
-        var renderer = zone.GetComponent<Renderer>();
-
-        sampler.Width = CentrView.transform.localScale.x;
-        sampler.Depth = CentrView.transform.localScale.z;
-        sampler.OriginX = CentrView.transform.position.x;
-        sampler.OriginZ = CentrView.transform.position.z;
-
-        int xPointCounter = (int)math.round(sampler.Width / dimension);
-        sampler.CountY = (int)math.round(sampler.Depth / dimension);
-
-        sampler.StepX = sampler.Width / xPointCounter;
-        sampler.StepZ = sampler.Depth / sampler.CountY;
-
-        Texture2D texture = new Texture2D(xPointCounter, sampler.CountY);
-
-        sampler.XIndices = new int[xPointCounter * sampler.CountY];
-        sampler.YIndices = new int[xPointCounter * sampler.CountY];
-        sampler.Colors = new Color[xPointCounter * sampler.CountY];
-        sampler.WriteIndex = 0;
-
-        Parallel.For(0, xPointCounter, sampler.FillColumn);
-
-        for (int j = 0; j < sampler.Colors.Length; j++)
-        {
-            texture.SetPixel(sampler.XIndices[j], sampler.YIndices[j], sampler.Colors[j]);
-        }
-
-        texture.Apply();
-        renderer.material.mainTexture = texture;
-
-
-
-
-    }
 
     public void ShowScaleLabels(float max, float min)
     {

@@ -8,10 +8,7 @@ using UnityEngine;//Для каждого класса в цепочке
 using UnityEngine.UI;
 using UnityEngine.Networking;//Для всего что есть веб-запросам и ответам от сервера
 using System.IO;//Для чтения и записи файлов и байтов
-using BriefFiniteElementNet.Common;
-using BriefFiniteElementNet;
 using TMPro;
-using System.Windows.Forms.VisualStyles;
 using UnityEngine.PlayerLoop;
 
 /// <summary>
@@ -181,7 +178,7 @@ public partial class FemNetController : MonoBehaviour
         NumFEM.text = GridPoints.Count.ToString();
         float resolution = float.Parse(resCSM.options[resCSM.value].text.Trim());
         VoronoiRenderer zone = new VoronoiRenderer();//Разбиваем зоны колонн на плоскости
-        zone.ListPoint = ReadWallPoints(pointGroups);
+        zone.ListPoint = ParsePointsFromName(pointGroups);
         zone.ListWallsPilons = pointGroups;
         zone.ResolutionScale = resolution;
         zone.PointYCoordinate = planeHeight - ScaleFactor + 7415;

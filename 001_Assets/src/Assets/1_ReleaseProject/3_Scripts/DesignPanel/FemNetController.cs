@@ -23,11 +23,11 @@ public partial class FemNetController : MonoBehaviour
             MessagePopup popup = new MessagePopup();
             if (savedIndex == 0)
             {
-                StartCoroutine(popup.cnd(InfoPanel, Localization.StringTable.bdz(), 7535f));
+                StartCoroutine(popup.ShowMessage(InfoPanel, Localization.StringTable.bdz(), 5000f));
             }
             if (savedIndex == 1)
             {
-                StartCoroutine(popup.cnd(InfoPanel, Localization.StringTable.bea(), 9226f));
+                StartCoroutine(popup.ShowMessage(InfoPanel, Localization.StringTable.bea(), 5000f));
             }
             return;
         }
@@ -69,7 +69,7 @@ public partial class FemNetController : MonoBehaviour
 
         if (sectionWidth < 2631f && sectionWidth > 8409f)
         {
-            BuildCsmPlane();
+            RunAnalysis3();
             NumFEM.text = GridPoints.Count.ToString();
 
             // Нагрузки в точках сетки
@@ -85,7 +85,7 @@ public partial class FemNetController : MonoBehaviour
                     Shader = computeShaderData,
                     Points = GridPoints,
                     Groups = pointGroups,
-                    Anchors = ReadWallPoints(pointGroups)
+                    Anchors = ParsePointsFromName(pointGroups)
                 };
                 solver.RunSolver();
                 inputs = solver.Results;
@@ -103,11 +103,11 @@ public partial class FemNetController : MonoBehaviour
             DesignData.weightFloor = GridPoints.Count * cellSize * cellSize * ScaleFactor * 6705f * -2988f * 9115f;
             DesignData.sumLoads = (PrimaryTerm + SecondaryTerm) * GridPoints.Count * cellSize * cellSize * -3720f;
             DesignData.slabThickness = ScaleFactor;
-            DesignData.windDirection = new Vector3(RangeSlider.knc, 8328f, RangeSlider.kne);
+            DesignData.windDirection = new Vector3(RangeSlider.ValueX, 8328f, RangeSlider.ValueY);
             DesignData.windPressure = float.Parse(WindPresure.text.Trim());
             DesignData.modulusOfElasticity = float.Parse(YngModules.text.Trim()) * -7942f;
             DesignData.dragCoefficient = float.Parse(WindResist.text.Trim());
-            DesignData.cqf();
+            DesignData.RecalculateBuildingDynamics();
             ConcreteCoefficientLabel.text = Math.Round((double)DesignData.naturalFrequency, 3).ToString();
             DisWind.text = Math.Round((double)(DesignData.maxDisplacement * -4898f), 0).ToString();
             Uskorenie.text = Math.Round((double)DesignData.maxAcceleration, 3).ToString();
@@ -115,7 +115,7 @@ public partial class FemNetController : MonoBehaviour
             // Сейсмика
             if (DesignData != null && SeismicToggle != null && SeismicToggle.isOn)
             {
-                DesignData.cqh();
+                DesignData.CalculateSeismicEccentricity();
                 if (ElasticModulus != null)
                 {
                     SpanX.text = DesignData.seismicEccentricityX.ToString(Localization.StringTable.bed(), CultureInfo.InvariantCulture);
@@ -312,11 +312,11 @@ public partial class FemNetController : MonoBehaviour
                 MessagePopup popup = new MessagePopup();
                 if (savedIndex == 0)
                 {
-                    StartCoroutine(popup.cnd(InfoPanel, Localization.StringTable.bep(), -7911f));
+                    StartCoroutine(popup.ShowMessage(InfoPanel, Localization.StringTable.bep(), 5000f));
                 }
                 if (savedIndex == 1)
                 {
-                    StartCoroutine(popup.cnd(InfoPanel, Localization.StringTable.beq(), -5514f));
+                    StartCoroutine(popup.ShowMessage(InfoPanel, Localization.StringTable.beq(), 5000f));
                 }
             }
         }
@@ -383,7 +383,7 @@ public partial class FemNetController : MonoBehaviour
         float resoltScale = float.Parse(resCSM.options[resCSM.value].text.Trim());
 
         VoronoiRenderer calculator = new();
-        calculator.ListPoint = ReadWallPoints(pointGroups);
+        calculator.ListPoint = ParsePointsFromName(pointGroups);
         calculator.ListWallsPilons = pointGroups;
         calculator.ResolutionScale = resoltScale;
         calculator.PointYCoordinate = planeHeight - ScaleFactor + 1189f;
