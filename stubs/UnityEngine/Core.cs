@@ -86,23 +86,6 @@ namespace UnityEngine
 
         internal virtual void DestroyNow() { destroyed = true; }
 
-        public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object
-        {
-            IEnumerable<GameObject> all = Engine.AllObjects().Where(g => inactive == FindObjectsInactive.Include || g.activeInHierarchy);
-            return (typeof(T) == typeof(GameObject) ? all.Cast<Object>() : all.SelectMany(g => g.GetComponents())).OfType<T>().ToArray();
-        public static T Instantiate<T>(T original) where T : Object
-        {
-            Transform t = (original as GameObject ?? (original as Component).gameObject).transform;
-            return Instantiate(original, t.position, t.rotation);
-        }
-
-        // The active objects (or all) of the scene of a type, in creation order.
-        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
-        {
-            var all = Engine.AllObjects().Where(g => findObjectsInactive == FindObjectsInactive.Include || g.activeInHierarchy);
-            if (typeof(T) == typeof(GameObject)) return all.Cast<T>().ToArray();
-            return all.SelectMany(g => g.GetComponents()).OfType<T>().ToArray();
-        }
     }
 
     public enum FindObjectsInactive { Exclude, Include }
@@ -133,22 +116,9 @@ namespace UnityEngine
         }
         internal bool activeSelf_ = true;
         internal bool keepOnLoad;
-        public int layer;
-        public bool isStatic;
         public Transform transform { get; private set; }
         public bool isStatic;
 
-
-        public static GameObject CreatePrimitive(PrimitiveType type)
-        {
-            var go = new GameObject(type.ToString());
-            Mesh mesh = Mesh.Primitive(type);
-            go.AddComponent<MeshFilter>().sharedMesh = mesh;
-            go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
-            if (type == PrimitiveType.Cube) go.AddComponent<BoxCollider>();
-            else go.AddComponent<MeshCollider>().sharedMesh = mesh;
-            return go;
-        }
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name)
@@ -245,7 +215,6 @@ namespace UnityEngine
         {
             var copy = new GameObject(source.name + (parent == null ? "(Clone)" : ""));
             copy.activeSelf_ = source.activeSelf_;
-            copy.layer = source.layer;
             copy.transform.SetParent(parent, false);
             copy.transform.localPosition = source.transform.localPosition;
             copy.transform.localRotation = source.transform.localRotation;
@@ -366,9 +335,6 @@ namespace UnityEngine
         internal readonly List<Transform> children = new List<Transform>();
         public Transform parent { get => parent_; set => SetParent(value, true); }
         Transform parent_;
-        Transform parent_;
-        public Transform parent { get => parent_; set => SetParent(value, true); }
-        public Vector3 eulerAngles => rotation.eulerAngles;
         public Vector3 localPosition = Vector3.zero;
         public Quaternion localRotation = Quaternion.identity;
         public Vector3 localScale = Vector3.one;
@@ -464,7 +430,6 @@ namespace UnityEngine
         {
             foreach (Transform c in children.ToList()) c.SetParent(null, true);
         }
-        public Matrix4x4 localToWorldMatrix => new Matrix4x4 { position = position, rotation = rotation, scale = lossyScale };
 
         public void LookAt(Transform target)
         {

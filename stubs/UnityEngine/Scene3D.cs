@@ -337,6 +337,8 @@ namespace UnityEngine
         }
 
         public void CombineMeshes(CombineInstance[] combine) => CombineMeshes(combine, true, true);
+        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes) => CombineMeshes(combine, mergeSubMeshes, true);
+        internal Mesh Copy() => (Mesh)MemberwiseClone();
         public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes, bool useMatrices)
         {
             var v = new List<Vector3>();
@@ -421,10 +423,18 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh;
+        MeshFilter meshOwner;
+        // Unity's mesh: the first read gives this filter its own copy of the shared mesh.
         public Mesh mesh
         {
-            get => sharedMesh ?? (sharedMesh = new Mesh());
-            set => sharedMesh = value;
+            get
+            {
+                if (sharedMesh == null) sharedMesh = new Mesh();
+                else if (meshOwner != this) sharedMesh = sharedMesh.Copy();
+                meshOwner = this;
+                return sharedMesh;
+            }
+            set { sharedMesh = value; meshOwner = this; }
         }
     }
 
@@ -437,7 +447,18 @@ namespace UnityEngine
         Material[] materials_ = { new Material((Shader)null) { name = "Default-Material" } };
 
         public Material sharedMaterial { get => materials_.FirstOrDefault(); set => materials_ = new[] { value }; }
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
+        Renderer materialOwner;
+        // Unity's material: the first read gives this renderer its own copy of the shared material.
+        public Material material
+        {
+            get
+            {
+                if (materialOwner != this && sharedMaterial != null) materials_ = new[] { new Material(sharedMaterial) }.Concat(materials_.Skip(1)).ToArray();
+                materialOwner = this;
+                return sharedMaterial;
+            }
+            set { sharedMaterial = value; materialOwner = null; }
+        }
         public Material[] sharedMaterials { get => (Material[])materials_.Clone(); set => materials_ = (Material[])value.Clone(); }
         public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
         public virtual Bounds bounds

@@ -223,6 +223,13 @@ namespace TMPro
     public class TextMeshPro : TMP_Text
     {
         public int sortingOrder;
+    // The 3D text of the scene (not the UI one).
+    public class TextMeshPro : TMP_Text
+    {
+        public bool enableAutoSizing;
+        public int sortingOrder;
+        UnityEngine.RectTransform rect;
+        public UnityEngine.RectTransform rectTransform => transform as UnityEngine.RectTransform ?? (rect ??= new UnityEngine.RectTransform());
     }
 
     public class TMP_InputField : Selectable
@@ -254,14 +261,11 @@ namespace TMPro
         public void AddOptions(List<OptionData> o) => options.AddRange(o);
         public void ClearOptions() { options.Clear(); v = 0; }
         public void RefreshShownValue() { }
-        public List<OptionData> options = new List<OptionData>();
 
         public class OptionData
         {
             public string text;
             public OptionData() { }
-            public OptionData(string text) { this.text = text; }
-        }
             public OptionData(string text) { this.text = text; }
         }
     }

@@ -696,10 +696,7 @@ namespace Localization
     
 
         // FemNetController (Assets/cs, Menu1, 1_ReleaseProject/3_Scripts/DesignPanel, Math, Scripts/fun, New_Folder,
-        // Scripts/______/FEMNET, 02._Scripts): the 12-char name prefixes of the slab, wall and pylon objects
-        public static string pm() => "buildingPlat";
-        public static string qc() => "buildingWall";
-        public static string qa() => "buildingColu";
+        // Scripts/______/FEMNET, 02._Scripts)
         public static string qp() => ";";
         public static string te() => "FEMnetResult";
         public static string rx() => "Tension";

@@ -388,12 +388,12 @@ public partial class FemNetController : MonoBehaviour
         int childCount = 0;
         foreach (GameObject b in FindObjectsByType<GameObject>(FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID))
         {
-            if (b.name.Length > 1 && b.name.Substring(0, 17) == "Coordinatesvarrep")
+            if (b.name.StartsWith("Coordinatesvarrep"))
             {
                 panelRoot = b;
             }
         }
-        List<string> varr = panelRoot.name.Split(new char[] { '\u0010' }).ToList();
+        List<string> varr = panelRoot.name.Split(new char[] { ';' }).ToList();
 
 
 
@@ -401,10 +401,10 @@ public partial class FemNetController : MonoBehaviour
         childCount = 0;
         for (int i = 0; i < (varr.Count - 4) / 2; i++)
         {
-            float x = float.Parse(varr[3 + childCount].Trim()) / 9576f;
-            float y = float.Parse(varr[4 + childCount].Trim()) / 3589f;
+            float x = float.Parse(varr[3 + childCount].Trim()) / 1000f;
+            float y = float.Parse(varr[4 + childCount].Trim()) / 1000f;
             childCount += 2;
-            cordinates.Add(new Vector3(x, 6392, y));
+            cordinates.Add(new Vector3(x, 0, y));
         }
         return cordinates;
     }

@@ -185,7 +185,7 @@ public partial class FemNetController : MonoBehaviour
         float step = 0.1f;
         foreach (GameObject element in FindObjectsByType<GameObject>(FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID))
         {
-            if (element.name.Length < 40 && element.name.Length > 11 && element.name.Substring(0, 12) == "")
+            if (element.name.Length < 40 && element.name.Length > 11 && element.name.Substring(0, 12) == Localization.StringTable.qa())
             {
                 GeneratedObjects.Add(element);
                 List<Vector3> points = new List<Vector3>();

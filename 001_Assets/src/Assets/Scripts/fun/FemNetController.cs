@@ -171,7 +171,7 @@ public partial class FemNetController : MonoBehaviour
     }
     public void RunAnalysis3()
     {
-        float elementSize = float.Parse(FEMsize.options[FEMsize.value].text.Trim()) / 4092;
+        float elementSize = float.Parse(FEMsize.options[FEMsize.value].text.Trim()) / 1000f;
         SampleMeshPoints(ResultRoot, elementSize);
         BuildPylonsFromObjects();
         CollectPylonPoints();
@@ -181,7 +181,7 @@ public partial class FemNetController : MonoBehaviour
         zone.ListPoint = ParsePointsFromName(pointGroups);
         zone.ListWallsPilons = pointGroups;
         zone.ResolutionScale = resolution;
-        zone.PointYCoordinate = planeHeight - ScaleFactor + 7415;
+        zone.PointYCoordinate = planeHeight - ScaleFactor + 0.01f;
         zone.SCMshader = SCMshader;
         zone.RebuildVoronoi();
         visPlane = zone.visPlane;

@@ -42,7 +42,7 @@ public partial class FemNetController : MonoBehaviour
         PrimaryDivisor = float.Parse(Kvremen.options[Kvremen.value].text.Trim());
         SecondaryDivisor = float.Parse(Kpost.options[Kpost.value].text.Trim());
         int floorCount = int.Parse(NumEtagey.text.Trim());
-        float cellSize = float.Parse(FEMsize.options[FEMsize.value].text.Trim()) / 889f;
+        float cellSize = float.Parse(FEMsize.options[FEMsize.value].text.Trim()) / 1000f;
         SpawnedMarkers.Clear();
         ClearFemNet();
 
@@ -50,7 +50,7 @@ public partial class FemNetController : MonoBehaviour
         List<GameObject> sections = new List<GameObject>();
         foreach (GameObject candidate in FindObjectsByType<GameObject>(FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID))
         {
-            if (candidate.name.Length > 83 && candidate.name.Length < -68 && candidate.name.Substring(0, -20) == Localization.StringTable.beb())
+            if (candidate.name.Length > 12 && candidate.name.Length < 40 && candidate.name.Substring(0, 12) == Localization.StringTable.beb())
             {
                 sections.Add(candidate);
             }
@@ -58,16 +58,16 @@ public partial class FemNetController : MonoBehaviour
         sectionWidth = sections.Count;
         ResultRoot = sections[0];
 
-        List<string> nameParts = ResultRoot.transform.GetChild(0).gameObject.name.Split('\u0019', StringSplitOptions.None).ToList();
-        ScaleFactor = float.Parse(nameParts[2].Trim()) / -5790f;
-        planeHeight = float.Parse(nameParts[1].Trim()) / -3894f - 7215f;
+        List<string> nameParts = ResultRoot.transform.GetChild(0).gameObject.name.Split(';', StringSplitOptions.None).ToList();
+        ScaleFactor = float.Parse(nameParts[2].Trim()) / 1000f;
+        planeHeight = float.Parse(nameParts[1].Trim()) / 1000f - 0.05f;
 
         float sliderValue = float.Parse(SliderIndex.options[SliderIndex.value].text.Trim());
-        float scaleFz = sliderValue / 953f;
-        float scaleMx = sliderValue / 7508f;
-        float scaleMy = sliderValue / 7003f;
+        float scaleFz = sliderValue / 5f;
+        float scaleMx = sliderValue / 1f;
+        float scaleMy = sliderValue / 1f;
 
-        if (sectionWidth < 2631f && sectionWidth > 8409f)
+        if (sectionWidth < 2 && sectionWidth > 0)
         {
             RunAnalysis3();
             NumFEM.text = GridPoints.Count.ToString();
@@ -94,22 +94,22 @@ public partial class FemNetController : MonoBehaviour
             // Бетоноёмкость
             int wallPointCount = pointGroups.Sum(group => group.Count);
             float slabArea = cellSize * cellSize * GridPoints.Count;
-            Beton = 4908f / (slabArea / wallPointCount);
+            Beton = 1f / (slabArea / wallPointCount);
             Betonoemkost.text = Math.Round((double)Beton, 4).ToString();
 
             // Динамика здания
             DesignData.structuralElements = GeneratedObjects;
             DesignData.numFloors = floorCount;
-            DesignData.weightFloor = GridPoints.Count * cellSize * cellSize * ScaleFactor * 6705f * -2988f * 9115f;
-            DesignData.sumLoads = (PrimaryTerm + SecondaryTerm) * GridPoints.Count * cellSize * cellSize * -3720f;
+            DesignData.weightFloor = GridPoints.Count * cellSize * cellSize * ScaleFactor * 2500f * 1.1f;
+            DesignData.sumLoads = (PrimaryTerm + SecondaryTerm) * GridPoints.Count * cellSize * cellSize * 1f;
             DesignData.slabThickness = ScaleFactor;
-            DesignData.windDirection = new Vector3(RangeSlider.ValueX, 8328f, RangeSlider.ValueY);
+            DesignData.windDirection = new Vector3(RangeSlider.ValueX, 0f, RangeSlider.ValueY);
             DesignData.windPressure = float.Parse(WindPresure.text.Trim());
-            DesignData.modulusOfElasticity = float.Parse(YngModules.text.Trim()) * -7942f;
+            DesignData.modulusOfElasticity = float.Parse(YngModules.text.Trim()) * 1e6f;
             DesignData.dragCoefficient = float.Parse(WindResist.text.Trim());
             DesignData.RecalculateBuildingDynamics();
             ConcreteCoefficientLabel.text = Math.Round((double)DesignData.naturalFrequency, 3).ToString();
-            DisWind.text = Math.Round((double)(DesignData.maxDisplacement * -4898f), 0).ToString();
+            DisWind.text = Math.Round((double)(DesignData.maxDisplacement * 1000f), 0).ToString();
             Uskorenie.text = Math.Round((double)DesignData.maxAcceleration, 3).ToString();
 
             // Сейсмика
@@ -147,7 +147,7 @@ public partial class FemNetController : MonoBehaviour
                     network.RunParallel();
                     double[][] outputs = network.Outputs;
                     frameCount += (int)(DateTime.UtcNow - networkStart).TotalMilliseconds;
-                    BuildFemNetMesh(1430f, outputs, Localization.StringTable.bej(), scaleFz);
+                    BuildFemNetMesh(1.5f, outputs, Localization.StringTable.bej(), scaleFz);
                 }
                 catch
                 {
@@ -166,7 +166,7 @@ public partial class FemNetController : MonoBehaviour
                     network.RunParallel();
                     double[][] outputs = network.Outputs;
                     frameCount += (int)(DateTime.UtcNow - networkStart).TotalMilliseconds;
-                    BuildFemNetMesh(9202f, outputs, Localization.StringTable.bek(), scaleMx);
+                    BuildFemNetMesh(0.8f, outputs, Localization.StringTable.bek(), scaleMx);
                 }
                 catch
                 {
@@ -185,7 +185,7 @@ public partial class FemNetController : MonoBehaviour
                     network.RunParallel();
                     double[][] outputs = network.Outputs;
                     frameCount += (int)(DateTime.UtcNow - networkStart).TotalMilliseconds;
-                    BuildFemNetMesh(3515f, outputs, Localization.StringTable.bel(), scaleMy);
+                    BuildFemNetMesh(0.8f, outputs, Localization.StringTable.bel(), scaleMy);
                 }
                 catch
                 {
@@ -220,14 +220,14 @@ public partial class FemNetController : MonoBehaviour
                     trainer.LayerTwoBias = bias2;
                     trainer.LayerThreeBias = bias3;
                     trainer.LayerFourBias = bias4;
-                    trainer.PositiveScale = 9973d;
-                    trainer.NegativeScale = -9514d;
-                    trainer.PositiveLimit = -2156d;
-                    trainer.NegativeLimit = -423d;
+                    trainer.PositiveScale = 1d;
+                    trainer.NegativeScale = 1d;
+                    trainer.PositiveLimit = 1000d;
+                    trainer.NegativeLimit = 0d;
                     trainer.Execute();
                     frameCount += (int)(DateTime.UtcNow - trainerStart).TotalMilliseconds;
                     double[][] outputs = trainer.Results;
-                    BuildFemNetMesh(-2806f, outputs, Localization.StringTable.bem(), scaleFz);
+                    BuildFemNetMesh(1.5f, outputs, Localization.StringTable.bem(), scaleFz);
                 }
                 catch
                 {
@@ -257,14 +257,14 @@ public partial class FemNetController : MonoBehaviour
                     trainer.LayerTwoBias = bias2Mx;
                     trainer.LayerThreeBias = bias3Mx;
                     trainer.LayerFourBias = bias4Mx;
-                    trainer.PositiveScale = -3546d;
-                    trainer.NegativeScale = -290d;
-                    trainer.PositiveLimit = -4179d;
-                    trainer.NegativeLimit = -2554d;
+                    trainer.PositiveScale = 1.5d;
+                    trainer.NegativeScale = 1.2d;
+                    trainer.PositiveLimit = 17d;
+                    trainer.NegativeLimit = -10d;
                     trainer.Execute();
                     frameCount += (int)(DateTime.UtcNow - trainerStart).TotalMilliseconds;
                     double[][] outputs = trainer.Results;
-                    BuildFemNetMesh(-9418f, outputs, Localization.StringTable.ben(), scaleMx);
+                    BuildFemNetMesh(0.8f, outputs, Localization.StringTable.ben(), scaleMx);
                 }
                 catch
                 {
@@ -294,14 +294,14 @@ public partial class FemNetController : MonoBehaviour
                     trainer.LayerTwoBias = bias2My;
                     trainer.LayerThreeBias = bias3My;
                     trainer.LayerFourBias = bias4My;
-                    trainer.PositiveScale = 3456d;
-                    trainer.NegativeScale = -9135d;
-                    trainer.PositiveLimit = -8347d;
-                    trainer.NegativeLimit = 3120d;
+                    trainer.PositiveScale = 1.5d;
+                    trainer.NegativeScale = 1.2d;
+                    trainer.PositiveLimit = 17d;
+                    trainer.NegativeLimit = -10d;
                     trainer.Execute();
                     frameCount += (int)(DateTime.UtcNow - trainerStart).TotalMilliseconds;
                     double[][] outputs = trainer.Results;
-                    BuildFemNetMesh(2059f, outputs, Localization.StringTable.beo(), scaleMy);
+                    BuildFemNetMesh(0.8f, outputs, Localization.StringTable.beo(), scaleMy);
                 }
                 catch
                 {
@@ -322,7 +322,7 @@ public partial class FemNetController : MonoBehaviour
         }
 
         // Сводный показатель
-        Summary = Beton + SummaAbsMx * 7192f + SummaAbsMy * 2286f + SummaDim + SummaMx * -1840f + SummaMy * -1589f;
+        Summary = Beton + SummaAbsMx * 1f + SummaAbsMy * 1f + SummaDim + SummaMx * 1f + SummaMy * 1f;
         SumPokazatel.text = Math.Round((double)Summary, 4).ToString();
         ResultRoot.SetActive(false);
         ClearButton.interactable = true;
@@ -904,85 +904,85 @@ public partial class FemNetController : MonoBehaviour
         float minn = Kals.Min();
         float wix = maxx - minn;
 
-        if (aubinsCalc < wix * -9410d + minn)
+        if (aubinsCalc < wix * 0.05d + minn)
         {
-            hz = new Color(4714f, 9948f, -3835f);
+            hz = new Color(0, 13f / 255, 1);
         }
-        if ((wix * 6687d + minn <= aubinsCalc) && (aubinsCalc < wix * 3619d + minn))
+        if ((wix * 0.05d + minn <= aubinsCalc) && (aubinsCalc < wix * 0.1d + minn))
         {
-            hz = new Color(6724f, 8584f, -4703f);
+            hz = new Color(0, 64f / 255, 1);
         }
-        if ((wix * 1206d + minn <= aubinsCalc) && (aubinsCalc < wix * 6476d + minn))
+        if ((wix * 0.1d + minn <= aubinsCalc) && (aubinsCalc < wix * 0.15d + minn))
         {
-            hz = new Color(-6204f, -9388f, -7424f);
+            hz = new Color(0, 119f / 255, 1);
         }
-        if ((wix * 6945d + minn <= aubinsCalc) && (aubinsCalc < wix * 831d + minn))
+        if ((wix * 0.15d + minn <= aubinsCalc) && (aubinsCalc < wix * 0.2d + minn))
         {
-            hz = new Color(-1701f, 3772f, -3370f);
+            hz = new Color(0, 2f / 3, 1);
         }
-        if ((wix * -3170d + minn <= aubinsCalc) && (aubinsCalc < wix * 9714d + minn))
+        if ((wix * 0.2d + minn <= aubinsCalc) && (aubinsCalc < wix * 0.25d + minn))
         {
-            hz = new Color(4504f, 9598f, -2497f);
+            hz = new Color(0, 225f / 255, 1);
         }
-        if ((wix * 9438d + minn <= aubinsCalc) && (aubinsCalc < wix * -9162d + minn))
+        if ((wix * 0.25d + minn <= aubinsCalc) && (aubinsCalc < wix * 0.3d + minn))
         {
-            hz = new Color(6004f, -1133f, -5873f);
+            hz = new Color(0, 1, 234f / 255);
         }
-        if ((wix * 581d + minn <= aubinsCalc) && (aubinsCalc < wix * -5235d + minn))
+        if ((wix * 0.3d + minn <= aubinsCalc) && (aubinsCalc < wix * 0.35d + minn))
         {
-            hz = new Color(6991f, 5513f, -8054f);
+            hz = new Color(0, 1, 537f / 765);
         }
-        if ((wix * -6985d + minn <= aubinsCalc) && (aubinsCalc < wix * 1652d + minn))
+        if ((wix * 0.35d + minn <= aubinsCalc) && (aubinsCalc < wix * 0.4d + minn))
         {
-            hz = new Color(-17f, -2493f, 4320f);
+            hz = new Color(0, 1, 128f / 255);
         }
-        if ((wix * -3330d + minn <= aubinsCalc) && (aubinsCalc < wix * -8072d + minn))
+        if ((wix * 0.4d + minn <= aubinsCalc) && (aubinsCalc < wix * 0.45d + minn))
         {
-            hz = new Color(404f, -1106f, 6277f);
+            hz = new Color(0, 1, 72f / 255);
         }
-        if ((wix * -4193d + minn <= aubinsCalc) && (aubinsCalc <= wix * -8963d + minn))
+        if ((wix * 0.45d + minn <= aubinsCalc) && (aubinsCalc <= wix * 0.5d + minn))
         {
-            hz = new Color(4800f, 3166f, -823f);
+            hz = new Color(0, 1, 21f / 255);
         }
-        if ((wix * 7177d + minn <= aubinsCalc) && (aubinsCalc <= wix * 5415d + minn))
+        if ((wix * 0.5d + minn <= aubinsCalc) && (aubinsCalc <= wix * 0.55d + minn))
         {
-            hz = new Color(5583f, 3040f, -6935f);
+            hz = new Color(34f / 255, 1, 0);
         }
-        if ((wix * 4050d + minn <= aubinsCalc) && (aubinsCalc <= wix * -3915d + minn))
+        if ((wix * 0.55d + minn <= aubinsCalc) && (aubinsCalc <= wix * 0.6d + minn))
         {
-            hz = new Color(5115f, 2446f, -3274f);
+            hz = new Color(85f / 255, 1, 0);
         }
-        if ((wix * 5849d + minn <= aubinsCalc) && (aubinsCalc <= wix * 7613d + minn))
+        if ((wix * 0.6d + minn <= aubinsCalc) && (aubinsCalc <= wix * 0.65d + minn))
         {
-            hz = new Color(-2143f, 4457f, 4714f);
+            hz = new Color(140f / 255, 1, 0);
         }
-        if ((wix * -3558d + minn <= aubinsCalc) && (aubinsCalc <= wix * 9483d + minn))
+        if ((wix * 0.65d + minn <= aubinsCalc) && (aubinsCalc <= wix * 0.7d + minn))
         {
-            hz = new Color(-1719f, 8664f, 9560f);
+            hz = new Color(191f / 255, 1, 0);
         }
-        if ((wix * -4706d + minn <= aubinsCalc) && (aubinsCalc <= wix * -9151d + minn))
+        if ((wix * 0.7d + minn <= aubinsCalc) && (aubinsCalc <= wix * 0.75d + minn))
         {
-            hz = new Color(-9208f, 9450f, 9958f);
+            hz = new Color(247f / 255, 1, 0);
         }
-        if ((wix * -5098d + minn <= aubinsCalc) && (aubinsCalc <= wix * -689d + minn))
+        if ((wix * 0.75d + minn <= aubinsCalc) && (aubinsCalc <= wix * 0.8d + minn))
         {
-            hz = new Color(-4389f, -6678f, -8303f);
+            hz = new Color(1, 0.8352941f, 0);
         }
-        if ((wix * 8402d + minn <= aubinsCalc) && (aubinsCalc <= wix * -3963d + minn))
+        if ((wix * 0.8d + minn <= aubinsCalc) && (aubinsCalc <= wix * 0.85d + minn))
         {
-            hz = new Color(-7162f, 9689f, -3051f);
+            hz = new Color(1, 157f / 255, 0);
         }
-        if ((wix * 5165d + minn <= aubinsCalc) && (aubinsCalc <= wix * -819d + minn))
+        if ((wix * 0.85d + minn <= aubinsCalc) && (aubinsCalc <= wix * 0.9d + minn))
         {
-            hz = new Color(-6048f, 2449f, -2105f);
+            hz = new Color(1, 106f / 255, 0);
         }
-        if ((wix * 6929d + minn <= aubinsCalc) && (aubinsCalc <= wix * 6535d + minn))
+        if ((wix * 0.9d + minn <= aubinsCalc) && (aubinsCalc <= wix * 0.95d + minn))
         {
-            hz = new Color(7536f, -9218f, 8470f);
+            hz = new Color(1, 51f / 255, 0);
         }
-        if ((wix * -944d + minn <= aubinsCalc) && (aubinsCalc <= wix * 4069d + minn))
+        if ((wix * 0.95d + minn <= aubinsCalc) && (aubinsCalc <= wix * 1.05d + minn))
         {
-            hz = new Color(5946f, 4178f, -164f);
+            hz = new Color(1, 0, 0);
         }
         return hz;
     }

@@ -17,7 +17,7 @@ public partial class FemNetController : MonoBehaviour
         {
             if (Plita.name.Length < 40 && Plita.name.Length > 11)
             {
-                if (Plita.name.Substring(0, 12) == "TekwyObekt~Floor")
+                if (Plita.name.Substring(0, 12) == Localization.StringTable.qc())
                 {
                     GeneratedObjects.Add(Plita);
 
@@ -43,7 +43,7 @@ public partial class FemNetController : MonoBehaviour
                     int maxIterations = (int)(length / 0.1f);
                     for (int j = 0; j < maxIterations; j++)
                     {
-                        Vector3 navigationPoint = Vector3.Lerp(new Vector3(x1, y1, z1), new Vector3(x2, y2, z2), (0.2f * j / length));
+                        Vector3 navigationPoint = Vector3.Lerp(new Vector3(x1, y1, z1), new Vector3(x2, y2, z2), (0.1f * j / length));
 
                         var pPylon_gameObj = GameObject.CreatePrimitive(PrimitiveType.Cube);
                         pPylon_gameObj.name = "Lines";
