@@ -442,7 +442,6 @@ namespace UnityEngine
 
     public class RectTransform : Transform
     {
-        public Vector2 sizeDelta;
         public Rect rect = new Rect(0, 0, 100, 100);
         public Vector2 sizeDelta;
     }

@@ -250,6 +250,7 @@ namespace UnityEngine
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color; }
         public Color GetPixel(int x, int y) => pixels[y * width + x];
         public void SetPixels(Color[] colors) => Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length));
+        public Color[] GetPixels() => (Color[])pixels.Clone();
         public void Apply() { }
     }
 
@@ -274,19 +275,12 @@ namespace UnityEngine
         protected virtual void Run(int kernel) { }
         protected ComputeBuffer Buffer(string name) => buffers.TryGetValue(name, out ComputeBuffer b) ? b : null;
         protected float Value(string name) => values.TryGetValue(name, out float v) ? v : 0f;
-        public int FindKernel(string name) => throw new ArgumentException("Kernel '" + name + "' not found: the compute shader asset is lost");
-        public void SetBuffer(int kernel, string name, ComputeBuffer buffer) { }
-        public void Dispatch(int kernel, int x, int y, int z) { }
-        public readonly Dictionary<string, float> values = new Dictionary<string, float>();
-        public void SetInt(string name, int value) => values[name] = value;
-        public void SetFloat(string name, float value) => values[name] = value;
     }
 
     public sealed class ComputeBuffer : IDisposable
     {
         readonly byte[] data;
         public ComputeBuffer(int count, int stride) { data = new byte[Math.Max(0, count * stride)]; }
-        public ComputeBuffer(int count, int stride) { data = new byte[count * stride]; }
         public void SetData(Array values) => Copy(values, true);
         public void SetData<T>(List<T> values) where T : struct => Copy(values.ToArray(), true);
         public void GetData(Array values) => Copy(values, false);

@@ -203,19 +203,6 @@ namespace TMPro
         public bool enableWordWrapping = true;
         public bool enableAutoSizing;
         public UnityEngine.RectTransform rectTransform => GetComponent<UnityEngine.RectTransform>() ?? gameObject.AddComponent<UnityEngine.RectTransform>();
-        public float fontSize;
-        public bool enableAutoSizing;
-        public TextAlignmentOptions alignment;
-        UnityEngine.RectTransform rect;
-        public UnityEngine.RectTransform rectTransform => transform as UnityEngine.RectTransform ?? (rect ??= new UnityEngine.RectTransform());
-    }
-
-    public enum TextAlignmentOptions { Left = 513, Center = 514, Midline = 4098 }
-
-    // The 3D text of the scene (not the UI one).
-    public class TextMeshPro : TMP_Text
-    {
-        public int sortingOrder;
     }
 
     public class TextMeshProUGUI : TMP_Text { }
@@ -223,13 +210,6 @@ namespace TMPro
     public class TextMeshPro : TMP_Text
     {
         public int sortingOrder;
-    // The 3D text of the scene (not the UI one).
-    public class TextMeshPro : TMP_Text
-    {
-        public bool enableAutoSizing;
-        public int sortingOrder;
-        UnityEngine.RectTransform rect;
-        public UnityEngine.RectTransform rectTransform => transform as UnityEngine.RectTransform ?? (rect ??= new UnityEngine.RectTransform());
     }
 
     public class TMP_InputField : Selectable

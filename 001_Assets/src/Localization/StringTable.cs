@@ -697,11 +697,6 @@ namespace Localization
 
         // FemNetController (Assets/cs, Menu1, 1_ReleaseProject/3_Scripts/DesignPanel, Math, Scripts/fun, New_Folder,
         // Scripts/______/FEMNET, 02._Scripts)
-        public static string qp() => ";";
-        public static string te() => "FEMnetResult";
-        public static string rx() => "Tension";
-        public static string ry() => "Mx";
-        public static string rz() => "My";
         public static string qf() => ".xlsx";
         public static string bdz() => "Сначала загрузите данные нейросети";
         public static string bea() => "Load the network data first";
@@ -777,12 +772,6 @@ namespace Localization
         public static string rp() => "R";
         public static string rq() => "\t";
         public static string rr() => "Результаты сохранены: ";
-
-        // VoronoiRenderer.cs
-        public static string bpd() => "VoronoiPlane";
-        public static string bqk() => "Зона {0} без площади";
-        public static string bpz() => "{0:F2}";
-        public static string bqa() => "Area {0:F2}";
 
         // BuildingSway.cs
         public static string hoq() => "Элемент ";
