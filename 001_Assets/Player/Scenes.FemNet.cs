@@ -44,7 +44,7 @@ public static partial class Scenes
         fem.WindResist = FemInput(fem, "WindResist", "1.4");
         fem.RangeSlider = Child<UnityEngine.UI.Extensions.BoxSlider>(fem, "RangeSlider");
         fem.RangeSlider.ValueX = 1f;
-        fem.InfoPanel = Child<Image>(fem, "InfoPanel").gameObject;
+        fem.InfoPanel = Child<Image>(fem, "FemNetInfoPanel").gameObject;
         Child<TextMeshProUGUI>(fem.InfoPanel.GetComponent<Image>(), "Text");
         fem.InfoPanel.SetActive(false);
         fem.DesignData = Child<BuildingResponse>(fem, "DesignData");
