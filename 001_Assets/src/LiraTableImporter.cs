@@ -406,10 +406,10 @@ public partial class LiraTableImporter : MonoBehaviour, IImportSource
             }
         }
 
-        SetDefaultIfEmpty(ZoneMaxWidthAs1Input, "69");
-        SetDefaultIfEmpty(ZoneMaxWidthAs2Input, "69");
-        SetDefaultIfEmpty(ZoneMaxWidthAs3Input, "69");
-        SetDefaultIfEmpty(ZoneMaxWidthAs4Input, "69");
+        SetDefaultIfEmpty(ZoneMaxWidthAs1Input, "2000");
+        SetDefaultIfEmpty(ZoneMaxWidthAs2Input, "2000");
+        SetDefaultIfEmpty(ZoneMaxWidthAs3Input, "2000");
+        SetDefaultIfEmpty(ZoneMaxWidthAs4Input, "2000");
         SetDefaultIfEmpty(ZoneDominatedOverlapInput, "20");
         SetDefaultIfEmpty(ZoneMergeCenterDeltaInput, "0.5");
         SetDefaultIfEmpty(ZoneMinLongitudinalNeighborOverlapInput, "50");
@@ -636,26 +636,7 @@ public partial class LiraTableImporter : MonoBehaviour, IImportSource
         switch (Diagramma.value)
         {
             case 0: // Нет диаграммы - ставим прочерки
-                LegendLabel1.text = "- ";
-                LegendLabel2.text = "- ";
-                LegendLabel3.text = "- ";
-                LegendLabel4.text = "- ";
-                LegendLabel5.text = "- ";
-                LegendLabel6.text = "- ";
-                LegendLabel7.text = "- ";
-                LegendLabel8.text = "- ";
-                LegendLabel9.text = "- ";
-                LegendLabel10.text = "- ";
-                LegendLabel11.text = "- ";
-                LegendLabel12.text = "- ";
-                LegendLabel13.text = "- ";
-                LegendLabel14.text = "- ";
-                LegendLabel15.text = "- ";
-                LegendLabel16.text = "- ";
-                LegendLabel17.text = "- ";
-                LegendLabel18.text = "- ";
-                LegendLabel19.text = "- ";
-                LegendLabel20.text = "- ";
+                ClearLegendLabels();
 
                 break;
             case 1: // As1 = Арматура нижняя по Х

@@ -260,6 +260,8 @@ namespace UnityEngine
         public int renderQueue = 2000;
         readonly Dictionary<string, object> properties = new Dictionary<string, object>();
         public Material(Shader shader) { this.shader = shader; name = shader?.name ?? ""; }
+        // A material asset as a scene holds it: the default shader.
+        internal Material() : this(Shader.Find("Standard")) { }
         public Material(Material source)
         {
             shader = source.shader;
@@ -278,11 +280,13 @@ namespace UnityEngine
         public bool HasProperty(string n) => properties.ContainsKey(n) || n == "_Color";
         public void EnableKeyword(string k) => properties[k] = true;
         public void DisableKeyword(string k) => properties.Remove(k);
+        public void SetOverrideTag(string tag, string value) => properties["tag:" + tag] = value;
     }
 
     public struct CombineInstance
     {
         public Mesh mesh;
+        public int subMeshIndex;
         public Matrix4x4 transform;
     }
 
@@ -310,12 +314,23 @@ namespace UnityEngine
             bounds = default;
         }
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
-        public void SetTriangles(List<int> t, int submesh) => triangles = t.ToArray();
-        public void SetTriangles(int[] t, int submesh) => triangles = t;
+        List<int[]> subs; // the triangles of each submesh once there are several; the triangles are all of them
+        public int subMeshCount
+        {
+            get => subs?.Count ?? 1;
+            set { subs = Enumerable.Range(0, value).Select(i => i < subMeshCount ? GetTriangles(i) : new int[0]).ToList(); triangles_ = subs.SelectMany(x => x).ToArray(); }
+        }
+        public void SetTriangles(List<int> t, int submesh, bool calculateBounds = true) => SetTriangles(t.ToArray(), submesh);
+        public void SetTriangles(int[] t, int submesh)
+        {
+            if (subs == null) { triangles = t; return; }
+            subs[submesh] = (int[])t.Clone();
+            triangles_ = subs.SelectMany(x => x).ToArray();
+        }
         public void SetNormals(List<Vector3> n) => normals = n.ToArray();
         public void SetUVs(int channel, List<Vector2> u) => uv = u.ToArray();
         public void SetColors(List<Color> c) => colors = c.ToArray();
-        public int[] GetTriangles(int submesh) => triangles;
+        public int[] GetTriangles(int submesh) => subs == null ? triangles : (int[])subs[submesh].Clone();
 
         public void RecalculateBounds()
         {
@@ -339,6 +354,7 @@ namespace UnityEngine
         public void CombineMeshes(CombineInstance[] combine) => CombineMeshes(combine, true, true);
         public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes) => CombineMeshes(combine, mergeSubMeshes, true);
         internal Mesh Copy() => (Mesh)MemberwiseClone();
+        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes, bool useMatrices, bool hasLightmapData) => CombineMeshes(combine, mergeSubMeshes, useMatrices);
         public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes, bool useMatrices)
         {
             var v = new List<Vector3>();
@@ -461,6 +477,9 @@ namespace UnityEngine
         }
         public Material[] sharedMaterials { get => (Material[])materials_.Clone(); set => materials_ = (Material[])value.Clone(); }
         public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
+        MaterialPropertyBlock block = new MaterialPropertyBlock();
+        public void GetPropertyBlock(MaterialPropertyBlock dest) => dest.CopyFrom(block);
+        public void SetPropertyBlock(MaterialPropertyBlock b) => block.CopyFrom(b);
         public virtual Bounds bounds
         {
             get
@@ -499,6 +518,8 @@ namespace UnityEngine
         public float startWidth = 1f, endWidth = 1f, widthMultiplier = 1f;
         public Color startColor = Color.white, endColor = Color.white;
         public bool useWorldSpace = true, loop;
+        public LineAlignment alignment;
+        public int numCornerVertices, numCapVertices;
         public int positionCount { get => points.Length; set => Array.Resize(ref points, value); }
         public void SetPosition(int i, Vector3 p) => points[i] = p;
         public Vector3 GetPosition(int i) => points[i];
@@ -514,6 +535,17 @@ namespace UnityEngine
                 return useWorldSpace ? b : WorldBounds(b, transform);
             }
         }
+    }
+
+    public enum LineAlignment { View, TransformZ }
+
+    // Per-renderer colour overrides.
+    public class MaterialPropertyBlock
+    {
+        readonly Dictionary<string, Color> colors = new Dictionary<string, Color>();
+        public void SetColor(string name, Color c) => colors[name] = c;
+        public Color GetColor(string name) => colors.TryGetValue(name, out Color c) ? c : Color.white;
+        internal void CopyFrom(MaterialPropertyBlock b) { colors.Clear(); foreach (var kv in b.colors) colors[kv.Key] = kv.Value; }
     }
 
     public struct Matrix4x4
@@ -544,6 +576,21 @@ namespace UnityEngine
             this[0, 0] * p.x + this[0, 1] * p.y + this[0, 2] * p.z + this[0, 3],
             this[1, 0] * p.x + this[1, 1] * p.y + this[1, 2] * p.z + this[1, 3],
             this[2, 0] * p.x + this[2, 1] * p.y + this[2, 2] * p.z + this[2, 3]);
+
+        // Inverse of a translation-rotation-scale matrix.
+        internal Matrix4x4 InverseTRS()
+        {
+            float[] r = new float[16];
+            r[15] = 1f;
+            for (int k = 0; k < 3; k++)
+            {
+                Vector3 col = new Vector3(this[0, k], this[1, k], this[2, k]);
+                Vector3 row = col / Mathf.Max(1e-12f, col.sqrMagnitude);
+                r[k * 4] = row.x; r[k * 4 + 1] = row.y; r[k * 4 + 2] = row.z;
+                r[k * 4 + 3] = -(row.x * this[0, 3] + row.y * this[1, 3] + row.z * this[2, 3]);
+            }
+            return new Matrix4x4 { m = r };
+        }
     }
 
     public static class Screen
@@ -612,4 +659,9 @@ namespace UnityEngine.Rendering
 {
     public enum IndexFormat { UInt16, UInt32 }
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum BlendMode { Zero = 0, One = 1, SrcAlpha = 5, OneMinusSrcAlpha = 10 }
+    public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, Transparent = 3000, Overlay = 4000 }
 }
+
+// The scripts import it; none of its types is called yet.
+namespace Unity.Mathematics { internal static class MathematicsNamespace { } }

@@ -109,6 +109,7 @@ namespace UnityEngine.UI
     public class Button : Selectable
     {
         public UnityEvent onClick = new UnityEvent();
+        public Image image => GetComponent<Image>();
     }
 
     public class Toggle : Selectable
@@ -210,6 +211,15 @@ namespace TMPro
     public class TextMeshPro : TMP_Text
     {
         public int sortingOrder;
+    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate }
+
+    // Text in the world (a mesh of its own in Unity).
+    public class TextMeshPro : TMP_Text
+    {
+        public bool enableAutoSizing;
+        public TextOverflowModes overflowMode;
+        public float outlineWidth;
+        public UnityEngine.Color outlineColor;
     }
 
     public class TMP_InputField : Selectable
@@ -217,6 +227,10 @@ namespace TMPro
         string t = "";
         public UnityEngine.Events.UnityEvent<string> onValueChanged = new UnityEngine.Events.UnityEvent<string>(), onEndEdit = new UnityEngine.Events.UnityEvent<string>();
         public ContentType contentType;
+        public LineType lineType;
+        public bool readOnly, richText = true;
+        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
+        public void SetTextWithoutNotify(string value) => t = value ?? "";
         public int characterLimit;
         public string text
         {

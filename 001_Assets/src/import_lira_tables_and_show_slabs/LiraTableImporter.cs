@@ -821,7 +821,7 @@ public partial class LiraTableImporter : MonoBehaviour, IImportSource
         hoverOutlineMaterial = null;
         layerMaterialEight = null;
         EnsureMaterials();
-        RebarZones.Clear();
+        zones.Clear();
         ResetDebugLog();
 
         DebugLog(string.Format(Tr("ZoneReader.AllowedOptions"), rebarOptions.Count) + string.Join(

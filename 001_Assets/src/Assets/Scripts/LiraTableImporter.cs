@@ -94,7 +94,7 @@ public partial class LiraTableImporter : MonoBehaviour, IImportSource
         if (a.Layer != b.Layer)
             return false;
 
-        if (a.Status != LiraZoneStatus.Success || b.Status != LiraZoneStatus.Success)
+        if (a.Status != LiraZoneStatus.Ok || b.Status != LiraZoneStatus.Ok)
             return false;
 
         if (!IsAreaSufficient(a, 1e-6) || !IsAreaSufficient(b, 1e-6))

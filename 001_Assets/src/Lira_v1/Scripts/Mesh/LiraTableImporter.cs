@@ -114,7 +114,7 @@ public partial class LiraTableImporter : MonoBehaviour, IImportSource
             DebugLog(string.Format(Localization.StringTable.czg(), c, zc, comp.Count) + Localization.StringTable.czh() + FormatFloat(comp.Min(v => v.MainCoord)) + Localization.StringTable.cqy() + FormatFloat(comp.Max(v => v.MainCoord)) + Localization.StringTable.czi() + FormatFloat(comp.Min(v => v.PerpCoord)) + Localization.StringTable.cqy() + FormatFloat(comp.Max(v => v.PerpCoord)) + Localization.StringTable.czj());
             float perpMin = comp.Min(v => v.PerpCoord);
             float perpMax = comp.Max(v => v.PerpCoord);
-            int bands = Mathf.Max(1, Mathf.CeilToInt((perpMax - perpMin) / minGap));
+            int bands = Mathf.Max(1, Mathf.FloorToInt((perpMax - perpMin) / minGap + 1e-4f) + 1);
             for (int band = 0; band < bands; band++)
             {
                 float bandStart = perpMin + band * minGap;
@@ -123,6 +123,22 @@ public partial class LiraTableImporter : MonoBehaviour, IImportSource
                 if (sorted.Count == 0) continue;
                 DebugLog(string.Format(Localization.StringTable.czk(), c, zc, band + 1, bands, sorted.Count, FormatFloat(bandStart), FormatFloat(bandEnd)));
                 var segment = new List<ZoneActiveCell>();
+                // Turns the run of cells into one zone (stretched to the minimum length), then starts a new run.
+                void EmitZone()
+                {
+                    if (segment.Count >= o)
+                    {
+                        float mn = segment.Min(v => v.MainCoord - v.MainHalfExtent), mx = segment.Max(v => v.MainCoord + v.MainHalfExtent);
+                        float pn = segment.Min(v => v.PerpCoord - v.PerpHalfExtent), px = segment.Max(v => v.PerpCoord + v.PerpHalfExtent);
+                        if (mx - mn < minZoneMain) { float cm = (mn + mx) * 0.5f; mn = cm - minZoneMain * 0.5f; mx = cm + minZoneMain * 0.5f; }
+                        double maxNet = segment.Max(v => v.NetAs);
+                        RebarZoneData z = CreateZoneData(c, d, e, heightBaseY, i, mainDirection, axisBasis, perpDirection, mn, mx, pn, px, segment.Count,
+                            segment.Max(v => v.TheoreticalAs), segment.Sum(v => v.TheoreticalAs), maxNet, segment.Sum(v => v.NetAs), PlanCellRebar(maxNet, f, g), h);
+                        z.Id = c + "-tmp" + (schema.Count + 1);
+                        schema.Add(z);
+                    }
+                    segment.Clear();
+                }
                 float lastRetained = 0f;
                 for (int si = 0; si < sorted.Count; si++)
                 {
