@@ -68,11 +68,4 @@ public static partial class Scenes
             ("OnResetDefaultButtonClicked", palette.OnResetDefaultButtonClicked) })
             Wire(Child<Button>(palette, name + "Button"), palette, name, action);
     }
-
-    static TMP_Dropdown Options(Component parent, string name, params string[] options)
-    {
-        var dropdown = Child<TMP_Dropdown>(parent, name);
-        dropdown.AddOptions(new List<string>(options));
-        return dropdown;
-    }
 }

@@ -662,6 +662,3 @@ namespace UnityEngine.Rendering
     public enum BlendMode { Zero = 0, One = 1, SrcAlpha = 5, OneMinusSrcAlpha = 10 }
     public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, Transparent = 3000, Overlay = 4000 }
 }
-
-// The scripts import it; none of its types is called yet.
-namespace Unity.Mathematics { internal static class MathematicsNamespace { } }

@@ -208,14 +208,12 @@ namespace TMPro
 
     public class TextMeshProUGUI : TMP_Text { }
 
-    public class TextMeshPro : TMP_Text
-    {
-        public int sortingOrder;
     public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate }
 
     // Text in the world (a mesh of its own in Unity).
     public class TextMeshPro : TMP_Text
     {
+        public int sortingOrder;
         public bool enableAutoSizing;
         public TextOverflowModes overflowMode;
         public float outlineWidth;
