@@ -119,3 +119,36 @@ namespace SmartRebar.Tests
         }
     }
 }
+
+namespace SmartRebar.Tests
+{
+    using SmartRebar.Models;
+    using SmartRebar.UI;
+
+    public class SettingsTests
+    {
+        [Fact]
+        public void Settings_RoundTripThroughTheXmlFile_AndZerosOfAnOlderFileKeepTheDefaults()
+        {
+            var state = new SmartRebarSessionState { PathAreaCutoffPercent = 15, A101OpeningConflictMode = A101OpeningConflictMode.RedZone };
+            state.As2Mapping.Enabled = true;
+            state.As2Mapping.Direction = ReinforcementDirectionKind.Minor;
+            var settings = new PersistedUiSettings();
+            UiSettingsStore.CaptureFrom(state, settings);
+            string path = Path.Combine(Path.GetTempPath(), "smartrebar-" + Guid.NewGuid(), "settings.xml");
+            UiSettingsStore.Save(path, settings);
+
+            var loaded = new SmartRebarSessionState();
+            UiSettingsStore.ApplyTo(UiSettingsStore.Load(path), loaded);
+            Assert.True(loaded.As2Mapping.Enabled);
+            Assert.Equal(ReinforcementDirectionKind.Minor, loaded.As2Mapping.Direction);
+            Assert.Equal(15, loaded.PathAreaCutoffPercent);
+            Assert.Equal(A101OpeningConflictMode.RedZone, loaded.A101OpeningConflictMode);
+
+            var fresh = new SmartRebarSessionState();
+            UiSettingsStore.ApplyTo(new PersistedUiSettings(), fresh);
+            Assert.Equal(10, fresh.PathAreaCutoffPercent);
+            Assert.Equal(900, fresh.AreaTagRightOffsetMm);
+        }
+    }
+}

@@ -95,6 +95,10 @@ namespace SmartRebar.UI
             List<KeyValuePair<ElementId, string>> items;
             if (!_handler.GenerationTypes.TryGetValue(key, out items))
                 items = new List<KeyValuePair<ElementId, string>>();
+            items = items.ToList();
+            // Без семейств A101 армирование идёт типами Revit (Area/Path).
+            if (key == SmartRebarExternalEventHandler.StraightFamilyKey || key == SmartRebarExternalEventHandler.BentFamilyKey)
+                items.Insert(0, new KeyValuePair<ElementId, string>(ElementId.InvalidElementId, "— (Revit Area/Path)"));
             box.ItemsSource = items;
             int index = items.FindIndex(x => x.Value == savedName);
             if (index < 0)
