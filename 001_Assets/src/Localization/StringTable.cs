@@ -789,7 +789,6 @@ namespace Localization
         // LiraTableImporter.cs (6 parts), RebarSpacing.cs, PaletteManager.cs
         public static string rw() => "-";
         public static string zp() => "Standard";
-        public static string bfo() => "0.##";
         public static string csa() => "Режим объединения зон закрыт по таймауту.";
         public static string csq() => "rebar csv";
         public static string der() => "Не удалось собрать ни одного элемента с 4 уникальными узлами.";
