@@ -94,6 +94,14 @@ public class DxfTests
         File.WriteAllText(file, "AutoCAD Binary DXF\r\n\u001a\0");
         Assert.Contains("binary", Assert.ThrowsAny<Exception>(() => Program.Run("click DxfImporter.DXFimport")).Message);
         Assert.Null(GameObject.Find(ST.gbq()));
+
+        // in the language chosen on the menu
+        Play.Start(ST.dpf());
+        Play.Find<LanguageController>().Langvich.value = 1;
+        Play.Start(ST.dor());
+        Environment.SetEnvironmentVariable("FEMNET_OPEN_FILE", null);
+        Program.Run("click DxfImporter.DXFimport");
+        Assert.Equal(ST.gcb(), Play.Find<DxfImporter>().InfoPanel.GetComponentInChildren<TMP_Text>(true).text);
     }
 
     [Fact]
