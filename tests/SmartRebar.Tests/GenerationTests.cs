@@ -44,7 +44,7 @@ namespace SmartRebar.Tests
         static string Comment(Element e) => e.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS).AsString();
 
         [Fact]
-        public void Generate_PathForRectangles_AreaForACutZone_SkipsTheZoneInTheOpening()
+        public void Generate_PathForRectangles_AreaForACutZone_SkipsTheZoneInTheOpening_MarksTheFailedOneRed()
         {
             var m = Ready();
             m.Click(SmartRebarRequestId.GenerateAreaReinforcement);
@@ -57,6 +57,7 @@ namespace SmartRebar.Tests
             Assert.Equal(6, m.Elements().OfType<IndependentTag>().Count());
             Assert.Equal(6, m.Elements().OfType<RebarSystemSpanSymbol>().Count());
             Assert.NotEmpty(m.Elements().OfType<Dimension>());
+            Assert.Contains("Zone=As2-3", Comment(Assert.Single(m.Elements().OfType<FilledRegion>())));
         }
 
         [Fact]
@@ -74,6 +75,8 @@ namespace SmartRebar.Tests
             Assert.Contains("IFC1201", Comment(edge));
             Assert.Equal(2000 - 2 * 25 - 25, edge.LookupParameter("Длина").AsDouble() * 304.8, 3);
             Assert.Equal(2, instances.Count(i => Comment(i).Contains("Zone=As2-1") && Comment(i).Contains("IFC1201")));
+            // The zone with no step fails its batch; the others are placed one by one, it alone is marked red.
+            Assert.Contains("шаг", Comment(Assert.Single(m.Elements().OfType<FilledRegion>())));
         }
 
         [Fact]
@@ -89,17 +92,6 @@ namespace SmartRebar.Tests
             m.Click(SmartRebarRequestId.DeleteGeneratedAreaReinforcement);
             Assert.Equal(before, m.Elements().Count);
             Assert.Empty(m.State.GeneratedReinforcementIds);
-        }
-
-        [Fact]
-        public void AZoneThatFails_GetsARedRegionWithItsReason()
-        {
-            var m = Ready(Zone("Z14", 14, 1, 1, 3, 1, 3, 2, 1, 2), 1);
-            m.Click(SmartRebarRequestId.GenerateAreaReinforcement);
-            var region = Assert.Single(m.Elements().OfType<FilledRegion>());
-            Assert.Contains("ЗОНА НЕ СОЗДАНА", Comment(region));
-            Assert.Contains("Ø14", Comment(region));
-            Assert.Empty(m.Elements().OfType<PathReinforcement>());
         }
 
         [Fact]

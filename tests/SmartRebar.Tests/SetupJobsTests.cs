@@ -68,7 +68,7 @@ namespace SmartRebar.Tests
         {
             var m = Loaded();
             Assert.Equal(3, m.State.LoadedDocument.Layers.Count);
-            Assert.Contains("зон=7", m.Log.Last());
+            Assert.Contains("зон=8", m.Log.Last());
 
             string empty = Path.Combine(Path.GetTempPath(), "smartrebar-empty-" + Guid.NewGuid() + ".json");
             File.WriteAllText(empty, "{ \"Layers\": [ { \"Layer\": \"As1\", \"Zones\": [] } ] }");
@@ -106,7 +106,7 @@ namespace SmartRebar.Tests
             m.MovePreview(0.3, 0.2, 90.0);
             m.Click(SmartRebarRequestId.ApplyPreviewTransform);
             m.Click(SmartRebarRequestId.CreateZonesPreview);
-            Assert.Equal(28, m.State.ZonesPreviewElementIds.Count);
+            Assert.Equal(32, m.State.ZonesPreviewElementIds.Count);
 
             // The first corner of As1-1, (1; 1) m in the app's X-Z plane, turned 90° and moved by (0.3; 0.2) m.
             var first = ((DetailCurve)m.Document.GetElement(m.State.ZonesPreviewElementIds[0])).GeometryCurve.GetEndPoint(0);

@@ -36,6 +36,8 @@ namespace SmartRebar.Services
                 throw new InvalidOperationException("Не найден тип семейства " + (int)prepared.FamilyKind + " для зоны " + prepared.ZoneId + ".");
             if (!symbol.IsActive)
                 symbol.Activate();
+            if ((prepared.Zone?.SelectedStepMm ?? 0) <= 0)
+                throw new InvalidOperationException("Некорректный шаг армирования у зоны " + prepared.ZoneId + ": " + (prepared.Zone?.SelectedStepMm ?? 0) + " мм.");
 
             double coverFt = faceCoverMm / 304.8;
             double faceElevation = prepared.Mapping?.Face == ReinforcementFaceKind.Bottom
