@@ -278,6 +278,8 @@ namespace netDxf
                 for (i += 2; i + 1 < lines.Length && lines[i].Trim() != "0"; i += 2)
                     values.TryAdd(int.Parse(lines[i].Trim(), CultureInfo.InvariantCulture), lines[i + 1]);
                 string name = values.GetValueOrDefault(2)?.Trim();
+                if (kind == "EOF")
+                    break;
                 if (kind == "SECTION")
                     section = name;
                 else if (kind == "ENDSEC")
