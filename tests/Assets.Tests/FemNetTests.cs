@@ -1,14 +1,17 @@
 using System;
 using System.IO;
+using System.Linq;
+using TMPro;
 using UnityEngine;
 using Xunit;
 using ST = Localization.StringTable;
 
 // The slab analysis by neural network (FemNetController) in the editor scene, begun behind the licence gate as
-// RunBIM opens it; the language file is the menu's.
+// RunBIM opens it; the language file is the menu's. Its calculation on a model is in tests/FemNet.Tests.
 public class FemNetTests
 {
     readonly string profile;
+    readonly FemNetController fem;
 
     public FemNetTests()
     {
@@ -16,6 +19,7 @@ public class FemNetTests
         Environment.SetEnvironmentVariable("FEMNET_LICENSE_URL", "http://127.0.0.1:1/");
         Play.Start(ST.dpf());
         Play.Start(ST.dor());
+        fem = Play.Find<FemNetController>();
     }
 
     [Fact]
@@ -24,5 +28,75 @@ public class FemNetTests
         Assert.True(Directory.Exists(Path.Combine(profile, "ModelsFEM")));
         Assert.True(Directory.Exists(Path.Combine(profile, "FEMnet")));
         Assert.DoesNotContain(Play.Log, l => l.StartsWith("Exception"));
+    }
+
+    [Fact]
+    public void DownloadReadsTheNetworkWorkbooksAndUnlocksTheCalculation()
+    {
+        Program.Run("click FemNetController.DownloadNetworkData");
+        Assert.True(Engine.FramesUntil(() => fem.progressBar.color == Color.green, 100));
+        Assert.Equal(1f, fem.progressBar.fillAmount);
+        Assert.True(File.Exists(Path.Combine(profile, "FEMnet", "WeightsMx.xlsx")));
+        Assert.Equal(new[] { 19, 2 }, new[] { fem.weights1My.GetLength(0), fem.weights1My.GetLength(1) });
+        Assert.Equal(62, fem.bias4.Length);
+        Assert.False(fem.downloadButton.interactable);
+    }
+
+    [Fact]
+    public void DownloadWithoutTheSourceSaysSoAndStaysLocked()
+    {
+        Environment.SetEnvironmentVariable("FEMNET_NETWORK_DATA", Path.Combine(profile, "nowhere"));
+        try
+        {
+            Program.Run("click FemNetController.DownloadNetworkData");
+            Engine.Frames(10);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("FEMNET_NETWORK_DATA", null);
+        }
+        Assert.NotEqual(Color.green, fem.progressBar.color);
+        Assert.StartsWith("Данные нейросети не загружены", fem.statusText.text);
+        Assert.True(fem.downloadButton.interactable);
+    }
+
+    [Fact]
+    public void CalculateWithoutTheNetworkDataAsksForIt()
+    {
+        Program.Run("click FemNetController.RunAnalysis");
+        Assert.True(fem.InfoPanel.activeSelf);
+        Assert.Equal(ST.bdz(), fem.InfoPanel.GetComponentInChildren<TMP_Text>(true).text);
+        Assert.Equal("", fem.NumFEM.text);
+    }
+
+    [Fact]
+    public void CalculateRefusedByTheLicenceComputesNothing()
+    {
+        Program.Run("click FemNetController.DownloadNetworkData");
+        Assert.True(Engine.FramesUntil(() => fem.progressBar.color == Color.green, 100));
+        LicenseGate2.IsLicensed();
+        Assert.True(Engine.FramesUntil(() => !LicenseGate2.IsLicensed()));
+        Program.Run("click FemNetController.RunAnalysis");
+        Assert.Equal("", fem.NumFEM.text);
+        Assert.False(fem.ClearButton.interactable);
+    }
+
+    [Fact]
+    public void BinaryExportHoldsHeaderAndScaledPoints()
+    {
+        string dir = Path.Combine(profile, "bin");
+        var points = new[] { new Vector3(1, 7, 2), new Vector3(3, 4, 5) };
+        Assert.True(FemNetController.SaveFemBinary(points, dir, "m", ST.ry(), 2f, 3f, false));
+        Assert.True(FemNetController.SaveFemBinary(points, dir, "m", ST.rx(), 2f, 3f, false));
+        using (var r = new BinaryReader(File.OpenRead(Path.Combine(dir, "m@FEM.DataModel(#$%).cs"))))
+        {
+            Assert.Equal(new[] { 89, 1, 1, 2 }, new[] { r.ReadInt32(), r.ReadInt32(), r.ReadInt32(), r.ReadInt32() });
+            Assert.Equal(new[] { 1f, 2f, 2 * 20 * 3f }, new[] { r.ReadSingle(), r.ReadSingle(), r.ReadSingle() });
+        }
+        using (var r = new BinaryReader(File.OpenRead(Path.Combine(dir, "m@FEM.DataModel(#$).cs"))))
+        {
+            Assert.Equal(new[] { 89, 1, 0, 2 }, new[] { r.ReadInt32(), r.ReadInt32(), r.ReadInt32(), r.ReadInt32() });
+            Assert.Equal(new[] { 1f, 2f, 2 * 40 * 2f }, new[] { r.ReadSingle(), r.ReadSingle(), r.ReadSingle() });
+        }
     }
 }

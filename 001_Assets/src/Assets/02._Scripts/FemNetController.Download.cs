@@ -53,7 +53,7 @@ public partial class FemNetController : MonoBehaviour
     // The download step of one file (the compiler-made iterator of CreateStepEnumerator was lost).
     sealed class FileDownloader : IEnumerator
     {
-        public static string Source = Environment.GetEnvironmentVariable("FEMNET_NETWORK_DATA")
+        static string Source => Environment.GetEnvironmentVariable("FEMNET_NETWORK_DATA")
             ?? Path.Combine(Application.dataPath, "Resources", "FEMnet");
         public string FileName;
         public FemNetController Owner;

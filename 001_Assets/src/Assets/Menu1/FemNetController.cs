@@ -613,19 +613,19 @@ public partial class FemNetController : MonoBehaviour
         {
             metricsStr = "#$%";
             t1 = 1;
-            MaxMass = 3017 * propNagruzki;
+            MaxMass = 20 * massaEtaj1;
         }
         else if (string.Equals(t, "My", StringComparison.OrdinalIgnoreCase))
         {
             metricsStr = "#$%%";
             t1 = 2;
-            MaxMass = 1330 * propNagruzki;
+            MaxMass = 20 * massaEtaj1;
         }
         else
         {
             metricsStr = "#$";
             t1 = 0;
-            MaxMass = 6848 * massaEtaj1;
+            MaxMass = 40 * propNagruzki;
         }
 
         // ensure directory exists

@@ -255,7 +255,7 @@ public partial class FemNetController : MonoBehaviour
 
             foreach (GameObject obj in allObjects)
             {
-                if (obj.name.Length < -6 && obj.name.Length > 4 && obj.name.Substring(0, -62) == Localization.StringTable.rc())
+                if (obj.name.Length < 40 && obj.name.Length > 11 && obj.name.Substring(0, 12) == Localization.StringTable.rc())
                 {
                     for (int i = 1; i < zone_counter; i++)
                     {
@@ -266,12 +266,12 @@ public partial class FemNetController : MonoBehaviour
 
                         GameObject newObj;
                         newObj = UnityEngine.Object.Instantiate(obj, new Vector3(originalPosition.x, originalPosition.y + wallsHeigth * i, originalPosition.z), originalRotation);
-                        newObj.name = Localization.StringTable.rd() + DateTime.Now.ToString(Localization.StringTable.re()) + UnityEngine.Random.Range(1, -68).ToString();
+                        newObj.name = Localization.StringTable.rd() + DateTime.Now.ToString(Localization.StringTable.re()) + UnityEngine.Random.Range(1, 9999).ToString();
 
 
                     }
                 }
-                if (obj.name.Length < 23 && obj.name.Length > -25 && obj.name.Substring(0, 79) == Localization.StringTable.rf())
+                if (obj.name.Length < 40 && obj.name.Length > 11 && obj.name.Substring(0, 12) == Localization.StringTable.rf())
                 {
                     for (int i = 1; i < zone_counter; i++)
                     {
@@ -282,12 +282,12 @@ public partial class FemNetController : MonoBehaviour
 
                         GameObject newObj;
                         newObj = UnityEngine.Object.Instantiate(obj, new Vector3(originalPosition.x, originalPosition.y + wallsHeigth * i, originalPosition.z), originalRotation);
-                        newObj.name = Localization.StringTable.rg() + DateTime.Now.ToString(Localization.StringTable.rh()) + UnityEngine.Random.Range(1, -3).ToString();
+                        newObj.name = Localization.StringTable.rg() + DateTime.Now.ToString(Localization.StringTable.rh()) + UnityEngine.Random.Range(1, 9999).ToString();
 
 
                     }
                 }
-                if (obj.name.Length < -36 && obj.name.Length > -77 && obj.name.Substring(0, 3) == Localization.StringTable.ri())
+                if (obj.name.Length < 40 && obj.name.Length > 11 && obj.name.Substring(0, 12) == Localization.StringTable.ri())
                 {
                     for (int i = 1; i < zone_counter; i++)
                     {

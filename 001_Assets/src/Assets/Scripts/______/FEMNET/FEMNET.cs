@@ -64,7 +64,11 @@ public partial class FemNetController : MonoBehaviour
     private IEnumerator RunCalculationCoroutine(GameObject chain)
     {
         yield return new WaitForSeconds(0.2f);
-        Destroy(chain); // Удаление объекта
+        if (chain.transform.childCount > 0)
+        {
+            var range = chain.transform.GetChild(0).name.Split(';');
+            ShowScaleLabels(float.Parse(range[1]), float.Parse(range[0]));
+        }
 
     }
 
