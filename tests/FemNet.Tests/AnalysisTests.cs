@@ -59,6 +59,17 @@ public class AnalysisTests : IClassFixture<AnalysisTests.Session>
     }
 
     [Fact]
+    public void Step1b_DeflectionGrowsWithTheDistanceToTheSupports()
+    {
+        float[][] rows = File.ReadAllLines(Path.Combine(s.Profile, "ModelsFEM", "model_dataFEM" + ST.rx() + ".txt"))
+            .Select(r => r.Split(';').Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray()).ToArray();
+        float At(float x, float z) => rows.OrderBy(r => Math.Abs(r[0] - x) + Math.Abs(r[1] - z)).First()[2];
+        Assert.True(At(1, 1) > At(3, 3), At(1, 1) + " " + At(3, 3));
+        Assert.True(At(4.8f, 3) > At(3, 3));
+        Assert.True(rows.All(r => r[2] <= 0));
+    }
+
+    [Fact]
     public void Step2_ZonesShareTheSlabAreaAmongTheSupports()
     {
         Transform csm = s.Fem.CsmRoot.transform;
