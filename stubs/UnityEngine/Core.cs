@@ -356,12 +356,28 @@ namespace UnityEngine
         {
             Vector3 pos = position;
             Quaternion rot = rotation;
+            Vector3 size = Vector3.Scale(AxisLengths(parent), localScale);
             if (parent != null) parent.children.Remove(this);
             else Engine.roots.Remove(gameObject);
             parent_ = p;
             if (p != null) p.children.Add(this);
             else if (!gameObject.destroyed) Engine.roots.Add(gameObject);
-            if (worldPositionStays) { position = pos; rotation = rot; }
+            if (worldPositionStays)
+            {
+                position = pos;
+                rotation = rot;
+                Vector3 unit = AxisLengths(p);
+                localScale = new Vector3(size.x / unit.x, size.y / unit.y, size.z / unit.z);
+            }
+        }
+
+        // The world lengths of this transform's own unit axes under a parent (its world scale stays when reparented).
+        Vector3 AxisLengths(Transform p)
+        {
+            if (p == null) return Vector3.one;
+            Matrix4x4 m = p.localToWorldMatrix;
+            Vector3 Len(Vector3 a) => m.MultiplyPoint3x4(localRotation * a) - m.MultiplyPoint3x4(Vector3.zero);
+            return new Vector3(Len(Vector3.right).magnitude, Len(Vector3.up).magnitude, Len(Vector3.forward).magnitude);
         }
 
         public Vector3 position

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using TMPro;
 using UnityEngine;
@@ -6,6 +7,8 @@ using Xunit;
 using ST = Localization.StringTable;
 
 // The editor's slab-analysis tools (FemMeshController), begun behind the licence gate as the menu opens the editor.
+// The model (slabs, pylons, walls) is made here as the modelling tools name it: a slab mesh with its marker, pylons and
+// walls with their markers and labels, in mm.
 public class FemMeshTests
 {
     public FemMeshTests()
@@ -16,6 +19,57 @@ public class FemMeshTests
 
     static string Info() => Play.Object("InfoPanel").GetComponentInChildren<TMP_Text>(true).text;
 
+    // A 6 x 6 m slab whose top is at `level` mm.
+    static GameObject Slab(int level, int thickness = 200)
+    {
+        var slab = new GameObject("slab" + level);
+        float top = level / 1000f, bottom = (level - thickness) / 1000f;
+        var v = new List<Vector3>();
+        for (int i = 0; i < 8; i++) v.Add(new Vector3((i & 1) * 6f, (i & 2) == 0 ? bottom : top, (i & 4) == 0 ? 0f : 6f));
+        var mesh = new Mesh { vertices = v.ToArray(), triangles = new[] { 0, 2, 3, 0, 3, 1, 4, 5, 7, 4, 7, 6, 0, 1, 5, 0, 5, 4, 2, 6, 7, 2, 7, 3, 0, 4, 6, 0, 6, 2, 1, 3, 7, 1, 7, 5 } };
+        slab.AddComponent<MeshFilter>().sharedMesh = mesh;
+        slab.AddComponent<MeshRenderer>();
+        slab.AddComponent<MeshCollider>().sharedMesh = mesh;
+        new GameObject(ST.pm() + ";" + level + ";" + thickness + ";0;0;6000;0;6000;6000;0;6000;").transform.SetParent(slab.transform);
+        return slab;
+    }
+
+    // A 4 m wall along X at z = 5 m, from `level` mm up to the slab above (2800 mm high, 200 mm thick).
+    static GameObject Wall(int level, string name = "_W")
+    {
+        var wall = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        wall.name = ST.qc() + name + level;
+        wall.transform.position = new Vector3(3f, level / 1000f + 1.4f, 5f);
+        wall.transform.localScale = new Vector3(4f, 2.8f, 0.2f);
+        new GameObject(ST.qc() + ";" + level + ";200;2800;1000;5000;5000;5000;0;0;0;0").transform.SetParent(wall.transform, false);
+        return wall;
+    }
+
+    // A 400 x 400 mm pylon at (1, 1) m from `level` mm up, 2800 mm high.
+    static GameObject Pylon(int level)
+    {
+        var pylon = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        pylon.name = ST.qa() + "_P" + level;
+        pylon.transform.position = new Vector3(1f, level / 1000f + 1.4f, 1f);
+        new GameObject(ST.qa() + ";1000;1000;" + level + ";400;400;2800;0;0;").transform.SetParent(pylon.transform, false);
+        new GameObject("P;1000;1000;" + level + ";400;400;2800;0;0;0;0;0;0").transform.SetParent(pylon.transform, false);
+        return pylon;
+    }
+
+    // The first part of the run for each slab: grid, tributary areas and the loads written into the labels.
+    static FemMeshController Loads()
+    {
+        FemMeshController fem = Play.Find<FemMeshController>();
+        foreach (List<GameObject> group in new SupportGroupFinder().CollectSlabGroupsShort(50f).OrderBy(g => g[0].name))
+        {
+            string[] data = group[0].name.Split(';');
+            fem.GenerateFemMesh(group[0], group, float.Parse(data[2]) / 1000f, float.Parse(data[1]) / 1000f - 0.05f);
+        }
+        return fem;
+    }
+
+    static string Field(GameObject label, int i) => label.name.Split(';')[i];
+
     [Fact]
     public void StartUpReadsTheLanguageChosenInTheMenu()
     {
@@ -25,5 +79,98 @@ public class FemMeshTests
         Program.Run("click FemMeshController.RunSmartCity");
         Assert.Equal(ST.StateMessage1(), Info());
         Assert.DoesNotContain(Play.Log, l => l.StartsWith("Exception"));
+    }
+
+    [Fact]
+    public void RunStaysBehindTheLicence()
+    {
+        Play.Start(ST.dor());
+        Slab(3000);
+        Wall(0);
+        Program.Run("click FemMeshController.RunSmartCity");
+        Assert.Equal(ST.StateMessage0(), Info());
+        Assert.False(Play.Object("SolveFon").activeSelf);
+        Assert.Equal(0, Play.Object("CsmRoot").transform.childCount);
+    }
+
+    [Fact]
+    public void LoadsOfTheSupportsAreWrittenIntoTheirLabels()
+    {
+        Play.Start(ST.dor());
+        Slab(3000);
+        GameObject wall = Wall(0), pylon = Pylon(0);
+        FemMeshController fem = Loads();
+        Assert.True(int.Parse(fem.NumFEM.text) > 500);
+        float wallLoad = float.Parse(Field(wall.transform.GetChild(0).gameObject, 12));
+        float pylonLoad = float.Parse(Field(pylon.transform.GetChild(1).gameObject, 13));
+        Assert.InRange(wallLoad, -200f, -5f);
+        Assert.InRange(pylonLoad, -200f, -1f);
+        Assert.Equal(2, Play.Object("CsmRoot").transform.childCount);
+    }
+
+    [Fact]
+    public void ClearRemovesTheResults()
+    {
+        Play.Start(ST.dor());
+        Slab(3000);
+        Wall(0);
+        Loads();
+        Program.Run("click FemMeshController.ClearSnartCity");
+        Assert.Equal(0, Play.Object("CsmRoot").transform.childCount);
+        Assert.Equal(ST.ds(), Play.Find<FemMeshController>().NumFEM.text);
+        Assert.False(Play.Find<FemMeshController>().ClearButton.interactable);
+    }
+
+    [Theory]
+    [InlineData(1, "displasment")]
+    [InlineData(4, "CsmRoot")]
+    [InlineData(9, "Cracks")]
+    public void OnlyTheChosenResultLayerIsShown(int index, string layer)
+    {
+        Play.Start(ST.dor());
+        Program.Run("set FemMeshController.Diagramma " + index);
+        string[] layers = { "displasment", "MomentXGroup", "MomentYGroup", "CsmRoot", "AxBottomView", "Ayniz", "Axverh", "Ayverh", "Cracks" };
+        Assert.Equal(new[] { layer }, layers.Where(l => Play.Object(l).activeSelf));
+    }
+
+    [Fact]
+    public void WallCagesAreBuiltFromTheWallLoads()
+    {
+        Play.Start(ST.dor());
+        Slab(3000);
+        GameObject wall = Wall(0);
+        Loads();
+        Program.Run("click FemMeshController.RebuildRebarMeshes");
+        Transform cage = wall.transform.GetChild(1);
+        Assert.Equal(2, wall.transform.childCount);
+        Assert.Equal(new[] { "0.012", "16" }, cage.name.Split(';').Where((_, i) => i == 0 || i == 2));
+        Assert.True(cage.GetComponent<MeshFilter>().sharedMesh.vertices.Length > 100);
+    }
+
+    [Fact]
+    public void WallCagesFromBoundsAreMergedUnderTheWall()
+    {
+        Play.Start(ST.dor());
+        Slab(3000);
+        GameObject wall = Wall(0);
+        Loads();
+        Program.Run("click FemMeshController.RebuildAllWallsLog");
+        Assert.Equal(2, wall.transform.childCount);
+        Mesh cage = wall.transform.GetChild(1).GetComponent<MeshFilter>().sharedMesh;
+        Assert.InRange(cage.bounds.size.x, 3.8f, 4.2f);
+        Assert.InRange(cage.bounds.size.y, 2.5f, 3.5f);
+    }
+
+    [Fact]
+    public void CameraFliesAroundAndComesBack()
+    {
+        Play.Start(ST.dor());
+        Transform cam = Camera.main.transform;
+        Vector3 start = cam.position;
+        Program.Run("click FemMeshController.CaptureCameraAndStart");
+        Engine.Frames(100);
+        Assert.True(Vector3.Distance(start, cam.position) > 1f);
+        Engine.Frames(300);
+        Assert.Equal(start, cam.position);
     }
 }
