@@ -17,7 +17,9 @@ public class FemMeshTests
         Environment.SetEnvironmentVariable("FEMNET_LICENSE_URL", "http://127.0.0.1:1/");
     }
 
-    static string Info() => Play.Object("InfoPanel").GetComponentInChildren<TMP_Text>(true).text;
+    static FemMeshController Fem => Play.Find<FemMeshController>();
+    static string Info() => Fem.InfoPanel.GetComponentInChildren<TMP_Text>(true).text;
+    static GameObject Layer(string name) => (GameObject)typeof(FemMeshController).GetField(name).GetValue(Fem);
 
     // A 6 x 6 m slab whose top is at `level` mm.
     static GameObject Slab(int level, int thickness = 200)
@@ -89,8 +91,8 @@ public class FemMeshTests
         Wall(0);
         Program.Run("click FemMeshController.RunSmartCity");
         Assert.Equal(ST.StateMessage0(), Info());
-        Assert.False(Play.Object("SolveFon").activeSelf);
-        Assert.Equal(0, Play.Object("CsmRoot").transform.childCount);
+        Assert.False(Fem.SolveFon.activeSelf);
+        Assert.Equal(0, Fem.CsmRoot.transform.childCount);
     }
 
     [Fact]
@@ -105,7 +107,7 @@ public class FemMeshTests
         float pylonLoad = float.Parse(Field(pylon.transform.GetChild(1).gameObject, 13));
         Assert.InRange(wallLoad, -200f, -5f);
         Assert.InRange(pylonLoad, -200f, -1f);
-        Assert.Equal(2, Play.Object("CsmRoot").transform.childCount);
+        Assert.Equal(2, Fem.CsmRoot.transform.childCount);
     }
 
     [Fact]
@@ -116,7 +118,7 @@ public class FemMeshTests
         Wall(0);
         Loads();
         Program.Run("click FemMeshController.ClearSnartCity");
-        Assert.Equal(0, Play.Object("CsmRoot").transform.childCount);
+        Assert.Equal(0, Fem.CsmRoot.transform.childCount);
         Assert.Equal(ST.ds(), Play.Find<FemMeshController>().NumFEM.text);
         Assert.False(Play.Find<FemMeshController>().ClearButton.interactable);
     }
@@ -130,7 +132,7 @@ public class FemMeshTests
         Play.Start(ST.dor());
         Program.Run("set FemMeshController.Diagramma " + index);
         string[] layers = { "displasment", "MomentXGroup", "MomentYGroup", "CsmRoot", "AxBottomView", "Ayniz", "Axverh", "Ayverh", "Cracks" };
-        Assert.Equal(new[] { layer }, layers.Where(l => Play.Object(l).activeSelf));
+        Assert.Equal(new[] { layer }, layers.Where(l => Layer(l).activeSelf));
     }
 
     [Fact]
