@@ -49,31 +49,6 @@ public partial class PileRaftSolver : MonoBehaviour
         return float.TryParse(s, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out value);
     }
     
-    private bool TryGetMarkedName(GameObject wallGo, out string packet)
-    {
-        packet = null;
-        if (wallGo == null) return false;
-
-        foreach (Transform child in wallGo.transform)
-        {
-            if (child == null) continue;
-            string nm = child.name;
-            if (string.IsNullOrEmpty(nm)) continue;
-            if (!nm.Contains(ExtensionRefactoring.ExtensionDoors)) continue;
-
-            packet = nm;
-            return true;
-        }
-
-        if (!string.IsNullOrEmpty(wallGo.name) && wallGo.name.Contains(ExtensionRefactoring.ExtensionWall))
-        {
-            packet = wallGo.name;
-            return true;
-        }
-
-        return false;
-    }
-    
     private static void LogWarningMessage(string msg)
     {
         Debug.LogWarning("[SmartFEMwall] " + msg);
@@ -164,8 +139,8 @@ public partial class PileRaftSolver : MonoBehaviour
             string packet = null;
             foreach (Transform child in wall.transform)
             {
-                if (child != null && child.name.Contains("WallMetadata-") &&
-                    child.name.StartsWith("WallMetadata-", StringComparison.OrdinalIgnoreCase))
+                if (child != null && child.name.Contains(";") &&
+                    child.name.StartsWith("WallConcrete", StringComparison.OrdinalIgnoreCase))
                 {
                     packet = child.name;
                     break;

@@ -133,6 +133,7 @@ public partial class PileRaftSolver : MonoBehaviour
         plateShader.SetFloat(Localization.StringTable.btn(), Mathf.Max(0f, wClamp));
         plateShader.SetInt(Localization.StringTable.bto(), (boundary == Boundary.Simply) ? 0 : 1);
         plateShader.SetInt(Localization.StringTable.btp(), (int)freeEdgeScheme);
+        plateShader.SetFloat(PlateSolver.CellSize, cellSize);
         plateShader.SetBuffer(kernel, Localization.StringTable.btq(), bufW);
         plateShader.SetBuffer(kernel, Localization.StringTable.btr(), bufWNext);
         plateShader.SetBuffer(kernel, Localization.StringTable.bts(), bufLoad);

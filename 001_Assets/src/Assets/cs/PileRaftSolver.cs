@@ -47,7 +47,7 @@ public partial class PileRaftSolver : MonoBehaviour
         bottomY = 0f;
         topY = 0f;
         var allSlabs = Object.FindObjectsByType<GameObject>(FindObjectsInactive.Exclude, FindObjectsSortMode.None)
-            .Where(o => o != null && o.name.Contains("Slab AUR1 0.086 (1/1)"))
+            .Where(o => o != null && IsSlabObject(o))
             .ToList();
         if (allSlabs.Count == 0) return false;
 
@@ -531,14 +531,14 @@ public partial class PileRaftSolver : MonoBehaviour
             if (child == null) continue;
             string cn = child.name;
             if (string.IsNullOrEmpty(cn)) continue;
-            if (cn.Contains("Package ("))
+            if (cn.Contains(";"))
             {
                 name = cn;
                 return true;
             }
         }
 
-        if (!string.IsNullOrEmpty(obj.name) && obj.name.Contains("Package ("))
+        if (!string.IsNullOrEmpty(obj.name) && obj.name.Contains(";"))
         {
             name = obj.name;
             return true;

@@ -340,7 +340,7 @@ public partial class PileRaftSolver : MonoBehaviour
         var dorm = (dropdown.options[dropdown.value].text ?? string.Empty)
                    .Trim().ToLowerInvariant();
 
-        if (dorm == "Default" || string.IsNullOrEmpty(dorm))
+        if (dorm == "default" || string.IsNullOrEmpty(dorm))
         {
             uiMinText.text = uiAvgText.text = uiMaxText.text = "Default";
             SetGroupsActive(false, false);

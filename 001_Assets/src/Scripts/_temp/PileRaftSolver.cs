@@ -4,8 +4,6 @@ using System.Globalization;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.UI;
-using netDxf;
-using netDxf.Entities;
 public partial class PileRaftSolver : MonoBehaviour{
   bool TryBuildGrid(out Vector2 origin,out int nx,out int ny,out float step,
            out uint[] mask,out float thickness,out List<(Vector2 pos,float

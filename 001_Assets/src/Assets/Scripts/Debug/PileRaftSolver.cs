@@ -4,7 +4,6 @@ using System.Linq;
 using System;
 using UnityEngine.UI;
 using TMPro;
-using netDxf.Entities;
 public partial class PileRaftSolver : MonoBehaviour
 {
     // Назначения: GPU-решение плиты на свайном основании и покраска свай по реакции

@@ -1,12 +1,8 @@
 using System;
 using System.Linq;
-using BriefFiniteElementNet;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
-using netDxf;
-using netDxf.Entities;
-using ExcelDataReader;
 using UnityEngine.SceneManagement;
 
 public partial class PileRaftSolver : MonoBehaviour
@@ -93,21 +89,24 @@ public partial class PileRaftSolver : MonoBehaviour
     {
         Free,
         SimplySupported,
-        Clamped
+        Clamped,
+        Simply = SimplySupported
     }
 
     public enum FreeEdgeScheme : int
     {
         CopyCenter,
         Mirror,
-        ZeroOutside
+        ZeroOutside,
+        SNAP
     }
 
     public enum SlabPickMode : int
     {
         LowestY_LargestArea,
         NameContains,
-        GlobalLargestArea
+        GlobalLargestArea,
+        ByPointInside
     }
 
     private class Pile
@@ -138,5 +137,30 @@ public partial class PileRaftSolver : MonoBehaviour
         public float sumBabs, sumRabs;
         public float minW, maxW;
         public int iters;
+    }
+
+    // The lambdas of the scene queries: pylons are the app's pylon roots (qa() + date), walls WallEditor's "WallConcrete…"
+    // roots; their data children carry the same name followed by ';' fields.
+    private sealed class DelegateCache
+    {
+        public static readonly DelegateCache Instance = new DelegateCache();
+        public static Func<float, bool> IsPositive;
+        public static Func<Transform, bool> IsNamedLikeSecond;
+        public static Func<Transform, GameObject> GetFirstGameObject;
+
+        public bool IsPositiveValue(float v) => v > 0f;
+        public bool IsNamedLikeFirstChild(Transform t) => t.name.StartsWith(Localization.StringTable.qa(), StringComparison.Ordinal) && !t.name.Contains(';');
+        public GameObject GetFirstChildObject(Transform t) => t.gameObject;
+        public bool IsNamedLikeSecondChild(Transform t) => t.name.StartsWith("WallConcrete", StringComparison.Ordinal) && !t.name.Contains(';');
+        public GameObject GetSecondChildObject(Transform t) => t.gameObject;
+    }
+
+    // Takes only the lowest layer of pylons: those within slabPickYTolerance of the lowest.
+    private sealed class HeightProbe
+    {
+        public PileRaftSolver Owner;
+        public float Threshold;
+        public float ReadHeight(GameObject go) => go.transform.position.y;
+        public bool IsBelowThreshold(GameObject go) => go.transform.position.y <= Threshold + Owner.slabPickYTolerance;
     }
 }

@@ -1,0 +1,78 @@
+// The plate kernel in C#, in place of the lost compute shader asset that PileRaftSolver.plateShader held (the engine
+// stand-in's Dispatch runs it once per 16×16 thread group). One relaxed Jacobi step of the plate on springs,
+// D∇⁴w + S/h²·w = −Q, on the 13-point stencil the host sets up: C0 centre, C1 the 4 edge neighbours, C2 the 4
+// diagonal ones, C3 the 4 at distance 2. w is the settlement (down positive), Q the load per area (compression
+// negative), S the spring stiffness spread on the nodes, h the cell (the host's "CellSize", 1 if not given).
+// Off the grid or mask a neighbour is 0 for EdgeMode 0 (simply supported); for a free edge it follows the scheme:
+// CopyCenter the centre's value, Mirror the node mirrored through the centre, ZeroOutside 0, SNAP the nearest node
+// on the way back to the centre.
+using System;
+using UnityEngine;
+using ST = Localization.StringTable;
+
+public class PlateSolver : ComputeShader
+{
+    public const string CellSize = "CellSize";
+    readonly string nxName, nyName, c0Name, c1Name, c2Name, c3Name, relaxName, clampName, edgeName, schemeName;
+    readonly string wName, wNextName, qName, sName, maskName;
+
+    public PlateSolver() : this(ST.btf(), ST.btg(), ST.bth(), ST.bti(), ST.btj(), ST.btk(), ST.btl(), ST.btm(), ST.btn(),
+        ST.bto(), ST.btp(), ST.btq(), ST.btr(), ST.bts(), ST.btt(), ST.btu()) { }
+
+    // The same kernel under the property names another host gives it.
+    public PlateSolver(string kernel, string nx, string ny, string c0, string c1, string c2, string c3, string relax, string clamp,
+        string edgeMode, string scheme, string w, string wNext, string q, string s, string mask)
+    {
+        name = GetType().Name;
+        nxName = nx; nyName = ny; c0Name = c0; c1Name = c1; c2Name = c2; c3Name = c3; relaxName = relax; clampName = clamp;
+        edgeName = edgeMode; schemeName = scheme; wName = w; wNextName = wNext; qName = q; sName = s; maskName = mask;
+        kernels.Add((kernel, Group));
+    }
+
+    void Group(int gx, int gy, int gz)
+    {
+        int nx = ints[nxName], ny = ints[nyName];
+        float h = floats.TryGetValue(CellSize, out float cell) && cell > 0f ? cell : 1f;
+        float[] w = buffers[wName].values, wNext = buffers[wNextName].values;
+        float[] q = buffers[qName].values, s = buffers[sName].values, mask = buffers[maskName].values;
+        for (int y = gy * 16; y < Math.Min(ny, gy * 16 + 16); y++)
+            for (int x = gx * 16; x < Math.Min(nx, gx * 16 + 16); x++)
+                wNext[y * nx + x] = Step(x, y, nx, ny, w, q, s, mask, floats[c0Name], floats[c1Name], floats[c2Name], floats[c3Name],
+                    floats[relaxName], floats[clampName], ints[edgeName], ints[schemeName], 1f / (h * h));
+    }
+
+    // The new settlement of node (x, y); inactive nodes are 0.
+    public static float Step(int x, int y, int nx, int ny, float[] w, float[] q, float[] s, float[] mask, float c0, float c1, float c2,
+        float c3, float relax, float clamp, int edgeMode, int scheme, float invH2)
+    {
+        int i = y * nx + x;
+        if (mask[i] == 0f) return 0f;
+        float near = At(x, y, 1, 0) + At(x, y, -1, 0) + At(x, y, 0, 1) + At(x, y, 0, -1);
+        float diag = At(x, y, 1, 1) + At(x, y, -1, 1) + At(x, y, 1, -1) + At(x, y, -1, -1);
+        float far = At(x, y, 2, 0) + At(x, y, -2, 0) + At(x, y, 0, 2) + At(x, y, 0, -2);
+        float sigma = c1 * near + c2 * diag + c3 * far;
+        float target = (-q[i] - sigma) / (c0 + s[i] * invH2);
+        float next = (1f - relax) * w[i] + relax * target;
+        return Mathf.Clamp(next, -clamp, clamp);
+
+        bool Active(int cx, int cy) => cx >= 0 && cy >= 0 && cx < nx && cy < ny && mask[cy * nx + cx] != 0f;
+
+        float At(int cx, int cy, int dx, int dy)
+        {
+            if (Active(cx + dx, cy + dy)) return w[(cy + dy) * nx + cx + dx];
+            if (edgeMode == 0) return 0f;
+            switch ((PileRaftSolver.FreeEdgeScheme)scheme)
+            {
+                case PileRaftSolver.FreeEdgeScheme.Mirror:
+                    return Active(cx - dx, cy - dy) ? w[(cy - dy) * nx + cx - dx] : w[cy * nx + cx];
+                case PileRaftSolver.FreeEdgeScheme.ZeroOutside:
+                    return 0f;
+                case PileRaftSolver.FreeEdgeScheme.SNAP:
+                    int sx = dx / 2, sy = dy / 2;
+                    return (sx != 0 || sy != 0) && Active(cx + sx, cy + sy) ? w[(cy + sy) * nx + cx + sx] : w[cy * nx + cx];
+                default:
+                    return w[cy * nx + cx];
+            }
+        }
+    }
+}
