@@ -80,31 +80,6 @@ namespace UnityEngine
             if (go) go.transform.root.gameObject.keepOnLoad = true;
         }
 
-        public static void DestroyImmediate(Object o)
-        {
-            if (o) o.DestroyNow();
-        }
-
-        // A mesh or material is copied as data; a GameObject or component copies its object tree.
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object
-        {
-            if (original is Mesh mesh) return new Mesh(mesh) as T;
-            if (original is Material material) return new Material(material) as T;
-            GameObject source = original as GameObject ?? (original as Component).gameObject;
-            GameObject copy = GameObject.CloneTree(source, null);
-            if (parent != null) copy.transform.SetParent(parent, false);
-            copy.AwakeTree();
-            if (original is GameObject) return copy as T;
-            return copy.GetComponent(original.GetType()) as T;
-        }
-
-        public static T[] FindObjectsOfType<T>(bool includeInactive = false) where T : Object =>
-            Engine.AllObjects().Where(g => includeInactive || g.activeInHierarchy)
-                .SelectMany(g => g is T t ? new[] { t } : g.components.Where(c => !c.destroyed).OfType<T>()).ToArray();
-        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object =>
-            FindObjectsOfType<T>(findObjectsInactive == FindObjectsInactive.Include);
-
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             GameObject source = original as GameObject ?? (original as Component).gameObject;
@@ -159,28 +134,6 @@ namespace UnityEngine
             transform = new Transform();
             Attach(transform);
             Engine.roots.Add(this);
-        }
-
-        // The active object of that name (a path "a/b" walks down from a root).
-        public static GameObject Find(string name)
-        {
-            if (name.Contains('/'))
-            {
-                string[] parts = name.Trim('/').Split('/');
-                GameObject root = Engine.roots.FirstOrDefault(g => g.name == parts[0] && g.activeInHierarchy);
-                Transform t = root ? root.transform.Find(string.Join("/", parts.Skip(1))) : null;
-                return t != null && t.gameObject.activeInHierarchy ? t.gameObject : null;
-            }
-            return Engine.AllObjects().FirstOrDefault(g => g.name == name && g.activeInHierarchy);
-        }
-
-        // A primitive: its mesh (unit size, centred), a renderer with the default material.
-        public static GameObject CreatePrimitive(PrimitiveType type)
-        {
-            var go = new GameObject(type.ToString());
-            go.AddComponent<MeshFilter>().sharedMesh = Mesh.Primitive(type);
-            go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
-            return go;
         }
 
         public bool activeSelf => activeSelf_;
@@ -394,30 +347,6 @@ namespace UnityEngine
         public Vector3 localScale = Vector3.one;
 
         public Transform root => parent == null ? this : parent.root;
-        public Matrix4x4 localToWorldMatrix => parent == null ? Matrix4x4.TRS(localPosition, localRotation, localScale)
-            : parent.localToWorldMatrix * Matrix4x4.TRS(localPosition, localRotation, localScale);
-        public Matrix4x4 worldToLocalMatrix
-        {
-            get
-            {
-                Vector3 s = lossyScale;
-                Matrix4x4 inverseTR = Matrix4x4.TRS(Vector3.zero, Quaternion.Inverse(rotation), Vector3.one) * Matrix4x4.TRS(position * -1f, Quaternion.identity, Vector3.one);
-                return Matrix4x4.TRS(Vector3.zero, Quaternion.identity, new Vector3(1f / s.x, 1f / s.y, 1f / s.z)) * inverseTR;
-            }
-        }
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-
-        // The child of that name, or a path "a/b" down the children.
-        public Transform Find(string n)
-        {
-            Transform t = this;
-            foreach (string part in n.Split('/'))
-            {
-                t = t.children.FirstOrDefault(c => c.name == part);
-                if (t == null) return null;
-            }
-            return t;
-        }
         public int childCount => children.Count;
         public Transform GetChild(int i) => children[i];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();

@@ -243,14 +243,6 @@ namespace TMPro
         int v;
         public UnityEngine.Events.UnityEvent<int> onValueChanged = new UnityEngine.Events.UnityEvent<int>();
         public List<OptionData> options = new List<OptionData>();
-        public class OptionData
-        {
-            public string text;
-            public OptionData(string text) { this.text = text; }
-        }
-        public List<OptionData> options = new List<OptionData>();
-        int v;
-        public UnityEngine.Events.UnityEvent<int> onValueChanged = new UnityEngine.Events.UnityEvent<int>();
         public int value
         {
             get => v;

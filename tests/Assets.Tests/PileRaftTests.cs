@@ -55,3 +55,28 @@ public class PileRaftTests
         Assert.Null(GameObject.Find(ST.bug() + ST.bwu()));
     }
 }
+public class PileRaftExperiment
+{
+    [Theory]
+    [InlineData(0, 20000)]
+    [InlineData(1, 20000)]
+    [InlineData(2, 20000)]
+    [InlineData(3, 20000)]
+    [InlineData(3, 60000)]
+    public void Try(int scheme, int iters)
+    {
+        Play.NewProfile();
+        Play.Start(ST.dor());
+        var solver = Play.Find<PileRaftSolver>();
+        solver.freeEdgeScheme = (PileRaftSolver.FreeEdgeScheme)scheme;
+        solver.SliderIteration.value = iters;
+        solver.debugStepEvery = 0;
+        var t = typeof(PileRaftTests);
+        t.GetMethod("Slab", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { 0f, 300f, new float[] { 0, 0, 6000, 0, 6000, 6000, 0, 6000 } });
+        foreach (var (x, z) in new[] { (1500f, 1500f), (4500f, 1500f), (1500f, 4500f), (4500f, 4500f) })
+            t.GetMethod("Pylon", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { x, z, 100f });
+        var sw = System.Diagnostics.Stopwatch.StartNew();
+        Program.Run("click PileRaftSolver.RUN");
+        Console.WriteLine($"scheme {scheme} iters {iters}: SumR {solver.SumR.text} Diff {solver.Diff.text} time {sw.ElapsedMilliseconds}");
+    }
+}

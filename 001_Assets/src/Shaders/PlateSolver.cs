@@ -31,14 +31,15 @@ public class PlateSolver : ComputeShader
 
     void Group(int gx, int gy, int gz)
     {
-        int nx = ints[nxName], ny = ints[nyName];
+        int nx = ints[nxName], ny = ints[nyName], edgeMode = ints[edgeName], scheme = ints[schemeName];
+        float c0 = floats[c0Name], c1 = floats[c1Name], c2 = floats[c2Name], c3 = floats[c3Name];
+        float relax = floats[relaxName], clamp = floats[clampName];
         float h = floats.TryGetValue(CellSize, out float cell) && cell > 0f ? cell : 1f;
         float[] w = buffers[wName].values, wNext = buffers[wNextName].values;
         float[] q = buffers[qName].values, s = buffers[sName].values, mask = buffers[maskName].values;
         for (int y = gy * 16; y < Math.Min(ny, gy * 16 + 16); y++)
             for (int x = gx * 16; x < Math.Min(nx, gx * 16 + 16); x++)
-                wNext[y * nx + x] = Step(x, y, nx, ny, w, q, s, mask, floats[c0Name], floats[c1Name], floats[c2Name], floats[c3Name],
-                    floats[relaxName], floats[clampName], ints[edgeName], ints[schemeName], 1f / (h * h));
+                wNext[y * nx + x] = Step(x, y, nx, ny, w, q, s, mask, c0, c1, c2, c3, relax, clamp, edgeMode, scheme, 1f / (h * h));
     }
 
     // The new settlement of node (x, y); inactive nodes are 0.
