@@ -31,12 +31,12 @@ public static partial class Scenes
             () => { solver.FondationPanel.SetActive(true); solver.SvaiPanel.SetActive(false); });
 
         Transform piles = solver.SvaiPanel.transform, found = solver.FondationPanel.transform;
-        solver.SliderNumIter = Slider(piles, "SliderNumIter", 3);
-        solver.SliderMaxProcDelete = Slider(piles, "SliderMaxProcDelete", 10);
-        solver.SliderShagSvay = Slider(piles, "SliderShagSvay", 25);
-        solver.SliderIteration = Slider(solver.transform, "SliderIteration", 20000);
-        solver.SliderRelax = Slider(solver.transform, "SliderRelax", 0.6f);
-        solver.SliderWclay = Slider(solver.transform, "SliderWclay", 0.5f);
+        solver.SliderNumIter = Slider(piles, "SliderNumIter", 1, 20, 3);
+        solver.SliderMaxProcDelete = Slider(piles, "SliderMaxProcDelete", 0, 50, 10);
+        solver.SliderShagSvay = Slider(piles, "SliderShagSvay", 10, 60, 25);
+        solver.SliderIteration = Slider(solver.transform, "SliderIteration", 100, 100000, 20000);
+        solver.SliderRelax = Slider(solver.transform, "SliderRelax", 0, 1, 0.6f);
+        solver.SliderWclay = Slider(solver.transform, "SliderWclay", 0, 1, 0.5f);
         solver.DiamPile = Input(piles, "DiamPile", "400");
         solver.RdSvai = Input(piles, "RdSvai", "300");
         solver.OsadkaSvai = Input(piles, "OsadkaSvai", "40");
@@ -52,9 +52,11 @@ public static partial class Scenes
         Wire(Child<Button>(solver, "ClearSmartPile"), solver, "ClearSmartPile", solver.ClearSmartPile);
         Wire(Child<Button>(solver, "UpdateParameters"), solver, "UpdateParameters", solver.UpdateParameters);
 
-        Slider Slider(Transform parent, string name, float value)
+        Slider Slider(Transform parent, string name, float min, float max, float value)
         {
             var slider = Child<Slider>(parent, name);
+            slider.minValue = min;
+            slider.maxValue = max;
             slider.value = value;
             return slider;
         }

@@ -48,10 +48,16 @@ namespace UnityEngine
         public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
         public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>();
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None);
+        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object =>
+            FindObjectsByType<T>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude, FindObjectsSortMode.None);
 
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, (Transform)null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
+            if (original is Material material) return new Material(material) as T;
+            if (original is Mesh mesh)
+                return new Mesh { name = mesh.name, vertices = mesh.vertices, triangles = mesh.triangles, normals = (Vector3[])mesh.normals.Clone(),
+                    uv = (Vector2[])mesh.uv.Clone(), colors = (Color[])mesh.colors.Clone(), indexFormat = mesh.indexFormat } as T;
             GameObject source = original as GameObject ?? (original as Component).gameObject;
             GameObject copy = GameObject.CloneTree(source, null);
             if (parent != null) copy.transform.SetParent(parent, false);
@@ -403,6 +409,15 @@ namespace UnityEngine
             : parent.localToWorldMatrix * Matrix4x4.TRS(localPosition, localRotation, localScale);
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.InverseTRS();
         public Vector3 TransformPoint(Vector3 point) => localToWorldMatrix.MultiplyPoint3x4(point);
+        public Matrix4x4 worldToLocalMatrix
+        {
+            get
+            {
+                Vector3 s = lossyScale;
+                return Matrix4x4.TRS(Vector3.zero, Quaternion.identity, new Vector3(1f / s.x, 1f / s.y, 1f / s.z))
+                    * Matrix4x4.TRS(Vector3.zero, Quaternion.Inverse(rotation), Vector3.one) * Matrix4x4.TRS(position * -1f, Quaternion.identity, Vector3.one);
+            }
+        }
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;

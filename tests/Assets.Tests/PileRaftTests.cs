@@ -46,6 +46,16 @@ public class PileRaftTests
     static string Text(string field) => ((TMP_InputField)typeof(PileRaftSolver).GetField(field).GetValue(Play.Find<PileRaftSolver>())).text;
     static float Value(string field) => float.Parse(Text(field), CultureInfo.InvariantCulture);
 
+    // A 4.8 m square slab on a 0.6 m grid, four pylons of 100 t.
+    static void Raft()
+    {
+        Slab(0, 300, 0, 0, 4800, 0, 4800, 4800, 0, 4800);
+        foreach (float x in new[] { 1200f, 3600f })
+            foreach (float z in new[] { 1200f, 3600f })
+                Pylon(x, z, 100);
+        Program.Run("set PileRaftSolver.FEMsize 4");
+    }
+
     [Fact]
     public void WithoutASlabRunStopsAndSaysSo()
     {
@@ -54,29 +64,18 @@ public class PileRaftTests
         Assert.Equal("", Text("SumN"));
         Assert.Null(GameObject.Find(ST.bug() + ST.bwu()));
     }
-}
-public class PileRaftExperiment
-{
-    [Theory]
-    [InlineData(0, 20000)]
-    [InlineData(1, 20000)]
-    [InlineData(2, 20000)]
-    [InlineData(3, 20000)]
-    [InlineData(3, 60000)]
-    public void Try(int scheme, int iters)
+
+    [Fact]
+    public void RunSolvesTheRaftAndItsPilesCarryTheLoads()
     {
-        Play.NewProfile();
-        Play.Start(ST.dor());
-        var solver = Play.Find<PileRaftSolver>();
-        solver.freeEdgeScheme = (PileRaftSolver.FreeEdgeScheme)scheme;
-        solver.SliderIteration.value = iters;
-        solver.debugStepEvery = 0;
-        var t = typeof(PileRaftTests);
-        t.GetMethod("Slab", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { 0f, 300f, new float[] { 0, 0, 6000, 0, 6000, 6000, 0, 6000 } });
-        foreach (var (x, z) in new[] { (1500f, 1500f), (4500f, 1500f), (1500f, 4500f), (4500f, 4500f) })
-            t.GetMethod("Pylon", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { x, z, 100f });
-        var sw = System.Diagnostics.Stopwatch.StartNew();
-        Program.Run("click PileRaftSolver.RUN");
-        Console.WriteLine($"scheme {scheme} iters {iters}: SumR {solver.SumR.text} Diff {solver.Diff.text} time {sw.ElapsedMilliseconds}");
+        Raft();
+        Click("RUN");
+        Assert.Equal(-400f, Value("SumN"));
+        Assert.InRange(Value("SumR"), -404f, -396f);
+        Assert.InRange(Value("Diff"), -4f, 4f);
+        Transform piles = GameObject.Find(ST.bug() + ST.bwu()).transform;
+        Assert.StartsWith("Combined ", piles.GetChild(0).name);
+        Assert.True(piles.GetChild(0).GetComponent<MeshFilter>().sharedMesh.vertexCount > 0);
+        Assert.NotNull(GameObject.Find(ST.bxw() + ST.bwu()));
     }
 }

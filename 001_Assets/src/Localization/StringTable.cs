@@ -926,8 +926,6 @@ namespace Localization
         public static string ccq() => "Не удалось прочитать палитру: ";
         public static string ccm() => "Не удалось сохранить палитру: ";
         // PileRaftSolver (8 files): shader names of the plate kernel (Shaders/PlateSolver.cs), logs, object names
-        public static string pm() => "slabConcrete";
-        public static string qa() => "rebarwallpro";
         public static string bsl() => "R";
         public static string bsm() => "|R|";
         public static string bsu() => "—";
@@ -968,7 +966,6 @@ namespace Localization
         public static string bul() => "BRDFc";
         public static string bum() => "Standard";
         public static string bun() => "No shader for the cells' material";
-        public static string buo() => "_Color";
         public static string bup() => "_BaseColor";
         public static string buz() => "CombinedMesh";
         public static string bva() => "No plate shader assigned";

@@ -4,8 +4,8 @@
 // diagonal ones, C3 the 4 at distance 2. w is the settlement (down positive), Q the load per area (compression
 // negative), S the spring stiffness spread on the nodes, h the cell (the host's "CellSize", 1 if not given).
 // Off the grid or mask a neighbour is 0 for EdgeMode 0 (simply supported); for a free edge it follows the scheme:
-// CopyCenter the centre's value, Mirror the node mirrored through the centre, ZeroOutside 0, SNAP the nearest node
-// on the way back to the centre.
+// CopyCenter the centre's value, Mirror the node mirrored through the centre, ZeroOutside 0; SNAP snaps the stencil
+// to the slab (the squared Laplacian of the active nodes).
 using System;
 using UnityEngine;
 using ST = Localization.StringTable;
@@ -48,32 +48,61 @@ public class PlateSolver : ComputeShader
     {
         int i = y * nx + x;
         if (mask[i] == 0f) return 0f;
-        float near = At(x, y, 1, 0) + At(x, y, -1, 0) + At(x, y, 0, 1) + At(x, y, 0, -1);
-        float diag = At(x, y, 1, 1) + At(x, y, -1, 1) + At(x, y, 1, -1) + At(x, y, -1, -1);
-        float far = At(x, y, 2, 0) + At(x, y, -2, 0) + At(x, y, 0, 2) + At(x, y, 0, -2);
-        float sigma = c1 * near + c2 * diag + c3 * far;
-        float target = (-q[i] - sigma) / (c0 + s[i] * invH2);
+        float centre = c0, sigma;
+        if (x >= 2 && y >= 2 && x < nx - 2 && y < ny - 2 && mask[i - 1] != 0f && mask[i + 1] != 0f && mask[i - nx] != 0f && mask[i + nx] != 0f
+            && mask[i - nx - 1] != 0f && mask[i - nx + 1] != 0f && mask[i + nx - 1] != 0f && mask[i + nx + 1] != 0f
+            && mask[i - 2] != 0f && mask[i + 2] != 0f && mask[i - 2 * nx] != 0f && mask[i + 2 * nx] != 0f)
+        {
+            sigma = c1 * (w[i - 1] + w[i + 1] + w[i - nx] + w[i + nx]) + c2 * (w[i - nx - 1] + w[i - nx + 1] + w[i + nx - 1] + w[i + nx + 1])
+                + c3 * (w[i - 2] + w[i + 2] + w[i - 2 * nx] + w[i + 2 * nx]);
+        }
+        else if (edgeMode != 0 && scheme == (int)PileRaftSolver.FreeEdgeScheme.SNAP)
+        {
+            // The stencil snapped to the slab: the square of the Laplacian of the active nodes alone (the same 13 points
+            // inside), whose rows and columns sum to zero, so the springs carry the whole load.
+            int degree = 0;
+            float lapLap = 0f, lap = Lap(x, y, out int own);
+            foreach (var (dx, dy) in Near)
+                if (Active(x + dx, y + dy)) { degree++; lapLap += lap - Lap(x + dx, y + dy, out _); }
+            centre = c3 * (degree * degree + degree);
+            sigma = c3 * lapLap - centre * w[i];
+        }
+        else
+        {
+            sigma = c1 * (At(1, 0) + At(-1, 0) + At(0, 1) + At(0, -1)) + c2 * (At(1, 1) + At(-1, 1) + At(1, -1) + At(-1, -1))
+                + c3 * (At(2, 0) + At(-2, 0) + At(0, 2) + At(0, -2));
+        }
+        float target = (-q[i] - sigma) / (centre + s[i] * invH2);
         float next = (1f - relax) * w[i] + relax * target;
         return Mathf.Clamp(next, -clamp, clamp);
 
         bool Active(int cx, int cy) => cx >= 0 && cy >= 0 && cx < nx && cy < ny && mask[cy * nx + cx] != 0f;
 
-        float At(int cx, int cy, int dx, int dy)
+        float Lap(int cx, int cy, out int degree)
         {
-            if (Active(cx + dx, cy + dy)) return w[(cy + dy) * nx + cx + dx];
+            float sum = 0f;
+            degree = 0;
+            foreach (var (dx, dy) in Near)
+                if (Active(cx + dx, cy + dy)) { degree++; sum += w[cy * nx + cx] - w[(cy + dy) * nx + cx + dx]; }
+            return sum;
+        }
+
+        // A neighbour off the grid or mask: 0 on a supported edge, else as the free-edge scheme says.
+        float At(int dx, int dy)
+        {
+            if (Active(x + dx, y + dy)) return w[(y + dy) * nx + x + dx];
             if (edgeMode == 0) return 0f;
             switch ((PileRaftSolver.FreeEdgeScheme)scheme)
             {
                 case PileRaftSolver.FreeEdgeScheme.Mirror:
-                    return Active(cx - dx, cy - dy) ? w[(cy - dy) * nx + cx - dx] : w[cy * nx + cx];
+                    return Active(x - dx, y - dy) ? w[(y - dy) * nx + x - dx] : w[i];
                 case PileRaftSolver.FreeEdgeScheme.ZeroOutside:
                     return 0f;
-                case PileRaftSolver.FreeEdgeScheme.SNAP:
-                    int sx = dx / 2, sy = dy / 2;
-                    return (sx != 0 || sy != 0) && Active(cx + sx, cy + sy) ? w[(cy + sy) * nx + cx + sx] : w[cy * nx + cx];
                 default:
-                    return w[cy * nx + cx];
+                    return w[i];
             }
         }
     }
+
+    static readonly (int dx, int dy)[] Near = { (1, 0), (-1, 0), (0, 1), (0, -1) };
 }
