@@ -284,31 +284,6 @@ namespace UnityEngine
         protected virtual void Run(int kernel) { }
         protected ComputeBuffer Buffer(string name) => buffers.TryGetValue(name, out ComputeBuffer b) ? b : null;
         protected float Value(string name) => values.TryGetValue(name, out float v) ? v : 0f;
-    // Keeps its buffers and values; Dispatch runs the kernel the project gives in C#, none is given for these scripts.
-    // A script's ComputeShader field holds a subclass that adds its kernels (name, body run once per thread group).
-    public class ComputeShader : Object
-    {
-        protected readonly List<(string name, Action<int, int, int> body)> kernels = new List<(string, Action<int, int, int>)>();
-        protected readonly Dictionary<string, int> ints = new Dictionary<string, int>();
-        protected readonly Dictionary<string, float> floats = new Dictionary<string, float>();
-        protected readonly Dictionary<string, ComputeBuffer> buffers = new Dictionary<string, ComputeBuffer>();
-
-        public int FindKernel(string name)
-        {
-            int i = kernels.FindIndex(k => k.name == name);
-            if (i < 0) throw new ArgumentException("Kernel '" + name + "' not found: the compute shader asset is lost");
-            return i;
-        }
-        public void SetInt(string name, int value) => ints[name] = value;
-        public void SetFloat(string name, float value) => floats[name] = value;
-        public void SetBuffer(int kernel, string name, ComputeBuffer buffer) => buffers[name] = buffer;
-        public void Dispatch(int kernel, int x, int y, int z)
-        {
-            for (int gz = 0; gz < z; gz++)
-                for (int gy = 0; gy < y; gy++)
-                    for (int gx = 0; gx < x; gx++)
-                        kernels[kernel].body(gx, gy, gz);
-        }
     }
 
     public sealed class ComputeBuffer : IDisposable
@@ -335,11 +310,6 @@ namespace UnityEngine
         public float[] Floats() { var f = new float[data.Length / 4]; System.Buffer.BlockCopy(data, 0, f, 0, f.Length * 4); return f; }
         public int[] Ints() { var f = new int[data.Length / 4]; System.Buffer.BlockCopy(data, 0, f, 0, f.Length * 4); return f; }
         public void Write(Array words) => System.Buffer.BlockCopy(words, 0, data, 0, Math.Min(System.Buffer.ByteLength(words), data.Length));
-        readonly Array data;
-        public ComputeBuffer(int count, int stride) { data = new float[count]; }
-        public float[] values => (float[])data; // what a kernel written in C# reads and writes
-        public void SetData(Array values) => Array.Copy(values, data, Math.Min(values.Length, data.Length));
-        public void GetData(Array values) => Array.Copy(data, values, Math.Min(values.Length, data.Length));
         public void Release() { }
         public void Dispose() { }
     }

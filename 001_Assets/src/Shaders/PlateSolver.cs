@@ -1,5 +1,5 @@
 // The plate kernel in C#, in place of the lost compute shader asset that PileRaftSolver.plateShader held (the engine
-// stand-in's Dispatch runs it once per 16×16 thread group). One relaxed Jacobi step of the plate on springs,
+// stand-in's Dispatch runs it over the whole grid). One relaxed Jacobi step of the plate on springs,
 // D∇⁴w + S/h²·w = −Q, on the 13-point stencil the host sets up: C0 centre, C1 the 4 edge neighbours, C2 the 4
 // diagonal ones, C3 the 4 at distance 2. w is the settlement (down positive), Q the load per area (compression
 // negative), S the spring stiffness spread on the nodes, h the cell (the host's "CellSize", 1 if not given).
@@ -13,7 +13,7 @@ using ST = Localization.StringTable;
 public class PlateSolver : ComputeShader
 {
     public const string CellSize = "CellSize";
-    readonly string nxName, nyName, c0Name, c1Name, c2Name, c3Name, relaxName, clampName, edgeName, schemeName;
+    readonly string kernelName, nxName, nyName, c0Name, c1Name, c2Name, c3Name, relaxName, clampName, edgeName, schemeName;
     readonly string wName, wNextName, qName, sName, maskName;
 
     public PlateSolver() : this(ST.btf(), ST.btg(), ST.bth(), ST.bti(), ST.btj(), ST.btk(), ST.btl(), ST.btm(), ST.btn(),
@@ -24,34 +24,37 @@ public class PlateSolver : ComputeShader
         string edgeMode, string scheme, string w, string wNext, string q, string s, string mask)
     {
         name = GetType().Name;
+        kernelName = kernel;
         nxName = nx; nyName = ny; c0Name = c0; c1Name = c1; c2Name = c2; c3Name = c3; relaxName = relax; clampName = clamp;
         edgeName = edgeMode; schemeName = scheme; wName = w; wNextName = wNext; qName = q; sName = s; maskName = mask;
-        kernels.Add((kernel, Group));
     }
 
-    void Group(int gx, int gy, int gz)
+    protected override string[] Kernels => new[] { kernelName };
+
+    protected override void Run(int kernel)
     {
-        int nx = ints[nxName], ny = ints[nyName], edgeMode = ints[edgeName], scheme = ints[schemeName];
-        float c0 = floats[c0Name], c1 = floats[c1Name], c2 = floats[c2Name], c3 = floats[c3Name];
-        float relax = floats[relaxName], clamp = floats[clampName];
-        float h = floats.TryGetValue(CellSize, out float cell) && cell > 0f ? cell : 1f;
-        float[] w = buffers[wName].values, wNext = buffers[wNextName].values;
-        float[] q = buffers[qName].values, s = buffers[sName].values, mask = buffers[maskName].values;
-        for (int y = gy * 16; y < Math.Min(ny, gy * 16 + 16); y++)
-            for (int x = gx * 16; x < Math.Min(nx, gx * 16 + 16); x++)
+        int nx = (int)Value(nxName), ny = (int)Value(nyName), edgeMode = (int)Value(edgeName), scheme = (int)Value(schemeName);
+        float c0 = Value(c0Name), c1 = Value(c1Name), c2 = Value(c2Name), c3 = Value(c3Name), relax = Value(relaxName), clamp = Value(clampName);
+        float h = Value(CellSize) > 0f ? Value(CellSize) : 1f;
+        float[] w = Buffer(wName).Floats(), q = Buffer(qName).Floats(), s = Buffer(sName).Floats();
+        int[] mask = Buffer(maskName).Ints();
+        var wNext = new float[w.Length];
+        for (int y = 0; y < ny; y++)
+            for (int x = 0; x < nx; x++)
                 wNext[y * nx + x] = Step(x, y, nx, ny, w, q, s, mask, c0, c1, c2, c3, relax, clamp, edgeMode, scheme, 1f / (h * h));
+        Buffer(wNextName).Write(wNext);
     }
 
     // The new settlement of node (x, y); inactive nodes are 0.
-    public static float Step(int x, int y, int nx, int ny, float[] w, float[] q, float[] s, float[] mask, float c0, float c1, float c2,
+    public static float Step(int x, int y, int nx, int ny, float[] w, float[] q, float[] s, int[] mask, float c0, float c1, float c2,
         float c3, float relax, float clamp, int edgeMode, int scheme, float invH2)
     {
         int i = y * nx + x;
-        if (mask[i] == 0f) return 0f;
+        if (mask[i] == 0) return 0f;
         float centre = c0, sigma;
-        if (x >= 2 && y >= 2 && x < nx - 2 && y < ny - 2 && mask[i - 1] != 0f && mask[i + 1] != 0f && mask[i - nx] != 0f && mask[i + nx] != 0f
-            && mask[i - nx - 1] != 0f && mask[i - nx + 1] != 0f && mask[i + nx - 1] != 0f && mask[i + nx + 1] != 0f
-            && mask[i - 2] != 0f && mask[i + 2] != 0f && mask[i - 2 * nx] != 0f && mask[i + 2 * nx] != 0f)
+        if (x >= 2 && y >= 2 && x < nx - 2 && y < ny - 2 && mask[i - 1] != 0 && mask[i + 1] != 0 && mask[i - nx] != 0 && mask[i + nx] != 0
+            && mask[i - nx - 1] != 0 && mask[i - nx + 1] != 0 && mask[i + nx - 1] != 0 && mask[i + nx + 1] != 0
+            && mask[i - 2] != 0 && mask[i + 2] != 0 && mask[i - 2 * nx] != 0 && mask[i + 2 * nx] != 0)
         {
             sigma = c1 * (w[i - 1] + w[i + 1] + w[i - nx] + w[i + nx]) + c2 * (w[i - nx - 1] + w[i - nx + 1] + w[i + nx - 1] + w[i + nx + 1])
                 + c3 * (w[i - 2] + w[i + 2] + w[i - 2 * nx] + w[i + 2 * nx]);
@@ -76,7 +79,7 @@ public class PlateSolver : ComputeShader
         float next = (1f - relax) * w[i] + relax * target;
         return Mathf.Clamp(next, -clamp, clamp);
 
-        bool Active(int cx, int cy) => cx >= 0 && cy >= 0 && cx < nx && cy < ny && mask[cy * nx + cx] != 0f;
+        bool Active(int cx, int cy) => cx >= 0 && cy >= 0 && cx < nx && cy < ny && mask[cy * nx + cx] != 0;
 
         float Lap(int cx, int cy, out int degree)
         {
