@@ -19,5 +19,8 @@ namespace UnityEngine
                 return (T)(Object)new Material((Shader)null) { name = Path.GetFileNameWithoutExtension(f), color = new Color(c[0], c[1], c[2], c[3]) };
             }).ToArray();
         }
+
+        // Nothing is loaded into a graphics device here, so unloading unused assets is done at once.
+        public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation { isDone = true };
     }
 }

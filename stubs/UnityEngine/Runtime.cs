@@ -235,12 +235,6 @@ namespace UnityEngine
         public RequireComponent(Type t0, Type t1) { m_Type0 = t0; m_Type1 = t1; }
     }
 
-    // Nothing is loaded into a graphics device here, so unloading unused assets is done at once.
-    public static class Resources
-    {
-        public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation { isDone = true };
-    }
-
     public class Texture : Object
     {
         public int width, height;
