@@ -368,9 +368,11 @@ namespace Localization
         public static string gfe() => "SaveIndexStr.work";
         public static string buo() => "_Color";
         // 12-char name prefixes of the scene's pylons, walls and slabs (shared with the pylon, wall and slab tools)
-        public static string qa() => "rebarwallpro";
-        public static string qc() => "rebarcontour";
-        public static string pm() => "slabConcrete";
+        // (pylons: PylonController names them "buildingColumn_" + date; walls: WallEditor's "WallConcrete"; slabs:
+        // "CombinePlane", as OrbitCamera's notes say)
+        public static string qa() => "buildingColu";
+        public static string qc() => "WallConcrete";
+        public static string pm() => "CombinePlane";
 
         // DxfImporter.cs
         public static string gbq() => "ImportedDXF";
