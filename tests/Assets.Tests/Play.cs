@@ -34,6 +34,16 @@ static class Play
         Engine.Frames(2);
     }
 
+    // A port no other run on this machine holds.
+    public static int FreePort()
+    {
+        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
     public static T Find<T>() => Engine.RootObjects.SelectMany(g => g.GetComponentsInChildren<T>(true)).First();
     public static GameObject Object(string name) =>
         Engine.RootObjects.SelectMany(g => g.GetComponentsInChildren<Transform>(true)).Select(t => t.gameObject).First(g => g.name == name);

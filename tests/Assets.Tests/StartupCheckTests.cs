@@ -33,7 +33,7 @@ public class StartupCheckTests : IDisposable
         string license = Path.Combine(home, LicensePath);
         Directory.CreateDirectory(Path.GetDirectoryName(license));
         File.WriteAllText(license, "old");
-        server = StubServer.Licence(18787);
+        server = StubServer.Licence(Play.FreePort());
         StartMenu(server.Url);
         LicenseGate gate = Play.Find<LicenseGate>();
         Assert.True(Engine.FramesUntil(() => !File.Exists(license)));
@@ -49,7 +49,7 @@ public class StartupCheckTests : IDisposable
     [Fact]
     public void EditorOpensOnlyFromTheMenuPastTheLicence()
     {
-        server = StubServer.Licence(18789);
+        server = StubServer.Licence(Play.FreePort());
         Environment.SetEnvironmentVariable("FEMNET_LICENSE_URL", server.Url);
         var output = new StringWriter();
         Console.SetOut(output);
@@ -127,7 +127,7 @@ public class StartupCheckTests : IDisposable
     {
         string file = Path.Combine(home, "version.json");
         File.WriteAllText(file, "{\"version\":\"1.2.0\",\"url\":\"https://femnet.ru/download\"}");
-        server = StubServer.Update(18788, file);
+        server = StubServer.Update(Play.FreePort(), file);
         Environment.SetEnvironmentVariable("FEMNET_UPDATE_URL", server.Url);
         StartMenu("http://127.0.0.1:1/");
         UpdateDialog dialog = Play.Find<UpdateDialog>();
