@@ -70,18 +70,6 @@ public class FemNetTests
     }
 
     [Fact]
-    public void CalculateRefusedByTheLicenceComputesNothing()
-    {
-        Program.Run("click FemNetController.DownloadNetworkData");
-        Assert.True(Engine.FramesUntil(() => fem.progressBar.color == Color.green, 100));
-        LicenseGate2.IsLicensed();
-        Assert.True(Engine.FramesUntil(() => !LicenseGate2.IsLicensed()));
-        Program.Run("click FemNetController.RunAnalysis");
-        Assert.Equal("", fem.NumFEM.text);
-        Assert.False(fem.ClearButton.interactable);
-    }
-
-    [Fact]
     public void BinaryExportHoldsHeaderAndScaledPoints()
     {
         string dir = Path.Combine(profile, "bin");

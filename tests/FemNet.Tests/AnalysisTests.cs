@@ -27,6 +27,7 @@ public class AnalysisTests : IClassFixture<AnalysisTests.Session>
             Slab = Model.Build();
             Fem = Play.Find<FemNetController>();
             Program.Run("set FemNetController.CreateFEMNETdata true");
+            Program.Run("set FemNetController.SeismicToggle true");
             Program.Run("click FemNetController.DownloadNetworkData");
             Engine.FramesUntil(() => Fem.progressBar.color == Color.green, 100);
             Program.Run("click FemNetController.RunAnalysis");
@@ -51,6 +52,8 @@ public class AnalysisTests : IClassFixture<AnalysisTests.Session>
         Assert.Single(fem.MomentXDiagram.transform);
         Assert.Single(fem.MomentYDiagram.transform);
         Assert.True(float.Parse(fem.ConcreteCoefficientLabel.text) > 0);
+        Assert.Matches(@"^\d+\.\d\d$", fem.SpanX.text);
+        Assert.True(float.Parse(fem.SpanX.text) > 0, fem.SpanX.text + " " + fem.SpanY.text + " " + fem.ElasticModulus.text);
         Assert.Contains(ST.ber(), fem.timer.text);
         Assert.Equal(14, Play.Object(ST.qa() + "_1").transform.GetChild(1).name.Split(';').Length);
         string[] rows = File.ReadAllLines(Path.Combine(s.Profile, "ModelsFEM", "model_dataFEM" + ST.rx() + ".txt"));
@@ -115,6 +118,17 @@ public class AnalysisTests : IClassFixture<AnalysisTests.Session>
         Assert.Empty(fem.CsmRoot.transform);
         Assert.True(s.Slab.activeSelf);
         Assert.False(fem.ClearButton.interactable);
+    }
+
+    [Fact]
+    public void Step6_CalculateAfterTheLicenceServerRefusedComputesNothing()
+    {
+        Assert.True(Engine.FramesUntil(() => !LicenseGate2.IsLicensed()));
+        Program.Run("click FemNetController.RunAnalysis");
+        Engine.Frames(20);
+        Assert.True(s.Slab.activeSelf);
+        Assert.Empty(s.Fem.displasment.transform);
+        Assert.False(s.Fem.ClearButton.interactable);
     }
 }
 
