@@ -57,6 +57,9 @@ public static partial class Scenes
         Wire(Child<Button>(fem, "UnifyWallLoads"), fem, "UpdateWallNames", fem.UpdateWallNames);
         Wire(Child<Button>(fem, "UnifyPylonLoads"), fem, "GroupAndTagPylons", fem.GroupAndTagPylons);
         Wire(Child<Button>(fem, "Animation"), fem, "CaptureCameraAndStart", fem.CaptureCameraAndStart);
+        fem.computeShaderData = new SupportFeaturesShader();
+        fem.momentToAsComputeShader = new MomentToAsShader();
+        fem.binComputeShader = new BinShader();
         fem.SCMshader = Shader.Find("Unlit/Texture");
         fem.PylonMat = new Material(Shader.Find("Standard")) { name = "PylonMat" };
         fem.RebarMat = new Material(Shader.Find("Standard")) { name = "RebarMat" };

@@ -58,15 +58,12 @@ public class FemMeshTests
         return pylon;
     }
 
-    // The first part of the run for each slab: grid, tributary areas and the loads written into the labels.
+    // The run of each slab past the licence check (RunLoadRoutine's part).
     static FemMeshController Loads()
     {
         FemMeshController fem = Play.Find<FemMeshController>();
         foreach (List<GameObject> group in new SupportGroupFinder().CollectSlabGroupsShort(50f).OrderBy(g => g[0].name))
-        {
-            string[] data = group[0].name.Split(';');
-            fem.GenerateFemMesh(group[0], group, float.Parse(data[2]) / 1000f, float.Parse(data[1]) / 1000f - 0.05f);
-        }
+            fem.RunRebarCalculation(group);
         return fem;
     }
 
@@ -161,6 +158,22 @@ public class FemMeshTests
         Mesh cage = wall.transform.GetChild(1).GetComponent<MeshFilter>().sharedMesh;
         Assert.InRange(cage.bounds.size.x, 3.8f, 4.2f);
         Assert.InRange(cage.bounds.size.y, 2.5f, 3.5f);
+    }
+
+    [Fact]
+    public void StackedSupportsGetOneLoad()
+    {
+        Play.Start(ST.dor());
+        Slab(3000);
+        Slab(6000);
+        GameObject low = Wall(0), high = Wall(3000), p1 = Pylon(0), p2 = Pylon(3000);
+        Loads();
+        string[] walls = { Field(low.transform.GetChild(0).gameObject, 12), Field(high.transform.GetChild(0).gameObject, 12) };
+        Program.Run("click FemMeshController.UpdateWallNames");
+        Program.Run("click FemMeshController.GroupAndTagPylons");
+        Assert.Equal(walls.Max(float.Parse), float.Parse(Field(low.transform.GetChild(0).gameObject, 12)));
+        Assert.Equal(Field(low.transform.GetChild(0).gameObject, 12), Field(high.transform.GetChild(0).gameObject, 12));
+        Assert.Equal(Field(p1.transform.GetChild(1).gameObject, 13), Field(p2.transform.GetChild(1).gameObject, 13));
     }
 
     [Fact]

@@ -39,8 +39,9 @@ public partial class FemMeshController : MonoBehaviour
     int loadedCount, NumFEMiter, frameCounter;
     float durationValue, offsetB, divisorA, divisorB, baseOffset, heightOffset;
     public float barLevelY;
-    // Section and zoning values (Inspector values lost: cover 25 mm, background mesh Ø10 @200, 1 m strips)
-    public float gridHeight = 1f, gridWidth = 1f, coverDepth = 0.025f, rebarPitch = 0.2f, phiFactor = 0.3f;
+    // Section and zoning values (Inspector values lost): a 1 m strip of B25 (Rb 1450 t/m²), cover 25 mm, bars @200,
+    // background mesh Ø10 @200, zones in 1 m strips
+    public float gridHeight = 1f, gridWidth = 1450f, coverDepth = 0.025f, rebarPitch = 0.2f, phiFactor = 0.3f;
     public float barDiameter = 0.010f, barOffsetY = 0.2f, anchorLength = 1.0f, bendLength = 0f, barSpacing = 0.2f;
     double[][] momentXData, momentYData, asNizXResult, asNizYResult, asVerhXResult, asVerhYResult, asCrackResult;
 
