@@ -444,7 +444,7 @@ namespace Localization
         public static string StateMessage0() => "Лицензия не активна или нагрузки не заданы";
         public static string StateMessage1() => "The licence is not active or the loads are not set";
         public static string WallLabelsFailed() => "Wall loads could not be written";
-        public static string WallNamePrefix() => "rebarcontour";
+        public static string WallNamePrefix() => "WallConcrete";
         public static string bmb() => "MomentToAs";
         public static string bpd() => "VoronoiPlane";
         public static string bpz() => "{0:F2}";
@@ -469,11 +469,11 @@ namespace Localization
         public static string hjv() => "A500";
         public static string hjw() => "A400";
         public static string hjx() => "B500";
-        public static string ked() => "slabConcrete";
-        public static string kee() => "rebarcontour";
-        public static string kef() => "rebarwallpro";
+        public static string ked() => "CombinePlane";
+        public static string kee() => "WallConcrete";
+        public static string kef() => "buildingColu";
         public static string kei() => "Mx network failed";
-        public static string kfe() => "rebarcontour";
+        public static string kfe() => "WallConcrete";
         public static string kff() => ";";
         public static string kfg() => ";";
         public static string kfh() => ";";
@@ -677,7 +677,7 @@ namespace Localization
         public static string ktk() => "B80";
         public static string ktl() => "B90";
         public static string ktm() => "B100";
-        public static string ktn() => "rebarcontour";
+        public static string ktn() => "WallConcrete";
         public static string kto() => ";";
         public static string ktp() => ";";
         public static string ktq() => ";";

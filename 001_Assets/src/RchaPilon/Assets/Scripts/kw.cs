@@ -333,7 +333,7 @@ public partial class FemMeshController : MonoBehaviour
         {
             if (lop.name.Length < 40 && lop.name.Length > 11)
             {
-                if (lop.name.Substring(0, 12) == "rebarcontour")
+                if (lop.name.Substring(0, 12) == Localization.StringTable.qc())
                 {
                     var layer = lop.transform.GetChild(0).name.Split(';').ToList();
                     Quaternion localRot = lop.transform.localRotation;
@@ -600,7 +600,7 @@ public partial class FemMeshController : MonoBehaviour
 
         foreach (GameObject contour in components)
         {
-            if (contour.name.Substring(0, 12) == "rebarwallpro")
+            if (contour.name.Substring(0, 12) == Localization.StringTable.qa())
             {
                 GameObject wallyap = contour.transform.parent.gameObject;
           
