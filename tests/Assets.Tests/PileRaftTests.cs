@@ -1,6 +1,8 @@
 using System;
 using System.Globalization;
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using TMPro;
 using UnityEngine;
 using Xunit;
@@ -17,6 +19,9 @@ public class PileRaftTests
         Environment.SetEnvironmentVariable("FEMNET_LICENSE_URL", "http://127.0.0.1:1/");
         Play.Start(ST.dor());
         solver = Play.Find<PileRaftSolver>();
+        // The program starts anew: the licence gate has not had its server's answer yet.
+        typeof(LicenseGate2).GetField("LicenseOk", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, true);
+        typeof(LicenseGate2).GetField("NextLicencyaPingTime", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0f);
     }
 
     // A slab as the polygon editor leaves it: its record child "name;elevation;thickness;x1;z1;…" in mm.
@@ -77,5 +82,102 @@ public class PileRaftTests
         Assert.StartsWith("Combined ", piles.GetChild(0).name);
         Assert.True(piles.GetChild(0).GetComponent<MeshFilter>().sharedMesh.vertexCount > 0);
         Assert.NotNull(GameObject.Find(ST.bxw() + ST.bwu()));
+    }
+
+    // The piles of a result group: position (x, z) and |R| read from their names "Pile_j_R=…".
+    static List<(float x, float z, float r)> Piles(string suffix) =>
+        GameObject.Find(ST.bug() + suffix).transform.Cast<Transform>()
+            .Select(t => (t.position.x, t.position.z, Math.Abs(float.Parse(t.name.Substring(t.name.IndexOf("R=") + 2), CultureInfo.InvariantCulture))))
+            .ToList();
+
+    [Fact]
+    public void OptimizationRemovesTheLeastLoadedPilesDownToTheMinimum()
+    {
+        Raft();
+        Program.Run("set PileRaftSolver.SliderShagSvay 10");
+        Click("Optimization");
+        Assert.Equal(("16", "12", "4"), (Text("StartNumPiles"), Text("EndNumPiles"), Text("RemoveNumPiles")));
+        var first = Piles("Optimization_1");
+        var second = Piles("Optimization_2");
+        var removed = first.Where(p => !second.Any(q => q.x == p.x && q.z == p.z)).ToList();
+        Assert.Equal(2, removed.Count);
+        Assert.True(removed.Max(p => p.r) <= first.Except(removed).Min(p => p.r));
+        Assert.StartsWith("Combined ", GameObject.Find(ST.bug() + "Optimization_Final").transform.GetChild(0).name);
+        Assert.Equal("  тс", solver.ValDim.text);
+        Assert.Equal("Количество плит: 64", solver.NumFEM.text);
+        Assert.EndsWith(" сек", solver.timer.text);
+    }
+
+    [Fact]
+    public void OptimizationOnSubgradeKeepsEverySpringAndShowsPressure()
+    {
+        Raft();
+        Program.Run("click FondationPanel.SetActive");
+        Click("Optimization");
+        Assert.Equal("25", Text("StartNumPiles"));
+        Assert.Equal("0", Text("RemoveNumPiles"));
+        Assert.InRange(Value("SumR"), -404f, -396f);
+        Assert.Equal("  кН/м²", solver.ValDim.text);
+        Assert.NotNull(GameObject.Find(ST.bug() + "Optimization_Final"));
+    }
+
+    [Fact]
+    public void OptimizationStopsOnceTheLicenceIsRefused()
+    {
+        Raft();
+        LicenseGate2.IsLicensed();
+        Assert.True(Engine.FramesUntil(() => !LicenseGate2.IsLicensed()));
+        Click("Optimization");
+        Assert.Equal("", Text("EndNumPiles"));
+        Assert.Null(GameObject.Find(ST.bug() + "Optimization_Final"));
+    }
+
+    [Fact]
+    public void DisplaySwitchShowsReactionsOrSoilPressure()
+    {
+        Raft();
+        Click("Optimization");
+        float maxR = float.Parse(solver.uiMaxText.text, CultureInfo.InvariantCulture);
+        Program.Run("set PileRaftSolver.IpyriDropdown 2");
+        Assert.Equal("  кПа", solver.ValDim.text);
+        Assert.Equal(maxR * 1000f / 7500f, float.Parse(solver.uiMaxText.text, CultureInfo.InvariantCulture), 2);
+        Assert.False(GameObject.Find(ST.bxw() + "Optimization_Final") == null);
+        Assert.Null(GameObject.Find(ST.bug() + "Optimization_Final"));
+        Program.Run("set PileRaftSolver.IpyriDropdown 0");
+        Assert.Equal("Default", solver.uiMaxText.text);
+        Program.Run("set PileRaftSolver.IpyriDropdown 1");
+        Assert.Equal("  тс", solver.ValDim.text);
+        Assert.NotNull(GameObject.Find(ST.bug() + "Optimization_Final"));
+    }
+
+    [Fact]
+    public void ClearRemovesTheResults()
+    {
+        Raft();
+        Click("RUN");
+        Click("ClearSmartPile");
+        Assert.Null(GameObject.Find(ST.bug() + ST.bwu()));
+        Assert.Null(GameObject.Find(ST.bxw() + ST.bwu()));
+        Assert.Equal("", solver.timer.text);
+    }
+
+    [Fact]
+    public void EverySettingsReaderTakesThePanelInTheSameUnits()
+    {
+        Program.Run("set PileRaftSolver.DiamPile 500");
+        Program.Run("set PileRaftSolver.FEMsize 1");
+        Program.Run("set PileRaftSolver.OsadkaSvai 20");
+        foreach (string reader in new[] { "UpdateParameters", "ReadUiSettings", "ReadSettingsFromPanels" })
+        {
+            solver.pileDiameter = solver.cellSize = solver.pileGridStep = solver.defaultPileSettlement = 0f;
+            Click(reader);
+            Assert.Equal((0.5f, 0.3f, 2.5f, 0.02f), (solver.pileDiameter, solver.cellSize, solver.pileGridStep, solver.defaultPileSettlement));
+        }
+        Program.Run("click FondationPanel.SetActive");
+        foreach (string reader in new[] { "UpdateParameters", "ReadUiSettings", "ReadSettingsFromPanels" })
+        {
+            Click(reader);
+            Assert.Equal((0.5f, 1f, 0f, 1000f), (solver.cellSize, solver.pileGridStep, solver.optRemovePercent, solver.defaultPileQmax));
+        }
     }
 }

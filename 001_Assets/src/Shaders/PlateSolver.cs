@@ -7,6 +7,7 @@
 // CopyCenter the centre's value, Mirror the node mirrored through the centre, ZeroOutside 0; SNAP snaps the stencil
 // to the slab (the squared Laplacian of the active nodes).
 using System;
+using System.Linq;
 using UnityEngine;
 using ST = Localization.StringTable;
 
@@ -33,78 +34,94 @@ public class PlateSolver : ComputeShader
 
     protected override void Run(int kernel)
     {
-        int nx = (int)Value(nxName), ny = (int)Value(nyName), edgeMode = (int)Value(edgeName), scheme = (int)Value(schemeName);
-        float c0 = Value(c0Name), c1 = Value(c1Name), c2 = Value(c2Name), c3 = Value(c3Name), relax = Value(relaxName), clamp = Value(clampName);
-        float h = Value(CellSize) > 0f ? Value(CellSize) : 1f;
+        int nx = (int)Value(nxName), ny = (int)Value(nyName);
+        float relax = Value(relaxName), clamp = Value(clampName);
+        float h = Value(CellSize) > 0f ? Value(CellSize) : 1f, invH2 = 1f / (h * h);
         float[] w = Buffer(wName).Floats(), q = Buffer(qName).Floats(), s = Buffer(sName).Floats();
-        int[] mask = Buffer(maskName).Ints();
+        if (stencilOf != Buffer(maskName))
+        {
+            stencilOf = Buffer(maskName);
+            Build(nx, ny, stencilOf.Ints(), Value(c0Name), Value(c1Name), Value(c2Name), Value(c3Name), (int)Value(edgeName), (int)Value(schemeName));
+        }
         var wNext = new float[w.Length];
-        for (int y = 0; y < ny; y++)
-            for (int x = 0; x < nx; x++)
-                wNext[y * nx + x] = Step(x, y, nx, ny, w, q, s, mask, c0, c1, c2, c3, relax, clamp, edgeMode, scheme, 1f / (h * h));
+        for (int i = 0; i < wNext.Length && i < centre.Length; i++)
+        {
+            if (centre[i] == 0f) continue;
+            float sigma = 0f;
+            for (int k = start[i]; k < start[i + 1]; k++) sigma += coef[k] * w[index[k]];
+            float target = (-q[i] - sigma) / (centre[i] + s[i] * invH2);
+            wNext[i] = Mathf.Clamp((1f - relax) * w[i] + relax * target, -clamp, clamp);
+        }
         Buffer(wNextName).Write(wNext);
     }
 
-    // The new settlement of node (x, y); inactive nodes are 0.
-    public static float Step(int x, int y, int nx, int ny, float[] w, float[] q, float[] s, int[] mask, float c0, float c1, float c2,
-        float c3, float relax, float clamp, int edgeMode, int scheme, float invH2)
+    // The stencil of every node, built once per mask: its centre coefficient (0 off the mask) and the coefficients of
+    // the nodes its sum reads (a ghost reads the centre, its mirror or nothing).
+    ComputeBuffer stencilOf;
+    float[] centre, coef;
+    int[] start, index;
+
+    void Build(int nx, int ny, int[] mask, float c0, float c1, float c2, float c3, int edgeMode, int scheme)
     {
-        int i = y * nx + x;
-        if (mask[i] == 0) return 0f;
-        float centre = c0, sigma;
-        if (x >= 2 && y >= 2 && x < nx - 2 && y < ny - 2 && mask[i - 1] != 0 && mask[i + 1] != 0 && mask[i - nx] != 0 && mask[i + nx] != 0
-            && mask[i - nx - 1] != 0 && mask[i - nx + 1] != 0 && mask[i + nx - 1] != 0 && mask[i + nx + 1] != 0
-            && mask[i - 2] != 0 && mask[i + 2] != 0 && mask[i - 2 * nx] != 0 && mask[i + 2 * nx] != 0)
-        {
-            sigma = c1 * (w[i - 1] + w[i + 1] + w[i - nx] + w[i + nx]) + c2 * (w[i - nx - 1] + w[i - nx + 1] + w[i + nx - 1] + w[i + nx + 1])
-                + c3 * (w[i - 2] + w[i + 2] + w[i - 2 * nx] + w[i + 2 * nx]);
-        }
-        else if (edgeMode != 0 && scheme == (int)PileRaftSolver.FreeEdgeScheme.SNAP)
-        {
-            // The stencil snapped to the slab: the square of the Laplacian of the active nodes alone (the same 13 points
-            // inside), whose rows and columns sum to zero, so the springs carry the whole load.
-            int degree = 0;
-            float lapLap = 0f, lap = Lap(x, y, out int own);
-            foreach (var (dx, dy) in Near)
-                if (Active(x + dx, y + dy)) { degree++; lapLap += lap - Lap(x + dx, y + dy, out _); }
-            centre = c3 * (degree * degree + degree);
-            sigma = c3 * lapLap - centre * w[i];
-        }
-        else
-        {
-            sigma = c1 * (At(1, 0) + At(-1, 0) + At(0, 1) + At(0, -1)) + c2 * (At(1, 1) + At(-1, 1) + At(1, -1) + At(-1, -1))
-                + c3 * (At(2, 0) + At(-2, 0) + At(0, 2) + At(0, -2));
-        }
-        float target = (-q[i] - sigma) / (centre + s[i] * invH2);
-        float next = (1f - relax) * w[i] + relax * target;
-        return Mathf.Clamp(next, -clamp, clamp);
+        centre = new float[nx * ny];
+        start = new int[nx * ny + 1];
+        var idx = new System.Collections.Generic.List<int>();
+        var cf = new System.Collections.Generic.List<float>();
+        for (int y = 0; y < ny; y++)
+            for (int x = 0; x < nx; x++)
+            {
+                int i = y * nx + x;
+                start[i] = idx.Count;
+                if (mask[i] == 0) continue;
+                var row = new System.Collections.Generic.Dictionary<int, float>();
+                if (edgeMode != 0 && scheme == (int)PileRaftSolver.FreeEdgeScheme.SNAP)
+                {
+                    // The stencil snapped to the slab: the square of the Laplacian of the active nodes alone (the same
+                    // 13 points inside), whose rows and columns sum to zero, so the springs carry the whole load.
+                    foreach (var (dx, dy) in Near)
+                        if (Active(x + dx, y + dy)) { AddLap(x, y, 1f); AddLap(x + dx, y + dy, -1f); }
+                    centre[i] = row[i];
+                    row.Remove(i);
+                    foreach (int k in row.Keys.ToArray()) row[k] *= c3;
+                    centre[i] *= c3;
+                }
+                else
+                {
+                    centre[i] = c0;
+                    foreach (var (dx, dy) in Near) Add(dx, dy, c1);
+                    foreach (var (dx, dy) in Near) Add(dx + dy, dy - dx, c2);
+                    foreach (var (dx, dy) in Near) Add(2 * dx, 2 * dy, c3);
+                }
+                foreach (var kv in row) { idx.Add(kv.Key); cf.Add(kv.Value); }
+
+                // A neighbour off the grid or mask: 0 on a supported edge, else as the free-edge scheme says.
+                void Add(int dx, int dy, float c)
+                {
+                    int k = Active(x + dx, y + dy) ? i + dy * nx + dx
+                        : edgeMode == 0 || scheme == (int)PileRaftSolver.FreeEdgeScheme.ZeroOutside ? -1
+                        : scheme == (int)PileRaftSolver.FreeEdgeScheme.Mirror && Active(x - dx, y - dy) ? i - dy * nx - dx : i;
+                    if (k >= 0) row[k] = row.TryGetValue(k, out float v) ? v + c : c;
+                }
+
+                // Adds sign × the graph Laplacian's row of node (cx, cy); once for the centre and once against it for
+                // each active neighbour, the sum is the row of the squared Laplacian.
+                void AddLap(int cx, int cy, float sign)
+                {
+                    int c = cy * nx + cx;
+                    foreach (var (dx, dy) in Near)
+                        if (Active(cx + dx, cy + dy))
+                        {
+                            int n = c + dy * nx + dx;
+                            row[c] = (row.TryGetValue(c, out float v) ? v : 0f) + sign;
+                            row[n] = (row.TryGetValue(n, out float u) ? u : 0f) - sign;
+                        }
+                }
+            }
+        start[nx * ny] = idx.Count;
+        index = idx.ToArray();
+        coef = cf.ToArray();
 
         bool Active(int cx, int cy) => cx >= 0 && cy >= 0 && cx < nx && cy < ny && mask[cy * nx + cx] != 0;
-
-        float Lap(int cx, int cy, out int degree)
-        {
-            float sum = 0f;
-            degree = 0;
-            foreach (var (dx, dy) in Near)
-                if (Active(cx + dx, cy + dy)) { degree++; sum += w[cy * nx + cx] - w[(cy + dy) * nx + cx + dx]; }
-            return sum;
-        }
-
-        // A neighbour off the grid or mask: 0 on a supported edge, else as the free-edge scheme says.
-        float At(int dx, int dy)
-        {
-            if (Active(x + dx, y + dy)) return w[(y + dy) * nx + x + dx];
-            if (edgeMode == 0) return 0f;
-            switch ((PileRaftSolver.FreeEdgeScheme)scheme)
-            {
-                case PileRaftSolver.FreeEdgeScheme.Mirror:
-                    return Active(x - dx, y - dy) ? w[(y - dy) * nx + x - dx] : w[i];
-                case PileRaftSolver.FreeEdgeScheme.ZeroOutside:
-                    return 0f;
-                default:
-                    return w[i];
-            }
-        }
     }
 
     static readonly (int dx, int dy)[] Near = { (1, 0), (-1, 0), (0, 1), (0, -1) };

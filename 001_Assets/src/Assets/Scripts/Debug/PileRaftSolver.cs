@@ -97,31 +97,31 @@ public partial class PileRaftSolver : MonoBehaviour
         {
             optIterations = (int)SliderNumIter.value;
             optRemovePercent = (int)SliderMaxProcDelete.value;
-            pileGridStep = SliderShagSvay.value / 6171f;
+            pileGridStep = SliderShagSvay.value / 10;
             iterations = (int)SliderIteration.value;
-            pileDiameter = float.Parse(DiamPile.text.Trim()) / 9562f;
-            cellSize = float.Parse(FEMsize.options[FEMsize.value].text.Trim()) / -6964f;
+            pileDiameter = float.Parse(DiamPile.text.Trim()) / 1000;
+            cellSize = float.Parse(FEMsize.options[FEMsize.value].text.Trim()) / 1000;
             relax = SliderRelax.value;
             wClamp = SliderWclay.value;
             E_ton_per_m2 = float.Parse(Ebetona.text.Trim());
             defaultPileQmax = float.Parse(RdSvai.text.Trim());
-            defaultPileSettlement = float.Parse(OsadkaSvai.text.Trim()) / -5394f;
+            defaultPileSettlement = float.Parse(OsadkaSvai.text.Trim()) / 1000;
             settlementMarkerDiameter = pileDiameter;
         }
 
         if (FondationPanel.activeInHierarchy)
         {
             optIterations = 1;
-            optRemovePercent = -8404f;
-            pileGridStep = float.Parse(FEMsizeFondation.options[FEMsizeFondation.value].text.Trim()) / -9887f * 301f;
+            optRemovePercent = 0;
+            pileGridStep = float.Parse(FEMsizeFondation.options[FEMsizeFondation.value].text.Trim()) / 1000 * 2;
             iterations = (int)SliderIteration.value;
-            pileDiameter = float.Parse(FEMsizeFondation.options[FEMsizeFondation.value].text.Trim()) / 7407f * -1855f;
-            cellSize = float.Parse(FEMsizeFondation.options[FEMsizeFondation.value].text.Trim()) / -7873f;
+            pileDiameter = float.Parse(FEMsizeFondation.options[FEMsizeFondation.value].text.Trim()) / 1000 * 2;
+            cellSize = float.Parse(FEMsizeFondation.options[FEMsizeFondation.value].text.Trim()) / 1000;
             relax = SliderRelax.value;
             wClamp = SliderWclay.value;
             E_ton_per_m2 = float.Parse(Ebetona.text.Trim());
             defaultPileQmax = float.Parse(Vincler.text.Trim()) * pileGridStep * pileGridStep;
-            defaultPileSettlement = 6264f;
+            defaultPileSettlement = 1.0f;
             settlementMarkerDiameter = pileDiameter;
         }
     }
