@@ -180,4 +180,16 @@ public class PileRaftTests
             Assert.Equal((0.5f, 1f, 0f, 1000f), (solver.cellSize, solver.pileGridStep, solver.optRemovePercent, solver.defaultPileQmax));
         }
     }
+
+    [Fact]
+    public void FreeEdgesLeaveTheLoadToThePilesSupportedEdgesTakeSome()
+    {
+        Raft();
+        solver.freeEdgeScheme = PileRaftSolver.FreeEdgeScheme.CopyCenter;
+        Click("RUN");
+        Assert.InRange(Value("SumR"), -420f, -380f);
+        solver.boundary = PileRaftSolver.Boundary.Simply;
+        Click("RUN");
+        Assert.InRange(Value("SumR"), -300f, -1f);
+    }
 }
