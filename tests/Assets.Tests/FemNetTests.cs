@@ -56,7 +56,7 @@ public class FemNetTests
             Environment.SetEnvironmentVariable("FEMNET_NETWORK_DATA", null);
         }
         Assert.NotEqual(Color.green, fem.progressBar.color);
-        Assert.StartsWith("Данные нейросети не загружены", fem.statusText.text);
+        Assert.StartsWith(ST.NetworkDataFailed0(), fem.statusText.text);
         Assert.True(fem.downloadButton.interactable);
     }
 

@@ -702,6 +702,10 @@ namespace Localization
         public static string qf() => ".xlsx";
         public static string bdz() => "Сначала загрузите данные нейросети";
         public static string bea() => "Load the network data first";
+        public static string NetworkDataLoaded0() => "Данные нейросети загружены";
+        public static string NetworkDataLoaded1() => "Network data loaded";
+        public static string NetworkDataFailed0() => "Данные нейросети не загружены: ";
+        public static string NetworkDataFailed1() => "Network data not loaded: ";
         public static string beb() => pm();
         public static string bed() => "F2";
         public static string bee() => "F2";

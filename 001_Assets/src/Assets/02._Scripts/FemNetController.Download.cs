@@ -41,11 +41,11 @@ public partial class FemNetController : MonoBehaviour
             weights1My = w[0]; weights2My = w[1]; weights3My = w[2]; weights4My = w[3];
             bias1My = b[0]; bias2My = b[1]; bias3My = b[2]; bias4My = b[3];
             progressBar.color = Color.green;
-            statusText.text = savedIndex == 0 ? "Данные нейросети загружены" : "Network data loaded";
+            statusText.text = savedIndex == 0 ? Localization.StringTable.NetworkDataLoaded0() : Localization.StringTable.NetworkDataLoaded1();
         }
         catch (Exception e)
         {
-            statusText.text = (savedIndex == 0 ? "Данные нейросети не загружены: " : "Network data not loaded: ") + e.Message;
+            statusText.text = (savedIndex == 0 ? Localization.StringTable.NetworkDataFailed0() : Localization.StringTable.NetworkDataFailed1()) + e.Message;
             downloadButton.interactable = true;
         }
     }
