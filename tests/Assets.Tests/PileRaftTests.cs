@@ -47,6 +47,16 @@ public class PileRaftTests
         new GameObject(name + ";" + x + ";" + z + ";0;400;400;3000;0;0;4;16;8;200;" + load).transform.SetParent(pylon.transform, false);
     }
 
+    // A wall as WallEditor makes it: the root WallConcrete+date, its data child "name;z;width;height;ax;az;bx;bz;4 tags;N".
+    static void Wall(float ax, float az, float bx, float bz, float load)
+    {
+        var wall = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        wall.name = "WallConcrete20261210120000000" + (int)(ax + az);
+        wall.transform.position = new Vector3((ax + bx) / 2000f, 1.5f, (az + bz) / 2000f);
+        wall.transform.localScale = new Vector3(Math.Abs(bx - ax) / 1000f, 3f, 0.2f);
+        new GameObject(wall.name + ";0;200;3000;" + ax + ";" + az + ";" + bx + ";" + bz + ";0;0;0;0;" + load).transform.SetParent(wall.transform, false);
+    }
+
     static void Click(string method) => Program.Run("click PileRaftSolver." + method);
     static string Text(string field) => ((TMP_InputField)typeof(PileRaftSolver).GetField(field).GetValue(Play.Find<PileRaftSolver>())).text;
     static float Value(string field) => float.Parse(Text(field), CultureInfo.InvariantCulture);
@@ -74,10 +84,11 @@ public class PileRaftTests
     public void RunSolvesTheRaftAndItsPilesCarryTheLoads()
     {
         Raft();
+        Wall(600, 2400, 3600, 2400, 50);
         Click("RUN");
-        Assert.Equal(-400f, Value("SumN"));
-        Assert.InRange(Value("SumR"), -404f, -396f);
-        Assert.InRange(Value("Diff"), -4f, 4f);
+        Assert.Equal(-450f, Value("SumN"));
+        Assert.InRange(Value("SumR"), -455f, -445f);
+        Assert.InRange(Value("Diff"), -5f, 5f);
         Transform piles = GameObject.Find(ST.bug() + ST.bwu()).transform;
         Assert.StartsWith("Combined ", piles.GetChild(0).name);
         Assert.True(piles.GetChild(0).GetComponent<MeshFilter>().sharedMesh.vertexCount > 0);
