@@ -3,7 +3,7 @@
 using System;
 using UnityEngine;
 
-public static class OpenSave
+public class OpenSave : MonoBehaviour
 {
     // Open-file dialog with a title; returns the chosen path or "".
     public static string cwc(string title)

@@ -76,3 +76,4 @@ namespace Unity.Jobs
 }
 
 namespace Unity.Burst.CompilerServices { internal static class BurstNamespace { } }
+namespace UnityEngine.Pool { internal static class PoolNamespace { } }

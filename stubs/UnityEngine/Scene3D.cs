@@ -290,6 +290,8 @@ namespace UnityEngine
         public Matrix4x4 transform;
     }
 
+    public enum MeshTopology { Triangles, Quads, Lines, LineStrip, Points }
+
     public class Mesh : Object
     {
         Vector3[] vertices_ = new Vector3[0];
@@ -331,6 +333,9 @@ namespace UnityEngine
         public void SetUVs(int channel, List<Vector2> u) => uv = u.ToArray();
         public void SetColors(List<Color> c) => colors = c.ToArray();
         public int[] GetTriangles(int submesh) => subs == null ? triangles : (int[])subs[submesh].Clone();
+        public MeshTopology GetTopology(int submesh) => MeshTopology.Triangles;
+        public void GetIndices(List<int> indices, int submesh) { indices.Clear(); indices.AddRange(GetTriangles(submesh)); }
+        public void SetIndices(List<int> indices, MeshTopology topology, int submesh, bool calculateBounds, int baseVertex) => SetTriangles(indices, submesh);
 
         public void RecalculateBounds()
         {
@@ -591,6 +596,12 @@ namespace UnityEngine
             }
             return new Matrix4x4 { m = r };
         }
+    }
+
+    // Nothing is drawn here, so a screenshot is an empty file under the name asked.
+    public static class ScreenCapture
+    {
+        public static void CaptureScreenshot(string filename) => System.IO.File.WriteAllBytes(filename, new byte[0]);
     }
 
     public static class Screen
