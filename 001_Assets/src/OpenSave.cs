@@ -1,6 +1,9 @@
 // The file dialogs of the app (the first commit lost this class). There is no desktop dialog here: the path the user
 // gives in the setting FEMNET_OPEN_PATH stands for the file picked; empty means the dialog was cancelled.
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using UnityEngine;
 
 public class OpenSave : MonoBehaviour
@@ -10,5 +13,51 @@ public class OpenSave : MonoBehaviour
     {
         Debug.Log(title);
         return Environment.GetEnvironmentVariable("FEMNET_OPEN_PATH") ?? "";
+    }
+
+    // A pylon of the model: a box (length along its local x, turned by rotY about y, standing on y) named name, with the
+    // record child(1) "name;x;z;y;length;thickness;height;cover;rotY;bars;bar d;tie d;tie step;load" (lengths in mm)
+    // that the analysis and the estimate read.
+    public GameObject cwq(string name, float x, float z, float y, float length, float thickness, float height, float cover, float rotY, float bars, float barD, float tieD, float tieStep, float load)
+    {
+        GameObject pylon = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        pylon.name = name;
+        pylon.transform.position = new Vector3(x, y + height / 2f, z);
+        pylon.transform.rotation = Quaternion.Euler(0f, rotY, 0f);
+        pylon.transform.localScale = new Vector3(length, height, thickness);
+        new GameObject(name).transform.SetParent(pylon.transform, false);
+        string[] record = { name, Mm(x), Mm(z), Mm(y), Mm(length), Mm(thickness), Mm(height), Mm(cover), Num(rotY), Num(bars), Mm(barD), Mm(tieD), Mm(tieStep), Num(load) };
+        new GameObject(string.Join(";", record)).transform.SetParent(pylon.transform, false);
+        return pylon;
+    }
+
+    static string Mm(float m) => Math.Round(m * 1000f).ToString(System.Globalization.CultureInfo.InvariantCulture);
+    static string Num(float v) => v.ToString(System.Globalization.CultureInfo.InvariantCulture);
+
+    // The records of the model (pylons, walls, slabs): for each object its name, then the names of its children.
+    public List<List<string>> GetAllStrings()
+    {
+        string[] prefixes = { Localization.StringTable.qa(), Localization.StringTable.BearingWallPrefix(), Localization.StringTable.ArchWallPrefix(), Localization.StringTable.pm() };
+        var all = new List<List<string>>();
+        foreach (GameObject obj in FindObjectsByType<GameObject>(FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID))
+            if (obj.transform.parent == null && prefixes.Any(obj.name.StartsWith))
+                all.Add(new[] { obj.name }.Concat(Enumerable.Range(0, obj.transform.childCount).Select(i => obj.transform.GetChild(i).name)).ToList());
+        return all;
+    }
+
+    // Saves the records as dir/baseName (one object a line, its strings joined by a tab) and dir/baseName.json.
+    public void RewindFile(string dir, string baseName, List<List<string>> data)
+    {
+        Directory.CreateDirectory(dir);
+        File.WriteAllLines(Path.Combine(dir, baseName), data.Select(l => string.Join("\t", l)));
+        File.WriteAllText(Path.Combine(dir, baseName + Localization.StringTable.CompanionFileSuffix()), Newtonsoft.Json.JsonConvert.SerializeObject(data));
+    }
+
+    // Removes the working save fileName (and its companion) from dir.
+    public void DeleteAll(string dir, string fileName)
+    {
+        foreach (string path in new[] { Path.Combine(dir, fileName), Path.Combine(dir, fileName + Localization.StringTable.CompanionFileSuffix()) })
+            if (File.Exists(path))
+                File.Delete(path);
     }
 }

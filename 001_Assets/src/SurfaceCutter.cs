@@ -197,7 +197,7 @@ public class SurfaceCutter : MonoBehaviour
 			{
 				Ray ray = Camera.main.GetComponent<Camera>().ScreenPointToRay(Input.mousePosition);
 				int mask = LayerMask.GetMask("PlaneMap");
-				if (Physics.Raycast(ray, out hit, 1000f, mask) && hit.transform.name.Length > 12 && hit.transform.gameObject.name.Substring(0, 12) == "Hole_")
+				if (Physics.Raycast(ray, out hit, 1000f, mask) && hit.transform.name.Length > 12 && hit.transform.gameObject.name.Substring(0, 5) == "Hole_")
 				{
 					Vector3 point = hit.point;
 					UnityEngine.GameObject gameObject = UnityEngine.GameObject.CreatePrimitive(PrimitiveType.Sphere);
@@ -224,7 +224,7 @@ public class SurfaceCutter : MonoBehaviour
 				UnityEngine.GameObject[] array = UnityEngine.GameObject.FindObjectsByType<UnityEngine.GameObject>(FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID);
 				foreach (UnityEngine.GameObject gameObject3 in array)
 				{
-					if (gameObject3.name == "PlainLayer-[0]" && gameObject3.transform.parent.name.Length > 11 && gameObject3.transform.parent.name.Substring(0, 12) != "Hole_")
+					if (gameObject3.name == "PlainLayer-[0]" && gameObject3.transform.parent.name.Length > 11 && gameObject3.transform.parent.name.Substring(0, 5) != "Hole_")
 					{
 						gameObject3.transform.SetParent(gameObject2.transform);
 					}
@@ -281,7 +281,7 @@ public class SurfaceCutter : MonoBehaviour
 				UnityEngine.GameObject[] array = UnityEngine.GameObject.FindObjectsByType<UnityEngine.GameObject>(FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID);
 				foreach (UnityEngine.GameObject gameObject2 in array)
 				{
-					if (gameObject2.name == "PlainLayer-[0]" && gameObject2.transform.parent.name.Length > 11 && gameObject2.transform.parent.name.Substring(0, 12) != "Hole_")
+					if (gameObject2.name == "PlainLayer-[0]" && gameObject2.transform.parent.name.Length > 11 && gameObject2.transform.parent.name.Substring(0, 5) != "Hole_")
 					{
 						gameObject2.transform.SetParent(a.transform);
 					}
@@ -305,9 +305,9 @@ public class SurfaceCutter : MonoBehaviour
 
 	public void HandlePlaneCut()
 	{
-		float num = Convert.ToSingle(ThicknessDropdown.options[ThicknessDropdown.value].text.Trim()) / 1000f;
 		if (PlanePanel.activeInHierarchy && PlaneOnOff.isOn)
 		{
+			float num = Convert.ToSingle(ThicknessDropdown.options[ThicknessDropdown.value].text.Trim()) / 1000f;
 			if (Input.GetMouseButtonDown(0))
 			{
 				Plane plane = new Plane(Vector3.up, 0f);
@@ -371,7 +371,7 @@ public class SurfaceCutter : MonoBehaviour
 		UnityEngine.GameObject[] array = UnityEngine.GameObject.FindObjectsByType<UnityEngine.GameObject>(FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID);
 		foreach (UnityEngine.GameObject gameObject in array)
 		{
-			if (gameObject.name.Length > 12 && gameObject.name.Substring(0, 13) == "MapMesh")
+			if (gameObject.name == "MapMesh")
 			{
 				UnityEngine.Object.Destroy(gameObject);
 			}
@@ -422,7 +422,7 @@ public class SurfaceCutter : MonoBehaviour
 			{
 				Ray ray = Camera.main.GetComponent<Camera>().ScreenPointToRay(Input.mousePosition);
 				int mask = LayerMask.GetMask("PlaneMap");
-				if (Physics.Raycast(ray, out hit, 1000f, mask) && hit.transform.name.Length > 12 && hit.transform.gameObject.name.Substring(0, 12) == "Hole_")
+				if (Physics.Raycast(ray, out hit, 1000f, mask) && hit.transform.name.Length > 12 && hit.transform.gameObject.name.Substring(0, 5) == "Hole_")
 				{
 					UnityEngine.GameObject gameObject = new UnityEngine.GameObject();
 					float halfA = Convert.ToSingle(Ahole.text) / 1000f / 2f;

@@ -35,6 +35,11 @@ namespace UnityEngine
         {
             if (o) Engine.pendingDestroy.Add(o);
         }
+        // After t seconds of scaled time.
+        public static void Destroy(Object o, float t)
+        {
+            if (o) Engine.timedDestroy.Add((Time.time + t, o));
+        }
         public static void DestroyImmediate(Object o)
         {
             if (o) o.DestroyNow();
@@ -552,6 +557,7 @@ namespace UnityEngine
     {
         internal static readonly List<GameObject> roots = new List<GameObject>();
         internal static readonly List<Object> pendingDestroy = new List<Object>();
+        internal static readonly List<(float at, Object o)> timedDestroy = new List<(float, Object)>();
         internal static bool loading;
         public static bool quitting { get; internal set; }
 
@@ -588,6 +594,7 @@ namespace UnityEngine
 
         internal static void EndOfFrame()
         {
+            foreach (var d in timedDestroy.Where(d => Time.time >= d.at).ToList()) { timedDestroy.Remove(d); Object.Destroy(d.o); }
             foreach (Object o in pendingDestroy.ToList()) o.DestroyNow();
             pendingDestroy.Clear();
             Input.EndFrame();

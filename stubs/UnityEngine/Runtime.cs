@@ -273,6 +273,8 @@ namespace UnityEngine
         public void SetBuffer(int kernel, string name, ComputeBuffer buffer) => buffers[name] = buffer;
         public void SetInt(string name, int value) => values[name] = value;
         public void SetFloat(string name, float value) => values[name] = value;
+        public readonly Dictionary<string, Vector4> vectors = new Dictionary<string, Vector4>();
+        public void SetVector(string name, Vector4 value) => vectors[name] = value;
         public void GetKernelThreadGroupSizes(int kernel, out uint x, out uint y, out uint z) { x = 64; y = 1; z = 1; }
         public void Dispatch(int kernel, int x, int y, int z) => Run(kernel);
         protected virtual void Run(int kernel) { }

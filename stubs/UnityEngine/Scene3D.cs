@@ -58,6 +58,7 @@ namespace UnityEngine
         public Vector3 normal;
         public float distance;
         public Plane(Vector3 inNormal, Vector3 inPoint) { normal = inNormal.normalized; distance = -Vector3.Dot(normal, inPoint); }
+        public Plane(Vector3 inNormal, float d) { normal = inNormal.normalized; distance = d; }
         public Plane(Vector3 a, Vector3 b, Vector3 c) : this(Vector3.Cross(b - a, c - a), a) { }
         public float GetDistanceToPoint(Vector3 p) => Vector3.Dot(normal, p) + distance;
         public Vector3 ClosestPointOnPlane(Vector3 p) => p - normal * GetDistanceToPoint(p);
@@ -129,12 +130,36 @@ namespace UnityEngine
     {
         public bool isKinematic, useGravity = true;
         public Vector3 velocity;
+        public float mass = 1f;
+        public void AddForce(Vector3 force, ForceMode mode) => velocity += mode == ForceMode.Impulse || mode == ForceMode.Force ? force / mass : force;
+    }
+
+    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+
+    public enum ForceMode { Force, Impulse, VelocityChange, Acceleration }
+
+    // Immediate-mode drawing: nothing is drawn here.
+    public static class GL
+    {
+        public const int LINES = 1;
+        public static bool wireframe;
+        public static void Begin(int mode) { }
+        public static void End() { }
+        public static void Color(Color c) { }
+        public static void Vertex3(float x, float y, float z) { }
+        public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor) { }
+    }
+
+    public static class Graphics
+    {
+        public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, List<Matrix4x4> matrices) { }
     }
 
     public class Collider : Component
     {
         public bool enabled = true, isTrigger;
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
+        public virtual Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
 
         // The hit in world space against the collider's geometry in its local space.
         public bool Raycast(Ray ray, out RaycastHit hit, float maxDistance)
@@ -166,6 +191,8 @@ namespace UnityEngine
             if (f && f.sharedMesh && size == Vector3.one && center == Vector3.zero) { Bounds b = f.sharedMesh.bounds; center = b.center; size = b.size; }
         }
         public override Bounds bounds => Renderer.WorldBounds(new Bounds(center, size), transform);
+        public override Vector3 ClosestPoint(Vector3 position) =>
+            transform.TransformPoint(new Bounds(center, size).ClosestPoint(transform.InverseTransformPoint(position)));
         internal override bool LocalRaycast(Ray ray, ref RaycastHit hit)
         {
             var box = new Bounds(center, size);
@@ -274,6 +301,7 @@ namespace UnityEngine
         public void SetColor(string n, Color c) => properties[n] = c;
         public Color GetColor(string n) => properties.TryGetValue(n, out object v) ? (Color)v : Color.white;
         public void SetFloat(string n, float f) => properties[n] = f;
+        public bool SetPass(int pass) => true;
         public float GetFloat(string n) => properties.TryGetValue(n, out object v) ? (float)v : 0f;
         public void SetInt(string n, int i) => properties[n] = (float)i;
         public void SetTexture(string n, Texture t) { properties[n] = t; if (n == "_MainTex") mainTexture = t; }
@@ -512,6 +540,7 @@ namespace UnityEngine
     {
         public string text = "";
         public int fontSize;
+        public FontStyle fontStyle;
         public TextAnchor anchor;
         public Color color = Color.white;
     }

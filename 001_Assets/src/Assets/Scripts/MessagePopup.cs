@@ -14,4 +14,7 @@ public class MessagePopup
         yield return new WaitForSeconds(ms / 1000f);
         panel.SetActive(false);
     }
+
+    // The same message under the name SolveController calls.
+    public IEnumerator displayInfoWithTypingEffect(GameObject panel, string text, float ms) => ShowMessage(panel, text, ms);
 }

@@ -341,7 +341,7 @@ public class SolveController : MonoBehaviour
             gg.GeneratePilons();
             FNE.saveDirectory = FilePath.text;
             FNE.baseFileName = Localization.StringTable.SolveBaseFileName();
-            FNE.FEMnetData1();
+            FNE.RunAnalysis();
             yield return new WaitForSeconds(0.0000001f);
             //Получаем резюме нагрузок
 

@@ -1,0 +1,119 @@
+// The editor's modelling tools: slabs, openings and load areas (SurfaceCutter), axes (WallDrawer), pylon areas
+// (PilonAreaBuilder), the base plane level (PlaneLevelSetup), the view switches (PlaneViewController), the ground
+// (GroundGenerator), the estimate (MaterialEstimator), the pylon layout generator (SolveController) and the IFC export.
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+
+public static partial class Scenes
+{
+    static TMP_InputField Field(Component parent, string name, string text)
+    {
+        var f = Child<TMP_InputField>(parent, name);
+        f.text = text;
+        return f;
+    }
+
+    static partial void BimModelling()
+    {
+        if (Camera.main == null)
+            Add<Camera>("Main Camera").transform.position = new Vector3(0, 20, -20);
+        var matUnlit = Shader.Find("Unlit/Color");
+
+        var cutter = Add<SurfaceCutter>();
+        cutter.PlanePanel = Child<Image>(cutter, "PlanePanel").gameObject;
+        cutter.HolePlanePanel = Child<Image>(cutter, "HolePlanePanel").gameObject;
+        cutter.PipePanel = Child<Image>(cutter, "PipePanel").gameObject;
+        cutter.Hlevel = Field(cutter, "Hlevel", "0");
+        cutter.ThicknessDropdown = Options(cutter, "ThicknessDropdown", "0", "3300", "6600", "9900");
+        cutter.hplit = Field(cutter, "hplit", "200");
+        cutter.hplit2 = Field(cutter, "hplit2", "200");
+        cutter.Ahole = Field(cutter, "Ahole", "1000");
+        cutter.Bhole = Field(cutter, "Bhole", "1000");
+        cutter.Load = Field(cutter, "Load", "5");
+        foreach (string m in new[] { "PlaneAnchorMat", "PlaneMatEdit", "PlaneMat" })
+            typeof(SurfaceCutter).GetField(m).SetValue(cutter, new Material(matUnlit) { name = m });
+        Wire(Child<Button>(cutter, "OnEditPlane"), cutter, "OnEditPlane", cutter.OnEditPlane);
+        Wire(Child<Button>(cutter, "OnEditHolePlane"), cutter, "OnEditHolePlane", cutter.OnEditHolePlane);
+        Wire(Child<Button>(cutter, "OnEditHolePlane2"), cutter, "OnEditHolePlane2", cutter.OnEditHolePlane2);
+        Wire(Child<Button>(cutter, "OnEditLoadArea"), cutter, "OnEditLoadArea", cutter.OnEditLoadArea);
+
+        var axes = Add<WallDrawer>();
+        axes.lineMat = new Material(matUnlit);
+        axes.OsiPanel = Child<Image>(axes, "OsiPanel").gameObject;
+        axes.ScaleDropdown = Options(axes, "ScaleDropdown", "0", "3300", "6600", "9900");
+        axes.LabelInput = Field(axes, "LabelInput", "1");
+        Wire(Child<Button>(axes, "FlipOsiToggleA"), axes, "FlipOsiToggleA", axes.FlipOsiToggleA);
+        Wire(Child<Button>(axes, "ClearOverlay"), axes, "ClearOverlay", axes.ClearOverlay);
+
+        var area = Add<PilonAreaBuilder>();
+        area.index2 = Child<Text>(area, "index2");
+        area.index2.text = "1";
+        area.radius = Child<InputField>(area, "radius");
+        area.radius.text = "3";
+        Wire(Child<Button>(area, "AreaPilon"), area, "AreaPilon", area.AreaPilon);
+        Wire(Child<Button>(area, "RebuildAnchorsNear"), area, "RebuildAnchorsNear", area.RebuildAnchorsNear);
+        Wire(Child<Button>(area, "SplitMeshIntoTrianglesThird"), area, "SplitMeshIntoTrianglesThird", area.SplitMeshIntoTrianglesThird);
+
+        var level = Add<PlaneLevelSetup>();
+        level.baseInput = Field(level, "baseInput", "0");
+        level.topInput = Field(level, "topInput", "3300");
+        level.planeHeightInput = Field(level, "planeHeightInput", "300");
+        level.levelDropdown = Child<TMP_Dropdown>(level, "levelDropdown");
+        level.PlaneGround = GameObject.CreatePrimitive(PrimitiveType.Plane);
+        level.PlaneGround.name = "PlaneGround";
+        Wire(Child<Button>(level, "Changer1"), level, "Changer1", level.Changer1);
+        Wire(Child<Button>(level, "RefreshDropdown"), level, "RefreshDropdown", level.RefreshDropdown);
+
+        var view = Add<PlaneViewController>();
+        view.BasePlane = level.PlaneGround;
+        view.GO = Camera.main.gameObject;
+        Camera.main.gameObject.AddComponent<WireframeController>().enabled = false;
+        Wire(Child<Button>(view, "ToggleBasePlane"), view, "ToggleBasePlane", view.ToggleBasePlane);
+        Wire(Child<Button>(view, "ToggleViewComponent"), view, "ToggleViewComponent", view.ToggleViewComponent);
+
+        var ground = Add<GroundGenerator>();
+        ground.groundMaterial = new Material(matUnlit);
+        ground.FEMsize = Options(ground, "FEMsize", "500", "1000", "2000");
+        ground.floorSlabPrefix = Localization.StringTable.pm();
+        Wire(Child<Button>(ground, "RunCreateGround"), ground, "RunCreateGround", ground.RunCreateGround);
+        Wire(Child<Button>(ground, "CLearGround"), ground, "CLearGround", ground.CLearGround);
+
+        var estimate = Add<MaterialEstimator>();
+        foreach (string f in new[] { "ProcentArm", "ProcentArmPlita", "ProcentArmPylon", "ProcentArmWall", "CoastBetona", "CoastArm", "CoastRabot" })
+            typeof(MaterialEstimator).GetField(f).SetValue(estimate, Field(estimate, f, f.StartsWith("Coast") ? "10000" : "10"));
+        Wire(Child<Button>(estimate, "CalculateModel"), estimate, "CalculateModel", estimate.CalculateModel);
+
+        var solve = Add<SolveController>();
+        solve.OS = Add<OpenSave>();
+        solve.FNE = Object.FindObjectOfType<FemNetController>();
+        solve.progressBar = solve.FNE != null ? solve.FNE.progressBar : null;
+        solve.PilonA = Field(solve, "PilonA", "200");
+        solve.PilonB = Field(solve, "PilonB", "1000");
+        solve.NumIteration = Field(solve, "NumIteration", "2");
+        solve.PilonProlet = Child<Slider>(solve, "PilonProlet");
+        solve.PilonProlet.maxValue = 12f;
+        solve.PilonProlet.value = 6f;
+        solve.Tolerance = Child<Slider>(solve, "Tolerance");
+        solve.Tolerance.maxValue = 100f;
+        solve.Tolerance.value = 15f;
+        solve.StepGen = Child<Slider>(solve, "StepGen");
+        solve.StepGen.maxValue = 5f;
+        solve.StepGen.value = 1f;
+        solve.FilePath = Child<TextMeshProUGUI>(solve, "FilePath");
+        solve.FilePath.text = Localization.StringTable.NoDirectoryText();
+        solve.FileName = Child<TextMeshProUGUI>(solve, "FileName");
+        solve.FileName.text = "Layout";
+        solve.ButtonLoad = Child<Button>(solve, "ButtonLoad");
+        Child<TextMeshProUGUI>(solve.ButtonLoad, "Text").text = Localization.StringTable.LoadButtonText();
+        solve.InfoPanel = Child<Image>(solve, "InfoPanel").gameObject;
+        Child<TextMeshProUGUI>(solve.InfoPanel.GetComponent<Image>(), "Text");
+        solve.InfoPanel.SetActive(false);
+        Wire(solve.ButtonLoad, solve, "Generator", solve.Generator);
+
+        var export = Add<ModelExporter>();
+        Wire(Child<Button>(export, "IfcExport"), export, "IfcExport", export.IfcExport);
+        Wire(Child<Button>(export, "OpenModelFolder"), export, "OpenModelFolder", export.OpenModelFolder);
+        Wire(Child<Button>(export, "OpenReportFolder"), export, "OpenReportFolder", export.OpenReportFolder);
+    }
+}
