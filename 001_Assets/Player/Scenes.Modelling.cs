@@ -43,6 +43,7 @@ public static partial class Scenes
         axes.OsiPanel = Child<Image>(axes, "OsiPanel").gameObject;
         axes.ScaleDropdown = Options(axes, "ScaleDropdown", "0", "3300", "6600", "9900");
         axes.LabelInput = Field(axes, "LabelInput", "1");
+        axes.UItext = Child<TextMeshProUGUI>(axes, "UItext").gameObject;
         Wire(Child<Button>(axes, "FlipOsiToggleA"), axes, "FlipOsiToggleA", axes.FlipOsiToggleA);
         Wire(Child<Button>(axes, "ClearOverlay"), axes, "ClearOverlay", axes.ClearOverlay);
 
@@ -56,6 +57,11 @@ public static partial class Scenes
         Wire(Child<Button>(area, "SplitMeshIntoTrianglesThird"), area, "SplitMeshIntoTrianglesThird", area.SplitMeshIntoTrianglesThird);
 
         var level = Add<PlaneLevelSetup>();
+        level.minuendInput = Field(level, "minuendInput", "3300");
+        level.subtrahendInput = Field(level, "subtrahendInput", "0");
+        level.differenceLabel1 = Child<TextMeshProUGUI>(level, "differenceLabel1").gameObject;
+        level.differenceLabel2 = Child<TextMeshProUGUI>(level, "differenceLabel2").gameObject;
+        level.differenceLabel3 = Child<TextMeshProUGUI>(level, "differenceLabel3").gameObject;
         level.baseInput = Field(level, "baseInput", "0");
         level.topInput = Field(level, "topInput", "3300");
         level.planeHeightInput = Field(level, "planeHeightInput", "300");
@@ -74,6 +80,8 @@ public static partial class Scenes
 
         var ground = Add<GroundGenerator>();
         ground.groundMaterial = new Material(matUnlit);
+        ground.timer = Child<TextMeshProUGUI>(ground, "timer");
+        ground.NumFEM = Child<TextMeshProUGUI>(ground, "NumFEM");
         ground.FEMsize = Options(ground, "FEMsize", "500", "1000", "2000");
         ground.floorSlabPrefix = Localization.StringTable.pm();
         Wire(Child<Button>(ground, "RunCreateGround"), ground, "RunCreateGround", ground.RunCreateGround);

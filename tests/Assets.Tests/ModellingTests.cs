@@ -15,6 +15,7 @@ public class ModellingTests
     public ModellingTests()
     {
         Environment.SetEnvironmentVariable("FEMNET_LICENSE_URL", "http://127.0.0.1:1/");
+        Play.Start(ST.dpf());
         Play.Start(ST.dor());
         Camera.main.transform.position = new Vector3(0, 50, 0);
         Camera.main.transform.rotation = Quaternion.Euler(90, 0, 0);
@@ -39,6 +40,14 @@ public class ModellingTests
 
     static GameObject[] Named(string prefix) =>
         Engine.RootObjects.SelectMany(r => r.GetComponentsInChildren<Transform>(true)).Select(t => t.gameObject).Where(g => g.name.StartsWith(prefix)).ToArray();
+
+    [Fact]
+    public void EditorStartsWithTheModellingToolsQuietly()
+    {
+        Engine.Frames(3);
+        Assert.DoesNotContain(Play.Log, l => l.StartsWith("Exception"));
+        Assert.NotNull(Play.Find<SolveController>().FNE);
+    }
 
     [Fact]
     public void SlabFromOutlineIsAClosedPrismWithItsRecord()
