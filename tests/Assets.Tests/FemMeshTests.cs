@@ -177,6 +177,40 @@ public class FemMeshTests
     }
 
     [Fact]
+    public void MomentsNeedBottomBarsWhenPositiveTopBarsWhenNegativeAndCrackWhenTooLarge()
+    {
+        Play.Start(ST.dor());
+        double[][] mx = { new double[] { 3, 1, 1 }, new double[] { -3, 2, 1 }, new double[] { 40, 3, 1 } };
+        double[][] my = { new double[] { 0, 1, 1 }, new double[] { 1, 2, 1 }, new double[] { 0, 3, 1 } };
+        var (bottomX, bottomY, topX, topY, cracks) = Fem.ComputeAsFromMoments(mx, my, 43500f, 1f, 1450f, 0.15f, 0.2f, 1000f, 2.0394E6f,
+            1.7f, 0.8f, 5f, 1f, 43500f, 0.0003f, 0.2f, 0.9f, 0.3f);
+        Assert.InRange(bottomX[0][0], 4.7e-4, 4.9e-4);
+        Assert.Equal(bottomX[0][0], topX[1][0], 9);
+        Assert.Equal(0, topX[0][0]);
+        Assert.Equal(0, bottomX[1][0]);
+        Assert.True(bottomY[1][0] > 0 && topY[1][0] == 0);
+        Assert.Equal(new double[] { 0, 0, 1 }, cracks.Select(c => c[0]));
+        Assert.Equal(new double[] { 2, 1 }, topX[1].Skip(1));
+    }
+
+    [Fact]
+    public void ZoneBarsCoverOnlyWhereTheMeshIsNotEnough()
+    {
+        Play.Start(ST.dor());
+        GameObject slab = Slab(3000);
+        var areas = new List<float[]>();
+        for (float x = 0.05f; x < 6f; x += 0.1f)
+            for (float z = 0.05f; z < 6f; z += 0.1f)
+                areas.Add(new[] { x > 2f && x < 4f && z > 2f && z < 4f ? 0.0012f : 0.0002f, x, z });
+        Fem.BinAndBuildZones(slab, areas.ToArray(), 0.1f, 3.14f * 0.01f * 0.01f / 4f / 0.2f, true, 1f, 1.5f, 0f, 4);
+        Transform[] bars = slab.GetComponentsInChildren<Transform>().Where(t => t.parent == slab.transform && t.name != slab.transform.GetChild(0).name).ToArray();
+        Assert.NotEmpty(bars);
+        Assert.All(bars, b => Assert.InRange(b.position.z, 1.5f, 4.5f));
+        Assert.All(bars, b => Assert.Equal(Fem.GetRebarColor(int.Parse(b.name)), b.GetComponent<Renderer>().material.color));
+        Assert.All(bars, b => Assert.Equal(2.84f, b.position.y, 3));
+    }
+
+    [Fact]
     public void CameraFliesAroundAndComesBack()
     {
         Play.Start(ST.dor());

@@ -69,9 +69,9 @@ public class SupportFeaturesShader : ComputeShader
 
 // momentToAsComputeShader: the rebar area of a 1 m strip (rectangular section) from the bending moments Mx, My (t·m/m)
 // at each point: am = |M|/(Rb·b·h0²), xi = 1 − sqrt(1 − 2·am), As = xi·Rb·b·h0/Rs (m²/m). A positive moment needs
-// bottom bars, a negative one top bars. The crack mask is 1 where the section is over-reinforced (xi > 0.5) or the
-// crack opening psi·(σs/Es)·spacing, σs = |M|/(0.9·h0·As), exceeds the limit. The host passes, in order: Rs, b, Rb,
-// h0, h, b (mm), Es, four factors, Rs again, the crack limit (m), the bar spacing (m), psi and phi.
+// bottom bars, a negative one top bars. The crack mask is 1 where tension bars alone can't take the moment
+// (am > aR = 0.39, A500 in B25). The host passes, in order: Rs, b, Rb, h0, h, b (mm), Es, four factors, Rs again, the
+// crack limit (m), the bar spacing (m), psi and phi; the kernel uses Rs, b, Rb and h0.
 public class MomentToAsShader : ComputeShader
 {
     protected override string[] Kernels => new[] { ST.bmb() };
@@ -79,8 +79,7 @@ public class MomentToAsShader : ComputeShader
     protected override void Run(int kernel)
     {
         float[] mx = Buffer(ST.kjv()).Floats(), my = Buffer(ST.kjw()).Floats();
-        float rs = Value(ST.kkc()), b = Value(ST.kkd()), rb = Value(ST.kke()), h0 = Value(ST.kkf()), es = Value(ST.kki());
-        float limit = Value(ST.kko()), spacing = Value(ST.kkp()), psi = Value(ST.kkq());
+        float rs = Value(ST.kkc()), b = Value(ST.kkd()), rb = Value(ST.kke()), h0 = Value(ST.kkf());
         int n = mx.Length / 3;
         float[][] outputs = { new float[n * 3], new float[n * 3], new float[n * 3], new float[n * 3], new float[n * 3] };
         for (int i = 0; i < n; i++)
@@ -92,8 +91,7 @@ public class MomentToAsShader : ComputeShader
                 float am = Math.Abs(m) / (rb * b * h0 * h0);
                 float xi = am >= 0.5f ? 1f : 1f - Mathf.Sqrt(1f - 2f * am);
                 float As = xi * rb * b * h0 / rs;
-                float width = As > 0 ? psi * Math.Abs(m) / (0.9f * h0 * As) / es * spacing : 0f;
-                if (xi > 0.5f || width > limit) crack = 1f;
+                if (am > 0.39f) crack = 1f;
                 outputs[m >= 0 ? axis : 2 + axis][i * 3] = As;
             }
             outputs[4][i * 3] = crack;
