@@ -35,30 +35,14 @@ namespace Autodesk.Revit.UI
 
     public enum ExternalEventRequest { Accepted, Pending, Denied, TimedOut }
 
-    /// <summary>Revit runs a raised event's handler when it is idle; here <see cref="UIApplication.DoEvents"/> is that moment.</summary>
-    public class ExternalEvent : IDisposable
+    /// <summary>Revit runs a raised event's handler (Execute) when it is idle; here whoever plays Revit's part calls it.</summary>
+    public class ExternalEvent
     {
-        internal static readonly List<ExternalEvent> Raised = new List<ExternalEvent>();
-        readonly IExternalEventHandler _handler;
-        ExternalEvent(IExternalEventHandler handler) { _handler = handler; }
+        ExternalEvent(IExternalEventHandler handler) { Handler = handler; }
 
+        public IExternalEventHandler Handler { get; }
         public static ExternalEvent Create(IExternalEventHandler handler) => new ExternalEvent(handler);
-        public bool IsPending => Raised.Contains(this);
-
-        public ExternalEventRequest Raise()
-        {
-            if (Raised.Contains(this)) return ExternalEventRequest.Pending;
-            Raised.Add(this);
-            return ExternalEventRequest.Accepted;
-        }
-
-        internal void Run(UIApplication app)
-        {
-            Raised.Remove(this);
-            _handler.Execute(app);
-        }
-
-        public void Dispose() => Raised.Remove(this);
+        public ExternalEventRequest Raise() => ExternalEventRequest.Accepted;
     }
 
     public class UIDocument
@@ -67,31 +51,18 @@ namespace Autodesk.Revit.UI
         public Document Document { get; }
         public View ActiveView { get; set; }
         public Selection.Selection Selection { get; }
-        public void RefreshActiveView() { }
     }
 
     public class UIApplication
     {
         public UIApplication(UIDocument uidoc) { ActiveUIDocument = uidoc; }
         public UIDocument ActiveUIDocument { get; set; }
-
-        /// <summary>Revit's idle moment: runs the handlers of the raised external events.</summary>
-        public void DoEvents()
-        {
-            foreach (var e in ExternalEvent.Raised.ToArray()) e.Run(this);
-        }
     }
 
     public class ExternalCommandData
     {
         public ExternalCommandData(UIApplication app) { Application = app; }
         public UIApplication Application { get; }
-    }
-
-    public static class TaskDialog
-    {
-        public static readonly List<string> Shown = new List<string>();
-        public static Result Show(string title, string text) { Shown.Add(title + ": " + text); Console.WriteLine(title + ": " + text); return Result.Succeeded; }
     }
 }
 
@@ -122,6 +93,5 @@ namespace Autodesk.Revit.UI.Selection
             return new Reference(e);
         }
 
-        public ICollection<ElementId> GetElementIds() => new List<ElementId>();
     }
 }

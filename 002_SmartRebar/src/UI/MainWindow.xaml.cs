@@ -153,6 +153,19 @@ namespace SmartRebar.UI
             TagOffsetBox.Text = _state.AreaTagRightOffsetMm.ToString(CultureInfo.InvariantCulture);
             ConcreteClassBox.Text = _state.A101ConcreteClass.ToString(CultureInfo.InvariantCulture);
             DetailedLogBox.IsChecked = _state.DetailedLogEnabled;
+            FaceCoverBox.Text = _state.A101FaceCoverMm.ToString(CultureInfo.InvariantCulture);
+            EndCoverBox.Text = _state.A101EndCoverMm.ToString(CultureInfo.InvariantCulture);
+            OpeningAreaIgnoreBox.Text = _state.A101OpeningAreaIgnorePercent.ToString(CultureInfo.InvariantCulture);
+            MinSubzoneBox.Text = _state.A101MinimumAutoSubzoneWidthMm.ToString(CultureInfo.InvariantCulture);
+            FullCutBox.Text = _state.A101OpeningFullCutWidthPercent.ToString(CultureInfo.InvariantCulture);
+            MaxOpeningsBox.Text = _state.A101MaxOpeningsAlongAutoStrip.ToString(CultureInfo.InvariantCulture);
+            BatchSizeBox.Text = _state.A101BatchSize.ToString(CultureInfo.InvariantCulture);
+            RotationCorrectionBox.Text = _state.A101PhysicalRotationCorrectionDeg.ToString(CultureInfo.InvariantCulture);
+        }
+
+        private static double ReadDouble(TextBox box, double current)
+        {
+            return double.TryParse(box.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out double value) ? value : current;
         }
 
         private void OnSettingChanged(object sender, RoutedEventArgs e)
@@ -171,6 +184,14 @@ namespace SmartRebar.UI
             if (int.TryParse(TagOffsetBox.Text, out int tagOffset)) _state.AreaTagRightOffsetMm = tagOffset;
             if (int.TryParse(ConcreteClassBox.Text, out int concrete)) _state.A101ConcreteClass = concrete;
             _state.DetailedLogEnabled = DetailedLogBox.IsChecked == true;
+            _state.A101FaceCoverMm = (int)ReadDouble(FaceCoverBox, _state.A101FaceCoverMm);
+            _state.A101EndCoverMm = (int)ReadDouble(EndCoverBox, _state.A101EndCoverMm);
+            _state.A101OpeningAreaIgnorePercent = ReadDouble(OpeningAreaIgnoreBox, _state.A101OpeningAreaIgnorePercent);
+            _state.A101MinimumAutoSubzoneWidthMm = (int)ReadDouble(MinSubzoneBox, _state.A101MinimumAutoSubzoneWidthMm);
+            _state.A101OpeningFullCutWidthPercent = ReadDouble(FullCutBox, _state.A101OpeningFullCutWidthPercent);
+            _state.A101MaxOpeningsAlongAutoStrip = (int)ReadDouble(MaxOpeningsBox, _state.A101MaxOpeningsAlongAutoStrip);
+            _state.A101BatchSize = (int)ReadDouble(BatchSizeBox, _state.A101BatchSize);
+            _state.A101PhysicalRotationCorrectionDeg = ReadDouble(RotationCorrectionBox, _state.A101PhysicalRotationCorrectionDeg);
         }
 
         private static void ReadMapping(LayerGenerationMapping mapping, CheckBox enabled, ComboBox face, ComboBox direction)
