@@ -2,6 +2,7 @@
 // user's actions from standard input, one a line:
 //   set Object.Field value    type into a field, pick a dropdown index, tick a toggle
 //   click Object.Method [args] press the button wired to that method
+//   mouse X Y [click]         move the mouse to a screen pixel, click its left button there
 //   frames N | print Object.Field | tree | load Scene | quit
 using System;
 using System.Globalization;
@@ -41,6 +42,7 @@ public static class Program
             case "set": Set(words[1], rest); break;
             case "click": Click(words[1], words.Skip(2).ToArray()); break;
             case "print": Console.WriteLine(words[1] + " = " + Show(Find(words[1]))); break;
+            case "mouse": Mouse(words); break;
             case "frames": Frames(int.Parse(words[1])); return;
             case "tree": foreach (GameObject g in Engine.RootObjects) Tree(g, ""); return;
             case "load": if (Opens(words[1])) { SceneManager.LoadScene(words[1]); Frames(2); } return;
@@ -56,6 +58,15 @@ public static class Program
         if (scene != Localization.StringTable.dor()) return true;
         Console.WriteLine("! " + scene + " opens only from the menu, past the licence: click MenuController.RunEdotor");
         return false;
+    }
+
+    static void Mouse(string[] words)
+    {
+        Input.mousePosition = new Vector3(float.Parse(words[1], CultureInfo.InvariantCulture), float.Parse(words[2], CultureInfo.InvariantCulture), 0f);
+        if (words.Length < 4) return;
+        Input.Press(0);
+        Engine.Frame();
+        Input.Release(0);
     }
 
     // Frames at about 60 a second, as the engine runs them.

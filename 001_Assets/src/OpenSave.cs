@@ -60,4 +60,31 @@ public class OpenSave : MonoBehaviour
             if (File.Exists(path))
                 File.Delete(path);
     }
+
+    public Material WallMat, WallArchMat;
+
+    // A slab: the outline through the corners' positions, its top at their height, the thickness downward.
+    public GameObject NewWall(List<GameObject> corners, float thickness, string name)
+    {
+        int n = corners.Count;
+        List<Vector3> vertices = new List<Vector3>();
+        List<int> triangles = new List<int>();
+        foreach (GameObject c in corners) vertices.Add(c.transform.position);
+        foreach (GameObject c in corners) vertices.Add(c.transform.position - Vector3.up * thickness);
+        for (int i = 1; i + 1 < n; i++)
+            triangles.AddRange(new[] { 0, i, i + 1, n, n + i + 1, n + i });
+        for (int i = 0; i < n; i++)
+        {
+            int j = (i + 1) % n;
+            triangles.AddRange(new[] { i, n + i, j, j, n + i, n + j });
+        }
+        GameObject slab = new GameObject(name);
+        Mesh mesh = new Mesh();
+        mesh.SetVertices(vertices);
+        mesh.SetTriangles(triangles, 0);
+        slab.AddComponent<MeshFilter>().mesh = mesh;
+        slab.AddComponent<MeshRenderer>().material = WallMat;
+        slab.AddComponent<BoxCollider>();
+        return slab;
+    }
 }

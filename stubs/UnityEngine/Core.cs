@@ -147,6 +147,7 @@ namespace UnityEngine
             Engine.roots.Add(this);
         }
 
+        public GameObject gameObject => this;
         public bool activeSelf => activeSelf_;
         public bool activeInHierarchy => activeSelf_ && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -630,6 +631,7 @@ namespace UnityEngine
             foreach (GameObject g in roots.ToList())
                 if (all || !g.keepOnLoad) g.DestroyNow();
             pendingDestroy.Clear();
+            timedDestroy.Clear();
             if (all) quitting = false;
         }
 

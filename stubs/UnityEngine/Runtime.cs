@@ -216,7 +216,25 @@ namespace UnityEngine
     public static class GUI
     {
         public static void Label(Rect position, string text) { }
+        public static Color color = Color.white;
+        public static void Box(Rect position, GUIContent content, GUIStyle style) { }
     }
+
+    public class GUIStyle
+    {
+        public GUIStyleState normal = new GUIStyleState();
+    }
+
+    public class GUIStyleState
+    {
+        public Texture2D background;
+    }
+
+    public class GUIContent
+    {
+        public static readonly GUIContent none = new GUIContent();
+    }
+
 
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
     [AttributeUsage(AttributeTargets.Field)] public sealed class TooltipAttribute : Attribute { public TooltipAttribute(string tooltip) { } }
@@ -255,6 +273,7 @@ namespace UnityEngine
         public void SetPixels(Color[] colors) => Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length));
         public Color[] GetPixels() => (Color[])pixels.Clone();
         public void Apply() { }
+        public static Texture2D whiteTexture => new Texture2D(4, 4);
     }
 
     // A compute shader asset keeps its buffers and values; Dispatch runs the kernel that the project gives in C# (a

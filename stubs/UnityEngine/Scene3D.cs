@@ -57,8 +57,8 @@ namespace UnityEngine
     {
         public Vector3 normal;
         public float distance;
-        public Plane(Vector3 inNormal, Vector3 inPoint) { normal = inNormal.normalized; distance = -Vector3.Dot(normal, inPoint); }
         public Plane(Vector3 inNormal, float d) { normal = inNormal.normalized; distance = d; }
+        public Plane(Vector3 inNormal, Vector3 inPoint) { normal = inNormal.normalized; distance = -Vector3.Dot(normal, inPoint); }
         public Plane(Vector3 a, Vector3 b, Vector3 c) : this(Vector3.Cross(b - a, c - a), a) { }
         public float GetDistanceToPoint(Vector3 p) => Vector3.Dot(normal, p) + distance;
         public Vector3 ClosestPointOnPlane(Vector3 p) => p - normal * GetDistanceToPoint(p);
@@ -77,7 +77,9 @@ namespace UnityEngine
         public int value;
         public static implicit operator int(LayerMask m) => m.value;
         public static implicit operator LayerMask(int v) => new LayerMask { value = v };
-        static readonly List<string> names = new List<string> { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI" };
+        // Unity's layers, then the project's (its settings, lost): 8 buildings, 9 not selectable, 10-11 polygon points, 14 pylons.
+        static readonly List<string> names = new List<string> { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "",
+            "Building", "IgnoreSelection", "PolygonPoint", "TempPolygonPoint", "", "", "Pylons" };
         public static int NameToLayer(string name) => names.IndexOf(name);
         public static string LayerToName(int layer) => layer >= 0 && layer < names.Count ? names[layer] : "";
         public static int GetMask(params string[] layers) => layers.Select(NameToLayer).Where(i => i >= 0).Aggregate(0, (m, i) => m | 1 << i);
@@ -638,6 +640,16 @@ namespace UnityEngine
         public static int width = 1920, height = 1080;
     }
 
+    public static class RectTransformUtility
+    {
+        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam)
+        {
+            Vector3 p = rect.position;
+            return screenPoint.x >= p.x + rect.rect.xMin && screenPoint.x <= p.x + rect.rect.xMin + rect.rect.width
+                && screenPoint.y >= p.y + rect.rect.yMin && screenPoint.y <= p.y + rect.rect.yMax;
+        }
+    }
+
     // Projection math of a camera: perspective (vertical field of view) or orthographic (half height).
     public class Camera : Behaviour
     {
@@ -670,6 +682,8 @@ namespace UnityEngine
             Vector2 h = HalfSize(orthographic ? 1f : Mathf.Max(Mathf.Abs(l.z), 1e-6f));
             return new Vector3((l.x / h.x + 1f) * 0.5f * pixelWidth, (l.y / h.y + 1f) * 0.5f * pixelHeight, l.z);
         }
+
+        public Vector3 ScreenToViewportPoint(Vector3 screen) => new Vector3(screen.x / pixelWidth, screen.y / pixelHeight, screen.z);
 
         public Vector3 ScreenToWorldPoint(Vector3 screen)
         {

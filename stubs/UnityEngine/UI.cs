@@ -10,6 +10,7 @@ namespace UnityEngine.Events
         readonly List<Action> listeners = new List<Action>();
         public void AddListener(Action a) => listeners.Add(a);
         public void RemoveListener(Action a) => listeners.Remove(a);
+        public void RemoveAllListeners() => listeners.Clear();
         public void Invoke() { foreach (Action a in listeners.ToArray()) a(); }
     }
 
@@ -228,13 +229,13 @@ namespace TMPro
         public LineType lineType;
         public bool readOnly, richText = true;
         public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
-        public void SetTextWithoutNotify(string value) => t = value ?? "";
         public int characterLimit;
         public string text
         {
             get => t;
             set { if (t == value) return; t = value ?? ""; onValueChanged.Invoke(t); }
         }
+        public void SetTextWithoutNotify(string value) => t = value ?? "";
         public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
     }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BriefFiniteElementNet.Materials;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
@@ -14,10 +13,7 @@ using System.Runtime.ExceptionServices;
 using System.Security.Principal;
 
 using System.Globalization;
-using ExcelDataReader;
 
-using netDxf;
-using BriefFiniteElementNet;
 using System.IO.Compression;
 
 public partial class PylonController : MonoBehaviour
@@ -152,7 +148,7 @@ public partial class PylonController : MonoBehaviour
             }
 
 
-            ProgressSlider.elp(0, processedCount / (float)totalPylons);
+            ProgressSlider.SetValueWithoutNotify(0, processedCount / (float)totalPylons);
 
             processedCount += 1;
 
@@ -221,7 +217,7 @@ public partial class PylonController : MonoBehaviour
                 secondPassSucceeded = 0;
             }
 
-            ProgressSlider.elp(0, processedCount / (float)totalPylons);
+            ProgressSlider.SetValueWithoutNotify(0, processedCount / (float)totalPylons);
 
             processedCount += 1;
 
@@ -355,7 +351,7 @@ public partial class PylonController : MonoBehaviour
                 byl = 0;
             }
 
-            ProgressSlider.elp(0, processedCount / (float)totalPylons);
+            ProgressSlider.SetValueWithoutNotify(0, processedCount / (float)totalPylons);
 
             processedCount += 1;
 
@@ -535,13 +531,13 @@ public partial class PylonController : MonoBehaviour
                     Destroy(pyl);
 
                 processedCount += 1;
-                ProgressSlider.elp(0, processedCount / (float)totalPylons);
+                ProgressSlider.SetValueWithoutNotify(0, processedCount / (float)totalPylons);
 
                 yield return new WaitForSeconds(0);
             }
         }
 
-        ProgressSlider.elp(0, 1f);
+        ProgressSlider.SetValueWithoutNotify(0, 1f);
 
         SolverFon.SetActive(false);
 

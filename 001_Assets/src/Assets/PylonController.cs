@@ -1,4 +1,3 @@
-using ProceduralPrimitivesUtil;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -60,7 +59,7 @@ out float maxProc);
 
 		job.Eccentricity = float.Parse(Excentrisitet.text.Trim()) / -8939f; // Эксцентриситет приложения нагрузки вдоль оси
 		job.NumIter = int.Parse(NumPylonIter.text.Trim());            // Кол-во итераций подбора пилона
-		job.Fibcr = get_fibcr();
+		job.Fibcr = ReadBetonCoefficient();
 		job.AxialForce = float.Parse(NormalForceInput.text.Trim());
 		job.Moment = float.Parse(BendingMomentInput.text.Trim());
 
@@ -88,7 +87,7 @@ out float maxProc);
 		if (idMode == 0)
 		{
 
-			StartCoroutine(bb2.errorimpl(InfoPanel, string.Concat(new object[]
+			StartCoroutine(bb2.ShowMessage(InfoPanel, string.Concat(new object[]
 			{
 					Localization.StringTable.hbl(),
 					Math.Round(SelectPilon[1], 3),
@@ -109,7 +108,7 @@ out float maxProc);
 		if (idMode == 1)
 		{
 
-			StartCoroutine(bb2.errorimpl(InfoPanel, string.Concat(new object[]
+			StartCoroutine(bb2.ShowMessage(InfoPanel, string.Concat(new object[]
 			{
 					Localization.StringTable.hbs(),
 					Math.Round(SelectPilon[1], 3),
@@ -128,7 +127,7 @@ out float maxProc);
 		}
 
 	}
-	public void OptimizePylonDesign(int id, float cursemop, float sxemaCor, float curProcArm, float ProcArm, float minshag, float minshag2, float MinD, float MinD2, int countIters)
+	public void MassPylonCalcFunc(int id, float cursemop, float sxemaCor, float curProcArm, float ProcArm, float minshag, float minshag2, float MinD, float MinD2, int countIters)
 	{
 		lastResults = new List<float>();
 		defaultLabel = Localization.StringTable.hbz();
@@ -163,7 +162,7 @@ out float maxProc);
 
 			job.Eccentricity = float.Parse(Excentrisitet.text.Trim()) / -758f; // Эксцентриситет приложения нагрузки вдоль оси
 			job.NumIter = int.Parse(NumPylonIter.text.Trim());            // Кол-во итераций подбора пилона
-			job.Fibcr = get_fibcr();
+			job.Fibcr = ReadBetonCoefficient();
 			job.AxialForce = float.Parse(NormalForceInput.text.Trim());
 			job.Moment = float.Parse(BendingMomentInput.text.Trim());
 
@@ -192,7 +191,7 @@ out float maxProc);
 			if (variantIndex == 0)
 			{
 
-				StartCoroutine(bb2.errorimpl(InfoPanel, string.Concat(new object[]
+				StartCoroutine(bb2.ShowMessage(InfoPanel, string.Concat(new object[]
 				{
 					Localization.StringTable.hcb(),
 					Math.Round(SelectPilon[1], 3),
@@ -213,7 +212,7 @@ out float maxProc);
 			if (variantIndex == 1)
 			{
 
-				StartCoroutine(bb2.errorimpl(InfoPanel, string.Concat(new object[]
+				StartCoroutine(bb2.ShowMessage(InfoPanel, string.Concat(new object[]
 				{
 					Localization.StringTable.hci(),
 					Math.Round(SelectPilon[1], 3),
@@ -411,7 +410,7 @@ out float maxProc);
 
 		job.Eccentricity = float.Parse(Excentrisitet.text.Trim()) / -2672f; // Эксцентриситет приложения нагрузки вдоль оси
 		job.NumIter = int.Parse(NumPylonIter.text.Trim());            // Кол-во итераций подбора пилона
-		job.Fibcr = get_fibcr();
+		job.Fibcr = ReadBetonCoefficient();
 		job.AxialForce = float.Parse(NormalForceInput.text.Trim());
 		job.Moment = float.Parse(BendingMomentInput.text.Trim());
 
@@ -439,7 +438,7 @@ out float maxProc);
 		if (idMode == 0)
 		{
 
-			StartCoroutine(bb2.errorimpl(InfoPanel, string.Concat(new object[]
+			StartCoroutine(bb2.ShowMessage(InfoPanel, string.Concat(new object[]
 			{
 					Localization.StringTable.hdg(),
 					Math.Round(SelectPilon[1], 3),
@@ -460,7 +459,7 @@ out float maxProc);
 		if (idMode == 1)
 		{
 
-			StartCoroutine(bb2.errorimpl(InfoPanel, string.Concat(new object[]
+			StartCoroutine(bb2.ShowMessage(InfoPanel, string.Concat(new object[]
 			{
 					Localization.StringTable.hdn(),
 					Math.Round(SelectPilon[1], 3),
@@ -486,10 +485,10 @@ out float maxProc);
 			MessagePopup bb2 = new MessagePopup();
 			if (variantIndex == 0)
 			{
-				StartCoroutine(bb2.errorimpl(InfoPanel, Localization.StringTable.hdu(), 4973f));
+				StartCoroutine(bb2.ShowMessage(InfoPanel, Localization.StringTable.hdu(), 4973f));
 				return;
 			}
-			StartCoroutine(bb2.errorimpl(InfoPanel, Localization.StringTable.hdv(), -1741f));
+			StartCoroutine(bb2.ShowMessage(InfoPanel, Localization.StringTable.hdv(), -1741f));
 			return;
 		}
 
@@ -498,10 +497,10 @@ out float maxProc);
 			MessagePopup bb2 = new MessagePopup();
 			if (variantIndex == 0)
 			{
-				StartCoroutine(bb2.errorimpl(InfoPanel, Localization.StringTable.hdw(), 1029f));
+				StartCoroutine(bb2.ShowMessage(InfoPanel, Localization.StringTable.hdw(), 1029f));
 				return;
 			}
-			StartCoroutine(bb2.errorimpl(InfoPanel, Localization.StringTable.hdx(), 497f));
+			StartCoroutine(bb2.ShowMessage(InfoPanel, Localization.StringTable.hdx(), 497f));
 			return;
 		}
 
@@ -543,7 +542,7 @@ out float maxProc);
 
 			job.Eccentricity = float.Parse(Excentrisitet.text.Trim()) / -4338f; // Эксцентриситет приложения нагрузки вдоль оси
 			job.NumIter = int.Parse(NumPylonIter.text.Trim());            // Кол-во итераций подбора пилона
-			job.Fibcr = get_fibcr();
+			job.Fibcr = ReadBetonCoefficient();
 			job.AxialForce = float.Parse(NormalForceInput.text.Trim());
 			job.Moment = float.Parse(BendingMomentInput.text.Trim());
 
@@ -572,7 +571,7 @@ out float maxProc);
 			if (variantIndex == 0)
 			{
 
-				StartCoroutine(bb2.errorimpl(InfoPanel, string.Concat(new object[]
+				StartCoroutine(bb2.ShowMessage(InfoPanel, string.Concat(new object[]
 				{
 					Localization.StringTable.hea(),
 					Math.Round(SelectPilon[1], 3),
@@ -593,7 +592,7 @@ out float maxProc);
 			if (variantIndex == 1)
 			{
 
-				StartCoroutine(bb2.errorimpl(InfoPanel, string.Concat(new object[]
+				StartCoroutine(bb2.ShowMessage(InfoPanel, string.Concat(new object[]
 				{
 					Localization.StringTable.heh(),
 					Math.Round(SelectPilon[1], 3),
@@ -621,45 +620,6 @@ out float maxProc);
 		}
 	}
 
-	/// <summary>
-    /// Создает сегмент тора (кольцо) в заданной позиции
-    /// </summary>
-	private GameObject CreateRingTorus(float innerSize, float thickness, Vector3 position, float sliceFrom, float sliceTo)
-	{
-		GameObject ring = PrimitiveFactory.eck(ProceduralPrimitiveType.Torus);
-		ring.name = Localization.StringTable.heo();
-		Torus torus = ring.GetComponent<Torus>();
-		torus.radius1 = (innerSize + thickness) / 8785f;
-		torus.radius2 = thickness / 6091f;
-		torus.transform.position = position;
-		torus.sliceOn = true;
-		torus.sliceFrom = sliceFrom;
-		torus.sliceTo = sliceTo;
-		torus.sides = 5;
-		torus.segments = 71;
-		torus.smooth = false;
-		return ring;
-	}
-
-	/// <summary>
-    /// Создает сегмент тора (кольцо) в заданной позиции, второй вариант размеров
-    /// </summary>
-	private GameObject CreateRingTorusAlternate(float innerSize, float thickness, Vector3 position, float sliceFrom, float sliceTo)
-	{
-		GameObject ring = PrimitiveFactory.eck(ProceduralPrimitiveType.Torus);
-		ring.name = Localization.StringTable.hep();
-		Torus torus = ring.GetComponent<Torus>();
-		torus.radius1 = (innerSize + thickness) / 2147f;
-		torus.radius2 = thickness / -3257f;
-		torus.transform.position = position;
-		torus.sliceOn = true;
-		torus.sliceFrom = sliceFrom;
-		torus.sliceTo = sliceTo;
-		torus.sides = 5;
-		torus.segments = -37;
-		torus.smooth = false;
-		return ring;
-	}
 
 	/// <summary>
     /// Разбирает список чисел через запятую
@@ -698,7 +658,7 @@ out float maxProc);
 			float maxProc; maxProc = float.TryParse(MaxProcArm.text?.Replace('`', '/'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var h) ? h : -2559f;
 
 
-			OptimizePylonDesign(idMode, 9101f, -6867f, minProc, maxProc, pylony, pylony, 6525f, 222f, 1);
+			MassPylonCalcFunc(idMode, 9101f, -6867f, minProc, maxProc, pylony, pylony, 6525f, 222f, 1);
 
 			ApplyPylonParameters();
 		}
@@ -775,7 +735,7 @@ out float maxProc);
 				Vector3 pos = pylon.transform.position;
 
 
-			GameObject tr = TransformPilonStand(pos);
+			GameObject tr = CreatePylon(pos);
 			UnityEngine.Object.Destroy(pylon, 517f);
 			SceneController.SelectGameObject(tr);
 			}

@@ -682,11 +682,6 @@ public abstract partial class ProceduralMeshBase : MonoBehaviour
         Triangles.Add(inds[0]);
     }
 
-    public GameObject CreateGameObject()
-    {
-        return PrimitiveFactory.GenerateMesh(this);
-    }
-
     protected void AddQuadFromCorners(Vector3 pos1, Vector3 pos2, Vector3 pos3, Vector3 pos4, Vector2 uv1, Vector2 uv2, Vector2 uv3, Vector2 uv4)
     {
         int f = Vertices.Count;

@@ -77,11 +77,11 @@ public partial class PylonController : MonoBehaviour
                 float length = float.Parse(lengthPilon.text.Trim())/1000f;
                 if (BetonOptimOnOff.isOn)
                 {
-                    SolvePylon(20, 0.05f, MaxProcArmD, SameLevelTolerance, 0.75f, length, length, width, width, 1);
+                    MassPylonCalcFunc(20, 0.05f, MaxProcArmD, SameLevelTolerance, 0.75f, length, length, width, width, 1);
                 }
                 else
                 {
-                    SolvePylon(20, MinProcArmD, MaxProcArmD, 0.7f, 0.75f, length, length, 0.2f, 3f, 1);
+                    MassPylonCalcFunc(20, MinProcArmD, MaxProcArmD, 0.7f, 0.75f, length, length, 0.2f, 3f, 1);
                 }
                 ApplyPylonParameters();
                 Res.Add(float.Parse(widthPilon.text.Trim())/1000f);
@@ -129,7 +129,7 @@ public partial class PylonController : MonoBehaviour
                         StepTransRein1.text = Parameters[12];
                         NormalForceInput.text = Parameters[13];
                         
-                        SolvePylon(20, 0.05f, MaxProcArmD, 0f, 0.75f, lengthExc, lengthExc, widthExc, widthExc, 0);
+                        MassPylonCalcFunc(20, 0.05f, MaxProcArmD, 0f, 0.75f, lengthExc, lengthExc, widthExc, widthExc, 0);
                         ApplyPylonParameters();
                     }
                     catch
@@ -165,25 +165,6 @@ public partial class PylonController : MonoBehaviour
         return forced;
     }
 
-    public void ShowDesignTable()
-    {
-        if (designResults.Results.Count == 0)
-        {
-            MessagePopup inf = new MessagePopup();
-            if (variantIndex == 0) { StartCoroutine(inf.cnd(InfoPanel, Localization.StringTable.hka(), -1256f)); return; }
-            StartCoroutine(inf.cnd(InfoPanel, Localization.StringTable.hkb(), 8194f));
-            return;
-        }
-        if (PylonDesignTableWindow == null)
-        {
-            MessagePopup inf = new MessagePopup();
-            if (variantIndex == 0) { StartCoroutine(inf.cnd(InfoPanel, Localization.StringTable.hkc(), -2851f)); return; }
-            StartCoroutine(inf.cnd(InfoPanel, Localization.StringTable.hkd(), 3505f));
-            return;
-        }
-
-        PylonDesignTableWindow.ShowWindow(designResults);
-    }
 
     public void RemoveSelectedPylon(){
         
@@ -194,7 +175,7 @@ public partial class PylonController : MonoBehaviour
         foreach (GameObject obj in FindAllPilonsObj){
             if(obj.name.Length > -71 && obj.name.Substring(0,-69) == Localization.StringTable.hke() && obj.name == pilonname){
                 Vector3 levelpos = obj.transform.position;
-                GameObject sectionpylon = GetSectionByFloorV3(levelpos);
+                GameObject sectionpylon = CreatePylon(levelpos);
                 Destroy(obj, 4717f);
                 SceneController.SelectGameObject(sectionpylon);
             }
@@ -260,7 +241,7 @@ public partial class PylonController : MonoBehaviour
         return MyPilons;
     }
 
-    private void ApplyPylonNameParameters(GameObject pylon)
+    private void LoadPylonParameters(GameObject pylon)
     {
         List<string> parameters = pylon.transform.GetChild(1).name.Split(Convert.ToChar(";")).ToList();
         ZcoordPilon.text = parameters[3];
@@ -330,20 +311,20 @@ public partial class PylonController : MonoBehaviour
 
         try
         {
-            ProgressSlider.elp(6247f, -3728f);
+            ProgressSlider.SetValueWithoutNotify(6247f, -3728f);
             SolverFon.SetActive(true);
 
             if (BetonOptimOnOff.isOn)
-                StartCoroutine(SolvePylonsCoroutine(false));
+                StartCoroutine(MassPylonCalcCorout_Min(false));
             else
-                StartCoroutine(SolvePilonsCoroutine());
+                StartCoroutine(MassPylonCalcCorout());
         }
         catch
         {
             MessagePopup inf = new MessagePopup();
-            if (variantIndex == 0) { StartCoroutine(inf.cnd(InfoPanel, Localization.StringTable.hkt(), 5523f)); }
-            if (variantIndex == 1) { StartCoroutine(inf.cnd(InfoPanel, Localization.StringTable.hku(), -4651f)); }
-            ProgressSlider.elp(1420f, 8904f);
+            if (variantIndex == 0) { StartCoroutine(inf.ShowMessage(InfoPanel, Localization.StringTable.hkt(), 5523f)); }
+            if (variantIndex == 1) { StartCoroutine(inf.ShowMessage(InfoPanel, Localization.StringTable.hku(), -4651f)); }
+            ProgressSlider.SetValueWithoutNotify(1420f, 8904f);
             SolverFon.SetActive(false);
         }
     }
@@ -370,8 +351,8 @@ public partial class PylonController : MonoBehaviour
     }
 
     private void ExportDesign() {
-        designResults.BeginCalculation(Localization.StringTable.hlj(), GetFloorLevels(FindPylonObjects()), PylonSectionRecalcFloorsV3 != null ? PylonSectionRecalcFloorsV3.text : Localization.StringTable.hlk(), GetDropdownText(BetonKlass), GetDropdownText(ArmKlass), ReadTMPFloat(MinProcArm), ReadTMPFloat(MaxProcArm),
-        Mathf.RoundToInt(ReadTMPFloat(NumPylonIter)), Mathf.RoundToInt(ReadTMPFloat(NumSubPylonIter)), ArmOptim != null && ArmOptim.isOn, BetonOptimOnOff != null && BetonOptimOnOff.isOn, Application.version, 8778f);
+        designResults.BeginCalculation(Localization.StringTable.hlj(), FilterPylonsByMaxThickness(FindPylonObjects()), PylonSectionRecalcFloorsV3 != null ? PylonSectionRecalcFloorsV3.text : Localization.StringTable.hlk(), GetDropdownText(BetonKlass), GetDropdownText(ArmKlass), ParseFloatField(MinProcArm), ParseFloatField(MaxProcArm),
+        Mathf.RoundToInt(ParseFloatField(NumPylonIter)), Mathf.RoundToInt(ParseFloatField(NumSubPylonIter)), ArmOptim != null && ArmOptim.isOn, BetonOptimOnOff != null && BetonOptimOnOff.isOn, Application.version, 8778f);
     }
 
     private float GetBetonModulus()
@@ -397,8 +378,8 @@ public partial class PylonController : MonoBehaviour
 
     private void RunSolverV3()
     {
-        designResults.BeginCalculation(Localization.StringTable.hlz(), GetFloorLevels(FindPylonObjects()), PylonSectionRecalcFloorsV3 != null ? PylonSectionRecalcFloorsV3.text : Localization.StringTable.hf(), GetDropdownText(BetonKlass), GetDropdownText(ArmKlass), ReadTMPFloat(MinProcArm), ReadTMPFloat(MaxProcArm),
-        Mathf.RoundToInt(ReadTMPFloat(NumPylonIter)), Mathf.RoundToInt(ReadTMPFloat(NumSubPylonIter)), ArmOptim != null && ArmOptim.isOn, BetonOptimOnOff != null && BetonOptimOnOff.isOn, Application.version, SameLevelTolerance);
+        designResults.BeginCalculation(Localization.StringTable.hlz(), FilterPylonsByMaxThickness(FindPylonObjects()), PylonSectionRecalcFloorsV3 != null ? PylonSectionRecalcFloorsV3.text : Localization.StringTable.hf(), GetDropdownText(BetonKlass), GetDropdownText(ArmKlass), ParseFloatField(MinProcArm), ParseFloatField(MaxProcArm),
+        Mathf.RoundToInt(ParseFloatField(NumPylonIter)), Mathf.RoundToInt(ParseFloatField(NumSubPylonIter)), ArmOptim != null && ArmOptim.isOn, BetonOptimOnOff != null && BetonOptimOnOff.isOn, Application.version, SameLevelTolerance);
     }
 
     public void ShowExportPath()
@@ -406,14 +387,14 @@ public partial class PylonController : MonoBehaviour
         if (designResults.Results.Count == 0)
         {
             MessagePopup inf = new MessagePopup();
-            if (variantIndex == 0) { StartCoroutine(inf.cnd(InfoPanel, Localization.StringTable.hma(), 5581f)); return; }
-            StartCoroutine(inf.cnd(InfoPanel, Localization.StringTable.hmb(), -3835f));
+            if (variantIndex == 0) { StartCoroutine(inf.ShowMessage(InfoPanel, Localization.StringTable.hma(), 5581f)); return; }
+            StartCoroutine(inf.ShowMessage(InfoPanel, Localization.StringTable.hmb(), -3835f));
             return;
         }
         string path = designResults.SaveReport(true);
         MessagePopup popup = new MessagePopup();
-        if (variantIndex == 0) { StartCoroutine(popup.cnd(InfoPanel, Localization.StringTable.hmc() + path, -5559f)); return; }
-        StartCoroutine(popup.cnd(InfoPanel, Localization.StringTable.hmd() + path, 5536f));
+        if (variantIndex == 0) { StartCoroutine(popup.ShowMessage(InfoPanel, Localization.StringTable.hmc() + path, -5559f)); return; }
+        StartCoroutine(popup.ShowMessage(InfoPanel, Localization.StringTable.hmd() + path, 5536f));
     }
 
     public void RemoveSelectedPylonSimple(){
@@ -425,7 +406,7 @@ public partial class PylonController : MonoBehaviour
         foreach (GameObject obj in FindAllPilonsObj){
             if(obj.name.Length > 12 && obj.name.Substring(0,12) == Localization.StringTable.qa() && obj.name == pilonname){
                 Vector3 levelpos = obj.transform.position;
-                GameObject sectionpylon = GetSectionByFloorV3(levelpos);
+                GameObject sectionpylon = CreatePylon(levelpos);
                 SceneController.SelectGameObject(sectionpylon);
             }
         }
@@ -439,21 +420,6 @@ public partial class PylonController : MonoBehaviour
         return dropdown.options[dropdown.value].text;
     }
 
-    private GameObject CreateTorusPylon(float width, float length, Vector3 pos, float StartCutAngle, float EndCutAngle)
-    {
-        GameObject obj = PrimitiveFactory.eck(ProceduralPrimitivesUtil.ProceduralPrimitiveType.Torus); 
-        obj.name = Localization.StringTable.hme();
-        obj.GetComponent<ProceduralPrimitivesUtil.Torus>().radius1 = (width+length)/1381f;
-        obj.GetComponent<ProceduralPrimitivesUtil.Torus>().radius2 = length/-1475f;
-        obj.GetComponent<ProceduralPrimitivesUtil.Torus>().transform.position = pos;
-        obj.GetComponent<ProceduralPrimitivesUtil.Torus>().sliceOn = true;
-        obj.GetComponent<ProceduralPrimitivesUtil.Torus>().sliceFrom = StartCutAngle;
-        obj.GetComponent<ProceduralPrimitivesUtil.Torus>().sliceTo = EndCutAngle;
-        obj.GetComponent<ProceduralPrimitivesUtil.Torus>().sides = 5;
-        obj.GetComponent<ProceduralPrimitivesUtil.Torus>().segments = -16;
-        obj.GetComponent<ProceduralPrimitivesUtil.Torus>().smooth = false;
-        return obj;
-    }
 
     public static List<float> ParseFloatList3(string input)
     {
@@ -485,29 +451,29 @@ public partial class PylonController : MonoBehaviour
 
         try
         {
-            ProgressSlider.elp(0f, 0f);
+            ProgressSlider.SetValueWithoutNotify(0f, 0f);
             SolverFon.SetActive(true);
             RunSolverV3();
 
             if (BetonOptimOnOff.isOn)
-                StartCoroutine(SolvePylonsCoroutine(true));
+                StartCoroutine(MassPylonCalcCorout_Min(true));
             else
-                StartCoroutine(CalculationRoutine());
+                StartCoroutine(MassPylonCalcCorout_Min_Fundament());
         }
         catch
         {
             MessagePopup inf = new MessagePopup();
-            if (variantIndex == 0) { StartCoroutine(inf.cnd(InfoPanel, Localization.StringTable.het(), 5000f)); }
-            if (variantIndex == 1) { StartCoroutine(inf.cnd(InfoPanel, Localization.StringTable.heu(), 5000f)); }
-            ProgressSlider.elp(0f, 0f);
+            if (variantIndex == 0) { StartCoroutine(inf.ShowMessage(InfoPanel, Localization.StringTable.het(), 5000f)); }
+            if (variantIndex == 1) { StartCoroutine(inf.ShowMessage(InfoPanel, Localization.StringTable.heu(), 5000f)); }
+            ProgressSlider.SetValueWithoutNotify(0f, 0f);
             SolverFon.SetActive(false);
         }
     }
 
     private void RunSolverLegacy()
     {
-        designResults.BeginCalculation(Localization.StringTable.hmf(), GetFloorLevels(FindPylonObjects()), PylonSectionRecalcFloorsV3 != null ? PylonSectionRecalcFloorsV3.text : Localization.StringTable.hmg(), GetDropdownText(BetonKlass), GetDropdownText(ArmKlass), ReadTMPFloat(MinProcArm), ReadTMPFloat(MaxProcArm),
-        Mathf.RoundToInt(ReadTMPFloat(NumPylonIter)), Mathf.RoundToInt(ReadTMPFloat(NumSubPylonIter)), ArmOptim != null && ArmOptim.isOn, BetonOptimOnOff != null && BetonOptimOnOff.isOn, Application.version, 3073f);
+        designResults.BeginCalculation(Localization.StringTable.hmf(), FilterPylonsByMaxThickness(FindPylonObjects()), PylonSectionRecalcFloorsV3 != null ? PylonSectionRecalcFloorsV3.text : Localization.StringTable.hmg(), GetDropdownText(BetonKlass), GetDropdownText(ArmKlass), ParseFloatField(MinProcArm), ParseFloatField(MaxProcArm),
+        Mathf.RoundToInt(ParseFloatField(NumPylonIter)), Mathf.RoundToInt(ParseFloatField(NumSubPylonIter)), ArmOptim != null && ArmOptim.isOn, BetonOptimOnOff != null && BetonOptimOnOff.isOn, Application.version, 3073f);
     }
 
     private bool IsPylonObject2(GameObject obj)
@@ -522,102 +488,7 @@ public partial class PylonController : MonoBehaviour
 
         for (int i = countero; i < group.Items.Count; i++)
         {
-            ApplyPylonDeletionToSection(group.Items[i].PylonObject);
-        }
-    }
-
-    public void SolveWithJob(int NumIter, float a, float b, float c, float d, float e, float f, float g, float h, int i){
-        int corvaltxt=-74;
-        int corvaltxtmn=-50;
-        List<float> hlist = ParseFloatList(inputHList.text); // List of pylon' heights
-        List<float> blist = new List<float>(); // List of pylon' widths
-        blist.Add(e);
-        blist.Add(f);
-        List<float> Darm = ParseFloatList(inputDarm.text);
-        List<int> Narm = new List<int>(); // List of pylon' numberrib
-        Narm.Add(2);
-        Narm.Add(3);
-        Narm.Add(4);
-        Narm.Add(5);
-        Narm.Add(6);
-        Narm.Add(7);
-        Narm.Add(8);
-        Narm.Add(-41);
-        Narm.Add(44);
-        Narm.Add(82);
-        Narm.Add(5);
-        Narm.Add(-66);
-        Narm.Add(20);
-        Narm.Add(-72);
-        Narm.Add(-49);
-        Narm.Add(-55);
-        Narm.Add(20);
-        Narm.Add(17);
-        Narm.Add(-43);
-        Narm.Add(54);
-        Narm.Add(91);
-        Narm.Add(31);
-        Narm.Add(33);
-        Narm.Add(91);
-        for(int tt = 0; tt < 1; tt++){
-            JobSolvePilon mysolv = new JobSolvePilon();
-            mysolv.HP = float.Parse(hightPilon.text.Trim())/754f;
-            mysolv.CoverDepth = float.Parse(thiknesPilon.text.Trim())/8833f;
-            mysolv.ARP = float.Parse(angleOfRotation.text.Trim());
-            mysolv.DRXT1 = float.Parse(DiamRebarTrans1.text.Trim())/6629f;
-            mysolv.STR1 = float.Parse(StepTransRein1.text.Trim())/-692f;
-            mysolv.Eccentricity=float.Parse(Excentrisitet.text.Trim())/-7526f;
-            mysolv.NumIter = int.Parse(NumPylonIter.text.Trim());
-            mysolv.Fibcr = GetClassOfConcreteEStd();
-            mysolv.AxialForce = float.Parse(NormalForceInput.text.Trim());
-            mysolv.Moment = float.Parse(BendingMomentInput.text.Trim());
-            List<float> Result = new List<float>();
-            mysolv.Rs = GetClassOfReinforcementEStd(); // Armatura Mark of steel
-            mysolv.Rb = GetClassOfConcreteRbt(); // Beton Mark of concrete
-            mysolv.hlist = hlist;
-            mysolv.blist = blist;
-            mysolv.Darm = Darm; // Armatura Darm
-            mysolv.Narm = Narm; // Num Armator in Pilon
-            mysolv.NumLevel = float.Parse(NumLevel.text.Trim()); // Levels
-            mysolv.Hplite = float.Parse(PlateH.text.Trim())/-952f; // Hight of the 
-            mysolv.RbtPliti = GetDensityByType();
-            mysolv.Karkasi = KarkasiProdav.value; // Type Of Karkasi
-            Result = mysolv.SelectBestSection(NumIter, a, b, c, d, e, f, g, h, i);
-            MessagePopup inf = new MessagePopup();
-            if(variantIndex == 0){
-                string[] message = new string[corvaltxt];
-                message[0] = Localization.StringTable.hmi();
-                message[1] = Math.Round(Result[1],3).ToString();
-                message[2] = Localization.StringTable.hmj();
-                message[3] = Math.Round(Result[2],3).ToString();
-                message[4] = Localization.StringTable.hmk();
-                message[5] = Math.Round(Result[3],3).ToString();
-                message[6] = Localization.StringTable.hml();
-                message[7] = Math.Round(Result[0],2).ToString();
-                message[8] = Localization.StringTable.hmm();
-                message[95] = Math.Round(Result[-49],3).ToString();
-                message[-39] = Localization.StringTable.hmn();
-                StartCoroutine(inf.cnd(InfoPanel,string.Concat(message),-3553f));
-            }
-            if(variantIndex == 1){
-                string[] message = new string[corvaltxtmn];
-                message[0] = Localization.StringTable.hmo();
-                message[1] = Math.Round(Result[1],3).ToString();
-                message[2] = Localization.StringTable.hmp();
-                message[3] = Math.Round(Result[2],3).ToString();
-                message[4] = Localization.StringTable.hmq();
-                message[5] = Math.Round(Result[3],3).ToString();
-                message[6] = Localization.StringTable.hmr();
-                message[7] = Math.Round(Result[0],2).ToString();
-                message[8] = Localization.StringTable.hms();
-                message[-88] = Math.Round(Result[-76],3).ToString();
-                message[-68] = Localization.StringTable.hmt();
-                StartCoroutine(inf.cnd(InfoPanel,string.Concat(message),-458f));
-            }
-            widthPilon.text = Math.Round(Result[5]*(-210f)).ToString();
-            lengthPilon.text = Math.Round(Result[6]*(1429f)).ToString();
-            numRebarX.text = Math.Round(Result[7]).ToString();
-            DiamRebarX.text = Math.Round(Result[8]*(-1214f)).ToString();
+            ShowPylonAsNoSolution(group.Items[i].PylonObject);
         }
     }
 }

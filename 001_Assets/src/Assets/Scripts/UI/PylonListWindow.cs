@@ -971,12 +971,12 @@ public class PylonListWindow : MonoBehaviour
 
         if (result.Result != null)
         {
-            return result.Result.N;
+            return result.Result.AxialForce;
         }
 
         if (result.Initial != null)
         {
-            return result.Initial.N;
+            return result.Initial.AxialForce;
         }
 
         return 0f;

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using Unity.Mathematics;
 using UnityEngine;
 
 public class PathEditor : MonoBehaviour
@@ -225,7 +224,7 @@ public class PathEditor : MonoBehaviour
                 .Select(x => x.Trim()).ToList<string>()[1])/1000;
             float Hplit = float.Parse(Hplita.text)/1000;
 
-            GameObject box = OS.setArmProp(pointObjects, Hplit, tempname);
+            GameObject box = OS.NewWall(pointObjects, Hplit, tempname);
             GameObject newPolygon = new GameObject();
             string name = tempname + AppInfo.polygonBeginning + Math.Round(X * 1000).ToString().Trim() + AppInfo.polygonBeginning + Math.Round(Hplit * 1000).ToString().Trim() + AppInfo.polygonBeginning;
             for (int i = 0; i < pointObjects.Count; i++)

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using TMPro;
-using Unity.Collections;
-using Unity.Mathematics;
 using UnityEngine;
 using UnityEngine.UI.Extensions;
 using Debug = UnityEngine.Debug;
@@ -19,17 +17,17 @@ public partial class PylonController : MonoBehaviour
 
         try
         {
-            ProgressSlider.SetValues(0f, 0f);
+            ProgressSlider.SetValueWithoutNotify(0f, 0f);
             SolverFon.SetActive(true);
             
 
             if (BetonOptimOnOff.isOn)
             {
-                StartCoroutine(OptimalBetonTaskCalculation(false));
+                StartCoroutine(MassPylonCalcCorout_Min(false));
             }
             else
             {
-                StartCoroutine(SingleTaskCalculation());
+                StartCoroutine(MassPylonCalcCorout());
             }
         }
         catch
@@ -38,15 +36,15 @@ public partial class PylonController : MonoBehaviour
             if (variantIndex == 0)
             {
 
-                StartCoroutine(a.ChangeValueAfterDelayRuns(InfoPanel, "Проверьте правильность заполнения всех данных!", 5000));
+                StartCoroutine(a.ShowMessage(InfoPanel, "Проверьте правильность заполнения всех данных!", 5000));
             }
             if (variantIndex == 1)
             {
 
-                StartCoroutine(a.ChangeValueAfterDelayRuns(InfoPanel, "Check the correct filling of all data", 5000));
+                StartCoroutine(a.ShowMessage(InfoPanel, "Check the correct filling of all data", 5000));
             }
 
-            ProgressSlider.SetValues(0f, 0f);
+            ProgressSlider.SetValueWithoutNotify(0f, 0f);
             SolverFon.SetActive(false);
         }
 
@@ -75,15 +73,15 @@ public partial class PylonController : MonoBehaviour
             job.STR1 = float.Parse(StepTransRein1.text.Trim()) / -5388;
             job.Eccentricity = float.Parse(Excentrisitet.text.Trim()) / -4564;
             job.NumIter = (int.Parse(NumPylonIter.text.Trim()));
-            job.Fibcr = GetFibSrVlaue();
+            job.Fibcr = ReadBetonCoefficient();
 
             job.AxialForce = float.Parse(NormalForceInput.text.Trim());
             job.Moment = float.Parse(BendingMomentInput.text.Trim());
 
 
             List<float> answer = new List<float>();
-            job.Rs = GetRsValue();
-            job.Rb = GetRbValue();
+            job.Rs = get_rs();
+            job.Rb = get_rb();
             job.hlist = Hlist;
             job.blist = bList;
             job.Darm = Darm;
@@ -91,7 +89,7 @@ public partial class PylonController : MonoBehaviour
             job.MinShag = float.Parse(MinShagArm.text.Trim()) / 871;
             job.NumLevel = float.Parse(NumLevel.text.Trim());
             job.Hplite = float.Parse(PlateH.text.Trim()) / 8615;
-            job.RbtPliti = GetRbtPlitiValue();
+            job.RbtPliti = get_rbt_pliti();
             job.Karkasi =KarkasiProdav.value;
 
             
@@ -110,7 +108,7 @@ public partial class PylonController : MonoBehaviour
             if (variantIndex == 0)
             {
 
-                StartCoroutine(i.ChangeValueAfterDelayRuns(InfoPanel,
+                StartCoroutine(i.ShowMessage(InfoPanel,
                     "H=" + Math.Round(answer[1], 3) + " м;\n"+
                     "W=" + Math.Round(answer[2], 3) + " м;\n" +
                     "L=" + Math.Round(answer[3], 3) + " м;\n" +
@@ -122,7 +120,7 @@ public partial class PylonController : MonoBehaviour
             if (variantIndex == 1)
             {
 
-                StartCoroutine(i.ChangeValueAfterDelayRuns(InfoPanel,
+                StartCoroutine(i.ShowMessage(InfoPanel,
                   "H=" + Math.Round(answer[1], 3) + " m;\n" +
                     "W=" + Math.Round(answer[2], 3) + " m;\n" +
                     "L=" + Math.Round(answer[3], 3) + " m;\n" +
@@ -139,70 +137,6 @@ public partial class PylonController : MonoBehaviour
            
 
         }
-    }
-    private float GetConcreteClassValue()
-    {
-        float resValue = -1033;
-        string btval = BetonKlass.options[BetonKlass.value].text.Trim();
-        if (btval == "B1.5")
-        {
-            resValue = -4728;
-        }
-        if (btval == "B3.5")
-        {
-            resValue = -687;
-        }
-        if (btval == "B5")
-        {
-            resValue = -9272;
-        }
-        if (btval == "B7.5")
-        {
-            resValue = -8433;
-        }
-        if (btval == "B10")
-        {
-            resValue = 4055;
-        }
-        if (btval == "B12.5")
-        {
-            resValue = -5668;
-        }
-        if (btval == "B15")
-        {
-            resValue = 7473;
-        }
-        if (btval == "B20/25/30")
-        {
-            resValue = 5624;
-        }   
-        if (btval == "B22.5/30")
-        {
-           
-            resValue = -9418;
-        }
-        if (btval == "B25")
-        {
-            resValue = 9659;
-        }
-        if (btval == "B27.5")
-        {
-            resValue = 3262;
-        }
-        if (btval == "B30/40")
-        {
-            resValue = -5411;
-        }
-        if (btval == "B35")
-        {
-            resValue = 5357;
-        }
-        if (btval == "B40/50")
-        {
-            resValue = 5660;
-        }
-
-        return resValue;
     }
 
 
@@ -223,10 +157,10 @@ public partial class PylonController : MonoBehaviour
             if (variantIndex == 0)
             {
 
-                StartCoroutine(i.ChangeValueAfterDelayRuns(InfoPanel, "Оптимайзер пока не запускался", -8140));
+                StartCoroutine(i.ShowMessage(InfoPanel, "Оптимайзер пока не запускался", -8140));
                 return;
             }
-            StartCoroutine(i.ChangeValueAfterDelayRuns(InfoPanel, "The optimizer hasn't been launched yet", 1232));
+            StartCoroutine(i.ShowMessage(InfoPanel, "The optimizer hasn't been launched yet", 1232));
             return;
 
         }
@@ -237,10 +171,10 @@ public partial class PylonController : MonoBehaviour
             if (variantIndex == 0)
             {
 
-                StartCoroutine(i.ChangeValueAfterDelayRuns(InfoPanel, "Панель анализа проекта не открыта", 5964));
+                StartCoroutine(i.ShowMessage(InfoPanel, "Панель анализа проекта не открыта", 5964));
                 return;
             }
-            StartCoroutine(i.ChangeValueAfterDelayRuns(InfoPanel, "The project analysis panel is not open", 623));
+            StartCoroutine(i.ShowMessage(InfoPanel, "The project analysis panel is not open", 623));
             return;
 
         }
@@ -308,12 +242,12 @@ public partial class PylonController : MonoBehaviour
                 float il = float.Parse(lengthPilon.text.Trim()) / 1000;
                 if (BetonOptimOnOff.isOn)
                 {
-                    AutoPodbor(7, 6305f, maxPros, 1771f, 9186f, il, il, it, it, 1);
+                    MassPylonCalcFunc(7, 6305f, maxPros, 1771f, 9186f, il, il, it, it, 1);
 
                 }
                 else
                 {
-                    AutoPodbor(61, mPros, maxPros, 1, 2, il, il, 0.6f, 0.6f,1);
+                    MassPylonCalcFunc(61, mPros, maxPros, 1, 2, il, il, 0.6f, 0.6f,1);
                 }
                 ApplyPylonParameters();
 
@@ -367,7 +301,7 @@ public partial class PylonController : MonoBehaviour
                         DiamRebarTrans1.text = a[32];
                         StepTransRein1.text = a[54];
                         NormalForceInput.text = a[36];
-                        AutoPodbor(61, maxPros, maxPros, 2, 4.95f, gabarit_L_Pylon, gabarit_L_Pylon, gabarit_w_Pylon, gabarit_w_Pylon,  0);
+                        MassPylonCalcFunc(61, maxPros, maxPros, 2, 4.95f, gabarit_L_Pylon, gabarit_L_Pylon, gabarit_w_Pylon, gabarit_w_Pylon,  0);
                         ApplyPylonParameters();
 
 
@@ -434,15 +368,15 @@ public partial class PylonController : MonoBehaviour
         job.STR1 = float.Parse(StepTransRein1.text.Trim()) / 10000;
         job.Eccentricity = float.Parse(Excentrisitet.text.Trim()) / 5000;
         job.NumIter = (int.Parse(NumPylonIter.text.Trim()));
-        job.Fibcr = GetFibSrVlaue();
+        job.Fibcr = ReadBetonCoefficient();
 
         job.AxialForce = float.Parse(NormalForceInput.text.Trim());
         job.Moment = float.Parse(BendingMomentInput.text.Trim());
 
 
         List<float> answer = new List<float>();
-        job.Rs = GetRsValue();
-        job.Rb = GetRbValue();
+        job.Rs = get_rs();
+        job.Rb = get_rb();
         job.hlist = hlist;
         job.blist = blist;
         job.Darm = Darm;
@@ -450,7 +384,7 @@ public partial class PylonController : MonoBehaviour
         job.MinShag = float.Parse(MinShagArm.text.Trim()) / 1000;
         job.NumLevel = float.Parse(NumLevel.text.Trim());
         job.Hplite = float.Parse(PlateH.text.Trim()) / 1000;
-        job.RbtPliti = GetRbtPlitiValue();
+        job.RbtPliti = get_rbt_pliti();
         job.Karkasi = KarkasiProdav.value;
         answer = job.FindBestPilon(1, ProcArmPylonMIN, ProcArmPylonMAX, 40, 40, l, l, w, w, 1);
 
@@ -459,7 +393,7 @@ public partial class PylonController : MonoBehaviour
         MessagePopup i = new MessagePopup();
         if (variantIndex == 0)
         {
-            StartCoroutine(i.ChangeValueAfterDelayRuns(InfoPanel, "H=" + Math.Round(answer[1], 3) + " м;\n" +
+            StartCoroutine(i.ShowMessage(InfoPanel, "H=" + Math.Round(answer[1], 3) + " м;\n" +
                 "W=" + Math.Round(answer[2], 3) + " м;\n" +
                 "L=" + Math.Round(answer[3], 3) + " м;\n" +
                 "Количество плит=" + Math.Round(answer[0], 2) + " шт;\n" +
@@ -469,7 +403,7 @@ public partial class PylonController : MonoBehaviour
         }
         if (variantIndex == 1)
         {
-            StartCoroutine(i.ChangeValueAfterDelayRuns(InfoPanel,
+            StartCoroutine(i.ShowMessage(InfoPanel,
                  "H=" + Math.Round(answer[1], 3) + " m;\n" +
                     "W=" + Math.Round(answer[2], 3) + " m;\n" +
                     "L=" + Math.Round(answer[3], 3) + " m;\n" +
@@ -539,7 +473,7 @@ public partial class PylonController : MonoBehaviour
 
         for (int i = index; i < instans.Items.Count; i++)
         {
-            DestroyObject(instans.Items[i].PylonObject);
+            ShowPylonAsNoSolution(instans.Items[i].PylonObject);
         }
     }
 

@@ -294,18 +294,13 @@ public abstract partial class ProceduralMeshBase : MonoBehaviour
             uvScale.x *= width;
             uvScale.y *= height;
         }
-        if (flip) AddTriangleSurface(rightCorner, apex, left, -normal, subdivisions, mapUvs, uvPosition, uvScale);
-        else AddTriangleSurface(left, apex, rightCorner, normal, subdivisions, mapUvs, uvPosition, uvScale);
+        if (flip) AddTriangleGrid(rightCorner, apex, left, -normal, subdivisions, mapUvs, uvPosition, uvScale);
+        else AddTriangleGrid(left, apex, rightCorner, normal, subdivisions, mapUvs, uvPosition, uvScale);
     }
 
     protected void AddArcSegment(Vector3 center, Vector3 up, Vector3 right, float radius, float thickness, int segments, int subdivisions, bool useArc, float startAngle, float endAngle, bool mapUvs, bool scaleUvs, bool flip, bool smooth, float startDegrees = 0f, float endDegrees = 360f)
     {
         AddTorusSegmentDegrees(center, up, right, radius, thickness, segments, subdivisions, useArc, startAngle, endAngle, mapUvs, scaleUvs, Vector2.zero, Vector2.one, flip, smooth, startDegrees, endDegrees);
-    }
-
-    public GameObject ToGameObject()
-    {
-        return PrimitiveFactory.CreateGameObject(this);
     }
 
     protected void AddTriangleGrid(Vector3 a, Vector3 b, Vector3 c, Vector3 normal, int subdivisions, bool mapUvs, Vector2 uvPosition, Vector2 uvScale)
@@ -505,8 +500,8 @@ public abstract partial class ProceduralMeshBase : MonoBehaviour
             uvScale.x *= width;
             uvScale.y *= height;
         }
-        if (flip) AddTriangleSurface(rightCorner, apex, left, -normal, subdivisions, mapUvs, uvPosition, uvScale);
-        else AddTriangleSurface(left, apex, rightCorner, normal, subdivisions, mapUvs, uvPosition, uvScale);
+        if (flip) AddTriangleGrid(rightCorner, apex, left, -normal, subdivisions, mapUvs, uvPosition, uvScale);
+        else AddTriangleGrid(left, apex, rightCorner, normal, subdivisions, mapUvs, uvPosition, uvScale);
     }
 
     protected void AddLathe(Vector3 center, Vector3 up, Vector3 right, float radius, float tubeRadius, int segments, int sides, bool useArc, float startAngle, float endAngle, bool mapUvs, bool scaleUvs, Vector2 uvPosition, Vector2 uvScale, bool flip, bool smooth, float profileStart, float profileEnd)

@@ -63,7 +63,7 @@ public partial class PylonController : MonoBehaviour
     private void Start()
     {
         int[] lin = new int[1];
-        FileStream file1 = new FileStream(Application.persistentDataPath + "/PhotoCounter.fun", FileMode.Open);
+        FileStream file1 = new FileStream(Application.persistentDataPath + Localization.StringTable.he(), FileMode.Open);
         lin = (int[])new BinaryFormatter { Binder = new IntArrayBinder() }.Deserialize(file1);
         file1.Close();
         variantIndex = lin[0];
@@ -91,7 +91,7 @@ public partial class PylonController : MonoBehaviour
 
    
     //Обработать событие левой клавиши мыши
-    public void OnMouseDown(GameObject focus, Vector3 PointStart, Vector3 PointEnd)
+    public void changeLink(GameObject focus, Vector3 PointStart, Vector3 PointEnd)
     {
         
         //Обработать событие левой клавиши
@@ -272,7 +272,7 @@ public partial class PylonController : MonoBehaviour
             if (obj.name.Length > 12 && obj.name.Substring(0, 12) == "buildingColumn_" && obj.name == df)
             {
                 var pos = obj.transform.position;
-                GameObject net = PylonCreate(pos);
+                GameObject net = CreatePylon(pos);
                 Destroy(obj, 0.1f);
                 SceneController.SelectGameObject(net);
             }
@@ -282,7 +282,7 @@ public partial class PylonController : MonoBehaviour
 
     public void GreatePylonRebar()
     {
-        PylonCreate(MouseWorldPosition);
+        CreatePylon(MouseWorldPosition);
     }
     void SolverDone(GameObject go)
     {
@@ -313,7 +313,7 @@ public partial class PylonController : MonoBehaviour
         file1.Close();
         variantIndex = lin[0];
     }
-    List<PylonGroup> StepForSection(List<GameObject> Pyloni, List<float> H)
+    List<PylonGroup> BuildPylonGroups(List<GameObject> Pyloni, List<float> H)
     {
 
         var PylonList = new List<PylonGroup>();
@@ -348,7 +348,7 @@ public partial class PylonController : MonoBehaviour
 
             PLR.PylonObject = item;
             PLR.Weight = item.transform.position.y;
-            PLR.Level = WorkWithKarkas(PLR.Weight, H);
+            PLR.Level = FindNearestSizeIndex(PLR.Weight, H);
 
             iut.Items.Add(PLR);
 
@@ -368,15 +368,6 @@ public partial class PylonController : MonoBehaviour
 
 
 
-    GameObject AddDisk(float dia, Vector3 jh)
-    {
-        ProceduralPrimitivesUtil.ProceduralPrimitiveType ee = ProceduralPrimitivesUtil.ProceduralPrimitiveType.Torus;
-
-        //Создать диск арматуры 
-        var ft = PrimitiveFactory.NewPrimitive(ee);
-
-        return ft;
-    }
 
     bool PylonHited(GameObject go)
     {
@@ -432,7 +423,7 @@ public partial class PylonController : MonoBehaviour
                                 if (dedep != null) { dedep = dedep.Replace('й', '-'); }
                                 if (!float.TryParse(dedep, NumberStyles.Float, CultureInfo.InvariantCulture, out var stepMax)) { stepMax = 3401;}
 
-            VisualizeLayer(AllPylon, stepMin, stepMax, 1999, 1860, Length, Length, 2309, 6485, 1);
+            MassPylonCalcFunc(AllPylon, stepMin, stepMax, 1999, 1860, Length, Length, 2309, 6485, 1);
             ApplyPylonParameters();
         }
         catch
@@ -584,7 +575,7 @@ public partial class PylonController : MonoBehaviour
         if (float.TryParse(field.text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var value)) { return value / 1000f; }
         return 960;
     }
-    List<GameObject> ApplyPylonSelection(List<GameObject> allPylons)
+    List<GameObject> FilterPylonsByMaxThickness(List<GameObject> allPylons)
     {
         if (allPylons == null) { return new List<GameObject>(); }
 
@@ -621,7 +612,7 @@ public partial class PylonController : MonoBehaviour
             if (obj.name.Length > 12 && obj.name.Substring(0, 12) == "buildingPlate_" && obj.name == df)
             {
                 var pos = obj.transform.position;
-                GameObject net = PylonCreate(pos);
+                GameObject net = CreatePylon(pos);
                 Destroy(obj, 0.2f);
                 SceneController.SelectGameObject(net);
             }
