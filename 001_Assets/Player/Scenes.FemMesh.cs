@@ -1,6 +1,9 @@
 // The editor's slab-analysis tools (FemMeshController): its panel inputs with their option lists, the result groups,
 // the buttons wired to its jobs.
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using ExcelDataReader;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -14,6 +17,26 @@ public static partial class Scenes
         d.options = options.Select(o => new TMP_Dropdown.OptionData(o)).ToList();
         return d;
     }
+
+    // The network data the scene holds: the weight and bias workbooks shipped beside the program (sheets
+    // name-rows-cols / name-count), the same data as FemNetController's.
+    static List<double[,]> Matrices(string file)
+    {
+        var list = new List<double[,]>();
+        using var reader = ExcelReaderFactory.CreateReader(File.OpenRead(Path.Combine(Application.dataPath, "Resources", "FEMnet", file + ".xlsx")));
+        do
+        {
+            string[] size = reader.Name.Split('-');
+            var m = new double[int.Parse(size[1]), size.Length > 2 ? int.Parse(size[2]) : 1];
+            for (int r = 0; r < m.GetLength(0) && reader.Read(); r++)
+                for (int c = 0; c < m.GetLength(1); c++)
+                    m[r, c] = reader.IsDBNull(c) ? 0 : reader.GetDouble(c);
+            list.Add(m);
+        } while (reader.NextResult());
+        return list;
+    }
+
+    static List<double[]> Vectors(string file) => Matrices(file).Select(m => Enumerable.Range(0, m.GetLength(0)).Select(r => m[r, 0]).ToArray()).ToList();
 
     static partial void BimFemMesh()
     {
@@ -58,6 +81,18 @@ public static partial class Scenes
         Wire(Child<Button>(fem, "UnifyPylonLoads"), fem, "GroupAndTagPylons", fem.GroupAndTagPylons);
         Wire(Child<Button>(fem, "Animation"), fem, "CaptureCameraAndStart", fem.CaptureCameraAndStart);
         fem.computeShaderData = new SupportFeaturesShader();
+        fem.computeShader = new DiagramShader();
+        fem.FEMnetPRO = fem.FEMnetV2 = fem.FEMnetMini = new NetworkShader();
+        System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+        var w = Matrices("WeightsFz");
+        var b = Vectors("BiasFz");
+        (fem.kMatrixX, fem.kMatrixY, fem.kMatrixZ, fem.kMatrixW, fem.bias1, fem.bias2, fem.bias3, fem.bias4) = (w[0], w[1], w[2], w[3], b[0], b[1], b[2], b[3]);
+        w = Matrices("WeightsMx");
+        b = Vectors("BiasMx");
+        (fem.mxMatrixA, fem.mxMatrixB, fem.mxMatrixC, fem.mxMatrixD, fem.bias1Mx, fem.bias2Mx, fem.bias3Mx, fem.bias4Mx) = (w[0], w[1], w[2], w[3], b[0], b[1], b[2], b[3]);
+        w = Matrices("WeightsMy");
+        b = Vectors("BiasMy");
+        (fem.myMatrixA, fem.myMatrixB, fem.myMatrixC, fem.myMatrixD, fem.bias1My, fem.bias2My, fem.bias3My, fem.bias4My) = (w[0], w[1], w[2], w[3], b[0], b[1], b[2], b[3]);
         fem.momentToAsComputeShader = new MomentToAsShader();
         fem.binComputeShader = new BinShader();
         fem.SCMshader = Shader.Find("Unlit/Texture");

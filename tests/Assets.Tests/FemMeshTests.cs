@@ -93,18 +93,21 @@ public class FemMeshTests
     }
 
     [Fact]
-    public void LoadsOfTheSupportsAreWrittenIntoTheirLabels()
+    public void RunWritesTheSupportLoadsDrawsEveryLayerAndPlacesZoneBars()
     {
         Play.Start(ST.dor());
-        Slab(3000);
-        GameObject wall = Wall(0), pylon = Pylon(0);
+        GameObject slab = Slab(3000), wall = Wall(0), pylon = Pylon(0);
         FemMeshController fem = Loads();
+        Engine.Frame();
         Assert.True(int.Parse(fem.NumFEM.text) > 500);
-        float wallLoad = float.Parse(Field(wall.transform.GetChild(0).gameObject, 12));
-        float pylonLoad = float.Parse(Field(pylon.transform.GetChild(1).gameObject, 13));
-        Assert.InRange(wallLoad, -200f, -5f);
-        Assert.InRange(pylonLoad, -200f, -1f);
-        Assert.Equal(2, Fem.CsmRoot.transform.childCount);
+        Assert.InRange(float.Parse(Field(wall.transform.GetChild(0).gameObject, 12)), -200f, -5f);
+        Assert.InRange(float.Parse(Field(pylon.transform.GetChild(1).gameObject, 13)), -200f, -1f);
+        Assert.Equal(2, fem.CsmRoot.transform.childCount);
+        foreach (string layer in new[] { "displasment", "MomentXGroup", "MomentYGroup", "AxBottomView", "Ayniz", "Axverh", "Ayverh", "Cracks" })
+            Assert.Equal(1, Layer(layer).transform.childCount);
+        Mesh bars = slab.transform.GetChild(1).GetComponent<MeshFilter>().sharedMesh;
+        Assert.True(bars.vertices.Length > 100);
+        Assert.Equal(2, slab.transform.childCount);
     }
 
     [Fact]

@@ -12,7 +12,7 @@ public class TexturePlaneBuilder
     public void BuildPlane(Vector3[] points, Color[] colors, GameObject target, ComputeShader shader, int textureSize, string label, float level, Transform parent)
     {
         Bounds area = target.GetComponent<Renderer>() != null ? target.GetComponent<Renderer>().bounds : new Bounds(target.transform.position, Vector3.zero);
-        int size = Mathf.Clamp(textureSize, 1, 2048);
+        int size = Mathf.Clamp(textureSize, 1, 256); // at most 256 texels a side on the CPU
         Texture2D texture = new Texture2D(size, size, TextureFormat.ARGB32, false);
         texture.filterMode = FilterMode.Point;
 

@@ -128,3 +128,115 @@ public class BinShader : ComputeShader
         Buffer(ST.BinCountsBuffer()).Write(bins);
     }
 }
+
+// computeShader: "CalculateHeights" (PositionFilter) smooths each point's y over the points within the threshold
+// (x, z kept); "CalcPointLoad" (PointCloudBuilder) colours each value from blue (min) through green to red (max).
+public class DiagramShader : ComputeShader
+{
+    protected override string[] Kernels => new[] { "CalculateHeights", "CalcPointLoad" };
+
+    protected override void Run(int kernel)
+    {
+        if (kernel == 0)
+        {
+            float[] p = Buffer("points").Floats();
+            float r = Buffer("height").Floats()[0];
+            int n = (int)Value("numPoints");
+            var cells = new System.Collections.Generic.Dictionary<(int, int), System.Collections.Generic.List<int>>();
+            float size = Math.Max(r, 1e-3f);
+            for (int i = 0; i < n; i++)
+            {
+                var key = ((int)Math.Floor(p[i * 3] / size), (int)Math.Floor(p[i * 3 + 2] / size));
+                if (!cells.TryGetValue(key, out var list)) cells[key] = list = new System.Collections.Generic.List<int>();
+                list.Add(i);
+            }
+            var output = new float[n * 3];
+            for (int i = 0; i < n; i++)
+            {
+                float x = p[i * 3], z = p[i * 3 + 2], sum = 0f;
+                int count = 0;
+                int cx = (int)Math.Floor(x / size), cz = (int)Math.Floor(z / size);
+                for (int a = cx - 1; a <= cx + 1; a++)
+                    for (int b = cz - 1; b <= cz + 1; b++)
+                        if (cells.TryGetValue((a, b), out var list))
+                            foreach (int k in list)
+                                if ((p[k * 3] - x) * (p[k * 3] - x) + (p[k * 3 + 2] - z) * (p[k * 3 + 2] - z) <= r * r)
+                                {
+                                    sum += p[k * 3 + 1];
+                                    count++;
+                                }
+                output[i * 3] = x;
+                output[i * 3 + 1] = count > 0 ? sum / count : p[i * 3 + 1];
+                output[i * 3 + 2] = z;
+            }
+            Buffer("heights").Write(output);
+            return;
+        }
+        float[] v = Buffer("heights").Floats(), xs = Buffer("xval").Floats(), ys = Buffer("yval").Floats(), zs = Buffer("zval").Floats();
+        float min = Value("minHeight"), max = Value("maxHeight");
+        var points = new float[v.Length * 7];
+        for (int i = 0; i < v.Length; i++)
+        {
+            float t = max > min ? (v[i] - min) / (max - min) : 0f;
+            Color c = t < 0.5f ? Color.Lerp(Color.blue, Color.green, t * 2f) : Color.Lerp(Color.green, Color.red, t * 2f - 1f);
+            float[] row = { xs[i], ys[i], zs[i], c.r, c.g, c.b, 1f };
+            Array.Copy(row, 0, points, i * 7, 7);
+        }
+        Buffer("points").Write(points);
+    }
+}
+
+// FEMnetV2 / FEMnetPRO / FEMnetMini (FeatureTrainer): the four-layer network of each sample, SiLU-activated, weights
+// [in, out] row-major. "Step" runs the first two layers of the batch into outputData; "FinalizeOutput" the last two,
+// and writes the index of the largest output (the class, as SampleNetwork gives it) with the point's x and z.
+public class NetworkShader : ComputeShader
+{
+    protected override string[] Kernels => new[] { "Step", "FinalizeOutput" };
+
+    static float[] Layer(float[] input, float[] w, float[] bias, int rows, int cols)
+    {
+        var o = new float[cols];
+        for (int j = 0; j < cols; j++)
+        {
+            float s = j < bias.Length ? bias[j] : 0f;
+            for (int i = 0; i < rows && i < input.Length; i++) s += w[i * cols + j] * input[i];
+            o[j] = s / (1f + (float)Math.Exp(-s));
+        }
+        return o;
+    }
+
+    protected override void Run(int kernel)
+    {
+        int count = (int)Value("batchSize"), start = (int)Value("baseIdx"), inputSize = (int)Value("inputSize");
+        int h1 = (int)Value("hiddenSize1"), h2 = (int)Value("hiddenSize2"), h3 = (int)Value("hiddenSize3"), outSize = (int)Value("outputSize");
+        int h4 = (int)Value("hiddenSize4"), h5 = (int)Value("hiddenSize5");
+        float[] input = Buffer("inputData").Floats(), middle = Buffer("outputData").Floats();
+        if (kernel == 0)
+        {
+            float[] w1 = Buffer("weights_ih_l0").Floats(), b1 = Buffer("bias_ih_l0").Floats(), w2 = Buffer("weights_hh_l0").Floats(), b2 = Buffer("bias_hh_l0").Floats();
+            for (int s = 0; s < count; s++)
+            {
+                var x = new float[inputSize];
+                Array.Copy(input, (start + s) * inputSize, x, 0, inputSize);
+                Array.Copy(Layer(Layer(x, w1, b1, h1, h2), w2, b2, h3, outSize), 0, middle, s * outSize, outSize);
+            }
+            Buffer("outputData").Write(middle);
+            return;
+        }
+        float[] w3 = Buffer("weights_ih_l1").Floats(), b3 = Buffer("bias_ih_l1").Floats(), w4 = Buffer("weights_hh_l1").Floats(), b4 = Buffer("bias_hh_l1").Floats();
+        float[] result = Buffer("fc_weight").Floats();
+        int classes = b4.Length > 0 ? b4.Length : w4.Length / Math.Max(h5, 1);
+        for (int s = 0; s < count; s++)
+        {
+            var h = new float[outSize];
+            Array.Copy(middle, s * outSize, h, 0, outSize);
+            float[] y = Layer(Layer(h, w3, b3, h4, h5), w4, b4, h5, classes);
+            int best = 0;
+            for (int k = 1; k < y.Length; k++) if (y[k] >= y[best]) best = k;
+            result[(start + s) * 3] = best;
+            result[(start + s) * 3 + 1] = input[(start + s) * inputSize + 17];
+            result[(start + s) * 3 + 2] = input[(start + s) * inputSize + 18];
+        }
+        Buffer("fc_weight").Write(result);
+    }
+}
