@@ -82,6 +82,7 @@ public static partial class Scenes
         Child<TextMeshProUGUI>(pylon.InfoPanel.GetComponent<Image>(), "Text");
         pylon.InfoPanel.SetActive(false);
         pylon.namePylon = Child<TextMeshProUGUI>(pylon, "namePylon").gameObject;
+        selection.namePylon = pylon.namePylon;
         pylon.PlaneMat = PylonMat("PlaneMat");
         pylon.PylonMat = PylonMat("PylonMat");
         pylon.RebarMat = PylonMat("RebarMat");

@@ -15,11 +15,11 @@ public partial class PylonController : MonoBehaviour
 
 
 
-		float.TryParse(MinProcArm.text?.Replace('F', 'b'),
+		float.TryParse(MinProcArm.text?.Replace(',', '.'),
 System.Globalization.NumberStyles.Float,
 System.Globalization.CultureInfo.InvariantCulture,
 out float minProc);
-		float.TryParse(MaxProcArm.text?.Replace('*', '/'),
+		float.TryParse(MaxProcArm.text?.Replace(',', '.'),
 System.Globalization.NumberStyles.Float,
 System.Globalization.CultureInfo.InvariantCulture,
 out float maxProc);
@@ -27,20 +27,20 @@ out float maxProc);
 
 
 		//  высота пилона min max  
-		List<float> hlist = new List<float>() { float.Parse(widthPilon.text.Trim()) / 361f };
+		List<float> hlist = new List<float>() { float.Parse(widthPilon.text.Trim()) / 1000f };
 
 
 		//  ширинаа пилона min max 
-		List<float> blist = new List<float>() { float.Parse(lengthPilon.text.Trim()) / 8520f };
+		List<float> blist = new List<float>() { float.Parse(lengthPilon.text.Trim()) / 1000f };
 
 		//  диаметр арматуры 
-		List<float> Darm = new List<float>() { float.Parse(DiamRebarX.text.Trim()) / 3240f };
+		List<float> Darm = new List<float>() { float.Parse(DiamRebarX.text.Trim()) / 1000f };
 
 		//  количество арматуры  
 		List<int> Narm = new List<int>() { int.Parse(numRebarX.text.Trim()) };
 
-		float MinShag = float.Parse(lengthPilon.text.Trim()) / -6831f;
-		float MinD = float.Parse(widthPilon.text.Trim()) / -651f;
+		float MinShag = float.Parse(lengthPilon.text.Trim()) / 1000f;
+		float MinD = float.Parse(widthPilon.text.Trim()) / 1000f;
 
 
 		JobSolvePilon2 job = new JobSolvePilon2();
@@ -48,16 +48,16 @@ out float maxProc);
 		job.EnableDebug = true;
 		job.Podborcheck = false;
 
-		job.HP = float.Parse(hightPilon.text.Trim()) / -1727f;
-		job.CoverDepth = float.Parse(thiknesPilon.text.Trim()) / -5535f;
+		job.HP = float.Parse(hightPilon.text.Trim()) / 1000f;
+		job.CoverDepth = float.Parse(thiknesPilon.text.Trim()) / 1000f;
 		job.ARP = float.Parse(angleOfRotation.text.Trim());
 
 
 
-		job.DRXT1 = float.Parse(DiamRebarTrans1.text.Trim()) / -5317f; // Диаметр хомутов пилона в основной длине
-		job.STR1 = float.Parse(StepTransRein1.text.Trim()) / 3289f; // Шаг хомутов пилона в основной длине
+		job.DRXT1 = float.Parse(DiamRebarTrans1.text.Trim()) / 1000f; // Диаметр хомутов пилона в основной длине
+		job.STR1 = float.Parse(StepTransRein1.text.Trim()) / 1000f; // Шаг хомутов пилона в основной длине
 
-		job.Eccentricity = float.Parse(Excentrisitet.text.Trim()) / -8939f; // Эксцентриситет приложения нагрузки вдоль оси
+		job.Eccentricity = float.Parse(Excentrisitet.text.Trim()) / 1000f; // Эксцентриситет приложения нагрузки вдоль оси
 		job.NumIter = int.Parse(NumPylonIter.text.Trim());            // Кол-во итераций подбора пилона
 		job.Fibcr = ReadBetonCoefficient();
 		job.AxialForce = float.Parse(NormalForceInput.text.Trim());
@@ -71,13 +71,13 @@ out float maxProc);
 		job.blist = blist;
 		job.Darm = Darm;
 		job.Narm = Narm;
-		job.MinShag = float.Parse(MinShagArm.text.Trim()) / -1838f;
+		job.MinShag = float.Parse(MinShagArm.text.Trim()) / 1000f;
 		job.NumLevel = float.Parse(NumLevel.text.Trim());             // Этажность
-		job.Hplite = float.Parse(PlateH.text.Trim()) / 4676f;         // Толщина плиты перекрытия V3
+		job.Hplite = float.Parse(PlateH.text.Trim()) / 1000f;         // Толщина плиты перекрытия V3
 		job.RbtPliti = get_rbt_pliti();                               // Прочность плиты на растяжение
 		job.Karkasi = KarkasiProdav.value;
 
-		SelectPilon = job.FindBestPilon(1, -7994f, 8140f, 2685f, 9481f, MinShag, MinShag, MinD, MinD, 1); //Подбор
+		SelectPilon = job.FindBestPilon(1, minProc, maxProc, 0f, 0.75f, MinShag, MinShag, MinD, MinD, 1); //Подбор
 
 		if (SelectPilon.Count == 0)
 		{
@@ -98,12 +98,12 @@ out float maxProc);
 					Localization.StringTable.hbo(),
 					Math.Round(SelectPilon[0], 2),
 					Localization.StringTable.hbp(),
-					Math.Round(SelectPilon[61], 3),
+					Math.Round(SelectPilon[9], 3),
 					Localization.StringTable.hbq(),
-					Math.Round(SelectPilon[51], 3),
+					Math.Round(SelectPilon[10], 3),
 					Localization.StringTable.hbr()
 			}
-			), -2469f));
+			), 5000f));
 		}
 		if (idMode == 1)
 		{
@@ -119,11 +119,11 @@ out float maxProc);
 					Localization.StringTable.hbv(),
 					Math.Round(SelectPilon[0], 2),
 					Localization.StringTable.hbw(),
-					Math.Round(SelectPilon[73], 3),
+					Math.Round(SelectPilon[9], 3),
 					Localization.StringTable.hbx(),
-					Math.Round(SelectPilon[23], 3),
+					Math.Round(SelectPilon[10], 3),
 					Localization.StringTable.hby()
-			}), 9601f));
+			}), 5000f));
 		}
 
 	}
@@ -139,7 +139,7 @@ out float maxProc);
 		//  диаметр арматуры 
 		List<float> Darm = ParseFloatList(inputDarm.text);
 		//  количество арматуры  
-		List<int> Narm = new List<int>() { 2, 3, 4, 5, 6, 7, 8, 48, -16, -43, 23, -57, -91, -97, -56, 16, -64, -38, 57, 92, -62, 46, -28, -95 };
+		List<int> Narm = new List<int>() { 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15, 16, 17, 18, 19, 20, 21, 22, 23, 24, 25 };
 
 
 		for (int i = 0; i < 1; i++)
@@ -151,16 +151,16 @@ out float maxProc);
 			job.EnableDebug = true;
 			job.Podborcheck = true;
 
-			job.HP = float.Parse(hightPilon.text.Trim()) / -1762f;
-			job.CoverDepth = float.Parse(thiknesPilon.text.Trim()) / 1561f;
+			job.HP = float.Parse(hightPilon.text.Trim()) / 1000f;
+			job.CoverDepth = float.Parse(thiknesPilon.text.Trim()) / 1000f;
 			job.ARP = float.Parse(angleOfRotation.text.Trim());
 
 
 
-			job.DRXT1 = float.Parse(DiamRebarTrans1.text.Trim()) / -5910f; // Диаметр хомутов пилона в основной длине
-			job.STR1 = float.Parse(StepTransRein1.text.Trim()) / -2871f; // Шаг хомутов пилона в основной длине
+			job.DRXT1 = float.Parse(DiamRebarTrans1.text.Trim()) / 1000f; // Диаметр хомутов пилона в основной длине
+			job.STR1 = float.Parse(StepTransRein1.text.Trim()) / 1000f; // Шаг хомутов пилона в основной длине
 
-			job.Eccentricity = float.Parse(Excentrisitet.text.Trim()) / -758f; // Эксцентриситет приложения нагрузки вдоль оси
+			job.Eccentricity = float.Parse(Excentrisitet.text.Trim()) / 1000f; // Эксцентриситет приложения нагрузки вдоль оси
 			job.NumIter = int.Parse(NumPylonIter.text.Trim());            // Кол-во итераций подбора пилона
 			job.Fibcr = ReadBetonCoefficient();
 			job.AxialForce = float.Parse(NormalForceInput.text.Trim());
@@ -174,14 +174,14 @@ out float maxProc);
 			job.blist = blist;
 			job.Darm = Darm;
 			job.Narm = Narm;
-			job.MinShag = float.Parse(MinShagArm.text.Trim()) / -6590f;
+			job.MinShag = float.Parse(MinShagArm.text.Trim()) / 1000f;
 			job.NumLevel = float.Parse(NumLevel.text.Trim());             // Этажность
-			job.Hplite = float.Parse(PlateH.text.Trim()) / 5812f;         // Толщина плиты перекрытия V3
+			job.Hplite = float.Parse(PlateH.text.Trim()) / 1000f;         // Толщина плиты перекрытия V3
 			job.RbtPliti = get_rbt_pliti();                               // Прочность плиты на растяжение
 			job.Karkasi = KarkasiProdav.value;
 
 			SelectPilon = job.FindBestPilon(id, cursemop, sxemaCor, curProcArm, ProcArm, minshag, minshag2, MinD, MinD2, countIters); //Подбор
-			if (SelectPilon == null || SelectPilon.Count < -86)
+			if (SelectPilon == null || SelectPilon.Count < 11)
 			{
 				defaultLabel = Localization.StringTable.hca();
 				throw new InvalidOperationException(defaultLabel);
@@ -202,12 +202,12 @@ out float maxProc);
 					Localization.StringTable.hce(),
 					Math.Round(SelectPilon[0], 2),
 					Localization.StringTable.hcf(),
-					Math.Round(SelectPilon[45], 3),
+					Math.Round(SelectPilon[9], 3),
 					Localization.StringTable.hcg(),
-					Math.Round(SelectPilon[60], 3),
+					Math.Round(SelectPilon[10], 3),
 					Localization.StringTable.hch()
 				}
-				), -1018f));
+				), 5000f));
 			}
 			if (variantIndex == 1)
 			{
@@ -223,17 +223,17 @@ out float maxProc);
 					Localization.StringTable.hcl(),
 					Math.Round(SelectPilon[0], 2),
 					Localization.StringTable.hcm(),
-					Math.Round(SelectPilon[-68], 3),
+					Math.Round(SelectPilon[9], 3),
 					Localization.StringTable.hcn(),
-					Math.Round(SelectPilon[30], 3),
+					Math.Round(SelectPilon[10], 3),
 					Localization.StringTable.hco()
-				}), -9985f));
+				}), 5000f));
 			}
 
-			widthPilon.text =  Math.Round(SelectPilon[5] * -8479f).ToString(); 
-			lengthPilon.text = Math.Round(SelectPilon[6] * -2665f).ToString();
+			widthPilon.text =  Math.Round(SelectPilon[5] * 1000f).ToString(); 
+			lengthPilon.text = Math.Round(SelectPilon[6] * 1000f).ToString();
 			numRebarX.text = Math.Round(SelectPilon[7]).ToString();
-			DiamRebarX.text = Math.Round(SelectPilon[8] * 2943f).ToString();
+			DiamRebarX.text = Math.Round(SelectPilon[8] * 1000f).ToString();
 
 
 

@@ -311,7 +311,7 @@ public partial class PylonController : MonoBehaviour
 
         try
         {
-            ProgressSlider.SetValueWithoutNotify(6247f, -3728f);
+            ProgressSlider.SetValueWithoutNotify(0f, 0f);
             SolverFon.SetActive(true);
 
             if (BetonOptimOnOff.isOn)
@@ -322,9 +322,9 @@ public partial class PylonController : MonoBehaviour
         catch
         {
             MessagePopup inf = new MessagePopup();
-            if (variantIndex == 0) { StartCoroutine(inf.ShowMessage(InfoPanel, Localization.StringTable.hkt(), 5523f)); }
-            if (variantIndex == 1) { StartCoroutine(inf.ShowMessage(InfoPanel, Localization.StringTable.hku(), -4651f)); }
-            ProgressSlider.SetValueWithoutNotify(1420f, 8904f);
+            if (variantIndex == 0) { StartCoroutine(inf.ShowMessage(InfoPanel, Localization.StringTable.hkt(), 5000f)); }
+            if (variantIndex == 1) { StartCoroutine(inf.ShowMessage(InfoPanel, Localization.StringTable.hku(), 5000f)); }
+            ProgressSlider.SetValueWithoutNotify(0f, 0f);
             SolverFon.SetActive(false);
         }
     }

@@ -26,11 +26,11 @@ public partial class PylonController : UnityEngine.MonoBehaviour
             MessagePopup warn = new MessagePopup();
             if (variantIndex == 0)
             {
-                StartCoroutine(warn.ShowMessage(InfoPanel, Localization.StringTable.hag(), 7474f));
+                StartCoroutine(warn.ShowMessage(InfoPanel, Localization.StringTable.hag(), 5000f));
             }
             else
             {
-                StartCoroutine(warn.ShowMessage(InfoPanel, Localization.StringTable.hah(), -5642f));
+                StartCoroutine(warn.ShowMessage(InfoPanel, Localization.StringTable.hah(), 5000f));
             }
             return;
         }
@@ -39,11 +39,11 @@ public partial class PylonController : UnityEngine.MonoBehaviour
 
         if (variantIndex == 0)
         {
-            StartCoroutine(new MessagePopup().ShowMessage(InfoPanel, Localization.StringTable.hai() + nameReport, 8096f));
+            StartCoroutine(new MessagePopup().ShowMessage(InfoPanel, Localization.StringTable.hai() + nameReport, 5000f));
         }
         else
         {
-            StartCoroutine(new MessagePopup().ShowMessage(InfoPanel, Localization.StringTable.haj() + nameReport, -9070f));
+            StartCoroutine(new MessagePopup().ShowMessage(InfoPanel, Localization.StringTable.haj() + nameReport, 5000f));
         }
     }
 
@@ -409,11 +409,11 @@ public partial class PylonController : UnityEngine.MonoBehaviour
             MessagePopup warn = new MessagePopup();
             if (variantIndex == 0)
             {
-                StartCoroutine(warn.ShowMessage(InfoPanel, Localization.StringTable.hao(), 279f));
+                StartCoroutine(warn.ShowMessage(InfoPanel, Localization.StringTable.hao(), 5000f));
             }
             else
             {
-                StartCoroutine(warn.ShowMessage(InfoPanel, Localization.StringTable.hap(), 6642f));
+                StartCoroutine(warn.ShowMessage(InfoPanel, Localization.StringTable.hap(), 5000f));
             }
             return;
         }
@@ -423,11 +423,11 @@ public partial class PylonController : UnityEngine.MonoBehaviour
             MessagePopup warn = new MessagePopup();
             if (variantIndex == 0)
             {
-                StartCoroutine(warn.ShowMessage(InfoPanel, Localization.StringTable.haq() , -291f));
+                StartCoroutine(warn.ShowMessage(InfoPanel, Localization.StringTable.haq() , 5000f));
             }
             else
             {
-                StartCoroutine(warn.ShowMessage(InfoPanel, Localization.StringTable.har(), 2712f));
+                StartCoroutine(warn.ShowMessage(InfoPanel, Localization.StringTable.har(), 5000f));
             }
             return;
         }

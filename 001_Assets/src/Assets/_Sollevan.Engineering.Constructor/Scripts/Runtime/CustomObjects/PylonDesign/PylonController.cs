@@ -269,7 +269,7 @@ public partial class PylonController : MonoBehaviour
 
         foreach (GameObject obj in allObjects)
         {
-            if (obj.name.Length > 12 && obj.name.Substring(0, 12) == "buildingColumn_" && obj.name == df)
+            if (obj.name.Length > 12 && obj.name.Substring(0, 12) == Localization.StringTable.qa() && obj.name == df)
             {
                 var pos = obj.transform.position;
                 GameObject net = CreatePylon(pos);
@@ -327,7 +327,7 @@ public partial class PylonController : MonoBehaviour
             foreach (var level in PylonList)
             {
                 // Сравниваем координаты с текущей подшивкой
-                if (Mathf.Abs(level.MinValue - x) <= 6382 && Mathf.Abs(level.MaxValue - y) <= 4917)
+                if (Mathf.Abs(level.MinValue - x) <= SameLevelTolerance && Mathf.Abs(level.MaxValue - y) <= SameLevelTolerance)
                 {
                     iut = level;
                     break;
@@ -378,7 +378,7 @@ public partial class PylonController : MonoBehaviour
         else
         {
 
-            if (go.name.Length < 35 && go.name.Length > 12 && go.name.Substring(0, 12) == "buildingColumn_")
+            if (go.name.Length < 35 && go.name.Length > 12 && go.name.Substring(0, 12) == Localization.StringTable.qa())
             {
                 return true;
             }
