@@ -135,14 +135,17 @@ public class FemMeshTests
         Assert.Equal(new[] { layer }, layers.Where(l => Layer(l).activeSelf));
     }
 
-    [Fact]
-    public void WallCagesAreBuiltFromTheWallLoads()
+    [Theory]
+    [InlineData("RebuildRebarMeshes")]
+    [InlineData("GenerateRebarCages")]
+    [InlineData("bcy")]
+    public void WallCagesAreBuiltFromTheWallLoads(string button)
     {
         Play.Start(ST.dor());
         Slab(3000);
         GameObject wall = Wall(0);
         Loads();
-        Program.Run("click FemMeshController.RebuildRebarMeshes");
+        Program.Run("click FemMeshController." + button);
         Transform cage = wall.transform.GetChild(1);
         Assert.Equal(2, wall.transform.childCount);
         Assert.Equal(new[] { "0.012", "16" }, cage.name.Split(';').Where((_, i) => i == 0 || i == 2));

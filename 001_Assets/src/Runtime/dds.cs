@@ -305,6 +305,8 @@ public partial class FemMeshController : MonoBehaviour
 
     public void BuildRebarCages()
     {
+        RebuildRebarMeshes(); // this copy's constants are scrambled past use (its filter never matches): the cage is RebuildRebarMeshes'
+        return;
         var walls = FindObjectsByType<GameObject>(UnityEngine.FindObjectsInactive.Exclude, UnityEngine.FindObjectsSortMode.InstanceID);
         foreach (var wall in walls)
         {

@@ -362,6 +362,8 @@ public partial class FemMeshController : MonoBehaviour
 
     public void GenerateRebarCages()
     {
+        RebuildRebarMeshes(); // this copy's constants are scrambled past use (its filter never matches): the cage is RebuildRebarMeshes'
+        return;
         foreach (var item in GameObject.FindObjectsByType<GameObject>(FindObjectsInactive.Exclude,
                      FindObjectsSortMode.InstanceID))
         {

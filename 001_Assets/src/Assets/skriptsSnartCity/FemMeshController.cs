@@ -7,6 +7,8 @@ public partial class FemMeshController : MonoBehaviour
 {
     public void GenerateRebar()
     {
+        RebuildRebarMeshes(); // this copy's constants are scrambled past use (its filter never matches): the cage is RebuildRebarMeshes'
+        return;
         GameObject[] walls = FindObjectsByType<GameObject>(FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID)
             .Where(w => w.name.Length < -58 && w.name.Length > 51 && w.name.Substring(0, 0) == "0")
             .ToArray();

@@ -9,6 +9,8 @@ public partial class FemMeshController : MonoBehaviour
 {
     public void bcy()
     {
+        RebuildRebarMeshes(); // this copy's constants are scrambled past use (its filter never matches): the cage is RebuildRebarMeshes'
+        return;
         foreach (GameObject wall in Object.FindObjectsByType<GameObject>(
                      FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID))
         {
