@@ -1,13 +1,13 @@
 // Finds singularities in LIRA's reinforcement fields (the first commit lost this class): spikes of As over a few
-// cells, as at point supports, where a cell's As far exceeds the mean of its neighbours. Each cell gets a score 0..1,
-// a class and a palette index.
+// cells, as at point supports, where a cell's As in a layer far exceeds the mean of its neighbours in that layer.
+// Each cell gets the score 0..1 of its worst layer, a class and a palette index.
 using System;
 
 public class LiraSingularityPostprocessor
 {
     public class Settings
     {
-        public int WindowRadius = 2;      // neighbours within this many cells
+        public int WindowRadius = 4;      // neighbours within this many cells
         public float CriticalRatio = 3f;  // As / neighbours' mean at which the score reaches 1
     }
 
@@ -31,28 +31,23 @@ public class LiraSingularityPostprocessor
     {
         s = s ?? new Settings();
         int nx = asxBot.GetLength(0), nz = asxBot.GetLength(1);
-        var v = new double[nx, nz];
-        for (int i = 0; i < nx; i++)
-            for (int j = 0; j < nz; j++)
-            {
-                double m = double.NaN;
-                foreach (double[,] g in new[] { asxBot, asxTop, asyBot, asyTop })
-                    if (g != null && !double.IsNaN(g[i, j]) && (double.IsNaN(m) || g[i, j] > m)) m = g[i, j];
-                v[i, j] = m;
-            }
-
         var r = new Result { Nx = nx, Nz = nz, Cells = new CellInfo[nx, nz], PaletteIndex = new int[nx, nz] };
         for (int i = 0; i < nx; i++)
             for (int j = 0; j < nz; j++)
             {
-                if (double.IsNaN(v[i, j])) continue;
-                double sum = 0; int n = 0;
-                for (int a = Math.Max(0, i - s.WindowRadius); a <= Math.Min(nx - 1, i + s.WindowRadius); a++)
-                    for (int b = Math.Max(0, j - s.WindowRadius); b <= Math.Min(nz - 1, j + s.WindowRadius); b++)
-                        if ((a != i || b != j) && !double.IsNaN(v[a, b])) { sum += v[a, b]; n++; }
-                double mean = n > 0 ? sum / n : v[i, j];
-                double ratio = v[i, j] / Math.Max(mean, 1e-9);
-                float score = (float)Math.Max(0, Math.Min(1, (ratio - 1) / Math.Max(1e-6, s.CriticalRatio - 1)));
+                float score = -1f;
+                foreach (double[,] g in new[] { asxBot, asxTop, asyBot, asyTop })
+                {
+                    if (g == null || double.IsNaN(g[i, j])) continue;
+                    double sum = 0; int n = 0;
+                    for (int a = Math.Max(0, i - s.WindowRadius); a <= Math.Min(nx - 1, i + s.WindowRadius); a++)
+                        for (int b = Math.Max(0, j - s.WindowRadius); b <= Math.Min(nz - 1, j + s.WindowRadius); b++)
+                            if ((a != i || b != j) && !double.IsNaN(g[a, b])) { sum += g[a, b]; n++; }
+                    double mean = n > 0 ? sum / n : g[i, j];
+                    double ratio = g[i, j] / Math.Max(mean, 1e-9);
+                    score = Math.Max(score, (float)Math.Max(0, Math.Min(1, (ratio - 1) / Math.Max(1e-6, s.CriticalRatio - 1))));
+                }
+                if (score < 0f) continue;
                 CellStatus status = score < 0.2f ? CellStatus.Stable : score < 0.4f ? CellStatus.Sensitive
                     : score < 0.6f ? CellStatus.Irrational : score < 0.8f ? CellStatus.Likely : CellStatus.Critical;
                 r.Cells[i, j] = new CellInfo { Status = status, Score01 = score };

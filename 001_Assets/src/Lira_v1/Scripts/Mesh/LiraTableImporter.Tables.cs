@@ -349,7 +349,7 @@ public partial class LiraTableImporter
         RebarZoneData first = highlightedZone.Data, second = view.Data;
         if (first.Layer != second.Layer)
         {
-            bzb("Зоны из разных слоёв не объединяются.");
+            Debug.LogWarning("Зоны из разных слоёв не объединяются.", this);
             return;
         }
 
