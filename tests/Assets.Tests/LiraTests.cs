@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using UnityEngine;
@@ -181,5 +182,33 @@ public class LiraTests
         Run("set LiraTableImporter.NodesPath " + Path.Combine(Data, "nodes.csv"), "set LiraTableImporter.ElementsPath " + Path.Combine(dir, "triangles.csv"));
         Assert.Contains("Ошибка: " + ST.der(), Run("click LiraTableImporter.ImportTables"));
         Assert.Null(Lira.GridX);
+    }
+
+    [Fact]
+    public void NarrowBandsKeepTheOutermostRowAndJoinAlikeNeighbours()
+    {
+        Run("set LiraTableImporter.ZoneMaxWidthAs1Input 750");
+        Import();
+        var bottomX = Lira.RebarZones.Where(z => z.Layer == LiraZoneLayer.BottomX).ToList();
+        Assert.Equal(new[] { 800, 2250, 1000 }, bottomX.Select(z => z.BaseZoneWidthMm));
+        Assert.Equal(4.025f, bottomX.Max(z => z.ZMax), 3);
+    }
+
+    static RebarZoneData Strip(string id, float perpMin, float perpMax, int step) => new RebarZoneData
+    {
+        Id = id, MainAxis = new Vector2(1, 0), PerpAxis = new Vector2(0, 1), Center = new Vector3(3, 0, (perpMin + perpMax) / 2),
+        BaseZoneLengthMm = 6000, BaseZoneWidthMm = Mathf.RoundToInt((perpMax - perpMin) * 1000), SelectedStepMm = step, SelectedDiameterMm = 12,
+    };
+
+    [Fact]
+    public void SpacingPacksNeighboursToWholeBarsAndShrinksOnlyWhenAsked()
+    {
+        foreach (bool apply in new[] { false, true })
+        {
+            var zones = new List<RebarZoneData> { Strip("A", 0f, 1f, 150), Strip("B", 1f, 2.1f, 200) };
+            RebarSpacing.Result r = RebarSpacing.SolveLayout(zones, 0.7f, 0.1f, 0f, 2f, apply);
+            Assert.Equal((2, 1, apply ? 1 : 0), (r.WidthChangedZones, r.OverlapCount, r.AppliedAdjustments));
+            Assert.Equal(new[] { apply ? 900 : 1050, 1200 }, zones.Select(z => z.BaseZoneWidthMm));
+        }
     }
 }
