@@ -99,5 +99,112 @@ public class PylonTests
         Assert.Equal(ST.hbo().Trim('\n') + "0.75", lines[3]);
         Assert.Equal(6, lines.Length);
     }
-}
 
+    // Length 400 kept: 200 mm wide can't carry 2000 kN within 4 % and the 50 mm bar spacing; 250 mm takes 2 x 4 bars of
+    // 16 mm (1.61 %): N ult = 14500 x 0.1 + 400000 x 0.001608 = 2093 kN, 2000 kN uses 0.955 of it.
+    [Fact]
+    public void OptimisingPicksTheLightestPassingSectionAndRebuildsIt()
+    {
+        Place(0f);
+        Program.Run("click PylonController.ModifiPilon");
+        Program.Run("frames 10");
+
+        GameObject pylon = Pylons().Single();
+        Assert.Equal(pylon.name, Pylon.namePylon.GetComponent<TMP_Text>().text);
+        Assert.Equal(";0;2000;0;250;400;3000;30;0;4;16;8;200;2000", Record(pylon));
+        Assert.Equal(ST.hcb() + "0.955", Info().Split('\n')[0]);
+    }
+
+    [Fact]
+    public void OptimisingALoadNoSectionCarriesMarksThePylon()
+    {
+        GameObject pylon = Place(0f);
+        Program.Run("set PylonController.NormalForceInput 900000");
+        Program.Run("click PylonController.ModifiPilon");
+
+        Assert.Same(Pylon.NoOptimalMat, pylon.transform.GetChild(0).GetComponent<MeshRenderer>().sharedMaterial);
+        Assert.Equal("400", Pylon.widthPilon.text);
+    }
+
+    [Fact]
+    public void ReportAndTableSayWhenThereAreNoResults()
+    {
+        Program.Run("click PylonController.SaveDesignReport");
+        Assert.Equal(ST.hag(), Info());
+        Program.Run("click PylonController.ShowDesignTable");
+        Assert.Equal(ST.hao(), Info());
+        Assert.False(Directory.Exists(Path.Combine(profile, ST.xf())));
+    }
+
+    // The mass calculations and the array copy ask the licence server; the stand-in refuses, and they don't run.
+    [Theory]
+    [InlineData("RunSolver")]
+    [InlineData("ModifiAllPilon_V3")]
+    [InlineData("arrayObgect")]
+    public void LicensedJobsStayBehindTheLicence(string job)
+    {
+        Environment.SetEnvironmentVariable("FEMNET_LICENSE_URL", "http://127.0.0.1:1/");
+        LicenseGate2.IsLicensed();
+        Assert.True(Engine.FramesUntil(() => !LicenseGate2.IsLicensed()));
+        Play.Start(ST.dor());
+        GameObject pylon = Place(0f);
+        Program.Run("set PylonController.numX 2");
+
+        Program.Run("click PylonController." + job);
+        Program.Run("frames 30");
+
+        Assert.False(Pylon.SolverFon.activeSelf);
+        Assert.Equal(new[] { pylon }, Pylons());
+        Program.Run("click PylonController.SaveDesignReport");
+        Assert.Equal(ST.hag(), Info());
+    }
+
+    // Two pylons on top of each other and one beside: floors by height, columns by plan position; the report file holds a
+    // row for each result, the failed one marked.
+    static PylonReportBuilder Report(out GameObject[] pylons)
+    {
+        pylons = new[] { Place(0f), Place(6f) };
+        Program.Run("set PylonController.ZcoordPilon 3000");
+        pylons = pylons.Append(Place(0f)).ToArray();
+        var report = new PylonReportBuilder();
+        report.BeginCalculation("V3", pylons, "1", "B 25", "A500", 0.1f, 4f, 5, 20, false, false);
+        float[] ok = { 1.61f, 0.955f, 0.3f, 0.5f, 0f, 0.25f, 0.4f, 4f, 0.016f, 0.5f, 0.1f };
+        report.AddResult(pylons[0], null, null, true, "full", "", ok);
+        report.AddResult(pylons[1], null, null, true, "full", "", ok.Select(v => v / 2f).ToList());
+        report.AddResult(pylons[2], null, null, false, "rebar", "", null, "no section");
+        return report;
+    }
+
+    [Fact]
+    public void ReportGroupsFloorsAndColumnsAndMarksEachRow()
+    {
+        PylonReportBuilder report = Report(out GameObject[] pylons);
+        string path = report.SaveReport(false);
+
+        Assert.Equal(new[] { 1, 1, 2 }, report.Results.Select(r => r.FloorNumber));
+        Assert.Equal(new[] { 1, 2, 1 }, report.Results.Select(r => r.ColumnNumber));
+        Assert.Equal(new[] { ST.ige(), ST.igf(), ST.iol() }, report.Results.Select(r => r.StatusText));
+        Assert.Equal(Path.Combine(profile, ST.xf(), ST.iny() + report.Results[0].CalculationId + ST.inz()), path);
+        string html = File.ReadAllText(path);
+        Assert.Equal(3, html.Split(ST.ind()).Length - 1);
+        Assert.Contains(ST.ind() + ST.inb() + ST.ine() + ST.iol() + ST.inf(), html);
+    }
+
+    [Fact]
+    public void ListWindowFiltersByStatusAndSearch()
+    {
+        PylonReportBuilder report = Report(out GameObject[] pylons);
+        PylonListWindow list = Play.Find<PylonListWindow>();
+        list.ShowWindow(report);
+        Func<int> rows = () => list.RowsRoot.Cast<Transform>().Count(t => t.gameObject.activeSelf);
+        Assert.Equal(3, rows());
+
+        Program.Run("set PylonListWindow.StatusFilterDropdown 3");
+        Assert.Equal(1, rows());
+        Assert.Equal(ST.jlq() + "3" + ST.jlr() + "1" + ST.jls() + "1" + ST.jlt() + "1" + ST.jlu() + "1", list.SummaryText.text);
+
+        Program.Run("set PylonListWindow.StatusFilterDropdown 0");
+        Program.Run("set PylonListWindow.SearchInput " + report.Results[1].PylonId);
+        Assert.Equal(1, rows());
+    }
+}
