@@ -111,6 +111,27 @@ public class FemMeshTests
     }
 
     [Fact]
+    public void BackgroundMeshFillsTheSlabWithinTheCover()
+    {
+        Play.Start(ST.dor());
+        GameObject slab = Slab(3000);
+        Wall(0);
+        Program.Run("set FemMeshController.BackgroundAsToggle true");
+        Program.Run("set FemMeshController.BottomAsXToggle false");
+        Program.Run("set FemMeshController.BottomAsYToggle false");
+        Loads();
+        Engine.Frame();
+        Transform mesh = slab.transform.GetChild(1);
+        Vector3[] points = mesh.GetComponent<MeshFilter>().sharedMesh.vertices.Select(mesh.TransformPoint).ToArray();
+        Bounds b = new Bounds(points[0], Vector3.zero);
+        foreach (Vector3 v in points) b.Encapsulate(v);
+        Assert.InRange(b.size.x, 5.9f, 6.1f);
+        Assert.InRange(b.min.y, 2.8f, 2.83f);
+        Assert.InRange(b.max.y, 2.97f, 3.0f);
+        Assert.Equal(Fem.GetRebarColor(10), mesh.GetComponent<MeshFilter>().sharedMesh.colors[0]);
+    }
+
+    [Fact]
     public void ClearRemovesTheResults()
     {
         Play.Start(ST.dor());
