@@ -55,7 +55,10 @@ public class PylonTests
 
         Assert.Equal(";0;2000;0;400;400;3000;30;0;3;16;8;200;2000", Record(pylon));
         Assert.Equal(14, pylon.layer);
-        Assert.True(pylon.transform.GetChild(0).GetComponent<MeshFilter>().sharedMesh.vertexCount > 24);
+        Mesh mesh = pylon.transform.GetChild(0).GetComponent<MeshFilter>().sharedMesh;
+        Vector3[] bars = mesh.vertices.Where((v, i) => mesh.colors[i] == Color.red).ToArray();
+        Assert.True(bars.Length > 24);
+        Assert.All(bars, v => Assert.True(Math.Abs(v.x) < 0.2f && Math.Abs(v.z - 2f) < 0.2f, v.ToString()));
     }
 
     [Fact]

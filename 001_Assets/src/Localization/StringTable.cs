@@ -1400,7 +1400,7 @@ namespace Localization
         public static string ghg() => "Pylons";
         public static string gil() => "concrete";
         public static string gim() => "rebar";
-        public static string glb() => "wallArchitec";
+        public static string glb() => "WallArchitec";
         public static string hag() => "Нет результатов расчёта для отчёта";
         public static string hah() => "No design results for a report";
         public static string hai() => "Отчёт сохранён: ";

@@ -173,28 +173,28 @@ public partial class PylonController : UnityEngine.MonoBehaviour
 
             GameObject connector1 = GameObject.CreatePrimitive(ArmType);
             connector1.name = Localization.StringTable.gim();
-            connector1.transform.position = new Vector3(_Vector3.x - w / 2 + h + diamRebar_X / 2, (h + diamRebar_X * 40) / 2, _Vector3.z - l / 2 + h + diamRebar_X / 2);
+            connector1.transform.position = new Vector3(_Vector3.x - w / 2 + thikness + diamRebar_X / 2, (h + diamRebar_X * 40) / 2, _Vector3.z - l / 2 + thikness + diamRebar_X / 2);
             connector1.transform.localScale = new Vector3(diamRebar_X, (h + diamRebar_X * 40) / optm, diamRebar_X);
             connector1.GetComponent<Renderer>().material = RebarMat;
             gooms.Add(connector1);
 
             GameObject connector11 = GameObject.CreatePrimitive(ArmType);
             connector11.name = Localization.StringTable.gim();
-            connector11.transform.position = new Vector3(_Vector3.x + w / 2 - h - diamRebar_X / 2, (h + diamRebar_X * 40) / 2, _Vector3.z + l / 2 - h - diamRebar_X / 2);
+            connector11.transform.position = new Vector3(_Vector3.x + w / 2 - thikness - diamRebar_X / 2, (h + diamRebar_X * 40) / 2, _Vector3.z + l / 2 - thikness - diamRebar_X / 2);
             connector11.transform.localScale = new Vector3(diamRebar_X, (h + diamRebar_X * 40) / optm, diamRebar_X);
             connector11.GetComponent<Renderer>().material = RebarMat;
             gooms.Add(connector11);
 
             GameObject connector2Y = GameObject.CreatePrimitive(ArmType);
             connector2Y.name = Localization.StringTable.gim();
-            connector2Y.transform.position = new Vector3(_Vector3.x - w / 2 + h + diamRebar_X / 2, (h + diamRebar_X * 40) / 2, _Vector3.z + l / 2 - h - diamRebar_X / 2);
+            connector2Y.transform.position = new Vector3(_Vector3.x - w / 2 + thikness + diamRebar_X / 2, (h + diamRebar_X * 40) / 2, _Vector3.z + l / 2 - thikness - diamRebar_X / 2);
             connector2Y.transform.localScale = new Vector3(diamRebar_X, (h + diamRebar_X * 40) / optm, diamRebar_X);
             connector2Y.GetComponent<Renderer>().material = RebarMat;
             gooms.Add(connector2Y);
 
             GameObject connector2YY = GameObject.CreatePrimitive(ArmType);
             connector2YY.name = Localization.StringTable.gim();
-            connector2YY.transform.position = new Vector3(_Vector3.x + w / 2 - h - diamRebar_X / 2, (h + diamRebar_X * 40) / 2, _Vector3.z - l / 2 + h + diamRebar_X / 2);
+            connector2YY.transform.position = new Vector3(_Vector3.x + w / 2 - thikness - diamRebar_X / 2, (h + diamRebar_X * 40) / 2, _Vector3.z - l / 2 + thikness + diamRebar_X / 2);
             connector2YY.transform.localScale = new Vector3(diamRebar_X, (h + diamRebar_X * 40) / optm, diamRebar_X);
             connector2YY.GetComponent<Renderer>().material = RebarMat;
             gooms.Add(connector2YY);
@@ -202,7 +202,7 @@ public partial class PylonController : UnityEngine.MonoBehaviour
             float stepRebarY = 0f;
             if (numRebar_X > 2)
             {
-                stepRebarY = (w - diamRebar_X - h * 2) / (numRebar_X - 1);
+                stepRebarY = (w - diamRebar_X - thikness * 2) / (numRebar_X - 1);
             }
 
             // Массив арматуры на длину
@@ -210,58 +210,58 @@ public partial class PylonController : UnityEngine.MonoBehaviour
             {
                 GameObject connector3 = GameObject.CreatePrimitive(ArmType);
                 connector3.name = Localization.StringTable.gim();
-                connector3.transform.position = new Vector3(_Vector3.x - w / 2 + h + diamRebar_X / 2 + stepRebarY * (i + 1), (h + diamRebar_X * 40) / 2, _Vector3.z - l / 2 + h + diamRebar_X / 2);
+                connector3.transform.position = new Vector3(_Vector3.x - w / 2 + thikness + diamRebar_X / 2 + stepRebarY * (i + 1), (h + diamRebar_X * 40) / 2, _Vector3.z - l / 2 + thikness + diamRebar_X / 2);
                 connector3.transform.localScale = new Vector3(diamRebar_X, (h + diamRebar_X * 40) / optm, diamRebar_X);
                 connector3.GetComponent<Renderer>().material = RebarMat;
                 gooms.Add(connector3);
 
                 GameObject connector4 = GameObject.CreatePrimitive(ArmType);
                 connector4.name = Localization.StringTable.gim();
-                connector4.transform.position = new Vector3(_Vector3.x - w / 2 + h + diamRebar_X / 2 + stepRebarY * (i + 1), (h + diamRebar_X * 40) / 2, _Vector3.z + l / 2 - h - diamRebar_X / 2);
+                connector4.transform.position = new Vector3(_Vector3.x - w / 2 + thikness + diamRebar_X / 2 + stepRebarY * (i + 1), (h + diamRebar_X * 40) / 2, _Vector3.z + l / 2 - thikness - diamRebar_X / 2);
                 connector4.transform.localScale = new Vector3(diamRebar_X, (h + diamRebar_X * 40) / optm, diamRebar_X);
                 connector4.GetComponent<Renderer>().material = RebarMat;
                 gooms.Add(connector4);
             }
-            Vector3 BotLeftFront = new Vector3(_Vector3.x - w / 2 + h + diamRebar_X / 2, 0.05f, _Vector3.z - l / 2 + h + diamRebar_X / 2);
-            Vector3 TopRightBack = new Vector3(_Vector3.x + w / 2 - h - diamRebar_X / 2, 0.05f, _Vector3.z + l / 2 - h - diamRebar_X / 2);
+            Vector3 BotLeftFront = new Vector3(_Vector3.x - w / 2 + thikness + diamRebar_X / 2, 0.05f, _Vector3.z - l / 2 + thikness + diamRebar_X / 2);
+            Vector3 TopRightBack = new Vector3(_Vector3.x + w / 2 - thikness - diamRebar_X / 2, 0.05f, _Vector3.z + l / 2 - thikness - diamRebar_X / 2);
 
-            Vector3 BotLeftBack = new Vector3(_Vector3.x - w / 2 + h + diamRebar_X / 2, 0.05f, _Vector3.z + l / 2 - h - diamRebar_X / 2);
-            Vector3 TopRightFront = new Vector3(_Vector3.x + w / 2 - h - diamRebar_X / 2, 0.05f, _Vector3.z - l / 2 + h + diamRebar_X / 2);
+            Vector3 BotLeftBack = new Vector3(_Vector3.x - w / 2 + thikness + diamRebar_X / 2, 0.05f, _Vector3.z + l / 2 - thikness - diamRebar_X / 2);
+            Vector3 TopRightFront = new Vector3(_Vector3.x + w / 2 - thikness - diamRebar_X / 2, 0.05f, _Vector3.z - l / 2 + thikness + diamRebar_X / 2);
 
             GameObject connector5 = GameObject.CreatePrimitive(ArmType);
             connector5.name = Localization.StringTable.gim();
-            connector5.transform.localScale = new Vector3(DiamRebarTrans1f, w / optm - h, DiamRebarTrans1f);
+            connector5.transform.localScale = new Vector3(DiamRebarTrans1f, w / optm - thikness, DiamRebarTrans1f);
             connector5.GetComponent<Renderer>().material = RebarMat;
             connector5.transform.RotateAround(_Vector3, Vector3.left, 90f);
             connector5.transform.RotateAround(_Vector3, Vector3.up, 90f);
-            connector5.transform.position = new Vector3(_Vector3.x, 0.05f, _Vector3.z + l / 2 - h + DiamRebarTrans1f / 2);
+            connector5.transform.position = new Vector3(_Vector3.x, 0.05f, _Vector3.z + l / 2 - thikness + DiamRebarTrans1f / 2);
             gooms.Add(connector5);
 
             GameObject connector6 = GameObject.CreatePrimitive(ArmType);
             connector6.name = Localization.StringTable.gim();
-            connector6.transform.localScale = new Vector3(DiamRebarTrans1f, w / optm - h, DiamRebarTrans1f);
+            connector6.transform.localScale = new Vector3(DiamRebarTrans1f, w / optm - thikness, DiamRebarTrans1f);
             connector6.GetComponent<Renderer>().material = RebarMat;
             connector6.transform.RotateAround(_Vector3, Vector3.left, 90f);
             connector6.transform.RotateAround(_Vector3, Vector3.up, 90f);
-            connector6.transform.position = new Vector3(_Vector3.x, 0.05f, _Vector3.z - l / 2 + h - DiamRebarTrans1f / 2);
+            connector6.transform.position = new Vector3(_Vector3.x, 0.05f, _Vector3.z - l / 2 + thikness - DiamRebarTrans1f / 2);
             gooms.Add(connector6);
 
             GameObject connector7 = GameObject.CreatePrimitive(ArmType);
             connector7.name = Localization.StringTable.gim();
-            connector7.transform.localScale = new Vector3(DiamRebarTrans1f, l / optm - h, DiamRebarTrans1f);
+            connector7.transform.localScale = new Vector3(DiamRebarTrans1f, l / optm - thikness, DiamRebarTrans1f);
             connector7.GetComponent<Renderer>().material = RebarMat;
             connector7.transform.RotateAround(_Vector3, Vector3.left, 90);
             connector7.transform.RotateAround(_Vector3, Vector3.up, 0);
-            connector7.transform.position = new Vector3(_Vector3.x + w / 2 - h + DiamRebarTrans1f / 2, 0.05f, _Vector3.z);
+            connector7.transform.position = new Vector3(_Vector3.x + w / 2 - thikness + DiamRebarTrans1f / 2, 0.05f, _Vector3.z);
             gooms.Add(connector7);
 
             GameObject connector8 = GameObject.CreatePrimitive(ArmType);
             connector8.name = Localization.StringTable.gim();
-            connector8.transform.localScale = new Vector3(DiamRebarTrans1f, l / optm - h, DiamRebarTrans1f);
+            connector8.transform.localScale = new Vector3(DiamRebarTrans1f, l / optm - thikness, DiamRebarTrans1f);
             connector8.GetComponent<Renderer>().material = RebarMat;
             connector8.transform.RotateAround(_Vector3, Vector3.left, 90f);
             connector8.transform.RotateAround(_Vector3, Vector3.up, 0);
-            connector8.transform.position = new Vector3(_Vector3.x - w / 2 + h - DiamRebarTrans1f / 2, 0.05f, _Vector3.z);
+            connector8.transform.position = new Vector3(_Vector3.x - w / 2 + thikness - DiamRebarTrans1f / 2, 0.05f, _Vector3.z);
             gooms.Add(connector8);
 
 
@@ -275,38 +275,38 @@ public partial class PylonController : UnityEngine.MonoBehaviour
                 {
                     GameObject connector5f = GameObject.CreatePrimitive(ArmType);
                     connector5f.name = Localization.StringTable.gim();
-                    connector5f.transform.localScale = new Vector3(DiamRebarTrans1f, w / optm - h, DiamRebarTrans1f);
+                    connector5f.transform.localScale = new Vector3(DiamRebarTrans1f, w / optm - thikness, DiamRebarTrans1f);
                     connector5f.GetComponent<Renderer>().material = RebarMat;
                     connector5f.transform.RotateAround(_Vector3, Vector3.left, 90f);
                     connector5f.transform.RotateAround(_Vector3, Vector3.up, 90f);
-                    connector5f.transform.position = new Vector3(_Vector3.x, 0.05f + (f + 1) * StepTransRein1f, _Vector3.z + l / 2 - h + DiamRebarTrans1f / 2);
+                    connector5f.transform.position = new Vector3(_Vector3.x, 0.05f + (f + 1) * StepTransRein1f, _Vector3.z + l / 2 - thikness + DiamRebarTrans1f / 2);
                     gooms.Add(connector5f);
                     
                     GameObject connector6f = GameObject.CreatePrimitive(ArmType);
                     connector6f.name = Localization.StringTable.gim();
-                    connector6f.transform.localScale = new Vector3(DiamRebarTrans1f, w / optm - h, DiamRebarTrans1f);
+                    connector6f.transform.localScale = new Vector3(DiamRebarTrans1f, w / optm - thikness, DiamRebarTrans1f);
                     connector6f.GetComponent<Renderer>().material = RebarMat;
                     connector6f.transform.RotateAround(_Vector3, Vector3.left, 90f);
                     connector6f.transform.RotateAround(_Vector3, Vector3.up, 90f);
-                    connector6f.transform.position = new Vector3(_Vector3.x, 0.05f + (f + 1) * StepTransRein1f, _Vector3.z - l / 2 + h - DiamRebarTrans1f / 2);
+                    connector6f.transform.position = new Vector3(_Vector3.x, 0.05f + (f + 1) * StepTransRein1f, _Vector3.z - l / 2 + thikness - DiamRebarTrans1f / 2);
                     gooms.Add(connector6f);
 
                     GameObject connector7f = GameObject.CreatePrimitive(ArmType);
                     connector7f.name = Localization.StringTable.gim();
-                    connector7f.transform.localScale = new Vector3(DiamRebarTrans1f, l / optm - h, DiamRebarTrans1f);
+                    connector7f.transform.localScale = new Vector3(DiamRebarTrans1f, l / optm - thikness, DiamRebarTrans1f);
                     connector7f.GetComponent<Renderer>().material = RebarMat;
                     connector7f.transform.RotateAround(_Vector3, Vector3.left, 90f);
                     connector7f.transform.RotateAround(_Vector3, Vector3.up, 0f);
-                    connector7f.transform.position = new Vector3(_Vector3.x + w / 2 - h + DiamRebarTrans1f / 2, 0.05f + (f + 1) * StepTransRein1f, _Vector3.z);
+                    connector7f.transform.position = new Vector3(_Vector3.x + w / 2 - thikness + DiamRebarTrans1f / 2, 0.05f + (f + 1) * StepTransRein1f, _Vector3.z);
                     gooms.Add(connector7f);
 
                     GameObject connector8f = GameObject.CreatePrimitive(ArmType);
                     connector8f.name = Localization.StringTable.gim();
-                    connector8f.transform.localScale = new Vector3(DiamRebarTrans1f, l / optm - h, DiamRebarTrans1f);
+                    connector8f.transform.localScale = new Vector3(DiamRebarTrans1f, l / optm - thikness, DiamRebarTrans1f);
                     connector8f.GetComponent<Renderer>().material = RebarMat;
                     connector8f.transform.RotateAround(_Vector3, Vector3.left, 90f);
                     connector8f.transform.RotateAround(_Vector3, Vector3.up, 0f);
-                    connector8f.transform.position = new Vector3(_Vector3.x - w / 2 + h - DiamRebarTrans1f / 2, 0.05f + (f + 1) * StepTransRein1f, _Vector3.z);
+                    connector8f.transform.position = new Vector3(_Vector3.x - w / 2 + thikness - DiamRebarTrans1f / 2, 0.05f + (f + 1) * StepTransRein1f, _Vector3.z);
                     gooms.Add(connector8f);
 
                     f = f + 1;

@@ -95,9 +95,9 @@ public partial class PylonController : MonoBehaviour
     {
         
         //Обработать событие левой клавиши
-        if (focus.name.StartsWith("buildingColumn_"))
+        if (focus.name.StartsWith(Localization.StringTable.qa()))
         {
-            focus.name = "buildingColumn_" + DateTime.Now.ToString("dd_MM_yyyy_hh_mm") + UnityEngine.Random.Range(1, 9999).ToString();
+            focus.name = Localization.StringTable.qa() + DateTime.Now.ToString(Localization.StringTable.no()) + UnityEngine.Random.Range(1, 9999).ToString();
 
             try
             {
@@ -139,9 +139,9 @@ public partial class PylonController : MonoBehaviour
             }
         }
 
-        if (focus.name.StartsWith("buildingRW_"))
+        if (focus.name.StartsWith(Localization.StringTable.pm()))
         {
-            string NameOfPylon = "buildingRW_" + DateTime.Now.ToString("dd_MM_yyyy_hh_mm") + UnityEngine.Random.Range(1, 9999).ToString();
+            string NameOfPylon = Localization.StringTable.pm() + DateTime.Now.ToString(Localization.StringTable.no()) + UnityEngine.Random.Range(1, 9999).ToString();
 
             try
             {
@@ -181,9 +181,9 @@ public partial class PylonController : MonoBehaviour
             spawnedObjects.Add(focus);
         }
 
-        if (focus.name.StartsWith("buildingWall_"))
+        if (focus.name.StartsWith(Localization.StringTable.qc()))
         {
-            string NameOfPylon = "buildingWall_" + DateTime.Now.ToString("dd_MM_yyyy_hh_mm") + UnityEngine.Random.Range(1, 9999).ToString();
+            string NameOfPylon = Localization.StringTable.qc() + DateTime.Now.ToString(Localization.StringTable.no()) + UnityEngine.Random.Range(1, 9999).ToString();
 
             try
             {
@@ -220,9 +220,9 @@ public partial class PylonController : MonoBehaviour
 
         }
 
-        if (focus.name.StartsWith("buildingWallArch_"))
+        if (focus.name.StartsWith(Localization.StringTable.glb()))
         {
-            string NameOfPylon = "buildingWallArch_" + DateTime.Now.ToString("dd_MM_yyyy_hh_mm") + UnityEngine.Random.Range(1, 9999).ToString();
+            string NameOfPylon = Localization.StringTable.glb() + DateTime.Now.ToString(Localization.StringTable.no()) + UnityEngine.Random.Range(1, 9999).ToString();
 
             try
             {
