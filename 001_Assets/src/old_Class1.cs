@@ -247,7 +247,7 @@ public partial class FemMeshController : MonoBehaviour
 
         Renderer r = rebar.GetComponent<Renderer>();
         r.sharedMaterial = wallRebarMat;
-        r.sharedMaterial.color = GetRebarColor((int)dia);
+        r.material.color = GetRebarColor((int)dia);
 
         if (rdata.prim == PrimitiveType.Cube)
         {

@@ -185,6 +185,7 @@ public class FemMeshTests
         Mesh cage = wall.transform.GetChild(1).GetComponent<MeshFilter>().sharedMesh;
         Assert.InRange(cage.bounds.size.x, 3.8f, 4.2f);
         Assert.InRange(cage.bounds.size.y, 2.5f, 3.5f);
+        Assert.Equal(new[] { Fem.GetRebarColor(12), Fem.GetRebarColor(8) }, cage.colors.Distinct());
     }
 
     [Fact]

@@ -626,7 +626,7 @@ public partial class FemMeshController : MonoBehaviour
     {
         foreach (UnityEngine.GameObject pylon in pylons)
         {
-            if (pylon.name.Substring(0, 12) == Localization.StringTable.qc())
+            if (pylon.name.StartsWith(Localization.StringTable.qc()))
             {
                 UnityEngine.GameObject parent = pylon.transform.parent.gameObject;
                 wallObjects.Add(parent);
@@ -646,7 +646,7 @@ public partial class FemMeshController : MonoBehaviour
                 int stepCount = (int)(distance / 0.1f);
                 for (int i = 0; i < stepCount; i++)
                 {
-                    UnityEngine.Vector3 point = UnityEngine.Vector3.Lerp(new UnityEngine.Vector3(startX, startY, startZ), new UnityEngine.Vector3(endX, endY, endZ), 0.2f * (float)i / distance);
+                    UnityEngine.Vector3 point = UnityEngine.Vector3.Lerp(new UnityEngine.Vector3(startX, startY, startZ), new UnityEngine.Vector3(endX, endY, endZ), 0.1f * (float)i / distance);
                     UnityEngine.GameObject marker = UnityEngine.GameObject.CreatePrimitive(PrimitiveType.Cube);
                     marker.name = Localization.StringTable.tb();
                     marker.transform.position = new UnityEngine.Vector3(point.x, point.y + totalHeight / 2f, point.z);

@@ -600,7 +600,7 @@ public partial class FemMeshController : MonoBehaviour
 
         foreach (GameObject contour in components)
         {
-            if (contour.name.Substring(0, 12) == Localization.StringTable.qa())
+            if (contour.name.StartsWith(Localization.StringTable.qa()))
             {
                 GameObject wallyap = contour.transform.parent.gameObject;
           
