@@ -210,4 +210,22 @@ public class PylonTests
         Program.Run("set PylonListWindow.SearchInput " + report.Results[1].PylonId);
         Assert.Equal(1, rows());
     }
+
+    // The lowest pylon of a stack is fully optimised (250 mm, as above); the one above keeps that section and gets the
+    // least rebar that carries its 1000 kN: 2 x 2 bars of 16 mm (the ties' 200 mm step needs bars of 14 mm or more).
+    [Fact]
+    public void MassCalculationGivesTheStackTheSectionOfItsLowestPylon()
+    {
+        Place(0f);
+        Program.Run("set PylonController.ZcoordPilon 3000");
+        Program.Run("set PylonController.NormalForceInput 1000");
+        Place(0f);
+
+        Program.Run("click PylonController.ModifiAllPilon");
+        Program.Run("frames 10");
+
+        Assert.Equal(new[] { ";0;2000;0;250;400;3000;30;0;4;16;8;200;2000", ";0;2000;3000;250;400;3000;30;0;2;16;8;200;1000" },
+            Pylons().Select(Record).OrderBy(r => r));
+    }
 }
+
