@@ -135,6 +135,7 @@ namespace UnityEngine
         internal bool activeSelf_ = true;
         internal bool keepOnLoad;
         public Transform transform { get; private set; }
+        public GameObject gameObject => this;
         public bool isStatic;
 
 
@@ -340,6 +341,19 @@ namespace UnityEngine
             return c;
         }
 
+        // Calls the method by its name after the delay; a missing one is only logged, as Unity does.
+        public void Invoke(string methodName, float time) => StartCoroutine(Invoking(methodName, time));
+        IEnumerator Invoking(string methodName, float time)
+        {
+            yield return new WaitForSeconds(time);
+            if (GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) == null)
+                Debug.LogError("Trying to Invoke method: " + GetType().Name + "." + methodName + " couldn't be called.");
+            else Call(methodName);
+        }
+
+        public void StopCoroutine(IEnumerator routine) => StopCoroutine(coroutines.FirstOrDefault(c => c.routine == routine));
+        public void StopAllCoroutines() { foreach (Coroutine c in coroutines.ToList()) StopCoroutine(c); }
+
         public void StopCoroutine(Coroutine c)
         {
             if (c == null) return;
@@ -369,6 +383,7 @@ namespace UnityEngine
             Vector3 pos = position;
             Quaternion rot = rotation;
             Vector3 size = Vector3.Scale(AxisLengths(parent), localScale);
+            Vector3 scale = lossyScale;
             if (parent != null) parent.children.Remove(this);
             else Engine.roots.Remove(gameObject);
             parent_ = p;
@@ -390,6 +405,9 @@ namespace UnityEngine
             Matrix4x4 m = p.localToWorldMatrix;
             Vector3 Len(Vector3 a) => m.MultiplyPoint3x4(localRotation * a) - m.MultiplyPoint3x4(Vector3.zero);
             return new Vector3(Len(Vector3.right).magnitude, Len(Vector3.up).magnitude, Len(Vector3.forward).magnitude);
+                Vector3 ps = p == null ? Vector3.one : p.lossyScale;
+                localScale = new Vector3(scale.x / ps.x, scale.y / ps.y, scale.z / ps.z);
+            }
         }
 
         public Vector3 position
@@ -480,6 +498,7 @@ namespace UnityEngine
     {
         public Rect rect = new Rect(0, 0, 100, 100);
         public Vector2 sizeDelta;
+        public Vector2 sizeDelta = new Vector2(100, 100);
     }
 
     public sealed class Coroutine : YieldInstruction
@@ -488,7 +507,8 @@ namespace UnityEngine
         internal bool done;
         object waiting;
 
-        internal Coroutine(IEnumerator routine) { stack.Push(routine); }
+        internal readonly IEnumerator routine;
+        internal Coroutine(IEnumerator routine) { stack.Push(routine); this.routine = routine; }
 
         bool Ready()
         {

@@ -81,6 +81,10 @@ namespace UnityEngine
         static readonly List<string> names = new List<string> { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "",
             "Building", "IgnoreSelection", "PolygonPoint", "TempPolygonPoint", "", "", "Pylons" };
         public static int NameToLayer(string name) => names.IndexOf(name);
+        static readonly List<string> names = new List<string> { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI" };
+        // The project's user layers (its tag manager is lost) are named after their number: "20sloi" is layer 20.
+        public static int NameToLayer(string name) => names.Contains(name) ? names.IndexOf(name)
+            : name.EndsWith("sloi") && int.TryParse(name.Substring(0, name.Length - 4), out int n) && n >= 8 && n < 32 ? n : -1;
         public static string LayerToName(int layer) => layer >= 0 && layer < names.Count ? names[layer] : "";
         public static int GetMask(params string[] layers) => layers.Select(NameToLayer).Where(i => i >= 0).Aggregate(0, (m, i) => m | 1 << i);
     }
@@ -496,10 +500,13 @@ namespace UnityEngine
         public bool receiveShadows = true;
         public int sortingOrder;
         Material[] materials_ = { new Material((Shader)null) { name = "Default-Material" } };
+        bool instanced;
 
         public Material sharedMaterial { get => materials_.FirstOrDefault(); set => materials_ = new[] { value }; }
         Renderer materialOwner;
         // Unity's material: the first read gives this renderer its own copy of the shared material.
+        public Material sharedMaterial { get => materials_.FirstOrDefault(); set { materials_ = new[] { value }; instanced = false; } }
+        // Unity's renderer.material: this renderer's own copy of its material, made on first use.
         public Material material
         {
             get
@@ -509,6 +516,10 @@ namespace UnityEngine
                 return sharedMaterial;
             }
             set { sharedMaterial = value; materialOwner = null; }
+                if (!instanced && sharedMaterial != null) { materials_ = new[] { new Material(sharedMaterial) }; instanced = true; }
+                return sharedMaterial;
+            }
+            set => sharedMaterial = value;
         }
         public Material[] sharedMaterials { get => (Material[])materials_.Clone(); set => materials_ = (Material[])value.Clone(); }
         public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
@@ -538,10 +549,13 @@ namespace UnityEngine
 
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
 
+    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+
     public class TextMesh : Component
     {
         public string text = "";
         public int fontSize;
+        public float characterSize = 1f;
         public FontStyle fontStyle;
         public TextAnchor anchor;
         public Color color = Color.white;
@@ -707,6 +721,27 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Method)] public sealed class ContextMenu : Attribute { public ContextMenu(string name) { } }
     [AttributeUsage(AttributeTargets.Class)] public sealed class ExecuteInEditMode : Attribute { }
     [AttributeUsage(AttributeTargets.Class)] public sealed class ExecuteAlways : Attribute { }
+}
+
+namespace UnityEngine
+{
+    public static class Resources
+    {
+        // Materials are kept as text files `<name>.mat` under Resources/<path>/ holding a line "_Color: r g b a".
+        public static T[] LoadAll<T>(string path) where T : Object
+        {
+            string dir = System.IO.Path.Combine(AppContext.BaseDirectory, "Resources", path);
+            if (typeof(T) != typeof(Material) || !System.IO.Directory.Exists(dir)) return new T[0];
+            return System.IO.Directory.GetFiles(dir, "*.mat").OrderBy(f => f, StringComparer.Ordinal).Select(f =>
+            {
+                float[] c = System.IO.File.ReadAllLines(f).First(l => l.StartsWith("_Color:")).Substring(7)
+                    .Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(x => float.Parse(x, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+                return (T)(Object)new Material((Shader)null) { name = System.IO.Path.GetFileNameWithoutExtension(f), color = new Color(c[0], c[1], c[2], c[3]) };
+            }).ToArray();
+        }
+
+        public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation { isDone = true };
+    }
 }
 
 namespace UnityEngine.Rendering

@@ -182,6 +182,7 @@ namespace UnityEngine.UI.Extensions
     public class RangeSlider : Selectable
     {
         public float LowValue, HighValue;
+        public void elp(float low, float high) => SetValueWithoutNotify(low, high);
 
         public void SetValueWithoutNotify(float low, float high)
         {
@@ -205,6 +206,8 @@ namespace TMPro
         public bool enableWordWrapping = true;
         public bool enableAutoSizing;
         public UnityEngine.RectTransform rectTransform => GetComponent<UnityEngine.RectTransform>() ?? gameObject.AddComponent<UnityEngine.RectTransform>();
+        UnityEngine.RectTransform rect;
+        public UnityEngine.RectTransform rectTransform => transform as UnityEngine.RectTransform ?? (rect ??= new UnityEngine.RectTransform());
     }
 
     public class TextMeshProUGUI : TMP_Text { }
@@ -212,6 +215,7 @@ namespace TMPro
     public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate }
 
     // Text in the world (a mesh of its own in Unity).
+    // A text in the 3-D scene.
     public class TextMeshPro : TMP_Text
     {
         public int sortingOrder;

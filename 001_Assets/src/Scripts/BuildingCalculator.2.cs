@@ -575,11 +575,11 @@ public partial class BuildingCalculator : MonoBehaviour
                 MessagePopup c = new MessagePopup();
                 if (SavedVariant == 0)
                 {
-                    StartCoroutine(c.cnd(InfoPanel, Localization.StringTable.huq(), 9029f));
+                    StartCoroutine(c.ShowMessage(InfoPanel, Localization.StringTable.huq(), 9029f));
                 }
                 if (SavedVariant == 1)
                 {
-                    StartCoroutine(c.cnd(InfoPanel, Localization.StringTable.hur(), 4608f));
+                    StartCoroutine(c.ShowMessage(InfoPanel, Localization.StringTable.hur(), 4608f));
                 }
             }
         }
@@ -588,11 +588,11 @@ public partial class BuildingCalculator : MonoBehaviour
             MessagePopup c = new MessagePopup();
             if (SavedVariant == 0)
             {
-                StartCoroutine(c.cnd(InfoPanel, Localization.StringTable.hus(), -6638f));
+                StartCoroutine(c.ShowMessage(InfoPanel, Localization.StringTable.hus(), -6638f));
             }
             if (SavedVariant == 1)
             {
-                StartCoroutine(c.cnd(InfoPanel, Localization.StringTable.hut(), -2366f));
+                StartCoroutine(c.ShowMessage(InfoPanel, Localization.StringTable.hut(), -2366f));
             }
         }
     }

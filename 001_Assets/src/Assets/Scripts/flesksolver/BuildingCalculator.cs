@@ -9,7 +9,6 @@ using File = System.IO.File;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using TMPro;
-using netDxf;
 using Vector3 = UnityEngine.Vector3;
 using System.Globalization;
 
@@ -166,12 +165,12 @@ public partial class BuildingCalculator : MonoBehaviour
 
         if (SavedVariant == 0)
         {
-            StartCoroutine(popup.cnd(InfoPanel, Localization.StringTable.hva(), -394));
+            StartCoroutine(popup.ShowMessage(InfoPanel, Localization.StringTable.hva(), -394));
         }
 
         if (SavedVariant == 1)
         {
-            StartCoroutine((popup.cnd(InfoPanel, Localization.StringTable.hvb(), 2757)));
+            StartCoroutine((popup.ShowMessage(InfoPanel, Localization.StringTable.hvb(), 2757)));
         }
 
         float sizeFactor = float.Parse(FEMsize.options[FEMsize.value].text.Trim()) / -6944;
@@ -199,12 +198,12 @@ public partial class BuildingCalculator : MonoBehaviour
 
         if (SavedVariant == 0)
         {
-            StartCoroutine(popup.cnd(InfoPanel, Localization.StringTable.hvd(), 8237));
+            StartCoroutine(popup.ShowMessage(InfoPanel, Localization.StringTable.hvd(), 8237));
         }
 
         if (SavedVariant == 1)
         {
-            StartCoroutine((popup.cnd(InfoPanel, Localization.StringTable.hve(), 8153)));
+            StartCoroutine((popup.ShowMessage(InfoPanel, Localization.StringTable.hve(), 8153)));
         }
 
         float sizeFactor = float.Parse(FEMsize.options[FEMsize.value].text.Trim()) / -6320;
@@ -286,12 +285,12 @@ public partial class BuildingCalculator : MonoBehaviour
                 MessagePopup popup = new MessagePopup();
                 if (SavedVariant == 0)
                 {
-                    StartCoroutine(popup.cnd(InfoPanel, Localization.StringTable.hvf(), 5000));
+                    StartCoroutine(popup.ShowMessage(InfoPanel, Localization.StringTable.hvf(), 5000));
                 }
 
                 if (SavedVariant == 1)
                 {
-                    StartCoroutine((popup.cnd(InfoPanel, Localization.StringTable.hvg(), 5000)));
+                    StartCoroutine((popup.ShowMessage(InfoPanel, Localization.StringTable.hvg(), 5000)));
                 }
             }
         }
@@ -300,12 +299,12 @@ public partial class BuildingCalculator : MonoBehaviour
             MessagePopup popup = new MessagePopup();
             if (SavedVariant == 0)
             {
-                StartCoroutine(popup.cnd(InfoPanel, Localization.StringTable.hvh(), 5000));
+                StartCoroutine(popup.ShowMessage(InfoPanel, Localization.StringTable.hvh(), 5000));
             }
 
             if (SavedVariant == 1)
             {
-                StartCoroutine((popup.cnd(InfoPanel, Localization.StringTable.hvi(), 5000)));
+                StartCoroutine((popup.ShowMessage(InfoPanel, Localization.StringTable.hvi(), 5000)));
             }
         }
     }
@@ -488,12 +487,12 @@ public partial class BuildingCalculator : MonoBehaviour
 
         if (SavedVariant == 0)
         {
-            StartCoroutine(popup.cnd(InfoPanel, Localization.StringTable.hvk(), 5972));
+            StartCoroutine(popup.ShowMessage(InfoPanel, Localization.StringTable.hvk(), 5972));
         }
 
         if (SavedVariant == 1)
         {
-            StartCoroutine((popup.cnd(InfoPanel, Localization.StringTable.hvl(), 4733)));
+            StartCoroutine((popup.ShowMessage(InfoPanel, Localization.StringTable.hvl(), 4733)));
         }
 
         float sizeFactor = float.Parse(FEMsize.options[FEMsize.value].text.Trim()) / -1702;
@@ -521,12 +520,12 @@ public partial class BuildingCalculator : MonoBehaviour
 
         if (SavedVariant == 0)
         {
-            StartCoroutine(popup.cnd(InfoPanel, Localization.StringTable.hvn(), -4275));
+            StartCoroutine(popup.ShowMessage(InfoPanel, Localization.StringTable.hvn(), -4275));
         }
 
         if (SavedVariant == 1)
         {
-            StartCoroutine((popup.cnd(InfoPanel, Localization.StringTable.hvo(), 1901)));
+            StartCoroutine((popup.ShowMessage(InfoPanel, Localization.StringTable.hvo(), 1901)));
         }
 
         float sizeFactor = float.Parse(FEMsize.options[FEMsize.value].text.Trim()) / -1783;

@@ -42,8 +42,6 @@ public partial class GeometryBuilder : MonoBehaviour
     public Text mes;
     public Text mes2;
     public Text stop;
-    public FemModel fem;
-    public LinearSystemSolver solv;
     public Text Xmax;
     public Text Xmin;
     public Text YMaxLabel;

@@ -50,6 +50,7 @@ public partial class GeometryBuilder : MonoBehaviour
     }
     void Update()
     {
+        if (agent == null) return;
         stop.text =  Localization.StringTable.bsu();
         Vector3 currentPosition = agent.transform.position;  
         Invoke(Localization.StringTable.fxf() , 5e-05f );
@@ -455,9 +456,30 @@ public partial class GeometryBuilder : MonoBehaviour
         return value;
     }
     
+    // The agent walks at random inside the walls: Num runs of NumSubIter steps of up to Step, timepause apart.
     IEnumerator MoveAgentRoutine()
     {
-        return new MoveAgentState(0) { owner = this };
+        float step = float.Parse(Step.text, System.Globalization.CultureInfo.InvariantCulture);
+        float pause = float.Parse(timepause.text, System.Globalization.CultureInfo.InvariantCulture);
+        int runs = int.Parse(Num.text);
+        int steps = int.Parse(NumSubIter.text);
+        float started = Time.time;
+        for (int i = 0; i < runs; i++)
+        {
+            IterNum.text = (i + 1).ToString();
+            for (int j = 0; j < steps; j++)
+            {
+                Subiter.text = (j + 1).ToString();
+                Vector3 next = agent.transform.position + new Vector3(UnityEngine.Random.Range(-step, step), 0, UnityEngine.Random.Range(-step, step));
+                if (IsPointInsidePolygon(new Vector2(next.x, next.z)))
+                {
+                    agent.transform.position = next;
+                }
+                iter.text = (i * steps + j + 1).ToString();
+                TimeIter.text = Math.Round(Time.time - started, 2).ToString();
+                yield return new WaitForSeconds(pause);
+            }
+        }
     }
     public static bool SegmentsIntersectOffset(Vector2 p1, Vector2 p2, Vector2 q1, Vector2 q2, bool inclusive)
     {
@@ -647,9 +669,40 @@ public partial class GeometryBuilder : MonoBehaviour
         return value;
     }
 
+    // Num random placements of the construction inside the walls, timepause apart.
     IEnumerator RandomizeRoutine()
     {
-        return new IterationCoroutine(0) { owner = this };
+        float pause = float.Parse(timepause.text, System.Globalization.CultureInfo.InvariantCulture);
+        int runs = int.Parse(Num.text);
+        for (int i = 0; i < runs; i++)
+        {
+            StartRandomize();
+            IterNum.text = (i + 1).ToString();
+            yield return new WaitForSeconds(pause);
+        }
+    }
+
+    // A pylon area overlaps another when their centres are closer than its diameter (2·radius/scale).
+    private float unitScale = 2f;
+
+    // The agent has moved: its position is the new reference.
+    void RefreshState()
+    {
+        if (agent != null)
+        {
+            lastAnchorPosition = agent.transform.position;
+        }
+    }
+
+    void HandleDrift()
+    {
+        RefreshState();
+    }
+
+    // Invoked by name once the agent stands: its position is kept.
+    void StopSolv()
+    {
+        RefreshState();
     }
     void RecordSpawnPosition()
     {

@@ -1,0 +1,87 @@
+// The editor scene's slab and building panel (BuildingCalculator) and the training-sample tool (GeometryBuilder):
+// their objects, the panel's inputs with the options its dropdowns list, and the buttons wired to their methods.
+using System.Linq;
+using System.Reflection;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using UnityEngine.UI.Extensions;
+using ST = Localization.StringTable;
+
+public static partial class Scenes
+{
+    static TMP_Dropdown Options(Component parent, string name, params string[] options)
+    {
+        var d = Child<TMP_Dropdown>(parent, name);
+        d.options = options.Select(o => new TMP_Dropdown.OptionData(o)).ToList();
+        return d;
+    }
+
+    static TMP_InputField Input(Component parent, string name, string text)
+    {
+        var i = Child<TMP_InputField>(parent, name);
+        i.text = text;
+        return i;
+    }
+
+    static partial void BimBuilding()
+    {
+        var calc = Add<BuildingCalculator>();
+        calc.SolverFon = Child<Image>(calc, "SolverFon").gameObject;
+        Child<TextMeshProUGUI>(calc.SolverFon.GetComponent<Image>(), "Text");
+        calc.SolverFon.SetActive(false);
+        calc.InfoPanel = Child<Image>(calc, "InfoPanel").gameObject;
+        Child<TextMeshProUGUI>(calc.InfoPanel.GetComponent<Image>(), "Text");
+        calc.InfoPanel.SetActive(false);
+        calc.name = Child<TextMeshProUGUI>(calc, "SlabName").gameObject;
+        calc.SizeRangeSlider = Child<RangeSlider>(calc, "SizeRangeSlider");
+
+        calc.Nvremen = Input(calc, "Nvremen", "0.2");
+        calc.Npost = Input(calc, "Npost", "0.5");
+        calc.Kvremen = Options(calc, "Kvremen", "1.2", "1.3", "1.4");
+        calc.Kpost = Options(calc, "Kpost", "1.1", "1.2", "1.3");
+        calc.NumEtagey = Input(calc, "NumEtagey", "3");
+        calc.HeightDropdown = Options(calc, "HeightDropdown", "2800", "3000", "3300", "3600");
+        calc.FEMsize = Options(calc, "FEMsize", "500", "250", "1000");
+        calc.Diagramma = Options(calc, "Diagramma", "-", "w", "Mx", "My", "As x bottom", "As y bottom", "As x top", "As y top", "N pylons");
+        calc.Diagramma.onValueChanged.AddListener(_ => calc.PereklychenieIpyr());
+        calc.RebarClassDropdown = Options(calc, "RebarClassDropdown", ST.iax(), ST.iay(), ST.iaz(), ST.iba());
+        calc.RebarClassDropdown.value = 1;
+        calc.ReserveDropdown = Options(calc, "ReserveDropdown", "1.0", "1.1", "1.2");
+        calc.CoverInput = Input(calc, "CoverInput", "30");
+        calc.DiamFona = Options(calc, "DiamFona", "10", "12", "14", "16");
+        calc.ShagFon = Options(calc, "ShagFon", "200", "150", "100");
+        calc.TreshinaDiam = Options(calc, "TreshinaDiam", "10", "12", "16");
+        calc.DminPylon = Options(calc, "DminPylon", "12", "16", "20");
+        calc.DminWall = Options(calc, "DminWall", "10", "12", "16");
+        calc.DminWallhor = Options(calc, "DminWallhor", "8", "10", "12");
+        calc.BetonKlassVert = Options(calc, "BetonKlassVert", ST.gza(), ST.gzb(), ST.gzc(), ST.gzd(), ST.gze(), ST.gzf(), ST.gzg(), ST.gzh(), ST.gzi(), ST.gzj(), ST.gzk(), ST.gzl(), ST.gzm(), ST.gzn());
+        calc.BetonKlassVert.value = 4;
+        calc.BetonKlassHor = Options(calc, "BetonKlassHor", ST.gza(), ST.gzb(), ST.gzc(), ST.gzd(), ST.gze(), ST.gzf(), ST.gzg(), ST.gzh(), ST.gzi(), ST.gzj(), ST.gzk(), ST.gzl(), ST.gzm(), ST.gzn());
+        calc.BetonKlassHor.value = 4;
+        calc.TresinaStoikost = Options(calc, "TresinaStoikost", ST.hsk(), ST.hsl(), ST.hsm());
+        calc.HeightUpperInput = Input(calc, "HeightUpperInput", "30");
+        calc.HeightLowerInput = Input(calc, "HeightLowerInput", "30");
+        calc.Hbok = Input(calc, "Hbok", "30");
+        calc.NumIteraciy = Input(calc, "NumIteraciy", "5000");
+        calc.TochnostReheniy = Input(calc, "TochnostReheniy", "0.001");
+        foreach (string field in new[] { "Sbuilding", "VbetonaItog", "VbetonaPlit", "VbetonaPylons", "VbetonaWall", "RashodArmPlates", "RashodArmPylons", "RashodArmWall", "RashodItog", "Effectivnost", "CoastBulding" })
+            typeof(BuildingCalculator).GetField(field).SetValue(calc, Input(calc, field, "0"));
+        foreach (string root in new[] { "displasment", "MomentXDiagram", "MomentYDiagram", "LowerAxisXObject", "Ayniz", "Axverh", "Ayverh", "LoadPylon1stFloor" })
+        {
+            var go = new GameObject(root);
+            go.SetActive(false);
+            typeof(BuildingCalculator).GetField(root).SetValue(calc, go);
+        }
+
+        Wire(Child<Button>(calc, "Calculate"), calc, "PreProcessor", calc.PreProcessor);
+        Wire(Child<Button>(calc, "Building"), calc, "CombineToBuilding", calc.CombineToBuilding);
+        Wire(Child<Button>(calc, "WallRebar"), calc, "BuildRebarCages", calc.BuildRebarCages);
+        Wire(Child<Button>(calc, "Storeys"), calc, "CreateStoriesFromPylons", calc.CreateStoriesFromPylons);
+        Wire(Child<Button>(calc, "SaveDataSet"), calc, "SaveDataSet", calc.SaveDataSet);
+        Wire(Child<Button>(calc, "ClearResults"), calc, "ClearScene", calc.ClearScene);
+        Wire(Child<Button>(calc, "ClearDiagrams"), calc, "ClearDiagramma", calc.ClearDiagramma);
+        calc.BoundBox = new GameObject("BoundBox");
+        Wire(Child<Button>(calc, "SlabRebar"), calc, "BuildScaledRebarFromBounds", () => calc.BuildScaledRebarFromBounds(calc.BoundBox));
+    }
+}
