@@ -14,7 +14,7 @@ public partial class BuildingCalculator : MonoBehaviour
         for (int i = 1; i < nago.Count; i++)
             if (nago[i].x > max.x)
                 max = nago[i];
-        Vector2 ext = max + new Vector2(-7729f, 1740f); // ext - точка явно вне области
+        Vector2 ext = max + new Vector2(10f, 0f); // ext - точка явно вне области
         Vector2 p1 = point;
         Vector2 p2 = ext;
 

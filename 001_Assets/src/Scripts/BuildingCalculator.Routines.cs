@@ -100,7 +100,9 @@ public partial class BuildingCalculator : MonoBehaviour
                 for (int k = 0; k < nz; k++)
                 {
                     Vector2 p = new Vector2(slabOrigin.x + i * h, slabOrigin.z + k * h);
-                    inside[i, k] = contour.Count < 3 || IsPointInPolygon2(contour, p);
+                    Vector2 toCenter = new Vector2(box.center.x - p.x, box.center.z - p.y);
+                    Vector2 nudged = new Vector2(p.x + Math.Sign(toCenter.x) * h * 1e-3f, p.y + Math.Sign(toCenter.y) * h * 1e-3f);
+                    inside[i, k] = contour.Count < 3 || IsPointInPolygon2(contour, nudged);
                     support[i, k] = inside[i, k] && SupportAt(p, h);
                 }
             slabInside = inside;
@@ -166,15 +168,24 @@ public partial class BuildingCalculator : MonoBehaviour
 
             // pylon loads: the load of each node goes to its nearest support
             Dictionary<GameObject, float> loads = BodyObjects.ToDictionary(p => p, p => 0f);
+            float[,] ones = new float[nx, nz];
+            for (int i = 0; i < nx; i++)
+                for (int k = 0; k < nz; k++)
+                    ones[i, k] = 1f;
             for (int i = 0; i < nx; i++)
                 for (int k = 0; k < nz; k++)
                 {
                     if (!inside[i, k]) continue;
                     Vector2 p = new Vector2(slabOrigin.x + i * h, slabOrigin.z + k * h);
-                    GameObject nearest = BodyObjects.OrderBy(b => Dist(p, b.transform.position)).FirstOrDefault();
+                    float closest = BodyObjects.Count == 0 ? float.MaxValue : BodyObjects.Min(b => Dist(p, b.transform.position));
+                    List<GameObject> nearest = BodyObjects.Where(b => Dist(p, b.transform.position) - closest < 1e-4f).ToList();
                     float wall = MarkedGroups.Count == 0 ? float.MaxValue : MarkedGroups.Min(g => WallDistance(p, g));
-                    if (nearest != null && Dist(p, nearest.transform.position) <= wall)
-                        loads[nearest] += q * h * h;
+                    // a node on the edge carries half a cell each way
+                    float share = (Near(ones, inside, i - 1, k, 0f) * Near(ones, inside, i + 1, k, 0f) > 0 ? 1f : 0.5f)
+                        * (Near(ones, inside, i, k - 1, 0f) * Near(ones, inside, i, k + 1, 0f) > 0 ? 1f : 0.5f);
+                    if (closest <= wall)
+                        foreach (GameObject pylon in nearest)
+                            loads[pylon] += q * h * h * share / nearest.Count;
                 }
             foreach (var pylon in loads)
             {
