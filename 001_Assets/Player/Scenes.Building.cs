@@ -10,13 +10,6 @@ using ST = Localization.StringTable;
 
 public static partial class Scenes
 {
-    static TMP_Dropdown Options(Component parent, string name, params string[] options)
-    {
-        var d = Child<TMP_Dropdown>(parent, name);
-        d.options = options.Select(o => new TMP_Dropdown.OptionData(o)).ToList();
-        return d;
-    }
-
     static TMP_InputField Input(Component parent, string name, string text)
     {
         var i = Child<TMP_InputField>(parent, name);

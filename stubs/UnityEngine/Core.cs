@@ -498,7 +498,6 @@ namespace UnityEngine
     {
         public Rect rect = new Rect(0, 0, 100, 100);
         public Vector2 sizeDelta;
-        public Vector2 sizeDelta = new Vector2(100, 100);
     }
 
     public sealed class Coroutine : YieldInstruction

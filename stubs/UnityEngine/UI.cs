@@ -206,8 +206,6 @@ namespace TMPro
         public bool enableWordWrapping = true;
         public bool enableAutoSizing;
         public UnityEngine.RectTransform rectTransform => GetComponent<UnityEngine.RectTransform>() ?? gameObject.AddComponent<UnityEngine.RectTransform>();
-        UnityEngine.RectTransform rect;
-        public UnityEngine.RectTransform rectTransform => transform as UnityEngine.RectTransform ?? (rect ??= new UnityEngine.RectTransform());
     }
 
     public class TextMeshProUGUI : TMP_Text { }
