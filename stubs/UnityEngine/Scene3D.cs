@@ -500,13 +500,10 @@ namespace UnityEngine
         public bool receiveShadows = true;
         public int sortingOrder;
         Material[] materials_ = { new Material((Shader)null) { name = "Default-Material" } };
-        bool instanced;
 
         public Material sharedMaterial { get => materials_.FirstOrDefault(); set => materials_ = new[] { value }; }
         Renderer materialOwner;
         // Unity's material: the first read gives this renderer its own copy of the shared material.
-        public Material sharedMaterial { get => materials_.FirstOrDefault(); set { materials_ = new[] { value }; instanced = false; } }
-        // Unity's renderer.material: this renderer's own copy of its material, made on first use.
         public Material material
         {
             get
@@ -516,10 +513,6 @@ namespace UnityEngine
                 return sharedMaterial;
             }
             set { sharedMaterial = value; materialOwner = null; }
-                if (!instanced && sharedMaterial != null) { materials_ = new[] { new Material(sharedMaterial) }; instanced = true; }
-                return sharedMaterial;
-            }
-            set => sharedMaterial = value;
         }
         public Material[] sharedMaterials { get => (Material[])materials_.Clone(); set => materials_ = (Material[])value.Clone(); }
         public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
@@ -721,27 +714,6 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Method)] public sealed class ContextMenu : Attribute { public ContextMenu(string name) { } }
     [AttributeUsage(AttributeTargets.Class)] public sealed class ExecuteInEditMode : Attribute { }
     [AttributeUsage(AttributeTargets.Class)] public sealed class ExecuteAlways : Attribute { }
-}
-
-namespace UnityEngine
-{
-    public static class Resources
-    {
-        // Materials are kept as text files `<name>.mat` under Resources/<path>/ holding a line "_Color: r g b a".
-        public static T[] LoadAll<T>(string path) where T : Object
-        {
-            string dir = System.IO.Path.Combine(AppContext.BaseDirectory, "Resources", path);
-            if (typeof(T) != typeof(Material) || !System.IO.Directory.Exists(dir)) return new T[0];
-            return System.IO.Directory.GetFiles(dir, "*.mat").OrderBy(f => f, StringComparer.Ordinal).Select(f =>
-            {
-                float[] c = System.IO.File.ReadAllLines(f).First(l => l.StartsWith("_Color:")).Substring(7)
-                    .Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(x => float.Parse(x, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
-                return (T)(Object)new Material((Shader)null) { name = System.IO.Path.GetFileNameWithoutExtension(f), color = new Color(c[0], c[1], c[2], c[3]) };
-            }).ToArray();
-        }
-
-        public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation { isDone = true };
-    }
 }
 
 namespace UnityEngine.Rendering
