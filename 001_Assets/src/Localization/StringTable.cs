@@ -903,7 +903,6 @@ namespace Localization
         public static string dgx() => ", шаг {0}, остаток {1} мм";
         public static string dgy() => "Перекрытие ";
         public static string dha() => "Выбрано перекрытие ";
-        public static string cwk() => " и ";
         public static string ctl() => ": ";
         public static string dgz() => "зазор {0:0} мм, перекрытие {1:0}%";
         public static string dmk() => "Не решено {0}";
@@ -1973,7 +1972,6 @@ namespace Localization
         public static string pz() => "DiagramRebar";
         public static string qb() => "DiagramMoments";
         public static string qi() => "DiagramDisplacement";
-        public static string rw() => "-";
         public static string t() => "LinePlaneUp";
         public static string u() => "Pilon00000";
         public static string xd() => "ColorsMat";
