@@ -383,7 +383,6 @@ namespace UnityEngine
             Vector3 pos = position;
             Quaternion rot = rotation;
             Vector3 size = Vector3.Scale(AxisLengths(parent), localScale);
-            Vector3 scale = lossyScale;
             if (parent != null) parent.children.Remove(this);
             else Engine.roots.Remove(gameObject);
             parent_ = p;
@@ -405,9 +404,6 @@ namespace UnityEngine
             Matrix4x4 m = p.localToWorldMatrix;
             Vector3 Len(Vector3 a) => m.MultiplyPoint3x4(localRotation * a) - m.MultiplyPoint3x4(Vector3.zero);
             return new Vector3(Len(Vector3.right).magnitude, Len(Vector3.up).magnitude, Len(Vector3.forward).magnitude);
-                Vector3 ps = p == null ? Vector3.one : p.lossyScale;
-                localScale = new Vector3(scale.x / ps.x, scale.y / ps.y, scale.z / ps.z);
-            }
         }
 
         public Vector3 position

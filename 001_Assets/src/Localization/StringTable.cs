@@ -1584,7 +1584,6 @@ namespace Localization
         // SelectionManager.cs
         public static string jna() => "IgnoreSelection";
         public static string bq() => "FemTriangle";
-        public static string bsu() => "";
         public static string bu() => "PointPilonD";
         public static string bw() => "SlabRebar";
         public static string cv() => "Plane";
