@@ -1588,9 +1588,6 @@ namespace Localization
         public static string bw() => "SlabRebar";
         public static string cv() => "Plane";
         public static string cwk() => "/";
-        public static string fhm() => "PlanAreaD";
-        public static string fhn() => "PlanPoint";
-        public static string fhu() => "20sloi";
         public static string frg() => "Wall";
         public static string frh() => "PlanArea";
         public static string fxd() => "";
@@ -1708,7 +1705,6 @@ namespace Localization
         public static string gbl() => "PointPilon";
         public static string gbm() => "PlanArea";
         public static string gbn() => "PlanPoint";
-        public static string ggl() => "Building_";
         public static string gkt() => "Cylinder";
         public static string gku() => "Cube";
         public static string hre() => "PylonLoads";
@@ -1967,12 +1963,10 @@ namespace Localization
         public static string icm() => "RB 500";
         public static string icn() => "A600";
         public static string jm() => "LineWallDown";
-        public static string no() => "dd_MM_yyyy_HH_mm";
         public static string pz() => "DiagramRebar";
         public static string qb() => "DiagramMoments";
         public static string qi() => "DiagramDisplacement";
         public static string t() => "LinePlaneUp";
         public static string u() => "Pilon00000";
-        public static string xd() => "ColorsMat";
     }
 }
