@@ -80,9 +80,7 @@ namespace UnityEngine
         // Unity's layers, then the project's (its settings, lost): 8 buildings, 9 not selectable, 10-11 polygon points, 14 pylons.
         static readonly List<string> names = new List<string> { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "",
             "Building", "IgnoreSelection", "PolygonPoint", "TempPolygonPoint", "", "", "Pylons" };
-        public static int NameToLayer(string name) => names.IndexOf(name);
-        static readonly List<string> names = new List<string> { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI" };
-        // The project's user layers (its tag manager is lost) are named after their number: "20sloi" is layer 20.
+        // The project's other user layers (its tag manager is lost) are named after their number: "20sloi" is layer 20.
         public static int NameToLayer(string name) => names.Contains(name) ? names.IndexOf(name)
             : name.EndsWith("sloi") && int.TryParse(name.Substring(0, name.Length - 4), out int n) && n >= 8 && n < 32 ? n : -1;
         public static string LayerToName(int layer) => layer >= 0 && layer < names.Count ? names[layer] : "";
