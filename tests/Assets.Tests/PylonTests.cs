@@ -146,10 +146,12 @@ public class PylonTests
     [InlineData("arrayObgect")]
     public void LicensedJobsStayBehindTheLicence(string job)
     {
+        string url = Environment.GetEnvironmentVariable("FEMNET_LICENSE_URL");
         Environment.SetEnvironmentVariable("FEMNET_LICENSE_URL", "http://127.0.0.1:1/");
         LicenseGate2.IsLicensed();
         Assert.True(Engine.FramesUntil(() => !LicenseGate2.IsLicensed()));
         Play.Start(ST.dor());
+        Environment.SetEnvironmentVariable("FEMNET_LICENSE_URL", url);
         GameObject pylon = Place(0f);
         Program.Run("set PylonController.numX 2");
 
