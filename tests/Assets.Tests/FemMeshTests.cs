@@ -97,8 +97,11 @@ public class FemMeshTests
     {
         Play.Start(ST.dor());
         GameObject slab = Slab(3000), wall = Wall(0), pylon = Pylon(0);
-        FemMeshController fem = Loads();
-        Engine.Frame();
+        FemMeshController fem = Fem;
+        fem.ClearButton.interactable = false;
+        Program.Run("click FemMeshController.RunLoadRoutine");
+        Engine.Frames(3);
+        Assert.True(fem.ClearButton.interactable);
         Assert.True(int.Parse(fem.NumFEM.text) > 500);
         Assert.InRange(float.Parse(Field(wall.transform.GetChild(0).gameObject, 12)), -200f, -5f);
         Assert.InRange(float.Parse(Field(pylon.transform.GetChild(1).gameObject, 13)), -200f, -1f);
