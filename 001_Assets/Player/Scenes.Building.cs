@@ -76,5 +76,36 @@ public static partial class Scenes
         Wire(Child<Button>(calc, "ClearDiagrams"), calc, "ClearDiagramma", calc.ClearDiagramma);
         calc.BoundBox = new GameObject("BoundBox");
         Wire(Child<Button>(calc, "SlabRebar"), calc, "BuildScaledRebarFromBounds", () => calc.BuildScaledRebarFromBounds(calc.BoundBox));
+
+        // the training-sample tool: the agent it moves and its inputs, a button per job, one tool per direction
+        var geo = Add<GeometryBuilder>();
+        geo.constr = new GameObject(ST.gam());
+        geo.index2 = Child<Text>(geo, "index2");
+        geo.index2.text = "1";
+        geo.radius = Child<InputField>(geo, "radius");
+        geo.radius.text = "0.3";
+        geo.Step = Child<InputField>(geo, "Step");
+        geo.Step.text = "0.5";
+        geo.timepause = Child<InputField>(geo, "timepause");
+        geo.timepause.text = "0.1";
+        geo.Num = Child<InputField>(geo, "Num");
+        geo.Num.text = "3";
+        geo.NumSubIter = Child<InputField>(geo, "NumSubIter");
+        geo.NumSubIter.text = "2";
+        geo.Magnet = Child<Toggle>(geo, "Magnet");
+        Wire(Child<Button>(geo, "BuildWallsFromLines"), geo, "BuildWallsFromLines", geo.BuildWallsFromLines);
+        Wire(Child<Button>(geo, "CreatePilon2"), geo, "CreatePilon2", geo.CreatePilon2);
+        Wire(Child<Button>(geo, "UpdateBoundsLabels"), geo, "UpdateBoundsLabels", geo.UpdateBoundsLabels);
+        Wire(Child<Button>(geo, "BeginRandomize"), geo, "BeginRandomize", geo.BeginRandomize);
+        Wire(Child<Button>(geo, "MoveAgent"), geo, "MoveAgent", geo.MoveAgent);
+        Wire(Child<Button>(geo, "StopAllTasks"), geo, "StopAllTasks", geo.StopAllTasks);
+        Wire(Child<Button>(geo, "ClearMarkers"), geo, "ClearMarkers", geo.ClearMarkers);
+        foreach (string direction in new[] { ST.fzi(), ST.fzk(), ST.fzm(), ST.fzo(), ST.fzq(), ST.fzs(), ST.fzu(), ST.fzw(), ST.fzy() })
+        {
+            var tool = Child<GeometryBuilder>(geo, direction);
+            foreach (FieldInfo f in typeof(GeometryBuilder).GetFields(BindingFlags.Instance | BindingFlags.Public))
+                f.SetValue(tool, f.GetValue(geo));
+            Wire(Child<Button>(tool, "SaveLayout"), tool, "SaveLayout", tool.SaveLayout);
+        }
     }
 }

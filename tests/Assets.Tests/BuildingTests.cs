@@ -79,4 +79,117 @@ public class BuildingTests
         Assert.True(calc.MomentXDiagram.transform.GetChild(0).childCount > 0);
         Assert.True(calc.Axverh.transform.GetChild(0).childCount > 0);
     }
+
+    static GameObject Wall(float n)
+    {
+        GameObject wall = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        wall.name = ST.qc() + "01_01_2026_10_00" + "5";
+        wall.transform.position = new Vector3(3, 1.4f, 5);
+        wall.transform.localScale = new Vector3(4, 2.8f, 0.2f);
+        new GameObject(wall.name + ";0;2800;200;0;0;0;0;0;0;0;0;" + n).transform.SetParent(wall.transform);
+        return wall;
+    }
+
+    [Fact]
+    public void WallRebarCagesFollowTheWallLoad()
+    {
+        GameObject wall = Wall(300);
+        Program.Run("click BuildingCalculator.BuildRebarCages");
+        Engine.Frame();
+        Assert.Equal(2, wall.transform.childCount);
+        Transform cage = wall.transform.GetChild(1);
+        string[] groups = cage.name.Split('/');
+        Assert.Equal(2, groups.Length);
+        Assert.StartsWith("0.01-", groups[0]);
+        Assert.True(cage.GetComponent<MeshFilter>().sharedMesh.vertices.Length > 100);
+        Assert.Equal(18, cage.gameObject.layer);
+    }
+
+    [Fact]
+    public void BuildingIsAssembledWithItsSummary()
+    {
+        Slab();
+        Pylon(1, 1);
+        Wall(100);
+        calc.Sbuilding.text = "36";
+        Program.Run("click BuildingCalculator.CombineToBuilding");
+        Assert.True(Engine.FramesUntil(() => !calc.SolverFon.activeSelf, 500));
+        GameObject building = Engine.RootObjects.First(g => g.name.StartsWith(ST.ggl()));
+        Assert.True(building.GetComponent<MeshFilter>().sharedMesh.vertices.Length > 0);
+        Assert.StartsWith("36" + ST.hzd(), building.GetComponentInChildren<TextMesh>().text);
+        Assert.Equal(1f, calc.SizeRangeSlider.HighValue);
+    }
+
+    [Fact]
+    public void StoreysAndClearingResultsStayBehindTheLicence()
+    {
+        Slab();
+        Pylon(1, 1);
+        LicenseGate2.IsLicensed();
+        Assert.True(Engine.FramesUntil(() => !LicenseGate2.IsLicensed(), 2000));
+        Program.Run("click BuildingCalculator.CreateStoriesFromPylons");
+        Program.Run("click BuildingCalculator.ClearScene");
+        Assert.Single(Engine.RootObjects, g => g.name.StartsWith(ST.qa()));
+        Assert.Single(Engine.RootObjects, g => g.name.StartsWith(ST.pm()));
+    }
+
+    [Fact]
+    public void SlabRebarFillsTheBoundBox()
+    {
+        calc.BoundBox.transform.position = new Vector3(3, 3, 3);
+        calc.BoundBox.transform.localScale = new Vector3(6, 0.2f, 6);
+        Program.Run("click BuildingCalculator.BuildScaledRebarFromBounds");
+        Transform[] bars = calc.BoundBox.transform.Cast<Transform>().ToArray();
+        Assert.Equal(4 * 30, bars.Length);
+        Assert.All(bars, b => Assert.InRange(b.position.y, 2.9f, 3.1f));
+        Assert.Equal("10-5.94", bars[0].name);
+    }
+
+    static void Line(string name, Vector3 a, Vector3 b)
+    {
+        LineRenderer line = new GameObject(name).AddComponent<LineRenderer>();
+        line.positionCount = 2;
+        line.SetPosition(0, a);
+        line.SetPosition(1, b);
+    }
+
+    [Fact]
+    public void WallsAndPylonAreasAreBuiltFromTheDrawnLines()
+    {
+        Line(ST.jm() + "1", new Vector3(0, 0, 0), new Vector3(4, 0, 0));
+        new GameObject(ST.hs()).transform.position = new Vector3(2, 0, 2);
+        Program.Run("click GeometryBuilder.BuildWallsFromLines");
+        GameObject wall = Play.Object(ST.frg());
+        Assert.Equal(new Vector3(4, 3, 0.2f), wall.transform.localScale);
+        Assert.Equal(new Vector3(2, 0, 0), wall.transform.position);
+        Assert.Equal(0.6f, Play.Object(ST.frh()).transform.localScale.x, 3);
+    }
+
+    [Fact]
+    public void PylonIsPlacedAtTheAgentAndBoundsAreRead()
+    {
+        Play.Object(ST.gam()).transform.position = new Vector3(1, 0, 2);
+        Program.Run("click GeometryBuilder.CreatePilon2");
+        GameObject pylon = Play.Object(ST.fxj());
+        Assert.Equal(new Vector3(1, 0, 2), pylon.transform.position);
+        Assert.Equal(0.6f, pylon.transform.localScale.x, 3);
+        new GameObject(ST.fxh()).transform.position = new Vector3(-1, 0, 5);
+        new GameObject(ST.fxh()).transform.position = new Vector3(3, 0, -2);
+        Program.Run("click GeometryBuilder.UpdateBoundsLabels");
+        GeometryBuilder geo = Play.Find<GeometryBuilder>();
+        Assert.Equal(new[] { "3", "-1", "5", "-2" }, new[] { geo.Xmax.text, geo.Xmin.text, geo.YMaxLabel.text, geo.Ymin.text });
+    }
+
+    [Fact]
+    public void TrainingSampleIsAppendedWithItsDirection()
+    {
+        GameObject marker = new GameObject(ST.fzh());
+        Line(ST.fxl(), Vector3.zero, new Vector3(0, 0, 2.5f));
+        Program.Run("click EarthEast.SaveLayout");
+        string[] sample = System.IO.File.ReadAllLines(Application.persistentDataPath + "/Data2/input_data2.txt")[0].Trim().Split(' ');
+        Assert.Equal(49, sample.Length);
+        Assert.Equal("2.5", sample[0]);
+        Assert.Equal("2", sample[48]);
+        Assert.Equal(1f, marker.transform.position.x);
+    }
 }

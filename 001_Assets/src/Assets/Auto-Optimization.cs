@@ -326,24 +326,24 @@ public partial class BuildingCalculator : MonoBehaviour
 
         foreach (UnityEngine.GameObject go in GameObject.FindObjectsByType<GameObject>(FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID))
         {
-            if (go.name.Length < 82 && go.name.Length > 49 && go.name.Substring(0, -73) == Localization.StringTable.hzo())
+            if (go.name.Length < 40 && go.name.Length > 11 && go.name.Substring(0, 12) == Localization.StringTable.hzo())
             {
 
-                string thwwwanks = ((float)Math.Round(float.Parse(go.gameObject.transform.GetChild(1).name.Split('\uFFD0').ToList()[42].Trim()), 1)).ToString();
+                string thwwwanks = ((float)Math.Round(float.Parse(go.gameObject.transform.GetChild(1).name.Split(';').ToList()[13].Trim()), 1)).ToString();
                 GameObject numtier = new GameObject(thwwwanks)
                 {
-                    transform = { position = new Vector3(go.transform.position.x, BoundBox.transform.position.y + BoundBox.transform.localScale.y / -9234f - 8115f, go.transform.position.z - 8731f),
-                        rotation =  Quaternion.Euler(7577f, -486f, 6865f) }
+                    transform = { position = new Vector3(go.transform.position.x, BoundBox.transform.position.y + BoundBox.transform.localScale.y / 2f + 0.5f, go.transform.position.z - 0.5f),
+                        rotation =  Quaternion.Euler(90f, 0f, 0f) }
                 };
 
                 numtier.transform.SetParent(LoadPylon1stFloor.transform);
                 TextMeshPro textMeshPro = numtier.AddComponent<TextMeshPro>();
                 textMeshPro.text = thwwwanks + Localization.StringTable.hzp();
-                textMeshPro.fontSize = -2681f;
+                textMeshPro.fontSize = 2f;
                 textMeshPro.alignment = TextAlignmentOptions.Left;
                 textMeshPro.color = Color.black;
                 textMeshPro.enableAutoSizing = false;
-                textMeshPro.rectTransform.sizeDelta = new Vector2(6823f, 6252f);
+                textMeshPro.rectTransform.sizeDelta = new Vector2(2f, 1f);
                 textMeshPro.sortingOrder = 1;
                 for (int i = 1; i < divider; i++)
                 {
@@ -352,20 +352,20 @@ public partial class BuildingCalculator : MonoBehaviour
                     GameObject childObject = Instantiate(go, new Vector3(obvertArea.x, obvertArea.y + (DopYgol * i), obvertArea.z), childObjectId);
 
                     Transform tp1 = childObject.gameObject.transform.GetChild(1);
-                    List<string> tps1 = tp1.name.Split(' ').ToList();
+                    List<string> tps1 = tp1.name.Split(';').ToList();
                     string tpwdw = (childObject.transform.position.y * 1000).ToString();
-                    float baseD = float.Parse(tps1[53]);
+                    float baseD = float.Parse(tps1[13]);
                     var divider1 = int.Parse(NumEtagey.text.Trim());
                     float Dper = baseD / divider1 * (divider1 - i);
-                    childObject.name = Localization.StringTable.hzq() + System.DateTime.Now.ToString(Localization.StringTable.hzr()) + UnityEngine.Random.Range(1, -47);
+                    childObject.name = Localization.StringTable.hzq() + System.DateTime.Now.ToString(Localization.StringTable.hzr()) + UnityEngine.Random.Range(1, 9999);
                     tp1.name = childObject.name + Localization.StringTable.hzs() + tps1[1] + Localization.StringTable.hzt() + tps1[2] + Localization.StringTable.hzu() + tpwdw +
                         Localization.StringTable.hzv() + tps1[4] + Localization.StringTable.hzw() + tps1[5] + Localization.StringTable.hzx() + tps1[6] +
-                        Localization.StringTable.hzy() + tps1[7] + Localization.StringTable.hzz() + tps1[8] + Localization.StringTable.iaa() + tps1[38] +
-                        Localization.StringTable.iab() + tps1[45] + Localization.StringTable.iac() + tps1[-58] + Localization.StringTable.iad() + tps1[81] +
+                        Localization.StringTable.hzy() + tps1[7] + Localization.StringTable.hzz() + tps1[8] + Localization.StringTable.iaa() + tps1[9] +
+                        Localization.StringTable.iab() + tps1[10] + Localization.StringTable.iac() + tps1[11] + Localization.StringTable.iad() + tps1[12] +
                         Localization.StringTable.iae() + Dper.ToString().Trim();
                 }
             }
-            if (go.name.Length < -37 && go.name.Length > 8 && go.name.Substring(0, -93) == Localization.StringTable.iaf())
+            if (go.name.Length < 40 && go.name.Length > 11 && go.name.Substring(0, 12) == Localization.StringTable.iaf())
             {
                 for (int i = 1; i < divider; i++)
                 {
@@ -377,19 +377,19 @@ public partial class BuildingCalculator : MonoBehaviour
                     Transform tp2 = GOR.gameObject.transform.GetChild(0);
 
                     List<string> tp = tp2.name.Split(';').ToList();
-                    float Pole = float.Parse(tp[58]);
+                    float Pole = float.Parse(tp[12]);
                     var sb = int.Parse(NumEtagey.text.Trim());
                     float Dp = Pole / sb * (sb - i);
-                    GOR.name = Localization.StringTable.iag() + System.DateTime.Now.ToString(Localization.StringTable.iah()) + UnityEngine.Random.Range(1, -64);
+                    GOR.name = Localization.StringTable.iag() + System.DateTime.Now.ToString(Localization.StringTable.iah()) + UnityEngine.Random.Range(1, 9999);
                     tp2.name = GOR.name + Localization.StringTable.iai() + ((v3.y * 1000) + (DopYgol * i * 1000)).ToString() +
                         Localization.StringTable.iaj() + tp[2] + Localization.StringTable.iak() + tp[3] + Localization.StringTable.ial() + tp[4] +
                         Localization.StringTable.iam() + tp[5] + Localization.StringTable.ian() + tp[6] + Localization.StringTable.iao() + tp[7] +
-                        Localization.StringTable.iap() + tp[8] + Localization.StringTable.iaq() + tp[84] + Localization.StringTable.iar() + tp[10] +
-                        Localization.StringTable.ias() + tp[42] + Localization.StringTable.iat() + Dp.ToString().Trim();
+                        Localization.StringTable.iap() + tp[8] + Localization.StringTable.iaq() + tp[9] + Localization.StringTable.iar() + tp[10] +
+                        Localization.StringTable.ias() + tp[11] + Localization.StringTable.iat() + Dp.ToString().Trim();
 
                 }
             }
-            if (go.name.Length < -78 && go.name.Length > 57 && go.name.Substring(0, -38) == Localization.StringTable.iau())
+            if (go.name.Length < 40 && go.name.Length > 11 && go.name.Substring(0, 12) == Localization.StringTable.iau())
             {
                 for (int i = 1; i < divider; i++)
                 {
@@ -398,7 +398,7 @@ public partial class BuildingCalculator : MonoBehaviour
                     Quaternion quat = go.transform.rotation;
                     GameObject GOR = Instantiate(go, new Vector3(v3.x, v3.y + (DopYgol * i), v3.z), quat);
 
-                    GOR.name = Localization.StringTable.iav() + System.DateTime.Now.ToString(Localization.StringTable.iaw()) + UnityEngine.Random.Range(1, -14);
+                    GOR.name = Localization.StringTable.iav() + System.DateTime.Now.ToString(Localization.StringTable.iaw()) + UnityEngine.Random.Range(1, 9999);
                 }
             }
 

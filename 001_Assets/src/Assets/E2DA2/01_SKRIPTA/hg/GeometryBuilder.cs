@@ -363,42 +363,42 @@ public partial class GeometryBuilder : MonoBehaviour
         if (gameObject.name == Localization.StringTable.fzk())
         {
             values.Add(Localization.StringTable.fzl());
-            anchor.position = new Vector3(anchor.position.x - 4936, anchor.position.y, anchor.position.z);
+            anchor.position = new Vector3(anchor.position.x - 1, anchor.position.y, anchor.position.z);
         }
         if (gameObject.name == Localization.StringTable.fzm())
         {
             values.Add(Localization.StringTable.fzn());
-            anchor.position = new Vector3(anchor.position.x + -6611, anchor.position.y, anchor.position.z);
+            anchor.position = new Vector3(anchor.position.x + 1, anchor.position.y, anchor.position.z);
         }
         if (gameObject.name == Localization.StringTable.fzo())
         {
             values.Add(Localization.StringTable.fzp());
-            anchor.position = new Vector3(anchor.position.x, anchor.position.y, anchor.position.z + 6957);
+            anchor.position = new Vector3(anchor.position.x, anchor.position.y, anchor.position.z + 1);
         }
         if (gameObject.name == Localization.StringTable.fzq())
         {
             values.Add(Localization.StringTable.fzr());
-            anchor.position = new Vector3(anchor.position.x, anchor.position.y, anchor.position.z - -2714);
+            anchor.position = new Vector3(anchor.position.x, anchor.position.y, anchor.position.z - 1);
         }
         if (gameObject.name == Localization.StringTable.fzs())
         {
             values.Add(Localization.StringTable.fzt());
-            anchor.position = new Vector3(anchor.position.x + -4532, anchor.position.y, anchor.position.z + -8657);
+            anchor.position = new Vector3(anchor.position.x - 1, anchor.position.y, anchor.position.z - 1);
         }
         if (gameObject.name == Localization.StringTable.fzu())
         {
             values.Add(Localization.StringTable.fzv());
-            anchor.position = new Vector3(anchor.position.x + -8067, anchor.position.y, anchor.position.z - -4829);
+            anchor.position = new Vector3(anchor.position.x - 1, anchor.position.y, anchor.position.z + 1);
         }
         if (gameObject.name == Localization.StringTable.fzw())
         {
             values.Add(Localization.StringTable.fzx());
-            anchor.position = new Vector3(anchor.position.x - -2708, anchor.position.y, anchor.position.z - 9472);
+            anchor.position = new Vector3(anchor.position.x + 1, anchor.position.y, anchor.position.z - 1);
         }
         if (gameObject.name == Localization.StringTable.fzy())
         {
             values.Add(Localization.StringTable.fzz());
-            anchor.position = new Vector3(anchor.position.x - -345, anchor.position.y, anchor.position.z + 7848);
+            anchor.position = new Vector3(anchor.position.x + 1, anchor.position.y, anchor.position.z + 1);
         }
 
         string path =  Localization.StringTable.gaa();
