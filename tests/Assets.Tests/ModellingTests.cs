@@ -65,4 +65,98 @@ public class ModellingTests
         Assert.Empty(Named("MapMesh"));
         Assert.Empty(Named("BasePoint"));
     }
+
+    static GameObject DrawSlab()
+    {
+        Program.Run("click SurfaceCutter.OnEditPlane");
+        foreach (var (x, z) in new[] { (0f, 0f), (6f, 0f), (6f, 4f), (0f, 4f) })
+            Click(x, z);
+        Key(KeyCode.Return);
+        return Named("Hole_").Single(g => g.transform.parent == null);
+    }
+
+    static bool Hits(GameObject slab, float x, float z) => slab.GetComponent<Collider>().Raycast(new Ray(new Vector3(x, 10f, z), Vector3.down), out RaycastHit _, 100f);
+
+    [Fact]
+    public void RectangularOpeningIsCutOutOfTheSlab()
+    {
+        GameObject slab = DrawSlab();
+        Program.Run("click SurfaceCutter.OnEditHolePlane2");
+        Click(3f, 2f);
+        Engine.Frames(2);
+        Assert.True(slab == null);
+        GameObject cut = Named("Hole_").Single(g => g.transform.parent == null);
+        Assert.Equal(new Vector3(6f, 0.2f, 4f), cut.GetComponent<MeshFilter>().sharedMesh.bounds.size);
+        Assert.False(Hits(cut, 3f, 2f));
+        Assert.False(Hits(cut, 3.4f, 2.4f));
+        Assert.True(Hits(cut, 3.6f, 2f));
+        Assert.True(Hits(cut, 1f, 1f));
+    }
+
+    [Fact]
+    public void LoadAreaIsAThinPlateNamedByItsLoad()
+    {
+        Program.Run("set SurfaceCutter.Load 7");
+        Program.Run("click SurfaceCutter.OnEditLoadArea");
+        foreach (var (x, z) in new[] { (0f, 0f), (2f, 0f), (2f, 2f) })
+            Click(x, z);
+        Key(KeyCode.Return);
+        GameObject area = Assert.Single(Named("LoadArea7"));
+        Assert.Equal(16, area.layer);
+        Assert.Equal(0.05f, area.GetComponent<MeshFilter>().sharedMesh.bounds.size.y, 3);
+    }
+
+    [Fact]
+    public void BasePlaneMovesToTheLevelBelowTheSlab()
+    {
+        Program.Run("set PlaneLevelSetup.subtrahendInput 3300");
+        Program.Run("click PlaneLevelSetup.Changer1");
+        Assert.Equal(3.0f, Play.Object("PlaneGround").transform.position.y, 3);
+        Assert.Equal("0", Play.Object("differenceLabel1").GetComponent<TMP_Text>().text);
+    }
+
+    [Fact]
+    public void GroundUnderOneBuildingIsAPlainQuad()
+    {
+        GameObject slab = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        slab.name = ST.pm() + "_1";
+        slab.transform.localScale = new Vector3(10f, 0.2f, 8f);
+        Program.Run("click GroundGenerator.RunCreateGround");
+        Engine.Frames(3);
+        GameObject ground = Assert.Single(Named("GroundMini"));
+        Assert.True(ground.GetComponent<MeshFilter>().sharedMesh.vertexCount > 0);
+    }
+
+    [Fact]
+    public void EstimateSumsTheConcreteOfPylonsAndWalls()
+    {
+        Play.Find<SolveController>().OS.cwq(ST.qa() + "_1", 1f, 1f, 0f, 1f, 0.2f, 3f, 0.02f, 0f, 6f, 0.02f, 0.006f, 0.2f, -370f);
+        GameObject wall = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        wall.name = ST.qc() + "_1";
+        wall.transform.localScale = new Vector3(4f, 3f, 0.2f);
+        new GameObject(ST.qc() + ";0;200;3000;0;0;4000;0;0;0;0;0;0").transform.SetParent(wall.transform);
+        new GameObject("12-4/12-4").transform.SetParent(wall.transform);
+        Program.Run("click MaterialEstimator.CalculateModel");
+        var estimate = Play.Find<MaterialEstimator>();
+        Assert.Equal("0.6", estimate.VbetonaPylons.text);
+        Assert.Equal(2.4, double.Parse(estimate.VbetonaWall.text), 1);
+        Assert.Equal(double.Parse(estimate.VbetonaPylons.text) + double.Parse(estimate.VbetonaWall.text), double.Parse(estimate.VbetonaItog.text), 1);
+    }
+
+    [Fact]
+    public void PylonLayoutWaitsForTheNetworkData()
+    {
+        Program.Run("click SolveController.Generator");
+        Engine.Frames(2);
+        Assert.Contains(Play.Find<SolveController>().InfoPanel.GetComponentInChildren<TMP_Text>(true).text,
+            new[] { ST.LoadNotAppliedMessage0(), ST.LoadNotAppliedMessage1() });
+    }
+
+    [Fact]
+    public void IfcExportAndFoldersAreHandedToTheHost()
+    {
+        Program.Run("click ModelExporter.IfcExport");
+        Program.Run("click ModelExporter.OpenReportFolder");
+        Assert.Equal(new[] { Application.dataPath + ST.gge(), Application.dataPath + ST.ggk() }, Application.openedUrls);
+    }
 }

@@ -6,7 +6,7 @@ public class ModelExporter : MonoBehaviour
 {
     public void IfcExport()
     {
-        Process.Start(Application.dataPath + Localization.StringTable.gge());
+        Application.OpenURL(Application.dataPath + Localization.StringTable.gge());
     }
     public static void ExportPrefixedObjects()
     {
@@ -33,11 +33,11 @@ public class ModelExporter : MonoBehaviour
     }
     public void OpenModelFolder()
     {
-        Process.Start(Application.dataPath + Localization.StringTable.ggj());
+        Application.OpenURL(Application.dataPath + Localization.StringTable.ggj());
     }
     public void OpenReportFolder()
     {
-        Process.Start(Application.dataPath + Localization.StringTable.ggk());
+        Application.OpenURL(Application.dataPath + Localization.StringTable.ggk());
     }
 
     public static void ExportFBXGameObjects()
