@@ -143,13 +143,35 @@ public class ModellingTests
         Assert.Equal(double.Parse(estimate.VbetonaPylons.text) + double.Parse(estimate.VbetonaWall.text), double.Parse(estimate.VbetonaItog.text), 1);
     }
 
+    // A 12 x 8 m slab sketch with three architectural walls; the licence refused, the analysis of each layout stops at its
+    // check, and the layouts are still placed and saved, each under its score.
     [Fact]
-    public void PylonLayoutWaitsForTheNetworkData()
+    public void PylonLayoutsArePlacedAlongTheWallsAndSaved()
     {
+        LicenseGate2.IsLicensed();
+        Assert.True(Engine.FramesUntil(() => !LicenseGate2.IsLicensed()));
+        Program.Run("click FemNetController.DownloadNetworkData");
+        Assert.True(Engine.FramesUntil(() => Play.Find<FemNetController>().progressBar.color == Color.green, 100));
+        var slab = new GameObject(ST.pm() + "_sketch");
+        new GameObject(ST.pm() + ";3000;200;0;0;12000;0;12000;8000;0;8000;").transform.SetParent(slab.transform);
+        foreach (var (x, z, sx, sz) in new[] { (6f, 0f, 12f, 0.2f), (0f, 4f, 0.2f, 8f), (12f, 4f, 0.2f, 8f) })
+        {
+            GameObject wall = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            wall.name = ST.ArchWallPrefix() + "_" + x + "_" + z;
+            wall.transform.position = new Vector3(x, 1.5f, z);
+            wall.transform.localScale = new Vector3(sx, 3f, sz);
+        }
+        var solve = Play.Find<SolveController>();
+        solve.FilePath.text = profile;
         Program.Run("click SolveController.Generator");
-        Engine.Frames(2);
-        Assert.Contains(Play.Find<SolveController>().InfoPanel.GetComponentInChildren<TMP_Text>(true).text,
-            new[] { ST.LoadNotAppliedMessage0(), ST.LoadNotAppliedMessage1() });
+        Assert.True(Engine.FramesUntil(() => solve.ButtonLoad.interactable, 200));
+        string[] saved = Directory.GetFiles(profile, "*_Layout.json");
+        Assert.NotEmpty(saved);
+        string json = File.ReadAllText(saved[0]);
+        Assert.Contains(ST.qa(), json);
+        Assert.Contains(ST.ArchWallPrefix(), json);
+        Assert.Empty(Named(ST.qa()));
+        Assert.Empty(Named(ST.PilonName()));
     }
 
     [Fact]
