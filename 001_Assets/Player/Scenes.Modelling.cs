@@ -38,6 +38,20 @@ public static partial class Scenes
         Wire(Child<Button>(cutter, "OnEditHolePlane2"), cutter, "OnEditHolePlane2", cutter.OnEditHolePlane2);
         Wire(Child<Button>(cutter, "OnEditLoadArea"), cutter, "OnEditLoadArea", cutter.OnEditLoadArea);
 
+        var walls = Add<WallEditor>();
+        walls.WallPanel = Child<Image>(walls, "WallPanel").gameObject;
+        walls.HeightDropdown = Options(walls, "HeightDropdown", "0", "3300", "6600", "9900");
+        walls.LengthInput = Field(walls, "LengthInput", "200");
+        walls.HeightInput = Field(walls, "HeightInput", "3000");
+        walls.ExtraInput = Field(walls, "ExtraInput", "0");
+        walls.FirstTagInput = Field(walls, "FirstTagInput", "12");
+        walls.SecondTagInput = Field(walls, "SecondTagInput", "200");
+        walls.ThirdTagInput = Field(walls, "ThirdTagInput", "12");
+        walls.FourthTagInput = Field(walls, "FourthTagInput", "200");
+        walls.selectionManager = Object.FindObjectOfType<SelectionManager>();
+        Wire(Child<Button>(walls, "OnEditWall"), walls, "OnEditWall", walls.OnEditWall);
+        Wire(Child<Button>(walls, "EditWall"), walls, "EditWall", walls.EditWall);
+
         var axes = Add<WallDrawer>();
         axes.lineMat = new Material(matUnlit);
         axes.OsiPanel = Child<Image>(axes, "OsiPanel").gameObject;
@@ -93,7 +107,7 @@ public static partial class Scenes
         Wire(Child<Button>(estimate, "CalculateModel"), estimate, "CalculateModel", estimate.CalculateModel);
 
         var solve = Add<SolveController>();
-        solve.OS = Add<OpenSave>();
+        solve.OS = Object.FindObjectOfType<OpenSave>() ?? Add<OpenSave>();
         solve.FNE = Object.FindObjectOfType<FemNetController>();
         solve.progressBar = solve.FNE != null ? solve.FNE.progressBar : null;
         solve.PilonA = Field(solve, "PilonA", "200");

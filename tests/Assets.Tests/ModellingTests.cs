@@ -181,4 +181,52 @@ public class ModellingTests
         Program.Run("click ModelExporter.OpenReportFolder");
         Assert.Equal(new[] { Application.dataPath + ST.gge(), Application.dataPath + ST.ggk() }, Application.openedUrls);
     }
+
+    static GameObject DrawWall()
+    {
+        Program.Run("set WallEditor.WallType true");
+        Program.Run("set WallEditor.HeightDropdown 1");
+        Program.Run("click WallEditor.OnEditWall");
+        Click(1f, 5f, 3.3f);
+        Click(5f, 5f, 3.3f);
+        return Assert.Single(Named("WallConcrete"), g => g.transform.parent == null);
+    }
+
+    [Fact]
+    public void WallIsDrawnByTwoClicksOnTheStorey()
+    {
+        GameObject wall = DrawWall();
+        Assert.True(Vector3.Distance(new Vector3(3f, 4.8f, 5f), wall.transform.position) < 1e-3f);
+        Assert.True(Vector3.Distance(new Vector3(4f, 3f, 0.2f), wall.transform.localScale) < 1e-3f);
+        string[] record = wall.transform.GetChild(0).name.Split(';');
+        Assert.Equal(new[] { "3300", "200", "3000" }, record.Skip(1).Take(3));
+        Assert.Equal(5000f, float.Parse(record[6]), 0);
+        Assert.Equal(new[] { "12", "200", "12", "200", "0" }, record.Skip(8));
+    }
+
+    [Fact]
+    public void EditWallSetsTheSelectedWallsHeightAndRecord()
+    {
+        GameObject wall = DrawWall();
+        Play.Find<SelectionManager>().SelectGameObject(wall);
+        Engine.Frame();
+        Assert.Equal("3000", Play.Find<WallEditor>().HeightInput.text);
+        Program.Run("set WallEditor.HeightInput 2800");
+        Program.Run("click WallEditor.EditWall");
+        Assert.Equal(2.8f, wall.transform.localScale.y, 3);
+        Assert.Equal("2800", wall.transform.GetChild(0).name.Split(';')[3]);
+    }
+
+    [Fact]
+    public void AxisIsDrawnBetweenTwoClicksWithItsLabels()
+    {
+        Program.Run("set WallDrawer.LabelInput A");
+        Program.Run("click WallDrawer.FlipOsiToggleA");
+        Click(0f, 0f);
+        Click(10f, 0f);
+        Transform root = Play.Find<WallDrawer>().OsiRoot.transform;
+        Assert.Equal("0;0;0;10;0;0", string.Join(";", root.GetChild(0).name.Split(';').Select(v => Math.Round(float.Parse(v)))));
+        Assert.Equal(9f, Assert.Single(Named(ST.ggz())).transform.localScale.x, 2);
+        Assert.Equal(2, Named(ST.gha()).Length);
+    }
 }

@@ -1143,7 +1143,7 @@ namespace Localization
         public static string fhm() => "PilonArea";
         public static string fhn() => "PilonAreaPoint";
         public static string fht() => "Anchor";
-        public static string fhu() => "Walls";
+        public static string fhu() => ghg();
         public static string fiz() => "Split";
         public static string fja() => "SplitTriangles";
         public static string g() => "Triangle";
@@ -1166,6 +1166,8 @@ namespace Localization
         public static string ggm() => ".fbx";
         public static string ggz() => "OsiTemp";
         public static string gha() => "OsiLabel";
+        // WallEditor.cs
+        public static string gmc() => "WallPreview";
         public static string ide() => "—";
         public static string idf() => "{0} × {1}: {2} pcs, {3:0.###} m³\n";
         public static string idi() => "{0} × {1}: {2} pcs, {3:0.###} m³\n";
