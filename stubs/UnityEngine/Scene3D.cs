@@ -80,14 +80,10 @@ namespace UnityEngine
         // Unity's layers, then the project's (its settings, lost): 8 buildings, 9 not selectable, 10 and 15 polygon points,
         // 11 drawn slabs (SurfaceCutter), 14 pylons and walls.
         static readonly List<string> names = new List<string> { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "",
-            "Building", "IgnoreSelection", "PolygonPoint", "TempPolygonPoint", "", "", "Pylons" };
+            "Building", "IgnoreSelection", "PolygonPoint", "PlaneMap", "", "", "Pylons", "TempPolygonPoint" };
         // The project's other user layers (its tag manager is lost) are named after their number: "20sloi" is layer 20.
         public static int NameToLayer(string name) => names.Contains(name) ? names.IndexOf(name)
             : name.EndsWith("sloi") && int.TryParse(name.Substring(0, name.Length - 4), out int n) && n >= 8 && n < 32 ? n : -1;
-        // Unity's built-in layers and the project's (its tag manager is not in the first commit: slabs drawn on 11, walls on 14).
-        static readonly List<string> names = new List<string> { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "", "", "", "PlaneMap", "", "", "Walls" };
-            "Building", "IgnoreSelection", "PolygonPoint", "PlaneMap", "", "", "Pylons", "TempPolygonPoint" };
-        public static int NameToLayer(string name) => names.IndexOf(name);
         public static string LayerToName(int layer) => layer >= 0 && layer < names.Count ? names[layer] : "";
         public static int GetMask(params string[] layers) => layers.Select(NameToLayer).Where(i => i >= 0).Aggregate(0, (m, i) => m | 1 << i);
     }
