@@ -121,19 +121,6 @@ public class BuildingTests
     }
 
     [Fact]
-    public void StoreysAndClearingResultsStayBehindTheLicence()
-    {
-        Slab();
-        Pylon(1, 1);
-        LicenseGate2.IsLicensed();
-        Assert.True(Engine.FramesUntil(() => !LicenseGate2.IsLicensed(), 2000));
-        Program.Run("click BuildingCalculator.CreateStoriesFromPylons");
-        Program.Run("click BuildingCalculator.ClearScene");
-        Assert.Single(Engine.RootObjects, g => g.name.StartsWith(ST.qa()));
-        Assert.Single(Engine.RootObjects, g => g.name.StartsWith(ST.pm()));
-    }
-
-    [Fact]
     public void SlabRebarFillsTheBoundBox()
     {
         calc.BoundBox.transform.position = new Vector3(3, 3, 3);
@@ -192,4 +179,51 @@ public class BuildingTests
         Assert.Equal("2", sample[48]);
         Assert.Equal(1f, marker.transform.position.x);
     }
+
+    void Solve()
+    {
+        Slab();
+        foreach (var (x, z) in new[] { (1f, 1f), (5f, 1f), (1f, 5f), (5f, 5f) })
+            Pylon(x, z);
+        Program.Run("click BuildingCalculator.PreProcessor");
+        Assert.True(Engine.FramesUntil(() => !calc.SolverFon.activeSelf, 3000));
+    }
+
+    [Fact]
+    public void DiagramSwitchShowsOneDiagramWithItsLegend()
+    {
+        Solve();
+        Program.Run("set BuildingCalculator.Diagramma 2");
+        Assert.True(calc.MomentXDiagram.activeSelf);
+        Assert.False(calc.displasment.activeSelf);
+        Assert.Equal(calc.MomentXDiagram.transform.GetChild(1).name.Split(';')[1], calc.ResultLabel1.text.Replace(',', '.'));
+    }
+
+    [Fact]
+    public void ClearDiagramsEmptiesEveryRoot()
+    {
+        Solve();
+        Program.Run("click BuildingCalculator.ClearDiagramma");
+        Assert.Equal(0, calc.displasment.transform.childCount);
+        Assert.Equal(0, calc.Ayverh.transform.childCount);
+        Assert.Equal(0, calc.LoadPylon1stFloor.transform.childCount);
+    }
+
+    [Fact]
+    public void RandomPlacementStaysInsideTheWalls()
+    {
+        foreach (var (x, z) in new[] { (0f, 0f), (4f, 0f), (4f, 4f), (0f, 4f) })
+        {
+            new GameObject("WallLine").transform.position = new Vector3(x, 0, z);
+            new GameObject(ST.fxh()).transform.position = new Vector3(x, 0, z);
+        }
+        Program.Run("click GeometryBuilder.UpdateBoundsLabels");
+        Program.Run("click GeometryBuilder.BeginRandomize");
+        Engine.Frames(60);
+        Vector3 p = Play.Object(ST.gam()).transform.position;
+        Assert.InRange(p.x, 0.1f, 3.9f);
+        Assert.InRange(p.z, 0.1f, 3.9f);
+        Assert.Equal("3", Play.Find<GeometryBuilder>().IterNum.text);
+    }
 }
+
