@@ -94,6 +94,7 @@ public static partial class Scenes
 
         var ground = Add<GroundGenerator>();
         ground.groundMaterial = new Material(matUnlit);
+        ground.groundComputeShader = new GroundHeights();
         ground.timer = Child<TextMeshProUGUI>(ground, "timer");
         ground.NumFEM = Child<TextMeshProUGUI>(ground, "NumFEM");
         ground.FEMsize = Options(ground, "FEMsize", "500", "1000", "2000");

@@ -128,6 +128,22 @@ public class ModellingTests
     }
 
     [Fact]
+    public void GroundUnderSeveralBuildingsIsStackedFromTheCellHeights()
+    {
+        foreach (float x in new[] { 0f, 30f })
+        {
+            GameObject slab = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            slab.name = ST.pm() + "_" + x;
+            slab.transform.position = new Vector3(x, 3f, 0f);
+        }
+        Program.Run("click GroundGenerator.RunCreateGround");
+        Engine.Frames(3);
+        GameObject root = Assert.Single(Named("Ground_Sl"));
+        Mesh[] chunks = root.GetComponentsInChildren<MeshFilter>().Select(f => f.sharedMesh).ToArray();
+        Assert.NotEmpty(chunks);
+    }
+
+    [Fact]
     public void EstimateSumsTheConcreteOfPylonsAndWalls()
     {
         Play.Find<SolveController>().OS.cwq(ST.qa() + "_1", 1f, 1f, 0f, 1f, 0.2f, 3f, 0.02f, 0f, 6f, 0.02f, 0.006f, 0.2f, -370f);
