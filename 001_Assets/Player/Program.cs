@@ -3,6 +3,7 @@
 //   set Object.Field value    type into a field, pick a dropdown index, tick a toggle
 //   click Object.Method [args] press the button wired to that method
 //   mouse X Y [click]         move the mouse to a screen pixel, click its left button there
+//   press/release Mouse0..2 or a key | wheel D | hover Object|none   the user's hand, for the next frames
 //   frames N | print Object.Field | tree | load Scene | quit
 using System;
 using System.Globalization;
@@ -43,6 +44,10 @@ public static class Program
             case "click": Click(words[1], words.Skip(2).ToArray()); break;
             case "print": Console.WriteLine(words[1] + " = " + Show(Find(words[1]))); break;
             case "mouse": Mouse(words); break;
+            case "press": Input.Press(Key(words[1])); break;
+            case "release": Input.Release(Key(words[1])); break;
+            case "wheel": Input.mouseScrollDelta = new Vector2(0, float.Parse(words[1], CultureInfo.InvariantCulture)); break;
+            case "hover": Hover(words[1]); break;
             case "frames": Frames(int.Parse(words[1])); return;
             case "tree": foreach (GameObject g in Engine.RootObjects) Tree(g, ""); return;
             case "load": if (Opens(words[1])) { SceneManager.LoadScene(words[1]); Frames(2); } return;
@@ -58,6 +63,19 @@ public static class Program
         if (scene != Localization.StringTable.dor()) return true;
         Console.WriteLine("! " + scene + " opens only from the menu, past the licence: click MenuController.RunEdotor");
         return false;
+    }
+
+    // Mouse0..Mouse2 are the mouse buttons, anything else a key.
+    static object Key(string name) => name.StartsWith("Mouse") ? int.Parse(name.Substring(5)) : (object)Enum.Parse<KeyCode>(name);
+
+    // The pointer moves onto a UI element (or off all of them: none), as the event system tells its handlers.
+    static GameObject hovered;
+    static void Hover(string name)
+    {
+        var data = new PointerEventData(EventSystem.current) { position = Input.mousePosition };
+        if (hovered) foreach (IPointerExitHandler h in hovered.GetComponents<IPointerExitHandler>()) h.OnPointerExit(data);
+        hovered = name == "none" ? null : Object(name);
+        if (hovered) foreach (IPointerEnterHandler h in hovered.GetComponents<IPointerEnterHandler>()) h.OnPointerEnter(data);
     }
 
     static void Mouse(string[] words)

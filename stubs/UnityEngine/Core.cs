@@ -493,6 +493,25 @@ namespace UnityEngine
     {
         public Rect rect = new Rect(0, 0, 100, 100);
         public Vector2 sizeDelta;
+
+        // Bottom-left, top-left, top-right, bottom-right of the rectangle (centred pivot) in world space.
+        public void GetWorldCorners(Vector3[] corners)
+        {
+            Vector2 h = sizeDelta * 0.5f;
+            corners[0] = TransformPoint(new Vector3(-h.x, -h.y, 0));
+            corners[1] = TransformPoint(new Vector3(-h.x, h.y, 0));
+            corners[2] = TransformPoint(new Vector3(h.x, h.y, 0));
+            corners[3] = TransformPoint(new Vector3(h.x, -h.y, 0));
+        }
+    }
+
+    public class Canvas : Behaviour { }
+
+    // Editor-only drawing (OnDrawGizmos runs in the Unity editor, not in a player).
+    public static class Gizmos
+    {
+        public static Color color;
+        public static void DrawWireCube(Vector3 center, Vector3 size) { }
     }
 
     public sealed class Coroutine : YieldInstruction
@@ -598,6 +617,7 @@ namespace UnityEngine
             Time.Advance();
             foreach (MonoBehaviour b in Behaviours().ToList())
                 if (!b.started && !b.destroyed) { b.started = true; Guard(() => b.Call("Start")); }
+            MouseDown();
             foreach (MonoBehaviour b in Behaviours().ToList())
                 if (b.started && !b.destroyed) Guard(() => b.Call("Update"));
             foreach (MonoBehaviour b in Behaviours().ToList())
@@ -605,6 +625,15 @@ namespace UnityEngine
             foreach (MonoBehaviour b in Behaviours().ToList())
                 if (b.started && !b.destroyed) Guard(() => b.Call("LateUpdate"));
             EndOfFrame();
+        }
+
+        // A click on a collider tells the scripts of its object (OnMouseDown), before the frame's Updates.
+        static void MouseDown()
+        {
+            if (!Input.GetMouseButtonDown(0) || Camera.main == null) return;
+            if (!Physics.Raycast(Camera.main.ScreenPointToRay(Input.mousePosition), out RaycastHit hit)) return;
+            foreach (MonoBehaviour b in hit.collider.gameObject.components.OfType<MonoBehaviour>().ToList())
+                if (b.enabled && !b.destroyed) Guard(() => b.Call("OnMouseDown"));
         }
 
         internal static void EndOfFrame()

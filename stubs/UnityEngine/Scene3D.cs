@@ -81,9 +81,15 @@ namespace UnityEngine
         // 11 drawn slabs (SurfaceCutter), 14 pylons and walls.
         static readonly List<string> names = new List<string> { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "",
             "Building", "IgnoreSelection", "PolygonPoint", "PlaneMap", "", "", "Pylons", "TempPolygonPoint" };
-        // The project's other user layers (its tag manager is lost) are named after their number: "20sloi" is layer 20.
-        public static int NameToLayer(string name) => names.Contains(name) ? names.IndexOf(name)
-            : name.EndsWith("sloi") && int.TryParse(name.Substring(0, name.Length - 4), out int n) && n >= 8 && n < 32 ? n : -1;
+        // The project's other user layers (its tag manager is lost): "20sloi" is layer 20; others the scripts name take
+        // the next free slots, in the order first named.
+        public static int NameToLayer(string name)
+        {
+            if (string.IsNullOrEmpty(name)) return -1;
+            if (name.EndsWith("sloi") && int.TryParse(name.Substring(0, name.Length - 4), out int n) && n >= 8 && n < 32) return n;
+            if (!names.Contains(name) && names.Count < 20) names.Add(name);
+            return names.IndexOf(name);
+        }
         public static string LayerToName(int layer) => layer >= 0 && layer < names.Count ? names[layer] : "";
         public static int GetMask(params string[] layers) => layers.Select(NameToLayer).Where(i => i >= 0).Aggregate(0, (m, i) => m | 1 << i);
     }
@@ -646,6 +652,13 @@ namespace UnityEngine
 
     public static class RectTransformUtility
     {
+        // A screen-space overlay canvas: screen pixels are the canvas's world space.
+        public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera camera, out Vector2 localPoint)
+        {
+            localPoint = rect.InverseTransformPoint(screenPoint);
+            return true;
+        }
+
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam)
         {
             Vector3 p = rect.position;
@@ -661,8 +674,12 @@ namespace UnityEngine
         public bool orthographic;
         public Color backgroundColor = Color.black;
         public int cullingMask = -1;
-        public int pixelWidth => Screen.width;
-        public int pixelHeight => Screen.height;
+        // The part of the screen the camera draws to (normalized), as Unity's viewport rect.
+        public Rect rect = new Rect(0, 0, 1, 1);
+        public int pixelWidth => Mathf.RoundToInt(Screen.width * rect.width);
+        public int pixelHeight => Mathf.RoundToInt(Screen.height * rect.height);
+        float Left => Screen.width * rect.x;
+        float Bottom => Screen.height * rect.y;
         public float aspect => (float)pixelWidth / pixelHeight;
 
         public static Camera main => Object.FindObjectsByType<Camera>(FindObjectsSortMode.None).FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"))
@@ -673,7 +690,7 @@ namespace UnityEngine
 
         public Ray ScreenPointToRay(Vector3 screen)
         {
-            float nx = screen.x / pixelWidth * 2f - 1f, ny = screen.y / pixelHeight * 2f - 1f;
+            float nx = (screen.x - Left) / pixelWidth * 2f - 1f, ny = (screen.y - Bottom) / pixelHeight * 2f - 1f;
             Vector2 h = HalfSize(1f);
             if (orthographic)
                 return new Ray(transform.position + transform.right * (nx * h.x) + transform.up * (ny * h.y) + transform.forward * nearClipPlane, transform.forward);
@@ -684,14 +701,14 @@ namespace UnityEngine
         {
             Vector3 l = Quaternion.Inverse(transform.rotation) * (world - transform.position);
             Vector2 h = HalfSize(orthographic ? 1f : Mathf.Max(Mathf.Abs(l.z), 1e-6f));
-            return new Vector3((l.x / h.x + 1f) * 0.5f * pixelWidth, (l.y / h.y + 1f) * 0.5f * pixelHeight, l.z);
+            return new Vector3(Left + (l.x / h.x + 1f) * 0.5f * pixelWidth, Bottom + (l.y / h.y + 1f) * 0.5f * pixelHeight, l.z);
         }
 
         public Vector3 ScreenToViewportPoint(Vector3 screen) => new Vector3(screen.x / pixelWidth, screen.y / pixelHeight, screen.z);
 
         public Vector3 ScreenToWorldPoint(Vector3 screen)
         {
-            float nx = screen.x / pixelWidth * 2f - 1f, ny = screen.y / pixelHeight * 2f - 1f;
+            float nx = (screen.x - Left) / pixelWidth * 2f - 1f, ny = (screen.y - Bottom) / pixelHeight * 2f - 1f;
             Vector2 h = HalfSize(orthographic ? 1f : screen.z);
             return transform.position + transform.right * (nx * h.x) + transform.up * (ny * h.y) + transform.forward * screen.z;
         }

@@ -1970,5 +1970,26 @@ namespace Localization
         public static string qi() => "DiagramDisplacement";
         public static string t() => "LinePlaneUp";
         public static string u() => "Pilon00000";
+    
+
+        // ViewController.cs
+        public static string jqw() => "Version ";
+        public static string jqz() => "Profile";
+        public static string jrb() => "Top";
+        public static string jrc() => "Front";
+        public static string jrd() => "Left";
+        public static string jre() => "Right";
+        public static string jrf() => "Back";
+
+        // OrbitCamera.cs, ZoomController.cs
+        public static string of() => "Mouse X";
+        public static string og() => "Mouse Y";
+        public static string pu() => "Mouse ScrollWheel";
+
+        // UpdateLinkLines.cs
+        public static string dnl() => "LinkHolder";
+        public static string dnm() => "Sphere";
+        public static string dnn() => "LinkLine";
+        public static string v() => "Sprites/Default";
     }
 }

@@ -1,0 +1,173 @@
+using System.Linq;
+using TMPro;
+using UnityEngine;
+using Xunit;
+using ST = Localization.StringTable;
+
+// The editor's view and HUD tools, played with the Player's typed commands in the editor scene (behind the gate).
+public class ViewTests
+{
+    public ViewTests()
+    {
+        Play.NewProfile();
+        Play.Start(ST.dor());
+        Input.mousePosition = Vector3.zero;
+    }
+
+    static Camera Main => Camera.main;
+
+    // A 10 x 10 m slab on the "Object" layer, its top at y = 0.
+    static GameObject Slab(string name = "CombinePlane_1")
+    {
+        GameObject slab = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        slab.name = name;
+        slab.layer = LayerMask.NameToLayer("Object");
+        slab.transform.position = new Vector3(5, -0.1f, 5);
+        slab.transform.localScale = new Vector3(10, 0.2f, 10);
+        Object.DestroyImmediate(slab.GetComponent<BoxCollider>());
+        slab.AddComponent<MeshCollider>();
+        return slab;
+    }
+
+    static void LookDownAt(Vector3 point)
+    {
+        Main.transform.position = point + Vector3.up * 20f;
+        Main.transform.rotation = Quaternion.Euler(90, 0, 0);
+    }
+
+    [Fact]
+    public void OrbitCirclesTheSlabsAndLooksAtTheirCentre()
+    {
+        Slab();
+        Program.Run("click MainCamera.StartOrbit");
+        Engine.Frames(400);
+        Vector3 toCentre = new Vector3(5, 0, 5) - Main.transform.position;
+        Assert.True(toCentre.magnitude > 5f);
+        Assert.True(Vector3.Angle(Main.transform.forward, toCentre) < 5f);
+        Vector3 before = Main.transform.position;
+        Engine.Frames(60);
+        Assert.True(Vector3.Distance(before, Main.transform.position) > 0.5f);
+    }
+
+    [Fact]
+    public void OrthoToggleAndWheelZoom()
+    {
+        Program.Run("set MainCamera.Orto true");
+        Assert.True(Main.orthographic);
+        float size = Main.orthographicSize;
+        Program.Run("wheel 10");
+        Assert.Equal(size - 1f, Main.orthographicSize, 3);
+        Program.Run("set MainCamera.Orto false");
+        Program.Run("frames 1");
+        Assert.False(Main.orthographic);
+        Vector3 before = Main.transform.position;
+        Program.Run("wheel 10");
+        Assert.Equal(before, Main.transform.position);
+    }
+
+    [Fact]
+    public void ViewCubeFaceTurnsTheCameraToThatView()
+    {
+        ViewController view = Play.Find<ViewController>();
+        Program.Run("mouse 1824 1010");
+        Program.Run("frames 2");
+        Assert.True(Physics.Raycast(view.camera2.ScreenPointToRay(Input.mousePosition), out RaycastHit face, 1000, LayerMask.GetMask("MainCube")));
+        Program.Run("press Mouse0");
+        Program.Run("release Mouse0");
+        Program.Run("frames 120");
+        var views = new[] { (ST.jrb(), 90f, 0f), (ST.jrc(), 0f, 0f), (ST.jrd(), 0f, 90f), (ST.jre(), 0f, 270f), (ST.jrf(), 0f, 180f) };
+        var (_, x, y) = views.Single(v => v.Item1 == face.transform.name);
+        Assert.True(Quaternion.Angle(Quaternion.Euler(x, y, 0), Main.transform.rotation) < 0.5f);
+    }
+
+    [Fact]
+    public void FocusFramesTheRootObjectsFromAbove()
+    {
+        Slab();
+        Program.Run("click MainCamera.FocusOnRootObjects");
+        Engine.Frames(200);
+        Assert.True(Vector3.Distance(new Vector3(5, 9.9f, 5), Main.transform.position) < 1e-3f);
+        Assert.True(Quaternion.Angle(Quaternion.Euler(90, 0, 0), Main.transform.rotation) < 0.1f);
+    }
+
+    [Fact]
+    public void DoubleMiddleClickFocuses()
+    {
+        Slab();
+        Vector3 before = Main.transform.position;
+        Program.Run("press Mouse2");
+        Program.Run("release Mouse2");
+        Program.Run("press Mouse2");
+        Program.Run("frames 200");
+        Assert.NotEqual(before, Main.transform.position);
+    }
+
+    [Fact]
+    public void WireframeOnAndOff()
+    {
+        Program.Run("click WireframeController.EnableWireframeA");
+        Assert.True(GL.wireframe);
+        Program.Run("click WireframeController.DisableWireframeA");
+        Assert.False(GL.wireframe);
+    }
+
+    [Fact]
+    public void CursorCoordinatesAreThePointUnderTheMouse()
+    {
+        Slab();
+        LookDownAt(new Vector3(5, 0, 5));
+        Program.Run("mouse 960 540");
+        Program.Run("frames 1");
+        float[] xzy = Play.Object("cursorPositionText").GetComponent<TMP_Text>().text.Split(", ").Select(float.Parse).ToArray();
+        Assert.Equal(new[] { 5f, 5f, 0f }, xzy.Select(v => (float)System.Math.Round(v, 3)));
+    }
+
+    [Fact]
+    public void HeatMapProbeReadsTheValueOfTheColourUnderTheMouse()
+    {
+        GameObject map = Slab("0;190");
+        var texture = new Texture2D(2, 2);
+        texture.SetPixels(Enumerable.Repeat(new Color(0.0f, 1.0f, 0.5f), 4).ToArray());
+        texture.Apply();
+        map.GetComponent<Renderer>().material.mainTexture = texture;
+        LookDownAt(new Vector3(5, 0, 5));
+        Program.Run("mouse 960 540");
+        Program.Run("frames 1");
+        Assert.Equal("높이 : 70fff", Play.Find<HeatmapInspector>().infoText.text);
+        Program.Run("mouse 0 0");
+        Program.Run("frames 1");
+        Assert.Equal("", Play.Find<HeatmapInspector>().infoText.text);
+    }
+
+    [Fact]
+    public void TooltipShowsAfterItsDelayAndHidesOnLeave()
+    {
+        Program.Run("hover HelpButton");
+        Assert.False(Play.Object("tooltip").activeSelf);
+        Program.Run("frames 90");
+        Assert.True(Play.Object("tooltip").activeSelf);
+        Assert.Equal("Help", Play.Object("tooltip").GetComponentInChildren<TMP_Text>().text);
+        Program.Run("hover none");
+        Assert.False(Play.Object("tooltip").activeSelf);
+    }
+
+    [Fact]
+    public void ClickingAPartDestroysItsGroup()
+    {
+        GameObject group = new GameObject("Group");
+        GameObject part = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+        part.transform.SetParent(group.transform, false);
+        part.AddComponent<DestroyOnClick>();
+        LookDownAt(Vector3.zero);
+        Program.Run("mouse 960 540");
+        Program.Run("press Mouse0");
+        Assert.False(group);
+    }
+
+    [Fact]
+    public void GraphicsHelpersStartOnTheirUnsupportedBranch()
+    {
+        Assert.Contains("slInit result eErrorFeatureNotSupported", Play.Log);
+        Assert.Contains(Play.Log, l => l.StartsWith("Error: [SL] SL initialization failed: 1"));
+    }
+}
