@@ -675,7 +675,7 @@ namespace UnityEngine
                 if (all || !g.keepOnLoad) g.DestroyNow();
             pendingDestroy.Clear();
             timedDestroy.Clear();
-            if (all) quitting = false;
+            if (all) { quitting = false; Input.Reset(); }
         }
 
         // Builds objects as a scene does: their Awake/OnEnable run after the builder has set every reference.

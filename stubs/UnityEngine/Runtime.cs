@@ -124,6 +124,15 @@ namespace UnityEngine
             }
         }
 
+        // A fresh start: nothing held.
+        internal static void Reset()
+        {
+            held.Clear();
+            anyKey = false;
+            mousePosition = Vector3.zero;
+            EndFrame();
+        }
+
         internal static void EndFrame()
         {
             down.Clear();
