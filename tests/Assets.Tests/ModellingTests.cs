@@ -245,4 +245,49 @@ public class ModellingTests
         Assert.Equal(9f, Assert.Single(Named(ST.ggz())).transform.localScale.x, 2);
         Assert.Equal(2, Named(ST.gha()).Length);
     }
+
+    static GameObject PylonBesideAWall()
+    {
+        GameObject pylon = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        pylon.name = ST.qa() + "_1";
+        pylon.transform.position = new Vector3(0f, 1.5f, 0f);
+        GameObject wall = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        wall.name = "wall";
+        wall.layer = LayerMask.NameToLayer(ST.fhu());
+        wall.transform.position = new Vector3(3f, 1.5f, 0f);
+        wall.transform.localScale = new Vector3(0.2f, 3f, 10f);
+        return pylon;
+    }
+
+    [Fact]
+    public void PylonAreaIsSizedByTheRadius()
+    {
+        PylonBesideAWall();
+        Program.Run("click PilonAreaBuilder.AreaPilon");
+        GameObject area = Assert.Single(Named(ST.fhm()), g => g.name == ST.fhm());
+        Assert.Equal(6f, area.transform.localScale.x, 3);
+        Assert.Equal(ST.fhn(), area.transform.GetChild(0).name);
+    }
+
+    [Fact]
+    public void AnchorsAreSetWhereThePylonsRaysMeetTheWalls()
+    {
+        PylonBesideAWall();
+        Program.Run("click PilonAreaBuilder.RebuildAnchorsNear");
+        GameObject[] anchors = Named(ST.fht());
+        Assert.Equal(3, anchors.Length);
+        Assert.All(anchors, a => Assert.Equal(2.9f, a.transform.position.x, 3));
+        Program.Run("click PilonAreaBuilder.RebuildAnchorsNear");
+        Assert.Equal(3, Named(ST.fht()).Length);
+    }
+
+    [Fact]
+    public void MeshIsSplitIntoOneObjectPerTriangle()
+    {
+        GameObject.CreatePrimitive(PrimitiveType.Cube).name = ST.fiz() + "_1";
+        Program.Run("click PilonAreaBuilder.SplitMeshIntoTrianglesThird");
+        GameObject split = Assert.Single(Named(ST.fja()));
+        Assert.Equal(12, split.transform.childCount);
+        Assert.All(split.GetComponentsInChildren<MeshFilter>(), f => Assert.Equal(3, f.sharedMesh.vertexCount));
+    }
 }

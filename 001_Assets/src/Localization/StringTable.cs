@@ -1144,7 +1144,7 @@ namespace Localization
         public static string fhn() => "PilonAreaPoint";
         public static string fht() => "Anchor";
         public static string fhu() => ghg();
-        public static string fiz() => "Split";
+        public static string fiz() => "Tris_";
         public static string fja() => "SplitTriangles";
         public static string g() => "Triangle";
         public static string xd() => tl();
