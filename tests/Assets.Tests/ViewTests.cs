@@ -170,4 +170,22 @@ public class ViewTests
         Assert.Contains("slInit result eErrorFeatureNotSupported", Play.Log);
         Assert.Contains(Play.Log, l => l.StartsWith("Error: [SL] SL initialization failed: 1"));
     }
+
+    [Fact]
+    public void ShiftClickSelectsAPylonAndDeleteRemovesIt()
+    {
+        GameObject pylon = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        pylon.name = ST.qa() + "_1";
+        pylon.layer = LayerMask.NameToLayer(ST.ghg());
+        LookDownAt(Vector3.zero);
+        Program.Run("mouse 960 540");
+        Program.Run("press LeftShift");
+        Program.Run("press Mouse0");
+        Program.Run("release Mouse0");
+        Program.Run("release LeftShift");
+        Assert.Equal(new[] { pylon }, Play.Find<SelectionManager>().ChoiseObject);
+        Program.Run("press Delete");
+        Program.Run("frames 2");
+        Assert.False(pylon);
+    }
 }
