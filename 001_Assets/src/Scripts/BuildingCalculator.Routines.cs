@@ -253,6 +253,8 @@ public partial class BuildingCalculator : MonoBehaviour
     {
         yield return null;
         while (solving) yield return null;
+        // a frame more: the combine and export routines, started before the solve, finish first
+        yield return null;
         SolverFon.SetActive(false);
         if (slabDeflection == null) yield break;
         MinText.text = Math.Round(Measurements.Max(), 2).ToString();
