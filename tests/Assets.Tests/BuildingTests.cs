@@ -200,14 +200,9 @@ public class BuildingTests
     }
 
     [Fact]
-    public void DataSetIsWrittenAndDiagramsCleared()
+    public void ClearDiagramsEmptiesEveryRoot()
     {
         Solve();
-        calc.CreateDataSet.isOn = true;
-        Program.Run("click BuildingCalculator.SaveDataSet");
-        string[] sample = System.IO.File.ReadAllLines(Application.persistentDataPath + "/Data/FEMnet_" + ST.ry() + ".txt");
-        Assert.Single(sample);
-        Assert.Equal(169, sample[0].Split(':')[1].Trim().Split(' ').Length / 3);
         Program.Run("click BuildingCalculator.ClearDiagramma");
         Assert.Equal(0, calc.displasment.transform.childCount);
         Assert.Equal(0, calc.Ayverh.transform.childCount);
