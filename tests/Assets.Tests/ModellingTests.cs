@@ -55,7 +55,10 @@ public class ModellingTests
         Program.Run("click SurfaceCutter.OnEditPlane");
         foreach (var (x, z) in new[] { (0f, 0f), (6f, 0f), (6f, 4f), (3f, 2f), (0f, 4f) })
             Click(x, z);
-        Assert.Single(Named("MapMesh"));
+        MeshFilter[] preview = Assert.Single(Named("MapMesh")).GetComponentsInChildren<MeshFilter>();
+        Assert.Equal(3, preview.Length);
+        float area = preview.Select(f => f.sharedMesh.vertices).Sum(v => Vector3.Cross(v[1] - v[0], v[2] - v[0]).magnitude / 2f);
+        Assert.Equal(18f, area, 2);
         Key(KeyCode.Return);
 
         GameObject slab = Assert.Single(Named("Hole_"), g => g.transform.parent == null);
