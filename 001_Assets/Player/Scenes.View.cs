@@ -60,6 +60,23 @@ public static partial class Scenes
         canvas.gameObject.AddComponent<RectTransform>();
         Child<RectTransform>(tip.tooltip.transform, "Text").gameObject.AddComponent<TextMeshProUGUI>();
 
+        // The move gizmo over the selection: three arrows on the layer selection ignores.
+        var gizmo = Add<AxisGizmo>();
+        gizmo.selectionManager = gizmo.SelectionService = Object.FindObjectOfType<SelectionManager>();
+        gizmo.OpenSaveProvider = Object.FindObjectOfType<OpenSave>();
+        gizmo.axesLayerMask = LayerMask.GetMask(ST.jna());
+        gizmo.axisPrefab = new GameObject("axisPrefab");
+        gizmo.axisPrefab.transform.position = Vector3.one * 10000f;
+        foreach (var (axis, dir) in new[] { ("AxisX", Vector3.right), ("AxisY", Vector3.up), ("AxisZ", Vector3.forward) })
+        {
+            GameObject arrow = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            arrow.name = axis;
+            arrow.layer = LayerMask.NameToLayer(ST.jna());
+            arrow.transform.SetParent(gizmo.axisPrefab.transform, false);
+            arrow.transform.localPosition = dir * 5f;
+            arrow.transform.localScale = Vector3.one + dir * 9f;
+        }
+
         Add<TouchCameraController>();
         Add<DlssController>();
         Add<DlssController2>();

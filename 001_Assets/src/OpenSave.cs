@@ -61,7 +61,7 @@ public class OpenSave : MonoBehaviour
                 File.Delete(path);
     }
 
-    public Material WallMat, WallArchMat;
+    public Material WallMat, WallArchMat, CombineMat;
 
     // A slab: the outline through the corners' positions, its top at their height, the thickness downward.
     public GameObject NewWall(List<GameObject> corners, float thickness, string name)

@@ -234,6 +234,8 @@ namespace UnityEngine
         {
             var copy = new GameObject(source.name + (parent == null ? "(Clone)" : ""));
             copy.activeSelf_ = source.activeSelf_;
+            copy.layer = source.layer;
+            copy.tag = source.tag;
             copy.transform.SetParent(parent, false);
             copy.transform.localPosition = source.transform.localPosition;
             copy.transform.localRotation = source.transform.localRotation;
@@ -475,6 +477,13 @@ namespace UnityEngine
             Vector3 d = target - position;
             if (d.sqrMagnitude > 0f) rotation = Quaternion.LookRotation(d);
         }
+        public bool IsChildOf(Transform p)
+        {
+            for (Transform t = this; t != null; t = t.parent)
+                if (t == p) return true;
+            return false;
+        }
+
         public void DetachChildren()
         {
             foreach (Transform c in children.ToList()) c.SetParent(null, true);

@@ -177,15 +177,46 @@ public class ViewTests
         GameObject pylon = GameObject.CreatePrimitive(PrimitiveType.Cube);
         pylon.name = ST.qa() + "_1";
         pylon.layer = LayerMask.NameToLayer(ST.ghg());
-        LookDownAt(Vector3.zero);
-        Program.Run("mouse 960 540");
+        LookDownAt(new Vector3(8, 0, 0));
+        Vector3 at = Main.WorldToScreenPoint(new Vector3(0, 0.5f, 0));
+        Program.Run("mouse " + (int)at.x + " " + (int)at.y);
         Program.Run("press LeftShift");
         Program.Run("press Mouse0");
         Program.Run("release Mouse0");
         Program.Run("release LeftShift");
         Assert.Equal(new[] { pylon }, Play.Find<SelectionManager>().ChoiseObject);
+        Program.Run("mouse 100 100");
         Program.Run("press Delete");
         Program.Run("frames 2");
         Assert.False(pylon);
+    }
+
+    [Fact]
+    public void GizmoDragAlongXMovesTheWallAndItsRecord()
+    {
+        GameObject wall = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        wall.name = "Wallarch_1";
+        wall.layer = LayerMask.NameToLayer(ST.ghg());
+        wall.transform.position = new Vector3(0, 0.5f, 0);
+        new GameObject("Wallarch_1;0;3000;200;0;0;4000;0;0;0;0;0;0").transform.SetParent(wall.transform, false);
+        LookDownAt(new Vector3(8, 0, 0));
+        Vector3 at = Main.WorldToScreenPoint(new Vector3(0, 1, 0));
+        Program.Run("mouse " + (int)at.x + " " + (int)at.y);
+        Program.Run("press LeftShift");
+        Program.Run("press Mouse0");
+        Program.Run("release Mouse0");
+        Program.Run("release LeftShift");
+        Vector3 from = Main.WorldToScreenPoint(new Vector3(6, 1, 0)), to = Main.WorldToScreenPoint(new Vector3(9, 1, 0));
+        Program.Run("mouse " + (int)from.x + " " + (int)from.y);
+        Program.Run("press Mouse0");
+        Program.Run("frames 20");
+        Program.Run("mouse " + (int)to.x + " " + (int)to.y);
+        Program.Run("frames 2");
+        Program.Run("release Mouse0");
+        Assert.InRange(wall.transform.position.x, 2.8f, 3.2f);
+        string[] record = wall.transform.GetChild(0).name.Split(';');
+        Assert.StartsWith("Wallarch_", record[0]);
+        Assert.InRange(float.Parse(record[4]), 2800f, 3200f);
+        Assert.InRange(float.Parse(record[6]), 6800f, 7200f);
     }
 }

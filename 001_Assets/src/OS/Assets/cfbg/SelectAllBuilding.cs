@@ -400,7 +400,7 @@ public class AxisGizmo : MonoBehaviour
                     gList.Add(g);
                 }
 
-                var go = OpenSaveProvider.CreateCombain(gList, h, ParentName);
+                var go = OpenSaveProvider.NewWall(gList, h, ParentName);
                 GameObject go1 = new GameObject();
                 var st = "Plane";
                 st = ParentName + ";" + Math.Round(y * 1000) + ";" + Math.Round(h * 1000) + ";";
