@@ -1102,7 +1102,7 @@ namespace Localization
         public static string caz() => ": ";
         public static string cba() => "Clean-up failed: ";
         public static string cbb() => ";";
-        public static string cbc() => "slabConcrete";
+        public static string cbc() => "CombinePlane";
 
         // Modelling tools: PilonLayoutGenerator.cs, SolveController.cs (pylon layout), zuo.cs (PilonAreaBuilder),
         // ModelExporter.cs, WallDrawer.cs (axes), MaterialEstimator.cs, Shatterer.cs
@@ -1407,7 +1407,7 @@ namespace Localization
         public static string hah() => "No design results for a report";
         public static string hai() => "Отчёт сохранён: ";
         public static string haj() => "Report saved: ";
-        public static string hak() => "rebarwallpro";
+        public static string hak() => "buildingColu";
         public static string hal() => "PylonMesh";
         public static string ham() => "Подбор пилонов";
         public static string han() => "1";
@@ -1464,7 +1464,7 @@ namespace Localization
         public static string hcm() => "\nSlab punching: ";
         public static string hcn() => "\nStability: ";
         public static string hco() => "";
-        public static string hcp() => "rebarwallpro";
+        public static string hcp() => "buildingColu";
         public static string hcq() => "B 7.5";
         public static string hcr() => "B 10.0";
         public static string hcs() => "B 15.0";
@@ -1479,7 +1479,7 @@ namespace Localization
         public static string hdb() => "B 60";
         public static string hdc() => "B 70";
         public static string hdd() => "B 80";
-        public static string hde() => "rebarwallpro";
+        public static string hde() => "buildingColu";
         public static string hdf() => "Pylon check: no result";
         public static string hdg() => "Использование по N: ";
         public static string hdh() => "\nДеформация арматуры: ";
@@ -1515,12 +1515,12 @@ namespace Localization
         public static string hel() => "\nSlab punching: ";
         public static string hem() => "\nStability: ";
         public static string hen() => "";
-        public static string heq() => "rebarwallpro";
-        public static string her() => "rebarwallpro";
-        public static string hes() => "rebarwallpro";
+        public static string heq() => "buildingColu";
+        public static string her() => "buildingColu";
+        public static string hes() => "buildingColu";
         public static string het() => "Проверьте правильность заполнения всех данных!";
         public static string heu() => "Check the correct filling of all data";
-        public static string hke() => "rebarwallpro";
+        public static string hke() => "buildingColu";
         public static string hkf() => "B 7.5";
         public static string hkg() => "B 10.0";
         public static string hkh() => "B 15.0";
@@ -1574,7 +1574,7 @@ namespace Localization
         public static string hmd() => "Report saved: ";
         public static string hmf() => "Подбор пилонов";
         public static string hmg() => "1";
-        public static string hmh() => "rebarwallpro";
+        public static string hmh() => "buildingColu";
         // PylonController.2.cs
         public static string gyr() => "Подбор арматуры";
         public static string gys() => "Армирование подобрано при заданном сечении";
@@ -1710,7 +1710,7 @@ namespace Localization
         public static string gkt() => "Cylinder";
         public static string gku() => "Cube";
         public static string hre() => "PylonLoads";
-        public static string hrx() => "rebarcontour";
+        public static string hrx() => "WallConcrete";
         public static string hry() => "-";
         public static string hrz() => "-";
         public static string hs() => "PointPilon";
@@ -1727,9 +1727,9 @@ namespace Localization
         public static string hsk() => "0.1";
         public static string hsl() => "0.2";
         public static string hsm() => "0.3";
-        public static string hsn() => "rebarwallpro";
-        public static string hso() => "rebarcontour";
-        public static string hsp() => "slabConcrete";
+        public static string hsn() => "buildingColu";
+        public static string hso() => "WallConcrete";
+        public static string hsp() => "CombinePlane";
         public static string hsq() => "Building_";
         public static string hsr() => "dd_MM_yyyy_HH_mm";
         public static string hss() => " м² — площадь здания";
@@ -1747,9 +1747,9 @@ namespace Localization
         public static string hte() => "0.1";
         public static string htf() => "0.2";
         public static string htg() => "0.3";
-        public static string hth() => "rebarwallpro";
-        public static string hti() => "rebarcontour";
-        public static string htj() => "slabConcrete";
+        public static string hth() => "buildingColu";
+        public static string hti() => "WallConcrete";
+        public static string htj() => "CombinePlane";
         public static string htk() => "Building_";
         public static string htl() => "dd_MM_yyyy_HH_mm";
         public static string htm() => " м² — площадь здания";
@@ -1763,9 +1763,9 @@ namespace Localization
         public static string htu() => " т — арматура всего";
         public static string htv() => " кг/м³ — расход арматуры";
         public static string htw() => " руб. — стоимость";
-        public static string htx() => "rebarwallpro";
-        public static string hty() => "rebarcontour";
-        public static string htz() => "slabConcrete";
+        public static string htx() => "buildingColu";
+        public static string hty() => "WallConcrete";
+        public static string htz() => "CombinePlane";
         public static string hua() => "Building_";
         public static string hub() => "dd_MM_yyyy_HH_mm";
         public static string huc() => " м² — площадь здания";
@@ -1779,9 +1779,9 @@ namespace Localization
         public static string huk() => " т — арматура всего";
         public static string hul() => " кг/м³ — расход арматуры";
         public static string hum() => " руб. — стоимость";
-        public static string hun() => "rebarwallpro";
-        public static string huo() => "rebarcontour";
-        public static string hup() => "slabConcrete";
+        public static string hun() => "buildingColu";
+        public static string huo() => "WallConcrete";
+        public static string hup() => "CombinePlane";
         public static string huq() => "Выберите одну плиту: плит в сцене нет или их несколько";
         public static string hur() => "Select one slab: the scene has none or several";
         public static string hus() => "Расчёт не удался: проверьте плиту, колонны и стены";
@@ -1817,9 +1817,9 @@ namespace Localization
         public static string hwu() => "Mx";
         public static string hwv() => "My";
         public static string hww() => "FemTriangle";
-        public static string hwx() => "rebarwallpro";
+        public static string hwx() => "buildingColu";
         public static string hwy() => " т";
-        public static string hwz() => "rebarwallpro";
+        public static string hwz() => "buildingColu";
         public static string hxa() => "dd_MM_yyyy_HH_mm";
         public static string hxb() => ";";
         public static string hxc() => ";";
@@ -1834,8 +1834,8 @@ namespace Localization
         public static string hxl() => ";";
         public static string hxm() => ";";
         public static string hxn() => ";";
-        public static string hxo() => "rebarcontour";
-        public static string hxp() => "rebarcontour";
+        public static string hxo() => "WallConcrete";
+        public static string hxp() => "WallConcrete";
         public static string hxq() => "dd_MM_yyyy_HH_mm";
         public static string hxr() => ";";
         public static string hxs() => ";";
@@ -1849,8 +1849,8 @@ namespace Localization
         public static string hya() => ";";
         public static string hyb() => ";";
         public static string hyc() => ";";
-        public static string hyd() => "slabConcrete";
-        public static string hye() => "slabConcrete";
+        public static string hyd() => "CombinePlane";
+        public static string hye() => "CombinePlane";
         public static string hyf() => "dd_MM_yyyy_HH_mm";
         public static string hyg() => "Z";
         public static string hyh() => "0.1";
@@ -1886,9 +1886,9 @@ namespace Localization
         public static string hzl() => " т — арматура всего";
         public static string hzm() => " кг/м³ — расход арматуры";
         public static string hzn() => " руб. — стоимость";
-        public static string hzo() => "rebarwallpro";
+        public static string hzo() => "buildingColu";
         public static string hzp() => " т";
-        public static string hzq() => "rebarwallpro";
+        public static string hzq() => "buildingColu";
         public static string hzr() => "dd_MM_yyyy_HH_mm";
         public static string hzs() => ";";
         public static string hzt() => ";";
@@ -1903,8 +1903,8 @@ namespace Localization
         public static string iac() => ";";
         public static string iad() => ";";
         public static string iae() => ";";
-        public static string iaf() => "rebarcontour";
-        public static string iag() => "rebarcontour";
+        public static string iaf() => "WallConcrete";
+        public static string iag() => "WallConcrete";
         public static string iah() => "dd_MM_yyyy_HH_mm";
         public static string iai() => ";";
         public static string iaj() => ";";
@@ -1918,16 +1918,16 @@ namespace Localization
         public static string iar() => ";";
         public static string ias() => ";";
         public static string iat() => ";";
-        public static string iau() => "slabConcrete";
-        public static string iav() => "slabConcrete";
+        public static string iau() => "CombinePlane";
+        public static string iav() => "CombinePlane";
         public static string iaw() => "dd_MM_yyyy_HH_mm";
         public static string iax() => "A240";
         public static string iay() => "A400";
         public static string iaz() => "RB 500";
         public static string iba() => "A600";
-        public static string ibb() => "rebarwallpro";
+        public static string ibb() => "buildingColu";
         public static string ibc() => " т";
-        public static string ibd() => "rebarwallpro";
+        public static string ibd() => "buildingColu";
         public static string ibe() => "dd_MM_yyyy_HH_mm";
         public static string ibf() => ";";
         public static string ibg() => ";";
@@ -1942,8 +1942,8 @@ namespace Localization
         public static string ibp() => ";";
         public static string ibq() => ";";
         public static string ibr() => ";";
-        public static string ibs() => "rebarcontour";
-        public static string ibt() => "rebarcontour";
+        public static string ibs() => "WallConcrete";
+        public static string ibt() => "WallConcrete";
         public static string ibu() => "dd_MM_yyyy_HH_mm";
         public static string ibv() => ";";
         public static string ibw() => ";";
@@ -1957,8 +1957,8 @@ namespace Localization
         public static string ice() => ";";
         public static string icf() => ";";
         public static string icg() => ";";
-        public static string ich() => "slabConcrete";
-        public static string ici() => "slabConcrete";
+        public static string ich() => "CombinePlane";
+        public static string ici() => "CombinePlane";
         public static string icj() => "dd_MM_yyyy_HH_mm";
         public static string ick() => "A240";
         public static string icl() => "A400";
