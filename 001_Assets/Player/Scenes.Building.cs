@@ -10,13 +10,6 @@ using ST = Localization.StringTable;
 
 public static partial class Scenes
 {
-    static TMP_InputField Input(Component parent, string name, string text)
-    {
-        var i = Child<TMP_InputField>(parent, name);
-        i.text = text;
-        return i;
-    }
-
     static partial void BimBuilding()
     {
         var calc = Add<BuildingCalculator>();
@@ -29,11 +22,11 @@ public static partial class Scenes
         calc.name = Child<TextMeshProUGUI>(calc, "SlabName").gameObject;
         calc.SizeRangeSlider = Child<RangeSlider>(calc, "SizeRangeSlider");
 
-        calc.Nvremen = Input(calc, "Nvremen", "0.2");
-        calc.Npost = Input(calc, "Npost", "0.5");
+        calc.Nvremen = Field(calc, "Nvremen", "0.2");
+        calc.Npost = Field(calc, "Npost", "0.5");
         calc.Kvremen = Options(calc, "Kvremen", "1.2", "1.3", "1.4");
         calc.Kpost = Options(calc, "Kpost", "1.1", "1.2", "1.3");
-        calc.NumEtagey = Input(calc, "NumEtagey", "3");
+        calc.NumEtagey = Field(calc, "NumEtagey", "3");
         calc.HeightDropdown = Options(calc, "HeightDropdown", "2800", "3000", "3300", "3600");
         calc.FEMsize = Options(calc, "FEMsize", "500", "250", "1000");
         calc.Diagramma = Options(calc, "Diagramma", "-", "w", "Mx", "My", "As x bottom", "As y bottom", "As x top", "As y top", "N pylons");
@@ -41,7 +34,7 @@ public static partial class Scenes
         calc.RebarClassDropdown = Options(calc, "RebarClassDropdown", ST.iax(), ST.iay(), ST.iaz(), ST.iba());
         calc.RebarClassDropdown.value = 1;
         calc.ReserveDropdown = Options(calc, "ReserveDropdown", "1.0", "1.1", "1.2");
-        calc.CoverInput = Input(calc, "CoverInput", "30");
+        calc.CoverInput = Field(calc, "CoverInput", "30");
         calc.DiamFona = Options(calc, "DiamFona", "10", "12", "14", "16");
         calc.ShagFon = Options(calc, "ShagFon", "200", "150", "100");
         calc.TreshinaDiam = Options(calc, "TreshinaDiam", "10", "12", "16");
@@ -53,13 +46,13 @@ public static partial class Scenes
         calc.BetonKlassHor = Options(calc, "BetonKlassHor", ST.gza(), ST.gzb(), ST.gzc(), ST.gzd(), ST.gze(), ST.gzf(), ST.gzg(), ST.gzh(), ST.gzi(), ST.gzj(), ST.gzk(), ST.gzl(), ST.gzm(), ST.gzn());
         calc.BetonKlassHor.value = 4;
         calc.TresinaStoikost = Options(calc, "TresinaStoikost", ST.hsk(), ST.hsl(), ST.hsm());
-        calc.HeightUpperInput = Input(calc, "HeightUpperInput", "30");
-        calc.HeightLowerInput = Input(calc, "HeightLowerInput", "30");
-        calc.Hbok = Input(calc, "Hbok", "30");
-        calc.NumIteraciy = Input(calc, "NumIteraciy", "5000");
-        calc.TochnostReheniy = Input(calc, "TochnostReheniy", "0.001");
+        calc.HeightUpperInput = Field(calc, "HeightUpperInput", "30");
+        calc.HeightLowerInput = Field(calc, "HeightLowerInput", "30");
+        calc.Hbok = Field(calc, "Hbok", "30");
+        calc.NumIteraciy = Field(calc, "NumIteraciy", "5000");
+        calc.TochnostReheniy = Field(calc, "TochnostReheniy", "0.001");
         foreach (string field in new[] { "Sbuilding", "VbetonaItog", "VbetonaPlit", "VbetonaPylons", "VbetonaWall", "RashodArmPlates", "RashodArmPylons", "RashodArmWall", "RashodItog", "Effectivnost", "CoastBulding" })
-            typeof(BuildingCalculator).GetField(field).SetValue(calc, Input(calc, field, "0"));
+            typeof(BuildingCalculator).GetField(field).SetValue(calc, Field(calc, field, "0"));
         foreach (string root in new[] { "displasment", "MomentXDiagram", "MomentYDiagram", "LowerAxisXObject", "Ayniz", "Axverh", "Ayverh", "LoadPylon1stFloor" })
         {
             var go = new GameObject(root);

@@ -11,13 +11,6 @@ using ST = Localization.StringTable;
 
 public static partial class Scenes
 {
-    static TMP_Dropdown Options(Component parent, string name, params string[] options)
-    {
-        var d = Child<TMP_Dropdown>(parent, name);
-        d.options = options.Select(o => new TMP_Dropdown.OptionData(o)).ToList();
-        return d;
-    }
-
     // The network data the scene holds: the weight and bias workbooks shipped beside the program (sheets
     // name-rows-cols / name-count), the same data as FemNetController's.
     static List<double[,]> Matrices(string file)

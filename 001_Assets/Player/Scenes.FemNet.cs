@@ -8,40 +8,26 @@ using UnityEngine.UI;
 
 public static partial class Scenes
 {
-    static TMP_Dropdown FemOptions(Component parent, string name, params string[] options)
-    {
-        var d = Child<TMP_Dropdown>(parent, name);
-        d.options = options.Select(o => new TMP_Dropdown.OptionData(o)).ToList();
-        return d;
-    }
-
-    static TMP_InputField FemInput(Component parent, string name, string text)
-    {
-        var i = Child<TMP_InputField>(parent, name);
-        i.text = text;
-        return i;
-    }
-
     static partial void BimFemNet()
     {
         var fem = Add<FemNetController>();
-        fem.SliderIndex = FemOptions(fem, "SliderIndex", "1", "2", "5", "10");
-        fem.FEMsize = FemOptions(fem, "FEMsize", "200", "100", "300", "500");
-        fem.Diagramma = FemOptions(fem, "Diagramma", "-", "Fz", "Mx", "My", "CSM", "N", "Ay bottom", "Ax top", "Ay top");
+        fem.SliderIndex = Options(fem, "SliderIndex", "1", "2", "5", "10");
+        fem.FEMsize = Options(fem, "FEMsize", "200", "100", "300", "500");
+        fem.Diagramma = Options(fem, "Diagramma", "-", "Fz", "Mx", "My", "CSM", "N", "Ay bottom", "Ax top", "Ay top");
         fem.Diagramma.value = 1;
         fem.Diagramma.onValueChanged.AddListener(_ => fem.PereklychenieIpyr());
-        fem.Kvremen = FemOptions(fem, "Kvremen", "1.2", "1.3", "1.4");
-        fem.Kpost = FemOptions(fem, "Kpost", "1.1", "1.2", "1.3");
-        fem.ProcessorDropdown = FemOptions(fem, "ProcessorDropdown", "CPU", "GPU");
-        fem.resCSM = FemOptions(fem, "resCSM", "10", "20", "5");
-        fem.DropMenu = FemOptions(fem, "DropMenu", "-");
-        fem.NumEtagey = FemInput(fem, "NumEtagey", "10");
-        fem.NameSaveFile = FemInput(fem, "NameSaveFile", "model");
-        fem.Nvremen = FemInput(fem, "Nvremen", "150");
-        fem.Npost = FemInput(fem, "Npost", "150");
-        fem.YngModules = FemInput(fem, "YngModules", "30000");
-        fem.WindPresure = FemInput(fem, "WindPresure", "0.38");
-        fem.WindResist = FemInput(fem, "WindResist", "1.4");
+        fem.Kvremen = Options(fem, "Kvremen", "1.2", "1.3", "1.4");
+        fem.Kpost = Options(fem, "Kpost", "1.1", "1.2", "1.3");
+        fem.ProcessorDropdown = Options(fem, "ProcessorDropdown", "CPU", "GPU");
+        fem.resCSM = Options(fem, "resCSM", "10", "20", "5");
+        fem.DropMenu = Options(fem, "DropMenu", "-");
+        fem.NumEtagey = Field(fem, "NumEtagey", "10");
+        fem.NameSaveFile = Field(fem, "NameSaveFile", "model");
+        fem.Nvremen = Field(fem, "Nvremen", "150");
+        fem.Npost = Field(fem, "Npost", "150");
+        fem.YngModules = Field(fem, "YngModules", "30000");
+        fem.WindPresure = Field(fem, "WindPresure", "0.38");
+        fem.WindResist = Field(fem, "WindResist", "1.4");
         fem.RangeSlider = Child<UnityEngine.UI.Extensions.BoxSlider>(fem, "RangeSlider");
         fem.RangeSlider.ValueX = 1f;
         fem.InfoPanel = Child<Image>(fem, "FemNetInfoPanel").gameObject;

@@ -7,13 +7,6 @@ using UnityEngine.UI;
 
 public static partial class Scenes
 {
-    static TMP_InputField Field(Component parent, string name, string text)
-    {
-        var f = Child<TMP_InputField>(parent, name);
-        f.text = text;
-        return f;
-    }
-
     static partial void BimModelling()
     {
         if (Camera.main == null)

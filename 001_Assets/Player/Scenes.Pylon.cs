@@ -10,17 +10,9 @@ using ST = Localization.StringTable;
 
 public static partial class Scenes
 {
-    static TMP_InputField PylonField(Component parent, string name, string text)
-    {
-        var field = Child<TMP_InputField>(parent, name);
-        field.text = text;
-        return field;
-    }
-
     static TMP_Dropdown PylonOptions(Component parent, string name, int value, params string[] options)
     {
-        var dropdown = Child<TMP_Dropdown>(parent, name);
-        dropdown.AddOptions(new List<string>(options));
+        var dropdown = Options(parent, name, options);
         dropdown.value = value;
         return dropdown;
     }
@@ -90,36 +82,36 @@ public static partial class Scenes
         pylon.NoOptimalMat = PylonMat("NoOptimalMat");
 
         // geometry and rebar (mm), loads (kN, kN·m), design settings, as the panel opens
-        pylon.ZcoordPilon = PylonField(pylon, "ZcoordPilon", "0");
-        pylon.widthPilon = PylonField(pylon, "widthPilon", "400");
-        pylon.lengthPilon = PylonField(pylon, "lengthPilon", "400");
-        pylon.hightPilon = PylonField(pylon, "hightPilon", "3000");
-        pylon.thiknesPilon = PylonField(pylon, "thiknesPilon", "30");
-        pylon.angleOfRotation = PylonField(pylon, "angleOfRotation", "0");
-        pylon.numRebarX = PylonField(pylon, "numRebarX", "3");
-        pylon.DiamRebarX = PylonField(pylon, "DiamRebarX", "16");
-        pylon.DiamRebarTrans1 = PylonField(pylon, "DiamRebarTrans1", "8");
-        pylon.StepTransRein1 = PylonField(pylon, "StepTransRein1", "200");
-        pylon.NormalForceInput = PylonField(pylon, "NormalForceInput", "2000");
-        pylon.BendingMomentInput = PylonField(pylon, "BendingMomentInput", "0");
-        pylon.Q = PylonField(pylon, "Q", "0");
-        pylon.Excentrisitet = PylonField(pylon, "Excentrisitet", "0");
-        pylon.MinProcArm = PylonField(pylon, "MinProcArm", "0.1");
-        pylon.MaxProcArm = PylonField(pylon, "MaxProcArm", "4");
-        pylon.MinShagArm = PylonField(pylon, "MinShagArm", "50");
-        pylon.NumPylonIter = PylonField(pylon, "NumPylonIter", "5");
-        pylon.NumSubPylonIter = PylonField(pylon, "NumSubPylonIter", "20");
-        pylon.NumLevel = PylonField(pylon, "NumLevel", "10");
-        pylon.PlateH = PylonField(pylon, "PlateH", "200");
-        pylon.inputHList = PylonField(pylon, "inputHList", "0.2,0.25,0.3,0.35,0.4,0.5,0.6,0.8,1,1.2,1.5,2,2.5,3");
-        pylon.inputDarm = PylonField(pylon, "inputDarm", "0.012,0.016,0.02,0.025,0.032");
-        pylon.PylonSectionRecalcFloorsV3 = PylonField(pylon, "PylonSectionRecalcFloorsV3", "1");
-        pylon.stepX = PylonField(pylon, "stepX", "6000");
-        pylon.numX = PylonField(pylon, "numX", "0");
-        pylon.stepY = PylonField(pylon, "stepY", "3000");
-        pylon.numY = PylonField(pylon, "numY", "0");
-        pylon.stepZ = PylonField(pylon, "stepZ", "6000");
-        pylon.numZ = PylonField(pylon, "numZ", "0");
+        pylon.ZcoordPilon = Field(pylon, "ZcoordPilon", "0");
+        pylon.widthPilon = Field(pylon, "widthPilon", "400");
+        pylon.lengthPilon = Field(pylon, "lengthPilon", "400");
+        pylon.hightPilon = Field(pylon, "hightPilon", "3000");
+        pylon.thiknesPilon = Field(pylon, "thiknesPilon", "30");
+        pylon.angleOfRotation = Field(pylon, "angleOfRotation", "0");
+        pylon.numRebarX = Field(pylon, "numRebarX", "3");
+        pylon.DiamRebarX = Field(pylon, "DiamRebarX", "16");
+        pylon.DiamRebarTrans1 = Field(pylon, "DiamRebarTrans1", "8");
+        pylon.StepTransRein1 = Field(pylon, "StepTransRein1", "200");
+        pylon.NormalForceInput = Field(pylon, "NormalForceInput", "2000");
+        pylon.BendingMomentInput = Field(pylon, "BendingMomentInput", "0");
+        pylon.Q = Field(pylon, "Q", "0");
+        pylon.Excentrisitet = Field(pylon, "Excentrisitet", "0");
+        pylon.MinProcArm = Field(pylon, "MinProcArm", "0.1");
+        pylon.MaxProcArm = Field(pylon, "MaxProcArm", "4");
+        pylon.MinShagArm = Field(pylon, "MinShagArm", "50");
+        pylon.NumPylonIter = Field(pylon, "NumPylonIter", "5");
+        pylon.NumSubPylonIter = Field(pylon, "NumSubPylonIter", "20");
+        pylon.NumLevel = Field(pylon, "NumLevel", "10");
+        pylon.PlateH = Field(pylon, "PlateH", "200");
+        pylon.inputHList = Field(pylon, "inputHList", "0.2,0.25,0.3,0.35,0.4,0.5,0.6,0.8,1,1.2,1.5,2,2.5,3");
+        pylon.inputDarm = Field(pylon, "inputDarm", "0.012,0.016,0.02,0.025,0.032");
+        pylon.PylonSectionRecalcFloorsV3 = Field(pylon, "PylonSectionRecalcFloorsV3", "1");
+        pylon.stepX = Field(pylon, "stepX", "6000");
+        pylon.numX = Field(pylon, "numX", "0");
+        pylon.stepY = Field(pylon, "stepY", "3000");
+        pylon.numY = Field(pylon, "numY", "0");
+        pylon.stepZ = Field(pylon, "stepZ", "6000");
+        pylon.numZ = Field(pylon, "numZ", "0");
         string[] concrete = { ST.haw(), ST.hax(), ST.hay(), ST.haz(), ST.hba(), ST.hbb(), ST.hbc(), ST.hbd(), ST.hbe(), ST.hbf(), ST.hbg(), ST.hbh(), ST.hbi(), ST.hbj() };
         pylon.BetonKlass = PylonOptions(pylon, "BetonKlass", 4, concrete);
         pylon.BetonKlassProdav = PylonOptions(pylon, "BetonKlassProdav", 4, concrete);

@@ -39,6 +39,20 @@ public static partial class Scenes
         return go.AddComponent<T>();
     }
 
+    static TMP_InputField Field(Component parent, string name, string text)
+    {
+        var f = Child<TMP_InputField>(parent, name);
+        f.text = text;
+        return f;
+    }
+
+    static TMP_Dropdown Options(Component parent, string name, params string[] options)
+    {
+        var d = Child<TMP_Dropdown>(parent, name);
+        d.options = options.Select(o => new TMP_Dropdown.OptionData(o)).ToList();
+        return d;
+    }
+
     static void Wire(Button button, Component target, string method, Action action)
     {
         button.onClick.AddListener(action);
