@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using TMPro;
 using UnityEngine;
 using Xunit;
@@ -19,9 +18,6 @@ public class PileRaftTests
         Environment.SetEnvironmentVariable("FEMNET_LICENSE_URL", "http://127.0.0.1:1/");
         Play.Start(ST.dor());
         solver = Play.Find<PileRaftSolver>();
-        // The program starts anew: the licence gate has not had its server's answer yet.
-        typeof(LicenseGate2).GetField("LicenseOk", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, true);
-        typeof(LicenseGate2).GetField("NextLicencyaPingTime", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0f);
     }
 
     // A slab as the polygon editor leaves it: its record child "name;elevation;thickness;x1;z1;…" in mm.

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -23,10 +24,13 @@ static class Play
         return dir;
     }
 
-    // Starts the program anew (the profile stays) and opens the scene.
+    // Starts the program anew (the profile stays) and opens the scene; the licence gate of the working scenes is as a new
+    // process has it: no answer from its server yet.
     public static void Start(string scene)
     {
         Engine.Clear(true);
+        typeof(LicenseGate2).GetField("LicenseOk", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, true);
+        typeof(LicenseGate2).GetField("NextLicencyaPingTime", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0f);
         Log.Clear();
         Application.openedUrls.Clear();
         Scenes.Register();

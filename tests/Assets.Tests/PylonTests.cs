@@ -148,9 +148,9 @@ public class PylonTests
     {
         string url = Environment.GetEnvironmentVariable("FEMNET_LICENSE_URL");
         Environment.SetEnvironmentVariable("FEMNET_LICENSE_URL", "http://127.0.0.1:1/");
+        Play.Start(ST.dor());
         LicenseGate2.IsLicensed();
         Assert.True(Engine.FramesUntil(() => !LicenseGate2.IsLicensed()));
-        Play.Start(ST.dor());
         Environment.SetEnvironmentVariable("FEMNET_LICENSE_URL", url);
         GameObject pylon = Place(0f);
         Program.Run("set PylonController.numX 2");
