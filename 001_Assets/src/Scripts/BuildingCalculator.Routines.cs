@@ -69,8 +69,8 @@ public partial class BuildingCalculator : MonoBehaviour
         Timer.text = (DateTime.UtcNow - StartTime).ToString(@"mm\:ss");
     }
 
-    // The solve of the one slab: a plate on its pylons and walls under the design load, relaxed on a grid of the mesh
-    // size (D·∇⁴w = q as ∇²M = −q, ∇²w = −M/D; w = 0 on the supports, M = 0 on the free edges).
+    // The solve of the one slab: the pile raft's plate kernel (PlateSolver) on a grid of the mesh size, its edges free,
+    // the pylons and walls under it as stiff springs, the design load as Q; relaxed until the springs carry the load.
     IEnumerator RunSolverLoop()
     {
         solving = true;
@@ -95,7 +95,6 @@ public partial class BuildingCalculator : MonoBehaviour
 
             List<Vector2> contour = ParsePointsFromName();
             bool[,] inside = new bool[nx, nz];
-            bool[,] support = new bool[nx, nz];
             for (int i = 0; i < nx; i++)
                 for (int k = 0; k < nz; k++)
                 {
@@ -103,34 +102,63 @@ public partial class BuildingCalculator : MonoBehaviour
                     Vector2 toCenter = new Vector2(box.center.x - p.x, box.center.z - p.y);
                     Vector2 nudged = new Vector2(p.x + Math.Sign(toCenter.x) * h * 1e-3f, p.y + Math.Sign(toCenter.y) * h * 1e-3f);
                     inside[i, k] = contour.Count < 3 || IsPointInPolygon2(contour, nudged);
-                    support[i, k] = inside[i, k] && SupportAt(p, h);
                 }
             slabInside = inside;
 
-            float[,] w = new float[nx, nz], m = new float[nx, nz];
+            // node c = k·nx + i; a node on the edge carries half a cell each way; a support node, its pylon or wall
+            int nodes = nx * nz;
+            float[] wGrid = new float[nodes], loadGrid = new float[nodes], springGrid = new float[nodes];
+            int[] mask = new int[nodes];
+            GameObject[] bearer = new GameObject[nodes];
+            float total = 0f;
+            for (int i = 0; i < nx; i++)
+                for (int k = 0; k < nz; k++)
+                {
+                    if (!inside[i, k]) continue;
+                    int c = k * nx + i;
+                    mask[c] = 1;
+                    loadGrid[c] = -q * (In(inside, i - 1, k) && In(inside, i + 1, k) ? 1f : 0.5f) * (In(inside, i, k - 1) && In(inside, i, k + 1) ? 1f : 0.5f);
+                    total -= loadGrid[c] * h * h;
+                    bearer[c] = SupportAt(new Vector2(slabOrigin.x + i * h, slabOrigin.z + k * h), h);
+                    springGrid[c] = bearer[c] != null ? 1000f * D / (h * h) : 0f;
+                }
+            PlateSolver plate = new PlateSolver();
+            int kernel = plate.FindKernel(Localization.StringTable.btf());
+            ComputeBuffer bufW = new ComputeBuffer(nodes, 4), bufWNext = new ComputeBuffer(nodes, 4), bufLoad = new ComputeBuffer(nodes, 4), bufSpring = new ComputeBuffer(nodes, 4), bufMask = new ComputeBuffer(nodes, 4);
+            bufLoad.SetData(loadGrid);
+            bufSpring.SetData(springGrid);
+            bufMask.SetData(mask);
+            plate.SetInt(Localization.StringTable.btg(), nx);
+            plate.SetInt(Localization.StringTable.bth(), nz);
+            plate.SetFloat(Localization.StringTable.btl(), D / (h * h * h * h));
+            plate.SetFloat(Localization.StringTable.btm(), 0.6f);
+            plate.SetFloat(Localization.StringTable.btn(), 1f);
+            plate.SetInt(Localization.StringTable.bto(), 1);
+            plate.SetInt(Localization.StringTable.btp(), (int)PileRaftSolver.FreeEdgeScheme.SNAP);
+            plate.SetFloat(PlateSolver.CellSize, h);
+            plate.SetBuffer(kernel, Localization.StringTable.bts(), bufLoad);
+            plate.SetBuffer(kernel, Localization.StringTable.btt(), bufSpring);
+            plate.SetBuffer(kernel, Localization.StringTable.btu(), bufMask);
             int iterations = int.Parse(NumIteraciy.text.Trim());
             float precision = float.Parse(TochnostReheniy.text.Trim(), CultureInfo.InvariantCulture);
-            for (int it = 0; it < iterations; it++)
+            LastValue = 1f;
+            for (int it = 1; it <= iterations && Math.Abs(LastValue) >= precision; it++)
             {
-                float change = 0f;
-                for (int i = 0; i < nx; i++)
-                    for (int k = 0; k < nz; k++)
-                    {
-                        if (!inside[i, k]) continue;
-                        if (support[i, k])
-                        {
-                            m[i, k] = -D * (Near(w, inside, i + 1, k, 0f) + Near(w, inside, i - 1, k, 0f) + Near(w, inside, i, k + 1, 0f) + Near(w, inside, i, k - 1, 0f)) / (h * h);
-                            continue;
-                        }
-                        m[i, k] = (Near(m, inside, i + 1, k, 0f) + Near(m, inside, i - 1, k, 0f) + Near(m, inside, i, k + 1, 0f) + Near(m, inside, i, k - 1, 0f) + q * h * h) / 4f;
-                        float wn = (Near(w, inside, i + 1, k, w[i, k]) + Near(w, inside, i - 1, k, w[i, k]) + Near(w, inside, i, k + 1, w[i, k]) + Near(w, inside, i, k - 1, w[i, k]) + m[i, k] * h * h / D) / 4f;
-                        change = Math.Max(change, Math.Abs(wn - w[i, k]));
-                        w[i, k] = wn;
-                    }
-                LastValue = change;
-                if (change * 1000f < precision && it > 10) break;
-                if (it % 50 == 0) yield return null;
+                plate.SetBuffer(kernel, Localization.StringTable.btq(), bufW);
+                plate.SetBuffer(kernel, Localization.StringTable.btr(), bufWNext);
+                plate.Dispatch(kernel, Mathf.CeilToInt(nx / 16f), Mathf.CeilToInt(nz / 16f), 1);
+                (bufW, bufWNext) = (bufWNext, bufW);
+                bufW.GetData(wGrid);
+                if (it % 100 != 0) continue;
+                // the share of the load the springs do not carry yet
+                LastValue = 1f - wGrid.Select((v, c) => v * springGrid[c]).Sum() / total;
+                yield return null;
             }
+
+            float[,] w = new float[nx, nz];
+            for (int i = 0; i < nx; i++)
+                for (int k = 0; k < nz; k++)
+                    w[i, k] = wGrid[k * nx + i];
 
             float[,] mx = new float[nx, nz], my = new float[nx, nz];
             for (int i = 0; i < nx; i++)
@@ -166,27 +194,11 @@ public partial class BuildingCalculator : MonoBehaviour
             CreateReinforcementMarkers(Axverh.transform.GetChild(0).gameObject, Axverh.transform.GetChild(2).gameObject, topBars);
             CreateFoundationMarkers(Ayverh.transform.GetChild(0).gameObject, Ayverh.transform.GetChild(2).gameObject, topBars);
 
-            // pylon loads: the load of each node goes to its nearest support
+            // pylon loads: the reactions of their springs
             Dictionary<GameObject, float> loads = BodyObjects.ToDictionary(p => p, p => 0f);
-            float[,] ones = new float[nx, nz];
-            for (int i = 0; i < nx; i++)
-                for (int k = 0; k < nz; k++)
-                    ones[i, k] = 1f;
-            for (int i = 0; i < nx; i++)
-                for (int k = 0; k < nz; k++)
-                {
-                    if (!inside[i, k]) continue;
-                    Vector2 p = new Vector2(slabOrigin.x + i * h, slabOrigin.z + k * h);
-                    float closest = BodyObjects.Count == 0 ? float.MaxValue : BodyObjects.Min(b => Dist(p, b.transform.position));
-                    List<GameObject> nearest = BodyObjects.Where(b => Dist(p, b.transform.position) - closest < 1e-4f).ToList();
-                    float wall = MarkedGroups.Count == 0 ? float.MaxValue : MarkedGroups.Min(g => WallDistance(p, g));
-                    // a node on the edge carries half a cell each way
-                    float share = (Near(ones, inside, i - 1, k, 0f) * Near(ones, inside, i + 1, k, 0f) > 0 ? 1f : 0.5f)
-                        * (Near(ones, inside, i, k - 1, 0f) * Near(ones, inside, i, k + 1, 0f) > 0 ? 1f : 0.5f);
-                    if (closest <= wall)
-                        foreach (GameObject pylon in nearest)
-                            loads[pylon] += q * h * h * share / nearest.Count;
-                }
+            for (int c = 0; c < nodes; c++)
+                if (bearer[c] != null && loads.ContainsKey(bearer[c]))
+                    loads[bearer[c]] += springGrid[c] * wGrid[c];
             foreach (var pylon in loads)
             {
                 string n = ((float)Math.Round(pylon.Value, 1)).ToString();
@@ -262,18 +274,19 @@ public partial class BuildingCalculator : MonoBehaviour
         PereklychenieIpyr();
     }
 
-    bool SupportAt(Vector2 p, float h)
+    // The pylon or wall the node stands on, if any.
+    GameObject SupportAt(Vector2 p, float h)
     {
         foreach (GameObject pylon in BodyObjects)
         {
             Bounds b = pylon.transform.GetChild(0).GetComponent<Collider>() != null ? pylon.transform.GetChild(0).GetComponent<Collider>().bounds : new Bounds(pylon.transform.position, Vector3.zero);
             if (Math.Abs(p.x - b.center.x) <= b.extents.x + h / 2 && Math.Abs(p.y - b.center.z) <= b.extents.z + h / 2)
-                return true;
+                return pylon;
         }
         foreach (GameObject wall in MarkedGroups)
             if (WallDistance(p, wall) <= wall.transform.localScale.z / 2 + h / 2)
-                return true;
-        return false;
+                return wall;
+        return null;
     }
 
     // Distance from a point of the plan to the wall's axis (the wall's length along its local x).
@@ -291,8 +304,9 @@ public partial class BuildingCalculator : MonoBehaviour
     static float Dist(Vector2 p, Vector3 q) => Mathf.Sqrt((p.x - q.x) * (p.x - q.x) + (p.y - q.z) * (p.y - q.z));
 
     // A neighbour's value; off the slab the given value stands in (0 for moments at a free edge, the node's own for w).
-    static float Near(float[,] v, bool[,] inside, int i, int k, float outside) =>
-        i < 0 || k < 0 || i >= v.GetLength(0) || k >= v.GetLength(1) || !inside[i, k] ? outside : v[i, k];
+    static float Near(float[,] v, bool[,] inside, int i, int k, float outside) => In(inside, i, k) ? v[i, k] : outside;
+
+    static bool In(bool[,] inside, int i, int k) => i >= 0 && k >= 0 && i < inside.GetLength(0) && k < inside.GetLength(1) && inside[i, k];
 
     Node GridNode(int i, int k, float h) => new Node(slabOrigin.x + i * h, slabOrigin.z + k * h, slabOrigin.y + 0.01f);
 
