@@ -35,6 +35,7 @@ public static partial class Scenes
 
         var selection = Add<SelectionManager>();
         selection.selectionLayersMainGeom = LayerMask.GetMask(ST.ghg(), ST.ftx());
+        selection.selectionLayersPlanePoints = LayerMask.GetMask(AppInfo.polygonPointName);
         selection.highlightMaterial = PylonMat("highlightMaterial");
         selection.ignoreUIPanels = new List<RectTransform>();
         var editor = Child<PathEditor>(selection, "Editor");

@@ -63,7 +63,8 @@ public class OpenSave : MonoBehaviour
 
     public Material WallMat, WallArchMat, CombineMat;
 
-    // A slab: the outline through the corners' positions, its top at their height, the thickness downward.
+    // A slab: the outline through the corners' positions, its top at their height, the thickness downward; on the layer
+    // of the drawn slabs and walls (SurfaceCutter, WallEditor), which the selection picks.
     public GameObject NewWall(List<GameObject> corners, float thickness, string name)
     {
         int n = corners.Count;
@@ -79,6 +80,7 @@ public class OpenSave : MonoBehaviour
             triangles.AddRange(new[] { i, n + i, j, j, n + i, n + j });
         }
         GameObject slab = new GameObject(name);
+        slab.layer = 14;
         Mesh mesh = new Mesh();
         mesh.SetVertices(vertices);
         mesh.SetTriangles(triangles, 0);

@@ -293,4 +293,46 @@ public class ModellingTests
         Assert.Equal(12, split.transform.childCount);
         Assert.All(split.GetComponentsInChildren<MeshFilter>(), f => Assert.Equal(3, f.sharedMesh.vertexCount));
     }
+
+    static GameObject Corner(float x, float z)
+    {
+        var corner = new GameObject("corner");
+        corner.transform.position = new Vector3(x, 3f, z);
+        return corner;
+    }
+
+    // Shift and a double click on a slab open its outline; a corner picked and dragged by the move gizmo moves, and
+    // Enter rebuilds the slab on the new outline with its record.
+    [Fact]
+    public void SlabOutlineCornerIsDraggedAndTheSlabRebuilt()
+    {
+        var corners = new[] { Corner(0f, 0f), Corner(6f, 0f), Corner(6f, 4f), Corner(0f, 4f) }.ToList();
+        GameObject slab = Play.Find<OpenSave>().NewWall(corners, 0.2f, ST.pm() + "_1");
+        new GameObject(ST.pm() + "_1;3000;200;0;0;6000;0;6000;4000;0;4000;").transform.SetParent(slab.transform);
+        Input.Press(KeyCode.LeftShift);
+        Click(3f, 2f, 3f);
+        Click(3f, 2f, 3f);
+        Input.Release(KeyCode.LeftShift);
+        Assert.Equal(4, GameObject.FindGameObjectsWithTag(AppInfo.tempPolygonPointTag).Length);
+        Engine.Frames(20);
+        Click(20f, 20f);
+        Engine.Frames(20);
+        Input.Press(KeyCode.LeftShift);
+        Click(6f, 4f, 3f);
+        Input.Release(KeyCode.LeftShift);
+        Input.mousePosition = Camera.main.WorldToScreenPoint(new Vector3(14f, 3f, 4f));
+        Input.Press(0);
+        Engine.Frames(20);
+        Input.mousePosition = Camera.main.WorldToScreenPoint(new Vector3(15f, 3f, 4f));
+        Engine.Frames(2);
+        Input.Release(0);
+        Engine.Frame();
+        Key(KeyCode.Return);
+
+        Assert.False(slab);
+        GameObject rebuilt = Assert.Single(Named(ST.pm()), g => g.transform.parent == null);
+        Assert.EndsWith(";3000;200;0;0;6000;0;7000;4000;0;4000;", rebuilt.transform.GetChild(0).name);
+        Assert.Equal(7f, rebuilt.GetComponent<MeshFilter>().sharedMesh.bounds.size.x, 2);
+        Assert.Empty(GameObject.FindGameObjectsWithTag(AppInfo.tempPolygonPointTag));
+    }
 }
