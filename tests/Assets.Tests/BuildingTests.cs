@@ -168,6 +168,25 @@ public class BuildingTests
     }
 
     [Fact]
+    public void PylonSnapsToADrawnWallWithMagnetOn()
+    {
+        Camera.main.transform.position = new Vector3(0, 50, 0);
+        Camera.main.transform.rotation = Quaternion.Euler(90, 0, 0);
+        Program.Run("set WallEditor.WallType true");
+        Program.Run("click WallEditor.OnEditWall");
+        foreach (Vector3 p in new[] { new Vector3(1, 0, 5), new Vector3(5, 0, 5) })
+        {
+            Vector3 screen = Camera.main.WorldToScreenPoint(p);
+            Program.Run($"mouse {screen.x} {screen.y} click");
+            Engine.Frame();
+        }
+        Play.Object(ST.gam()).transform.position = new Vector3(3, 1, 4);
+        Program.Run("set GeometryBuilder.Magnet true");
+        Program.Run("click GeometryBuilder.CreatePilon2");
+        Assert.True(Vector3.Distance(new Vector3(3, 1, 4.9f), Play.Object(ST.fxj()).transform.position) < 1e-3f);
+    }
+
+    [Fact]
     public void TrainingSampleIsAppendedWithItsDirection()
     {
         GameObject marker = new GameObject(ST.fzh());
