@@ -25,7 +25,7 @@ public class OpenSave : MonoBehaviour
         pylon.transform.position = new Vector3(x, y + height / 2f, z);
         pylon.transform.rotation = Quaternion.Euler(0f, rotY, 0f);
         pylon.transform.localScale = new Vector3(length, height, thickness);
-        new GameObject(name).transform.SetParent(pylon.transform, false);
+        new GameObject(Localization.StringTable.hal()).transform.SetParent(pylon.transform, false);
         string[] record = { name, Mm(x), Mm(z), Mm(y), Mm(length), Mm(thickness), Mm(height), Mm(cover), Num(rotY), Num(bars), Mm(barD), Mm(tieD), Mm(tieStep), Num(load) };
         new GameObject(string.Join(";", record)).transform.SetParent(pylon.transform, false);
         return pylon;
@@ -64,7 +64,8 @@ public class OpenSave : MonoBehaviour
     public Material WallMat, WallArchMat, CombineMat;
 
     // A slab: the outline through the corners' positions, its top at their height, the thickness downward; on the layer
-    // of the drawn slabs and walls (SurfaceCutter, WallEditor), which the selection picks.
+    // of the drawn slabs and walls (SurfaceCutter, WallEditor), which the selection picks; its mesh is its collider, which
+    // the analysis samples (FemNetController.SampleMeshPoints).
     public GameObject NewWall(List<GameObject> corners, float thickness, string name)
     {
         int n = corners.Count;
@@ -86,7 +87,7 @@ public class OpenSave : MonoBehaviour
         mesh.SetTriangles(triangles, 0);
         slab.AddComponent<MeshFilter>().mesh = mesh;
         slab.AddComponent<MeshRenderer>().material = WallMat;
-        slab.AddComponent<BoxCollider>();
+        slab.AddComponent<MeshCollider>();
         return slab;
     }
 }

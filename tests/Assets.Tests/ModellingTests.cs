@@ -162,16 +162,16 @@ public class ModellingTests
         Assert.Equal(double.Parse(estimate.VbetonaPylons.text) + double.Parse(estimate.VbetonaWall.text), double.Parse(estimate.VbetonaItog.text), 1);
     }
 
-    // A 12 x 8 m slab sketch with three architectural walls; the licence refused, the analysis of each layout stops at its
-    // check, and the layouts are still placed and saved, each under its score.
+    // A 12 x 8 m slab sketch with three architectural walls, the network data loaded and its export ticked. The first
+    // layout's analysis runs while the licence answer is awaited, its three result caches saved beside the layout under
+    // its score; the layouts after the refusal are still placed and saved.
     [Fact]
     public void PylonLayoutsArePlacedAlongTheWallsAndSaved()
     {
-        LicenseGate2.IsLicensed();
-        Assert.True(Engine.FramesUntil(() => !LicenseGate2.IsLicensed()));
         Program.Run("click FemNetController.DownloadNetworkData");
         Assert.True(Engine.FramesUntil(() => Play.Find<FemNetController>().progressBar.color == Color.green, 100));
-        var slab = new GameObject(ST.pm() + "_sketch");
+        Program.Run("set FemNetController.CreateFEMNETdata true");
+        GameObject slab = Play.Find<OpenSave>().NewWall(new[] { Corner(0f, 0f), Corner(12f, 0f), Corner(12f, 8f), Corner(0f, 8f) }.ToList(), 0.2f, ST.pm() + "_sketch");
         new GameObject(ST.pm() + ";3000;200;0;0;12000;0;12000;8000;0;8000;").transform.SetParent(slab.transform);
         foreach (var (x, z, sx, sz) in new[] { (6f, 0f, 12f, 0.2f), (0f, 4f, 0.2f, 8f), (12f, 4f, 0.2f, 8f) })
         {
@@ -184,11 +184,15 @@ public class ModellingTests
         solve.FilePath.text = profile;
         Program.Run("click SolveController.Generator");
         Assert.True(Engine.FramesUntil(() => solve.ButtonLoad.interactable, 200));
+        Assert.DoesNotContain(Play.Log, l => l.StartsWith("Exception"));
         string[] saved = Directory.GetFiles(profile, "*_Layout.json");
         Assert.NotEmpty(saved);
         string json = File.ReadAllText(saved[0]);
         Assert.Contains(ST.qa(), json);
         Assert.Contains(ST.ArchWallPrefix(), json);
+        string layout = Path.GetFileNameWithoutExtension(saved[0]);
+        foreach (string cache in new[] { ST.CacheFileName1(), ST.CacheFileName2(), ST.CacheFileName3() })
+            Assert.True(File.Exists(Path.Combine(profile, layout + ST.CacheNameSeparator() + cache + ST.CacheFileSuffix())), layout + " " + cache);
         Assert.Empty(Named(ST.qa()));
         Assert.Empty(Named(ST.PilonName()));
     }

@@ -388,7 +388,7 @@ public partial class FemNetController : MonoBehaviour
         int childCount = 0;
         foreach (GameObject b in FindObjectsByType<GameObject>(FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID))
         {
-            if (b.name.StartsWith("Coordinatesvarrep"))
+            if (b == ResultRoot.transform.GetChild(0).gameObject) // the outline: the analysed slab's record, as its makers name it
             {
                 panelRoot = b;
             }

@@ -342,6 +342,7 @@ public partial class FemNetController : MonoBehaviour
                     writer.WriteLine(linePerem);
                 }
                 writer.Close();
+                SaveFemBinary(context.Points, saveDirectory, baseFileName, MxMy, PofetLoadSdvig, AllGNachTime, false); // the cache the layout generator keeps, as the GPU branch writes it
             }
 
             var after4 = DateTime.UtcNow;
