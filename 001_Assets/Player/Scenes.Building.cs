@@ -68,7 +68,7 @@ public static partial class Scenes
         Wire(Child<Button>(calc, "ClearResults"), calc, "ClearScene", calc.ClearScene);
         Wire(Child<Button>(calc, "ClearDiagrams"), calc, "ClearDiagramma", calc.ClearDiagramma);
         calc.BoundBox = new GameObject("BoundBox");
-        Wire(Child<Button>(calc, "SlabRebar"), calc, "BuildScaledRebarFromBounds", () => calc.BuildScaledRebarFromBounds(calc.BoundBox));
+        Wire(Child<Button>(calc, "SlabRebarFromBounds"), calc, "BuildScaledRebarFromBounds", () => calc.BuildScaledRebarFromBounds(calc.BoundBox));
 
         // the training-sample tool: the agent it moves and its inputs, a button per job, one tool per direction
         var geo = Add<GeometryBuilder>();

@@ -228,6 +228,64 @@ public class BuildingTests
         Assert.Equal(0, calc.LoadPylon1stFloor.transform.childCount);
     }
 
+    // The records of the copies of one pylon, lowest first.
+    static string[][] Storeys(float x, float z) => Engine.RootObjects
+        .Where(g => g.name.StartsWith(ST.qa()) && g.transform.position.x == x && g.transform.position.z == z)
+        .OrderBy(g => g.transform.position.y).Select(g => g.transform.GetChild(1).name.Split(';')).ToArray();
+
+    [Fact]
+    public void StoreysAreReplicatedWithTheirElevationsAndLoads()
+    {
+        Solve();
+        Wall(90);
+        Program.Run("click BuildingCalculator.CreateStoriesFromPylons");
+        string[][] pylon = Storeys(1, 1);
+        Assert.Equal(new[] { 0f, 4450f, 7450f }, pylon.Select(r => (float)Math.Round(float.Parse(r[3]))));
+        Assert.Equal(new[] { 50f, 33.3f, 16.7f }, pylon.Select(r => (float)Math.Round(float.Parse(r[13]), 1)));
+        string[] wall = Engine.RootObjects.Where(g => g.name.StartsWith(ST.qc())).OrderBy(g => g.transform.position.y).Last().transform.GetChild(0).name.Split(';');
+        Assert.Equal(new[] { 7400f, 30f }, new[] { (float)Math.Round(float.Parse(wall[1])), float.Parse(wall[12]) });
+        Assert.Equal(3, Engine.RootObjects.Count(g => g.name.StartsWith(ST.pm())));
+    }
+
+    [Fact]
+    public void DatasetIsSavedAndTheResultsCleared()
+    {
+        Solve();
+        Program.Run("set BuildingCalculator.CreateDataSet true");
+        Program.Run("click BuildingCalculator.SaveDataSet");
+        string[] sample = System.IO.File.ReadAllText(Application.persistentDataPath + "/Data/FEMnet_" + ST.ry() + ".txt").Split(':');
+        Assert.Equal(4 * 2, sample[0].Split('|')[1].Trim().Split(' ').Length);
+        Assert.Equal(169 * 3, sample[1].Trim().Split(' ').Length);
+        Engine.Frame();
+        Assert.Null(GameObject.Find(ST.bw()));
+    }
+
+    [Fact]
+    public void ClearResultsRemovesTheSolvedSlab()
+    {
+        Solve();
+        Program.Run("click BuildingCalculator.ClearScene");
+        Engine.Frame();
+        Assert.Null(GameObject.Find(ST.qi()));
+        Assert.Null(GameObject.Find(ST.pz()));
+        Assert.Null(GameObject.Find(ST.bw()));
+    }
+
+    [Fact]
+    public void StoreysDatasetAndClearDoNothingOnceTheLicenceIsRefused()
+    {
+        Solve();
+        LicenseGate2.IsLicensed();
+        Assert.True(Engine.FramesUntil(() => !LicenseGate2.IsLicensed()));
+        Program.Run("click BuildingCalculator.CreateStoriesFromPylons");
+        Program.Run("click BuildingCalculator.SaveDataSet");
+        Program.Run("click BuildingCalculator.ClearScene");
+        Engine.Frame();
+        Assert.Single(Storeys(1, 1));
+        Assert.NotNull(GameObject.Find(ST.qi()));
+        Assert.NotNull(GameObject.Find(ST.pz()));
+    }
+
     [Fact]
     public void RandomPlacementStaysInsideTheWalls()
     {

@@ -361,7 +361,7 @@ public partial class BuildingCalculator : MonoBehaviour
                 if (i + 1 < nx && k + 1 < nz && slabInside[i, k] && slabInside[i + 1, k] && slabInside[i, k + 1] && slabInside[i + 1, k + 1])
                     triangles.AddRange(new[] { i * nz + k, i * nz + k + 1, (i + 1) * nz + k, (i + 1) * nz + k, i * nz + k + 1, (i + 1) * nz + k + 1 });
             }
-        GameObject o = new GameObject(parent.name);
+        GameObject o = new GameObject(parent.name + parent.transform.childCount);
         MeshFilter filter = o.AddComponent<MeshFilter>();
         filter.mesh = new Mesh { vertices = vertices, triangles = triangles.ToArray() };
         filter.mesh.RecalculateBounds();
