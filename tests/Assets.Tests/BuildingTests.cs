@@ -302,5 +302,20 @@ public class BuildingTests
         Assert.InRange(p.z, 0.1f, 3.9f);
         Assert.Equal("3", Play.Find<GeometryBuilder>().IterNum.text);
     }
-}
 
+    [Fact]
+    public void MoveAgentWalksTheAgentInsideTheWalls()
+    {
+        foreach (var (x, z) in new[] { (0f, 0f), (4f, 0f), (4f, 4f), (0f, 4f) })
+            new GameObject("WallLine").transform.position = new Vector3(x, 0, z);
+        GameObject agent = Play.Object(ST.gam());
+        agent.transform.position = new Vector3(2, 0, 2);
+        GeometryBuilder geo = Play.Find<GeometryBuilder>();
+        Program.Run("click GeometryBuilder.MoveAgent");
+        Assert.True(Engine.FramesUntil(() => geo.iter.text == "6", 500));
+        Assert.Equal("3", geo.IterNum.text);
+        Assert.NotEqual(new Vector3(2, 0, 2), agent.transform.position);
+        Assert.InRange(agent.transform.position.x, 0f, 4f);
+        Assert.InRange(agent.transform.position.z, 0f, 4f);
+    }
+}
