@@ -97,6 +97,21 @@ public class ModellingTests
     }
 
     [Fact]
+    public void PolygonOpeningIsCutOutOfTheSlab()
+    {
+        GameObject slab = DrawSlab();
+        Program.Run("click SurfaceCutter.OnEditHolePlane");
+        foreach (var (x, z) in new[] { (2f, 1f), (4f, 1f), (3f, 3f) })
+            Click(x, z, 0.2f);
+        Key(KeyCode.Return);
+        Assert.True(slab == null);
+        GameObject cut = Named("Hole_").Single(g => g.transform.parent == null);
+        Assert.False(Hits(cut, 3f, 1.5f));
+        Assert.True(Hits(cut, 2f, 2.5f));
+        Assert.Empty(Named("BasePoint"));
+    }
+
+    [Fact]
     public void LoadAreaIsAThinPlateNamedByItsLoad()
     {
         Program.Run("set SurfaceCutter.Load 7");
