@@ -49,7 +49,7 @@ public static partial class Scenes
         calc.HeightUpperInput = Field(calc, "HeightUpperInput", "30");
         calc.HeightLowerInput = Field(calc, "HeightLowerInput", "30");
         calc.Hbok = Field(calc, "Hbok", "30");
-        calc.NumIteraciy = Field(calc, "NumIteraciy", "20000");
+        calc.NumIteraciy = Field(calc, "NumIteraciy", "100000");
         calc.TochnostReheniy = Field(calc, "TochnostReheniy", "0.001");
         foreach (string field in new[] { "Sbuilding", "VbetonaItog", "VbetonaPlit", "VbetonaPylons", "VbetonaWall", "RashodArmPlates", "RashodArmPylons", "RashodArmWall", "RashodItog", "Effectivnost", "CoastBulding" })
             typeof(BuildingCalculator).GetField(field).SetValue(calc, Field(calc, field, "0"));

@@ -154,6 +154,8 @@ public partial class BuildingCalculator : MonoBehaviour
                 LastValue = 1f - wGrid.Select((v, c) => v * springGrid[c]).Sum() / total;
                 yield return null;
             }
+            foreach (ComputeBuffer buffer in new[] { bufW, bufWNext, bufLoad, bufSpring, bufMask })
+                buffer.Release();
 
             float[,] w = new float[nx, nz];
             for (int i = 0; i < nx; i++)
