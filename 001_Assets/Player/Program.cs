@@ -135,6 +135,7 @@ public static class Program
             case Toggle t: t.isOn = bool.Parse(value); return;
             case Slider sl: sl.value = float.Parse(value, CultureInfo.InvariantCulture); return;
             case TMP_InputField i: i.text = value; return;
+            case InputField i: i.text = value; return;
             case Text t: t.text = value; return;
             case TMP_Text t: t.text = value; return;
         }

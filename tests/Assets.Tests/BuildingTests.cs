@@ -30,19 +30,15 @@ public class BuildingTests
         Assert.False(calc.SolverFon.activeSelf);
     }
 
-    // A 6 x 6 m slab 200 mm thick with its contour record, and pylons under it, as the modelling tools leave them.
-    static GameObject Slab()
+    // A slab 200 mm thick, its top at 3.1 m, through the corners (x, z in m; a 6 x 6 m square by default) with its contour
+    // record, and pylons under it, as the modelling tools leave them.
+    static GameObject Slab(params float[] outline)
     {
-        GameObject slab = GameObject.CreatePrimitive(PrimitiveType.Cube);
-        slab.name = ST.pm() + "01_01_2026_10_00" + "17";
-        slab.transform.position = new Vector3(3, 3, 3);
-        slab.transform.localScale = new Vector3(6, 0.2f, 6);
-        new GameObject(slab.name + ";200;0;0;0;6000;0;6000;6000;0;6000").transform.SetParent(slab.transform);
-        GameObject body = GameObject.CreatePrimitive(PrimitiveType.Cube);
-        body.transform.position = slab.transform.position;
-        body.transform.localScale = slab.transform.localScale;
-        body.transform.SetParent(slab.transform);
-        new GameObject("Corners").transform.SetParent(slab.transform);
+        outline = outline.Length > 0 ? outline : new float[] { 0, 0, 6, 0, 6, 6, 0, 6 };
+        var corners = Enumerable.Range(0, outline.Length / 2).Select(i => new GameObject { transform = { position = new Vector3(outline[2 * i], 3.1f, outline[2 * i + 1]) } }).ToList();
+        GameObject slab = Play.Find<OpenSave>().NewWall(corners, 0.2f, ST.pm() + "01_01_2026_10_00" + "17");
+        new GameObject(slab.name + ";3100;200;" + string.Join(";", outline.Select(v => v * 1000)) + ";").transform.SetParent(slab.transform);
+        corners.ForEach(UnityEngine.Object.Destroy);
         return slab;
     }
 
@@ -58,26 +54,41 @@ public class BuildingTests
         return pylon;
     }
 
+    static float Legend(GameObject root, int i) => float.Parse(root.transform.GetChild(1).name.Split(';')[i], System.Globalization.CultureInfo.InvariantCulture);
+
     [Fact]
     public void CalculateSlabDrawsItsDiagramsAndPylonLoads()
     {
-        Slab();
+        // an L-shaped slab (the 2 x 2 m corner at x, z > 4 m cut off), the pylon in that corner outside it
+        Slab(0, 0, 6, 0, 6, 4, 4, 4, 4, 6, 0, 6);
         foreach (var (x, z) in new[] { (1f, 1f), (5f, 1f), (1f, 5f), (5f, 5f) })
             Pylon(x, z);
-        Program.Run("click BuildingCalculator.PreProcessor");
-        Assert.True(calc.SolverFon.activeSelf);
-        Assert.True(Engine.FramesUntil(() => !calc.SolverFon.activeSelf, 3000));
+        float[] last = null;
+        for (int run = 0; run < 2; run++)
+        {
+            Program.Run("click BuildingCalculator.PreProcessor");
+            Assert.True(calc.SolverFon.activeSelf);
+            Assert.True(Engine.FramesUntil(() => !calc.SolverFon.activeSelf, 3000));
 
-        Assert.True(calc.displasment.activeSelf);
-        string[] range = calc.displasment.transform.GetChild(1).name.Split(';');
-        Assert.True(float.Parse(range[0], System.Globalization.CultureInfo.InvariantCulture) > 0);
-        Assert.Equal(range[0], calc.ResultLabel20.text.Replace(',', '.'));
-        Assert.Equal(169, calc.displasment.transform.GetChild(0).childCount);
-        float[] loads = calc.LoadPylon1stFloor.transform.Cast<Transform>().Select(t => float.Parse(t.name)).ToArray();
-        Assert.Equal(4, loads.Length);
-        Assert.Equal(36 * (0.2 * 1.2 + 0.5 * 1.1 + 2.5 * 0.2), loads.Sum(), 1);
-        Assert.True(calc.MomentXDiagram.transform.GetChild(0).childCount > 0);
-        Assert.True(calc.Axverh.transform.GetChild(0).childCount > 0);
+            Assert.True(calc.displasment.activeSelf);
+            string[] range = calc.displasment.transform.GetChild(1).name.Split(';');
+            Assert.True(float.Parse(range[0], System.Globalization.CultureInfo.InvariantCulture) > 0);
+            Assert.Equal(range[0], calc.ResultLabel20.text.Replace(',', '.'));
+            Assert.Equal(169 - 16, calc.displasment.transform.GetChild(0).childCount);
+            float[] loads = calc.LoadPylon1stFloor.transform.Cast<Transform>().Select(t => float.Parse(t.name)).OrderBy(n => n).ToArray();
+            Assert.Equal(4, loads.Length);
+            Assert.Equal(0f, loads[0]);
+            Assert.Equal(32 * (0.2 * 1.2 + 0.5 * 1.1 + 2.5 * 0.2), loads.Sum(), 0);
+            // As of the top bars along x (cm²/m) from the largest hogging moment: M / (0.9 h0 Rs), h0 = 200 - 30 mm, A400 (Rs 35000 t/m²)
+            Assert.Equal(-Legend(calc.MomentXDiagram, 1) / (0.9 * 0.17 * 35000) * 1e4, Legend(calc.Axverh, 0), 1);
+            // the second calculation gives the same result in place of the first
+            if (last != null) Assert.Equal(last, loads);
+            last = loads;
+            Engine.Frame();
+            Assert.Single(Engine.RootObjects, g => g.name == ST.qi());
+            Assert.Single(Engine.RootObjects, g => g.name == ST.pz());
+            Assert.Single(Engine.RootObjects, g => g.name == ST.bw());
+        }
     }
 
     static GameObject Wall(float n)
@@ -93,14 +104,15 @@ public class BuildingTests
     [Fact]
     public void WallRebarCagesFollowTheWallLoad()
     {
-        GameObject wall = Wall(300);
+        // As = (0.85 N - A Rb) / Rs over both faces of the 4 m wall, 5 bars a metre: 2200 t needs bars of 18 mm
+        GameObject wall = Wall(2200);
         Program.Run("click BuildingCalculator.BuildRebarCages");
         Engine.Frame();
         Assert.Equal(2, wall.transform.childCount);
         Transform cage = wall.transform.GetChild(1);
         string[] groups = cage.name.Split('/');
         Assert.Equal(2, groups.Length);
-        Assert.StartsWith("0.01-", groups[0]);
+        Assert.StartsWith("0.018-", groups[0]);
         Assert.True(cage.GetComponent<MeshFilter>().sharedMesh.vertices.Length > 100);
         Assert.Equal(18, cage.gameObject.layer);
     }
@@ -108,6 +120,8 @@ public class BuildingTests
     [Fact]
     public void BuildingIsAssembledWithItsSummary()
     {
+        Program.Run("click BuildingCalculator.CombineToBuilding");
+        Assert.False(calc.SolverFon.activeSelf);
         Slab();
         Pylon(1, 1);
         Wall(100);
@@ -184,6 +198,11 @@ public class BuildingTests
         Program.Run("set GeometryBuilder.Magnet true");
         Program.Run("click GeometryBuilder.CreatePilon2");
         Assert.True(Vector3.Distance(new Vector3(3, 1, 4.9f), Play.Object(ST.fxj()).transform.position) < 1e-3f);
+        // a pylon area drawn beside that place: the next pylon placed there overlaps it and is removed
+        new GameObject(ST.hs()).transform.position = new Vector3(3.4f, 1, 4.9f);
+        Program.Run("click GeometryBuilder.BuildWallsFromLines");
+        Program.Run("click GeometryBuilder.CreatePilon2");
+        Assert.Single(Engine.RootObjects, g => g.name == ST.fxj());
     }
 
     [Fact]
@@ -197,6 +216,8 @@ public class BuildingTests
         Assert.Equal("2.5", sample[0]);
         Assert.Equal("2", sample[48]);
         Assert.Equal(1f, marker.transform.position.x);
+        Program.Run("click SkyPier.SaveCoordinatesToFile");
+        Assert.EndsWith("2.5 " + string.Concat(Enumerable.Repeat("0 ", 47)) + "1", System.IO.File.ReadAllLines(Application.persistentDataPath + "/Data2/input_data2.txt")[1].Trim());
     }
 
     void Solve()
@@ -211,6 +232,9 @@ public class BuildingTests
     [Fact]
     public void DiagramSwitchShowsOneDiagramWithItsLegend()
     {
+        // before any calculation the empty diagram shows without a legend
+        Program.Run("set BuildingCalculator.Diagramma 3");
+        Assert.True(calc.MomentYDiagram.activeSelf);
         Solve();
         Program.Run("set BuildingCalculator.Diagramma 2");
         Assert.True(calc.MomentXDiagram.activeSelf);
@@ -236,8 +260,11 @@ public class BuildingTests
     [Fact]
     public void StoreysAreReplicatedWithTheirElevationsAndLoads()
     {
-        Solve();
+        // no calculation first: the storey height is the one picked (3000 mm)
+        Slab();
+        Pylon(1, 1);
         Wall(90);
+        Program.Run("set BuildingCalculator.HeightDropdown 1");
         Program.Run("click BuildingCalculator.CreateStoriesFromPylons");
         string[][] pylon = Storeys(1, 1);
         Assert.Equal(new[] { 0f, 4450f, 7450f }, pylon.Select(r => (float)Math.Round(float.Parse(r[3]))));
@@ -289,18 +316,23 @@ public class BuildingTests
     [Fact]
     public void RandomPlacementStaysInsideTheWalls()
     {
-        foreach (var (x, z) in new[] { (0f, 0f), (4f, 0f), (4f, 4f), (0f, 4f) })
+        // a triangle of walls: the random points of its bounds outside it are not taken
+        foreach (var (x, z) in new[] { (0f, 0f), (4f, 0f), (0f, 4f) })
         {
             new GameObject("WallLine").transform.position = new Vector3(x, 0, z);
             new GameObject(ST.fxh()).transform.position = new Vector3(x, 0, z);
         }
         Program.Run("click GeometryBuilder.UpdateBoundsLabels");
+        Program.Run("set GeometryBuilder.Num 20");
         Program.Run("click GeometryBuilder.BeginRandomize");
-        Engine.Frames(60);
-        Vector3 p = Play.Object(ST.gam()).transform.position;
-        Assert.InRange(p.x, 0.1f, 3.9f);
-        Assert.InRange(p.z, 0.1f, 3.9f);
-        Assert.Equal("3", Play.Find<GeometryBuilder>().IterNum.text);
+        for (int i = 0; i < 150; i++)
+        {
+            Engine.Frame();
+            Vector3 p = Play.Object(ST.gam()).transform.position;
+            Assert.InRange(p.x + p.z, 0f, 4f);
+        }
+        Assert.NotEqual(Vector3.zero, Play.Object(ST.gam()).transform.position);
+        Assert.Equal("20", Play.Find<GeometryBuilder>().IterNum.text);
     }
 
     [Fact]

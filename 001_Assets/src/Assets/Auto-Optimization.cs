@@ -123,6 +123,12 @@ public partial class BuildingCalculator : MonoBehaviour
             if (go.name.Length < 40 && go.name.Length > 11 && go.name.Substring(0, 12) == Localization.StringTable.pm())
             {
                 jg = go.transform.position;
+                if (go.transform.childCount < 3)
+                {
+                    allObjects.Add(go.gameObject);
+                    wwc.Add(go.GetComponent<Collider>().bounds.center.z - go.GetComponent<Collider>().bounds.size.z);
+                    continue;
+                }
                 Transform MonolitOboimaTrans = go.gameObject.transform.GetChild(1);
                 Transform YglyOboimaTrans = go.gameObject.transform.GetChild(2);
                 allObjects.Add(MonolitOboimaTrans.gameObject);
@@ -147,7 +153,7 @@ public partial class BuildingCalculator : MonoBehaviour
         }
         catch
         {
-
+            SolverFon.SetActive(false);
         }
 
     }
@@ -301,7 +307,7 @@ public partial class BuildingCalculator : MonoBehaviour
         int blabla1 = 3;
         for (int i = 3; i < YglygolY.Count; i += 2)
         {
-            if (YglygolY[i].Length > 2)
+            if (YglygolY[i].Length > 0)
             {
                 var ghi = double.Parse(YglygolY[blabla1].Replace(',', '.'),
                                       System.Globalization.CultureInfo.InvariantCulture.NumberFormat) / 1000d;
@@ -319,7 +325,7 @@ public partial class BuildingCalculator : MonoBehaviour
     public void CreateStoriesFromPylons()
     {
         var divider = int.Parse(NumEtagey.text.Trim());
-        float DopYgol = ElapsedOffset + ElapsedLimit;
+        float DopYgol = float.Parse(HeightDropdown.options[HeightDropdown.value].text.Trim(), System.Globalization.CultureInfo.InvariantCulture) / 1000;
         if (!LicenseGate2.IsLicensed())
             return;
 

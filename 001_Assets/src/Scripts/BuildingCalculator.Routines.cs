@@ -74,6 +74,9 @@ public partial class BuildingCalculator : MonoBehaviour
     IEnumerator RunSolverLoop()
     {
         solving = true;
+        // a new calculation replaces the results of the last one
+        foreach (string root in new[] { Localization.StringTable.qi(), Localization.StringTable.pz(), Localization.StringTable.bw() })
+            Destroy(GameObject.Find(root));
         Measurements = new List<double>();
         NodePositions = new List<Vector3>();
         try
@@ -81,8 +84,6 @@ public partial class BuildingCalculator : MonoBehaviour
             Bounds box = CachedPylon.GetComponent<Collider>().bounds;
             float h = float.Parse(FEMsize.options[FEMsize.value].text.Trim(), CultureInfo.InvariantCulture) / 1000;
             ElementSizeFactor = h;
-            ElapsedLimit = box.size.y;
-            ElapsedOffset = float.Parse(HeightDropdown.options[HeightDropdown.value].text.Trim(), CultureInfo.InvariantCulture) / 1000;
             BoundBox.transform.position = box.center;
             BoundBox.transform.localScale = box.size;
 

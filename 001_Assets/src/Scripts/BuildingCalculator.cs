@@ -125,6 +125,7 @@ public partial class BuildingCalculator : MonoBehaviour
     private float ProbeCSpan;
     public void SetSizeFromName(GameObject spatu)
     {
+        if (spatu.transform.childCount < 2) return;
         var sd = spatu.transform.GetChild(1).name.Split(';').ToList();
          float sd1= float.Parse(sd[0].Replace(',', '.'), CultureInfo.InvariantCulture.NumberFormat);
          float sd2 = float.Parse(sd[1].Replace(',', '.'), CultureInfo.InvariantCulture.NumberFormat);

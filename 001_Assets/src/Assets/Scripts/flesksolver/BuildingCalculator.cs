@@ -218,6 +218,8 @@ public partial class BuildingCalculator : MonoBehaviour
     public void PreProcessor()
     {
         GameObject[] allObjects = FindObjectsByType<GameObject>(FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID);
+        BodyObjects.Clear();
+        MarkedGroups.Clear();
 
         foreach (GameObject obj in allObjects)
         {

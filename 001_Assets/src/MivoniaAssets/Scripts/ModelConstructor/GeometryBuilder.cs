@@ -508,10 +508,10 @@ public partial class GeometryBuilder : MonoBehaviour
             tw.Close();
         }
 
-        if (System.IO.File.Exists(Application.persistentDataPath + "/Data/" + filePath + ".txt"))
+        if (System.IO.File.Exists(Application.persistentDataPath + "/Data2/" + filePath + ".txt"))
         {
             StringBuilder a = new StringBuilder();
-            TextWriter tw = new StreamWriter(Application.persistentDataPath + "/Data/" + filePath + ".txt", true);
+            TextWriter tw = new StreamWriter(Application.persistentDataPath + "/Data2/" + filePath + ".txt", true);
             for (int i = 0; i < distT.Count; i++)
             {
                 tw.Write(distT[i] + " ");
