@@ -26,10 +26,16 @@ public static partial class Scenes
         cutter.Load = Field(cutter, "Load", "5");
         foreach (string m in new[] { "PlaneAnchorMat", "PlaneMatEdit", "PlaneMat" })
             typeof(SurfaceCutter).GetField(m).SetValue(cutter, new Material(matUnlit) { name = m });
-        Wire(Child<Button>(cutter, "OnEditPlane"), cutter, "OnEditPlane", cutter.OnEditPlane);
-        Wire(Child<Button>(cutter, "OnEditHolePlane"), cutter, "OnEditHolePlane", cutter.OnEditHolePlane);
-        Wire(Child<Button>(cutter, "OnEditHolePlane2"), cutter, "OnEditHolePlane2", cutter.OnEditHolePlane2);
-        Wire(Child<Button>(cutter, "OnEditLoadArea"), cutter, "OnEditLoadArea", cutter.OnEditLoadArea);
+        // One panel open at a time (the tools read the open one's fields): a tab button each, the slab's open first.
+        GameObject[] panels = { cutter.PlanePanel, cutter.HolePlanePanel, cutter.PipePanel };
+        foreach (GameObject panel in panels)
+            Wire(Child<Button>(cutter, panel.name + "Tab"), panel.transform, "SetActive", () => { foreach (GameObject p in panels) p.SetActive(p == panel); });
+        cutter.HolePlanePanel.SetActive(false);
+        cutter.PipePanel.SetActive(false);
+        Wire(Child<Button>(cutter.PlanePanel.transform, "OnEditPlane"), cutter, "OnEditPlane", cutter.OnEditPlane);
+        Wire(Child<Button>(cutter.HolePlanePanel.transform, "OnEditHolePlane"), cutter, "OnEditHolePlane", cutter.OnEditHolePlane);
+        Wire(Child<Button>(cutter.HolePlanePanel.transform, "OnEditHolePlane2"), cutter, "OnEditHolePlane2", cutter.OnEditHolePlane2);
+        Wire(Child<Button>(cutter.PipePanel.transform, "OnEditLoadArea"), cutter, "OnEditLoadArea", cutter.OnEditLoadArea);
 
         var walls = Add<WallEditor>();
         walls.WallPanel = Child<Image>(walls, "WallPanel").gameObject;

@@ -73,8 +73,13 @@ public class OpenSave : MonoBehaviour
         List<int> triangles = new List<int>();
         foreach (GameObject c in corners) vertices.Add(c.transform.position);
         foreach (GameObject c in corners) vertices.Add(c.transform.position - Vector3.up * thickness);
-        for (int i = 1; i + 1 < n; i++)
-            triangles.AddRange(new[] { 0, i, i + 1, n, n + i + 1, n + i });
+        Triangulator outline = new Triangulator(corners.Select(c => new System.Drawing.PointF(c.transform.position.x, c.transform.position.z)).ToArray());
+        bool clockwise = outline.IsClockwise();
+        foreach (Triangle t in outline.Triangulate())
+        {
+            int a = Array.IndexOf(outline.Points, t.Points[0]), b = Array.IndexOf(outline.Points, t.Points[1]), c = Array.IndexOf(outline.Points, t.Points[2]);
+            triangles.AddRange(clockwise ? new[] { a, b, c, n + a, n + c, n + b } : new[] { c, b, a, n + a, n + b, n + c });
+        }
         for (int i = 0; i < n; i++)
         {
             int j = (i + 1) % n;

@@ -154,7 +154,7 @@ public class SurfaceCutter : MonoBehaviour
 		firstCollider = a.GetComponent<Collider>();
 		secondCollider = b.GetComponent<Collider>();
 		UnityEngine.GameObject gameObject = new UnityEngine.GameObject("Hole_" + DateTime.Now.ToString("HH_mm_ss_ffff") + Random.Range(1, 9999).ToString());
-		gameObject.layer = 14;
+		gameObject.layer = 11;
 		if (firstCollider.bounds.Intersects(secondCollider.bounds))
 		{
 			CsgMeshConverter result = MeshOperator.Subtract(a, b);

@@ -207,6 +207,7 @@ namespace UnityEngine
         internal override bool LocalRaycast(Ray ray, ref RaycastHit hit)
         {
             var box = new Bounds(center, size);
+            if (box.Contains(ray.origin)) return false;
             if (!box.IntersectRay(ray, out float t)) return false;
             hit.point = ray.GetPoint(t);
             Vector3 q = hit.point - center;
@@ -229,7 +230,7 @@ namespace UnityEngine
         {
             Vector3 m = ray.origin - center;
             float b = Vector3.Dot(m, ray.direction), c = m.sqrMagnitude - radius * radius, disc = b * b - c;
-            if (disc < 0f) return false;
+            if (disc < 0f || c < 0f) return false;
             float t = -b - Mathf.Sqrt(disc);
             if (t < 0f) t = -b + Mathf.Sqrt(disc);
             if (t < 0f) return false;

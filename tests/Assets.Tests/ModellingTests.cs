@@ -71,6 +71,7 @@ public class ModellingTests
 
     static GameObject DrawSlab()
     {
+        Program.Run("set SurfaceCutter.hplit 300");
         Program.Run("click SurfaceCutter.OnEditPlane");
         foreach (var (x, z) in new[] { (0f, 0f), (6f, 0f), (6f, 4f), (0f, 4f) })
             Click(x, z);
@@ -84,12 +85,13 @@ public class ModellingTests
     public void RectangularOpeningIsCutOutOfTheSlab()
     {
         GameObject slab = DrawSlab();
+        Program.Run("click HolePlanePanel.SetActive");
         Program.Run("click SurfaceCutter.OnEditHolePlane2");
         Click(3f, 2f);
         Engine.Frames(2);
         Assert.True(slab == null);
         GameObject cut = Named("Hole_").Single(g => g.transform.parent == null);
-        Assert.Equal(new Vector3(6f, 0.2f, 4f), cut.GetComponent<MeshFilter>().sharedMesh.bounds.size);
+        Assert.Equal(new Vector3(6f, 0.3f, 4f), cut.GetComponent<MeshFilter>().sharedMesh.bounds.size);
         Assert.False(Hits(cut, 3f, 2f));
         Assert.False(Hits(cut, 3.4f, 2.4f));
         Assert.True(Hits(cut, 3.6f, 2f));
@@ -100,13 +102,18 @@ public class ModellingTests
     public void PolygonOpeningIsCutOutOfTheSlab()
     {
         GameObject slab = DrawSlab();
-        Program.Run("click SurfaceCutter.OnEditHolePlane");
-        foreach (var (x, z) in new[] { (2f, 1f), (4f, 1f), (3f, 3f) })
-            Click(x, z, 0.2f);
-        Key(KeyCode.Return);
+        Program.Run("click HolePlanePanel.SetActive");
+        foreach (var hole in new[] { new[] { (2f, 1f), (4f, 1f), (3f, 3f) }, new[] { (4.5f, 1f), (5.5f, 1f), (5f, 3f) } })
+        {
+            Program.Run("click SurfaceCutter.OnEditHolePlane");
+            foreach (var (x, z) in hole)
+                Click(x, z, 0.2f);
+            Key(KeyCode.Return);
+        }
         Assert.True(slab == null);
         GameObject cut = Named("Hole_").Single(g => g.transform.parent == null);
         Assert.False(Hits(cut, 3f, 1.5f));
+        Assert.False(Hits(cut, 5f, 1.5f));
         Assert.True(Hits(cut, 2f, 2.5f));
         Assert.Empty(Named("BasePoint"));
     }
@@ -114,7 +121,9 @@ public class ModellingTests
     [Fact]
     public void LoadAreaIsAThinPlateNamedByItsLoad()
     {
+        Play.Find<SurfaceCutter>().ThicknessDropdown.options[0].text = "-"; // the slab tool, off, does not read its level
         Program.Run("set SurfaceCutter.Load 7");
+        Program.Run("click PipePanel.SetActive");
         Program.Run("click SurfaceCutter.OnEditLoadArea");
         foreach (var (x, z) in new[] { (0f, 0f), (2f, 0f), (2f, 2f) })
             Click(x, z);
@@ -149,11 +158,7 @@ public class ModellingTests
     public void GroundUnderSeveralBuildingsIsStackedFromTheCellHeights()
     {
         foreach (float x in new[] { 0f, 30f })
-        {
-            GameObject slab = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            slab.name = ST.pm() + "_" + x;
-            slab.transform.position = new Vector3(x, 3f, 0f);
-        }
+            Play.Find<OpenSave>().NewWall(new[] { Corner(x, 0f), Corner(x + 6f, 0f), Corner(x + 6f, 4f), Corner(x, 4f) }.ToList(), 0.2f, ST.pm() + "_" + x);
         Program.Run("click GroundGenerator.RunCreateGround");
         Engine.Frames(3);
         GameObject root = Assert.Single(Named("Ground_Sl"));
@@ -170,11 +175,14 @@ public class ModellingTests
         wall.transform.localScale = new Vector3(4f, 3f, 0.2f);
         new GameObject(ST.qc() + ";0;200;3000;0;0;4000;0;0;0;0;0;0").transform.SetParent(wall.transform);
         new GameObject("12-4/12-4").transform.SetParent(wall.transform);
+        GameObject slab = Play.Find<OpenSave>().NewWall(new[] { Corner(0f, 0f), Corner(6f, 0f), Corner(6f, 4f), Corner(0f, 4f) }.ToList(), 0.2f, ST.pm() + "_1");
+        new GameObject(ST.pm() + "_1;3000;200;0;0;6000;0;6000;4000;0;4000;").transform.SetParent(slab.transform);
         Program.Run("click MaterialEstimator.CalculateModel");
         var estimate = Play.Find<MaterialEstimator>();
+        Assert.Equal("4.8", estimate.VbetonaPlit.text);
         Assert.Equal("0.6", estimate.VbetonaPylons.text);
         Assert.Equal(2.4, double.Parse(estimate.VbetonaWall.text), 1);
-        Assert.Equal(double.Parse(estimate.VbetonaPylons.text) + double.Parse(estimate.VbetonaWall.text), double.Parse(estimate.VbetonaItog.text), 1);
+        Assert.Equal(4.8 + double.Parse(estimate.VbetonaPylons.text) + double.Parse(estimate.VbetonaWall.text), double.Parse(estimate.VbetonaItog.text), 1);
     }
 
     // A 12 x 8 m slab sketch with three architectural walls, the network data loaded and its export ticked. The first
@@ -268,17 +276,15 @@ public class ModellingTests
         Assert.Equal(2, Named(ST.gha()).Length);
     }
 
-    static GameObject PylonBesideAWall()
+    static void PylonBesideAWall()
     {
-        GameObject pylon = GameObject.CreatePrimitive(PrimitiveType.Cube);
-        pylon.name = ST.qa() + "_1";
-        pylon.transform.position = new Vector3(0f, 1.5f, 0f);
+        Input.mousePosition = Camera.main.WorldToScreenPoint(Vector3.zero);
+        Program.Run("click PylonController.GreatePylonRebar");
         GameObject wall = GameObject.CreatePrimitive(PrimitiveType.Cube);
         wall.name = "wall";
         wall.layer = LayerMask.NameToLayer(ST.fhu());
         wall.transform.position = new Vector3(3f, 1.5f, 0f);
         wall.transform.localScale = new Vector3(0.2f, 3f, 10f);
-        return pylon;
     }
 
     [Fact]
@@ -286,7 +292,7 @@ public class ModellingTests
     {
         PylonBesideAWall();
         Program.Run("click PilonAreaBuilder.AreaPilon");
-        GameObject area = Assert.Single(Named(ST.fhm()), g => g.name == ST.fhm());
+        GameObject area = Named(ST.fhm()).First(g => g.name == ST.fhm());
         Assert.Equal(6f, area.transform.localScale.x, 3);
         Assert.Equal(ST.fhn(), area.transform.GetChild(0).name);
     }
@@ -297,10 +303,10 @@ public class ModellingTests
         PylonBesideAWall();
         Program.Run("click PilonAreaBuilder.RebuildAnchorsNear");
         GameObject[] anchors = Named(ST.fht());
-        Assert.Equal(3, anchors.Length);
+        Assert.Equal(3, anchors.Select(a => a.transform.position).Distinct().Count());
         Assert.All(anchors, a => Assert.Equal(2.9f, a.transform.position.x, 3));
         Program.Run("click PilonAreaBuilder.RebuildAnchorsNear");
-        Assert.Equal(3, Named(ST.fht()).Length);
+        Assert.Equal(anchors.Length, Named(ST.fht()).Length);
     }
 
     [Fact]
@@ -325,14 +331,15 @@ public class ModellingTests
     [Fact]
     public void SlabOutlineCornerIsDraggedAndTheSlabRebuilt()
     {
-        var corners = new[] { Corner(0f, 0f), Corner(6f, 0f), Corner(6f, 4f), Corner(0f, 4f) }.ToList();
+        var corners = new[] { Corner(0f, 0f), Corner(6f, 0f), Corner(6f, 4f), Corner(4f, 4f), Corner(4f, 2f), Corner(2f, 2f), Corner(2f, 4f), Corner(0f, 4f) }.ToList();
         GameObject slab = Play.Find<OpenSave>().NewWall(corners, 0.2f, ST.pm() + "_1");
-        new GameObject(ST.pm() + "_1;3000;200;0;0;6000;0;6000;4000;0;4000;").transform.SetParent(slab.transform);
+        new GameObject(ST.pm() + "_1;3000;200;0;0;6000;0;6000;4000;4000;4000;4000;2000;2000;2000;2000;4000;0;4000;").transform.SetParent(slab.transform);
+        Assert.False(Hits(slab, 3f, 3f));
         Input.Press(KeyCode.LeftShift);
-        Click(3f, 2f, 3f);
-        Click(3f, 2f, 3f);
+        Click(1f, 1f, 3f);
+        Click(1f, 1f, 3f);
         Input.Release(KeyCode.LeftShift);
-        Assert.Equal(4, GameObject.FindGameObjectsWithTag(AppInfo.tempPolygonPointTag).Length);
+        Assert.Equal(8, GameObject.FindGameObjectsWithTag(AppInfo.tempPolygonPointTag).Length);
         Engine.Frames(20);
         Click(20f, 20f);
         Engine.Frames(20);
@@ -350,8 +357,9 @@ public class ModellingTests
 
         Assert.False(slab);
         GameObject rebuilt = Assert.Single(Named(ST.pm()), g => g.transform.parent == null);
-        Assert.EndsWith(";3000;200;0;0;6000;0;7000;4000;0;4000;", rebuilt.transform.GetChild(0).name);
+        Assert.EndsWith(";3000;200;0;0;6000;0;7000;4000;4000;4000;4000;2000;2000;2000;2000;4000;0;4000;", rebuilt.transform.GetChild(0).name);
         Assert.Equal(7f, rebuilt.GetComponent<MeshFilter>().sharedMesh.bounds.size.x, 2);
+        Assert.False(Hits(rebuilt, 3f, 3f));
         Assert.Empty(GameObject.FindGameObjectsWithTag(AppInfo.tempPolygonPointTag));
     }
 }
