@@ -88,6 +88,7 @@ public static partial class Scenes
         geo.Magnet = Child<Toggle>(geo, "Magnet");
         Wire(Child<Button>(geo, "BuildWallsFromLines"), geo, "BuildWallsFromLines", geo.BuildWallsFromLines);
         Wire(Child<Button>(geo, "CreatePilon2"), geo, "CreatePilon2", geo.CreatePilon2);
+        Wire(Child<Button>(geo, "BuildAnchorsForPoints"), geo, "BuildAnchorsForPoints", geo.BuildAnchorsForPoints);
         Wire(Child<Button>(geo, "UpdateBoundsLabels"), geo, "UpdateBoundsLabels", geo.UpdateBoundsLabels);
         Wire(Child<Button>(geo, "BeginRandomize"), geo, "BeginRandomize", geo.BeginRandomize);
         Wire(Child<Button>(geo, "MoveAgent"), geo, "MoveAgent", geo.MoveAgent);

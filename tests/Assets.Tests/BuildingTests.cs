@@ -316,13 +316,13 @@ public class BuildingTests
     [Fact]
     public void RandomPlacementStaysInsideTheWalls()
     {
-        // a triangle of walls: the random points of its bounds outside it are not taken
+        // a triangle of walls (its corners) and a wall as WallEditor names them mark the bounds; random points outside the triangle are not taken
         foreach (var (x, z) in new[] { (0f, 0f), (4f, 0f), (0f, 4f) })
-        {
             new GameObject("WallLine").transform.position = new Vector3(x, 0, z);
-            new GameObject(ST.fxh()).transform.position = new Vector3(x, 0, z);
-        }
+        Wall(0);
+        Program.Run("click GeometryBuilder.BuildAnchorsForPoints");
         Program.Run("click GeometryBuilder.UpdateBoundsLabels");
+        Assert.Equal(new[] { "4", "5" }, new[] { Play.Find<GeometryBuilder>().Xmax.text, Play.Find<GeometryBuilder>().YMaxLabel.text });
         Program.Run("set GeometryBuilder.Num 20");
         Program.Run("click GeometryBuilder.BeginRandomize");
         for (int i = 0; i < 150; i++)

@@ -183,6 +183,10 @@ public class ModellingTests
         Assert.Equal("0.6", estimate.VbetonaPylons.text);
         Assert.Equal(2.4, double.Parse(estimate.VbetonaWall.text), 1);
         Assert.Equal(4.8 + double.Parse(estimate.VbetonaPylons.text) + double.Parse(estimate.VbetonaWall.text), double.Parse(estimate.VbetonaItog.text), 1);
+        // the building assembled after it shows the estimate's total in its summary
+        Program.Run("click BuildingCalculator.CombineToBuilding");
+        Assert.True(Engine.FramesUntil(() => Engine.RootObjects.Any(g => g.name.StartsWith(ST.ggl())), 500));
+        Assert.Contains(estimate.VbetonaItog.text + ST.hze(), Engine.RootObjects.First(g => g.name.StartsWith(ST.ggl())).GetComponentInChildren<TextMesh>().text);
     }
 
     // A 12 x 8 m slab sketch with three architectural walls, the network data loaded and its export ticked. The first

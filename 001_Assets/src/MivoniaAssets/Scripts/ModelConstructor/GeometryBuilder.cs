@@ -258,10 +258,10 @@ public partial class GeometryBuilder : MonoBehaviour
                 Vector3 ps = obj.transform.position;
                 anchorObject = GameObject.CreatePrimitive(PrimitiveType.Sphere);
                 anchorObject.name = "PointWall";
-                anchorObject.transform.position = new Vector3(ps.x, 5298, ps.z);
-                anchorObject.transform.localScale = new Vector3(-3313, 6140, 8813);
+                anchorObject.transform.position = new Vector3(ps.x, 0, ps.z);
+                anchorObject.transform.localScale = new Vector3(0.4f, 0.4f, 0.4f);
                 anchorObject.GetComponent<Renderer>().material = PilonAnchorMat;
-                PilonAnchorMat.color = new Color(-1687, 6334, -1493, 8682);
+                PilonAnchorMat.color = new Color(0, 1, 0, 1);
                 anchorObject.AddComponent<MeshCollider>();
                 anchorObject.layer = 0;
                 
