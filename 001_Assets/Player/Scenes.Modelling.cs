@@ -105,8 +105,9 @@ public static partial class Scenes
         foreach (string f in new[] { "ProcentArm", "ProcentArmPlita", "ProcentArmPylon", "ProcentArmWall", "CoastBetona", "CoastArm", "CoastRabot" })
             typeof(MaterialEstimator).GetField(f).SetValue(estimate, Field(estimate, f, f.StartsWith("Coast") ? "10000" : "10"));
         // the summary is one panel: the estimate fills the building panel's fields
+        BuildingCalculator calc = Object.FindObjectOfType<BuildingCalculator>();
         foreach (string f in new[] { "Sbuilding", "VbetonaItog", "VbetonaPlit", "VbetonaPylons", "VbetonaWall", "RashodArmPlates", "RashodArmPylons", "RashodArmWall", "RashodItog", "Effectivnost", "CoastBulding" })
-            typeof(MaterialEstimator).GetField(f).SetValue(estimate, typeof(BuildingCalculator).GetField(f).GetValue(Object.FindObjectOfType<BuildingCalculator>()));
+            typeof(MaterialEstimator).GetField(f).SetValue(estimate, typeof(BuildingCalculator).GetField(f).GetValue(calc));
         Wire(Child<Button>(estimate, "CalculateModel"), estimate, "CalculateModel", estimate.CalculateModel);
 
         var solve = Add<SolveController>();

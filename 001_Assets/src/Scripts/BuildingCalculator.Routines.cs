@@ -149,12 +149,13 @@ public partial class BuildingCalculator : MonoBehaviour
                 plate.SetBuffer(kernel, Localization.StringTable.btr(), bufWNext);
                 plate.Dispatch(kernel, Mathf.CeilToInt(nx / 16f), Mathf.CeilToInt(nz / 16f), 1);
                 (bufW, bufWNext) = (bufWNext, bufW);
-                bufW.GetData(wGrid);
                 if (it % 100 != 0) continue;
+                bufW.GetData(wGrid);
                 // the share of the load the springs do not carry yet
                 LastValue = 1f - wGrid.Select((v, c) => v * springGrid[c]).Sum() / total;
                 yield return null;
             }
+            bufW.GetData(wGrid);
             foreach (ComputeBuffer buffer in new[] { bufW, bufWNext, bufLoad, bufSpring, bufMask })
                 buffer.Release();
 
