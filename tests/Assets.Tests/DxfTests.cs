@@ -65,7 +65,7 @@ public class DxfTests
         Vector3[] vertices = plan.GetComponent<MeshFilter>().sharedMesh.vertices;
         Assert.Equal(3 * 24, vertices.Length);
         Assert.Equal(17, plan.layer);
-        Assert.Equal(3.3f, plan.transform.position.y, 3);
+        Assert.Equal(3.3f, vertices.Average(v => plan.transform.TransformPoint(v).y), 3);
         Assert.Equal(100f, vertices.Min(v => v.x), 2);
         Assert.Equal(106f, vertices.Max(v => v.x), 2);
         Assert.Equal(103f, vertices.Max(v => v.z), 2);

@@ -191,8 +191,6 @@ public class DxfImporter : MonoBehaviour
                 meshFilter.mesh.CombineMeshes(combine);
                 combined.layer = 17;
                 combined.AddComponent<BoxCollider>();
-
-                combined.transform.position = new Vector3(combined.transform.position.x, height, combined.transform.position.z);
             }
             else
             {
