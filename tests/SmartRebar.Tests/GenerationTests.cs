@@ -112,6 +112,24 @@ namespace SmartRebar.Tests
         }
 
         [Fact]
+        public void Generate_AZoneTheOpeningCutsInTwo_PathOnTheLargerPieceWithABarEvery200mmOverItsMetre_AreaOnTheOther()
+        {
+            // 4..7 × 5.25..6.25 m across the opening (5..6.5): a 1 × 1 m piece, its path along X, and a 0.5 × 1 m piece.
+            var m = Ready(Zone("Two", 12, 4, 5.25, 7, 5.25, 7, 6.25, 4, 6.25), 1);
+            m.State.As1Mapping.Direction = ReinforcementDirectionKind.Minor;
+            m.Click(SmartRebarRequestId.GenerateAreaReinforcement);
+
+            var path = Assert.Single(m.Elements().OfType<PathReinforcement>());
+            Assert.Equal(6, path.get_Parameter(BuiltInParameter.PATH_REIN_NUMBER_OF_BARS).AsInteger());
+            var bars = m.Elements().OfType<RebarInSystem>().Single(b => b.SystemId == path.Id);
+            Assert.Equal(6, bars.get_Parameter(BuiltInParameter.REBAR_ELEM_QUANTITY_OF_BARS).AsInteger());
+            var area = Assert.Single(m.Elements().OfType<AreaReinforcement>());
+            Assert.Contains("Zone=Two", Comment(area));
+            Assert.All(area.GetCurves(), c => Assert.True(c.GetEndPoint(0).X > 6.499 * ExampleModel.Ft));
+            Assert.Contains(m.Log, l => l.Contains("Path=1, Area=1"));
+        }
+
+        [Fact]
         public void A101OpeningModes_RedZoneMarksIt_IgnoreOpeningPlacesOneStraightFamily()
         {
             string json = Zone("Op", 12, 4, 4.5, 7.5, 4.5, 7.5, 7.5, 4, 7.5);

@@ -246,6 +246,7 @@ namespace SmartRebar.Infrastructure
                 IList<Curve> pathCurves;
                 List<UV> visual;
                 string pathDiagnostic;
+                int pathIndex = -1;
                 if (TryBuildPathPlacement(src, clipped, slabGeom, major, out pathCurves, out visual, out pathDiagnostic))
                 {
                     mode = "Path";
@@ -261,27 +262,32 @@ namespace SmartRebar.Infrastructure
                     if (span != null) spans.Add(span.Id);
                     AppendPathParameterDump(doc, path, zone, layer);
                     placed = visual;
+                    pathIndex = GetLargestPolygonIndex(clipped);
                 }
                 else
                 {
                     mode = "Area";
-                    int tagIndex = GetCenterPreferredPolygonIndex(clipped, src);
-                    for (int i = 0; i < clipped.Count; i++)
-                    {
-                        AreaReinforcement area = AreaReinforcement.Create(doc, floor, BuildClosedCurvesFromPolygon(clipped[i], elevation), major,
-                            _state.SelectedAreaReinforcementTypeId, barTypeId, _state.SelectedHookTypeId);
-                        TryWriteGeneratedMetadata(area, layer, zone, mapping);
-                        ConfigureAreaReinforcementInstance(area, zone, barTypeId, _state.SelectedHookTypeId, mapping);
-                        created.Add(area.Id);
-                        if (i != tagIndex)
-                            continue;
-                        IndependentTag tag = TryCreateAreaReinforcementTag(doc, viewPlan, area, clipped[i], src, elevation, placeAbove);
-                        if (tag != null) tags.Add(tag.Id);
-                        RebarSystemSpanSymbol span = TryCreateAreaReinforcementSpanSymbol(doc, viewPlan, area, clipped[i], src, elevation);
-                        if (span != null) spans.Add(span.Id);
-                    }
-
                     placed = clipped[GetLargestPolygonIndex(clipped)];
+                }
+
+                // The pieces that the path does not take (each piece when there is no path) get area reinforcement;
+                // the zone's tag is the path's, else it goes on the piece nearest the centre.
+                int tagIndex = pathIndex < 0 ? GetCenterPreferredPolygonIndex(clipped, src) : pathIndex;
+                for (int i = 0; i < clipped.Count; i++)
+                {
+                    if (i == pathIndex)
+                        continue;
+                    AreaReinforcement area = AreaReinforcement.Create(doc, floor, BuildClosedCurvesFromPolygon(clipped[i], elevation), major,
+                        _state.SelectedAreaReinforcementTypeId, barTypeId, _state.SelectedHookTypeId);
+                    TryWriteGeneratedMetadata(area, layer, zone, mapping);
+                    ConfigureAreaReinforcementInstance(area, zone, barTypeId, _state.SelectedHookTypeId, mapping);
+                    created.Add(area.Id);
+                    if (i != tagIndex)
+                        continue;
+                    IndependentTag tag = TryCreateAreaReinforcementTag(doc, viewPlan, area, clipped[i], src, elevation, placeAbove);
+                    if (tag != null) tags.Add(tag.Id);
+                    RebarSystemSpanSymbol span = TryCreateAreaReinforcementSpanSymbol(doc, viewPlan, area, clipped[i], src, elevation);
+                    if (span != null) spans.Add(span.Id);
                 }
 
                 TransactionStatus status = t.Commit();
@@ -295,7 +301,7 @@ namespace SmartRebar.Infrastructure
             _state.GeneratedTagIds.AddRange(tags);
             _state.GeneratedSpanSymbolIds.AddRange(spans);
             if (mode == "Path") counters.Path++;
-            else counters.Area += created.Count;
+            counters.Area += created.Count - (mode == "Path" ? 1 : 0);
             _window?.AppendLog(string.Format(
                 CultureInfo.InvariantCulture,
                 "Зона {0} ({1}): {2}, Ø{3} шаг {4}, элементов={5}, марок={6}, обозначений={7}.",
