@@ -82,6 +82,7 @@ public class PileRaftTests
         Raft();
         Wall(600, 2400, 3600, 2400, 50);
         Click("RUN");
+        Click("RUN");
         Assert.Equal(-450f, Value("SumN"));
         Assert.InRange(Value("SumR"), -455f, -445f);
         Assert.InRange(Value("Diff"), -5f, 5f);

@@ -93,7 +93,7 @@ public partial class PileRaftSolver : MonoBehaviour
                             if (m != null) Destroy(m);
                         }
 
-                        Destroy(go);
+                        DestroyImmediate(go);
                     }
                     catch (Exception e)
                     {
