@@ -42,16 +42,14 @@ public class BuildingTests
         return slab;
     }
 
-    static GameObject Pylon(float x, float z)
+    // A pylon placed with the pylon tool at the ground point x, z (m), of the panel's size (mm) and its defaults otherwise.
+    static void Pylon(float x, float z, int size = 400)
     {
-        GameObject pylon = new GameObject(ST.qa() + "01_01_2026_10_00" + (int)(x * 10 + z));
-        pylon.transform.position = new Vector3(x, 1.45f, z);
-        GameObject mesh = GameObject.CreatePrimitive(PrimitiveType.Cube);
-        mesh.transform.position = pylon.transform.position;
-        mesh.transform.localScale = new Vector3(0.4f, 2.9f, 0.4f);
-        mesh.transform.SetParent(pylon.transform);
-        new GameObject(pylon.name + ";400;400;0;400;400;2900;0;12;4;12;4;30;50").transform.SetParent(pylon.transform);
-        return pylon;
+        Program.Run("set PylonController.widthPilon " + size);
+        Program.Run("set PylonController.lengthPilon " + size);
+        Vector3 p = Camera.main.WorldToScreenPoint(new Vector3(x, 0f, z));
+        Program.Run(FormattableString.Invariant($"mouse {p.x} {p.y}"));
+        Program.Run("click PylonController.GreatePylonRebar");
     }
 
     static float Legend(GameObject root, int i) => float.Parse(root.transform.GetChild(1).name.Split(';')[i], System.Globalization.CultureInfo.InvariantCulture);
@@ -220,13 +218,26 @@ public class BuildingTests
         Assert.EndsWith("2.5 " + string.Concat(Enumerable.Repeat("0 ", 47)) + "1", System.IO.File.ReadAllLines(Application.persistentDataPath + "/Data2/input_data2.txt")[1].Trim());
     }
 
-    void Solve()
+    // The 6 x 6 m slab on four pylons, the one at (5, 5) of the given size.
+    void Solve(int size = 400)
     {
         Slab();
-        foreach (var (x, z) in new[] { (1f, 1f), (5f, 1f), (1f, 5f), (5f, 5f) })
+        foreach (var (x, z) in new[] { (1f, 1f), (5f, 1f), (1f, 5f) })
             Pylon(x, z);
+        Pylon(5, 5, size);
         Program.Run("click BuildingCalculator.PreProcessor");
         Assert.True(Engine.FramesUntil(() => !calc.SolverFon.activeSelf, 3000));
+    }
+
+    [Fact]
+    public void AWidePylonHoldsTheSlabOverItsWholeSection()
+    {
+        // the deflection (mm) of the node 0.5 m off a pylon's centre: inside the 1500 mm pylon, beside the 400 mm one
+        Solve(1500);
+        Func<float, float, float> w = (x, z) => float.Parse(calc.displasment.transform.GetChild(0).Cast<Transform>()
+            .Single(t => Math.Abs(t.position.x - x) + Math.Abs(t.position.z - z) < 0.01f).name);
+        Assert.Equal(0f, w(4.5f, 5f));
+        Assert.True(w(1.5f, 1f) > 0.1f);
     }
 
     [Fact]
@@ -252,9 +263,9 @@ public class BuildingTests
         Assert.Equal(0, calc.LoadPylon1stFloor.transform.childCount);
     }
 
-    // The records of the copies of one pylon, lowest first.
-    static string[][] Storeys(float x, float z) => Engine.RootObjects
-        .Where(g => g.name.StartsWith(ST.qa()) && g.transform.position.x == x && g.transform.position.z == z)
+    // The records of the pylon's copies, lowest first.
+    static string[][] Storeys() => Engine.RootObjects
+        .Where(g => g.name.StartsWith(ST.qa()))
         .OrderBy(g => g.transform.position.y).Select(g => g.transform.GetChild(1).name.Split(';')).ToArray();
 
     [Fact]
@@ -266,9 +277,9 @@ public class BuildingTests
         Wall(90);
         Program.Run("set BuildingCalculator.HeightDropdown 1");
         Program.Run("click BuildingCalculator.CreateStoriesFromPylons");
-        string[][] pylon = Storeys(1, 1);
-        Assert.Equal(new[] { 0f, 4450f, 7450f }, pylon.Select(r => (float)Math.Round(float.Parse(r[3]))));
-        Assert.Equal(new[] { 50f, 33.3f, 16.7f }, pylon.Select(r => (float)Math.Round(float.Parse(r[13]), 1)));
+        string[][] pylon = Storeys();
+        Assert.Equal(new[] { 0f, 3000f, 6000f }, pylon.Select(r => (float)Math.Round(float.Parse(r[3]))));
+        Assert.Equal(new[] { 2000f, 1333.3f, 666.7f }, pylon.Select(r => (float)Math.Round(float.Parse(r[13]), 1)));
         string[] wall = Engine.RootObjects.Where(g => g.name.StartsWith(ST.qc())).OrderBy(g => g.transform.position.y).Last().transform.GetChild(0).name.Split(';');
         Assert.Equal(new[] { 7400f, 30f }, new[] { (float)Math.Round(float.Parse(wall[1])), float.Parse(wall[12]) });
         Assert.Equal(3, Engine.RootObjects.Count(g => g.name.StartsWith(ST.pm())));
@@ -308,7 +319,7 @@ public class BuildingTests
         Program.Run("click BuildingCalculator.SaveDataSet");
         Program.Run("click BuildingCalculator.ClearScene");
         Engine.Frame();
-        Assert.Single(Storeys(1, 1));
+        Assert.Equal(4, Storeys().Length);
         Assert.NotNull(GameObject.Find(ST.qi()));
         Assert.NotNull(GameObject.Find(ST.pz()));
     }

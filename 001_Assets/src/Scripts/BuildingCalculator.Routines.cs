@@ -283,7 +283,7 @@ public partial class BuildingCalculator : MonoBehaviour
     {
         foreach (GameObject pylon in BodyObjects)
         {
-            Bounds b = pylon.transform.GetChild(0).GetComponent<Collider>() != null ? pylon.transform.GetChild(0).GetComponent<Collider>().bounds : new Bounds(pylon.transform.position, Vector3.zero);
+            Bounds b = pylon.GetComponent<Collider>() != null ? pylon.GetComponent<Collider>().bounds : new Bounds(pylon.transform.position, Vector3.zero);
             if (Math.Abs(p.x - b.center.x) <= b.extents.x + h / 2 && Math.Abs(p.y - b.center.z) <= b.extents.z + h / 2)
                 return pylon;
         }
