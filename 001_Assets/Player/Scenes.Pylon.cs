@@ -48,7 +48,7 @@ public static partial class Scenes
 
         var list = Add<PylonListWindow>();
         list.WindowRoot = Child<Image>(list, "WindowRoot").gameObject;
-        list.RowsRoot = Child<RectTransform>(list.WindowRoot.GetComponent<Image>(), "Rows");
+        list.RowsRoot = Child<Image>(list.WindowRoot.GetComponent<Image>(), "Rows").transform;
         list.RowPrefab = Child<Image>(list, "RowPrefab").gameObject;
         foreach (string cell in new[] { ST.jeg(), ST.jeh(), ST.jei(), ST.jej() })
             Child<TextMeshProUGUI>(list.RowPrefab.GetComponent<Image>(), cell);

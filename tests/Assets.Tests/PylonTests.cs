@@ -1,6 +1,9 @@
 using System;
 using System.IO;
+using System.Globalization;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using TMPro;
 using UnityEngine;
 using Xunit;
@@ -89,18 +92,21 @@ public class PylonTests
         Assert.Equal(";6000;2000;0;600;400;3000;30;0;3;16;8;200;2000", Record(rebuilt));
     }
 
-    // 400 x 400, B25 (Rb 14.5 MPa), 2 x 3 bars of 16 mm A500 (Rsc limited to 400 MPa): N ult = 14500 x 0.16 + 400000 x
-    // 0.0012064 = 2803 kN, so 2000 kN uses 0.714 of it; reinforcement 0.0012064 / 0.16 = 0.75 %.
+    // 200 x 500 x 3000, B30 (Rb 17 MPa), 2 x 2 bars of 16 mm A500 (Rsc limited to 400 MPa): N ult = 17000 x 0.1 + 400000 x
+    // 0.000804 = 2022 kN, so 1500 kN uses 0.742 of it; reinforcement 0.000804 / 0.1 = 0.8 %. Buckling about the thin side
+    // (EI = 0.15 Eb I / (1.75 x 0.45) + 0.7 Es Is): 0.572 of the critical force (0.078 about the long side).
     [Fact]
     public void SectionCheckShowsTheUtilisations()
     {
+        foreach (string field in new[] { "widthPilon 200", "lengthPilon 500", "numRebarX 2", "NormalForceInput 1500", "BetonKlass 5" })
+            Program.Run("set PylonController." + field);
         Place(0f);
         Program.Run("click PylonController.CalculatePylon");
 
         string[] lines = Info().Split('\n');
-        Assert.Equal(ST.hbl() + "0.714", lines[0]);
-        Assert.Equal(ST.hbo().Trim('\n') + "0.75", lines[3]);
-        Assert.Equal(6, lines.Length);
+        Assert.Equal(ST.hbl() + "0.742", lines[0]);
+        Assert.Equal(ST.hbo().Trim('\n') + "0.8", lines[3]);
+        Assert.Equal(ST.hbq().Trim('\n') + "0.572", lines[5]);
     }
 
     // Length 400 kept: 200 mm wide can't carry 2000 kN within 4 % and the 50 mm bar spacing; 250 mm takes 2 x 4 bars of
@@ -164,6 +170,40 @@ public class PylonTests
         Assert.Equal(ST.hag(), Info());
     }
 
+    // A mass run starts its report session: the report names the run, its method, time and classes and holds the last
+    // run's rows only, floors and columns counted (a licence server that has not answered yet lets both runs through).
+    [Fact]
+    public void MassRunReportHoldsItsSessionAndItsOwnRows()
+    {
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        Environment.SetEnvironmentVariable("FEMNET_LICENSE_URL", "http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port + "/");
+        Play.Start(ST.dor());
+        Place(0f);
+        Place(6f);
+        Program.Run("set PylonController.BetonOptimOnOff true");
+        string[] ids = null;
+        for (int run = 0; run < 2; run++)
+        {
+            ids = Pylons().OrderBy(p => p.transform.position.x).Select(p => p.name.Substring(ST.qa().Length)).ToArray();
+            Mouse(3f, 2f, "click");
+            Program.Run("click PylonController.RunSolver");
+            Program.Run("frames 10");
+        }
+        Program.Run("click PylonController.SaveDesignReport");
+        silent.Stop();
+        Environment.SetEnvironmentVariable("FEMNET_LICENSE_URL", null);
+
+        string path = Info().Substring(ST.hau().Length), id = Path.GetFileNameWithoutExtension(path).Substring(ST.iny().Length);
+        string html = File.ReadAllText(path), nl = Environment.NewLine;
+        Assert.Contains(ST.iil() + id + ST.iim() + nl + ST.iin() + ST.hlj() + ST.iim() + nl + ST.iio() +
+            DateTime.ParseExact(id, ST.ixv(), CultureInfo.InvariantCulture).ToString(ST.iip()) + ST.iim(), html);
+        Assert.Contains(ST.isr() + ST.ije() + ST.iss() + ST.hba() + ST.ist() + nl + ST.isr() + ST.ijf() + ST.iss() + "A500", html);
+        Assert.Equal(2, html.Split(ST.ind()).Length - 1);
+        for (int k = 0; k < 2; k++)
+            Assert.Contains("<td>" + ids[k] + "</td>" + nl + "<td>1</td>" + nl + "<td>" + (k + 1) + "</td>", html);
+    }
+
     // Two pylons on top of each other and one beside: floors by height, columns by plan position; the report file holds a
     // row for each result, the failed one marked.
     static PylonReportBuilder Report(out GameObject[] pylons)
@@ -201,7 +241,7 @@ public class PylonTests
         PylonReportBuilder report = Report(out GameObject[] pylons);
         PylonListWindow list = Play.Find<PylonListWindow>();
         list.ShowWindow(report);
-        Func<int> rows = () => list.RowsRoot.Cast<Transform>().Count(t => t.gameObject.activeSelf);
+        Func<int> rows = () => Play.Object("Rows").transform.Cast<Transform>().Count(t => t.gameObject.activeSelf);
         Assert.Equal(3, rows());
 
         Program.Run("set PylonListWindow.StatusFilterDropdown 3");
@@ -209,6 +249,11 @@ public class PylonTests
         Assert.Equal(ST.jlq() + "3" + ST.jlr() + "1" + ST.jls() + "1" + ST.jlt() + "1" + ST.jlu() + "1", list.SummaryText.text);
 
         Program.Run("set PylonListWindow.StatusFilterDropdown 0");
+        Program.Run("set PylonListWindow.SortDropdown 1");
+        Assert.Equal(report.Results.Select(r => ST.jef() + r.PylonId), Play.Object("Rows").transform.Cast<Transform>().Select(t => t.name));
+        Play.Object(ST.jef() + report.Results[1].PylonId).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        Assert.EndsWith(ST.jee() + pylons[1].name, list.SelectedInfoText.text);
+
         Program.Run("set PylonListWindow.SearchInput " + report.Results[1].PylonId);
         Assert.Equal(1, rows());
     }

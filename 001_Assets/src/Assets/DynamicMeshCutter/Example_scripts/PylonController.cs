@@ -313,6 +313,7 @@ public partial class PylonController : MonoBehaviour
         {
             ProgressSlider.SetValueWithoutNotify(0f, 0f);
             SolverFon.SetActive(true);
+            ExportDesign();
 
             if (BetonOptimOnOff.isOn)
                 StartCoroutine(MassPylonCalcCorout_Min(false));
@@ -352,7 +353,7 @@ public partial class PylonController : MonoBehaviour
 
     private void ExportDesign() {
         designResults.BeginCalculation(Localization.StringTable.hlj(), FilterPylonsByMaxThickness(FindPylonObjects()), PylonSectionRecalcFloorsV3 != null ? PylonSectionRecalcFloorsV3.text : Localization.StringTable.hlk(), GetDropdownText(BetonKlass), GetDropdownText(ArmKlass), ParseFloatField(MinProcArm), ParseFloatField(MaxProcArm),
-        Mathf.RoundToInt(ParseFloatField(NumPylonIter)), Mathf.RoundToInt(ParseFloatField(NumSubPylonIter)), ArmOptim != null && ArmOptim.isOn, BetonOptimOnOff != null && BetonOptimOnOff.isOn, Application.version, 8778f);
+        Mathf.RoundToInt(ParseFloatField(NumPylonIter)), Mathf.RoundToInt(ParseFloatField(NumSubPylonIter)), ArmOptim != null && ArmOptim.isOn, BetonOptimOnOff != null && BetonOptimOnOff.isOn, Application.version, SameLevelTolerance);
     }
 
     private float GetBetonModulus()
