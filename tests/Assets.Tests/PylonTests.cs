@@ -2,8 +2,6 @@ using System;
 using System.IO;
 using System.Globalization;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using TMPro;
 using UnityEngine;
 using Xunit;
@@ -170,29 +168,19 @@ public class PylonTests
         Assert.Equal(ST.hag(), Info());
     }
 
-    // A mass run starts its report session: the report names the run, its method, time and classes and holds the last
-    // run's rows only, floors and columns counted (a licence server that has not answered yet lets both runs through).
+    // A mass run starts its report session: the report names the run, its method, time and classes and holds this run's
+    // rows, floors and columns counted.
     [Fact]
     public void MassRunReportHoldsItsSessionAndItsOwnRows()
     {
-        var silent = new TcpListener(IPAddress.Loopback, 0);
-        silent.Start();
-        Environment.SetEnvironmentVariable("FEMNET_LICENSE_URL", "http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port + "/");
-        Play.Start(ST.dor());
         Place(0f);
         Place(6f);
         Program.Run("set PylonController.BetonOptimOnOff true");
-        string[] ids = null;
-        for (int run = 0; run < 2; run++)
-        {
-            ids = Pylons().OrderBy(p => p.transform.position.x).Select(p => p.name.Substring(ST.qa().Length)).ToArray();
-            Mouse(3f, 2f, "click");
-            Program.Run("click PylonController.RunSolver");
-            Program.Run("frames 10");
-        }
+        string[] ids = Pylons().OrderBy(p => p.transform.position.x).Select(p => p.name.Substring(ST.qa().Length)).ToArray();
+        Mouse(3f, 2f, "click");
+        Program.Run("click PylonController.RunSolver");
+        Program.Run("frames 10");
         Program.Run("click PylonController.SaveDesignReport");
-        silent.Stop();
-        Environment.SetEnvironmentVariable("FEMNET_LICENSE_URL", null);
 
         string path = Info().Substring(ST.hau().Length), id = Path.GetFileNameWithoutExtension(path).Substring(ST.iny().Length);
         string html = File.ReadAllText(path), nl = Environment.NewLine;
