@@ -54,7 +54,7 @@ public partial class FemNetController : MonoBehaviour
                     {
                         row[0] = d;
                         nearestGroup = g;
-                        row[14] = ComputeAngle(p + new Vector3(1, 0, 0), p, new Vector3(groups[g][k].x, p.y, groups[g][k].z));
+                        row[14] = (Math.Atan2(dz, dx) * 180 / Math.PI + 360) % 360;
                     }
                 }
                 if (groupMin < 6f) near++;
