@@ -58,7 +58,7 @@ public static partial class Scenes
             typeof(FemMeshController).GetField(t).SetValue(fem, Child<Toggle>(fem, t));
         fem.BottomAsXToggle.SetIsOnWithoutNotify(true);
         fem.BottomAsYToggle.SetIsOnWithoutNotify(true);
-        fem.progressBar = Child<Image>(fem, "progressBar");
+        fem.progressBar = Object.FindObjectOfType<FemNetController>().progressBar;
         fem.InfoPanel = Child<Image>(fem, "InfoPanel").gameObject;
         Child<TextMeshProUGUI>(fem.InfoPanel.GetComponent<Image>(), "Text");
         fem.InfoPanel.SetActive(false);
@@ -93,6 +93,11 @@ public static partial class Scenes
         fem.RebarMat = new Material(Shader.Find("Standard")) { name = "RebarMat" };
         fem.wallRebarMat = new Material(Shader.Find("Standard")) { name = "wallRebarMat" };
         fem.zoneMaterial = new Material(Shader.Find("Standard")) { name = "zoneMaterial" };
+        // the diagram planes' prefab: a plane whose collider the heat-map probe reads, kept out of the scene
+        var prefabs = new GameObject("FemMeshPrefabs");
+        prefabs.SetActive(false);
+        fem.FEMnetTextures = GameObject.CreatePrimitive(PrimitiveType.Plane);
+        fem.FEMnetTextures.transform.SetParent(prefabs.transform, false);
         if (Camera.main == null)
             Add<Camera>("Main Camera").transform.position = new Vector3(0, 20, -20);
     }

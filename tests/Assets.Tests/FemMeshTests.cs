@@ -19,6 +19,7 @@ public class FemMeshTests
 
     static FemMeshController Fem => Play.Find<FemMeshController>();
     static string Info() => Fem.InfoPanel.GetComponentInChildren<TMP_Text>(true).text;
+    static readonly string[] Layers = { "displasment", "MomentXGroup", "MomentYGroup", "CsmRoot", "AxBottomView", "Ayniz", "Axverh", "Ayverh", "Cracks" };
     static GameObject Layer(string name) => (GameObject)typeof(FemMeshController).GetField(name).GetValue(Fem);
 
     // A 6 x 6 m slab whose top is at `level` mm.
@@ -93,13 +94,15 @@ public class FemMeshTests
     }
 
     [Fact]
-    public void RunWritesTheSupportLoadsDrawsEveryLayerAndPlacesZoneBars()
+    public void RunAfterTheNetworkDataWritesTheSupportLoadsShowsThePickedLayerAndPlacesZoneBars()
     {
         Play.Start(ST.dor());
         GameObject slab = Slab(3000), wall = Wall(0), pylon = Pylon(0);
         FemMeshController fem = Fem;
         fem.ClearButton.interactable = false;
-        Program.Run("click FemMeshController.RunLoadRoutine");
+        Program.Run("click FemNetController.DownloadNetworkData");
+        Assert.True(Engine.FramesUntil(() => Play.Find<FemNetController>().progressBar.color == Color.green, 100));
+        Program.Run("click FemMeshController.RunSmartCity");
         Engine.Frames(3);
         Assert.True(fem.ClearButton.interactable);
         Assert.True(int.Parse(fem.NumFEM.text) > 500);
@@ -111,6 +114,15 @@ public class FemMeshTests
         Mesh bars = slab.transform.GetChild(1).GetComponent<MeshFilter>().sharedMesh;
         Assert.True(bars.vertices.Length > 100);
         Assert.Equal(2, slab.transform.childCount);
+        Assert.DoesNotContain(Layers, l => Layer(l).activeSelf); // as the switch shows "-"
+        // the layer picked then shows; the heat-map probe over the slab's middle reads its value
+        Program.Run("set FemMeshController.Diagramma 1");
+        Camera.main.transform.position = new Vector3(3, 20, 3);
+        Camera.main.transform.rotation = Quaternion.Euler(90, 0, 0);
+        Program.Run("mouse 960 540");
+        Program.Run("frames 1");
+        float[] range = fem.displasment.transform.GetChild(0).name.Split(';').Select(float.Parse).ToArray();
+        Assert.InRange(float.Parse(Play.Find<HeatmapInspector>().infoText.text.Split(' ')[2].TrimEnd('f')), range[0], range[1]);
     }
 
     [Fact]
@@ -155,8 +167,7 @@ public class FemMeshTests
     {
         Play.Start(ST.dor());
         Program.Run("set FemMeshController.Diagramma " + index);
-        string[] layers = { "displasment", "MomentXGroup", "MomentYGroup", "CsmRoot", "AxBottomView", "Ayniz", "Axverh", "Ayverh", "Cracks" };
-        Assert.Equal(new[] { layer }, layers.Where(l => Layer(l).activeSelf));
+        Assert.Equal(new[] { layer }, Layers.Where(l => Layer(l).activeSelf));
     }
 
     [Theory]

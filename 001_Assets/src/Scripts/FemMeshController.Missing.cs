@@ -146,6 +146,7 @@ public partial class FemMeshController : MonoBehaviour
             yield return null;
         }
         NumFEM.text = NumFEMiter.ToString();
+        ShowSelectedDiagram();
         SolveFon.SetActive(false);
         Camera.main.transform.position = cameraPosition;
         Camera.main.transform.rotation = cameraRotation;
