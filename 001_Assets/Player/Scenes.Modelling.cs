@@ -36,6 +36,8 @@ public static partial class Scenes
         Wire(Child<Button>(cutter.HolePlanePanel.transform, "OnEditHolePlane"), cutter, "OnEditHolePlane", cutter.OnEditHolePlane);
         Wire(Child<Button>(cutter.HolePlanePanel.transform, "OnEditHolePlane2"), cutter, "OnEditHolePlane2", cutter.OnEditHolePlane2);
         Wire(Child<Button>(cutter.PipePanel.transform, "OnEditLoadArea"), cutter, "OnEditLoadArea", cutter.OnEditLoadArea);
+        // The selection picks the cutter's slabs too, so that their outline can be edited.
+        Object.FindObjectOfType<SelectionManager>().selectionLayersMainGeom |= LayerMask.GetMask("PlaneMap");
 
         var walls = Add<WallEditor>();
         walls.WallPanel = Child<Image>(walls, "WallPanel").gameObject;

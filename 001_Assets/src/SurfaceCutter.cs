@@ -153,8 +153,9 @@ public class SurfaceCutter : MonoBehaviour
 	{
 		firstCollider = a.GetComponent<Collider>();
 		secondCollider = b.GetComponent<Collider>();
-		UnityEngine.GameObject gameObject = new UnityEngine.GameObject("Hole_" + DateTime.Now.ToString("HH_mm_ss_ffff") + Random.Range(1, 9999).ToString());
+		UnityEngine.GameObject gameObject = new UnityEngine.GameObject(Localization.StringTable.pm() + DateTime.Now.ToString(Localization.StringTable.no()) + Random.Range(1, 9999).ToString());
 		gameObject.layer = 11;
+		a.transform.GetChild(0).SetParent(gameObject.transform);
 		if (firstCollider.bounds.Intersects(secondCollider.bounds))
 		{
 			CsgMeshConverter result = MeshOperator.Subtract(a, b);
@@ -167,7 +168,7 @@ public class SurfaceCutter : MonoBehaviour
 
 	public UnityEngine.GameObject BuildPlaneFromAnchors(List<UnityEngine.GameObject> AnchorPoints)
 	{
-		UnityEngine.GameObject gameObject = new UnityEngine.GameObject("Hole_" + DateTime.Now.ToString("HH_mm_ss_ffff") + Random.Range(1, 9999).ToString());
+		UnityEngine.GameObject gameObject = new UnityEngine.GameObject(Localization.StringTable.pm() + DateTime.Now.ToString(Localization.StringTable.no()) + Random.Range(1, 9999).ToString());
 		List<Vector3> list = new List<Vector3>();
 		foreach (UnityEngine.GameObject AnchorPoint in AnchorPoints)
 		{
@@ -197,7 +198,7 @@ public class SurfaceCutter : MonoBehaviour
 			{
 				Ray ray = Camera.main.GetComponent<Camera>().ScreenPointToRay(Input.mousePosition);
 				int mask = LayerMask.GetMask("PlaneMap");
-				if (Physics.Raycast(ray, out hit, 1000f, mask) && hit.transform.name.Length > 12 && hit.transform.gameObject.name.Substring(0, 5) == "Hole_")
+				if (Physics.Raycast(ray, out hit, 1000f, mask) && hit.transform.name.Length > 12 && hit.transform.gameObject.name.Substring(0, 12) == Localization.StringTable.pm())
 				{
 					Vector3 point = hit.point;
 					UnityEngine.GameObject gameObject = UnityEngine.GameObject.CreatePrimitive(PrimitiveType.Sphere);
@@ -224,7 +225,7 @@ public class SurfaceCutter : MonoBehaviour
 				UnityEngine.GameObject[] array = UnityEngine.GameObject.FindObjectsByType<UnityEngine.GameObject>(FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID);
 				foreach (UnityEngine.GameObject gameObject3 in array)
 				{
-					if (gameObject3.name == "PlainLayer-[0]" && gameObject3.transform.parent.name.Length > 11 && gameObject3.transform.parent.name.Substring(0, 5) != "Hole_")
+					if (gameObject3.name == "PlainLayer-[0]" && gameObject3.transform.parent.name.Length > 11 && gameObject3.transform.parent.name.Substring(0, 12) != Localization.StringTable.pm())
 					{
 						gameObject3.transform.SetParent(gameObject2.transform);
 					}
@@ -281,7 +282,7 @@ public class SurfaceCutter : MonoBehaviour
 				UnityEngine.GameObject[] array = UnityEngine.GameObject.FindObjectsByType<UnityEngine.GameObject>(FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID);
 				foreach (UnityEngine.GameObject gameObject2 in array)
 				{
-					if (gameObject2.name == "PlainLayer-[0]" && gameObject2.transform.parent.name.Length > 11 && gameObject2.transform.parent.name.Substring(0, 5) != "Hole_")
+					if (gameObject2.name == "PlainLayer-[0]" && gameObject2.transform.parent.name.Length > 11 && gameObject2.transform.parent.name.Substring(0, 12) != Localization.StringTable.pm())
 					{
 						gameObject2.transform.SetParent(a.transform);
 					}
@@ -335,10 +336,10 @@ public class SurfaceCutter : MonoBehaviour
 				UnityEngine.GameObject gameObject2 = new UnityEngine.GameObject();
 				gameObject2.transform.parent = a.transform;
 				float num2 = Convert.ToSingle(hplit.text.Trim()) / 1000f;
-				gameObject2.name = a.name + "_" + Math.Round((double)(num * 1000f)).ToString() + "_" + Math.Round((double)(num2 * 1000f)).ToString() + "_";
+				gameObject2.name = a.name + Localization.StringTable.qp() + Math.Round((double)(num * 1000f)).ToString() + Localization.StringTable.qp() + Math.Round((double)(num2 * 1000f)).ToString() + Localization.StringTable.qp();
 				foreach (UnityEngine.GameObject item in anchorPoints)
 				{
-					gameObject2.name = gameObject2.name + Math.Round((double)(item.transform.position.x * 1000f)).ToString() + "_" + Math.Round((double)(item.transform.position.z * 1000f)).ToString() + "_";
+					gameObject2.name = gameObject2.name + Math.Round((double)(item.transform.position.x * 1000f)).ToString() + Localization.StringTable.qp() + Math.Round((double)(item.transform.position.z * 1000f)).ToString() + Localization.StringTable.qp();
 				}
 				UnityEngine.GameObject[] array = UnityEngine.GameObject.FindObjectsByType<UnityEngine.GameObject>(FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID);
 				foreach (UnityEngine.GameObject mapMesh in array)
@@ -422,7 +423,7 @@ public class SurfaceCutter : MonoBehaviour
 			{
 				Ray ray = Camera.main.GetComponent<Camera>().ScreenPointToRay(Input.mousePosition);
 				int mask = LayerMask.GetMask("PlaneMap");
-				if (Physics.Raycast(ray, out hit, 1000f, mask) && hit.transform.name.Length > 12 && hit.transform.gameObject.name.Substring(0, 5) == "Hole_")
+				if (Physics.Raycast(ray, out hit, 1000f, mask) && hit.transform.name.Length > 12 && hit.transform.gameObject.name.Substring(0, 12) == Localization.StringTable.pm())
 				{
 					UnityEngine.GameObject gameObject = new UnityEngine.GameObject();
 					float halfA = Convert.ToSingle(Ahole.text) / 1000f / 2f;

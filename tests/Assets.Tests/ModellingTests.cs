@@ -61,8 +61,8 @@ public class ModellingTests
         Assert.Equal(18f, area, 2);
         Key(KeyCode.Return);
 
-        GameObject slab = Assert.Single(Named("Hole_"), g => g.transform.parent == null);
-        Assert.Matches(@"_0_200_0_0_6000_0_6000_4000_3000_2000_0_4000_$", slab.transform.GetChild(0).name);
+        GameObject slab = Assert.Single(Named(ST.pm()), g => g.transform.parent == null);
+        Assert.Matches("^" + ST.pm() + @"\d{11,14};0;200;0;0;6000;0;6000;4000;3000;2000;0;4000;$", slab.transform.GetChild(0).name);
         Bounds b = slab.GetComponent<MeshFilter>().sharedMesh.bounds;
         Assert.Equal(new Vector3(6f, 0.2f, 4f), b.size);
         Assert.Empty(Named("MapMesh"));
@@ -76,26 +76,39 @@ public class ModellingTests
         foreach (var (x, z) in new[] { (0f, 0f), (6f, 0f), (6f, 4f), (0f, 4f) })
             Click(x, z);
         Key(KeyCode.Return);
-        return Named("Hole_").Single(g => g.transform.parent == null);
+        return Named(ST.pm()).Single(g => g.transform.parent == null);
     }
 
     static bool Hits(GameObject slab, float x, float z) => slab.GetComponent<Collider>().Raycast(new Ray(new Vector3(x, 10f, z), Vector3.down), out RaycastHit _, 100f);
 
-    [Fact]
-    public void RectangularOpeningIsCutOutOfTheSlab()
+    // A fresh start of the program, then typed as a user would on the plan (the view cube's Top, Orto, 54 px a metre): a
+    // 6 x 4 m slab drawn with the slab tool, a 1 x 1 m opening cut into it at (3, 2).
+    static void DrawSlabWithAnOpeningOnThePlan()
     {
-        GameObject slab = DrawSlab();
-        Program.Run("click HolePlanePanel.SetActive");
-        Program.Run("click SurfaceCutter.OnEditHolePlane2");
-        Click(3f, 2f);
-        Engine.Frames(2);
-        Assert.True(slab == null);
-        GameObject cut = Named("Hole_").Single(g => g.transform.parent == null);
-        Assert.Equal(new Vector3(6f, 0.3f, 4f), cut.GetComponent<MeshFilter>().sharedMesh.bounds.size);
-        Assert.False(Hits(cut, 3f, 2f));
-        Assert.False(Hits(cut, 3.4f, 2.4f));
-        Assert.True(Hits(cut, 3.6f, 2f));
-        Assert.True(Hits(cut, 1f, 1f));
+        Play.Start(ST.dor());
+        string At(int x, int z) => "mouse " + (960 + 54 * x) + " " + (540 + 54 * z) + " click";
+        var lines = new[] { "mouse 1824 1010", "press Mouse0", "release Mouse0", "frames 120", "set MainCamera.Orto true", "wheel -50", "frames 2", "click SurfaceCutter.OnEditPlane" }
+            .Concat(new[] { (0, 0), (6, 0), (6, 4), (0, 4) }.Select(p => At(p.Item1, p.Item2)))
+            .Concat(new[] { "press Return", "frames 1", "release Return", "click HolePlanePanel.SetActive", "click SurfaceCutter.OnEditHolePlane2", At(3, 2) });
+        foreach (string line in lines)
+            Program.Run(line);
+    }
+
+    // The estimate and FemNet Calculate compute on that slab, each in a start of its own (the licence lets one job through
+    // until its server answers).
+    [Fact]
+    public void EstimateAndFemNetComputeOnASlabDrawnAndCutByTypedCommands()
+    {
+        DrawSlabWithAnOpeningOnThePlan();
+        Program.Run("click MaterialEstimator.CalculateModel");
+        Assert.Equal("4.6", Play.Find<MaterialEstimator>().VbetonaPlit.text);
+        DrawSlabWithAnOpeningOnThePlan();
+        foreach (string line in new[] { "mouse 1014 594", "click PylonController.GreatePylonRebar", "mouse 1230 702", "click PylonController.GreatePylonRebar", "click FemNetController.DownloadNetworkData" })
+            Program.Run(line);
+        var fem = Play.Find<FemNetController>();
+        Assert.True(Engine.FramesUntil(() => fem.progressBar.color == Color.green, 100));
+        Program.Run("click FemNetController.RunAnalysis");
+        Assert.Equal("575", fem.NumFEM.text); // the 200 mm grid's 30 x 20 points less the opening's 25
     }
 
     [Fact]
@@ -111,11 +124,17 @@ public class ModellingTests
             Key(KeyCode.Return);
         }
         Assert.True(slab == null);
-        GameObject cut = Named("Hole_").Single(g => g.transform.parent == null);
+        GameObject cut = Named(ST.pm()).Single(g => g.transform.parent == null);
+        Assert.Matches("^" + ST.pm() + @"\d{11,14}$", cut.name);
         Assert.False(Hits(cut, 3f, 1.5f));
         Assert.False(Hits(cut, 5f, 1.5f));
         Assert.True(Hits(cut, 2f, 2.5f));
         Assert.Empty(Named("BasePoint"));
+        Engine.Frames(20);
+        Input.Press(KeyCode.LeftShift);
+        Click(1f, 1f);
+        Input.Release(KeyCode.LeftShift);
+        Assert.Equal(new[] { cut }, Play.Find<SelectionManager>().ChoiseObject);
     }
 
     [Fact]
