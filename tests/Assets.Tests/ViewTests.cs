@@ -192,19 +192,26 @@ public class ViewTests
     }
 
     [Fact]
-    public void GizmoDragAlongXMovesTheWallAndItsRecord()
+    public void GizmoDragAlongXMovesTheWallAndTheSlabWithTheirRecords()
     {
         GameObject wall = GameObject.CreatePrimitive(PrimitiveType.Cube);
         wall.name = "Wallarch_1";
         wall.layer = LayerMask.NameToLayer(ST.ghg());
         wall.transform.position = new Vector3(0, 0.5f, 0);
         new GameObject("Wallarch_1;0;3000;200;0;0;4000;0;0;0;0;0;0").transform.SetParent(wall.transform, false);
+        var corners = new[] { (-2, -2), (2, -2), (2, 2), (-2, 2) }.Select(c => new GameObject { transform = { position = new Vector3(c.Item1, 0, c.Item2) } }).ToList();
+        GameObject slab = Play.Find<OpenSave>().NewWall(corners, 0.2f, ST.pm() + "_1");
+        new GameObject(ST.pm() + "_1;0;200;-2000;-2000;2000;-2000;2000;2000;-2000;2000;").transform.SetParent(slab.transform);
         LookDownAt(new Vector3(8, 0, 0));
-        Vector3 at = Main.WorldToScreenPoint(new Vector3(0, 1, 0));
-        Program.Run("mouse " + (int)at.x + " " + (int)at.y);
         Program.Run("press LeftShift");
-        Program.Run("press Mouse0");
-        Program.Run("release Mouse0");
+        foreach (Vector3 point in new[] { new Vector3(0, 1, 0), new Vector3(1.5f, 0, 1.5f) })
+        {
+            Vector3 at = Main.WorldToScreenPoint(point);
+            Program.Run("mouse " + (int)at.x + " " + (int)at.y);
+            Program.Run("press Mouse0");
+            Program.Run("release Mouse0");
+            Program.Run("frames 20");
+        }
         Program.Run("release LeftShift");
         Vector3 from = Main.WorldToScreenPoint(new Vector3(6, 1, 0)), to = Main.WorldToScreenPoint(new Vector3(9, 1, 0));
         Program.Run("mouse " + (int)from.x + " " + (int)from.y);
@@ -218,5 +225,12 @@ public class ViewTests
         Assert.StartsWith("Wallarch_", record[0]);
         Assert.InRange(float.Parse(record[4]), 2800f, 3200f);
         Assert.InRange(float.Parse(record[6]), 6800f, 7200f);
+        // the slab is rebuilt where it was moved, with its record
+        Assert.False(slab);
+        GameObject moved = Engine.RootObjects.Single(g => g.name.StartsWith(ST.pm()));
+        string[] outline = moved.transform.GetChild(0).name.Split(';');
+        Assert.Equal(moved.name, outline[0]);
+        Assert.InRange(float.Parse(outline[3]), 800f, 1200f);
+        Assert.InRange(moved.GetComponent<MeshFilter>().sharedMesh.bounds.center.x, 2.8f, 3.2f);
     }
 }

@@ -376,9 +376,9 @@ public class AxisGizmo : MonoBehaviour
         }
 
 
-        if (Go.name.StartsWith("Reccatcombained_"))
+        if (Go.name.StartsWith(Localization.StringTable.pm()))
         {
-            string ParentName = "Reccatcombained_" + System.DateTime.Now.ToString("yyyyMMddHHmmssfffff") + Random.Range(1, 9999);
+            string ParentName = Localization.StringTable.pm() + System.DateTime.Now.ToString("yyyyMMddHHmmssfffff") + Random.Range(1, 9999);
             try
             {
                 Vector3 CP = totalOffset;
