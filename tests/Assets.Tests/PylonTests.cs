@@ -92,11 +92,12 @@ public class PylonTests
 
     // 200 x 500 x 3000, B30 (Rb 17 MPa), 2 x 2 bars of 16 mm A500 (Rsc limited to 400 MPa): N ult = 17000 x 0.1 + 400000 x
     // 0.000804 = 2022 kN, so 1500 kN uses 0.742 of it; reinforcement 0.000804 / 0.1 = 0.8 %. Buckling about the thin side
-    // (EI = 0.15 Eb I / (1.75 x 0.45) + 0.7 Es Is): 0.572 of the critical force (0.078 about the long side).
+    // (EI = 0.15 Eb I / (1.75 x 0.45) + 0.7 Es Is), with the accidental eccentricity only (M 50 kN·m acts along the
+    // length): 0.572 of the critical force (0.078 about the long side).
     [Fact]
     public void SectionCheckShowsTheUtilisations()
     {
-        foreach (string field in new[] { "widthPilon 200", "lengthPilon 500", "numRebarX 2", "NormalForceInput 1500", "BetonKlass 5" })
+        foreach (string field in new[] { "widthPilon 200", "lengthPilon 500", "numRebarX 2", "NormalForceInput 1500", "BetonKlass 5", "BendingMomentInput 50" })
             Program.Run("set PylonController." + field);
         Place(0f);
         Program.Run("click PylonController.CalculatePylon");

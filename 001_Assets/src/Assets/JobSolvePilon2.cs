@@ -71,16 +71,17 @@ public class JobSolvePilon2
     }
 
     // One section (width b, length l), n bars of Ø d on each of the two faces across the length, checked about both axes:
-    // the larger strains, moment and stability count (about the thin side each face's bars spread over the width).
+    // the larger strains, moment and stability count (about the thin side each face's bars spread over the width, and the
+    // moment and the load's eccentricity, which act along the length, give way to the accidental eccentricity alone).
     public List<float> Check(float b, float l, int n, float d, float longShare)
     {
-        List<float> r = Check(b, l, n, d, longShare, 1f), thin = Check(l, b, n, d, longShare, n > 1 ? (n + 1f) / (3f * (n - 1)) : 0f);
+        List<float> r = Check(b, l, n, d, longShare, 1f, true), thin = Check(l, b, n, d, longShare, n > 1 ? (n + 1f) / (3f * (n - 1)) : 0f, false);
         foreach (int i in new[] { 2, 3, 4, 10 }) r[i] = Math.Max(r[i], thin[i]);
         return r;
     }
 
     // About the axis across l: barShare scales the bars' second moment 2 x asFace x (l/2 - a)^2.
-    List<float> Check(float b, float l, int n, float d, float longShare, float barShare)
+    List<float> Check(float b, float l, int n, float d, float longShare, float barShare, bool alongLength)
     {
         float rb = Rb * 1000f, rs = Rs * 1000f, rsc = Math.Min(Rs, 400f) * 1000f; // kPa
         float eb = 7880f * Mathf.Sqrt(Math.Max(Rb, 1f)) * 1000f;                // initial modulus of the class, kPa
@@ -90,7 +91,7 @@ public class JobSolvePilon2
 
         // eccentricity: of the load, of the moment, accidental (SP 63.13330 4.2.6)
         float n0 = Math.Max(AxialForce, 1e-3f);
-        float e0 = Math.Abs(Moment) / n0 + Math.Abs(Eccentricity) + Math.Max(Math.Max(HP / 600f, l / 30f), 0.01f);
+        float e0 = (alongLength ? Math.Abs(Moment) / n0 + Math.Abs(Eccentricity) : 0f) + Math.Max(Math.Max(HP / 600f, l / 30f), 0.01f);
 
         // stability: critical force with the long-term share of the load (SP 63.13330 8.1.15)
         float inertia = b * l * l * l / 12f, inertiaS = 2f * asFace * (l / 2f - a) * (l / 2f - a) * barShare;
