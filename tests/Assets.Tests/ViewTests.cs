@@ -232,5 +232,7 @@ public class ViewTests
         Assert.Equal(moved.name, outline[0]);
         Assert.InRange(float.Parse(outline[3]), 800f, 1200f);
         Assert.InRange(moved.GetComponent<MeshFilter>().sharedMesh.bounds.center.x, 2.8f, 3.2f);
+        Program.Run("click MaterialEstimator.CalculateModel"); // the estimate computes on it
+        Assert.Equal("3.2", Play.Find<MaterialEstimator>().VbetonaPlit.text);
     }
 }

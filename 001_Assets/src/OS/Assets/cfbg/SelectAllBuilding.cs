@@ -378,7 +378,7 @@ public class AxisGizmo : MonoBehaviour
 
         if (Go.name.StartsWith(Localization.StringTable.pm()))
         {
-            string ParentName = Localization.StringTable.pm() + System.DateTime.Now.ToString("yyyyMMddHHmmssfffff") + Random.Range(1, 9999);
+            string ParentName = Localization.StringTable.pm() + System.DateTime.Now.ToString(Localization.StringTable.no()) + Random.Range(1, 9999);
             try
             {
                 Vector3 CP = totalOffset;
