@@ -203,8 +203,8 @@ public class PylonTests
         var report = new PylonReportBuilder();
         report.BeginCalculation("V3", pylons, "1", "B 25", "A500", 0.1f, 4f, 5, 20, false, false);
         float[] ok = { 1.61f, 0.955f, 0.3f, 0.5f, 0f, 0.25f, 0.4f, 4f, 0.016f, 0.5f, 0.1f };
-        report.AddResult(pylons[0], null, null, true, "full", "", ok);
-        report.AddResult(pylons[1], null, null, true, "full", "", ok.Select(v => v / 2f).ToList());
+        report.AddResult(pylons[0], null, null, true, "full", "", ok.Select(v => v / 2f).ToList());
+        report.AddResult(pylons[1], null, null, true, "full", "", ok);
         report.AddResult(pylons[2], null, null, false, "rebar", "", null, "no section");
         return report;
     }
@@ -217,7 +217,7 @@ public class PylonTests
 
         Assert.Equal(new[] { 1, 1, 2 }, report.Results.Select(r => r.FloorNumber));
         Assert.Equal(new[] { 1, 2, 1 }, report.Results.Select(r => r.ColumnNumber));
-        Assert.Equal(new[] { ST.ige(), ST.igf(), ST.iol() }, report.Results.Select(r => r.StatusText));
+        Assert.Equal(new[] { ST.igf(), ST.ige(), ST.iol() }, report.Results.Select(r => r.StatusText));
         Assert.Equal(Path.Combine(profile, ST.xf(), ST.iny() + report.Results[0].CalculationId + ST.inz()), path);
         string html = File.ReadAllText(path);
         Assert.Equal(3, html.Split(ST.ind()).Length - 1);
@@ -239,7 +239,7 @@ public class PylonTests
 
         Program.Run("set PylonListWindow.StatusFilterDropdown 0");
         Program.Run("set PylonListWindow.SortDropdown 1");
-        Assert.Equal(report.Results.Select(r => ST.jef() + r.PylonId), Play.Object("Rows").transform.Cast<Transform>().Select(t => t.name));
+        Assert.Equal(new[] { 1, 0, 2 }.Select(i => ST.jef() + report.Results[i].PylonId), Play.Object("Rows").transform.Cast<Transform>().Select(t => t.name));
         Play.Object(ST.jef() + report.Results[1].PylonId).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
         Assert.EndsWith(ST.jee() + pylons[1].name, list.SelectedInfoText.text);
 
