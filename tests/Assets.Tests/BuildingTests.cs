@@ -42,11 +42,12 @@ public class BuildingTests
         return slab;
     }
 
-    // A pylon placed with the pylon tool at the ground point x, z (m), of the panel's size (mm) and its defaults otherwise.
-    static void Pylon(float x, float z, int size = 400)
+    // A pylon placed with the pylon tool at the ground point x, z (m), of the panel's size (mm) and angle, its defaults otherwise.
+    static void Pylon(float x, float z, int size = 400, int angle = 0)
     {
         Program.Run("set PylonController.widthPilon " + size);
         Program.Run("set PylonController.lengthPilon " + size);
+        Program.Run("set PylonController.angleOfRotation " + angle);
         Vector3 p = Camera.main.WorldToScreenPoint(new Vector3(x, 0f, z));
         Program.Run(FormattableString.Invariant($"mouse {p.x} {p.y}"));
         Program.Run("click PylonController.GreatePylonRebar");
@@ -218,13 +219,13 @@ public class BuildingTests
         Assert.EndsWith("2.5 " + string.Concat(Enumerable.Repeat("0 ", 47)) + "1", System.IO.File.ReadAllLines(Application.persistentDataPath + "/Data2/input_data2.txt")[1].Trim());
     }
 
-    // The 6 x 6 m slab on four pylons, the one at (5, 5) of the given size.
-    void Solve(int size = 400)
+    // The 6 x 6 m slab on four pylons, three of 500 mm (the mesh size), the one at (5, 5) of the given size and angle.
+    void Solve(int size = 400, int angle = 0)
     {
         Slab();
         foreach (var (x, z) in new[] { (1f, 1f), (5f, 1f), (1f, 5f) })
-            Pylon(x, z);
-        Pylon(5, 5, size);
+            Pylon(x, z, 500);
+        Pylon(5, 5, size, angle);
         Program.Run("click BuildingCalculator.PreProcessor");
         Assert.True(Engine.FramesUntil(() => !calc.SolverFon.activeSelf, 3000));
     }
@@ -232,11 +233,13 @@ public class BuildingTests
     [Fact]
     public void AWidePylonHoldsTheSlabOverItsWholeSection()
     {
-        // the deflection (mm) of the node 0.5 m off a pylon's centre: inside the 1500 mm pylon, beside the 400 mm one
-        Solve(1500);
+        // the deflection (mm) of nodes off a pylon's centre: 1 m along z, in the corner of the 1500 mm pylon turned 45°; 1 m along
+        // x and z, outside it (inside its bounding box); 0.5 m, beside a 500 mm one (their cells only touch)
+        Solve(1500, 45);
         Func<float, float, float> w = (x, z) => float.Parse(calc.displasment.transform.GetChild(0).Cast<Transform>()
             .Single(t => Math.Abs(t.position.x - x) + Math.Abs(t.position.z - z) < 0.01f).name);
-        Assert.Equal(0f, w(4.5f, 5f));
+        Assert.Equal(0f, w(5f, 4f));
+        Assert.True(w(4f, 4f) > 0.1f);
         Assert.True(w(1.5f, 1f) > 0.1f);
     }
 

@@ -283,8 +283,11 @@ public partial class BuildingCalculator : MonoBehaviour
     {
         foreach (GameObject pylon in BodyObjects)
         {
-            Bounds b = pylon.GetComponent<Collider>() != null ? pylon.GetComponent<Collider>().bounds : new Bounds(pylon.transform.position, Vector3.zero);
-            if (Math.Abs(p.x - b.center.x) <= b.extents.x + h / 2 && Math.Abs(p.y - b.center.z) <= b.extents.z + h / 2)
+            BoxCollider box = pylon.GetComponent<BoxCollider>();
+            // the node's offset and the section's half sizes along the pylon's own axes; a cell that only touches it is not on it
+            Vector3 e = box != null ? Vector3.Scale(box.size, pylon.transform.lossyScale) / 2 : Vector3.zero;
+            Vector3 d = Quaternion.Inverse(pylon.transform.rotation) * (new Vector3(p.x, 0, p.y) - (box != null ? box.bounds.center : pylon.transform.position));
+            if (Math.Abs(d.x) < e.x + h / 2 - h * 1e-3f && Math.Abs(d.z) < e.z + h / 2 - h * 1e-3f)
                 return pylon;
         }
         foreach (GameObject wall in MarkedGroups)
