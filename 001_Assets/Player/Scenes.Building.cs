@@ -41,9 +41,10 @@ public static partial class Scenes
         calc.DminPylon = Options(calc, "DminPylon", "12", "16", "20");
         calc.DminWall = Options(calc, "DminWall", "10", "12", "16");
         calc.DminWallhor = Options(calc, "DminWallhor", "8", "10", "12");
-        calc.BetonKlassVert = Options(calc, "BetonKlassVert", ST.gza(), ST.gzb(), ST.gzc(), ST.gzd(), ST.gze(), ST.gzf(), ST.gzg(), ST.gzh(), ST.gzi(), ST.gzj(), ST.gzk(), ST.gzl(), ST.gzm(), ST.gzn());
+        string[] concrete = { ST.gza(), ST.gzb(), ST.gzc(), ST.gzd(), ST.gze(), ST.gzf(), ST.gzg(), ST.gzh(), ST.gzi(), ST.gzj(), ST.gzk(), ST.gzl(), ST.gzm(), ST.gzn() };
+        calc.BetonKlassVert = Options(calc, "BetonKlassVert", concrete);
         calc.BetonKlassVert.value = 4;
-        calc.BetonKlassHor = Options(calc, "BetonKlassHor", ST.gza(), ST.gzb(), ST.gzc(), ST.gzd(), ST.gze(), ST.gzf(), ST.gzg(), ST.gzh(), ST.gzi(), ST.gzj(), ST.gzk(), ST.gzl(), ST.gzm(), ST.gzn());
+        calc.BetonKlassHor = Options(calc, "BetonKlassHor", concrete);
         calc.BetonKlassHor.value = 4;
         calc.TresinaStoikost = Options(calc, "TresinaStoikost", ST.hsk(), ST.hsl(), ST.hsm());
         calc.HeightUpperInput = Field(calc, "HeightUpperInput", "30");

@@ -69,8 +69,7 @@ public static partial class Scenes
                 continue;
             if (!typeof(GameObject).IsAssignableFrom(f.FieldType) && !typeof(Component).IsAssignableFrom(f.FieldType))
             {
-                f.SetValue(script, Activator.CreateInstance(f.FieldType, true));
-                f.SetValue(script, f.FieldType == typeof(Material) ? new Material((Shader)null) { name = f.Name } : Activator.CreateInstance(f.FieldType));
+                f.SetValue(script, f.FieldType == typeof(Material) ? new Material((Shader)null) { name = f.Name } : Activator.CreateInstance(f.FieldType, true));
                 continue;
             }
             var go = new GameObject(f.Name);

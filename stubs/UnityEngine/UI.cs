@@ -213,7 +213,6 @@ namespace TMPro
     public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate }
 
     // Text in the world (a mesh of its own in Unity).
-    // A text in the 3-D scene.
     public class TextMeshPro : TMP_Text
     {
         public int sortingOrder;

@@ -256,7 +256,7 @@ public partial class BuildingCalculator : MonoBehaviour
         NodeMeshOne = ResultMesh(slabDeflection, 1000f, results);
         NodeMeshTwo = ResultMesh(slabMomentX, 1f, results);
         NodeMeshThree = ResultMesh(slabMomentY, 1f, results);
-        List<float> mx = Values(slabMomentX), my = Values(slabMomentY);
+        List<float> mx = Values((i, k) => slabMomentX[i, k]), my = Values((i, k) => slabMomentY[i, k]);
         ProbeBOffset = mx.Min();
         ProbeBSpan = mx.Max() - mx.Min();
         ProbeCOffset = my.Min();
@@ -302,13 +302,10 @@ public partial class BuildingCalculator : MonoBehaviour
         Vector3 axis = wall.transform.rotation * new Vector3(wall.transform.localScale.x / 2, 0, 0);
         Vector2 a = new Vector2(wall.transform.position.x - axis.x, wall.transform.position.z - axis.z);
         Vector2 b = new Vector2(wall.transform.position.x + axis.x, wall.transform.position.z + axis.z);
-        Vector2 ab = b - a, ap = p - a;
-        float len = ab.x * ab.x + ab.y * ab.y;
-        float t = len == 0 ? 0 : Mathf.Clamp01((ap.x * ab.x + ap.y * ab.y) / len);
-        return Dist(p, new Vector3(a.x + ab.x * t, 0, a.y + ab.y * t));
+        Vector2 ab = b - a;
+        float t = ab.sqrMagnitude == 0 ? 0 : Mathf.Clamp01(Vector2.Dot(p - a, ab) / ab.sqrMagnitude);
+        return Vector2.Distance(p, a + ab * t);
     }
-
-    static float Dist(Vector2 p, Vector3 q) => Mathf.Sqrt((p.x - q.x) * (p.x - q.x) + (p.y - q.z) * (p.y - q.z));
 
     // A neighbour's value; off the slab the given value stands in (0 for moments at a free edge, the node's own for w).
     static float Near(float[,] v, bool[,] inside, int i, int k, float outside) => In(inside, i, k) ? v[i, k] : outside;
@@ -317,12 +314,13 @@ public partial class BuildingCalculator : MonoBehaviour
 
     Node GridNode(int i, int k, float h) => new Node(slabOrigin.x + i * h, slabOrigin.z + k * h, slabOrigin.y + 0.01f);
 
-    List<float> Values(float[,] v)
+    // The values at the slab's nodes.
+    List<float> Values(Func<int, int, float> value)
     {
         List<float> list = new List<float>();
-        for (int i = 0; i < v.GetLength(0); i++)
-            for (int k = 0; k < v.GetLength(1); k++)
-                if (slabInside[i, k]) list.Add(v[i, k]);
+        for (int i = 0; i < slabInside.GetLength(0); i++)
+            for (int k = 0; k < slabInside.GetLength(1); k++)
+                if (slabInside[i, k]) list.Add(value(i, k));
         return list;
     }
 
@@ -331,10 +329,7 @@ public partial class BuildingCalculator : MonoBehaviour
     void FillDiagram(GameObject root, Func<int, int, float> value, bool rebar)
     {
         float h = ElementSizeFactor;
-        List<float> all = new List<float>();
-        for (int i = 0; i < slabInside.GetLength(0); i++)
-            for (int k = 0; k < slabInside.GetLength(1); k++)
-                if (slabInside[i, k]) all.Add(value(i, k));
+        List<float> all = Values(value);
         float scale = rebar ? 1f : 1f / Math.Max(all.Max(v => Math.Abs(v)), 1e-6f);
         GameObject bars = new GameObject(root.name);
         bars.transform.SetParent(root.transform);

@@ -19,8 +19,14 @@ public class GroundHeights : ComputeShader
         ComputeBuffer result = Buffer("Result");
         float[] y = result.Floats();
         int[] id = result.Ints();
-        var outY = new float[w * h * 3];
-        var outId = new int[w * h * 3];
+        // a cell of the output: its height, its building's id, its blend
+        var words = new byte[w * h * 12];
+        void Put(int cell, float cy, int owner, float blend)
+        {
+            BitConverter.GetBytes(cy).CopyTo(words, cell * 12);
+            BitConverter.GetBytes(owner).CopyTo(words, cell * 12 + 4);
+            BitConverter.GetBytes(blend).CopyTo(words, cell * 12 + 8);
+        }
         if (kernel == 0)
         {
             float[] b = Buffer("buildings").Floats();
@@ -43,10 +49,7 @@ public class GroundHeights : ComputeShader
                         blend = margin > 0f ? 1f - d / margin : 1f;
                         cy = d == 0f ? b[o + 4] : Mathf.Lerp(low, b[o + 4], blend);
                     }
-                    int c = (j * w + i) * 3;
-                    outY[c] = cy;
-                    outId[c + 1] = best == 0f ? owner : -1;
-                    outY[c + 2] = blend;
+                    Put(j * w + i, cy, best == 0f ? owner : -1, blend);
                 }
         }
         else
@@ -56,23 +59,13 @@ public class GroundHeights : ComputeShader
                 for (int i = 0; i < w; i++)
                 {
                     int c = (j * w + i) * 3;
-                    outY[c] = y[c];
-                    outId[c + 1] = id[c + 1];
-                    outY[c + 2] = y[c + 2];
-                    if (id[c + 1] >= 0) continue;
                     float sum = 0f;
                     int count = 0;
-                    foreach (var (di, dj) in new[] { (-1, 0), (1, 0), (0, -1), (0, 1) })
-                        if (i + di >= 0 && i + di < w && j + dj >= 0 && j + dj < h) { sum += y[((j + dj) * w + i + di) * 3]; count++; }
-                    if (count > 0) outY[c] = Mathf.Lerp(y[c], sum / count, f);
+                    if (id[c + 1] < 0)
+                        foreach (var (di, dj) in new[] { (-1, 0), (1, 0), (0, -1), (0, 1) })
+                            if (i + di >= 0 && i + di < w && j + dj >= 0 && j + dj < h) { sum += y[((j + dj) * w + i + di) * 3]; count++; }
+                    Put(j * w + i, count > 0 ? Mathf.Lerp(y[c], sum / count, f) : y[c], id[c + 1], y[c + 2]);
                 }
-        }
-        var words = new byte[w * h * 12];
-        for (int k = 0; k < w * h; k++)
-        {
-            BitConverter.GetBytes(outY[k * 3]).CopyTo(words, k * 12);
-            BitConverter.GetBytes(outId[k * 3 + 1]).CopyTo(words, k * 12 + 4);
-            BitConverter.GetBytes(outY[k * 3 + 2]).CopyTo(words, k * 12 + 8);
         }
         Buffer(kernel == 0 ? "Result" : "Result1").Write(words);
     }
