@@ -64,8 +64,8 @@ public class OpenSave : MonoBehaviour
     public Material WallMat, WallArchMat, CombineMat;
 
     // A slab: the outline through the corners' positions, its top at their height, the thickness downward; on the layer
-    // of the drawn slabs and walls (SurfaceCutter, WallEditor), which the selection picks; its mesh is its collider, which
-    // the analysis samples (FemNetController.SampleMeshPoints).
+    // of the drawn slabs (SurfaceCutter's PlaneMap), which the selection and the opening tools pick; its mesh is its
+    // collider, which the analysis samples (FemNetController.SampleMeshPoints).
     public GameObject NewWall(List<GameObject> corners, float thickness, string name)
     {
         int n = corners.Count;
@@ -74,19 +74,21 @@ public class OpenSave : MonoBehaviour
         foreach (GameObject c in corners) vertices.Add(c.transform.position);
         foreach (GameObject c in corners) vertices.Add(c.transform.position - Vector3.up * thickness);
         Triangulator outline = new Triangulator(corners.Select(c => new System.Drawing.PointF(c.transform.position.x, c.transform.position.z)).ToArray());
+        // The faces turn outward (the cut's CSG reads their winding): Triangulate's triangles, and an outline that
+        // IsClockwise (its clockwise has y down), run counter-clockwise seen from above.
         bool clockwise = outline.IsClockwise();
         foreach (Triangle t in outline.Triangulate())
         {
             int a = Array.IndexOf(outline.Points, t.Points[0]), b = Array.IndexOf(outline.Points, t.Points[1]), c = Array.IndexOf(outline.Points, t.Points[2]);
-            triangles.AddRange(clockwise ? new[] { a, b, c, n + a, n + c, n + b } : new[] { c, b, a, n + a, n + b, n + c });
+            triangles.AddRange(new[] { c, b, a, n + a, n + b, n + c });
         }
         for (int i = 0; i < n; i++)
         {
             int j = (i + 1) % n;
-            triangles.AddRange(new[] { i, n + i, j, j, n + i, n + j });
+            triangles.AddRange(clockwise ? new[] { j, n + i, i, n + j, n + i, j } : new[] { i, n + i, j, j, n + i, n + j });
         }
         GameObject slab = new GameObject(name);
-        slab.layer = 14;
+        slab.layer = 11;
         Mesh mesh = new Mesh();
         mesh.SetVertices(vertices);
         mesh.SetTriangles(triangles, 0);

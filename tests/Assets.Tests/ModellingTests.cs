@@ -81,28 +81,34 @@ public class ModellingTests
 
     static bool Hits(GameObject slab, float x, float z) => slab.GetComponent<Collider>().Raycast(new Ray(new Vector3(x, 10f, z), Vector3.down), out RaycastHit _, 100f);
 
+    static string At(int x, int z) => "mouse " + (960 + 54 * x) + " " + (540 + 54 * z) + " click";
+    static readonly string[] CutAnOpening = { "click HolePlanePanel.SetActive", "click SurfaceCutter.OnEditHolePlane2", At(3, 2) };
+
     // A fresh start of the program, then typed as a user would on the plan (the view cube's Top, Orto, 54 px a metre): a
-    // 6 x 4 m slab drawn with the slab tool, a 1 x 1 m opening cut into it at (3, 2).
-    static void DrawSlabWithAnOpeningOnThePlan()
+    // 6 x 4 m slab drawn with the slab tool, then the lines given (a 1 x 1 m opening cut into it at (3, 2)).
+    static void DrawSlabOnThePlan(params string[] then)
     {
         Play.Start(ST.dor());
-        string At(int x, int z) => "mouse " + (960 + 54 * x) + " " + (540 + 54 * z) + " click";
         var lines = new[] { "mouse 1824 1010", "press Mouse0", "release Mouse0", "frames 120", "set MainCamera.Orto true", "wheel -50", "frames 2", "click SurfaceCutter.OnEditPlane" }
             .Concat(new[] { (0, 0), (6, 0), (6, 4), (0, 4) }.Select(p => At(p.Item1, p.Item2)))
-            .Concat(new[] { "press Return", "frames 1", "release Return", "click HolePlanePanel.SetActive", "click SurfaceCutter.OnEditHolePlane2", At(3, 2) });
+            .Concat(new[] { "press Return", "frames 1", "release Return" }).Concat(then);
         foreach (string line in lines)
             Program.Run(line);
     }
 
-    // The estimate and FemNet Calculate compute on that slab, each in a start of its own (the licence lets one job through
-    // until its server answers).
+    // The estimate and FemNet Calculate compute on that slab with its opening, each in a start of its own (the licence
+    // lets one job through until its server answers); for the estimate, the slab's outline is first opened (Shift, a
+    // double click) and the slab rebuilt (Enter) by the outline editor, and the opening is cut into the rebuilt slab.
     [Fact]
     public void EstimateAndFemNetComputeOnASlabDrawnAndCutByTypedCommands()
     {
-        DrawSlabWithAnOpeningOnThePlan();
+        DrawSlabOnThePlan("frames 20", "press LeftShift", At(1, 1), At(1, 1), "release LeftShift", "frames 20", "press Return", "frames 1", "release Return");
+        Assert.Null(Named(ST.pm()).Single(g => g.transform.parent == null).GetComponent<UnityEngine.ProBuilder.ProBuilderMesh>());
+        foreach (string line in CutAnOpening)
+            Program.Run(line);
         Program.Run("click MaterialEstimator.CalculateModel");
         Assert.Equal("4.6", Play.Find<MaterialEstimator>().VbetonaPlit.text);
-        DrawSlabWithAnOpeningOnThePlan();
+        DrawSlabOnThePlan(CutAnOpening);
         foreach (string line in new[] { "mouse 1014 594", "click PylonController.GreatePylonRebar", "mouse 1230 702", "click PylonController.GreatePylonRebar", "click FemNetController.DownloadNetworkData" })
             Program.Run(line);
         var fem = Play.Find<FemNetController>();
