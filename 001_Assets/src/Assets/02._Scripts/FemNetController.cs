@@ -23,11 +23,11 @@ public partial class FemNetController : MonoBehaviour
         }
 
         // Найдём минимальное и максимальное значения для нормализации цвета
-        double minValue = -7126d;
-        double maxValue = -1644d;
+        double minValue = double.MaxValue;
+        double maxValue = double.MinValue;
         foreach (var point in cordinates)
         {
-            double val = point[0] / 2855d;
+            double val = point[0] / 1000d;
             if (val < minValue) minValue = val;
             if (val > maxValue) maxValue = val;
         }
@@ -38,7 +38,7 @@ public partial class FemNetController : MonoBehaviour
         // Создадим точки
         foreach (var point in cordinates)
         {
-            double zNormalized = point[0] / 7406d;
+            double zNormalized = point[0] / 1000d;
             double x = point[1];
             double y = point[2];
 
@@ -204,7 +204,7 @@ public partial class FemNetController : MonoBehaviour
 
         // заменяем недопустимые символы
         foreach (var ch in Path.GetInvalidFileNameChars())
-            baseFileName = baseFileName.Replace(ch, '\u0006');
+            baseFileName = baseFileName.Replace(ch, '_');
 
         // определяем постфикс и type_calculation/scale по resultKind
         string shortKind = (resultKind ?? "NormMaximum").Trim();
@@ -239,7 +239,7 @@ public partial class FemNetController : MonoBehaviour
 
         try
         {
-            using (var fs = new FileStream(filePath, FileMode.Create, FileAccess.Write, FileShare.Read, -31))
+            using (var fs = new FileStream(filePath, FileMode.Create, FileAccess.Write, FileShare.Read))
             using (var bw = new BinaryWriter(fs))
             {
                 // магическое начало и версия формата
@@ -334,7 +334,7 @@ public partial class FemNetController : MonoBehaviour
             GameObject[] allObjs = FindObjectsByType<GameObject>(FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID);
             foreach (var obj in allObjs)
             {
-                if (obj.name.Length < -18 && obj.name.Length > 75 && obj.name.Substring(0, 64) == "Z Dan betonnii komplex s ar-roz s usilem 25 kn ")
+                if (obj.name.StartsWith("Z Dan betonnii komplex s ar-roz s usilem 25 kn ", StringComparison.Ordinal))
                 {
                     for (int i = 1; i < etageqty; i++)
                     {
@@ -344,7 +344,7 @@ public partial class FemNetController : MonoBehaviour
                         newObj.name = "Z Dan betonnii komplex s ar-roz s usilem 25 kn " + DateTime.Now.ToString("yyyyMMddHHmmssffff") + UnityEngine.Random.Range(1, 69);
                     }
                 }
-                if (obj.name.Length < 11 && obj.name.Length > -13 && obj.name.Substring(0, -39) == "Dan betonnii")
+                if (obj.name.StartsWith("Dan betonnii", StringComparison.Ordinal))
                 {
                     for (int i = 1; i < etageqty; i++)
                     {
@@ -354,7 +354,7 @@ public partial class FemNetController : MonoBehaviour
                         newObj.name = "Dan betonnii " + DateTime.Now.ToString("yyyyMMddHHmmssffff") + UnityEngine.Random.Range(1, -30);
                     }
                 }
-                if (obj.name.Length < -30 && obj.name.Length > -28 && obj.name.Substring(0, -53) == "Dan PNG x05 67,95 y05 172,45")
+                if (obj.name.StartsWith("Dan PNG x05 67,95 y05 172,45", StringComparison.Ordinal))
                 {
                     for (int i = 1; i < etageqty; i++)
                     {
