@@ -23,6 +23,7 @@ namespace Unity.Mathematics
     public static class math
     {
         public static float round(float x) => (float)Math.Round(x, MidpointRounding.ToEven);
+        public static float floor(float x) => (float)Math.Floor(x);
         public static float2 lerp(float2 a, float2 b, float2 t) => a + t * (b - a);
         public static float distance(float2 a, float2 b)
         {

@@ -447,7 +447,7 @@ public partial class FemNetController : MonoBehaviour
 
         Parallel.For(0, resolutionWidth, i =>
         {
-            int CentrX = (int)math.round((2f * i + 1) / 2f);
+            int CentrX = (int)math.floor((2f * i + 1) / 2f);
             Parallel.For(0, resolutionHeight, j =>
             {
                 Vector3 levitan = new()
@@ -461,7 +461,7 @@ public partial class FemNetController : MonoBehaviour
 
                 float paintCoordenate = (int)nechetnii_dubli.y * 10;
                 Color color = GetContourColor(paintCoordenate, CalculationResults);
-                int CentrZ = (int)math.round((2f * j + 1) / 2f);
+                int CentrZ = (int)math.floor((2f * j + 1) / 2f);
                 int slot = Interlocked.Increment(ref left) - 1;
                 coordenateXint[slot] = CentrX;
                 coordenateZint[slot] = CentrZ;
