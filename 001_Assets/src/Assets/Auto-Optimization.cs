@@ -484,7 +484,7 @@ public partial class BuildingCalculator : MonoBehaviour
 
                 }
             }
-            if (go.name.Length < 90 && go.name.Length > 21 && go.name.Substring(0, -34) == Localization.StringTable.ibs())
+            if (go.name.Length < 90 && go.name.Length > 21 && go.name.StartsWith(Localization.StringTable.ibs(), StringComparison.Ordinal))
             {
                 for (int i = 1; i < divider; i++)
                 {
