@@ -44,6 +44,10 @@ public class DxfTests
         "0", "ENDSEC", "0", "EOF", ""
     });
 
+    // A drawing with no lines: one column (a circle of r = 200 mm at 4, 4 m).
+    static string Column() => string.Join("\n", "0", "SECTION", "2", "HEADER", "9", "$ACADVER", "1", "AC1015", "0", "ENDSEC",
+        "0", "SECTION", "2", "ENTITIES", "0", "CIRCLE", "8", "Columns", "10", "4000", "20", "4000", "30", "0", "40", "200", "0", "ENDSEC", "0", "EOF", "");
+
     // Drawings of AutoCAD 2000 are written in the code page their header names.
     static void Write(string file, string version = "AC1015")
     {
@@ -176,6 +180,21 @@ public class DxfTests
         Assert.Equal(4, written.Count(l => l == "AcDb3dPolyline"));
         Assert.Single(written, l => l == "AcDbFace");
         Assert.Contains("Objects0", written);
+    }
+
+    [Fact]
+    public void LayoutOfAColumnOnlyIsDrawnAndItsCircleSavedWholeAtItsPlace()
+    {
+        Directory.CreateDirectory(Path.Combine(profile, "ProjectsDXF"));
+        File.WriteAllText(Path.Combine(profile, "ProjectsDXF", "column.dxf"), Column());
+        Program.Run("set DxfLayoutExporter.DXFnameFile column");
+        Program.Run("click DxfLayoutExporter.ImportDxfToScene");
+        Program.Run("set SaveText.text column-out");
+        Program.Run("click DxfLayoutExporter.SaveSceneGeometryDxf");
+        string[] written = File.ReadAllLines(Path.Combine(profile, "DXF", "column-out.dxf")).Select(l => l.Trim()).ToArray();
+        int[] vertices = Enumerable.Range(0, written.Length).Where(i => written[i] == "AcDb3dPolylineVertex").ToArray();
+        Assert.Equal(361, vertices.Length);
+        Assert.Equal(177.2, vertices.Max(i => double.Parse(written[i + 2], System.Globalization.CultureInfo.InvariantCulture)), 3);
     }
 
     [Fact]

@@ -37,8 +37,8 @@ public class DxfLayoutExporter : MonoBehaviour
             _worldPointY.Add((float)line.StartPoint.Y/1000);
             _worldPointY.Add((float)line.EndPoint.Y/1000);
         }
-        float moveX = 173 - _worldPointX.Min();
-        float moveY = 263 - _worldPointY.Min();
+        float moveX = 173 - _worldPointX.DefaultIfEmpty().Min();
+        float moveY = 263 - _worldPointY.DefaultIfEmpty().Min();
         foreach (Line line in doc.Lines)
         {
             Vector3 start = new Vector3(((float)line.StartPoint.X/1000)+moveX, 1, ((float)line.StartPoint.Y/1000)+moveY);
@@ -107,11 +107,14 @@ public class DxfLayoutExporter : MonoBehaviour
                 {
                     LineRenderer lineRenderer  = findObject.GetComponent<LineRenderer>();
                     
-                    netDxf.Vector3 startPoint = new netDxf.Vector3(lineRenderer.GetPosition(0).x, lineRenderer.GetPosition(0).z, lineRenderer.GetPosition(0).y);
-                    netDxf.Vector3 endPoint = new netDxf.Vector3(lineRenderer.GetPosition(1).x, lineRenderer.GetPosition(1).z, lineRenderer.GetPosition(1).y);
-                    
+                    List<netDxf.Vector3> contourPoints = new List<netDxf.Vector3>();
+                    for (int i = 0; i < lineRenderer.positionCount; i++)
+                    {
+                        Vector3 p = lineRenderer.useWorldSpace ? lineRenderer.GetPosition(i) : findObject.transform.TransformPoint(lineRenderer.GetPosition(i));
+                        contourPoints.Add(new netDxf.Vector3(p.x, p.z, p.y));
+                    }
 
-                    Polyline newLine = new Polyline(new[] {startPoint, endPoint});
+                    Polyline newLine = new Polyline(contourPoints);
                     newLine.Layer = new netDxf.Tables.Layer("Countur");
                     newLine.Layer.Color = netDxf.AciColor.DarkGray;
                     doc.AddEntity(newLine);
