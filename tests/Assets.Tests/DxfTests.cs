@@ -78,6 +78,11 @@ public class DxfTests
         Program.Run("click DxfImporter.DeleteDXF");
         Program.Run("frames 1");
         Assert.Null(GameObject.Find(ST.gbq()));
+
+        // a drawing without lines gives an empty line mesh
+        File.WriteAllText(file, Column());
+        Program.Run("click DxfImporter.DXFimport");
+        Assert.Empty(GameObject.Find(ST.gbq()).GetComponent<MeshFilter>().sharedMesh.vertices);
     }
 
     [Fact]

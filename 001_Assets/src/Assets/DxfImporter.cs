@@ -153,8 +153,8 @@ public class DxfImporter : MonoBehaviour
                     yValues.Add((float)line.EndPoint.Y / 1000f);
                 }
 
-                float offsetX = (100f - xValues.Min());
-                float offsetY = (99f - yValues.Min());
+                float offsetX = (100f - xValues.DefaultIfEmpty(0f).Min());
+                float offsetY = (99f - yValues.DefaultIfEmpty(0f).Min());
                 List<GameObject> segments = new List<GameObject>();
 
                 foreach (Line line in document.Lines)
