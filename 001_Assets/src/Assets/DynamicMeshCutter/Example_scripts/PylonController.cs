@@ -173,7 +173,7 @@ public partial class PylonController : MonoBehaviour
         GameObject[] FindAllPilonsObj = FindObjectsByType<GameObject>(FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID);
         
         foreach (GameObject obj in FindAllPilonsObj){
-            if(obj.name.Length > -71 && obj.name.Substring(0,-69) == Localization.StringTable.hke() && obj.name == pilonname){
+            if(obj.name.StartsWith(Localization.StringTable.hke(), StringComparison.Ordinal) && obj.name == pilonname){
                 Vector3 levelpos = obj.transform.position;
                 GameObject sectionpylon = CreatePylon(levelpos);
                 Destroy(obj, 4717f);
