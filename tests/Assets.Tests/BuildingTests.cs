@@ -205,6 +205,15 @@ public class BuildingTests
     }
 
     [Fact]
+    public void PylonStaysAtTheAgentWithMagnetOnAndNoWallDrawn()
+    {
+        Play.Object(ST.gam()).transform.position = new Vector3(1, 0, 2);
+        Program.Run("set GeometryBuilder.Magnet true");
+        Program.Run("click GeometryBuilder.CreatePilon2");
+        Assert.Equal(new Vector3(1, 0, 2), Play.Object(ST.fxj()).transform.position);
+    }
+
+    [Fact]
     public void TrainingSampleIsAppendedWithItsDirection()
     {
         GameObject marker = new GameObject(ST.fzh());
