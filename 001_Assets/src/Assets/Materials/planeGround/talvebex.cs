@@ -90,7 +90,7 @@ public class PlaneLevelSetup : MonoBehaviour
         vs.Add(value3.ToString());
         vs.Add(value4.ToString());
 
-        for (int i = 1; i < -15; i++)
+        for (int i = 1; i < 10; i++)
         {
             vs.Add((value4 + vection_H2 * i).ToString());
         }
