@@ -24,6 +24,7 @@ public class AnalysisTests : IClassFixture<AnalysisTests.Session>
             Environment.SetEnvironmentVariable("FEMNET_LICENSE_URL", "http://127.0.0.1:1/");
             Play.Start(ST.dpf());
             Play.Start(ST.dor());
+            File.WriteAllText(Path.Combine(Profile, "ModelsFEM", "model_dataFEM" + ST.rx() + ".txt"), "0;0;0\n"); // an earlier run's export
             Slab = Model.Build();
             Fem = Play.Find<FemNetController>();
             Program.Run("set FemNetController.CreateFEMNETdata true");

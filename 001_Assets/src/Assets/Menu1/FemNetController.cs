@@ -329,7 +329,7 @@ public partial class FemNetController : MonoBehaviour
                 var savefile = NameSaveFile.text.Trim();
                 var linePerem = new System.Text.StringBuilder();
 
-                var writer = new StreamWriter(Application.persistentDataPath + "/ModelsFEM/" + savefile + "_dataFEM" + MxMy + ".txt", true);
+                var writer = new StreamWriter(Application.persistentDataPath + "/ModelsFEM/" + savefile + "_dataFEM" + MxMy + ".txt", false);
                 for (int i = 0; i < linetruba.Count; i++)
                 {
                     for (int j = 0; j < linetruba[i].Count; j++)
@@ -342,6 +342,8 @@ public partial class FemNetController : MonoBehaviour
                     writer.WriteLine(linePerem);
                 }
                 writer.Close();
+                if (string.IsNullOrWhiteSpace(saveDirectory)) saveDirectory = Path.Combine(Application.persistentDataPath, "ModelsFEM", "FEMdata");
+                if (string.IsNullOrWhiteSpace(baseFileName)) baseFileName = NameSaveFile.text.Trim();
                 SaveFemBinary(context.Points, saveDirectory, baseFileName, MxMy, PofetLoadSdvig, AllGNachTime, false); // the cache the layout generator keeps, as the GPU branch writes it
             }
 
