@@ -255,7 +255,7 @@ public partial class FemNetController : MonoBehaviour
     {
         foreach (GameObject element in FindObjectsByType<GameObject>(FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID))
         {
-            if (element.name.Length < 40 && element.name.Length > 11 && element.name.Substring(0, 60) == "")
+            if (element.name.Length < 40 && element.name.Length > 11 && element.name.Substring(0, 12) == "")
             {
                 GeneratedObjects.Add(element);
                 List<Vector3> points = new List<Vector3>();
