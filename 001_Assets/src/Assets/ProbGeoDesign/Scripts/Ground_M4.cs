@@ -525,6 +525,7 @@ public class GroundGenerator : MonoBehaviour
 
         var found = new GameObject("GroundMini");
         found.transform.SetParent(groundRoot.transform, false);
+        found.transform.localPosition = new Vector3((b.MinX + b.MaxX) * 0.5f, 0f, (b.MinZ + b.MaxZ) * 0.5f);
         var m = CreateQuadMesh(worldMinY, w, d, b.Color);
 
         found.AddComponent<MeshFilter>().sharedMesh = m;
