@@ -123,6 +123,22 @@ public class PylonTests
         Assert.Equal(ST.hcb() + "0.955", Info().Split('\n')[0]);
     }
 
+    // The size lists ("0.2,0.25,…") are read the same on a system whose decimal mark is a comma.
+    [Fact]
+    public void OptimisingOnACommaDecimalSystemReadsTheSizeLists()
+    {
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("ru-RU");
+        try
+        {
+            Place(0f);
+            Program.Run("click PylonController.ModifiPilon");
+            Program.Run("frames 10");
+            Assert.Equal(";0;2000;0;250;400;3000;30;0;4;16;8;200;2000", Record(Pylons().Single()));
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
+    }
+
     [Fact]
     public void OptimisingALoadNoSectionCarriesMarksThePylon()
     {
