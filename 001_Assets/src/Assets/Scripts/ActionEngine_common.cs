@@ -254,7 +254,7 @@ public abstract partial class ProceduralMeshBase : MonoBehaviour
                 uA = vTS1.y / vTS2.y < ratio | generateArcBoundQuads ? ratio : vTS1.y / vTS2.y;
                 posArcs.Add(vTS2);
                 posInners.Add(center + arcBoundDir * radius);
-                uvArcs.Add(vTS2 * ratio);
+                uvArcs.Add(vTS2 * uA);
                 posOuters.Add(center + arcBoundDir * (radius * uA));
                 if (!generateArcBoundQuads)
                 {
