@@ -65,7 +65,7 @@ public partial class GeometryBuilder : MonoBehaviour
             {
 
 
-                float radi = float.Parse(radius.text);
+                float radi = float.Parse(radius.text, CultureInfo.InvariantCulture);
                 GameObject Pilon = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
                 Pilon.name = Localization.StringTable.gax();
                 Pilon.transform.position = new Vector3(obj.transform.position.x, obj.transform.position.y, obj.transform.position.z);
@@ -91,7 +91,7 @@ public partial class GeometryBuilder : MonoBehaviour
 
 
 
-                float radi = float.Parse(radius.text);
+                float radi = float.Parse(radius.text, CultureInfo.InvariantCulture);
                 GameObject Pilon = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
                 Pilon.name = Localization.StringTable.gba();
                 Pilon.transform.position = new Vector3(obj.transform.position.x, obj.transform.position.y, obj.transform.position.z);
@@ -173,6 +173,7 @@ public partial class GeometryBuilder : MonoBehaviour
                 raypoints.Add(hit.point);
             }
         }
+        if (raylengts.Count == 0) return;
         float min = raylengts.Min();
 
         for (int i = 0; i < raylengts.Count; i++)
@@ -238,6 +239,7 @@ public partial class GeometryBuilder : MonoBehaviour
                 raypoints.Add(hit.point);
             }
         }
+        if (raylengts.Count == 0) return;
         float min = raylengts.Min();
 
         for (int i = 0; i < raylengts.Count; i++)
@@ -309,7 +311,7 @@ public partial class GeometryBuilder : MonoBehaviour
             {
 
 
-                float radi = float.Parse(radius.text);
+                float radi = float.Parse(radius.text, CultureInfo.InvariantCulture);
                 GameObject Pilon = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
                 Pilon.name = Localization.StringTable.gbj();
                 Pilon.transform.position = new Vector3(obj.transform.position.x, obj.transform.position.y, obj.transform.position.z);
@@ -335,7 +337,7 @@ public partial class GeometryBuilder : MonoBehaviour
 
 
 
-                float radi = float.Parse(radius.text);
+                float radi = float.Parse(radius.text, CultureInfo.InvariantCulture);
                 GameObject Pilon = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
                 Pilon.name = Localization.StringTable.gbm();
                 Pilon.transform.position = new Vector3(obj.transform.position.x, obj.transform.position.y, obj.transform.position.z);
