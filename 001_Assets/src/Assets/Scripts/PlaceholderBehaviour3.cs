@@ -45,16 +45,17 @@ internal sealed class CsgMeshConverter
         if (d.transform == null) throw new ArgumentNullException(nameof(transform));
 
         vertices = mw.dzy(mesh).Select(d.TransformVertex).ToList();
-        this.materials = new List<Material>(materials);
+        this.materials = new List<Material>();
 
         subMeshIndices = new List<List<int>>();
         int subMeshCount = mesh.subMeshCount;
         for (int i = 0; i < subMeshCount; i++)
-            if (mesh.GetTopology(i) == MeshTopology.Triangles)
+            if (mesh.GetTopology(i) == MeshTopology.Triangles && i < materials.Length)
             {
                 List<int> list = new List<int>();
                 mesh.GetIndices(list, i);
                 subMeshIndices.Add(list);
+                this.materials.Add(materials[i]);
             }
     }
 
