@@ -611,7 +611,7 @@ public partial class PileRaftSolver : MonoBehaviour
 
     private static bool TryParseFloat(string text, out float value)
     {
-        if (float.TryParse(text, NumberStyles.AllowTrailingWhite | NumberStyles.AllowLeadingSign | NumberStyles.AllowTrailingSign | NumberStyles.AllowParentheses | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value))
+        if (float.TryParse(text, NumberStyles.AllowTrailingWhite | NumberStyles.AllowLeadingSign | NumberStyles.AllowTrailingSign | NumberStyles.AllowParentheses | NumberStyles.AllowThousands | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out value))
         {
             return true;
         }
