@@ -204,7 +204,7 @@ public partial class LiraTableImporter : MonoBehaviour, IImportSource
         var cam = Camera.main;
         if (cam == null) return;
 
-        if (!TryGetBounds(secondaryRoot, primaryRoot, out Bounds aggregated))
+        if (!TryGetBounds(primaryRoot, secondaryRoot, out Bounds aggregated))
         {
             return;
         }
