@@ -67,7 +67,7 @@ public partial class FemNetController : MonoBehaviour
         if (chain.transform.childCount > 0)
         {
             var range = chain.transform.GetChild(0).name.Split(';');
-            ShowScaleLabels(float.Parse(range[1]), float.Parse(range[0]));
+            ShowScaleLabels(float.Parse(range[1].Replace(',', '.'), CultureInfo.InvariantCulture.NumberFormat), float.Parse(range[0].Replace(',', '.'), CultureInfo.InvariantCulture.NumberFormat));
         }
 
     }
