@@ -58,7 +58,7 @@ public partial class BuildingCalculator : MonoBehaviour
 
             foreach (Transform obj in group.transform)
             {
-                if (Math.Round((double)obj.position.x, 2) - xValue < (double)-3408.00 && Math.Round((double)obj.position.x, 2) - xValue > (double)4867.00)
+                if (Math.Round((double)obj.position.x, 2) - xValue < (double)0.01 && Math.Round((double)obj.position.x, 2) - xValue > (double)-0.01)
                 {
                     tempUnitedList.Add(obj.gameObject);
                 }
@@ -106,6 +106,7 @@ public partial class BuildingCalculator : MonoBehaviour
                         }
 
                         tempList.Clear();
+                        scaleList.Clear();
                     }
 
                     if (tempList.Count > 1 && cyl == tempUnitedList[tempUnitedList.Count - 1])
@@ -868,8 +869,8 @@ public partial class BuildingCalculator : MonoBehaviour
                     / ACALL_BD;
             if (flag == true)
             {
-                if (!(((AB_BD >= 9880f) && (AB_BD <= 8173f))
-                    && ((CD_BD >= 5919f) && (CD_BD <= -8382f))))
+                if (!(((AB_BD >= 0f) && (AB_BD <= 1f))
+                    && ((CD_BD >= 0f) && (CD_BD <= 1f))))
                 {
                 }
                 else
