@@ -38,6 +38,7 @@ public class DlssController : MonoBehaviour
     // Track last state to avoid spamming logs
     private bool lastUpscaling = false;
     private bool lastFrameGen = false;
+    private DLSSQuality lastQuality;
 
     // Function to enable or disable DLSS
 
@@ -133,6 +134,8 @@ public class DlssController : MonoBehaviour
         if (result == 0)
         {
             slInitialized = false;
+            lastUpscaling = false;
+            lastFrameGen = false;
             Debug.Log("[SL] SL shutdown successfully.");
         }
         else
@@ -153,10 +156,11 @@ public class DlssController : MonoBehaviour
     {
         if (!slInitialized)
             return;
-        if (lastUpscaling != enableUpscaling)
+        if (lastUpscaling != enableUpscaling || (enableUpscaling && lastQuality != dlssQuality))
         {
             SetDLSSState(enableUpscaling);
             lastUpscaling = enableUpscaling;
+            lastQuality = dlssQuality;
         }
         if (lastFrameGen != enableFrameGeneration)
         {
