@@ -391,4 +391,21 @@ public class ModellingTests
         Assert.False(Hits(rebuilt, 3f, 3f));
         Assert.Empty(GameObject.FindGameObjectsWithTag(AppInfo.tempPolygonPointTag));
     }
+
+    // Enter with the slab's thickness field emptied keeps the outline open (and the slab), so the edit is not lost.
+    [Fact]
+    public void EnterWithNoThicknessKeepsTheOutlineOpen()
+    {
+        GameObject slab = DrawSlab();
+        Input.Press(KeyCode.LeftShift);
+        Click(1f, 1f, 0.2f);
+        Click(1f, 1f, 0.2f);
+        Input.Release(KeyCode.LeftShift);
+        Play.Find<PathEditor>().Hplita.text = "";
+        Key(KeyCode.Return);
+
+        Assert.True(Play.Find<PathEditor>().isEditing);
+        Assert.True(slab);
+        Assert.Equal(4, GameObject.FindGameObjectsWithTag(AppInfo.tempPolygonPointTag).Length);
+    }
 }

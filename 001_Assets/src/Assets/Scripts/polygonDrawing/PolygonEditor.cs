@@ -112,6 +112,11 @@ public class PathEditor : MonoBehaviour
             }
             else if (Input.GetKeyDown(KeyCode.Return))
             {
+                if (!float.TryParse(Hplita.text, out _))
+                {
+                    Debug.LogWarning(AppInfo.wrongInput);
+                    return;
+                }
                 PolygonToDxf();
                 CancelEditing();
                 return;
@@ -230,8 +235,8 @@ public class PathEditor : MonoBehaviour
             for (int i = 0; i < pointObjects.Count; i++)
             {
                 if (pointObjects[i] == null) continue;
-                float v = pointObjects[i].transform.position.x;
-                float v1 = pointObjects[i].transform.position.z;
+                float v = pointObjects[i].transform.position.x - delta.x;
+                float v1 = pointObjects[i].transform.position.z - delta.z;
                 name += Math.Round(v*1000).ToString().Trim() + AppInfo.polygonBeginning + Math.Round(v1*1000).ToString().Trim() + AppInfo.polygonBeginning;
             }
             newPolygon.name = name;
