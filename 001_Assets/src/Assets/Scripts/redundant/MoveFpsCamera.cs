@@ -12,6 +12,6 @@ public class CursorCentering : MonoBehaviour
     public void CenterCursorOnTarget()
     {
         Vector3 point = Camera.main.WorldToScreenPoint(somethingToTest.transform.position);
-        SetCursorPos((int)point.x, (int)point.z);
+        SetCursorPos((int)point.x, (int)(Screen.height - point.y));
     }
 }
