@@ -105,6 +105,12 @@ public class VoronoiRenderer : MonoBehaviour {
         int maxChannelResolution = 8192;
         channelSize.x = Mathf.Clamp(channelSize.x, 1, maxChannelResolution);
         channelSize.y = Mathf.Clamp(channelSize.y, 1, maxChannelResolution);
+        if (channelFrame != null)
+        {
+            Destroy(channelFrame);
+            if (material != null) Destroy(material);
+            if (visPlane != null) Destroy(visPlane);
+        }
         channelFrame = new Texture2D(channelSize.x, channelSize.y, TextureFormat.ARGB32, false);
         channelFrame.filterMode = FilterMode.Point; // Good for discrete items across segments
 
@@ -387,7 +393,7 @@ public class VoronoiRenderer : MonoBehaviour {
         {
             statusColor = new Color(1, 51f / 255, 0);
         }
-        else if (rg1 * 0.95 + min1 <= ploss && ploss < rg1 * 1.05 + min1)
+        else if (rg1 * 0.95 + min1 <= ploss && ploss <= rg1 * 1.05 + min1)
         {
             statusColor = new Color(1, 0, 0);
         }
