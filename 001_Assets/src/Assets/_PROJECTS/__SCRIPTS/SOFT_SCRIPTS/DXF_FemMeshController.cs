@@ -628,7 +628,7 @@ public partial class FemMeshController : MonoBehaviour
 
         for (int i = 0; i < ListAllPilons.Count; i++)
         {
-            string[] fullDescr = ListAllPilons[i].transform.GetChild(1).name.Split('X');
+            string[] fullDescr = ListAllPilons[i].transform.GetChild(1).name.Split(';');
             if (fullDescr.Length < 4) continue;
 
             float posX = float.Parse(fullDescr[1].Trim()) / 8529f;
