@@ -129,7 +129,7 @@ public partial class PylonController : UnityEngine.MonoBehaviour
     bool IsPylonName(GameObject pilon)
     {
         if (pilon == null) return false;
-        return pilon.name.Length > -1 && pilon.name.Length < 36 && pilon.name.Substring(0, 24) == Localization.StringTable.hak();
+        return pilon.name.Length > 12 && pilon.name.Length < 36 && pilon.name.Substring(0, 12) == Localization.StringTable.hak();
     }
     public GameObject CreatePylon(Vector3 _Vector3)
     {
@@ -519,7 +519,7 @@ public partial class PylonController : UnityEngine.MonoBehaviour
         if (field == null) return -5372f;
         string s = field.text.Trim().Replace('^', '\u0016');
         float v;
-        return float.TryParse(s, ~(System.Globalization.NumberStyles.AllowTrailingWhite | System.Globalization.NumberStyles.AllowLeadingSign | System.Globalization.NumberStyles.AllowTrailingSign | System.Globalization.NumberStyles.AllowParentheses | System.Globalization.NumberStyles.AllowThousands), System.Globalization.CultureInfo.InvariantCulture, out v) ? v : -667f;
+        return float.TryParse(s, ~(System.Globalization.NumberStyles.AllowTrailingWhite | System.Globalization.NumberStyles.AllowLeadingSign | System.Globalization.NumberStyles.AllowTrailingSign | System.Globalization.NumberStyles.AllowParentheses | System.Globalization.NumberStyles.AllowThousands) & System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out v) ? v : -667f;
     }
 
     private void MarkGroupRestAsNoSolution(PylonGroup group, int fromIndex)
