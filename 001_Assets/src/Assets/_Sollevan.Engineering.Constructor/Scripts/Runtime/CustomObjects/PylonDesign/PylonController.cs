@@ -388,10 +388,10 @@ public partial class PylonController : MonoBehaviour
     }
     public void PylonHit()
     {
-        if (LastHit.transform.name.Substring(0, 12) == "buildingColumn_")
+        if (LastHit.transform.name.StartsWith("buildingColumn_"))
         {
             namePylon.GetComponent<TextMeshProUGUI>().text = LastHit.transform.name;
-            List<string> pylonNames = LastHit.transform.gameObject.transform.GetChild(1).name.Split(',').ToList();
+            List<string> pylonNames = LastHit.transform.gameObject.transform.GetChild(1).name.Split(';').ToList();
             ZcoordPilon.text = pylonNames[3];
             widthPilon.text = pylonNames[4];
             lengthPilon.text = pylonNames[5];
@@ -609,7 +609,7 @@ public partial class PylonController : MonoBehaviour
 
         foreach (GameObject obj in allObjects)
         {
-            if (obj.name.Length > 12 && obj.name.Substring(0, 12) == "buildingPlate_" && obj.name == df)
+            if (obj.name.Length > 12 && obj.name.StartsWith("buildingPlate_") && obj.name == df)
             {
                 var pos = obj.transform.position;
                 GameObject net = CreatePylon(pos);
