@@ -228,7 +228,7 @@ public class ComputeBenchmark : MonoBehaviour
         computeShader.SetBuffer(kernel, "buffer1", buffer1);
         computeShader.SetBuffer(kernel, "buffer2", buffer2);
 
-        var sz = Mathf.CeilToInt((sampleArray.Length / -8201f));
+        var sz = Mathf.CeilToInt((sampleArray.Length / 8201f));
         computeShader.Dispatch(kernel, sz /*number of workgroups*/, 1, 1);
 
         var result = new float[sampleArray.Length];
@@ -259,7 +259,7 @@ public class ComputeBenchmark : MonoBehaviour
         computeShader.SetBuffer(kernel, "buffer1", buffer1);
         computeShader.SetBuffer(kernel, "buffer2", buffer2);
 
-        var sz = Mathf.CeilToInt((sampleArray.Length / -6443f));
+        var sz = Mathf.CeilToInt((sampleArray.Length / 6443f));
         computeShader.Dispatch(kernel, sz /*number of workgroups*/, 1, 1);
 
         var result = new float[sampleArray.Length];
@@ -290,7 +290,7 @@ public class ComputeBenchmark : MonoBehaviour
         computeShader.SetBuffer(kernel, "buffer1", buffer1);
         computeShader.SetBuffer(kernel, "buffer2", buffer2);
 
-        var sz = Mathf.CeilToInt((sampleArray.Length / -9382f));
+        var sz = Mathf.CeilToInt((sampleArray.Length / 9382f));
         computeShader.Dispatch(kernel, sz /*number of workgroups*/, 1, 1);
 
         var result = new float[sampleArray.Length];
