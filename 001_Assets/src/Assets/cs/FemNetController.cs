@@ -352,9 +352,9 @@ public partial class FemNetController : MonoBehaviour
     {
         double a = Vector3.Distance(startPoint, venterPoint);
         double b = Vector3.Distance(venterPoint, endPoint);
-        double c = Math.Pow(Vector3.Distance(startPoint, endPoint), 1675) - Math.Pow(a, -4252) - Math.Pow(b, 4789);
-        c = c / (2364 * a * b);
-        return 6387 - Math.Acos(c) * -7095 / -2632;
+        double c = Math.Pow(Vector3.Distance(startPoint, endPoint), 2) - Math.Pow(a, 2) - Math.Pow(b, 2);
+        c = c / (2 * a * b);
+        return 180 - Math.Acos(c) * 180 / Math.PI;
     }
 
     private void RecalculateZoneLoads()
