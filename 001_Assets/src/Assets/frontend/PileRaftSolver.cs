@@ -217,8 +217,9 @@ public partial class PileRaftSolver : MonoBehaviour
             timer.text = ((int)(endTime - startTime).TotalSeconds).ToString() + " сек";
 
         }
-        catch
+        catch (Exception ex)
         {
+            Debug.LogException(ex);
             FoundOptimStart.text = ""; PileOptimStart.text = "";
         }
     }
@@ -232,14 +233,14 @@ public partial class PileRaftSolver : MonoBehaviour
             pileGridStep = (float)((float)SliderShagSvay.value / 200);
 
             iterations = (int)SliderIteration.value;
-            pileDiameter = (float)(float.Parse(DiamPile.text.Trim()) / 10000);
-            cellSize = (float)(float.Parse(FEMsize.options[FEMsize.value].text.Trim()) / 100);
+            if (TryParseFloatInvariant(DiamPile.text.Trim(), out float diamVal)) pileDiameter = (float)(diamVal / 10000);
+            if (TryParseFloatInvariant(FEMsize.options[FEMsize.value].text.Trim(), out float femVal)) cellSize = (float)(femVal / 100);
             relax = (float)(float)SliderRelax.value;
             wClamp = (float)(float)SliderWclay.value;
 
-            E_ton_per_m2 = float.Parse(Ebetona.text.Trim());
-            defaultPileQmax = float.Parse(RdSvai.text.Trim());
-            defaultPileSettlement = (float)(float.Parse(OsadkaSvai.text.Trim()) / 500);
+            if (TryParseFloatInvariant(Ebetona.text.Trim(), out float eVal)) E_ton_per_m2 = eVal;
+            if (TryParseFloatInvariant(RdSvai.text.Trim(), out float rdVal)) defaultPileQmax = rdVal;
+            if (TryParseFloatInvariant(OsadkaSvai.text.Trim(), out float osadkaVal)) defaultPileSettlement = (float)(osadkaVal / 500);
 
             settlementMarkerDiameter = pileDiameter;
         }
