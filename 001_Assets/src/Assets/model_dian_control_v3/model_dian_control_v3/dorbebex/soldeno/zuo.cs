@@ -25,7 +25,7 @@ public class PilonAreaBuilder : MonoBehaviour
     {
         
         float value = float.Parse(index2.text,CultureInfo.InvariantCulture);
-        float value2 = float.Parse(radius.text);
+        float value2 = float.Parse(radius.text,CultureInfo.InvariantCulture);
         foreach (var obj in FindObjectsByType<GameObject>(FindObjectsInactive.Exclude,FindObjectsSortMode.None))
         {
             if (obj.name.Length>10)
@@ -128,7 +128,7 @@ public class PilonAreaBuilder : MonoBehaviour
                     }
                     foreach (var item in directions)
                     {
-                        int caster=10;
+                        int caster=1<<10;
                         if (Physics.Raycast(obj.transform.position, item,out hitInfo,Mathf.Infinity,caster))
                         {
                             
