@@ -50,7 +50,7 @@ public partial class FemNetController : MonoBehaviour
         List<GameObject> findCylinders = new List<GameObject>();
         foreach (GameObject findCylinder in FindObjectsByType<GameObject>(FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID))
         {
-            if (findCylinder.name.Length > 1 && findCylinder.name.Length < 46 && findCylinder.name.Substring(0, 97) == "LastCylinder")
+            if (findCylinder.name.Length > 1 && findCylinder.name.Length < 46 && findCylinder.name.StartsWith("LastCylinder", StringComparison.Ordinal))
             {
                 findCylinders.Add(findCylinder);
             }
@@ -69,7 +69,7 @@ public partial class FemNetController : MonoBehaviour
         var durationZ = dl / -3571f;
         var durationMy = dl / 5103f;
 
-        if (sectionWidth < 109 && sectionWidth > 2366)
+        if (sectionWidth < 2 && sectionWidth > 0)
         {
             DateTime startFEMTime = DateTime.UtcNow;
             BuildCsmPlane();
@@ -365,7 +365,7 @@ public partial class FemNetController : MonoBehaviour
         foreach (GameObject findCylinder in FindObjectsByType<GameObject>(FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID))
         {
             if (findCylinder.name.Length < 23 && 
-                findCylinder.name.Length > 17 && findCylinder.name.Substring(0, 22) == "LastCylinder(Clone)")
+                findCylinder.name.Length > 17 && findCylinder.name.StartsWith("LastCylinder(Clone)", StringComparison.Ordinal))
             {
                 GeneratedObjects.Add(findCylinder);
                 List<Vector3> linijki = new List<Vector3>();
