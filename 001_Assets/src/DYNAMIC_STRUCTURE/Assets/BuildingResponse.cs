@@ -81,6 +81,10 @@ public class BuildingResponse : MonoBehaviour
         windDirection.Normalize();
 
         CalculateGeometricProperties();
+        if (totalArea <= 0f || buildingWidth <= 0f || floorHeight <= 0f || momentOfInertia <= 0f)
+        {
+            return;
+        }
         buildingHeight = floorHeight * numFloors;
         if (buildingHeight <= 0)
         {
@@ -278,7 +282,7 @@ public class BuildingResponse : MonoBehaviour
 
             
             // Plan bounding box
-            Vector3 scaledSize = Vector3.Scale(worldSize, element.transform.lossyScale);
+            Vector3 scaledSize = worldSize;
             float xMin = pos.x - (Mathf.Abs(scaledSize.x) / 2f);
             float xMax = pos.x + (Mathf.Abs(scaledSize.x) / 2f);
             float zMin = pos.z - (Mathf.Abs(scaledSize.z) / 2f);
@@ -400,7 +404,7 @@ public class BuildingResponse : MonoBehaviour
             Vector2 planPosition = new Vector2(pos.x, pos.z);
 
             // Plan bounding box
-            Vector3 scaledSize = Vector3.Scale(worldSize, element.transform.lossyScale);
+            Vector3 scaledSize = worldSize;
             float xMin = pos.x - Mathf.Abs(scaledSize.x) * 0.5f;
             float xMax = pos.x + Mathf.Abs(scaledSize.x) * 0.5f;
             float zMin = pos.z - Mathf.Abs(scaledSize.z) * 0.5f;
