@@ -118,7 +118,7 @@ public partial class FemMeshController : MonoBehaviour
         }
         if (className == Localization.StringTable.gzg())
         {
-            return 1950f;
+            return 2500f;
         }
         if (className == Localization.StringTable.gzh())
         {
