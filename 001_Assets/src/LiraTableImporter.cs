@@ -741,7 +741,7 @@ public partial class LiraTableImporter : MonoBehaviour, IImportSource
     public Color[] GetPalette()
     {
         Color[] palette = new Color[PaletteSize];
-        Array.Copy(PaletteColors, palette, PaletteSize);
+        Array.Copy(ActivePalette(), palette, PaletteSize);
         return palette;
     }
 
