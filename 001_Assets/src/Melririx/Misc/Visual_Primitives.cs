@@ -166,7 +166,7 @@ public abstract partial class ProceduralMeshBase : MonoBehaviour
         float Perimeter = Mathf.PI / Height;
         List<Vector2> CirclePos = new List<Vector2>();
         Vector3[][] vertex_Height_Side = new Vector3[Side + 1][];
-        float first_Height_per = 1;
+        float first_Height_per = 0;
         float end_Height_per = 1;
         if (useNormalTextureMapping == true)
         {
