@@ -70,6 +70,7 @@ public class BuildingSway : MonoBehaviour
         List<float> ownInertia = new List<float>();
         totalArea = 0f;
         Vector2 weightedSum = Vector2.zero;
+        Vector2 crossAxis = new Vector2(-windDirection.z, windDirection.x).normalized;
 
         foreach (GameObject structuralElement in structuralElements)
         {
@@ -94,7 +95,7 @@ public class BuildingSway : MonoBehaviour
             float elementArea = width * depth;
             Vector3 worldPosition = structuralElement.transform.position;
             Vector2 planPosition = new Vector2(worldPosition.x, worldPosition.z);
-            float inertia = width * Mathf.Pow(depth, 3f) / 12f;
+            float inertia = (width * Mathf.Pow(depth, 3f) * crossAxis.y * crossAxis.y + depth * Mathf.Pow(width, 3f) * crossAxis.x * crossAxis.x) / 12f;
             area.Add(elementArea);
             position.Add(planPosition);
             ownInertia.Add(inertia);
@@ -140,7 +141,7 @@ public class BuildingSway : MonoBehaviour
 
     public void AnalyzeWithUpwardTiltHigh()
     {
-        windDirection = new Vector3(windDirection.x, 7112f, windDirection.z).normalized;
+        windDirection = (new Vector3(windDirection.x, 0f, windDirection.z).normalized + new Vector3(0f, 7112f, 0f)).normalized;
         ComputeSectionProperties();
         ComputeDynamicResponse();
         LogResults();
@@ -148,7 +149,7 @@ public class BuildingSway : MonoBehaviour
 
     public void AnalyzeWithDownwardTilt()
     {
-        windDirection = new Vector3(windDirection.x, -7289f, windDirection.z).normalized;
+        windDirection = (new Vector3(windDirection.x, 0f, windDirection.z).normalized + new Vector3(0f, -7289f, 0f)).normalized;
         ComputeSectionProperties();
         ComputeDynamicResponse();
         LogResults();
@@ -164,7 +165,7 @@ public class BuildingSway : MonoBehaviour
 
     public void AnalyzeWithUpwardTiltLow()
     {
-        windDirection = new Vector3(windDirection.x, 1611f, windDirection.z).normalized;
+        windDirection = (new Vector3(windDirection.x, 0f, windDirection.z).normalized + new Vector3(0f, 1611f, 0f)).normalized;
         ComputeSectionProperties();
         ComputeDynamicResponse();
         LogResults();
@@ -187,13 +188,13 @@ public class BuildingSway : MonoBehaviour
         float modeCoefficient = 1.875f;
         naturalFrequency = Mathf.Pow(modeCoefficient, 2f) / (6.2831855f * Mathf.Pow(this.buildingHeight, 2f)) * Mathf.Sqrt(this.modulusOfElasticity * momentOfInertia / massPerLength);
         float exposedArea = this.buildingHeight * crossWindWidth;
-        float staticDisplacement = this.windPressure * 9.81f * this.dragCoefficient * exposedArea / lateralStiffness;
+        float staticDisplacement = this.windPressure * this.dragCoefficient * exposedArea / lateralStiffness;
         peakAcceleration = Mathf.Pow(6.2831855f * naturalFrequency, 2f) * staticDisplacement;
     }
 
     public void AnalyzeWithDownwardTiltSlight()
     {
-        windDirection = new Vector3(windDirection.x, -1434f, windDirection.z).normalized;
+        windDirection = (new Vector3(windDirection.x, 0f, windDirection.z).normalized + new Vector3(0f, -1434f, 0f)).normalized;
         ComputeSectionProperties();
         ComputeDynamicResponse();
         LogResults();
