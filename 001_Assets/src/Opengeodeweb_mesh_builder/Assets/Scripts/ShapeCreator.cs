@@ -346,7 +346,7 @@ public abstract partial class ProceduralMeshBase : MonoBehaviour
                 scale = startOffset.y / endOffset.y < arc || uniform ? arc : startOffset.y / endOffset.y;
                 offsetsInner.Add(endOffset);
                 verticesInner.Add(origin + vecr * rCurv);
-                offsetsOuter.Add(endOffset * arc);
+                offsetsOuter.Add(endOffset * scale);
                 verticesOuter.Add(origin + vecr * (rCurv * scale));
 
                 if (!uniform)
@@ -521,7 +521,7 @@ public abstract partial class ProceduralMeshBase : MonoBehaviour
             {
                 for (int i = 0; i < orig.Length; i++)
                 {
-                    Vector3 nrl = (orig[i] - origin + (start[i] - end)).normalized * row;
+                    Vector3 nrl = (orig[i] - origin + (start[i] - end)).normalized;
                     if (fc) nrl = -nrl;
 
                     for (int j = 0; j <= sl; j++)
