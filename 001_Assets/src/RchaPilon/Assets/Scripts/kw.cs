@@ -716,7 +716,7 @@ public partial class FemMeshController : MonoBehaviour
             {
                 comp[10] = item.CumulativeWeight.ToString();
 
-                string newName = string.Join("␚", comp);
+                string newName = string.Join("\u0001", comp);
                 item.Bar.transform.GetChild(1).name = newName;
             }
         }
