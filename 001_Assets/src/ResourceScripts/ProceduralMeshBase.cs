@@ -580,7 +580,7 @@ public abstract partial class ProceduralMeshBase : MonoBehaviour
             {
                 for (int i = 0; i < upperPoints.Length; i++)
                 {
-                    Vector3 normal = (upperPoints[i] - upper + (lowerPoints[i] - lower)).normalized * normalMul;
+                    Vector3 normal = (upperPoints[i] - upper + (lowerPoints[i] - lower)).normalized * Mathf.Abs(normalMul);
                     if (inverted)
                     {
                         normal = -normal;
