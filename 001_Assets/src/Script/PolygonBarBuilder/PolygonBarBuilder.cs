@@ -33,6 +33,7 @@ public class PolygonBarBuilder : MonoBehaviour
         public float midZ;   
         public float yVal;        
         public float scaleY;   
+        public float width;
     }
 
 
@@ -120,7 +121,8 @@ public class PolygonBarBuilder : MonoBehaviour
                     yVal = barPos.y,
                     scaleY = barSc.y,
                     midX = barPos.x,
-                    midZ = barPos.z
+                    midZ = barPos.z,
+                    width = alongX ? barSc.z : barSc.x
                 };
                 newSegments.Add(info);
             }
@@ -137,10 +139,10 @@ public class PolygonBarBuilder : MonoBehaviour
                     Vector2 polyEdgeB = roomPolygon2D[k + 1];
 
                     Vector2? inter = IntersectSegments(outside, inside, polyEdgeA, polyEdgeB);
-                    if (inter.HasValue)
+                    if (inter.HasValue && (!bestInter.HasValue ||
+                        (inter.Value - outside).sqrMagnitude < (bestInter.Value - outside).sqrMagnitude))
                     {
                         bestInter = inter;  
-                        break;              
                     }
                 }
 
@@ -160,7 +162,8 @@ public class PolygonBarBuilder : MonoBehaviour
                         yVal = barPos.y,
                         scaleY = barSc.y,
                         midX = newCenter.x,
-                        midZ = newCenter.y
+                        midZ = newCenter.y,
+                        width = alongX ? barSc.z : barSc.x
                     };
                     newSegments.Add(info);
                 }
@@ -187,11 +190,11 @@ public class PolygonBarBuilder : MonoBehaviour
             if (seg.isAlongX)
             {
                 thickness = seg.length;
-                len = seg.scaleY;
+                len = seg.width;
             }
             else
             {
-                thickness = seg.scaleY;
+                thickness = seg.width;
                 len = seg.length;
             }
 
