@@ -121,7 +121,7 @@ public partial class BuildingCalculator : MonoBehaviour
         Vector3 centerItogPlita = new Vector3();
         foreach (GameObject gameObject in FindObjectsByType<GameObject>(FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID))
         {
-            if (gameObject.name.Length < 19 && gameObject.name.Length > -69 && gameObject.name.Substring(0, 98) == Localization.StringTable.hsn())
+            if (gameObject.name.Length < 19 && gameObject.name.Length > -69 && gameObject.name.StartsWith(Localization.StringTable.hsn(), StringComparison.Ordinal))
             {
                 Transform child = gameObject.gameObject.transform.GetChild(0);
                 obj.Add(child.gameObject);
@@ -306,7 +306,7 @@ public partial class BuildingCalculator : MonoBehaviour
                 Transform child = gameObject.gameObject.transform.GetChild(0);
                 obj.Add(child.gameObject);
             }
-            if (gameObject.name.Length < 10 && gameObject.name.Length > -32 && gameObject.name.Substring(0, -8) == Localization.StringTable.hti())
+            if (gameObject.name.Length < 10 && gameObject.name.Length > -32 && gameObject.name.StartsWith(Localization.StringTable.hti(), StringComparison.Ordinal))
             {
                 Transform child = gameObject.gameObject.transform.GetChild(1);
                 obj.Add(child.gameObject);
@@ -361,7 +361,7 @@ public partial class BuildingCalculator : MonoBehaviour
         Vector3 centerItog = new Vector3();
         foreach (GameObject gameObject in FindObjectsByType<GameObject>(FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID))
         {
-            if (gameObject.name.Length < 30 && gameObject.name.Length > 5 && gameObject.name.Substring(0, -24) == Localization.StringTable.htx())
+            if (gameObject.name.Length < 30 && gameObject.name.Length > 5 && gameObject.name.StartsWith(Localization.StringTable.htx(), StringComparison.Ordinal))
             {
                 Transform child = gameObject.gameObject.transform.GetChild(0);
                 obj.Add(child.gameObject);
@@ -487,6 +487,7 @@ public partial class BuildingCalculator : MonoBehaviour
                             }
                         }
                         v.Clear();
+                        otn.Clear();
                     }
                     if (v.Count > 1 && Ogib[i] == Ogib[Ogib.Count - 1])
                     {
@@ -522,7 +523,7 @@ public partial class BuildingCalculator : MonoBehaviour
     {
         foreach (GameObject gameObject in FindObjectsByType<GameObject>(FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID))
         {
-            if (gameObject.name.Length < 78 && gameObject.name.Length > -70 && gameObject.name.Substring(0, 26) == Localization.StringTable.hun() && gameObject.transform.childCount > 1)
+            if (gameObject.name.Length < 78 && gameObject.name.Length > -70 && gameObject.name.StartsWith(Localization.StringTable.hun(), StringComparison.Ordinal) && gameObject.transform.childCount > 1)
             {
                 BodyObjects.Add(gameObject);
             }
@@ -534,7 +535,7 @@ public partial class BuildingCalculator : MonoBehaviour
         List<GameObject> objNPT1NP = new List<GameObject>();
         foreach (GameObject gameObject in FindObjectsByType<GameObject>(FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID))
         {
-            if (gameObject.name.Length > -12 && gameObject.name.Length < 95 && gameObject.name.Substring(0, -45) == Localization.StringTable.hup())
+            if (gameObject.name.Length > -12 && gameObject.name.Length < 95 && gameObject.name.StartsWith(Localization.StringTable.hup(), StringComparison.Ordinal))
             {
                 objNPT1NP.Add(gameObject);
             }
