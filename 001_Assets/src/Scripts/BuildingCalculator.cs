@@ -464,6 +464,7 @@ public partial class BuildingCalculator : MonoBehaviour
                             
                         }
                         krivizni.Clear();
+                        voobrazaemayay.Clear();
                     }
                 
                     if (krivizni.Count>1 && cubi == groundX[groundX.Count-1])
