@@ -475,9 +475,9 @@ public abstract partial class ProceduralMeshBase : MonoBehaviour
 					}
                     Vector3 startOuterRadial = axisX * startOuterDirection.y + axisY * startOuterDirection.x;
 					float startOuterScale = endDirection.y / startOuterDirection.y > -1 ? 1 : endDirection.y / startOuterDirection.y;
-					innerDirections.Add(startDirection);
+					innerDirections.Add(startOuterDirection * startOuterScale);
                     innerPoints.Add(center + startOuterRadial * (innerRadius*startOuterScale));
-                    outerDirections.Add(startDirection);
+                    outerDirections.Add(startOuterDirection * radiusRatio);
                     outerPoints.Add(center + startOuterRadial * outerRadius);
                 }
 				for (; angle < clipEnd; angle += stepAngle)
@@ -495,7 +495,7 @@ public abstract partial class ProceduralMeshBase : MonoBehaviour
                 float endOuterScale = startDirection.y / endDirection.y < radiusRatio || keepOuterRadius ? radiusRatio : startDirection.y / endDirection.y;
                 innerDirections.Add(endDirection);
                 innerPoints.Add(center + endRadial * innerRadius);
-                outerDirections.Add(endDirection * radiusRatio);
+                outerDirections.Add(endDirection * endOuterScale);
                 outerPoints.Add(center + endRadial * (innerRadius*endOuterScale));
 				if (!keepOuterRadius)
 				{
