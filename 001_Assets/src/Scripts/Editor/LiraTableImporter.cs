@@ -524,7 +524,7 @@ public partial class LiraTableImporter : MonoBehaviour, IImportSource
         summary.AppendLine(string.Format("Усл. длина зон с ШС Y: {0:F2} м | Кy.н: {1:F2}", bottomXWeight, bottomYWeight));
         summary.AppendLine(string.Format("Сумма As: {0:F2} см² | {1:F2}", topXWeight, topYWeight));
         summary.AppendLine(string.Format("Требуемый min %: {0:F2} %", totalWeight));
-        summary.AppendLine(string.Format("Зона подбора АРМ: h =  {0} мм | {1}", weightPerArea, densityText));
+        summary.AppendLine(string.Format("Зона подбора АРМ: h =  {0} мм | {1}", thicknessMm, densityText));
         summary.AppendLine(string.Format("КОЛИЧЕСТВО ЭЛЕМЕНТОВ СЕТКИ НА ЕД. ПЛОЩАДИ : {0:F4}", zonesPerArea));
         
         statusText = summary.ToString().TrimEnd();
