@@ -192,6 +192,29 @@ public class ViewTests
     }
 
     [Fact]
+    public void CtrlBoxRemovesThePylonsInItFromTheSelection()
+    {
+        GameObject pylon = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        pylon.name = ST.qa() + "_1";
+        pylon.layer = LayerMask.NameToLayer(ST.ghg());
+        LookDownAt(new Vector3(8, 0, 0));
+        Vector3 at = Main.WorldToScreenPoint(new Vector3(0, 0.5f, 0)), from = Main.WorldToScreenPoint(new Vector3(-2, 0, -2)), to = Main.WorldToScreenPoint(new Vector3(2, 0, 2));
+        Program.Run("mouse " + (int)at.x + " " + (int)at.y);
+        Program.Run("press LeftShift");
+        Program.Run("press Mouse0");
+        Program.Run("release Mouse0");
+        Program.Run("release LeftShift");
+        Assert.Equal(new[] { pylon }, Play.Find<SelectionManager>().ChoiseObject);
+        Program.Run("mouse " + (int)from.x + " " + (int)from.y);
+        Program.Run("press LeftControl");
+        Program.Run("press Mouse0");
+        Program.Run("mouse " + (int)to.x + " " + (int)to.y);
+        Program.Run("release Mouse0");
+        Program.Run("release LeftControl");
+        Assert.Empty(Play.Find<SelectionManager>().ChoiseObject);
+    }
+
+    [Fact]
     public void GizmoDragAlongXMovesTheWallAndTheSlabWithTheirRecords()
     {
         GameObject wall = GameObject.CreatePrimitive(PrimitiveType.Cube);

@@ -198,7 +198,10 @@ public class SelectionManager : MonoBehaviour
             if (center.x >= newMinX && center.x <= newMaxX && center.y >= newMinY && center.y <= newMaxY)
             {
                 GameObject groupRoot = GetGroupRoot(rend.gameObject);
-                SelectGameObject(groupRoot);
+                if (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl))
+                    RemoveSelectedObject(groupRoot);
+                else
+                    SelectGameObject(groupRoot);
             }
         }
     }
