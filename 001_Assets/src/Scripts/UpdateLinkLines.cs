@@ -117,7 +117,7 @@ public class AngleLinkVisualizer : MonoBehaviour
                     linkLine.transform.SetParent(ModelHolder.transform);
                     linkLine.transform.position = (middlePoint);
                     linkLine.transform.localScale = new Vector3(0.05f, distance / 2, 0.05f);
-                    linkLine.transform.localRotation = Quaternion.Euler(new Vector3(0, (float)angleToMinus, 0));
+                    linkLine.transform.rotation = Quaternion.FromToRotation(Vector3.up, pointB - pointA);
                     linkLine.GetComponent<MeshRenderer>().material = mat;
                     //Создание линии
                     GameObject myLine = new GameObject();
@@ -141,6 +141,10 @@ public class AngleLinkVisualizer : MonoBehaviour
     {
         double a = Vector3.Distance(A, B);
         double c = Vector3.Distance(B, C);
+        if (a == 0 || c == 0)
+        {
+            return 90;
+        }
         //Взято с сайта e-maxx
         double res = System.Math.Pow(Vector3.Distance(A, C), 2) - System.Math.Pow(a, 2) - System.Math.Pow(c, 2);
         res = res / (2 * a * c);
