@@ -99,6 +99,15 @@ public class PileRaftTests
             .ToList();
 
     [Fact]
+    public void RunWithAnEmptyPanelFieldStillSolves()
+    {
+        Raft();
+        Program.Run("set PileRaftSolver.RdSvai");
+        Click("RUN");
+        Assert.Equal(-400f, Value("SumN"));
+    }
+
+    [Fact]
     public void OptimizationRemovesTheLeastLoadedPilesDownToTheMinimum()
     {
         Raft();

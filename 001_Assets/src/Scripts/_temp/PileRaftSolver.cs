@@ -506,6 +506,10 @@ public partial class PileRaftSolver : MonoBehaviour{
   static void LogFailure(string message){
     Debug.LogError(Localization.StringTable.bwv()+message);
   }
+  private static float ParseFieldOr(string text,float fallback){
+    string s=(text??string.Empty).Trim().Replace(',','.');
+    return float.TryParse(s,NumberStyles.Float,CultureInfo.InvariantCulture,out float v)?v:fallback;
+  }
   public void UpdateParameters()
   {
     if (SvaiPanel.activeInHierarchy)
@@ -515,28 +519,28 @@ public partial class PileRaftSolver : MonoBehaviour{
       optRemovePercent = (int)SliderMaxProcDelete.value;
       pileGridStep = SliderShagSvay.value / 10;
       iterations = (int)SliderIteration.value;
-      pileDiameter = float.Parse(DiamPile.text.Trim()) / 1000;
-      cellSize = float.Parse(FEMsize.options[FEMsize.value].text.Trim()) / 1000;
+      pileDiameter = ParseFieldOr(DiamPile.text, pileDiameter * 1000) / 1000;
+      cellSize = ParseFieldOr(FEMsize.options[FEMsize.value].text, cellSize * 1000) / 1000;
       relax = (float)SliderRelax.value;
       wClamp = (float)SliderWclay.value;
 
-      E_ton_per_m2 = float.Parse(Ebetona.text.Trim());
-      defaultPileQmax = float.Parse(RdSvai.text.Trim());
-      defaultPileSettlement = float.Parse(OsadkaSvai.text.Trim()) / 1000;
+      E_ton_per_m2 = ParseFieldOr(Ebetona.text, E_ton_per_m2);
+      defaultPileQmax = ParseFieldOr(RdSvai.text, defaultPileQmax);
+      defaultPileSettlement = ParseFieldOr(OsadkaSvai.text, defaultPileSettlement * 1000) / 1000;
       settlementMarkerDiameter = pileDiameter;
     }
     if (FondationPanel.activeInHierarchy)
     {
       optIterations = 1;
       optRemovePercent = 0;
-      pileGridStep = float.Parse(FEMsizeFondation.options[FEMsizeFondation.value].text.Trim()) / 1000 * 2;
+      pileGridStep = ParseFieldOr(FEMsizeFondation.options[FEMsizeFondation.value].text, pileGridStep * 500) / 1000 * 2;
       iterations = (int)SliderIteration.value;
-      pileDiameter = float.Parse(FEMsizeFondation.options[FEMsizeFondation.value].text.Trim()) / 1000 * 2;
-      cellSize = float.Parse(FEMsizeFondation.options[FEMsizeFondation.value].text.Trim()) / 1000;
+      pileDiameter = ParseFieldOr(FEMsizeFondation.options[FEMsizeFondation.value].text, pileDiameter * 500) / 1000 * 2;
+      cellSize = ParseFieldOr(FEMsizeFondation.options[FEMsizeFondation.value].text, cellSize * 1000) / 1000;
       relax = SliderRelax.value;
       wClamp = SliderWclay.value;
-      E_ton_per_m2 = float.Parse(Ebetona.text.Trim());
-      defaultPileQmax = float.Parse(Vincler.text.Trim()) * pileGridStep * pileGridStep;
+      E_ton_per_m2 = ParseFieldOr(Ebetona.text, E_ton_per_m2);
+      defaultPileQmax = ParseFieldOr(Vincler.text, defaultPileQmax / (pileGridStep * pileGridStep)) * pileGridStep * pileGridStep;
       defaultPileSettlement = 1.0f;
       settlementMarkerDiameter = pileDiameter;
     }
