@@ -80,7 +80,7 @@ public class PlateSolver : ComputeShader
                     // 13 points inside), whose rows and columns sum to zero, so the springs carry the whole load.
                     foreach (var (dx, dy) in Near)
                         if (Active(x + dx, y + dy)) { AddLap(x, y, 1f); AddLap(x + dx, y + dy, -1f); }
-                    centre[i] = row[i];
+                    centre[i] = row.TryGetValue(i, out float rc) ? rc : 0f;
                     row.Remove(i);
                     foreach (int k in row.Keys.ToArray()) row[k] *= c3;
                     centre[i] *= c3;
