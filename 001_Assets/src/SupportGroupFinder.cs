@@ -1,6 +1,7 @@
 #nullable disable
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using UnityEngine;
 using System.Linq;
 using System.Threading.Tasks;
@@ -47,15 +48,15 @@ public class SupportGroupFinder : MonoBehaviour
         {
             List<string> b = a.name.Split(';').ToList();
 
-            float c = float.Parse(b[1].Trim()); // 跳过b[0]，从b[1]开始
-            float d = float.Parse(b[2].Trim());
+            float c = float.Parse(b[1].Trim(), CultureInfo.InvariantCulture); // 跳过b[0]，从b[1]开始
+            float d = float.Parse(b[2].Trim(), CultureInfo.InvariantCulture);
             
             // 解析底截面角点坐标
             List<Vector2> g = new List<Vector2>();
             for (int e = 3; e < b.Count - 1; e += 2) // 每两个部分是一个角点
             {
-                float f = float.Parse(b[e].Trim());
-                float h = float.Parse(b[e + 1].Trim());
+                float f = float.Parse(b[e].Trim(), CultureInfo.InvariantCulture);
+                float h = float.Parse(b[e + 1].Trim(), CultureInfo.InvariantCulture);
                 g.Add(new Vector2(f, h));
             }
             
@@ -80,10 +81,10 @@ public class SupportGroupFinder : MonoBehaviour
         {
             List<string> b = a.name.Split(';').ToList();
 
-            float c = float.Parse(b[1].Trim());
-            float d = float.Parse(b[2].Trim());
-            float e = float.Parse(b[3].Trim());
-            float f = float.Parse(b[6].Trim());
+            float c = float.Parse(b[1].Trim(), CultureInfo.InvariantCulture);
+            float d = float.Parse(b[2].Trim(), CultureInfo.InvariantCulture);
+            float e = float.Parse(b[3].Trim(), CultureInfo.InvariantCulture);
+            float f = float.Parse(b[6].Trim(), CultureInfo.InvariantCulture);
             
             return new BeamData
             {
@@ -106,13 +107,13 @@ public class SupportGroupFinder : MonoBehaviour
         try
         {
             var parts = a.name.Split(';').ToList();
-            float baseLevel = float.Parse(parts[1].Trim());
-            float thickness = float.Parse(parts[2].Trim());
-            float height = float.Parse(parts[3].Trim());
-            float x1 = float.Parse(parts[4].Trim());
-            float y1 = float.Parse(parts[5].Trim());
-            float x2 = float.Parse(parts[6].Trim());
-            float y2 = float.Parse(parts[7].Trim());
+            float baseLevel = float.Parse(parts[1].Trim(), CultureInfo.InvariantCulture);
+            float thickness = float.Parse(parts[2].Trim(), CultureInfo.InvariantCulture);
+            float height = float.Parse(parts[3].Trim(), CultureInfo.InvariantCulture);
+            float x1 = float.Parse(parts[4].Trim(), CultureInfo.InvariantCulture);
+            float y1 = float.Parse(parts[5].Trim(), CultureInfo.InvariantCulture);
+            float x2 = float.Parse(parts[6].Trim(), CultureInfo.InvariantCulture);
+            float y2 = float.Parse(parts[7].Trim(), CultureInfo.InvariantCulture);
             return new WallData
             {
                 WallObject = a,
