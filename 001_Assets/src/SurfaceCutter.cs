@@ -219,15 +219,19 @@ public class SurfaceCutter : MonoBehaviour
 			{
 				HoleOnOff.isOn = false;
 				UnityEngine.GameObject gameObject2 = BuildPlaneFromAnchors(anchorPoints);
-				SubtractMeshes(hit.transform.gameObject, gameObject2);
-				UnityEngine.Object.Destroy(hit.transform.gameObject);
+				UnityEngine.GameObject gameObject4 = null;
+				if (anchorPoints.Count > 2 && hit.transform != null)
+				{
+					gameObject4 = SubtractMeshes(hit.transform.gameObject, gameObject2);
+					UnityEngine.Object.Destroy(hit.transform.gameObject);
+				}
 				UnityEngine.Object.Destroy(gameObject2);
 				UnityEngine.GameObject[] array = UnityEngine.GameObject.FindObjectsByType<UnityEngine.GameObject>(FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID);
 				foreach (UnityEngine.GameObject gameObject3 in array)
 				{
-					if (gameObject3.name == "PlainLayer-[0]" && gameObject3.transform.parent.name.Length > 11 && gameObject3.transform.parent.name.Substring(0, 12) != Localization.StringTable.pm())
+					if (gameObject4 != null && gameObject3.name == "PlainLayer-[0]" && gameObject3.transform.parent.name.Length > 11 && gameObject3.transform.parent.name.Substring(0, 12) != Localization.StringTable.pm())
 					{
-						gameObject3.transform.SetParent(gameObject2.transform);
+						gameObject3.transform.SetParent(gameObject4.transform);
 					}
 				}
 				UnityEngine.GameObject[] array2 = UnityEngine.GameObject.FindObjectsByType<UnityEngine.GameObject>(FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID);
@@ -429,6 +433,14 @@ public class SurfaceCutter : MonoBehaviour
 					float halfA = Convert.ToSingle(Ahole.text) / 1000f / 2f;
 					float halfB = Convert.ToSingle(Bhole.text) / 1000f / 2f;
 					Vector3 point = hit.point;
+					if (HolePlanePanel.activeInHierarchy)
+					{
+						thickness = Convert.ToSingle(hplit.text.Trim()) / 1000f;
+					}
+					if (PlanePanel.activeInHierarchy)
+					{
+						thickness = Convert.ToSingle(hplit2.text.Trim()) / 1000f;
+					}
 					float y = (float)Math.Round(point.y - thickness, 2);
 					float left = (float)Math.Round(point.x - halfA, 2);
 					float right = (float)Math.Round(point.x + halfA, 2);
@@ -442,14 +454,6 @@ public class SurfaceCutter : MonoBehaviour
 						new Vector3(right, y, back)
 					};
 					ProBuilderMesh proBuilderMesh = gameObject.AddComponent<ProBuilderMesh>();
-					if (HolePlanePanel.activeInHierarchy)
-					{
-						thickness = Convert.ToSingle(hplit.text.Trim()) / 1000f;
-					}
-					if (PlanePanel.activeInHierarchy)
-					{
-						thickness = Convert.ToSingle(hplit2.text.Trim()) / 1000f;
-					}
 					AppendElements.CreateShapeFromPolygon(proBuilderMesh, list, thickness, false);
 					gameObject.AddComponent<MeshCollider>();
 					gameObject.GetComponent<MeshRenderer>().material = PlaneMat;

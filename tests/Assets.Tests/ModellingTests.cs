@@ -144,6 +144,35 @@ public class ModellingTests
     }
 
     [Fact]
+    public void PolygonOpeningOfUnderThreePointsLeavesTheSlab()
+    {
+        GameObject slab = DrawSlab();
+        Program.Run("click HolePlanePanel.SetActive");
+        Program.Run("click SurfaceCutter.OnEditHolePlane");
+        Key(KeyCode.Return);
+        Program.Run("click SurfaceCutter.OnEditHolePlane");
+        Click(2f, 1f, 0.2f);
+        Click(4f, 1f, 0.2f);
+        Key(KeyCode.Return);
+        Assert.DoesNotContain(Play.Log, l => l.StartsWith("Exception"));
+        Assert.True(slab != null && Hits(slab, 3f, 1.5f));
+        Assert.Empty(Named("BasePoint"));
+    }
+
+    [Fact]
+    public void RectangularOpeningIsCutThroughASlabNotDrawnThisTime()
+    {
+        GameObject slab = Play.Find<OpenSave>().NewWall(new[] { Corner(0f, 0f), Corner(6f, 0f), Corner(6f, 4f), Corner(0f, 4f) }.ToList(), 0.2f, ST.pm() + "_1");
+        new GameObject(ST.pm() + "_1;3000;200;0;0;6000;0;6000;4000;0;4000;").transform.SetParent(slab.transform);
+        Program.Run("click HolePlanePanel.SetActive");
+        Program.Run("click SurfaceCutter.OnEditHolePlane2");
+        Click(3f, 2f, 3f);
+        GameObject cut = Named(ST.pm()).Single(g => g.transform.parent == null);
+        Assert.False(Hits(cut, 3f, 2f));
+        Assert.True(Hits(cut, 1f, 1f));
+    }
+
+    [Fact]
     public void LoadAreaIsAThinPlateNamedByItsLoad()
     {
         Play.Find<SurfaceCutter>().ThicknessDropdown.options[0].text = "-"; // the slab tool, off, does not read its level
