@@ -14,13 +14,13 @@ public partial class PileRaftSolver : MonoBehaviour
             optRemovePercent = (int)(SliderMaxProcDelete.value);
             pileGridStep = SliderShagSvay.value / 10;
             iterations = (int)(SliderIteration.value);
-            pileDiameter = float.Parse((DiamPile.text).Trim()) / 1000;
-            cellSize = float.Parse((FEMsize.options[FEMsize.value].text).Trim()) / 1000;
+            pileDiameter = TryParseFloat2((DiamPile.text).Trim(), out float diamVal) ? diamVal / 1000 : pileDiameter;
+            cellSize = TryParseFloat2((FEMsize.options[FEMsize.value].text).Trim(), out float cellVal) ? cellVal / 1000 : cellSize;
             relax = (SliderRelax.value);
             wClamp = (SliderWclay.value);
-            E_ton_per_m2 = float.Parse((Ebetona.text).Trim());
-            defaultPileQmax = float.Parse((RdSvai.text).Trim());
-            defaultPileSettlement = float.Parse((OsadkaSvai.text).Trim()) / 1000;
+            E_ton_per_m2 = TryParseFloat2((Ebetona.text).Trim(), out float eVal) ? eVal : E_ton_per_m2;
+            defaultPileQmax = TryParseFloat2((RdSvai.text).Trim(), out float qVal) ? qVal : defaultPileQmax;
+            defaultPileSettlement = TryParseFloat2((OsadkaSvai.text).Trim(), out float sVal) ? sVal / 1000 : defaultPileSettlement;
             settlementMarkerDiameter = pileDiameter;
         }
 
@@ -44,7 +44,7 @@ public partial class PileRaftSolver : MonoBehaviour
     // Числа из текста: сначала инвариантная культура, затем текущая
     private static bool TryParseFloat2(string s, out float value)
     {
-        if (float.TryParse(s, NumberStyles.AllowLeadingWhite | NumberStyles.AllowLeadingSign | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value))
+        if (float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
             return true;
         return float.TryParse(s, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out value);
     }
