@@ -279,6 +279,22 @@ public class ModellingTests
     }
 
     [Fact]
+    public void PylonLayoutWithAnEmptySizeLeavesTheButtonFree()
+    {
+        Program.Run("click FemNetController.DownloadNetworkData");
+        Assert.True(Engine.FramesUntil(() => Play.Find<FemNetController>().progressBar.color == Color.green, 100));
+        new GameObject(ST.pm() + ";3000;200;0;0;12000;0;12000;8000;0;8000;").transform.SetParent(new GameObject(ST.pm() + "_sketch").transform);
+        for (int i = 0; i < 3; i++)
+            new GameObject(ST.ArchWallPrefix() + "_" + i);
+        var solve = Play.Find<SolveController>();
+        solve.FilePath.text = profile;
+        Program.Run("set SolveController.PilonA");
+        Program.Run("click SolveController.Generator");
+        Engine.Frames(5);
+        Assert.True(solve.ButtonLoad.interactable);
+    }
+
+    [Fact]
     public void IfcExportAndFoldersAreHandedToTheHost()
     {
         Program.Run("click ModelExporter.IfcExport");

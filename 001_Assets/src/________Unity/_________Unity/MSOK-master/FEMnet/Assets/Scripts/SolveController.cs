@@ -291,6 +291,11 @@ public class SolveController : MonoBehaviour
             yield break;
         }
 
+        if (!float.TryParse(PilonA.text.Trim(), out _) || !float.TryParse(PilonB.text.Trim(), out _) || !int.TryParse(NumIteration.text.Trim(), out _))
+        {
+            yield break;
+        }
+
         //Блокируем кнопку работы   ButtonLoad
         ButtonLoad.interactable = false;
 
