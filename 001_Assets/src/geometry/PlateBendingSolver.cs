@@ -13,10 +13,10 @@ public class PlateBendingSolver : MonoBehaviour
         var numCols = numRows;
         var W = new double[numRows, numCols];
 
-        for (var i = 0; i < sortedDisplacements.Count; i++)
+        for (var i = 0; i < numRows * numCols; i++)
         {
-            var row = i % numRows;
-            var col = i / numRows;
+            var row = i / numCols;
+            var col = i % numCols;
             W[row, col] = sortedDisplacements[i].W;
         }
 
