@@ -67,6 +67,7 @@ public class VoronoiZoneLabeler : MonoBehaviour
         _voronoiTexture = new Texture2D(_textureSize.x, _textureSize.y, TextureFormat.RGBA32, false);
 
         _planeMaterial = new Material(Shader.Find("Unlit/VoronoiPlaneShader"));
+        _objectMeshRenderer.sharedMaterial = _planeMaterial;
         _objectMeshRenderer.GetComponent<MeshRenderer>().material.mainTexture = _voronoiTexture;
 
         _siteIndicesBuffer = new ComputeBuffer(siteIndices.Length, sizeof(int));
@@ -120,7 +121,8 @@ public class VoronoiZoneLabeler : MonoBehaviour
         foreach (var siteIndex in _zoneCentroids.Keys)
         {
             var centroid = _zoneCentroids[siteIndex] / _zoneAreas[siteIndex];
-            var area = _zoneAreas[siteIndex];
+            var area = siteIndices.Count(i => i == siteIndex) * (_boundingBox.size.x / _textureSize.x) *
+                       (_boundingBox.size.z / _textureSize.y);
             var textContent = $"{area:F2}";
 
             var textObject = new GameObject($"AreaText_{area:F2}")
