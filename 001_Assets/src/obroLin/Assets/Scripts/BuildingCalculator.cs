@@ -62,7 +62,7 @@ public partial class BuildingCalculator : MonoBehaviour
                 }
             }
             //создание стен
-            if (Item.name.Length < 83 && Item.name.Length > 63 && (Item.name.Substring(0, 82) == Localization.StringTable.hxo()))
+            if (Item.name.Length < 83 && Item.name.Length > 63 && (Item.name.StartsWith(Localization.StringTable.hxo(), StringComparison.Ordinal)))
             {
                 for (int i0 = 1; i0 < numfloople; i0++)
                 {
@@ -279,6 +279,7 @@ public partial class BuildingCalculator : MonoBehaviour
                             }
                         }
                         loadGroup.Clear();
+                        yLen.Clear();
                     }
                     if (loadGroup.Count > 1 && (item2 == band1[band1.Count - 1]))
                     {
