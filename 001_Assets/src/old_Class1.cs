@@ -679,7 +679,7 @@ public partial class FemMeshController : MonoBehaviour
         int stirupNum = Mathf.Max(1, Mathf.FloorToInt(size.y / 0.2f));
 
         data.prim = wallArmOptim.isOn ? PrimitiveType.Cube : PrimitiveType.Cylinder;
-        int qdu = wallArmOptim.isOn ? 1 : 2;
+        int qdu = 1;
 
         float stirupFi = minDiprod / 1000f * 40f * 1.2f;
 
