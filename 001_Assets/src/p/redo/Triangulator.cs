@@ -68,6 +68,10 @@ public class Triangulator
 
             a = a + 1;
         }
+
+        a = 0;
+        b = 1;
+        c = 2;
     }
 
     private static bool IsEarTip(PointF[] contourPoints, int i, int j, int k)
