@@ -99,6 +99,7 @@ namespace SmartRebar.UI
             // Без семейств A101 армирование идёт типами Revit (Area/Path).
             if (key == SmartRebarExternalEventHandler.StraightFamilyKey || key == SmartRebarExternalEventHandler.BentFamilyKey)
                 items.Insert(0, new KeyValuePair<ElementId, string>(ElementId.InvalidElementId, "— (Revit Area/Path)"));
+            savedName = SelectedName(box) ?? savedName;
             box.ItemsSource = items;
             int index = items.FindIndex(x => x.Value == savedName);
             if (index < 0)
