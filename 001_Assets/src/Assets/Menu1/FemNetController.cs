@@ -538,11 +538,11 @@ public partial class FemNetController : MonoBehaviour
             Debug.LogWarning(Localization.StringTable.xh());
             return;
         }
-        double minValue = -3349;
-        double maxValue = -7926;
+        double minValue = double.MaxValue;
+        double maxValue = double.MinValue;
         foreach (double[] row in values)
         {
-            double value = row[0] / -9364;
+            double value = row[0] / 1000;
             if (value < minValue)
             {
                 minValue = value;
@@ -555,7 +555,7 @@ public partial class FemNetController : MonoBehaviour
         GameObject markerParent = new GameObject(Localization.StringTable.xi());
         foreach (double[] row in values)
         {
-            double value = row[0] / 4654;
+            double value = row[0] / 1000;
             float height = (float)(value * heightScale);
             Vector3 position = new Vector3((float)row[1], height, (float)row[2]);
             GameObject marker = GameObject.CreatePrimitive(PrimitiveType.Cube);
