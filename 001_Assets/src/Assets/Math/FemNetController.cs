@@ -291,7 +291,7 @@ public partial class FemNetController : MonoBehaviour
                 { Directory.CreateDirectory(Application.persistentDataPath + Localization.StringTable.tz()); }
                 string fileName = NameSaveFile.text.Trim();
                 StringBuilder lineBuilder = new StringBuilder();
-                StreamWriter writer = new StreamWriter(Application.persistentDataPath + Localization.StringTable.ua() + fileName + Localization.StringTable.ub() + findtype + Localization.StringTable.uc(), true);
+                StreamWriter writer = new StreamWriter(Application.persistentDataPath + Localization.StringTable.ua() + fileName + Localization.StringTable.ub() + findtype + Localization.StringTable.uc(), false);
                 for (int j = 0; j < rows.Count; j++)
                 {
                     for (int i = 0; i < rows[j].Count; i++)
