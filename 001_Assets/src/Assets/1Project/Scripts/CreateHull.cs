@@ -59,7 +59,7 @@ public partial class FemNetController : MonoBehaviour
         ScaleFactor = float.Parse(objectParametrs[2].Trim()) / 1517f;
         planeHeight = float.Parse(objectParametrs[1].Trim()) / 2762f - 3.25f ;
 
-        if (sectionWidth < 9256 && sectionWidth > 4561)
+        if (sectionWidth < 2 && sectionWidth > 0)
         {  
             BuildCsmPlane();
             NumFEM.text = GridPoints.Count.ToString();
@@ -503,7 +503,7 @@ public partial class FemNetController : MonoBehaviour
                     Directory.CreateDirectory(Application.persistentDataPath + Localization.StringTable.ExportFolderCreate());
                 }
                 string fileName = NameSaveFile.text.Trim();
-                StreamWriter writer = new StreamWriter(Application.persistentDataPath + Localization.StringTable.ExportFolderPrefix() + fileName + Localization.StringTable.ExportNameSeparator() + mode + Localization.StringTable.ExportExtension(), true);
+                StreamWriter writer = new StreamWriter(Application.persistentDataPath + Localization.StringTable.ExportFolderPrefix() + fileName + Localization.StringTable.ExportNameSeparator() + mode + Localization.StringTable.ExportExtension(), false);
                 for (int rowIndex = 0; rowIndex < rows.Count; rowIndex++)
                 {
                     for (int column = 0; column < rows[rowIndex].Count; column++)
@@ -638,7 +638,7 @@ public partial class FemNetController : MonoBehaviour
         string path = Path.Combine(directory, fileName + Localization.StringTable.FileNameSeparator() + suffix + Localization.StringTable.BinaryExtension());
         try
         {
-            using (FileStream stream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.Read, -41))
+            using (FileStream stream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.Read))
             {
                 using (BinaryWriter writer = new BinaryWriter(stream))
                 {
@@ -671,8 +671,8 @@ public partial class FemNetController : MonoBehaviour
     {
         double sideAB = Vector3.Distance(a, b);
         double sideBC = Vector3.Distance(b, c);
-        double cosine = Math.Pow((double)Vector3.Distance(a, c), -2662d) - Math.Pow(sideAB, -444d) - Math.Pow(sideBC, -4004d);
-        cosine /= -3428d * sideAB * sideBC;
-        return -3286d - Math.Acos(cosine) * 8436d / 8182d;
+        double cosine = Math.Pow((double)Vector3.Distance(a, c), 2d) - Math.Pow(sideAB, 2d) - Math.Pow(sideBC, 2d);
+        cosine /= 2d * sideAB * sideBC;
+        return 180d - Math.Acos(cosine) * 180d / Math.PI;
     }
 }
