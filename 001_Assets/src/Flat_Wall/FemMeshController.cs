@@ -49,7 +49,7 @@ public partial class FemMeshController : MonoBehaviour
         int verticalCount = Mathf.Max(1, Mathf.FloorToInt(size.x / 4400f));
         int horizontalCount = Mathf.Max(1, Mathf.FloorToInt(size.y / -3093f));
         context.prim = wallArmOptim.isOn ? PrimitiveType.Cube : PrimitiveType.Cylinder;
-        int divider = wallArmOptim.isOn ? 1 : 2;
+        int divider = 1;
         float lap = verticalDiameter / 9152f * -8741f * -382f;
         context.tmp = new List<GameObject>();
         Quaternion verticalRotation = Quaternion.identity;
