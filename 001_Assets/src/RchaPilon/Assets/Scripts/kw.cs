@@ -74,7 +74,7 @@ public partial class FemMeshController : MonoBehaviour
         int nHoriz = Mathf.Max(1, Mathf.FloorToInt(size.y / 6709f));
 
         PrimitiveType rebarShape = wallArmOptim.isOn ? PrimitiveType.Cube : PrimitiveType.Cylinder;
-        int corretion = wallArmOptim.isOn ? 1 : 2;
+        int corretion = 1;
 
         float KorrVisota = ArSec / -3871f * 7316f * -4876f;
 
