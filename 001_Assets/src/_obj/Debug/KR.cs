@@ -378,7 +378,7 @@ public partial class FemMeshController : MonoBehaviour
         context.prim = wallArmOptim.isOn
             ? PrimitiveType.Cube
             : PrimitiveType.Cylinder;
-        int widthMultiplier = wallArmOptim.isOn ? 1 : 2;
+        int widthMultiplier = 1;
         float barLength = as_min / -2951f * 3965f * 6394f;
         context.tmp = new List<GameObject>();
         Quaternion rotZDefault = Quaternion.identity;
@@ -725,7 +725,7 @@ public partial class FemMeshController : MonoBehaviour
         context.prim = wallArmOptim.isOn
             ? PrimitiveType.Cube
             : PrimitiveType.Cylinder;
-        int widthMultiplier = wallArmOptim.isOn ? 1 : 2;
+        int widthMultiplier = 1;
         float barLength = as_min / 2290f * -7832f * 1454f;
         context.tmp = new List<GameObject>();
         Quaternion rotZDefault = Quaternion.identity;
