@@ -176,7 +176,7 @@ public partial class PylonController : MonoBehaviour
             if(obj.name.StartsWith(Localization.StringTable.hke(), StringComparison.Ordinal) && obj.name == pilonname){
                 Vector3 levelpos = obj.transform.position;
                 GameObject sectionpylon = CreatePylon(levelpos);
-                Destroy(obj, 4717f);
+                Destroy(obj);
                 SceneController.SelectGameObject(sectionpylon);
             }
         }
