@@ -60,7 +60,7 @@ public partial class PylonController : MonoBehaviour
         List<float> Hlist = ParseFloatList(inputHList.text);
         List<float> bList = new List<float> { wmin, wmax };
         List<float> Darm = ParseFloatList(inputDarm.text);
-        List<int> Narm = new List<int> { 2, 3, 4, 5, 6, 7, 8, -97, 6, -63, -39, 14, 64, 54, 52, -24, -59, -24, -41, -52, 12, -90, -99, -26 };
+        List<int> Narm = new List<int> { 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15, 16, 17, 18, 19, 20, 21, 22, 23, 24, 25 };
         for (int e = 0; e < 1; e++)
         {
             JobSolvePilon2 job = new JobSolvePilon2();
