@@ -32,13 +32,13 @@ public partial class GeometryBuilder : MonoBehaviour
         GameObject[] gameObjects = FindObjectsByType<GameObject>( FindObjectsInactive.Exclude , FindObjectsSortMode.InstanceID );
         foreach (GameObject obj in gameObjects)
         {
-            if ((obj.name.StartsWith(Localization.StringTable.fhm())) && obj.transform.position != target.transform.position && Vector3.Distance(obj.transform.position, target.transform.position) <= float.Parse(radius.text) * unitScale / scale)
+            if ((obj.name.StartsWith(Localization.StringTable.fhm())) && obj.transform.position != target.transform.position && Vector3.Distance(obj.transform.position, target.transform.position) <= float.Parse(radius.text, System.Globalization.CultureInfo.InvariantCulture) * unitScale / scale)
             {
                 
                 overlap = 1;
             }
             
-            if ((obj.name.StartsWith(Localization.StringTable.frh())) && obj.transform.position != target.transform.position && Vector3.Distance(obj.transform.position, target.transform.position) <= float.Parse(radius.text) * unitScale / scale)
+            if ((obj.name.StartsWith(Localization.StringTable.frh())) && obj.transform.position != target.transform.position && Vector3.Distance(obj.transform.position, target.transform.position) <= float.Parse(radius.text, System.Globalization.CultureInfo.InvariantCulture) * unitScale / scale)
             {
                 
                 overlap = 1;
@@ -178,7 +178,7 @@ public partial class GeometryBuilder : MonoBehaviour
     {
         float scale = float.Parse(index2.text, System.Globalization.CultureInfo.InvariantCulture);
 
-        float pilonRadius = float.Parse(radius.text);
+        float pilonRadius = float.Parse(radius.text, System.Globalization.CultureInfo.InvariantCulture);
 
         pilonAreaObject = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
         pilonAreaObject.name = Localization.StringTable.fxj();
@@ -523,12 +523,12 @@ public partial class GeometryBuilder : MonoBehaviour
         GameObject[] allObjects = FindObjectsByType<GameObject>( FindObjectsInactive.Exclude , FindObjectsSortMode.InstanceID );
         foreach (GameObject obj in allObjects)
         {
-            if ((obj.name.StartsWith(Localization.StringTable.gao())) && obj.transform.position != target.transform.position && Vector3.Distance(obj.transform.position, target.transform.position) <= float.Parse(radius.text) * unitScale / scale)
+            if ((obj.name.StartsWith(Localization.StringTable.gao())) && obj.transform.position != target.transform.position && Vector3.Distance(obj.transform.position, target.transform.position) <= float.Parse(radius.text, System.Globalization.CultureInfo.InvariantCulture) * unitScale / scale)
             {
                 
                 overlap = 1;
             }
-            else if ((obj.name.StartsWith(Localization.StringTable.gap())) && obj.transform.position != target.transform.position && Vector3.Distance(obj.transform.position, target.transform.position) <= float.Parse(radius.text) * unitScale / scale)
+            else if ((obj.name.StartsWith(Localization.StringTable.gap())) && obj.transform.position != target.transform.position && Vector3.Distance(obj.transform.position, target.transform.position) <= float.Parse(radius.text, System.Globalization.CultureInfo.InvariantCulture) * unitScale / scale)
             {
                 
                 overlap = 1;
@@ -596,7 +596,7 @@ public partial class GeometryBuilder : MonoBehaviour
             }  
             if (obj.name == Localization.StringTable.bu())
             {
-                float pilonRadius = float.Parse(radius.text);
+                float pilonRadius = float.Parse(radius.text, System.Globalization.CultureInfo.InvariantCulture);
                 GameObject area = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
                 area.name = Localization.StringTable.fhm();
                 area.transform.position = obj.transform.position;
@@ -615,7 +615,7 @@ public partial class GeometryBuilder : MonoBehaviour
             }
             if (obj.name == Localization.StringTable.hs())
             {
-                float pilonRadius = float.Parse(radius.text);
+                float pilonRadius = float.Parse(radius.text, System.Globalization.CultureInfo.InvariantCulture);
                 GameObject area = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
                 area.name = Localization.StringTable.frh();
                 area.transform.position = obj.transform.position;
