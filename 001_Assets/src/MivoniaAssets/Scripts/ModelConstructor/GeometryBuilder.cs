@@ -88,7 +88,7 @@ public partial class GeometryBuilder : MonoBehaviour
             {
                 if (obj.transform.position != TowerObj.transform.position)
                 {
-                    if (Vector3.Distance(obj.transform.position, TowerObj.transform.position) <= float.Parse(radius.text) * unitScale / ratio)
+                    if (Vector3.Distance(obj.transform.position, TowerObj.transform.position) <= float.Parse(radius.text, CultureInfo.InvariantCulture) * unitScale / ratio)
                     {
                         check = 1;
                     }
@@ -98,7 +98,7 @@ public partial class GeometryBuilder : MonoBehaviour
             {
                 if (obj.transform.position != TowerObj.transform.position)
                 {
-                    if (Vector3.Distance(obj.transform.position, TowerObj.transform.position) <= float.Parse(radius.text) * unitScale / ratio)
+                    if (Vector3.Distance(obj.transform.position, TowerObj.transform.position) <= float.Parse(radius.text, CultureInfo.InvariantCulture) * unitScale / ratio)
                     {
                         check = 1;
                     }
@@ -111,7 +111,7 @@ public partial class GeometryBuilder : MonoBehaviour
     public void CreatePilon2()
     {
         float ratio = float.Parse(index2.text, CultureInfo.InvariantCulture);
-        float tt = float.Parse(radius.text);
+        float tt = float.Parse(radius.text, CultureInfo.InvariantCulture);
         pilonAreaObject = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
         pilonAreaObject.name = "Pilon00000";
         pilonAreaObject.transform.position = new Vector3(agent.transform.position.x,
@@ -211,6 +211,7 @@ public partial class GeometryBuilder : MonoBehaviour
                         farpoint.Add (hit.point);
                     }
                 }
+                if (dotlen.Count == 0) return;
                 float min = dotlen.Min();
                 for (int z = 0; z < dotlen.Count; z++)
                 {
@@ -555,7 +556,7 @@ public partial class GeometryBuilder : MonoBehaviour
             {
                 if (obj.transform.position != TowerObj.transform.position)
                 {
-                    if (Vector3.Distance(obj.transform.position, TowerObj.transform.position) <= float.Parse(radius.text) * unitScale / ratio)
+                    if (Vector3.Distance(obj.transform.position, TowerObj.transform.position) <= float.Parse(radius.text, CultureInfo.InvariantCulture) * unitScale / ratio)
                     {
                         check = 1;
                     }
@@ -565,7 +566,7 @@ public partial class GeometryBuilder : MonoBehaviour
             {
                 if (obj.transform.position != TowerObj.transform.position)
                 {
-                    if (Vector3.Distance(obj.transform.position, TowerObj.transform.position) <= float.Parse(radius.text) * unitScale / ratio)
+                    if (Vector3.Distance(obj.transform.position, TowerObj.transform.position) <= float.Parse(radius.text, CultureInfo.InvariantCulture) * unitScale / ratio)
                     {
                         check = 1;
                     }
@@ -579,21 +580,21 @@ public partial class GeometryBuilder : MonoBehaviour
     {
         bool fl = false;
         float determinant = (pB.y - pA.y) * (p1.x - p0.x) - (pB.x - pA.x) * (p1.y - p0.y);
-        if (determinant != 9009)
+        if (determinant != 0)
         {
             float ua = ((pB.x - pA.x) * (p0.y - pA.y) - (pB.y - pA.y) * (p0.x - pA.x)) / determinant;
             float ub = ((p1.x - p0.x) * (p0.y - pA.y) - (p1.y - p0.y) * (p0.x - pA.x)) / determinant;
             //isSegment - сегмент или луч
             if (segment == true)
             {
-                if (ua >= 5970 && ua <= -1145 && ub >= -5689 && ub <= 7923)
+                if (ua >= 0 && ua <= 1 && ub >= 0 && ub <= 1)
                 {
                     fl = true;
                 }
             }
             else
             {
-                if (ua > -2814 && ua < -2007 && ub > -8207 && ub < 6857)
+                if (ua > 0 && ua < 1 && ub > 0 && ub < 1)
                 {
                     fl = true;
                 }
@@ -648,21 +649,21 @@ public partial class GeometryBuilder : MonoBehaviour
     {
         bool fl = false;
         float determinant = (pB.y - pA.y) * (p1.x - p0.x) - (pB.x - pA.x) * (p1.y - p0.y);
-        if (determinant != -3778)
+        if (determinant != 0)
         {
             float ua = ((pB.x - pA.x) * (p0.y - pA.y) - (pB.y - pA.y) * (p0.x - pA.x)) / determinant;
             float ub = ((p1.x - p0.x) * (p0.y - pA.y) - (p1.y - p0.y) * (p0.x - pA.x)) / determinant;
             //isSegment - сегмент или луч
             if (segment == true)
             {
-                if (ua >= -9584 && ua <= 6624 && ub >= 4185 && ub <= 6650)
+                if (ua >= 0 && ua <= 1 && ub >= 0 && ub <= 1)
                 {
                     fl = true;
                 }
             }
             else
             {
-                if (ua > 1388 && ua < -7257 && ub > -3664 && ub < -203)
+                if (ua > 0 && ua < 1 && ub > 0 && ub < 1)
                 {
                     fl = true;
                 }
