@@ -99,13 +99,13 @@ public partial class PileRaftSolver : MonoBehaviour
             optRemovePercent = (int)SliderMaxProcDelete.value;
             pileGridStep = SliderShagSvay.value / 10;
             iterations = (int)SliderIteration.value;
-            pileDiameter = float.Parse(DiamPile.text.Trim()) / 1000;
-            cellSize = float.Parse(FEMsize.options[FEMsize.value].text.Trim()) / 1000;
+            pileDiameter = TryParseLocalizedFloat(DiamPile.text.Trim(), out float diamVal) ? diamVal / 1000 : pileDiameter;
+            cellSize = TryParseLocalizedFloat(FEMsize.options[FEMsize.value].text.Trim(), out float cellVal) ? cellVal / 1000 : cellSize;
             relax = SliderRelax.value;
             wClamp = SliderWclay.value;
-            E_ton_per_m2 = float.Parse(Ebetona.text.Trim());
-            defaultPileQmax = float.Parse(RdSvai.text.Trim());
-            defaultPileSettlement = float.Parse(OsadkaSvai.text.Trim()) / 1000;
+            E_ton_per_m2 = TryParseLocalizedFloat(Ebetona.text.Trim(), out float eVal) ? eVal : E_ton_per_m2;
+            defaultPileQmax = TryParseLocalizedFloat(RdSvai.text.Trim(), out float qVal) ? qVal : defaultPileQmax;
+            defaultPileSettlement = TryParseLocalizedFloat(OsadkaSvai.text.Trim(), out float sVal) ? sVal / 1000 : defaultPileSettlement;
             settlementMarkerDiameter = pileDiameter;
         }
 
@@ -119,8 +119,8 @@ public partial class PileRaftSolver : MonoBehaviour
             cellSize = float.Parse(FEMsizeFondation.options[FEMsizeFondation.value].text.Trim()) / 1000;
             relax = SliderRelax.value;
             wClamp = SliderWclay.value;
-            E_ton_per_m2 = float.Parse(Ebetona.text.Trim());
-            defaultPileQmax = float.Parse(Vincler.text.Trim()) * pileGridStep * pileGridStep;
+            E_ton_per_m2 = TryParseLocalizedFloat(Ebetona.text.Trim(), out float eVal) ? eVal : E_ton_per_m2;
+            defaultPileQmax = TryParseLocalizedFloat(Vincler.text.Trim(), out float kVal) ? kVal * pileGridStep * pileGridStep : defaultPileQmax;
             defaultPileSettlement = 1.0f;
             settlementMarkerDiameter = pileDiameter;
         }
