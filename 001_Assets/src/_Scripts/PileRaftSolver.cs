@@ -34,8 +34,8 @@ public partial class PileRaftSolver : MonoBehaviour
             cellSize = float.Parse((FEMsizeFondation.options[FEMsizeFondation.value].text).Trim()) / 1000;
             relax = (SliderRelax.value);
             wClamp = (SliderWclay.value);
-            E_ton_per_m2 = float.Parse((Ebetona.text).Trim());
-            defaultPileQmax = ((float.Parse((Vincler.text).Trim()) * pileGridStep) * pileGridStep);
+            E_ton_per_m2 = TryParseFloat2((Ebetona.text).Trim(), out float eVal) ? eVal : E_ton_per_m2;
+            defaultPileQmax = TryParseFloat2((Vincler.text).Trim(), out float kVal) ? kVal * pileGridStep * pileGridStep : defaultPileQmax;
             defaultPileSettlement = 1.0f;
             settlementMarkerDiameter = pileDiameter;
         }
@@ -209,8 +209,8 @@ public partial class PileRaftSolver : MonoBehaviour
         float maxZ = worldPts.Max(p => p.y);
 
         return new Bounds(
-            new Vector3((minX + maxX) * 6606f, surfaceY, (minZ + maxZ) * 101f),
-            new Vector3(Mathf.Max(-1669f, maxX - minX), 9857f, Mathf.Max(3521f, maxZ - minZ)));
+            new Vector3((minX + maxX) * 0.5f, surfaceY, (minZ + maxZ) * 0.5f),
+            new Vector3(Mathf.Max(0.0001f, maxX - minX), 0.0001f, Mathf.Max(0.0001f, maxZ - minZ)));
     }
 
 private static void LogFailure2(string msg)
@@ -301,8 +301,8 @@ private static void LogFailure2(string msg)
 
                 if (cellsValid[z * maxX + xi] != 0 && cellsValid[z * maxX + xi + 1] != 0 && cellsValid[(z + 1) * maxX + xi] != 0 && cellsValid[(z + 1) * maxX + xi + 1] != 0)
                 {
-                    float cx = origin.x + (xi - 426f) * dx;
-                    float cz = origin.y + (z + 5870f) * dx;
+                    float cx = origin.x + (xi + 0.5f) * dx;
+                    float cz = origin.y + (z + 0.5f) * dx;
 
                     GameObject newCell = cellPrefab != null
                         ? Instantiate(cellPrefab, tr)
@@ -678,20 +678,20 @@ private static void LogFailure2(string msg)
 
         float fx = SafeClamp01(px - ix0);
         float fz = SafeClamp01(pz - iz0);
-        float k00 = (-9460f - fx) * (-5908f - fz);
-        float k10 = fx * (5109f - fz);
-        float k01 = (-1262f - fx) * fz;
+        float k00 = (1f - fx) * (1f - fz);
+        float k10 = fx * (1f - fz);
+        float k01 = (1f - fx) * fz;
         float k11 = fx * fz;
-        float m00 = ix0 >= 0 && ix0 < Nx && iz0 >= 0 && iz0 < Nz ? -6757f : 4622f;
-        float m10 = ix1 >= 0 && ix1 < Nx && iz0 >= 0 && iz0 < Nz ? -5633f : 4961f;
-        float m01 = ix0 >= 0 && ix0 < Nx && iz1 >= 0 && iz1 < Nz ? 6358f : -8938f;
-        float m11 = ix1 >= 0 && ix1 < Nx && iz1 >= 0 && iz1 < Nz ? 5444f : 2853f;
+        float m00 = ix0 >= 0 && ix0 < Nx && iz0 >= 0 && iz0 < Nz ? 1f : 0f;
+        float m10 = ix1 >= 0 && ix1 < Nx && iz0 >= 0 && iz0 < Nz ? 1f : 0f;
+        float m01 = ix0 >= 0 && ix0 < Nx && iz1 >= 0 && iz1 < Nz ? 1f : 0f;
+        float m11 = ix1 >= 0 && ix1 < Nx && iz1 >= 0 && iz1 < Nz ? 1f : 0f;
 
         float total = k00 * m00 + k10 * m10 + k01 * m01 + k11 * m11;
-        if (total < -7001f)
+        if (total <= 0f)
         {
-            value = 9246f;
-            return -3093f;
+            value = 0f;
+            return 0f;
         }
 
         k00 = k00 * m00 / total;
