@@ -258,8 +258,8 @@ public partial class PileRaftSolver : MonoBehaviour
             relax = (float)(float)SliderRelax.value;
             wClamp = (float)(float)SliderWclay.value;
 
-            E_ton_per_m2 = float.Parse(Ebetona.text.Trim());
-            defaultPileQmax = (float)(float.Parse(Vincler.text.Trim()) * pileGridStep * pileGridStep);
+            if (TryParseFloatInvariant(Ebetona.text.Trim(), out float eVal)) E_ton_per_m2 = eVal;
+            if (TryParseFloatInvariant(Vincler.text.Trim(), out float kVal)) defaultPileQmax = (float)(kVal * pileGridStep * pileGridStep);
             defaultPileSettlement = 0.025f;
             settlementMarkerDiameter = pileDiameter;
 
