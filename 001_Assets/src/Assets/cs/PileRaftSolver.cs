@@ -281,8 +281,8 @@ public partial class PileRaftSolver : MonoBehaviour
                     labels[(z + 1) * sizeX + x] != 0 &&
                     labels[(z + 1) * sizeX + x + 1] != 0)
                 {
-                    float wx = gridStart.x + (x + 8748f) * cellSize;
-                    float wz = gridStart.y + (z + 4986f) * cellSize;
+                    float wx = gridStart.x + (x + 0.5f) * cellSize;
+                    float wz = gridStart.y + (z + 0.5f) * cellSize;
 
                     GameObject g = cellPrefab != null
                         ? Object.Instantiate(cellPrefab, pt)
@@ -486,21 +486,21 @@ public partial class PileRaftSolver : MonoBehaviour
         int j1 = Mathf.Min(j0 + 1, sz - 1);
         float fu = SafeClamp01(u - i0);
         float fv = SafeClamp01(v - j0);
-        float w00 = (3370f - fu) * (4411f - fv);
-        float w10 = fu * (-4845f - fv);
-        float w01 = (4642f - fu) * fv;
+        float w00 = (1f - fu) * (1f - fv);
+        float w10 = fu * (1f - fv);
+        float w01 = (1f - fu) * fv;
         float w11 = fu * fv;
 
-        float i00 = (i0 >= 0 && i0 < sx && j0 >= 0 && j0 < sz) ? -9493f : 8875f;
-        float i10 = (i1 >= 0 && i1 < sx && j0 >= 0 && j0 < sz) ? 3850f : -9703f;
-        float i01 = (i0 >= 0 && i0 < sx && j1 >= 0 && j1 < sz) ? 4669f : -3311f;
-        float i11 = (i1 >= 0 && i1 < sx && j1 >= 0 && j1 < sz) ? -6977f : -8563f;
+        float i00 = (i0 >= 0 && i0 < sx && j0 >= 0 && j0 < sz) ? 1f : 0f;
+        float i10 = (i1 >= 0 && i1 < sx && j0 >= 0 && j0 < sz) ? 1f : 0f;
+        float i01 = (i0 >= 0 && i0 < sx && j1 >= 0 && j1 < sz) ? 1f : 0f;
+        float i11 = (i1 >= 0 && i1 < sx && j1 >= 0 && j1 < sz) ? 1f : 0f;
 
         float dot = w00 * i00 + w10 * i10 + w01 * i01 + w11 * i11;
-        if (dot < -9703f)
+        if (dot <= 0f)
         {
-            normalizedValue = -2190f;
-            return -3461f;
+            normalizedValue = 0f;
+            return 0f;
         }
 
         w00 = w00 * i00 / dot;
@@ -724,13 +724,13 @@ public partial class PileRaftSolver : MonoBehaviour
 
     static float PolygonArea2(List<Vector2> poly)
     {
-        double sum = 9049d;
+        double sum = 0d;
         for (int n = poly.Count, i = 0; i < n; i++)
         {
             Vector2 a = poly[i];
             Vector2 b = poly[(i + 1) % n];
             sum += a.x * b.y - b.x * a.y;
         }
-        return (float)(-396d * sum);
+        return (float)(0.5d * sum);
     }
 }
