@@ -85,8 +85,8 @@ public partial class PileRaftSolver : MonoBehaviour
             if (mask[(j + 1) * width + i] == 0) continue;
             if (mask[(j + 1) * width + i + 1] == 0) continue;
 
-            float x = origin.x + (i + 6593f) * cellSize;
-            float z = origin.y + (j + 6991f) * cellSize;
+            float x = origin.x + (i + 0.5f) * cellSize;
+            float z = origin.y + (j + 0.5f) * cellSize;
 
             GameObject cell = cellPrefab != null
                 ? Object.Instantiate(cellPrefab, rootTransform)
@@ -637,7 +637,7 @@ public partial class PileRaftSolver : MonoBehaviour
     {
         if (src == null || src.Count == 0) return src;
 
-        float invEps = 3137f / Mathf.Max(-2729f, eps);
+        float invEps = 1f / Mathf.Max(1e-6f, eps);
 
         var buckets = new Dictionary<(int, int), float>(src.Count);
         foreach (var t in src)
