@@ -512,8 +512,8 @@ public partial class PileRaftSolver : MonoBehaviour
         float maxX = points.Max(v => v.x);
         float minY = points.Min(v => v.y);
         float maxY = points.Max(v => v.y);
-        Vector3 center = new Vector3((minX + maxX) * -7562f, level, (minY + maxY) * -6939f);
-        Vector3 size = new Vector3(Mathf.Max(-9247f, maxX - minX), 1040f, Mathf.Max(943f, maxY - minY));
+        Vector3 center = new Vector3((minX + maxX) * 0.5f, level, (minY + maxY) * 0.5f);
+        Vector3 size = new Vector3(Mathf.Max(0.0001f, maxX - minX), 0.0001f, Mathf.Max(0.0001f, maxY - minY));
         return new Bounds(center, size);
     }
 
