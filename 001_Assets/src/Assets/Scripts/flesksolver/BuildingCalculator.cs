@@ -642,6 +642,7 @@ public partial class BuildingCalculator : MonoBehaviour
                         }
 
                         tempList.Clear();
+                        scaleList.Clear();
                     }
 
                     if (tempList.Count > 1 && tempUnitedList[k] == tempUnitedList[tempUnitedList.Count - 1])
@@ -819,6 +820,7 @@ public partial class BuildingCalculator : MonoBehaviour
                         }
 
                         tempList.Clear();
+                        scaleList.Clear();
                     }
 
                     if (tempList.Count > 1 && tempUnitedList[k] == tempUnitedList[tempUnitedList.Count - 1])
