@@ -217,7 +217,7 @@ public class AxisGizmo : MonoBehaviour
 
         axisArrows.transform.localScale = Vector3.one * scaleFactor;
 
-        if (simplifiedModel != null && simplifiedModel.activeSelf && !isMoving)
+        if (simplifiedModel != null && !isMoving)
         {
             // Перемещаем упрощённую модель к центру выделения
             simplifiedModel.transform.localScale = bounds.size;
