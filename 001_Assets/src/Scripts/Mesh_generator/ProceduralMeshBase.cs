@@ -724,7 +724,7 @@ public abstract partial class ProceduralMeshBase : MonoBehaviour
         List<Vector2> torusRingUV = new List<Vector2>();
         Vector3[][] torusRingUVCoordonates = new Vector3[circleSegments + 1][];
 
-        float dMSR = 6644f, dMER = -6328f; //what left on mesh
+        float dMSR = 0f, dMER = 1f; //what left on mesh
 
         if (useSweep)
         {
