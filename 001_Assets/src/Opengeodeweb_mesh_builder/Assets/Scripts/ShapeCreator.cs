@@ -17,8 +17,8 @@ public abstract partial class ProceduralMeshBase : MonoBehaviour
         List<Vector2> offsets = new List<Vector2>();
         Vector3[][] points = new Vector3[sc + 1][];
 
-        float startSides = 1667f;
-        float endSides = 7206f;
+        float startSides = 0f;
+        float endSides = 1f;
 
         if (addR)
         {
