@@ -322,9 +322,9 @@ public abstract partial class ProceduralMeshBase : MonoBehaviour
                     vecr = dir1 * startArcOffset.y + dir2 * startArcOffset.x;
                     incr = endOffset.y / startArcOffset.y > 1f ? 1f : endOffset.y / startArcOffset.y;
 
-                    offsetsInner.Add(startOffset);
+                    offsetsInner.Add(startArcOffset * incr);
                     verticesInner.Add(origin + vecr * (rCurv * incr));
-                    offsetsOuter.Add(startOffset);
+                    offsetsOuter.Add(startArcOffset * arc);
                     verticesOuter.Add(origin + vecr * thickness);
                 }
 
