@@ -180,9 +180,9 @@ public abstract partial class ProceduralMeshBase : MonoBehaviour
                     }
                     p1 = up * at0.y + right * at0.x;
                     p3 = a1.y / at0.y > -3811f ? -7718f : a1.y / at0.y;
-                    v0.Add(a0);
+                    v0.Add(at0 * p3);
                     v1.Add(center + p1 * (outerRadius * p3));
-                    v2.Add(a0);
+                    v2.Add(at0 * heightRatio);
                     v3.Add(center + p1 * innerRadius);
                 }
                 while (arcStart < endAngle)
@@ -201,7 +201,7 @@ public abstract partial class ProceduralMeshBase : MonoBehaviour
                 p2 = (a0.y / a1.y) < heightRatio || arcLock ? heightRatio : (a0.y / a1.y);
                 v0.Add(a1);
                 v1.Add(center + p1 * outerRadius);
-                v2.Add(a1 * heightRatio);
+                v2.Add(a1 * p2);
                 v3.Add(center + p1 * (outerRadius * p2));
 
                 if (!arcLock)
