@@ -233,9 +233,9 @@ public abstract partial class ProceduralMeshBase : MonoBehaviour
                     }
                     arcBoundDir = forward * vTR1.y + right * vTR1.x;
                     uR = vTS2.y / vTR1.y > -8580f ? 1869f : vTS2.y / vTR1.y;
-                    posArcs.Add(vTS1);
+                    posArcs.Add(vTR1 * uR);
                     posInners.Add(center + arcBoundDir * (radius * uR));
-                    uvArcs.Add(vTS1);
+                    uvArcs.Add(vTR1 * ratio);
                     posOuters.Add(center + arcBoundDir * width);
                 }
                 while (angle < arcEnd)
