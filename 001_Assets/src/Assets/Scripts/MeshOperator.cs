@@ -1,4 +1,4 @@
-// The CSG parts CsgMeshConverter uses (lost from the first commit): the vertex, the polygon (mv), the mesh helpers (mw)
+// The CSG parts CsgMeshConverter uses (lost from the first commit): the vertex, the polygon (Polygon), the mesh helpers (VertexUtility)
 // and the subtraction (MeshOperator), a BSP-tree CSG: each solid's polygons are clipped by the other's tree.
 using System.Collections.Generic;
 using System.Linq;
@@ -17,47 +17,47 @@ namespace Builder.Csg
     }
 }
 
-// A convex polygon of the solid's surface: its vertexes (iwf), its plane and its material (iwh).
-internal sealed class mv
+// A convex polygon of the solid's surface: its vertexes, its plane and its material.
+internal sealed class Polygon
 {
-    public List<Builder.Csg.Vertex> iwf;
-    public Material iwh;
+    public List<Builder.Csg.Vertex> vertices;
+    public Material material;
     public Vector3 normal;
     public float w;
 
-    public mv(List<Builder.Csg.Vertex> verts, Material material)
+    public Polygon(List<Builder.Csg.Vertex> verts, Material material)
     {
-        iwf = verts;
-        iwh = material;
+        vertices = verts;
+        this.material = material;
         normal = Vector3.Cross(verts[1].position - verts[0].position, verts[2].position - verts[0].position).normalized;
         w = Vector3.Dot(normal, verts[0].position);
     }
 
     public void Flip()
     {
-        iwf.Reverse();
-        iwf = iwf.Select(v => new Builder.Csg.Vertex(v.position, -v.normal)).ToList();
+        vertices.Reverse();
+        vertices = vertices.Select(v => new Builder.Csg.Vertex(v.position, -v.normal)).ToList();
         normal = -normal;
         w = -w;
     }
 }
 
 // Mesh <-> vertex lists.
-internal static class mw
+internal static class VertexUtility
 {
-    public static Builder.Csg.Vertex[] dzy(Mesh mesh)
+    public static Builder.Csg.Vertex[] GetVertices(Mesh mesh)
     {
         Vector3[] v = mesh.vertices, n = mesh.normals;
         return v.Select((p, i) => new Builder.Csg.Vertex(p, i < n.Length ? n[i] : Vector3.zero)).ToArray();
     }
 
-    public static void dzz(Mesh mesh, List<Builder.Csg.Vertex> vertices)
+    public static void SetVertices(Mesh mesh, List<Builder.Csg.Vertex> vertices)
     {
         mesh.vertices = vertices.Select(v => v.position).ToArray();
         mesh.normals = vertices.Select(v => v.normal).ToArray();
     }
 
-    public static Builder.Csg.Vertex eab(Transform transform, Builder.Csg.Vertex v) =>
+    public static Builder.Csg.Vertex TransformVertex(Transform transform, Builder.Csg.Vertex v) =>
         new Builder.Csg.Vertex(transform.TransformPoint(v.position), transform.TransformDirection(v.normal).normalized);
 }
 
@@ -81,17 +81,17 @@ internal static class MeshOperator
         return new CsgMeshConverter(na.All());
     }
 
-    static List<mv> Solid(GameObject go) =>
-        new CsgMeshConverter(go).BuildTriangles().Where(p => Vector3.Cross(p.iwf[1].position - p.iwf[0].position, p.iwf[2].position - p.iwf[0].position).sqrMagnitude > 1e-12f).ToList();
+    static List<Polygon> Solid(GameObject go) =>
+        new CsgMeshConverter(go).BuildTriangles().Where(p => Vector3.Cross(p.vertices[1].position - p.vertices[0].position, p.vertices[2].position - p.vertices[0].position).sqrMagnitude > 1e-12f).ToList();
 
     // Sorts the polygon to the lists by the side of the plane (n, w) it lies on, splitting those that span it.
-    static void Split(Vector3 n, float w, mv p, List<mv> coFront, List<mv> coBack, List<mv> front, List<mv> back)
+    static void Split(Vector3 n, float w, Polygon p, List<Polygon> coFront, List<Polygon> coBack, List<Polygon> front, List<Polygon> back)
     {
         int all = 0;
-        int[] types = new int[p.iwf.Count];
+        int[] types = new int[p.vertices.Count];
         for (int i = 0; i < types.Length; i++)
         {
-            float t = Vector3.Dot(n, p.iwf[i].position) - w;
+            float t = Vector3.Dot(n, p.vertices[i].position) - w;
             types[i] = t < -Epsilon ? 2 : t > Epsilon ? 1 : 0;
             all |= types[i];
         }
@@ -105,7 +105,7 @@ internal static class MeshOperator
             for (int i = 0; i < types.Length; i++)
             {
                 int j = (i + 1) % types.Length;
-                Builder.Csg.Vertex vi = p.iwf[i], vj = p.iwf[j];
+                Builder.Csg.Vertex vi = p.vertices[i], vj = p.vertices[j];
                 if (types[i] != 2) f.Add(vi);
                 if (types[i] != 1) b.Add(vi);
                 if ((types[i] | types[j]) == 3)
@@ -115,8 +115,8 @@ internal static class MeshOperator
                     b.Add(v);
                 }
             }
-            if (f.Count >= 3) front.Add(new mv(f, p.iwh));
-            if (b.Count >= 3) back.Add(new mv(b, p.iwh));
+            if (f.Count >= 3) front.Add(new Polygon(f, p.material));
+            if (b.Count >= 3) back.Add(new Polygon(b, p.material));
         }
     }
 
@@ -126,13 +126,13 @@ internal static class MeshOperator
         Vector3 n;
         float w;
         Node front, back;
-        List<mv> polygons = new List<mv>();
+        List<Polygon> polygons = new List<Polygon>();
 
-        public Node(List<mv> list) { Build(list); }
+        public Node(List<Polygon> list) { Build(list); }
 
         public void Invert()
         {
-            foreach (mv p in polygons) p.Flip();
+            foreach (Polygon p in polygons) p.Flip();
             n = -n;
             w = -w;
             front?.Invert();
@@ -140,14 +140,14 @@ internal static class MeshOperator
             (front, back) = (back, front);
         }
 
-        List<mv> Clip(List<mv> list)
+        List<Polygon> Clip(List<Polygon> list)
         {
-            if (!hasPlane) return new List<mv>(list);
-            var f = new List<mv>();
-            var b = new List<mv>();
-            foreach (mv p in list) Split(n, w, p, f, b, f, b);
+            if (!hasPlane) return new List<Polygon>(list);
+            var f = new List<Polygon>();
+            var b = new List<Polygon>();
+            foreach (Polygon p in list) Split(n, w, p, f, b, f, b);
             if (front != null) f = front.Clip(f);
-            b = back != null ? back.Clip(b) : new List<mv>();
+            b = back != null ? back.Clip(b) : new List<Polygon>();
             f.AddRange(b);
             return f;
         }
@@ -159,21 +159,21 @@ internal static class MeshOperator
             back?.ClipTo(bsp);
         }
 
-        public List<mv> All()
+        public List<Polygon> All()
         {
-            var list = new List<mv>(polygons);
+            var list = new List<Polygon>(polygons);
             if (front != null) list.AddRange(front.All());
             if (back != null) list.AddRange(back.All());
             return list;
         }
 
-        public void Build(List<mv> list)
+        public void Build(List<Polygon> list)
         {
             if (list.Count == 0) return;
             if (!hasPlane) { hasPlane = true; n = list[0].normal; w = list[0].w; }
-            var f = new List<mv>();
-            var b = new List<mv>();
-            foreach (mv p in list) Split(n, w, p, polygons, polygons, f, b);
+            var f = new List<Polygon>();
+            var b = new List<Polygon>();
+            foreach (Polygon p in list) Split(n, w, p, polygons, polygons, f, b);
             if (f.Count > 0) { if (front == null) front = new Node(f); else front.Build(f); }
             if (b.Count > 0) { if (back == null) back = new Node(b); else back.Build(b); }
         }

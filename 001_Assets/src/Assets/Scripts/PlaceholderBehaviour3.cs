@@ -16,9 +16,9 @@ internal sealed class CsgMeshConverter
 
     public UnityEngine.Mesh Mesh => ToMesh(this);
 
-    internal List<mv> BuildTriangles()
+    internal List<Polygon> BuildTriangles()
     {
-        List<mv> list = new List<mv>();
+        List<Polygon> list = new List<Polygon>();
         for (int i = 0; i < subMeshIndices.Count; i++)
         {
             List<int> list2 = subMeshIndices[i];
@@ -30,7 +30,7 @@ internal sealed class CsgMeshConverter
                     vertices[list2[j + 1]],
                     vertices[list2[j + 2]]
                 };
-                list.Add(new mv(verts, materials[i]));
+                list.Add(new Polygon(verts, materials[i]));
             }
         }
         return list;
@@ -44,7 +44,7 @@ internal sealed class CsgMeshConverter
         if (mesh == null) throw new ArgumentNullException(nameof(mesh));
         if (d.transform == null) throw new ArgumentNullException(nameof(transform));
 
-        vertices = mw.dzy(mesh).Select(d.TransformVertex).ToList();
+        vertices = VertexUtility.GetVertices(mesh).Select(d.TransformVertex).ToList();
         this.materials = new List<Material>();
 
         subMeshIndices = new List<List<int>>();
@@ -63,25 +63,25 @@ internal sealed class CsgMeshConverter
     {
     }
 
-    internal CsgMeshConverter(List<mv> polygons)
+    internal CsgMeshConverter(List<Polygon> polygons)
     {
         vertices = new List<Vertex>();
         Dictionary<Material, List<int>> dictionary = new Dictionary<Material, List<int>>();
         int num_inx = 0;
         for (int i = 0; i < polygons.Count; i++)
         {
-            mv polygon = polygons[i];
+            Polygon polygon = polygons[i];
             List<int> vert_inx;
-            if (!dictionary.TryGetValue(polygon.iwh, out vert_inx))
-                dictionary.Add(polygon.iwh, vert_inx = new List<int>());
+            if (!dictionary.TryGetValue(polygon.material, out vert_inx))
+                dictionary.Add(polygon.material, vert_inx = new List<int>());
 
-            for (int j = 2; j < polygon.iwf.Count; j++)
+            for (int j = 2; j < polygon.vertices.Count; j++)
             {
-                vertices.Add(polygon.iwf[0]);
+                vertices.Add(polygon.vertices[0]);
                 vert_inx.Add(num_inx++);
-                vertices.Add(polygon.iwf[j - 1]);
+                vertices.Add(polygon.vertices[j - 1]);
                 vert_inx.Add(num_inx++);
-                vertices.Add(polygon.iwf[j]);
+                vertices.Add(polygon.vertices[j]);
                 vert_inx.Add(num_inx++);
             }
         }
@@ -99,7 +99,7 @@ internal sealed class CsgMeshConverter
 
         {
             UnityEngine.Mesh a_mesh = new UnityEngine.Mesh();
-            mw.dzz(a_mesh, t_.vertices);
+            VertexUtility.SetVertices(a_mesh, t_.vertices);
             a_mesh.subMeshCount = t_.subMeshIndices.Count;
             int num = a_mesh.subMeshCount;
             for (int i = 0; i < num; i++)
@@ -113,7 +113,7 @@ internal sealed class CsgMeshConverter
 
         internal Builder.Csg.Vertex TransformVertex(Builder.Csg.Vertex p)
             {
-                return mw.eab(transform, p);
+                return VertexUtility.TransformVertex(transform, p);
             }
         }
 }
