@@ -191,10 +191,10 @@ public partial class LiraTableImporter : MonoBehaviour, IImportSource
                 int key = entry.Key;
                 int ix = key / grid.GridHeight;
                 int iz = key % grid.GridHeight;
-                asxTop[ix, iz] = cab(asxTop[ix, iz], entry.Value.Item1);
-                asyTop[ix, iz] = cab(asyTop[ix, iz], entry.Value.Item2);
-                asxBot[ix, iz] = cab(asxBot[ix, iz], entry.Value.Item3);
-                asyBot[ix, iz] = cab(asyBot[ix, iz], entry.Value.Item4);
+                asxTop[ix, iz] = MaxIgnoringNaN(asxTop[ix, iz], entry.Value.Item1);
+                asyTop[ix, iz] = MaxIgnoringNaN(asyTop[ix, iz], entry.Value.Item2);
+                asxBot[ix, iz] = MaxIgnoringNaN(asxBot[ix, iz], entry.Value.Item3);
+                asyBot[ix, iz] = MaxIgnoringNaN(asyBot[ix, iz], entry.Value.Item4);
             }
         }
     }
@@ -282,7 +282,7 @@ public partial class LiraTableImporter : MonoBehaviour, IImportSource
 
     private IEnumerator BuildRoutineFor(GameObject target)
     {
-        return new BuildRoutine(0) { gzq = this, gzp = target };
+        return new BuildRoutine(0) { owner = this, target = target };
     }
 
     private void ClearLegendLabels()

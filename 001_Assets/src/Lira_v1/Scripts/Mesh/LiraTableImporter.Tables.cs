@@ -183,7 +183,7 @@ public partial class LiraTableImporter
     }
 
     // NaN-aware max: a cell several elements cover keeps the larger value.
-    private static double cab(double a, double b)
+    private static double MaxIgnoringNaN(double a, double b)
     {
         if (double.IsNaN(a)) return b;
         if (double.IsNaN(b)) return a;
@@ -227,8 +227,8 @@ public partial class LiraTableImporter
     // A frame after a layer is shown, its legend takes the layer's "min-max" range.
     private class BuildRoutine : IEnumerator
     {
-        public LiraTableImporter gzq;
-        public GameObject gzp;
+        public LiraTableImporter owner;
+        public GameObject target;
         bool waited;
 
         public BuildRoutine(int state) { }
@@ -238,14 +238,14 @@ public partial class LiraTableImporter
         public bool MoveNext()
         {
             if (!waited) { waited = true; return true; }
-            if (gzp == null) return false;
-            string separator = gzq.Tr("DrawRange.Separator", "-");
-            foreach (Transform child in gzp.transform)
+            if (target == null) return false;
+            string separator = owner.Tr("DrawRange.Separator", "-");
+            foreach (Transform child in target.transform)
             {
                 string[] parts = child.name.Split(separator);
                 if (parts.Length == 2 && float.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float min)
                     && float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float max))
-                    gzq.UpdateLegendLabels(min, max);
+                    owner.UpdateLegendLabels(min, max);
             }
             return false;
         }
@@ -380,7 +380,7 @@ public partial class LiraTableImporter
     }
 
     // Clears the selection and the highlight.
-    private void bzd(bool notify)
+    private void ClearSelection(bool notify)
     {
         if (selectedZone != null) selectedZone.SetSelected(false);
         if (highlightedZone != null) highlightedZone.SetSelected(false);
@@ -419,7 +419,7 @@ public partial class LiraTableImporter
     {
         bool wasActive = isHighlightActive;
         isHighlightActive = false;
-        bzd(false);
+        ClearSelection(false);
         if (infoPopup != null) infoPopup.SetActive(false);
         if (notify && wasActive) Debug.Log("Режим объединения зон закрыт.", this);
     }

@@ -538,7 +538,7 @@ public partial class LiraTableImporter : MonoBehaviour, IImportSource
             return;
         }
 
-        bzd(false);
+        ClearSelection(false);
         bza();
         isHighlightActive = true;
         highlightedZone = null;

@@ -412,9 +412,9 @@ public partial class PylonController : MonoBehaviour
         int AllPylon = int.Parse(NumSubPylonIter.text.Trim());
         try
         {
-            const float diVidor = 1000f;
-            float Thickness = float.Parse(widthPilon.text.Trim()) / diVidor;
-            float Length = float.Parse(lengthPilon.text.Trim()) / diVidor;
+            const float mmPerMetre = 1000f;
+            float Thickness = float.Parse(widthPilon.text.Trim()) / mmPerMetre;
+            float Length = float.Parse(lengthPilon.text.Trim()) / mmPerMetre;
             // Мин и Макс зазор между столбиком
                                 string fffpl = MinProcArm.text;
                                 if (fffpl != null) { fffpl = fffpl.Replace('й', '-'); }
