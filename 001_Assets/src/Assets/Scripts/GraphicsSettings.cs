@@ -31,8 +31,7 @@ public class DlssController2 : MonoBehaviour
             engineVersion = 2022,
             showConsole = false
         };
-        ulong appId = StreamlineAppId;
-        var ret = SL.Load.slInit(ref pref, appId);
+        var ret = SL.Load.slInit(ref pref, StreamlineAppId);
         Debug.Log("slInit result " + ret);
         streamlineReady = ret == SL.SlResult.eOk;
         if (!streamlineReady) return;
