@@ -303,7 +303,7 @@ namespace Localization
         public static string ffa() => "Update";
         public static string ffb() => "Cancel";
 
-        // LicenseGate2 / LicensePingRunner (from PylonController.2.cs)
+        // LicenseGate2 / LicensePingRunner (from PylonController.MassDesign.cs)
         public static string hmu() => "LicensePingRunner";
 
         // aw.cs (DxfExporter): four bounding-box exports (folder, folder, extension, name prefix, label child), the mesh export
@@ -1397,7 +1397,7 @@ namespace Localization
         public static string jdq() => "table{border-collapse:collapse;width:100%;background:#fff;font-size:13px}.table-wrap{overflow-x:auto}";
         public static string jdr() => "th,td{border:1px solid #ccd3da;padding:4px 6px;text-align:left}th{background:#e8edf2}";
         public static string sj() => "x";
-        // PylonController (Assets, CalculatePillars, DynamicMeshCutter copies)
+        // PylonController (Assets, Scripts, DynamicMeshCutter copies)
         public static string ftx() => "Building";
         public static string ghg() => "Pylons";
         public static string gil() => "concrete";
@@ -1575,7 +1575,7 @@ namespace Localization
         public static string hmf() => "Подбор пилонов";
         public static string hmg() => "1";
         public static string hmh() => "buildingColu";
-        // PylonController.2.cs
+        // PylonController.MassDesign.cs
         public static string gyr() => "Подбор арматуры";
         public static string gys() => "Армирование подобрано при заданном сечении";
         public static string gyt() => "Армирование не подобрано";
