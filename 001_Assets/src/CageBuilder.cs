@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 
 // The background mesh of a slab: bottom and top layers of bars along X and Z over the slab's extent, at the cover.
-// Missing from the first commit; written from its caller (old_Class1.cs RunRebarCalculation); diameters and
+// Missing from the first commit; written from its caller (FemMeshController.WallRebar.cs RunRebarCalculation); diameters and
 // spacings in metres.
 public static class CageBuilder
 {

@@ -3,7 +3,7 @@ using UnityEngine;
 
 // Merges many small parts (bars, boxes) into one mesh, each vertex coloured with its part's material colour, as one
 // child of the parent; the parts are destroyed. Missing from the first commit; written from its callers (the inline
-// pattern in RchaPilon/Assets/Scripts/kw.cs RebuildRebarMeshes does the same).
+// pattern in Scripts/FemMeshController.WallCages.cs RebuildRebarMeshes does the same).
 public class LayerMeshBatcher : MonoBehaviour
 {
     public Material material;
