@@ -698,8 +698,7 @@ namespace Localization
         public static string te() => "FEMnetResult";
     
 
-        // FemNetController (Assets/cs, Menu1, 1_ReleaseProject/3_Scripts/DesignPanel, Math, Scripts/fun, New_Folder,
-        // Scripts/______/FEMNET, 02._Scripts)
+        // FemNetController (Scripts/FemNetController*.cs)
         public static string qf() => ".xlsx";
         public static string bdz() => "Сначала загрузите данные нейросети";
         public static string bea() => "Load the network data first";
