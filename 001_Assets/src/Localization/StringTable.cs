@@ -367,7 +367,7 @@ namespace Localization
         public static string eh() => "Other";
         public static string gfe() => "SaveIndexStr.work";
         public static string buo() => "_Color";
-        // BuildingCalculator (Assets/BuildingCalculator.Storeys.cs, Scripts/BuildingCalculator*.cs) and GeometryBuilder (hg, Scripts, ModelConstructor)
+        // BuildingCalculator (Assets/BuildingCalculator.Storeys.cs, Scripts/BuildingCalculator*.cs) and GeometryBuilder (Assets/Scripts, Scripts/GeometryBuilder.*.cs)
         // 12-char name prefixes of the scene's pylons, walls and slabs (shared with the pylon, wall and slab tools)
         // (pylons: PylonController names them "buildingColumn_" + date; walls: WallEditor's "WallConcrete"; slabs:
         // "CombinePlane", as OrbitCamera's notes say)
