@@ -238,7 +238,7 @@ namespace Localization
         public static string oo() => "geforce";
         public static string op() => "Discrete";
 
-        // ____sample1.cs
+        // ComputeBenchmark.cs
         public static string bmv() => "CSMain";
         public static string bmw() => "buffer1";
         public static string bmx() => "buffer2";
@@ -306,7 +306,7 @@ namespace Localization
         // LicenseGate2 / LicensePingRunner (from PylonController.MassDesign.cs)
         public static string hmu() => "LicensePingRunner";
 
-        // aw.cs (DxfExporter): four bounding-box exports (folder, folder, extension, name prefix, label child), the mesh export
+        // DxfExporter.cs: four bounding-box exports (folder, folder, extension, name prefix, label child), the mesh export
         public static string gcq() => "Boxes";
         public static string gcr() => "DXF";
         public static string gcs() => "Boxes";
