@@ -141,7 +141,7 @@ namespace Localization
         // SceneCamera.cs
         public static string dng() => "FPS: ";
 
-        // ChangeGraphicsDevice.cs
+        // GraphicsApiSwitcher.cs
         public static string eqq() => "-force-opengl";
         public static string eqr() => "-force-glcore";
         public static string eqw() => "Текущий графический API: {0}{1}";
@@ -190,7 +190,7 @@ namespace Localization
         // SettingsPanel.cs
         public static string mt() => "/Settings.work";
 
-        // CS_PropertyHandling.cs
+        // UiStateManager.cs
         public static string bet() => "\n";
         public static string fci() => "SaveUI: inputFields[{0}] is null - adding an empty string.";
         public static string fcj() => "Exception processing inputFields[{0}]: {1}";
@@ -387,7 +387,7 @@ namespace Localization
         public static string gca() => "Файл не выбран";
         public static string gcb() => "No file chosen";
 
-        // GizmoBaseExport.cs (DxfLayoutExporter)
+        // DxfLayoutExporter.cs
         public static string dq() => "/DXF/";
         // FemMeshController (the ten files), SupportGroupFinder, VoronoiRenderer
         public static string AreaRangeSeparator() => ";";
@@ -1103,7 +1103,7 @@ namespace Localization
         public static string cbb() => ";";
         public static string cbc() => "CombinePlane";
 
-        // Modelling tools: PilonLayoutGenerator.cs, SolveController.cs (pylon layout), zuo.cs (PilonAreaBuilder),
+        // Modelling tools: PilonLayoutGenerator.cs, SolveController.cs (pylon layout), PilonAreaBuilder.cs,
         // ModelExporter.cs, WallDrawer.cs (axes), MaterialEstimator.cs, Shatterer.cs
         public static string no() => "HHmmssffff";
         public static string CurrentSolveFile() => "/" + gfe();
