@@ -38,8 +38,6 @@ public class VramMonitor : MonoBehaviour
 
     private float _lastWarnTime = -9999f;
 
-    private Coroutine _warnCoroutine;
-
     private void Start() 
     {
         LoadRadioButtonSelection();
@@ -88,17 +86,17 @@ public class VramMonitor : MonoBehaviour
                     driverVersion);
             }
 
-            if (usagePercent > 90f && _warnCoroutine == null)
+            if (usagePercent > 90f && Time.unscaledTime - _lastWarnTime >= 5f)
             {
                 _lastWarnTime = Time.unscaledTime;
 
                 MessagePopup _swp = new MessagePopup();
 
                 if (imfor == 0)
-                    _warnCoroutine = StartCoroutine(RunWarning(_swp.ShowMessage(InfoPanel, "警告! VRAM 使用量達到上限:", 5000f)));
+                    StartCoroutine(_swp.ShowMessage(InfoPanel, "警告! VRAM 使用量達到上限:", 5000f));
 
                 if (imfor == 1)
-                    _warnCoroutine = StartCoroutine(RunWarning(_swp.ShowMessage(InfoPanel, "警告! VRAM 使用量達到上限", 5000f)));
+                    StartCoroutine(_swp.ShowMessage(InfoPanel, "警告! VRAM 使用量達到上限", 5000f));
             }
         }
         else
@@ -179,17 +177,6 @@ public class VramMonitor : MonoBehaviour
 
             yield return wait;
         }
-    }
-
-    private IEnumerator RunWarning(IEnumerator routine)
-    {
-        yield return routine;
-        _warnCoroutine = null;
-    }
-
-    private void OnDisable()
-    {
-        _warnCoroutine = null;
     }
 
     private void OnDestroy()
