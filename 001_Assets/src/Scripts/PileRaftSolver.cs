@@ -506,9 +506,8 @@ public partial class PileRaftSolver : MonoBehaviour{
   static void LogFailure(string message){
     Debug.LogError(Localization.StringTable.bwv()+message);
   }
-  private static float ParseFieldOr(string text,float fallback){
-    string s=(text??string.Empty).Trim().Replace(',','.');
-    return float.TryParse(s,NumberStyles.Float,CultureInfo.InvariantCulture,out float v)?v:fallback;
+  private static bool TryParseField(string text,out float value){
+    return float.TryParse((text??string.Empty).Trim().Replace(',','.'),NumberStyles.Float,CultureInfo.InvariantCulture,out value);
   }
   public void UpdateParameters()
   {
@@ -519,28 +518,28 @@ public partial class PileRaftSolver : MonoBehaviour{
       optRemovePercent = (int)SliderMaxProcDelete.value;
       pileGridStep = SliderShagSvay.value / 10;
       iterations = (int)SliderIteration.value;
-      pileDiameter = ParseFieldOr(DiamPile.text, pileDiameter * 1000) / 1000;
-      cellSize = ParseFieldOr(FEMsize.options[FEMsize.value].text, cellSize * 1000) / 1000;
+      pileDiameter = TryParseField(DiamPile.text, out float diamVal) ? diamVal / 1000 : pileDiameter;
+      cellSize = TryParseField(FEMsize.options[FEMsize.value].text, out float cellVal) ? cellVal / 1000 : cellSize;
       relax = (float)SliderRelax.value;
       wClamp = (float)SliderWclay.value;
 
-      E_ton_per_m2 = ParseFieldOr(Ebetona.text, E_ton_per_m2);
-      defaultPileQmax = ParseFieldOr(RdSvai.text, defaultPileQmax);
-      defaultPileSettlement = ParseFieldOr(OsadkaSvai.text, defaultPileSettlement * 1000) / 1000;
+      E_ton_per_m2 = TryParseField(Ebetona.text, out float eVal) ? eVal : E_ton_per_m2;
+      defaultPileQmax = TryParseField(RdSvai.text, out float qVal) ? qVal : defaultPileQmax;
+      defaultPileSettlement = TryParseField(OsadkaSvai.text, out float sVal) ? sVal / 1000 : defaultPileSettlement;
       settlementMarkerDiameter = pileDiameter;
     }
     if (FondationPanel.activeInHierarchy)
     {
       optIterations = 1;
       optRemovePercent = 0;
-      pileGridStep = ParseFieldOr(FEMsizeFondation.options[FEMsizeFondation.value].text, pileGridStep * 500) / 1000 * 2;
+      pileGridStep = TryParseField(FEMsizeFondation.options[FEMsizeFondation.value].text, out float stepVal) ? stepVal / 1000 * 2 : pileGridStep;
       iterations = (int)SliderIteration.value;
-      pileDiameter = ParseFieldOr(FEMsizeFondation.options[FEMsizeFondation.value].text, pileDiameter * 500) / 1000 * 2;
-      cellSize = ParseFieldOr(FEMsizeFondation.options[FEMsizeFondation.value].text, cellSize * 1000) / 1000;
+      pileDiameter = TryParseField(FEMsizeFondation.options[FEMsizeFondation.value].text, out float diamVal) ? diamVal / 1000 * 2 : pileDiameter;
+      cellSize = TryParseField(FEMsizeFondation.options[FEMsizeFondation.value].text, out float cellVal) ? cellVal / 1000 : cellSize;
       relax = SliderRelax.value;
       wClamp = SliderWclay.value;
-      E_ton_per_m2 = ParseFieldOr(Ebetona.text, E_ton_per_m2);
-      defaultPileQmax = ParseFieldOr(Vincler.text, defaultPileQmax / (pileGridStep * pileGridStep)) * pileGridStep * pileGridStep;
+      E_ton_per_m2 = TryParseField(Ebetona.text, out float eVal) ? eVal : E_ton_per_m2;
+      defaultPileQmax = TryParseField(Vincler.text, out float kVal) ? kVal * pileGridStep * pileGridStep : defaultPileQmax;
       defaultPileSettlement = 1.0f;
       settlementMarkerDiameter = pileDiameter;
     }
