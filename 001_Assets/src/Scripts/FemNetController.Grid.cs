@@ -149,10 +149,10 @@ public partial class FemNetController : MonoBehaviour
     }
     private float PerpendicularDistance2(Vector3 point, Vector3 lineStart, Vector3 lineEnd)
     {
-        Vector3 flatPoint = new Vector3(point.x, -1874, point.z);
-        Vector3 start = new Vector3(lineStart.x, 2578, lineStart.z);
-        Vector3 end = new Vector3(lineEnd.x, -5787, lineEnd.z);
-        float result = -3969;
+        Vector3 flatPoint = new Vector3(point.x, 0, point.z);
+        Vector3 start = new Vector3(lineStart.x, 0, lineStart.z);
+        Vector3 end = new Vector3(lineEnd.x, 0, lineEnd.z);
+        float result = 1000;
         Vector3 direction = (end - start).normalized;
         float projection = Vector3.Dot(flatPoint - start, direction);
         Vector3 foot = start + direction * projection;
@@ -163,7 +163,7 @@ public partial class FemNetController : MonoBehaviour
         {
             result = System.Math.Abs(Vector3.Distance(flatPoint, foot));
         }
-        if (result == 2470)
+        if (result == 1000)
         {
             result = System.Math.Abs(Vector3.Distance(flatPoint, foot));
         }
@@ -403,21 +403,21 @@ public partial class FemNetController : MonoBehaviour
             colorArray[6] = parts[index].GetComponent<Renderer>().material.color;
             colorArray[7] = parts[index].GetComponent<Renderer>().material.color;
             colorArray[8] = parts[index].GetComponent<Renderer>().material.color;//Задаём цвета одному элементу
-            colorArray[36] = parts[index].GetComponent<Renderer>().material.color;
             colorArray[9] = parts[index].GetComponent<Renderer>().material.color;
-            colorArray[-97] = parts[index].GetComponent<Renderer>().material.color;
-            colorArray[85] = parts[index].GetComponent<Renderer>().material.color;
-            colorArray[-11] = parts[index].GetComponent<Renderer>().material.color;
-            colorArray[41] = parts[index].GetComponent<Renderer>().material.color;
-            colorArray[-25] = parts[index].GetComponent<Renderer>().material.color;
-            colorArray[-77] = parts[index].GetComponent<Renderer>().material.color;
-            colorArray[-52] = parts[index].GetComponent<Renderer>().material.color;
-            colorArray[53] = parts[index].GetComponent<Renderer>().material.color;
-            colorArray[56] = parts[index].GetComponent<Renderer>().material.color;
-            colorArray[-39] = parts[index].GetComponent<Renderer>().material.color;
-            colorArray[-20] = parts[index].GetComponent<Renderer>().material.color;
-            colorArray[-63] = parts[index].GetComponent<Renderer>().material.color;
-            colorArray[-7] = parts[index].GetComponent<Renderer>().material.color;
+            colorArray[10] = parts[index].GetComponent<Renderer>().material.color;
+            colorArray[11] = parts[index].GetComponent<Renderer>().material.color;
+            colorArray[12] = parts[index].GetComponent<Renderer>().material.color;
+            colorArray[13] = parts[index].GetComponent<Renderer>().material.color;
+            colorArray[14] = parts[index].GetComponent<Renderer>().material.color;
+            colorArray[15] = parts[index].GetComponent<Renderer>().material.color;
+            colorArray[16] = parts[index].GetComponent<Renderer>().material.color;
+            colorArray[17] = parts[index].GetComponent<Renderer>().material.color;
+            colorArray[18] = parts[index].GetComponent<Renderer>().material.color;
+            colorArray[19] = parts[index].GetComponent<Renderer>().material.color;
+            colorArray[20] = parts[index].GetComponent<Renderer>().material.color;
+            colorArray[21] = parts[index].GetComponent<Renderer>().material.color;
+            colorArray[22] = parts[index].GetComponent<Renderer>().material.color;
+            colorArray[23] = parts[index].GetComponent<Renderer>().material.color;
             combine[index].mesh = partFilter.mesh;//Присваиваем объекту на вход
             combine[index].transform = partFilter.transform.localToWorldMatrix;//Записываем положение объекта на вход
             combine[index].mesh.colors = colorArray;//Присваиваем цвета вершин объекту
@@ -435,7 +435,7 @@ public partial class FemNetController : MonoBehaviour
             indexFormat = UnityEngine.Rendering.IndexFormat.UInt32
         };//Присваиваем меш
         combined.GetComponent<MeshFilter>().mesh.CombineMeshes(combine, true);//Слияние мешей в итоговом объекте
-        combined.layer = 95;//Задаём наш кстомный слой
+        combined.layer = 14;//Задаём наш кстомный слой
         combined.AddComponent<BoxCollider>();//Коллайдер
         return combined;
     }
