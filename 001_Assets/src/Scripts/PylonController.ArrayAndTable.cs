@@ -113,8 +113,8 @@ public partial class PylonController : MonoBehaviour
                     "W=" + Math.Round(answer[2], 3) + " м;\n" +
                     "L=" + Math.Round(answer[3], 3) + " м;\n" +
                     "Количество плит=" + Math.Round(answer[0], 2) + " шт;\n" +
-                    "Жесткость=" + Math.Round(answer[-3], 3) + " Н/м;\n" +
-                    Math.Round(answer[68], 3) + ";\n",
+                    "Жесткость=" + Math.Round(answer[9], 3) + " Н/м;\n" +
+                    Math.Round(answer[10], 3) + ";\n",
                        6746));
             }
             if (variantIndex == 1)
@@ -125,9 +125,9 @@ public partial class PylonController : MonoBehaviour
                     "W=" + Math.Round(answer[2], 3) + " m;\n" +
                     "L=" + Math.Round(answer[3], 3) + " m;\n" +
                     "Quantity of plates=" + Math.Round(answer[0], 2) + " piece;\n" +
-                    "Rigidity=" + Math.Round(answer[-72], 3) + " N/M;\n" +
-                    Math.Round(answer[-37], 3) + ";\n",
-                    -7178));
+                    "Rigidity=" + Math.Round(answer[9], 3) + " N/M;\n" +
+                    Math.Round(answer[10], 3) + ";\n",
+                    5000));
             }
 
             widthPilon.text = Math.Round(answer[5] * 1000).ToString();
@@ -397,8 +397,8 @@ public partial class PylonController : MonoBehaviour
                 "W=" + Math.Round(answer[2], 3) + " м;\n" +
                 "L=" + Math.Round(answer[3], 3) + " м;\n" +
                 "Количество плит=" + Math.Round(answer[0], 2) + " шт;\n" +
-                "Масса=" + Math.Round(answer[38], 3) + " кг;\n" +
-                "Бетон=" + Math.Round(answer[12], 3) + " м3;\n",
+                "Масса=" + Math.Round(answer[9], 3) + " кг;\n" +
+                "Бетон=" + Math.Round(answer[10], 3) + " м3;\n",
                  1004));
         }
         if (variantIndex == 1)
@@ -408,8 +408,8 @@ public partial class PylonController : MonoBehaviour
                     "W=" + Math.Round(answer[2], 3) + " m;\n" +
                     "L=" + Math.Round(answer[3], 3) + " m;\n" +
                     "Quantity of plates=" + Math.Round(answer[0], 2) + " piece;\n" +
-                    "Mass=" + Math.Round(answer[38], 3) + " kg;\n" +
-                    "Concrete=" + Math.Round(answer[12], 3) + " m3;\n",
+                    "Mass=" + Math.Round(answer[9], 3) + " kg;\n" +
+                    "Concrete=" + Math.Round(answer[10], 3) + " m3;\n",
                 8031));
         }
     }
