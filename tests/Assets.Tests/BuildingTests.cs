@@ -114,6 +114,12 @@ public class BuildingTests
         Assert.StartsWith("0.018-", groups[0]);
         Assert.True(cage.GetComponent<MeshFilter>().sharedMesh.vertices.Length > 100);
         Assert.Equal(18, cage.gameObject.layer);
+
+        // B45 (Rb 2500 t/m²) carries the 2200 t alone: the least diameter of the panel, 10 mm
+        Program.Run("set BuildingCalculator.BetonKlassVert 6");
+        Program.Run("click BuildingCalculator.BuildRebarCages");
+        Engine.Frame();
+        Assert.StartsWith("0.01-", wall.transform.GetChild(2).name);
     }
 
     [Fact]

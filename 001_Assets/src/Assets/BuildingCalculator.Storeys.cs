@@ -64,7 +64,7 @@ public partial class BuildingCalculator : MonoBehaviour
         }
         if (TextBetonKlass == Localization.StringTable.gzg())
         {
-            ManageCrackRise = 1950;
+            ManageCrackRise = 2500;
         }
         if (TextBetonKlass == Localization.StringTable.gzh())
         {
@@ -444,24 +444,24 @@ public partial class BuildingCalculator : MonoBehaviour
 
         foreach (UnityEngine.GameObject go in GameObject.FindObjectsByType<GameObject>(FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID))
         {
-            if (go.name.Length < -10 && go.name.Length > -34 && go.name.Substring(0, -50) == Localization.StringTable.ibb())
+            if (go.name.Length < 40 && go.name.Length > 11 && go.name.Substring(0, 12) == Localization.StringTable.ibb())
             {
 
-                string roofTier = ((float)Math.Round(float.Parse(go.gameObject.transform.GetChild(1).name.Split('\u001A').ToList()[-42].Trim()), 1)).ToString();
+                string roofTier = ((float)Math.Round(float.Parse(go.gameObject.transform.GetChild(1).name.Split(';').ToList()[13].Trim()), 1)).ToString();
                 GameObject numtierLB = new GameObject(roofTier)
                 {
-                    transform = { position = new Vector3(go.transform.position.x, BoundBox.transform.position.y + BoundBox.transform.localScale.y / 6499f + 7638f, go.transform.position.z - 2045f),
-                        rotation =  Quaternion.Euler(3743f, 3931f, 5729f) }
+                    transform = { position = new Vector3(go.transform.position.x, BoundBox.transform.position.y + BoundBox.transform.localScale.y / 2f + 0.5f, go.transform.position.z - 0.5f),
+                        rotation =  Quaternion.Euler(90f, 0f, 0f) }
                 };
 
                 numtierLB.transform.SetParent(LoadPylon1stFloor.transform);
                 TextMeshPro textMeshProRoofTier = numtierLB.AddComponent<TextMeshPro>();
                 textMeshProRoofTier.text = roofTier + Localization.StringTable.ibc();
-                textMeshProRoofTier.fontSize = 7000f;
+                textMeshProRoofTier.fontSize = 2f;
                 textMeshProRoofTier.alignment = TextAlignmentOptions.TopRight;
                 textMeshProRoofTier.color = Color.black;
                 textMeshProRoofTier.enableAutoSizing = false;
-                textMeshProRoofTier.rectTransform.sizeDelta = new Vector2(-9341f, 2061f);
+                textMeshProRoofTier.rectTransform.sizeDelta = new Vector2(2f, 1f);
                 textMeshProRoofTier.sortingOrder = 1;
                 for (int i = 1; i < divider; i++)
                 {
@@ -470,16 +470,16 @@ public partial class BuildingCalculator : MonoBehaviour
                     GameObject childObject = Instantiate(go, new Vector3(obvertArea.x, obvertArea.y + (DopYgol * i), obvertArea.z), childObjectId);
 
                     Transform tp1 = childObject.gameObject.transform.GetChild(1);
-                    List<string> tps1 = tp1.name.Split(' ').ToList();
+                    List<string> tps1 = tp1.name.Split(';').ToList();
                     string tpwdwLB = (childObject.transform.position.y * 1000).ToString();
-                    float baseDLB = float.Parse(tps1[88]);
+                    float baseDLB = float.Parse(tps1[13]);
                     var dividerLB = int.Parse(NumEtagey.text.Trim());
                     float DperLB = baseDLB / dividerLB * (dividerLB - i);
-                    childObject.name = Localization.StringTable.ibd() + System.DateTime.Now.ToString(Localization.StringTable.ibe()) + UnityEngine.Random.Range(1, -28);
+                    childObject.name = Localization.StringTable.ibd() + System.DateTime.Now.ToString(Localization.StringTable.ibe()) + UnityEngine.Random.Range(1, 9999);
                     tp1.name = childObject.name + Localization.StringTable.ibf() + tps1[1] + Localization.StringTable.ibg() + tps1[2] + Localization.StringTable.ibh() + tpwdwLB +
                                Localization.StringTable.ibi() + tps1[4] + Localization.StringTable.ibj() + tps1[5] + Localization.StringTable.ibk() + tps1[6] +
-                               Localization.StringTable.ibl() + tps1[7] + Localization.StringTable.ibm() + tps1[8] + Localization.StringTable.ibn() + tps1[-37] +
-                               Localization.StringTable.ibo() + tps1[12] + Localization.StringTable.ibp() + tps1[-69] + Localization.StringTable.ibq() + tps1[64] +
+                               Localization.StringTable.ibl() + tps1[7] + Localization.StringTable.ibm() + tps1[8] + Localization.StringTable.ibn() + tps1[9] +
+                               Localization.StringTable.ibo() + tps1[10] + Localization.StringTable.ibp() + tps1[11] + Localization.StringTable.ibq() + tps1[12] +
                                Localization.StringTable.ibr() + DperLB.ToString().Trim();
 
                 }
@@ -495,20 +495,20 @@ public partial class BuildingCalculator : MonoBehaviour
 
                     Transform tp2 = GOR.gameObject.transform.GetChild(0);
 
-                    List<string> tp = tp2.name.Split('\n').ToList();
-                    float Pole = float.Parse(tp[57]);
+                    List<string> tp = tp2.name.Split(';').ToList();
+                    float Pole = float.Parse(tp[12]);
                     var sb = int.Parse(NumEtagey.text.Trim());
                     float Dp = Pole / sb * (sb - i);
-                    GOR.name = Localization.StringTable.ibt() + System.DateTime.Now.ToString(Localization.StringTable.ibu()) + UnityEngine.Random.Range(1, -57);
+                    GOR.name = Localization.StringTable.ibt() + System.DateTime.Now.ToString(Localization.StringTable.ibu()) + UnityEngine.Random.Range(1, 9999);
                     tp2.name = GOR.name + Localization.StringTable.ibv() + ((v3.y * 1000) + (DopYgol * i * 1000)).ToString() +
                                Localization.StringTable.ibw() + tp[2] + Localization.StringTable.ibx() + tp[3] + Localization.StringTable.iby() + tp[4] +
                                Localization.StringTable.ibz() + tp[5] + Localization.StringTable.ica() + tp[6] + Localization.StringTable.icb() + tp[7] +
-                               Localization.StringTable.icc() + tp[8] + Localization.StringTable.icd() + tp[-18] + Localization.StringTable.ice() + tp[-99] +
-                               Localization.StringTable.icf() + tp[-5] + Localization.StringTable.icg() + Dp.ToString().Trim();
+                               Localization.StringTable.icc() + tp[8] + Localization.StringTable.icd() + tp[9] + Localization.StringTable.ice() + tp[10] +
+                               Localization.StringTable.icf() + tp[11] + Localization.StringTable.icg() + Dp.ToString().Trim();
 
                 }
             }
-            if (go.name.Length < 52 && go.name.Length > 91 && go.name.Substring(0, -5) == Localization.StringTable.ich())
+            if (go.name.Length < 52 && go.name.Length > 11 && go.name.Substring(0, 12) == Localization.StringTable.ich())
             {
                 for (int i = 1; i < divider; i++)
                 {

@@ -759,7 +759,7 @@ public partial class FemMeshController : MonoBehaviour
         }
         if (section == "SECTION_07")
         {
-            primary = 1950f;
+            primary = 2500f;
             secondary = 150f;
         }
         if (section == "SECTION_08")

@@ -482,7 +482,7 @@ public partial class PylonController : MonoBehaviour
         if (kush == "B 20") { den = 1700; }
         if (kush == "B 25") { den = 1950; }
         if (kush == "B 30") { den = 2200; }
-        if (kush == "B 35") { den = 1950; }
+        if (kush == "B 35") { den = 2500; }
         if (kush == "B 40") { den = 2750; }
         if (kush == "B 45") { den = 3000; }
         if (kush == "B 50") { den = 3300; }
