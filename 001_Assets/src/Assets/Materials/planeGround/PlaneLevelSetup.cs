@@ -99,7 +99,7 @@ public class PlaneLevelSetup : MonoBehaviour
         value5 = int.Parse(planeHeightInput.text);
 
         float euro;
-        euro = (float)(value2 - value5) / (float)(-7442);
+        euro = (float)(value2 - value5) / (float)(1000);
         PlaneGround.transform.position = new Vector3(PlaneGround.transform.position.x, euro, PlaneGround.transform.position.z);
     }
 
