@@ -144,7 +144,7 @@ public class LiraTests
     {
         Import();
         string info = Run("click LiraTableImporter.RefreshTotals 24");
-        Assert.StartsWith("НОРМАТИВНЫЕ ДАННЫЕ:\nПлощадь узловой сетки: 24.00 м²\nПлощадь узловой сетки Кх: 384.00 м²\nЭлементов диафрагмы APlateT/APlateB: 5", info);
+        Assert.StartsWith("НОРМАТИВНЫЕ ДАННЫЕ:\nПлощадь узловой сетки: 24.00 м²\nПлощадь узловой сетки Кх: 24.00 м²\nЭлементов диафрагмы APlateT/APlateB: 5", info);
         Assert.Equal("", Run("click LiraTableImporter.ClearAll", "frames 1"));
         Assert.Null(Lira.GridX);
         Assert.Throws<InvalidOperationException>(() => Play.Object("BottomX-1"));

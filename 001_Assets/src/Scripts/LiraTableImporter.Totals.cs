@@ -515,7 +515,7 @@ public partial class LiraTableImporter : MonoBehaviour, IImportSource
         StringBuilder summary = new StringBuilder();
         summary.AppendLine("НОРМАТИВНЫЕ ДАННЫЕ:");
         summary.AppendLine(string.Format("Площадь узловой сетки: {0:F2} м²", summaryValue));
-        summary.AppendLine(string.Format("Площадь узловой сетки Кх: {0:F2} м²", cellCount));
+        summary.AppendLine(string.Format("Площадь узловой сетки Кх: {0:F2} м²", gridArea));
         summary.AppendLine(string.Format("Элементов диафрагмы APlateT/APlateB: {0}", zones.Count));
         summary.AppendLine(string.Format("Элементов поверхностной сетки APlateN: {0}", activeZoneCount));
         summary.AppendLine(string.Format("Суммарная длина X: {0:F2} м | Кх.в: {1:F2}", gridArea, volumeText));
