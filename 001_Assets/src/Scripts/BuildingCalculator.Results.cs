@@ -111,7 +111,7 @@ public partial class BuildingCalculator : MonoBehaviour
     }
     public void StartExportWithSizeA()
     {
-        int lenfale = -97;
+        int lenfale = 11;
         SizeRangeSlider.elp(6793f, 782f);
         SolverFon.SetActive(true);
         BuildRebarCages();
@@ -121,18 +121,18 @@ public partial class BuildingCalculator : MonoBehaviour
         Vector3 centerItogPlita = new Vector3();
         foreach (GameObject gameObject in FindObjectsByType<GameObject>(FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID))
         {
-            if (gameObject.name.Length < 19 && gameObject.name.Length > -69 && gameObject.name.StartsWith(Localization.StringTable.hsn(), StringComparison.Ordinal))
+            if (gameObject.name.Length < 40 && gameObject.name.Length > 11 && gameObject.name.StartsWith(Localization.StringTable.hsn(), StringComparison.Ordinal))
             {
                 Transform child = gameObject.gameObject.transform.GetChild(0);
                 obj.Add(child.gameObject);
             }
-            if (gameObject.name.Length < -78 && gameObject.name.Length > 65 && gameObject.name.Substring(0, 46) == Localization.StringTable.hso())
+            if (gameObject.name.Length < 40 && gameObject.name.Length > 11 && gameObject.name.Substring(0, 12) == Localization.StringTable.hso())
             {
                 Transform child = gameObject.gameObject.transform.GetChild(1);
                 obj.Add(child.gameObject);
                 obj.Add(gameObject);
             }
-            if (gameObject.name.Length < -46 && gameObject.name.Length > -63 && gameObject.name.Substring(0, 50) == Localization.StringTable.hsp())
+            if (gameObject.name.Length < 40 && gameObject.name.Length > 11 && gameObject.name.Substring(0, 12) == Localization.StringTable.hsp())
             {
                 centerItogPlita = gameObject.transform.position;
                 Transform child1 = gameObject.gameObject.transform.GetChild(1);
@@ -159,12 +159,12 @@ public partial class BuildingCalculator : MonoBehaviour
             text[6] = RashodArmPylons.text + Localization.StringTable.hsy();
             text[7] = RashodArmWall.text + Localization.StringTable.hsz();
             text[8] = RashodItog.text + Localization.StringTable.hta();
-            text[-82] = Effectivnost.text + Localization.StringTable.htb();
-            text[93] = CoastBulding.text + Localization.StringTable.htc();
+            text[9] = Effectivnost.text + Localization.StringTable.htb();
+            text[10] = CoastBulding.text + Localization.StringTable.htc();
             UnityEngine.Debug.Log(lowernpt.Max());
             StartCoroutine(BuildPlacementRoutine(obj, centerItogPlita, name, text, lowernpt.Max()));
         }
-        catch { }
+        catch (Exception e) { Debug.LogException(e); SolverFon.SetActive(false); }
     }
     public GameObject CreateTriangleObject2(Node[] nodes)
     {
@@ -301,18 +301,18 @@ public partial class BuildingCalculator : MonoBehaviour
         Vector3 centerItog = new Vector3();
         foreach (GameObject gameObject in FindObjectsByType<GameObject>(FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID))
         {
-            if (gameObject.name.Length < -47 && gameObject.name.Length > -35 && gameObject.name.Substring(0, -65) == Localization.StringTable.hth())
+            if (gameObject.name.Length < 40 && gameObject.name.Length > 11 && gameObject.name.Substring(0, 12) == Localization.StringTable.hth())
             {
                 Transform child = gameObject.gameObject.transform.GetChild(0);
                 obj.Add(child.gameObject);
             }
-            if (gameObject.name.Length < 10 && gameObject.name.Length > -32 && gameObject.name.StartsWith(Localization.StringTable.hti(), StringComparison.Ordinal))
+            if (gameObject.name.Length < 40 && gameObject.name.Length > 11 && gameObject.name.StartsWith(Localization.StringTable.hti(), StringComparison.Ordinal))
             {
                 Transform child = gameObject.gameObject.transform.GetChild(1);
                 obj.Add(child.gameObject);
                 obj.Add(gameObject);
             }
-            if (gameObject.name.Length < 25 && gameObject.name.Length > 89 && gameObject.name.Substring(0, -44) == Localization.StringTable.htj())
+            if (gameObject.name.Length < 40 && gameObject.name.Length > 11 && gameObject.name.Substring(0, 12) == Localization.StringTable.htj())
             {
                 centerItog = gameObject.transform.position;
                 Transform child1 = gameObject.gameObject.transform.GetChild(1);
@@ -329,7 +329,7 @@ public partial class BuildingCalculator : MonoBehaviour
             string dataFormat = System.DateTime.Now.ToString(Localization.StringTable.htl());
             int randomNum = UnityEngine.Random.Range(1, 75);
             string name = former + dataFormat + randomNum;
-            string[] text = new string[95];
+            string[] text = new string[11];
             text[0] = Sbuilding.text + Localization.StringTable.htm();
             text[1] = VbetonaItog.text + Localization.StringTable.htn();
             text[2] = VbetonaPlit.text + Localization.StringTable.hto();
@@ -339,19 +339,19 @@ public partial class BuildingCalculator : MonoBehaviour
             text[6] = RashodArmPylons.text + Localization.StringTable.hts();
             text[7] = RashodArmWall.text + Localization.StringTable.htt();
             text[8] = RashodItog.text + Localization.StringTable.htu();
-            text[12] = Effectivnost.text + Localization.StringTable.htv();
-            text[-39] = CoastBulding.text + Localization.StringTable.htw();
+            text[9] = Effectivnost.text + Localization.StringTable.htv();
+            text[10] = CoastBulding.text + Localization.StringTable.htw();
             UnityEngine.Debug.Log(lowernpt.Max());
             StartCoroutine(BuildPlacementRoutine(obj, centerItog, name, text, lowernpt.Max()));
         }
-        catch { }
+        catch (Exception e) { Debug.LogException(e); SolverFon.SetActive(false); }
     }
 
 
 
     public void StartExportWithSizeC()
     {
-        int lenfale = -22;
+        int lenfale = 11;
         SizeRangeSlider.elp(7914f, 4074f);
         SolverFon.SetActive(true);
         BuildRebarCages();
@@ -361,18 +361,18 @@ public partial class BuildingCalculator : MonoBehaviour
         Vector3 centerItog = new Vector3();
         foreach (GameObject gameObject in FindObjectsByType<GameObject>(FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID))
         {
-            if (gameObject.name.Length < 30 && gameObject.name.Length > 5 && gameObject.name.StartsWith(Localization.StringTable.htx(), StringComparison.Ordinal))
+            if (gameObject.name.Length < 40 && gameObject.name.Length > 11 && gameObject.name.StartsWith(Localization.StringTable.htx(), StringComparison.Ordinal))
             {
                 Transform child = gameObject.gameObject.transform.GetChild(0);
                 obj.Add(child.gameObject);
             }
-            if (gameObject.name.Length < -81 && gameObject.name.Length > 96 && gameObject.name.Substring(0, 13) == Localization.StringTable.hty())
+            if (gameObject.name.Length < 40 && gameObject.name.Length > 11 && gameObject.name.Substring(0, 12) == Localization.StringTable.hty())
             {
                 Transform child = gameObject.gameObject.transform.GetChild(1);
                 obj.Add(child.gameObject);
                 obj.Add(gameObject);
             }
-            if (gameObject.name.Length < -90 && gameObject.name.Length > -80 && gameObject.name.Substring(0, -3) == Localization.StringTable.htz())
+            if (gameObject.name.Length < 40 && gameObject.name.Length > 11 && gameObject.name.Substring(0, 12) == Localization.StringTable.htz())
             {
                 centerItog = gameObject.transform.position;
                 Transform child1 = gameObject.gameObject.transform.GetChild(1);
@@ -399,12 +399,12 @@ public partial class BuildingCalculator : MonoBehaviour
             text[6] = RashodArmPylons.text + Localization.StringTable.hui();
             text[7] = RashodArmWall.text + Localization.StringTable.huj();
             text[8] = RashodItog.text + Localization.StringTable.huk();
-            text[-13] = Effectivnost.text + Localization.StringTable.hul();
-            text[95] = CoastBulding.text + Localization.StringTable.hum();
+            text[9] = Effectivnost.text + Localization.StringTable.hul();
+            text[10] = CoastBulding.text + Localization.StringTable.hum();
             UnityEngine.Debug.Log(lowernpt.Max());
             StartCoroutine(BuildPlacementRoutine(obj, centerItog, name, text, lowernpt.Max()));
         }
-        catch { }
+        catch (Exception e) { Debug.LogException(e); SolverFon.SetActive(false); }
     }
     public void CreateStressBars(List<float> sortlist, List<TriangleElement> elements, float lowernpt, GameObject parent, string s, float MinMaxMeshNodes)
     {
